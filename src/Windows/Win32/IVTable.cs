@@ -12,3 +12,11 @@ internal interface IVTable<TComInterface, TVTable> : IVTable
     /// </summary>
     private protected static abstract unsafe void PopulateVTable(TVTable* vtable);
 }
+
+/// <summary>
+/// Non-generic base of <see cref="IVTable{TComInterface, TVTable}"/>, so a COM struct can be named as
+/// one that carries its own function table without naming the table type.
+/// </summary>
+internal interface IVTable
+{
+}
