@@ -47,7 +47,7 @@ internal unsafe partial struct IDXGISurface : IVTable<IDXGISurface, IDXGISurface
         }
         catch (Exception e)
         {
-            return (int)e.HResult;
+            return (HRESULT)e.HResult;
         }
     }
 
@@ -76,7 +76,7 @@ internal unsafe partial struct IDXGISurface : IVTable<IDXGISurface, IDXGISurface
         }
         catch (Exception e)
         {
-            return (int)e.HResult;
+            return (HRESULT)e.HResult;
         }
     }
 
@@ -106,7 +106,7 @@ internal unsafe partial struct IDXGISurface : IVTable<IDXGISurface, IDXGISurface
         }
         catch (Exception e)
         {
-            return (int)e.HResult;
+            return (HRESULT)e.HResult;
         }
     }
 
@@ -137,7 +137,7 @@ internal unsafe partial struct IDXGISurface : IVTable<IDXGISurface, IDXGISurface
         }
         catch (Exception e)
         {
-            return (int)e.HResult;
+            return (HRESULT)e.HResult;
         }
     }
 
@@ -168,7 +168,7 @@ internal unsafe partial struct IDXGISurface : IVTable<IDXGISurface, IDXGISurface
         }
         catch (Exception e)
         {
-            return (int)e.HResult;
+            return (HRESULT)e.HResult;
         }
     }
 
@@ -196,7 +196,7 @@ internal unsafe partial struct IDXGISurface : IVTable<IDXGISurface, IDXGISurface
         }
         catch (Exception e)
         {
-            return (int)e.HResult;
+            return (HRESULT)e.HResult;
         }
     }
 
@@ -225,7 +225,7 @@ internal unsafe partial struct IDXGISurface : IVTable<IDXGISurface, IDXGISurface
         }
         catch (Exception e)
         {
-            return (int)e.HResult;
+            return (HRESULT)e.HResult;
         }
     }
 
@@ -244,7 +244,7 @@ internal unsafe partial struct IDXGISurface : IVTable<IDXGISurface, IDXGISurface
         }
         catch (Exception e)
         {
-            return (int)e.HResult;
+            return (HRESULT)e.HResult;
         }
     }
 

@@ -1,0 +1,7 @@
+namespace Windows.Win32.Graphics.Direct3D11;
+
+internal enum D3D11_INPUT_CLASSIFICATION
+{
+    D3D11_INPUT_PER_VERTEX_DATA = 0,
+    D3D11_INPUT_PER_INSTANCE_DATA = 1,
+}

@@ -1,0 +1,10 @@
+namespace Windows.Win32.Graphics.Direct3D11;
+
+internal partial struct D3D11_TEX1D_ARRAY_DSV
+{
+    internal uint MipSlice;
+
+    internal uint FirstArraySlice;
+
+    internal uint ArraySize;
+}

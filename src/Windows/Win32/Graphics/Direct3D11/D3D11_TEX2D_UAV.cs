@@ -1,0 +1,6 @@
+namespace Windows.Win32.Graphics.Direct3D11;
+
+internal partial struct D3D11_TEX2D_UAV
+{
+    internal uint MipSlice;
+}

@@ -1,0 +1,16 @@
+namespace Windows.Win32.Graphics.Dxgi.Common;
+
+internal partial struct DXGI_MODE_DESC
+{
+    internal uint Width;
+
+    internal uint Height;
+
+    internal DXGI_RATIONAL RefreshRate;
+
+    internal DXGI_FORMAT Format;
+
+    internal DXGI_MODE_SCANLINE_ORDER ScanlineOrdering;
+
+    internal DXGI_MODE_SCALING Scaling;
+}

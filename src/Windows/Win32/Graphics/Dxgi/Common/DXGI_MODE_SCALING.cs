@@ -1,0 +1,8 @@
+namespace Windows.Win32.Graphics.Dxgi.Common;
+
+internal enum DXGI_MODE_SCALING
+{
+    DXGI_MODE_SCALING_UNSPECIFIED = 0,
+    DXGI_MODE_SCALING_CENTERED = 1,
+    DXGI_MODE_SCALING_STRETCHED = 2,
+}

@@ -1,0 +1,13 @@
+namespace Windows.Win32.Graphics.Dxgi;
+
+[global::System.Flags]
+internal enum DXGI_USAGE : uint
+{
+    DXGI_USAGE_SHADER_INPUT = 0x10,
+    DXGI_USAGE_RENDER_TARGET_OUTPUT = 0x20,
+    DXGI_USAGE_BACK_BUFFER = 0x40,
+    DXGI_USAGE_SHARED = 0x80,
+    DXGI_USAGE_READ_ONLY = 0x100,
+    DXGI_USAGE_DISCARD_ON_PRESENT = 0x200,
+    DXGI_USAGE_UNORDERED_ACCESS = 0x400,
+}

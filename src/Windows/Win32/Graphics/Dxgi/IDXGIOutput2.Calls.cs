@@ -1,0 +1,79 @@
+using System.Runtime.InteropServices;
+using Windows.Win32.Foundation;
+using System.Runtime.CompilerServices;
+
+namespace Windows.Win32.Graphics.Dxgi;
+
+/// <summary>
+/// The native calls made on IDXGIOutput2, each through its slot of Vtbl, and
+/// PopulateVTable, which points the slots of a managed implementation at its forwarding stubs.
+/// </summary>
+internal unsafe partial struct IDXGIOutput2
+{
+    internal HRESULT QueryInterface(global::System.Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->QueryInterface_1((IDXGIOutput2*)Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal HRESULT SetPrivateData(global::System.Guid* Name, uint DataSize, void* pData)
+        => ((Vtbl*)lpVtbl)->SetPrivateData_4((IDXGIOutput2*)Unsafe.AsPointer(ref this), Name, DataSize, pData);
+
+    internal HRESULT SetPrivateDataInterface(global::System.Guid* Name, global::Windows.Win32.System.Com.IUnknown* pUnknown)
+        => ((Vtbl*)lpVtbl)->SetPrivateDataInterface_5((IDXGIOutput2*)Unsafe.AsPointer(ref this), Name, pUnknown);
+
+    internal HRESULT GetPrivateData(global::System.Guid* Name, uint* pDataSize, void* pData)
+        => ((Vtbl*)lpVtbl)->GetPrivateData_6((IDXGIOutput2*)Unsafe.AsPointer(ref this), Name, pDataSize, pData);
+
+    internal HRESULT GetParent(global::System.Guid* riid, void** ppParent)
+        => ((Vtbl*)lpVtbl)->GetParent_7((IDXGIOutput2*)Unsafe.AsPointer(ref this), riid, ppParent);
+
+    internal HRESULT GetDesc(DXGI_OUTPUT_DESC* pDesc)
+        => ((Vtbl*)lpVtbl)->GetDesc_8((IDXGIOutput2*)Unsafe.AsPointer(ref this), pDesc);
+
+    internal HRESULT GetDisplayModeList(global::Windows.Win32.Graphics.Dxgi.Common.DXGI_FORMAT EnumFormat, DXGI_ENUM_MODES Flags, uint* pNumModes, global::Windows.Win32.Graphics.Dxgi.Common.DXGI_MODE_DESC* pDesc)
+        => ((Vtbl*)lpVtbl)->GetDisplayModeList_9((IDXGIOutput2*)Unsafe.AsPointer(ref this), EnumFormat, Flags, pNumModes, pDesc);
+
+    internal HRESULT FindClosestMatchingMode(global::Windows.Win32.Graphics.Dxgi.Common.DXGI_MODE_DESC* pModeToMatch, global::Windows.Win32.Graphics.Dxgi.Common.DXGI_MODE_DESC* pClosestMatch, global::Windows.Win32.System.Com.IUnknown* pConcernedDevice)
+        => ((Vtbl*)lpVtbl)->FindClosestMatchingMode_10((IDXGIOutput2*)Unsafe.AsPointer(ref this), pModeToMatch, pClosestMatch, pConcernedDevice);
+
+    internal HRESULT GetGammaControlCapabilities(global::Windows.Win32.Graphics.Dxgi.Common.DXGI_GAMMA_CONTROL_CAPABILITIES* pGammaCaps)
+        => ((Vtbl*)lpVtbl)->GetGammaControlCapabilities_14((IDXGIOutput2*)Unsafe.AsPointer(ref this), pGammaCaps);
+
+    internal HRESULT SetGammaControl(global::Windows.Win32.Graphics.Dxgi.Common.DXGI_GAMMA_CONTROL* pArray)
+        => ((Vtbl*)lpVtbl)->SetGammaControl_15((IDXGIOutput2*)Unsafe.AsPointer(ref this), pArray);
+
+    internal HRESULT GetGammaControl(global::Windows.Win32.Graphics.Dxgi.Common.DXGI_GAMMA_CONTROL* pArray)
+        => ((Vtbl*)lpVtbl)->GetGammaControl_16((IDXGIOutput2*)Unsafe.AsPointer(ref this), pArray);
+
+    internal HRESULT GetFrameStatistics(DXGI_FRAME_STATISTICS* pStats)
+        => ((Vtbl*)lpVtbl)->GetFrameStatistics_19((IDXGIOutput2*)Unsafe.AsPointer(ref this), pStats);
+
+    internal HRESULT GetDisplayModeList1(global::Windows.Win32.Graphics.Dxgi.Common.DXGI_FORMAT EnumFormat, DXGI_ENUM_MODES Flags, uint* pNumModes, DXGI_MODE_DESC1* pDesc)
+        => ((Vtbl*)lpVtbl)->GetDisplayModeList1_20((IDXGIOutput2*)Unsafe.AsPointer(ref this), EnumFormat, Flags, pNumModes, pDesc);
+
+    internal HRESULT FindClosestMatchingMode1(DXGI_MODE_DESC1* pModeToMatch, DXGI_MODE_DESC1* pClosestMatch, global::Windows.Win32.System.Com.IUnknown* pConcernedDevice)
+        => ((Vtbl*)lpVtbl)->FindClosestMatchingMode1_21((IDXGIOutput2*)Unsafe.AsPointer(ref this), pModeToMatch, pClosestMatch, pConcernedDevice);
+
+    static void IVTable<IDXGIOutput2, Vtbl>.PopulateVTable(Vtbl* vtable)
+    {
+        vtable->SetPrivateData_4 = &SetPrivateData;
+        vtable->SetPrivateDataInterface_5 = &SetPrivateDataInterface;
+        vtable->GetPrivateData_6 = &GetPrivateData;
+        vtable->GetParent_7 = &GetParent;
+        vtable->GetDesc_8 = &GetDesc;
+        vtable->GetDisplayModeList_9 = &GetDisplayModeList;
+        vtable->FindClosestMatchingMode_10 = &FindClosestMatchingMode;
+        vtable->WaitForVBlank_11 = &WaitForVBlank;
+        vtable->TakeOwnership_12 = &TakeOwnership;
+        vtable->ReleaseOwnership_13 = &ReleaseOwnership;
+        vtable->GetGammaControlCapabilities_14 = &GetGammaControlCapabilities;
+        vtable->SetGammaControl_15 = &SetGammaControl;
+        vtable->GetGammaControl_16 = &GetGammaControl;
+        vtable->SetDisplaySurface_17 = &SetDisplaySurface;
+        vtable->GetDisplaySurfaceData_18 = &GetDisplaySurfaceData;
+        vtable->GetFrameStatistics_19 = &GetFrameStatistics;
+        vtable->GetDisplayModeList1_20 = &GetDisplayModeList1;
+        vtable->FindClosestMatchingMode1_21 = &FindClosestMatchingMode1;
+        vtable->GetDisplaySurfaceData1_22 = &GetDisplaySurfaceData1;
+        vtable->DuplicateOutput_23 = &DuplicateOutput;
+        vtable->SupportsOverlays_24 = &SupportsOverlays;
+    }
+}
