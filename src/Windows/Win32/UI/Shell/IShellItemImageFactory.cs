@@ -64,6 +64,11 @@ internal unsafe partial struct IShellItemImageFactory : IVTable<IShellItemImageF
         unsafe HRESULT GetImage(SIZE size, SIIGBF flags, HBITMAP* phbm);
     }
 
+    public static void PopulateVTable(Vtbl* vtable)
+    {
+        vtable->GetImage_4 = &GetImage;
+    }
+
     internal struct Vtbl
     {
         internal delegate* unmanaged[Stdcall]<IShellItemImageFactory*, global::System.Guid*, void**, HRESULT> QueryInterface_1;

@@ -598,6 +598,28 @@ internal unsafe partial struct IShellLinkW : IVTable<IShellLinkW, IShellLinkW.Vt
         HRESULT SetPath(PCWSTR pszFile);
     }
 
+    public static void PopulateVTable(Vtbl* vtable)
+    {
+        vtable->GetPath_4 = &GetPath;
+        vtable->GetIDList_5 = &GetIDList;
+        vtable->SetIDList_6 = &SetIDList;
+        vtable->GetDescription_7 = &GetDescription;
+        vtable->SetDescription_8 = &SetDescription;
+        vtable->GetWorkingDirectory_9 = &GetWorkingDirectory;
+        vtable->SetWorkingDirectory_10 = &SetWorkingDirectory;
+        vtable->GetArguments_11 = &GetArguments;
+        vtable->SetArguments_12 = &SetArguments;
+        vtable->GetHotkey_13 = &GetHotkey;
+        vtable->SetHotkey_14 = &SetHotkey;
+        vtable->GetShowCmd_15 = &GetShowCmd;
+        vtable->SetShowCmd_16 = &SetShowCmd;
+        vtable->GetIconLocation_17 = &GetIconLocation;
+        vtable->SetIconLocation_18 = &SetIconLocation;
+        vtable->SetRelativePath_19 = &SetRelativePath;
+        vtable->Resolve_20 = &Resolve;
+        vtable->SetPath_21 = &SetPath;
+    }
+
     internal struct Vtbl
     {
         internal delegate* unmanaged[Stdcall]<IShellLinkW*, Guid*, void**, HRESULT> QueryInterface_1;

@@ -1,0 +1,12 @@
+using System.Runtime.InteropServices;
+
+namespace Windows.Win32.System.Com;
+
+/// <summary>The OLE automation interface (oaidl.h); here only as the type of VARIANT fields.</summary>
+[Guid("00020400-0000-0000-C000-000000000046")]
+internal unsafe partial struct IDispatch : IComIID
+{
+    private void** lpVtbl;
+
+    internal static readonly Guid IID_Guid = new Guid(0x00020400, 0x0000, 0x0000, 0xC0, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x46);
+}

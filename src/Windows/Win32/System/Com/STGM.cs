@@ -1,0 +1,8 @@
+namespace Windows.Win32.System.Com;
+
+/// <summary>Storage and stream access modes (objbase.h).</summary>
+[Flags]
+internal enum STGM : uint
+{
+    STGM_DIRECT = 0x00000000U,
+}
