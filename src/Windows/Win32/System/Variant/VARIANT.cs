@@ -212,4 +212,17 @@ internal struct VARIANT
     }
 
     internal _Anonymous_e__Union Anonymous;
+
+    // Reads of the tag and the union's members without spelling out the nesting.
+    internal readonly VARENUM vt => this.Anonymous.Anonymous.vt;
+
+    internal readonly global::Windows.Win32.Foundation.VARIANT_BOOL boolVal => this.Anonymous.Anonymous.Anonymous.boolVal;
+
+    internal readonly int lVal => this.Anonymous.Anonymous.Anonymous.lVal;
+
+    internal readonly uint ulVal => this.Anonymous.Anonymous.Anonymous.ulVal;
+
+    internal readonly long llVal => this.Anonymous.Anonymous.Anonymous.llVal;
+
+    internal readonly ulong ullVal => this.Anonymous.Anonymous.Anonymous.ullVal;
 }

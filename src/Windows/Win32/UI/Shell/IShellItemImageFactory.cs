@@ -1,4 +1,5 @@
 using System.CodeDom.Compiler;
+using System.Runtime.CompilerServices;
 using Windows.Win32.Foundation;
 using Windows.Win32.Graphics.Gdi;
 
@@ -63,6 +64,17 @@ internal unsafe partial struct IShellItemImageFactory : IVTable<IShellItemImageF
         [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
         unsafe HRESULT GetImage(SIZE size, SIIGBF flags, HBITMAP* phbm);
     }
+
+    // Calls on a native object, through its vtable.
+    internal HRESULT QueryInterface(Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->QueryInterface_1((IShellItemImageFactory*)Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal uint AddRef() => ((Vtbl*)lpVtbl)->AddRef_2((IShellItemImageFactory*)Unsafe.AsPointer(ref this));
+
+    internal uint Release() => ((Vtbl*)lpVtbl)->Release_3((IShellItemImageFactory*)Unsafe.AsPointer(ref this));
+
+    internal HRESULT GetImage(SIZE size, SIIGBF flags, HBITMAP* phbm)
+        => ((Vtbl*)lpVtbl)->GetImage_4((IShellItemImageFactory*)Unsafe.AsPointer(ref this), size, flags, phbm);
 
     public static void PopulateVTable(Vtbl* vtable)
     {

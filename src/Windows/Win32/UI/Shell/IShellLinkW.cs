@@ -598,6 +598,68 @@ internal unsafe partial struct IShellLinkW : IVTable<IShellLinkW, IShellLinkW.Vt
         HRESULT SetPath(PCWSTR pszFile);
     }
 
+    // Calls on a native object, through its vtable.
+    internal HRESULT QueryInterface(Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->QueryInterface_1((IShellLinkW*)Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal uint AddRef() => ((Vtbl*)lpVtbl)->AddRef_2((IShellLinkW*)Unsafe.AsPointer(ref this));
+
+    internal uint Release() => ((Vtbl*)lpVtbl)->Release_3((IShellLinkW*)Unsafe.AsPointer(ref this));
+
+    internal HRESULT GetPath(PWSTR pszFile, int cch, WIN32_FIND_DATAW* pfd, uint fFlags)
+        => ((Vtbl*)lpVtbl)->GetPath_4((IShellLinkW*)Unsafe.AsPointer(ref this), pszFile, cch, pfd, fFlags);
+
+    internal HRESULT GetIDList(ITEMIDLIST** ppidl)
+        => ((Vtbl*)lpVtbl)->GetIDList_5((IShellLinkW*)Unsafe.AsPointer(ref this), ppidl);
+
+    internal HRESULT SetIDList(ITEMIDLIST* pidl)
+        => ((Vtbl*)lpVtbl)->SetIDList_6((IShellLinkW*)Unsafe.AsPointer(ref this), pidl);
+
+    internal HRESULT GetDescription(PWSTR pszName, int cch)
+        => ((Vtbl*)lpVtbl)->GetDescription_7((IShellLinkW*)Unsafe.AsPointer(ref this), pszName, cch);
+
+    internal HRESULT SetDescription(PCWSTR pszName)
+        => ((Vtbl*)lpVtbl)->SetDescription_8((IShellLinkW*)Unsafe.AsPointer(ref this), pszName);
+
+    internal HRESULT GetWorkingDirectory(PWSTR pszDir, int cch)
+        => ((Vtbl*)lpVtbl)->GetWorkingDirectory_9((IShellLinkW*)Unsafe.AsPointer(ref this), pszDir, cch);
+
+    internal HRESULT SetWorkingDirectory(PCWSTR pszDir)
+        => ((Vtbl*)lpVtbl)->SetWorkingDirectory_10((IShellLinkW*)Unsafe.AsPointer(ref this), pszDir);
+
+    internal HRESULT GetArguments(PWSTR pszArgs, int cch)
+        => ((Vtbl*)lpVtbl)->GetArguments_11((IShellLinkW*)Unsafe.AsPointer(ref this), pszArgs, cch);
+
+    internal HRESULT SetArguments(PCWSTR pszArgs)
+        => ((Vtbl*)lpVtbl)->SetArguments_12((IShellLinkW*)Unsafe.AsPointer(ref this), pszArgs);
+
+    internal HRESULT GetHotkey(ushort* pwHotkey)
+        => ((Vtbl*)lpVtbl)->GetHotkey_13((IShellLinkW*)Unsafe.AsPointer(ref this), pwHotkey);
+
+    internal HRESULT SetHotkey(ushort wHotkey)
+        => ((Vtbl*)lpVtbl)->SetHotkey_14((IShellLinkW*)Unsafe.AsPointer(ref this), wHotkey);
+
+    internal HRESULT GetShowCmd(SHOW_WINDOW_CMD* piShowCmd)
+        => ((Vtbl*)lpVtbl)->GetShowCmd_15((IShellLinkW*)Unsafe.AsPointer(ref this), piShowCmd);
+
+    internal HRESULT SetShowCmd(SHOW_WINDOW_CMD iShowCmd)
+        => ((Vtbl*)lpVtbl)->SetShowCmd_16((IShellLinkW*)Unsafe.AsPointer(ref this), iShowCmd);
+
+    internal HRESULT GetIconLocation(PWSTR pszIconPath, int cch, int* piIcon)
+        => ((Vtbl*)lpVtbl)->GetIconLocation_17((IShellLinkW*)Unsafe.AsPointer(ref this), pszIconPath, cch, piIcon);
+
+    internal HRESULT SetIconLocation(PCWSTR pszIconPath, int iIcon)
+        => ((Vtbl*)lpVtbl)->SetIconLocation_18((IShellLinkW*)Unsafe.AsPointer(ref this), pszIconPath, iIcon);
+
+    internal HRESULT SetRelativePath(PCWSTR pszPathRel, uint dwReserved)
+        => ((Vtbl*)lpVtbl)->SetRelativePath_19((IShellLinkW*)Unsafe.AsPointer(ref this), pszPathRel, dwReserved);
+
+    internal HRESULT Resolve(HWND hwnd, uint fFlags)
+        => ((Vtbl*)lpVtbl)->Resolve_20((IShellLinkW*)Unsafe.AsPointer(ref this), hwnd, fFlags);
+
+    internal HRESULT SetPath(PCWSTR pszFile)
+        => ((Vtbl*)lpVtbl)->SetPath_21((IShellLinkW*)Unsafe.AsPointer(ref this), pszFile);
+
     public static void PopulateVTable(Vtbl* vtable)
     {
         vtable->GetPath_4 = &GetPath;

@@ -308,6 +308,11 @@ internal struct PROPVARIANT
     }
 
     internal _Anonymous_e__Union Anonymous;
+
+    // Reads of the tag and the union's members without spelling out the nesting.
+    internal readonly global::Windows.Win32.System.Variant.VARENUM vt => this.Anonymous.Anonymous.vt;
+
+    internal readonly ulong uhVal => this.Anonymous.Anonymous.Anonymous.uhVal;
 }
 
 /// <summary>
