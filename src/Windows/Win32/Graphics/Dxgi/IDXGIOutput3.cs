@@ -5,7 +5,7 @@ using Windows.Win32.Foundation;
 namespace Windows.Win32.Graphics.Dxgi;
 
 /// <summary>
-/// Its slot (CheckOverlaySupport, after the 25 of IDXGIOutput2) is called only through the
+/// Its one slot (CheckOverlaySupport, after the 24 of IDXGIOutput2) is called only through the
 /// IDXGIOutput4 to IDXGIOutput6 structs, which carry the full table.
 /// </summary>
 [Guid("8A6BB301-7E7E-41F4-A8E0-5B32F7F99B18")]
