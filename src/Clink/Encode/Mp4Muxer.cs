@@ -539,9 +539,9 @@ internal sealed partial class Mp4Muxer : IDisposable
         if (_aligned)
         {
             var roles = MixPlan.Roles(list.Select(t => t.A!.Name).ToArray(), list.Count);
-            if (roles[0] == TrackRole.Easthouse)
+            if (roles[0] == TrackRole.Mix)
                 for (int i = 1; i < roles.Length; i++)
-                    if (roles[i] is >= TrackRole.StajaxWavAlone and <= TrackRole.Other)
+                    if (roles[i] is >= TrackRole.Game and <= TrackRole.Other)
                         ours[i] = ours[0] - (long)Math.Round(rels[0] - rels[i], MidpointRounding.AwayFromZero);
         }
         for (int i = 0; i < list.Count; i++) _starts[list[i]] = ours[i];

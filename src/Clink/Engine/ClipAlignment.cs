@@ -94,7 +94,7 @@ internal sealed class ClipAlignment
 
         // The same source roles as Calibrate are listed from track 1 onwards; Max keeps the range
         // empty when there are no roles.
-        int[] unlined = [.. Enumerable.Range(1, Math.Max(0, roles.Length - 1)).Where(i => roles[i] is TrackRole.System or TrackRole.Microphone or TrackRole.Camera)];
+        int[] unlined = [.. Enumerable.Range(1, Math.Max(0, roles.Length - 1)).Where(i => roles[i] is TrackRole.Game or TrackRole.Mic or TrackRole.Voice)];
 
         return new()
         {
@@ -151,7 +151,7 @@ internal sealed class ClipAlignment
 
             // Track 0 is the Mix reference, so the search starts at 1; only these three roles are
             // measured.
-            int[] sources = [.. Enumerable.Range(1, roles.Length - 1).Where(i => roles[i] is TrackRole.System or TrackRole.Microphone or TrackRole.Camera)];
+            int[] sources = [.. Enumerable.Range(1, roles.Length - 1).Where(i => roles[i] is TrackRole.Game or TrackRole.Mic or TrackRole.Voice)];
             var found = new LagEstimate[sources.Length];
 
             // Each comes out of its own store, so the pool decodes them side by side.
@@ -189,7 +189,7 @@ internal sealed class ClipAlignment
 
             for (int i = 1; i < roles.Length; i++)
             {
-                if (roles[i] is TrackRole.System or TrackRole.Microphone or TrackRole.Camera)
+                if (roles[i] is TrackRole.Game or TrackRole.Mic or TrackRole.Voice)
                 {
                     unlined.Add(i);
                 }

@@ -1008,7 +1008,7 @@ sealed class Engine : IDisposable
                     continue;
                 }
                 var state = Mp4Muxer.InspectJournal(idx, out long journalEnd);
-                if (state == Mp4Muxer.JournalState.NotOurs)
+                if (state == Mp4Muxer.JournalState.NotAJournal)
                 {
                     results.Add(Unrecoverable($"Could not recover {rec}: the journal is not one of ours; the files are kept"));
                     continue;

@@ -114,7 +114,7 @@ static class EngineText
     /// <summary>English text for an engine error.</summary>
     public static string Error(EngineErrorKind kind, string? arg) => kind switch
     {
-        EngineErrorKind.DeviceRemoved => "The GPU was reset (graphics driver crash or TDR)",
+        EngineErrorKind.GpuReset => "The GPU was reset (graphics driver crash or TDR)",
         _ => arg ?? "",
     };
 }

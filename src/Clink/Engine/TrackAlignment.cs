@@ -354,7 +354,7 @@ internal static class TrimCli
         return at;
     }
 
-    static string Describe(int index, string[] names, Engine.TrackMix m)
+    static string Describe(int index, string[] names, TrackMix m)
     {
         var head = $"track {index + 1} {names[index]}:";
         if (!m.Include) return head + " dropped";

@@ -7,7 +7,9 @@ namespace Clink.Engine;
 /// <summary>
 /// Carries the refusal kind so callers can tell why trimming and aligning was refused.
 /// </summary>
-internal sealed class TrimAlignmentException : InvalidOperationException
+internal sealed class TrimAlignmentException(TrimAlignmentRefusal kind) : InvalidOperationException(kind == TrimAlignmentRefusal.Untrusted
+    ? "This Windows reads clips differently: sources cannot be changed inside All audio"
+    : "Recorded or trimmed by an older Clink: sources cannot be changed inside All audio")
 {
-    public TrimAlignmentRefusal Kind { get; }
+    public TrimAlignmentRefusal Kind { get; } = kind;
 }

@@ -8,6 +8,7 @@ using System.Threading;
 using Clink.Audio;
 using Clink.Encode;
 using Clink.Engine;
+using Clink.Models;
 
 namespace Clink.Services
 {

@@ -1,3 +1,5 @@
+using Clink.Models;
+
 namespace Clink.Services;
 
 /// <summary>

@@ -231,5 +231,5 @@ internal static class RecordingPolicyTests
     /// change between cases.
     /// </summary>
     internal static RecordingResult Result(string? path, RecordingEndReason reason, string? error = null)
-        => new(path, 10, 1000, FlightMonitor: null, Array.Empty<string>(), reason, error, UndecodedFrames: 0);
+        => new(path, 10, 1000, Game: null, Array.Empty<string>(), reason, error, DroppedVideoFrames: 0);
 }

@@ -1,0 +1,4 @@
+namespace Clink.Models;
+
+/// <summary>The animated scene a sample clip is drawn with (SampleFrames).</summary>
+internal enum SampleScene { SynthwaveDrive, Cells, Spire, Warp, Shards, Plasma, Orbits }
