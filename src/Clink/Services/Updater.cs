@@ -1,0 +1,930 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Text.RegularExpressions;
+using Clink.Services.Localization;
+
+namespace Clink.Services;
+
+/// <summary>
+/// Keeps Clink up to date from the signed update feed this build ships (feed.json): checks the
+/// manifest of the channel (stable, or dev with dev builds on), downloads the executable the
+/// manifest names and checks its size and signed SHA-256, records it as the pending update and
+/// applies it through <c>Clink.exe --apply-update</c>. A build whose feed.json is empty has
+/// updates off: no request is made and nothing downloaded is ever installed.
+/// </summary>
+internal sealed class Updater : IDisposable
+{
+    // ---- seams (Tests/TestRunner sets and resets every one) ----
+
+    public static string? UpdatesDirOverride { get; set; }
+    public static Func<HttpRequestMessage, CancellationToken, Task<HttpResponseMessage>>? HttpOverride { get; set; }
+    public static FeedTrust? FeedOverride { get; set; }
+    public static TimeSpan? FeedTimeoutOverride { get; set; }
+    public static Func<DateTimeOffset>? ClockOverride { get; set; }
+    public static TimeSpan? DownloadAnswerTimeoutOverride { get; set; }
+    public static TimeSpan? DownloadReadTimeoutOverride { get; set; }
+    public static TimeSpan? DownloadTotalTimeoutOverride { get; set; }
+    public static long? DownloadMinRateOverride { get; set; }
+    public static TimeSpan? DownloadRateWindowOverride { get; set; }
+    /// <summary>Told the address of every request this updater sends.</summary>
+    public static Action<string>? SendObserver { get; set; }
+    public static Action<string>? BrowserOverride { get; set; }
+    /// <summary>The built-in floors (stable, dev) in place of the build's own.</summary>
+    public static (string? Stable, string? Dev)? FloorSeedOverride { get; set; }
+    public static Packaging? PackagingOverride { get; set; }
+    public static Func<string, TimeSpan, PreflightResult>? PreflightOverride { get; set; }
+    /// <summary>Starts a process in place of Process.Start; answers whether it is still running a moment later.</summary>
+    public static Func<ProcessStartInfo, bool>? LaunchOverride { get; set; }
+    public static bool? IsElevatedOverride { get; set; }
+
+    // ---- constants ----
+
+    public const string PreflightArg = "--preflight";
+    public const string ApplyArg = "--apply-update";
+    public static readonly TimeSpan PreflightTimeout = TimeSpan.FromSeconds(15);
+    /// <summary>At start-up the machine is busy (antivirus scans of a fresh exe), so the preflight gets longer.</summary>
+    public static readonly TimeSpan StartupPreflightTimeout = TimeSpan.FromSeconds(45);
+    public static readonly TimeSpan FeedClientTimeout = TimeSpan.FromSeconds(30);
+    public const string ProductPageAddress = "https://product-home.example/";
+    private static readonly TimeSpan CheckInterval = TimeSpan.FromHours(6);
+    private static readonly TimeSpan FailingNoticeAfter = TimeSpan.FromDays(3);
+
+    /// <summary>The feed's own handler: never follows a redirect, so a signed manifest can't be sent elsewhere.</summary>
+    public static readonly SocketsHttpHandler FeedHandler = new()
+    {
+        AllowAutoRedirect = false,
+        PooledConnectionLifetime = TimeSpan.FromMinutes(15),
+    };
+    private static readonly HttpClient s_client = new(FeedHandler, disposeHandler: false) { Timeout = FeedClientTimeout };
+
+    private static readonly Lazy<FeedTrust> s_embedded = new(FeedTrust.LoadEmbedded);
+    private static FeedTrust Feed => FeedOverride ?? s_embedded.Value;
+
+    private static DateTimeOffset Now => ClockOverride?.Invoke() ?? DateTimeOffset.UtcNow;
+
+    /// <summary>This build's version, from its informational version.</summary>
+    private static ReleaseVersion Running { get; } = ReleaseVersion.Parse(
+        typeof(Updater).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion)
+        ?? new ReleaseVersion(new Version(0, 0, 0), null);
+
+    private static Packaging OwnPackaging => PackagingOverride ?? PackagingInfo.Current.Packaging;
+
+    // ---- folders and files ----
+
+    /// <summary>Where the downloads of this copy's packaging are kept (Local app data, never Roaming).</summary>
+    public static string UpdatesDir => UpdatesDirFor(OwnPackaging);
+
+    public static string UpdatesDirFor(Packaging packaging)
+    {
+        string root = UpdatesDirOverride
+            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Clink", "updates");
+        return packaging == Packaging.Framework ? Path.Combine(root, "fx") : root;
+    }
+
+    /// <summary>The download file of a version; only a canonical version may name a file.</summary>
+    public static string FileFor(ReleaseVersion version) => FileFor(version, OwnPackaging);
+
+    private static string FileFor(ReleaseVersion version, Packaging packaging)
+    {
+        if (!version.IsCanonical) throw new ArgumentException($"'{version}' is not a canonical version", nameof(version));
+        return Path.Combine(UpdatesDirFor(packaging), $"Clink-{version}.exe");
+    }
+
+    private static readonly Regex s_fileName = new(@"\AClink-(?<v>.+)\.exe\z", RegexOptions.CultureInvariant);
+
+    /// <summary>The version an update file name carries, or null for any other file.</summary>
+    public static ReleaseVersion? VersionFromFile(string path)
+    {
+        string name = path[(path.LastIndexOfAny(['\\', '/']) + 1)..];
+        var m = s_fileName.Match(name);
+        return m.Success ? ReleaseVersion.ParseCanonical(m.Groups["v"].Value) : null;
+    }
+
+    // ---- the channel rule ----
+
+    /// <summary>
+    /// Whether <paramref name="candidate"/> is to replace <paramref name="current"/>: only a release
+    /// or (on the dev channel) a dev build, and only a newer one. Any other pre-release is never
+    /// installed.
+    /// </summary>
+    public static bool ShouldInstall(ReleaseVersion candidate, ReleaseVersion current, bool useDevBuilds, bool forImmediateUpdate)
+    {
+        if (candidate.IsPrerelease && !candidate.IsDevBuild) return false;
+        if (candidate.IsDevBuild && !useDevBuilds) return false;
+        return candidate > current;
+    }
+
+    /// <summary>The problem with a file whose embedded version is not the one it was downloaded as, or null.</summary>
+    public static string? EmbeddedVersionProblem(ReleaseVersion embedded, ReleaseVersion expected)
+        => embedded.Number == expected.Number && embedded.Prerelease == expected.Prerelease ? null
+            : $"the file says it is {embedded}, not {expected}";
+
+    /// <summary>How long a download of this size may take in all: 16 s a MiB, and never under ten minutes.</summary>
+    public static TimeSpan DownloadDeadline(long bytes)
+        => TimeSpan.FromSeconds(Math.Max(600, bytes / 65536.0));
+
+    // ---- floors: the lowest version a channel may offer (a replayed old manifest is refused) ----
+
+    public static string FormatStamp(ReleaseVersion version, DateTime utc)
+        => version + "@" + utc.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture);
+
+    /// <summary>The time of a "version@time" stamp of this version, or null (another version's, unreadable, or ahead of now by over a day).</summary>
+    public static DateTime? ParseStamp(string? stamp, ReleaseVersion version, DateTime now)
+    {
+        if (string.IsNullOrEmpty(stamp) || stamp.Length > 100) return null;
+        int at = stamp.IndexOf('@');
+        if (at <= 0 || ReleaseVersion.ParseCanonical(stamp[..at]) is not { } v || v != version) return null;
+        if (!DateTime.TryParseExact(stamp[(at + 1)..], "O", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var t)
+            || t.Kind != DateTimeKind.Utc)
+            return null;
+        return t > now.ToUniversalTime().AddDays(1) ? null : t;
+    }
+
+    /// <summary>A floor seed: a canonical version of the channel's kind, or null with the reason.</summary>
+    public static ReleaseVersion? ParseSeed(string? text, string channel, out string? problem)
+    {
+        problem = null;
+        if (string.IsNullOrWhiteSpace(text)) return null;
+        if (ReleaseVersion.ParseCanonical(text) is not { } v)
+        {
+            problem = $"the {channel} floor '{text}' is not a version";
+            return null;
+        }
+        if (v.IsDevBuild && channel != "dev")
+        {
+            problem = $"the {channel} floor '{text}' is a dev build";
+            return null;
+        }
+        return v;
+    }
+
+    private static string? SeedText(string channel)
+    {
+        if (FloorSeedOverride is { } o) return channel == "dev" ? o.Dev : o.Stable;
+        string key = channel == "dev" ? "FeedFloorDev" : "FeedFloorStable";
+        return typeof(Updater).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+            .FirstOrDefault(a => a.Key == key)?.Value;
+    }
+
+    public static ReleaseVersion? FloorSeed(string channel) => ParseSeed(SeedText(channel), channel, out _);
+
+    public static string? SeedProblem(string channel)
+    {
+        ParseSeed(SeedText(channel), channel, out string? problem);
+        return problem;
+    }
+
+    // ---- messages ----
+
+    public static string NoUpdatesDisplay => L.T("Updates aren't available in this build");
+    public static string DevModeDisplay => L.T("Updates are off in dev mode");
+
+    public static Note NoUpdatesReason(bool dev)
+        => dev ? Note.Of("Updates are off in dev mode") : Note.Of("Updates aren't available in this build");
+
+    public string DevModeNoteText => DevModeDisplay;
+
+    /// <summary>The short reason of a failed download, for the user: never the exception's own text.</summary>
+    public static Note DownloadErrorNote(Exception ex, string url)
+    {
+        string host = Uri.TryCreate(url, UriKind.Absolute, out var u) ? u.Host : "the server";
+        for (Exception? e = ex; e is not null; e = e.InnerException)
+        {
+            if (e is HttpRequestException { StatusCode: { } status }) return Note.Verbatim($"HTTP {(int)status}");
+            if (e is TimeoutException or OperationCanceledException) return Note.Of("no answer from {host}", ("host", Note.Ltr(host)));
+            if (e is SocketException) return Note.Of("network error ({host})", ("host", Note.Ltr(host)));
+            if (e is InvalidDataException) return Note.Of("the download did not match the signed update");
+        }
+        if (ex is IOException or HttpRequestException) return Note.Of("network error ({host})", ("host", Note.Ltr(host)));
+        return Note.Of("the download failed");
+    }
+
+    /// <summary>What to tell the user about an exception: its note when it has one, else its message.</summary>
+    public static object? UserErrorOf(Exception ex) => ex switch
+    {
+        UpdateStartException { UserNote: { } n } => n,
+        ApplyRefusedException { ReasonNote: { } n } => n,
+        _ => ex.Message,
+    };
+
+    public static Note RefusalNote(ApplyRefusedException refused, ReleaseVersion version)
+    {
+        object reason = refused.ReasonNote is { } n ? n : refused.Reason;
+        return refused.Deferred
+            ? Note.Of("Update to v{version} was not installed this time: {reason}. It will be tried again.",
+                ("version", Note.Ltr(version.ToString())), ("reason", reason))
+            : Note.Of("Update to v{version} not installed: {reason}. To retry, click Check now under App → Updates.",
+                ("version", Note.Ltr(version.ToString())), ("reason", reason));
+    }
+
+    public static string RefusalText(ApplyRefusedException refused, ReleaseVersion version) => RefusalNote(refused, version).Shown;
+
+    // ---- elevation and install problems ----
+
+    private static bool IsElevated
+    {
+        get
+        {
+            if (IsElevatedOverride is { } o) return o;
+            if (!OperatingSystem.IsWindows()) return false;
+            try { return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator); }
+            catch (Exception) { return false; }
+        }
+    }
+
+    private const string ElevatedReason = "Clink is running as administrator and does not install updates from an elevated process";
+
+    /// <summary>Why this process can't install an update next to <paramref name="exePath"/>, or null.</summary>
+    public static string? InstallProblemFor(string exePath)
+        => IsElevated ? L.T(ElevatedReason) : null;
+
+    public Note? InstallProblemReason(string exePath)
+        => IsElevated ? Note.Of(ElevatedReason) : null;
+
+    /// <summary>Why no update can be installed now (set by the last pending look-up), or null.</summary>
+    public string? InstallProblem { get; private set; }
+
+    public Note? InstallProblemNote => InstallProblem is null ? null : Note.Verbatim(InstallProblem);
+
+    // ---- the instance ----
+
+    private readonly Settings _settings;
+    private readonly ReleaseVersion _current;
+    /// <summary>One check, download or apply preparation at a time (tests look at it).</summary>
+    internal readonly SemaphoreSlim _gate = new(1, 1);
+    private readonly UpdateNoticeGate _notices = new();
+    private Timer? _timer;
+    private int _failedPasses;
+    private bool _disposed;
+
+    public Updater(Settings settings, ReleaseVersion? current = null)
+    {
+        _settings = settings;
+        _current = current ?? Running;
+    }
+
+    public Settings Settings => _settings;
+
+    /// <summary>The version this updater compares against: the running build's.</summary>
+    public ReleaseVersion Current => _current;
+
+    /// <summary>One log line on where updates come from, at start-up.</summary>
+    public void LogSource() => Log.Info("update: " + Feed.Describe() + (AppController.IsDev ? "; off in this dev instance" : ""));
+
+    public event Action<UpdateInfo>? UpdateAvailable;
+    public event Action<ReleaseVersion>? UpdateReady;
+    public event Action? PendingCleared;
+    public event Action<UpdateNotice?>? CheckFinished;
+
+    /// <summary>Updates run only with a valid feed, and never in a dev instance.</summary>
+    public bool UpdatesEnabled => Feed.On && !AppController.IsDev;
+
+    public string VersionDisplay => _current.ToString();
+
+    public string? LastError { get; private set; }
+    public Note? LastErrorNote { get; private set; }
+    public string? LastErrorText => LastErrorNote?.Shown ?? LastError;
+    public bool LastErrorIsDevMode { get; private set; }
+    public bool CheckFailed { get; private set; }
+    public bool IsDownloading { get; private set; }
+
+    private string Channel => UpdateFeed.ChannelName(_settings.UseDevBuilds);
+
+    // ---- the pending record, one per packaging ----
+
+    private (string? Version, string? Sha, string? Signed) Record(Packaging p) => p == Packaging.Framework
+        ? (_settings.PendingUpdateFxVersion, _settings.PendingUpdateFxSha256, _settings.PendingUpdateFxSignedSha256)
+        : (_settings.PendingUpdateVersion, _settings.PendingUpdateSha256, _settings.PendingUpdateSignedSha256);
+
+    private void SetRecord(Packaging p, string? version, string? sha, string? signed)
+    {
+        if (p == Packaging.Framework)
+        {
+            _settings.PendingUpdateFxVersion = version;
+            _settings.PendingUpdateFxSha256 = sha;
+            _settings.PendingUpdateFxSignedSha256 = signed;
+            _settings.PendingUpdateFxFrom = version is null ? null : _current.ToString();
+        }
+        else
+        {
+            _settings.PendingUpdateVersion = version;
+            _settings.PendingUpdateSha256 = sha;
+            _settings.PendingUpdateSignedSha256 = signed;
+            _settings.PendingUpdateFrom = version is null ? null : _current.ToString();
+        }
+    }
+
+    public ReleaseVersion? PendingVersion => TryGetPendingUpdate(out _, out var v) ? v : null;
+    public string? PendingPath => TryGetPendingUpdate(out var p, out _) ? p : null;
+
+    /// <summary>
+    /// The verified download to install: recorded with a hash the signed feed gave, still that hash
+    /// on disk, not marked failed, and newer than this build on the current channel.
+    /// </summary>
+    public bool TryGetPendingUpdate(out string? path, out ReleaseVersion version)
+    {
+        path = null;
+        version = default;
+        InstallProblem = null;
+        if (!Feed.On) return false;
+        var packaging = OwnPackaging;
+        var (text, sha, signed) = Record(packaging);
+        if (ReleaseVersion.ParseCanonical(text) is not { } v) return false;
+        if (!ShouldInstall(v, _current, _settings.UseDevBuilds, forImmediateUpdate: false)) return false;
+        if (string.IsNullOrEmpty(sha) || !string.Equals(sha, signed, StringComparison.OrdinalIgnoreCase)) return false;
+        string file = FileFor(v, packaging);
+        if (!File.Exists(file) || File.Exists(file + ".failed")) return false;
+        if (!string.Equals(HashOf(file), sha, StringComparison.OrdinalIgnoreCase)) return false;
+        if (InstallProblemFor(Environment.ProcessPath ?? "") is { } problem)
+        {
+            InstallProblem = problem;
+            return false;
+        }
+        path = file;
+        version = v;
+        return true;
+    }
+
+    /// <summary>Records a downloaded file as the pending update, with its hash (signed when the feed gave it).</summary>
+    public bool TrySetPending(string path, ReleaseVersion version, string why, bool signed)
+    {
+        if (!File.Exists(path)) return false;
+        string sha = HashOf(path);
+        var packaging = string.Equals(Path.GetDirectoryName(Path.GetFullPath(path)),
+            Path.GetFullPath(UpdatesDirFor(Packaging.Framework)), StringComparison.OrdinalIgnoreCase)
+            ? Packaging.Framework : OwnPackaging;
+        SetRecord(packaging, version.ToString(), sha, signed ? sha : null);
+        _settings.Save();
+        Log.Info($"update: {version} pending ({why})");
+        UpdateReady?.Invoke(version);
+        return true;
+    }
+
+    /// <summary>Forgets a pending update that is no longer to be installed (another channel, or older).</summary>
+    public void DropStalePending()
+    {
+        var p = OwnPackaging;
+        if (Record(p).Version is null) return;
+        SetRecord(p, null, null, null);
+        _settings.Save();
+        PendingCleared?.Invoke();
+    }
+
+    private static string HashOf(string path)
+    {
+        using var stream = File.OpenRead(path);
+        return Convert.ToHexString(SHA256.HashData(stream));
+    }
+
+    /// <summary>Deletes the downloads of this copy's packaging that are neither pending nor newer than this build.</summary>
+    public void CleanupUpdatesFolder()
+    {
+        string dir = UpdatesDir;
+        if (!Directory.Exists(dir)) return;
+        string? keep = Record(OwnPackaging).Version;
+        foreach (string file in Directory.EnumerateFiles(dir))
+        {
+            string name = Path.GetFileName(file);
+            var v = VersionFromFile(name.EndsWith(".failed", StringComparison.Ordinal) ? name[..^7] : name);
+            if (v is null) continue;
+            if (v.Value.ToString() == keep && v > _current) continue;
+            try
+            {
+                TestGuard.Check(file);
+                File.Delete(file);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                Log.Warn($"update: could not remove {name}: {ex.Message}");
+            }
+        }
+    }
+
+    /// <summary>Marks the pending download failed so it is not tried again, and tells the user why.</summary>
+    public void ReportInstallFailure(Exception ex, ReleaseVersion version, string file)
+    {
+        bool deferred = ex is ApplyRefusedException { Deferred: true };
+        string reason = ex is ApplyRefusedException r ? r.Reason : ex.Message;
+        Log.Warn($"update: {version} not installed: {reason}");
+        if (!deferred) MarkFailed(file, reason);
+        LastErrorNote = ex is ApplyRefusedException refused ? RefusalNote(refused, version) : Note.Verbatim(Short(reason));
+        LastError = LastErrorNote.English;
+    }
+
+    private static string Short(string text) => text.Length <= 200 ? text : text[..199] + "…";
+
+    private static void MarkFailed(string file, string reason)
+    {
+        try
+        {
+            TestGuard.Check(file + ".failed");
+            File.WriteAllText(file + ".failed", reason);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            Log.Warn($"update: could not mark {Path.GetFileName(file)} failed: {e.Message}");
+        }
+    }
+
+    // ---- checking ----
+
+    private async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        SendObserver?.Invoke(request.RequestUri!.ToString());
+        if (HttpOverride is { } fake) return await fake(request, ct).ConfigureAwait(false);
+        return await s_client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+    }
+
+    private Task<HttpResponseMessage> Get(string url, CancellationToken ct)
+        => SendAsync(new HttpRequestMessage(HttpMethod.Get, url), ct);
+
+    /// <summary>A check the user asked for; never throws.</summary>
+    public Task<UpdateInfo?> CheckNowAsync() => CheckAsync(CancellationToken.None, force: true);
+
+    public void CheckNow() => _ = CheckNowAsync();
+
+    /// <summary>The background check and download once; the caller's cancellation propagates.</summary>
+    public async Task<UpdateInfo?> RunBackgroundPassAsync(CancellationToken ct)
+    {
+        var info = await CheckAsync(ct, force: false).ConfigureAwait(false);
+        if (CheckFailed)
+        {
+            _failedPasses++;
+            NoteFailing();
+        }
+        else
+        {
+            _failedPasses = 0;
+            _settings.FeedFloorFailingSince = null;
+        }
+        return info;
+    }
+
+    /// <summary>After a streak of failed background passes over three days long, one notice a session.</summary>
+    private void NoteFailing()
+    {
+        var now = Now.UtcDateTime;
+        if (ParseStamp(_settings.FeedFloorFailingSince, _current, now) is not { } since)
+        {
+            _settings.FeedFloorFailingSince = FormatStamp(_current, now);
+            _settings.Save();
+            return;
+        }
+        if (_failedPasses >= 2 && now - since > FailingNoticeAfter)
+        {
+            var notice = new UpdateNotice("failing", Note.Of("Clink can't check for updates"),
+                Note.Of("The update check has failed for over three days: {error}", ("error", LastErrorText ?? "")));
+            if (_notices.ShouldShow(notice)) CheckFinished?.Invoke(notice);
+        }
+    }
+
+    /// <summary>
+    /// Fetches and verifies the manifest(s) of the channel, applies the floors, and when a newer
+    /// build is offered downloads it (unless it is already pending). Never throws but for the
+    /// caller's cancellation.
+    /// </summary>
+    public async Task<UpdateInfo?> CheckAsync(CancellationToken ct, bool force)
+    {
+        CheckFailed = false;
+        LastError = null;
+        LastErrorNote = null;
+        LastErrorIsDevMode = false;
+        UpdateInfo? offered = null;
+        try
+        {
+            var feed = Feed;
+            if (AppController.IsDev)
+            {
+                LastErrorIsDevMode = true;
+                LastErrorNote = NoUpdatesReason(true);
+                LastError = LastErrorNote.English;
+                return null;
+            }
+            if (!feed.On)
+            {
+                LastErrorNote = feed.Misconfigured ? Note.Verbatim(feed.Describe()) : NoUpdatesReason(false);
+                LastError = LastErrorNote.English;
+                CheckFailed = feed.Misconfigured;
+                return null;
+            }
+            _settings.LastUpdateCheck = Now.UtcDateTime;
+            var channels = _settings.UseDevBuilds ? new[] { "stable", "dev" } : new[] { "stable" };
+            FeedManifest? best = null;
+            Exception? failure = null;
+            foreach (string channel in channels)
+            {
+                string? root = feed.BaseFor(channel);
+                if (root is null) continue;
+                try
+                {
+                    var m = await UpdateFeed.FetchVerifiedAsync(Get, root + channel + ".json", root + channel + ".json.sig",
+                        channel, feed.KeysFor(channel), ct, FeedTimeoutOverride, root).ConfigureAwait(false);
+                    ReleaseVersion? floor = Max(FloorOf(channel), FloorSeed(channel));
+                    if (UpdateFeed.FloorReason(m, floor) is { } refused)
+                        throw new FeedRejectedException(refused);
+                    RaiseFloor(channel, m.Version);
+                    if (ShouldInstall(m.Version, _current, _settings.UseDevBuilds, false) && (best is null || m.Version > best.Version))
+                        best = m;
+                }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+                catch (Exception e) when (e is FeedRejectedException or FeedUnreachableException)
+                {
+                    failure ??= e;
+                    Log.Warn($"update: {channel} feed: {e.Message}");
+                }
+            }
+            if (failure is not null && best is null)
+            {
+                CheckFailed = true;
+                LastError = failure is FeedUnreachableException { UserDetail: { } d }
+                    ? $"the update feed could not be reached ({d})"
+                    : "the update feed was refused: " + failure.Message;
+                LastErrorNote = Note.Verbatim(LastError);
+                return null;
+            }
+            _settings.Save();
+            if (best is null) return null;
+            offered = UpdateFeed.ToUpdateInfo(best, OwnPackaging, DotNetRuntimes.InstalledDesktop());
+            UpdateAvailable?.Invoke(offered);
+            if (PendingVersion is { } pending && pending >= offered.Version) return offered;
+            await DownloadAsync(offered, ct).ConfigureAwait(false);
+            return offered;
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+        catch (Exception ex)
+        {
+            Log.Error("update: the check failed", ex);
+            CheckFailed = true;
+            LastError = "the update check failed (details in the log)";
+            LastErrorNote = Note.Of("the update check failed (details in the log)");
+            return offered;
+        }
+        finally
+        {
+            CheckFinished?.Invoke(null);
+        }
+    }
+
+    private static ReleaseVersion? Max(ReleaseVersion? a, ReleaseVersion? b)
+        => a is null ? b : b is null ? a : (a.Value > b.Value ? a : b);
+
+    private ReleaseVersion? FloorOf(string channel)
+        => ReleaseVersion.ParseCanonical(channel == "dev" ? _settings.FeedFloorDev : _settings.FeedFloorStable);
+
+    /// <summary>A verified manifest raises the channel's floor, so an older one replayed later is refused.</summary>
+    private void RaiseFloor(string channel, ReleaseVersion version)
+    {
+        if (FloorOf(channel) is { } floor && floor >= version) return;
+        if (channel == "dev") _settings.FeedFloorDev = version.ToString();
+        else _settings.FeedFloorStable = version.ToString();
+    }
+
+    // ---- downloading ----
+
+    /// <summary>
+    /// Downloads the offered executable to its file, within the deadline and a minimum rate, checks
+    /// the signed size and hash, and records it as pending. A file already there with the signed
+    /// hash is reused.
+    /// </summary>
+    public async Task<bool> DownloadAsync(UpdateInfo info, CancellationToken ct)
+    {
+        if (!await _gate.WaitAsync(0, ct).ConfigureAwait(false)) return false;
+        IsDownloading = true;
+        string file = FileFor(info.Version, info.Flavour);
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            if (File.Exists(file) && string.Equals(HashOf(file), info.Sha256, StringComparison.OrdinalIgnoreCase))
+                return TrySetPending(file, info.Version, "already downloaded", signed: true);
+            string temp = file + ".part";
+            TestGuard.Check(temp);
+            using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            deadline.CancelAfter(DownloadTotalTimeoutOverride ?? DownloadDeadline(info.ExeSize));
+            using (var answer = CancellationTokenSource.CreateLinkedTokenSource(deadline.Token))
+            {
+                answer.CancelAfter(DownloadAnswerTimeoutOverride ?? TimeSpan.FromSeconds(30));
+                using var response = await SendAsync(new HttpRequestMessage(HttpMethod.Get, info.ExeUrl), answer.Token).ConfigureAwait(false);
+                if (!response.IsSuccessStatusCode)
+                    throw new HttpRequestException($"HTTP {(int)response.StatusCode}", null, response.StatusCode);
+                await using var body = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
+                await using (var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
+                    await CopyPacedAsync(body, output, info.ExeSize, deadline.Token).ConfigureAwait(false);
+            }
+            if (new FileInfo(temp).Length != info.ExeSize || !string.Equals(HashOf(temp), info.Sha256, StringComparison.OrdinalIgnoreCase))
+            {
+                File.Delete(temp);
+                throw new InvalidDataException("the download does not match the signed size and hash");
+            }
+            TestGuard.Check(file);
+            File.Move(temp, file, overwrite: true);
+            File.Delete(file + ".failed");
+            return TrySetPending(file, info.Version, "downloaded and verified", signed: true);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+        catch (Exception ex)
+        {
+            Log.Warn($"update: download of {info.Version} failed: {ex.Message}");
+            CheckFailed = true;
+            LastErrorNote = Note.Of("Update v{version} found, but the download failed: {error}",
+                ("version", Note.Ltr(info.Version.ToString())), ("error", DownloadErrorNote(ex, info.ExeUrl)));
+            LastError = LastErrorNote.English;
+            return false;
+        }
+        finally
+        {
+            IsDownloading = false;
+            _gate.Release();
+        }
+    }
+
+    /// <summary>Peak number of rate samples kept at once (the window stays bounded).</summary>
+    public int RateSamplesPeak { get; private set; }
+
+    /// <summary>Copies at most <paramref name="size"/> bytes, failing a read that stalls or a rate under the minimum.</summary>
+    private async Task CopyPacedAsync(Stream body, Stream output, long size, CancellationToken ct)
+    {
+        var buffer = new byte[81920];
+        long total = 0;
+        long minRate = DownloadMinRateOverride ?? 16 * 1024;
+        TimeSpan window = DownloadRateWindowOverride ?? TimeSpan.FromSeconds(30);
+        TimeSpan readTimeout = DownloadReadTimeoutOverride ?? TimeSpan.FromSeconds(30);
+        var samples = new Queue<(DateTimeOffset At, long Total)>();
+        var started = Now;
+        while (true)
+        {
+            using var read = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            read.CancelAfter(readTimeout);
+            int n = await body.ReadAsync(buffer, read.Token).ConfigureAwait(false);
+            if (n == 0) break;
+            total += n;
+            if (total > size) throw new InvalidDataException("the download is larger than the signed size");
+            await output.WriteAsync(buffer.AsMemory(0, n), ct).ConfigureAwait(false);
+            var now = Now;
+            samples.Enqueue((now, total));
+            while (samples.Count > 1 && now - samples.Peek().At > window) samples.Dequeue();
+            RateSamplesPeak = Math.Max(RateSamplesPeak, samples.Count);
+            if (now - started >= window && samples.Count > 0)
+            {
+                var (at, then) = samples.Peek();
+                double seconds = Math.Max(1, (now - at).TotalSeconds);
+                if ((total - then) / seconds < minRate && now - at >= window / 2)
+                    throw new TimeoutException("the download is too slow");
+            }
+        }
+    }
+
+    // ---- background checks ----
+
+    public void StartBackgroundChecks()
+    {
+        if (!UpdatesEnabled || _timer is not null) return;
+        CleanupUpdatesFolder();
+        _timer = new Timer(_ => _ = BackgroundPass(), null, TimeSpan.FromMinutes(1), CheckInterval);
+    }
+
+    /// <summary>Runs a pass soon (after the machine woke, or the user turned updates on).</summary>
+    public void Wake() => _timer?.Change(TimeSpan.FromSeconds(30), CheckInterval);
+
+    private async Task BackgroundPass()
+    {
+        if (!_settings.AutoUpdate || _disposed) return;
+        try { await RunBackgroundPassAsync(CancellationToken.None).ConfigureAwait(false); }
+        catch (Exception ex) { Log.Error("update: background pass", ex); }
+    }
+
+    /// <summary>Opens the release notes of an offer (the product page without one); the reason when it can't.</summary>
+    public Note? OpenReleasePage(UpdateInfo? info = null)
+    {
+        string page = ReleasePageFor(info);
+        try
+        {
+            if (BrowserOverride is { } browser) browser(page);
+            else
+            {
+                TestGuard.CheckLaunch("the release page " + page);
+                Process.Start(new ProcessStartInfo(page) { UseShellExecute = true })?.Dispose();
+            }
+            return null;
+        }
+        catch (Exception ex)
+        {
+            Log.Warn($"update: could not open {page}: {ex.Message}");
+            return Note.Of("Could not open the browser: {page}", ("page", Note.Ltr(page)));
+        }
+    }
+
+    /// <summary>
+    /// The notes page of an offer when it is https and under the feed of its own channel; the
+    /// product page otherwise (no offer, no feed, or notes elsewhere).
+    /// </summary>
+    public string ReleasePageFor(UpdateInfo? info)
+    {
+        if (info is null || !Feed.On) return ProductPageAddress;
+        string? root = Feed.BaseFor(info.Version.IsDevBuild ? "dev" : "stable");
+        return (root is null ? null : UpdateFeed.NotesPage(info.NotesUrl, root)) ?? ProductPageAddress;
+    }
+
+    // ---- applying ----
+
+    /// <summary>The outcome of running an update file with --preflight: its exit code, a timeout, or why it did not start.</summary>
+    public readonly record struct PreflightResult(int? ExitCode, bool TimedOut, string? Error);
+
+    /// <summary>Why the preflight of <paramref name="exe"/> refuses it, or null when it passed (or there is none to run).</summary>
+    public static string? PreflightProblem(string exe, TimeSpan timeout, Func<string, TimeSpan, PreflightResult>? run, Packaging packaging)
+    {
+        if (run is null) return null;
+        var r = run(exe, timeout);
+        if (r.Error is { } error) return $"its start-up check could not run ({error})";
+        if (r.TimedOut) return $"its start-up check did not finish within {timeout.TotalSeconds:0} s";
+        if (r.ExitCode is 0) return null;
+        string text = $"its start-up check failed (exit code {r.ExitCode})";
+        // 0x8000808C: the .NET host found no runtime to run a framework-dependent exe.
+        if (packaging == Packaging.Framework && r.ExitCode == unchecked((int)0x8000808C))
+            text += "; it needs the .NET 10 Desktop Runtime";
+        return text;
+    }
+
+    /// <summary>Runs <c>exe --preflight</c> and waits for it up to <paramref name="timeout"/>.</summary>
+    private static PreflightResult RunPreflight(string exe, TimeSpan timeout)
+    {
+        try
+        {
+            TestGuard.CheckLaunch(exe + " " + PreflightArg);
+            var psi = new ProcessStartInfo(exe) { UseShellExecute = false, CreateNoWindow = true };
+            psi.ArgumentList.Add(PreflightArg);
+            using var p = Process.Start(psi)!;
+            if (!p.WaitForExit(timeout))
+            {
+                try { p.Kill(); } catch (Exception) { }
+                return new PreflightResult(null, true, null);
+            }
+            return new PreflightResult(p.ExitCode, false, null);
+        }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or IOException)
+        {
+            return new PreflightResult(null, false, ex.Message);
+        }
+    }
+
+    /// <summary>The proof that a file passed its checks, handed from PrepareApply to StartApply.</summary>
+    public sealed class ApplyToken
+    {
+        internal ApplyToken(string file) => File = file;
+        internal string File { get; }
+    }
+
+    /// <summary>Verifies the pending file at the moment of use (record, hash, embedded version, preflight).</summary>
+    public ApplyToken PrepareApply(string file)
+    {
+        if (IsElevated)
+            throw new ApplyRefusedException(ElevatedReason, ElevatedReason, false) { ReasonNote = Note.Of(ElevatedReason) };
+        if (!_gate.Wait(0))
+            throw new ApplyRefusedException("update not applied: busy", "a check or download is running; try again in a moment", true);
+        try
+        {
+            if (VersionFromFile(file) is not { } version)
+                throw new ApplyRefusedException($"update not applied: {file} is no update file", "it is not an update file", false);
+            var packaging = string.Equals(Path.GetDirectoryName(Path.GetFullPath(file)),
+                Path.GetFullPath(UpdatesDirFor(Packaging.Framework)), StringComparison.OrdinalIgnoreCase)
+                ? Packaging.Framework : Packaging.SelfContained;
+            var (text, sha, signed) = Record(packaging);
+            if (text != version.ToString() || string.IsNullOrEmpty(signed) || !string.Equals(sha, signed, StringComparison.OrdinalIgnoreCase)
+                || !File.Exists(file) || !string.Equals(HashOf(file), signed, StringComparison.OrdinalIgnoreCase))
+            {
+                const string reason = "the file does not match the signed download";
+                MarkFailed(file, reason);
+                throw new ApplyRefusedException("update not applied: " + reason, reason, false);
+            }
+            if (PreflightProblem(file, PreflightTimeout, PreflightOverride ?? RunPreflight, packaging) is { } problem)
+            {
+                MarkFailed(file, "preflight failed: " + problem);
+                throw new ApplyRefusedException("update not applied: " + problem, problem, false);
+            }
+            return new ApplyToken(file);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    /// <summary>Starts <c>file --apply-update target pid args...</c>; the apply waits for this process to end.</summary>
+    public static void StartApply(ApplyToken token, string? target, IReadOnlyList<string> args)
+    {
+        string file = token.File;
+        var psi = new ProcessStartInfo(file) { UseShellExecute = false };
+        psi.ArgumentList.Add(ApplyArg);
+        psi.ArgumentList.Add(target ?? Environment.ProcessPath ?? "");
+        psi.ArgumentList.Add(Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
+        foreach (string a in args) psi.ArgumentList.Add(a);
+        bool running;
+        try
+        {
+            if (LaunchOverride is { } launch) running = launch(psi);
+            else
+            {
+                TestGuard.CheckLaunch(string.Join(' ', psi.ArgumentList.Prepend(file)));
+                using var p = Process.Start(psi) ?? throw new InvalidOperationException("the update process did not start");
+                running = !p.WaitForExit(1500);
+                if (!running)
+                {
+                    var failed = new UpdateStartException($"the update process exited right away (exit code {p.ExitCode})",
+                        Note.Of("the update process exited right away (exit code {code})", ("code", p.ExitCode)));
+                    MarkFailed(file, failed.Message);
+                    throw failed;
+                }
+            }
+        }
+        catch (InvalidOperationException ex) when (ex is not UpdateStartException)
+        {
+            MarkFailed(file, ex.Message);
+            throw;
+        }
+        if (!running)
+        {
+            const string message = "the update process exited right away";
+            MarkFailed(file, message);
+            throw new UpdateStartException(message, Note.Of(message));
+        }
+    }
+
+    /// <summary>PrepareApply and StartApply in one.</summary>
+    public void LaunchApply(string file, string target, IReadOnlyList<string> args)
+        => StartApply(PrepareApply(file), target, args);
+
+    /// <summary>
+    /// <c>Clink.exe --apply-update TARGET PID [args]</c>, run from the downloaded file: waits for the
+    /// old process to end, copies itself over TARGET (retrying while it is locked) and starts it
+    /// with the remaining arguments. Returns the process exit code.
+    /// </summary>
+    public static int RunApplyUpdate(string[] args)
+    {
+        int at = Array.IndexOf(args, ApplyArg);
+        if (at < 0 || args.Length < at + 3) return 2;
+        string target = args[at + 1];
+        string self = Environment.ProcessPath ?? "";
+        if (IsElevated)
+        {
+            Log.Warn("update: " + ElevatedReason);
+            return 5;
+        }
+        try
+        {
+            if (int.TryParse(args[at + 2], NumberStyles.None, CultureInfo.InvariantCulture, out int pid))
+            {
+                try
+                {
+                    using var old = Process.GetProcessById(pid);
+                    old.WaitForExit(TimeSpan.FromSeconds(30));
+                }
+                catch (ArgumentException) { }
+            }
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    File.Copy(self, target, overwrite: true);
+                    break;
+                }
+                catch (IOException) when (attempt < 40) { Thread.Sleep(250); }
+            }
+            var psi = new ProcessStartInfo(target) { UseShellExecute = false };
+            foreach (string a in args.Skip(at + 3)) psi.ArgumentList.Add(a);
+            TestGuard.CheckLaunch(target);
+            Process.Start(psi)?.Dispose();
+            return 0;
+        }
+        catch (Exception ex)
+        {
+            Log.Error("update: apply failed", ex);
+            return 1;
+        }
+    }
+
+    public void Dispose()
+    {
+        _disposed = true;
+        _timer?.Dispose();
+        _timer = null;
+    }
+
+    /// <summary>An apply that was refused before anything started: the reason (English, for the log and the marker) and whether it is only put off.</summary>
+    public sealed class ApplyRefusedException(string message, string reason, bool deferred) : Exception(message)
+    {
+        public string Reason { get; } = reason;
+        public bool Deferred { get; } = deferred;
+        /// <summary>The reason in the user's language, when there is one.</summary>
+        public Note? ReasonNote { get; init; }
+    }
+
+    /// <summary>The update process could not be started or ended at once; the message stays English.</summary>
+    public sealed class UpdateStartException(string message, Note? userNote) : InvalidOperationException(message)
+    {
+        public Note? UserNote { get; } = userNote;
+    }
+}
