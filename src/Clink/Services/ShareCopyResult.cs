@@ -1,5 +1,3 @@
-using Clink.Services.Lab;
-
 namespace Clink.Services;
 
 /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using Clink.Engine;
 
 namespace Clink.Services;
 
@@ -62,9 +63,9 @@ internal static class ShareFit
 		long limitBytes,
 		string codec,
 		int audioKbps = 192,
-		int sourceAudioTracks = 1,
+		int sourceAudioStreams = 1,
 		string? sourceCodec = null,
-		double sourceKeyframeSeconds = DefaultKeyframeSeconds,
+		double keyframeSeconds = DefaultKeyframeSeconds,
 		bool allowRemux = true)
 	{
 		// No limit: nothing to meet. Already small enough: nothing to fit.
@@ -104,13 +105,13 @@ internal static class ShareFit
 
 		codec = NormalizeCodec(codec);
 		audioKbps = Math.Max(0, audioKbps);
-		var keyframe = ClampKeyframe(sourceKeyframeSeconds);
+		var keyframe = ClampKeyframe(keyframeSeconds);
 		// Bytes of one audio stream, e.g. 192 kbps for 30 s gives 720,000 bytes.
 		double audioBytes = audioKbps * 1000.0 * durationSeconds / 8.0;
 
 		// Remux-only: when the source video plus one re-encoded audio
 		// stream fits, the video needs no re-encode.
-		double sourceAudioBytes = Math.Max(0, sourceAudioTracks) * audioBytes;
+		double sourceAudioBytes = Math.Max(0, sourceAudioStreams) * audioBytes;
 		// Every source audio track is assumed to be at audioKbps, and the rest is counted as
 		// video; the result never goes below zero.
 		double videoBytesForRemux = Math.Max(0.0, sourceBytes - sourceAudioBytes);
@@ -151,6 +152,25 @@ internal static class ShareFit
 
 		// No rung fits: report the longest length that would fit at the lowest rung.
 		return new(ShareFitKind.CantFit, null, MaxSecondsAtLowest(ladder, limitBytes, audioKbps, keyframe, 1.0), 0);
+	}
+
+	/// <summary>
+	/// The share copy's first step for a probed clip, or (first false) the step after a stream
+	/// copy that came out too big, which must re-encode. remuxBytes is the source's audio, which
+	/// the planner reckons again from the probed tracks.
+	/// </summary>
+	public static ShareFitResult Begin(
+		double durationSeconds,
+		long sourceBytes,
+		int audioKbps,
+		double remuxBytes,
+		long limitBytes,
+		bool first,
+		double fps,
+		ShareProbeResult probe)
+	{
+		return Plan(probe.Width, probe.Height, fps, durationSeconds, sourceBytes, limitBytes, ShareFitModel.Codec,
+			audioKbps, probe.AudioTracks, probe.Codec, probe.KeyframeSeconds, allowRemux: first);
 	}
 
 	public static ShareFitResult NextAttempt(ShareFitPlan previous, long actualBytes)
@@ -225,7 +245,7 @@ internal static class ShareFit
 		long limitBytes,
 		string codec,
 		int audioKbps = 192,
-		double sourceKeyframeSeconds = DefaultKeyframeSeconds)
+		double keyframeSeconds = DefaultKeyframeSeconds)
 	{
 		if (sourceWidth < 2 ||
 			sourceHeight < 2 ||
@@ -237,7 +257,7 @@ internal static class ShareFit
 		}
 
 		var ladder = BuildLadder(sourceWidth, sourceHeight, sourceFps, NormalizeCodec(codec));
-		return MaxSecondsAtLowest(ladder, limitBytes, Math.Max(0, audioKbps), ClampKeyframe(sourceKeyframeSeconds), 1.0);
+		return MaxSecondsAtLowest(ladder, limitBytes, Math.Max(0, audioKbps), ClampKeyframe(keyframeSeconds), 1.0);
 	}
 
 	private static ShareFitResult Planned(

@@ -255,9 +255,9 @@ internal static class L10nTreeSydalorTests
 
 			(string Name, IReadOnlyList<ShareChoiceItem> Items)[] menus =
 			{
-				("upload menu", ShareChoices.For(token: true, cloud: true, linked: false)),
-				("linked menu", ShareChoices.For(token: true, cloud: true, linked: true)),
-				("trim menu", ShareChoices.ForTrim(token: true, cloud: true)),
+				("upload menu", ShareChoices.For(hasToken: true, cloud: true, hasLink: false)),
+				("linked menu", ShareChoices.For(hasToken: true, cloud: true, hasLink: true)),
+				("trim menu", ShareChoices.ForTrim(hasToken: true, cloudSharing: true)),
 			};
 			foreach ((string name, IReadOnlyList<ShareChoiceItem> items) in menus)
 			{
@@ -298,13 +298,13 @@ internal static class L10nTreeSydalorTests
 		Check.Equal("Copy link", ShareChoices.ButtonLabel(false, true, true), null);
 		Check.Equal("Share to Sydalor", ShareChoices.ToastLabel(true, false, false), null);
 		Check.Equal(new[] { "_Upload to Sydalor", "_Share file…", "S_ave a copy…" },
-			ShareChoices.For(token: true, cloud: true, linked: false).Select(i => i.Header).ToArray(), null);
+			ShareChoices.For(hasToken: true, cloud: true, hasLink: false).Select(i => i.Header).ToArray(), null);
 		Check.Equal(new[] { "_Copy link", "_Share file…", "S_ave a copy…" },
-			ShareChoices.For(token: true, cloud: true, linked: true).Select(i => i.Header).ToArray(), null);
+			ShareChoices.For(hasToken: true, cloud: true, hasLink: true).Select(i => i.Header).ToArray(), null);
 		Check.Equal(new[] { "Save & _upload to Sydalor", "Save & s_hare file…", "Save & save a _copy…" },
-			ShareChoices.ForTrim(token: true, cloud: true).Select(i => i.Header).ToArray(), null);
+			ShareChoices.ForTrim(hasToken: true, cloudSharing: true).Select(i => i.Header).ToArray(), null);
 		Check.Equal("Copy the clip's Sydalor link",
-			ShareChoices.For(token: true, cloud: true, linked: true)[0].ToolTip, null);
+			ShareChoices.For(hasToken: true, cloud: true, hasLink: true)[0].ToolTip, null);
 	}
 
 	[UnitTest]

@@ -258,7 +258,7 @@ internal static class ShareFitTests {
     [UnitTest] public static void A_different_audio_rate_changes_the_budget() {
         // Three times the audio rate (576 kbps) takes from the video budget, lowering 720p60 from
         // 3.1 to 2.8 Mbps.
-        Expect(Planned(ShareFit.Plan(1920, 1080, 60, 45, 110 * Mb, 20 * Mb, "h264", 576, 1, null, 1.0, keepAudio: true)), 1280, 720, 60, 2.8, "720p60");
+        Expect(Planned(ShareFit.Plan(1920, 1080, 60, 45, 110 * Mb, 20 * Mb, "h264", 576, 1, null, 1.0, allowRemux: true)), 1280, 720, 60, 2.8, "720p60");
     }
 
     // ---- Source codec and the remux shortcut -------------------------------------------------------
@@ -290,7 +290,7 @@ internal static class ShareFitTests {
             ShareFit.Plan(1920, 1080, 60, 45, oneTrack, 20 * Mb, "h264", 192, 5, "h264").Kind);
         // With keepAudio false the remux shortcut is not taken, even though the video would fit.
         Check.Equal(ShareFitKind.Plan,
-            ShareFit.Plan(1920, 1080, 60, 45, FiveTrackBytes, 20 * Mb, "h264", 192, 5, "h264", 1, keepAudio: false).Kind);
+            ShareFit.Plan(1920, 1080, 60, 45, FiveTrackBytes, 20 * Mb, "h264", 192, 5, "h264", 1, allowRemux: false).Kind);
     }
 
     [UnitTest] public static void A_source_in_another_codec_is_re_encoded_at_no_more_than_its_own_bitrate() {
