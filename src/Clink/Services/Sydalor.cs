@@ -304,6 +304,100 @@ internal static class SydalorClient
         /// </summary>
         private static string Cap(string s) => s.Length <= 120 ? s : s[..119] + "…";
 
+    /// <summary>
+    /// Uploads a clip or a screenshot to the signed-in account. Every failure is an exception
+    /// whose Message is English for the log and whose user text is in the user's language:
+    /// a refusal is a <see cref="SydalorHttpException"/>, a file that can't be read an
+    /// IOException, a stalled answer a TimeoutException.
+    /// </summary>
+    internal static async Task<SydalorUpload> UploadAsync(string token, string path, string? title,
+        IProgress<double>? progress, CancellationToken ct, string? imageOverride = null)
+    {
+        var kind = KindOf(path);
+        string noun = kind == MediaKind.Image ? "Screenshot" : "Clip";
+        if (string.IsNullOrWhiteSpace(token))
+            throw SydalorErrors.Shown((string m) => new InvalidOperationException(m),
+                Note.Of("No Sydalor token set. Create one under ShareX & API on sydalor.pics and paste it in Clink."));
+
+        ProgressStream file;
+        try { file = new ProgressStream(File.OpenRead(path), progress); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            throw ReadFailure(kind, e);
+        }
+        using var request = new HttpRequestMessage(HttpMethod.Post, EndpointFor(kind, imageOverride));
+        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token.Trim());
+        request.Headers.TryAddWithoutValidation("User-Agent", "Clink/" + SydalorConnect.AppVersion());
+        var form = new MultipartFormDataContent();
+        var part = new StreamContent(file);
+        part.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(ContentTypeFor(path));
+        form.Add(part, "file", Path.GetFileName(path));
+        if (!string.IsNullOrWhiteSpace(title)) form.Add(new StringContent(title), "title");
+        form.Add(new StringContent("clink"), "client");
+        request.Content = form;
+
+        int code;
+        string body;
+        try
+        {
+            using var response = await Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+            code = (int)response.StatusCode;
+            body = await ReadBodyAsync(response.Content, ct).ConfigureAwait(false);
+        }
+        catch (Exception) when (file.ReadError is { } readError && !ct.IsCancellationRequested)
+        {
+            throw ReadFailure(kind, readError);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
+        }
+        catch (TaskCanceledException)
+        {
+            throw SydalorErrors.Shown((string m) => new TimeoutException(m),
+                Note.Of("Upload timed out after {minutes} min - the connection is too slow or stalled",
+                    ("minutes", (int)Http.Timeout.TotalMinutes)));
+        }
+        catch (Exception e) when (e is HttpRequestException or IOException)
+        {
+            throw SydalorErrors.Shown((string m) => new HttpRequestException(m, e),
+                Note.Of("Can't reach Sydalor - check your connection"));
+        }
+
+        if (code is >= 300 and < 400)
+            throw new SydalorHttpException(code, Note.Of("Sydalor sent an unexpected redirect (HTTP {code})", ("code", code)));
+        if (code is < 200 or >= 300)
+        {
+            if (code == 413) RaiseTooLarge();
+            throw new SydalorHttpException(code, ErrorNote(code, body, noun), TryError(body));
+        }
+        SydalorUpload? upload = null;
+        try
+        {
+            using var doc = JsonDocument.Parse(body);
+            var root = doc.RootElement;
+            if (root.ValueKind == JsonValueKind.Object)
+            {
+                string Field(string name) =>
+                    root.TryGetProperty(name, out var el) && el.ValueKind == JsonValueKind.String ? el.GetString() ?? "" : "";
+                long size = root.TryGetProperty("size", out var sz) && sz.TryGetInt64(out var n) ? n : 0;
+                if (IsHttpsUrl(Field("link"), out _))
+                    upload = new SydalorUpload(Field("id"), Field("link"), HttpsOrEmpty(Field("url")),
+                        HttpsOrEmpty(Field("pageUrl")), HttpsOrEmpty(Field("thumbUrl")), size);
+            }
+        }
+        catch (JsonException)
+        {
+        }
+        return upload ?? throw SydalorErrors.Shown((string m) => new InvalidOperationException(m),
+            Note.Of("Sydalor sent an unexpected answer (HTTP {code}, no link)", ("code", code)));
+    }
+
+    private static IOException ReadFailure(MediaKind kind, Exception e) =>
+        SydalorErrors.Shown((string m) => new IOException(m, e), kind == MediaKind.Image
+            ? Note.Of("Could not read the screenshot: {error}", ("error", e.Message))
+            : Note.Of("Could not read the clip: {error}", ("error", e.Message)));
+
     /// <summary>The address when it is a complete HTTPS URL with no credentials, else empty.</summary>
     internal static string HttpsOrEmpty(string? value) =>
         IsHttpsUrl(value, out _) ? value! : "";
