@@ -61,7 +61,7 @@ internal static class ShareFit
 		double durationSeconds,
 		long sourceBytes,
 		long limitBytes,
-		string codec,
+		string codec = ShareFitModel.Codec,
 		int audioKbps = 192,
 		int sourceAudioStreams = 1,
 		string? sourceCodec = null,

@@ -1,3 +1,4 @@
+using Clink.UI;
 using Clink.Services.Localization;
 
 namespace Clink.Services;
