@@ -12,10 +12,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
-using Clink.Recording;
 using Clink.Screenshots;
 using Clink.Services;
-using Clink.Services.Abstractions;
 using Clink.Services.Localization;
 
 namespace Clink;

@@ -3,18 +3,13 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using Clink.FFmpeg;
-using Clink.Mvvm;
-using Clink.Logging;
 using Clink.Native;
-using Clink.NetFx;
 using Clink.Services;
 using Clink.UI;
 using MessageBox = System.Windows.MessageBox;
 using Application = System.Windows.Application;
 using Clink.Services.Localization;
 using static Clink.Services.Localization.L;
-using static Clink.Services.Localization.LocalizationExtensions;
 using Clipboard = System.Windows.Clipboard;
 using MonitorInfo = Clink.Native.MonitorInfo;
 

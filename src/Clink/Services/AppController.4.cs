@@ -3,8 +3,6 @@ using Clink.Capture;
 using Clink.Engine;
 using Clink.Services.Localization;
 using Clink.UI;
-using Clink.UI.Report;
-using Clink.UI.Settings;
 
 namespace Clink.Services;
 

@@ -10,16 +10,10 @@ using System.Windows.Controls;
 using Clink.Audio;
 using Clink.Capture;
 using Clink.Engine;
-using Clink.Games;
 using Clink.Native;
-using Clink.Overlay;
-using Clink.Rating;
-using Clink.Cloud;
 using Clink.Screenshots;
 using Clink.Services.Localization;
 using Clink.UI;
-using Clink.Updates;
-using Clink.Video;
 
 namespace Clink.Services;
 

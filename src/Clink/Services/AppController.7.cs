@@ -16,10 +16,6 @@ namespace Clink.Services
     // The one place the app's commands are carried out.
     internal sealed partial class AppController : IDisposable
     {
-        private sealed record FitOutcome(
-            string? Path, Note? Refusal, Note? Notice,
-            ShareCopyResult? Copy, ShareRefusalKind Kind);
-
         // Turns one copy's stage reports into the sharing panel's two things: the bar
         // position, and a single call when the copy starts working for real.
         private sealed class CopyReports : IProgress<ShareCopyProgress>

@@ -139,3 +139,6 @@ public partial class ClipDeleteConfirmWindow : Window
         Cancel_Click(sender, e);
     }
 }
+
+// Cancel is the default, so a dialog closed any other way deletes nothing.
+internal enum ClipDeleteChoice { Cancel, ClipOnly, ClipAndTrims }

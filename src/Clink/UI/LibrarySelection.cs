@@ -126,3 +126,6 @@ internal sealed class LibrarySelection<T> where T : class
         return -1;
     }
 }
+
+/// <summary>Click, ctrl+click, shift+click and ctrl+shift+click, as the view reads them.</summary>
+internal enum SelectGesture { Replace, Toggle, Range, AddRange }

@@ -41,7 +41,7 @@ internal static class LibraryView
     /// one was switched off since. Drops to Local rather than save a view that is
     /// gone on the next launch. Never throws on a stored value that is not a key.
     /// </summary>
-    public static (LibraryFeature feature, LibraryLevel level) Resolve(
+    public static (LibraryFeature Feature, LibraryLevel Level) Resolve(
         string? savedFeature, string? savedLevel, bool clipsOn, bool screenshotsOn)
     {
         LibraryFeature f = NormalizeFeature(savedFeature) == ScreenshotsKey ? LibraryFeature.Screenshots : LibraryFeature.Clips;
@@ -132,3 +132,9 @@ internal static class LibraryView
                 : (trimmedOnly ? L.T("No trimmed clips are shared.")
                     : L.T("Nothing shared to Sydalor yet. Clips shared to Sydalor are listed here, even after the local file is gone.")));
 }
+
+/// <summary>The two libraries; <see cref="LibraryView.Label"/> takes these names.</summary>
+internal enum LibraryFeature { Clips, Screenshots }
+
+/// <summary>What is on this PC, or what went out to Sydalor.</summary>
+internal enum LibraryLevel { Local, Shared }

@@ -1,6 +1,5 @@
 using Clink.Services;
 using Clink.Services.Localization;
-using Clink.Interop;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -39,7 +39,7 @@ public partial class StatusDotWindow : Window
     /// <summary>The resource key a dot state paints with. A deliberate on-screen mark (the
     /// manual stop button) is danger-red while running, so it can't be confused with the
     /// incidental dot.</summary>
-    internal static string KeyFor(RecordingState state, bool manualRecording) => manualRecording && state == RecordingState.Recording
+    internal static string KeyFor(RecordingState state, bool manual) => manual && state == RecordingState.Recording
         ? "Danger"
         : state switch
         {
