@@ -95,6 +95,19 @@ internal static partial class PngFile
         return BgraImage.From(frame);
     }
 
+    /// <summary>Size from a PNG's signature and IHDR chunk; null when the stream does not start as a PNG.</summary>
+    internal static (int W, int H)? ReadSize(Stream s)
+    {
+        Span<byte> head = stackalloc byte[24];
+        var got = 0;
+        while (got < head.Length && s.Read(head[got..]) is var n && n > 0) got += n;
+        ReadOnlySpan<byte> signature = [0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A];
+        if (got < head.Length || !head[..8].SequenceEqual(signature) || !head[12..16].SequenceEqual("IHDR"u8)) return null;
+        int w = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(head[16..]);
+        int h = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(head[20..]);
+        return w > 0 && h > 0 ? (w, h) : null;
+    }
+
     /// <summary>Size from the header without decoding any pixels; null when the file can't be read.</summary>
     public static (int W, int H)? ReadSize(string path)
     {

@@ -102,8 +102,8 @@ internal sealed record DocumentState(
         // Objects shift by the negated crop origin, e.g. a cut at (40, 25) moves a point at (50,
         // 30) to (10, 5) in the new base.
         int dx = -cut.X, dy = -cut.Y;
-        // The adjustments are baked into the pixels here, yet Adjust is carried over unchanged.
-        var baked = Base.Crop(cut, includeAdjust: true);
+        // The pixels are the plain crop; the adjustments stay in Adjust and are applied as before.
+        var baked = Base.Crop(cut);
 
         return this with
         {

@@ -18,7 +18,7 @@ internal sealed record LineShape(
     System.Windows.Point B,
     System.Windows.Media.Color Color,
     double Width,
-    bool ArrowAtEnd) : EditorObject(Id);
+    bool Arrow) : EditorObject(Id);
 
 /// <summary>
 /// Pts follows the same equality rule as PenStroke, and a copy made with "with" shares the same

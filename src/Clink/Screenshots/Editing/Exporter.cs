@@ -132,7 +132,7 @@ internal static class Exporter
         // The crop is cut from the composite with takePixels, so the composite must cover it or
         // the crop has nothing to take from.
         if (!full.Bounds.Contains(crop)) throw new InvalidOperationException("The composite does not cover the crop");
-        return full.Crop(crop, takePixels: true);
+        return full.Crop(crop);
     }
 
     /// <summary>

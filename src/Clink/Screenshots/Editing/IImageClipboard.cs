@@ -17,5 +17,5 @@ internal interface IImageClipboard
     /// Reads the picture once, as an editable image and as a displayable
     /// frame, so the two never come from different decodes.
     /// </summary>
-    (BgraImage? Image, BitmapSource? Frame) Read(out string? error) => (GetImage(out error), null);
+    (BgraImage? Image, BitmapSource? Bitmap) Read(out string? error) => (GetImage(out error), null);
 }

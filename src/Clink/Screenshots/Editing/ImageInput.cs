@@ -235,6 +235,29 @@ internal static partial class ImageInput
     }
 
     /// <summary>
+    /// The pixel size from the header of a PNG, JPEG, BMP or GIF, read without decoding; null for
+    /// anything else. The stream is left wherever the read ended.
+    /// </summary>
+    internal static (int Width, int Height)? PeekSize(Stream stream)
+    {
+        // 26 bytes hold a PNG's IHDR size and a BMP's file header with the start of its info header.
+        Span<byte> head = stackalloc byte[26];
+        var got = ReadUpTo(stream, head);
+        head = head[..got];
+        if (got >= 24 && head[0] is 0x89 && head[1] == 'P' && head[2] == 'N' && head[3] == 'G')
+            return (System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(head[16..]),
+                    System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(head[20..]));
+        if (got >= 3 && head[0] is 0xFF && head[1] is 0xD8 && head[2] is 0xFF)
+            return JpegSize(stream, head[2..]);
+        if (got >= 26 && head[0] == 'B' && head[1] == 'M')
+            return BmpInfoSize(head[14..]);
+        if (got >= 10 && head[0] == 'G' && head[1] == 'I' && head[2] == 'F' && head[3] == '8')
+            return (System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(head[6..]),
+                    System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(head[8..]));
+        return null;
+    }
+
+    /// <summary>
     /// The pixel size of the bitmap header a DIB clipboard format leads with.
     /// </summary>
     public static (int Width, int Height)? BmpInfoSize(ReadOnlySpan<byte> info)

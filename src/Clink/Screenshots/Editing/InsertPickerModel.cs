@@ -111,7 +111,7 @@ internal sealed class InsertPickerModel
         catch (Exception ex)
         {
             // Any failure becomes a null tile, with a warning in the log.
-            Diagnostics.Log.Warn("screenshot editor: thumbnail: " + ex.Message);
+            Log.Warn("screenshot editor: thumbnail: " + ex.Message);
             return null;
         }
     }

@@ -1,6 +1,5 @@
 using Clink.Screenshots.Imaging;
 using Clink.Screenshots.Geometry;
-using Clink.Screenshots.Overlay;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -21,7 +21,7 @@ internal sealed class SystemImageClipboard : IImageClipboard
         return alpha ?? (rendered is null ? null : ImageInput.FromBitmap(rendered, out error));
     }
 
-    public (BgraImage? AlphaPng, BitmapSource? Rendered) Read(out string? error)
+    public (BgraImage? Image, BitmapSource? Bitmap) Read(out string? error)
     {
         error = null;
         // Up to five tries, 60 ms apart, before reporting the clipboard as busy.
@@ -38,7 +38,7 @@ internal sealed class SystemImageClipboard : IImageClipboard
                         {
                             // A too-large PNG ends the read with its error; any other undecodable
                             // PNG falls through to the bitmap formats with the error cleared.
-                            BgraImage? image = ImageInput.FromStream(png, out error, out bool tooLarge, keepAlpha: true);
+                            BgraImage? image = ImageInput.FromStream(png, out error, out bool tooLarge, pngOnly: true);
                             if (image is not null || tooLarge) return (image, null);
                             error = null;
                         }

@@ -101,8 +101,8 @@ internal static class HitTest
                 // coincide.
                 Rect box = Inflated(
                     Rect.Union(new Rect(l.A, l.B), new Rect(l.B, l.B)),
-                    l.ArrowAtEnd ? System.Math.Max(l.Width / 2.0, ArrowGeometry.HeadLength(l.Width) * 0.5) : l.Width / 2.0);
-                if (l.ArrowAtEnd && ArrowGeometry.Straight(l.A, l.B, l.Width, true) is { HasHead: true } head)
+                    l.Arrow ? System.Math.Max(l.Width / 2.0, ArrowGeometry.HeadLength(l.Width) * 0.5) : l.Width / 2.0);
+                if (l.Arrow && ArrowGeometry.Straight(l.A, l.B, l.Width, true) is { HasHead: true } head)
                 {
                     box.Union(head.Tip);
                     box.Union(head.BaseLeft);
@@ -167,7 +167,7 @@ internal static class HitTest
                     || (a.Pts.Length > 0 && (p - a.Pts[^1]).Length <= ArrowGeometry.HeadLength(a.Width) * 0.6);
             case LineShape l:
                 return DistanceToSegment(p, l.A, l.B) <= Tolerance(l.Width, viewScale)
-                    || (l.ArrowAtEnd && (p - l.B).Length <= ArrowGeometry.HeadLength(l.Width) * 0.6);
+                    || (l.Arrow && (p - l.B).Length <= ArrowGeometry.HeadLength(l.Width) * 0.6);
             case RectOutline r:
                 return DistanceToBorder(p, r.R) <= Tolerance(r.Width, viewScale);
             case HighlightStroke h:

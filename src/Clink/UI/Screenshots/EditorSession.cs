@@ -47,16 +47,16 @@ internal sealed class EditorSession
     /// </summary>
     private readonly Dispatcher _dispatcher = Dispatcher.CurrentDispatcher;
 
-    /// <param name="persist">Where changes to the editor options are saved, on the UI thread: <see langword="null"/> in tests.</param>
-    public EditorSession(DocumentState initial, ScreenshotEditorOptions? options = null, System.Action<ScreenshotEditorOptions>? persist = null, int undoLimit = 200)
+    /// <param name="save">Where changes to the editor options are saved, on the UI thread: <see langword="null"/> in tests.</param>
+    public EditorSession(DocumentState initial, ScreenshotEditorOptions? loadedOptions = null, System.Action<ScreenshotEditorOptions>? save = null, int workers = 200)
     {
-        _undo = new UndoStack<DocumentState>(initial, undoLimit);
+        _undo = new UndoStack<DocumentState>(initial, workers);
         _saved = initial;
         // Cloned so that normalizing and editing here never touch the caller's instance;
         // FlushOptions hands out another clone for the same reason.
-        Options = (options ?? new ScreenshotEditorOptions()).Clone();
+        Options = (loadedOptions ?? new ScreenshotEditorOptions()).Clone();
         Options.Normalize();
-        _persist = persist;
+        _persist = save;
         Composer = RasterOps.NewComposer(out var ops);
         Ops = ops;
     }
@@ -378,8 +378,8 @@ internal sealed class EditorSession
         }
     }
 
-    /// <summary>Stroke width for the selection (annotates), kept for new strokes and arrowheads, <paramref name="final"/> false while dragging the track.</summary>
-    public void SetWidth(double width, bool final = true)
+    /// <summary>Stroke width for the selection (annotates), kept for new strokes and arrowheads, <paramref name="remember"/> false while dragging the track.</summary>
+    public void SetWidth(double width, bool remember = true)
     {
         Options.Width = width;
         Options.Normalize();
@@ -388,18 +388,18 @@ internal sealed class EditorSession
         // option always agree.
         if (Selected is { } obj && ObjectOps.WithWidth(obj, Options.Width) is { } next)
         {
-            Restyle(Committed.Replace(next), final);
+            Restyle(Committed.Replace(next), remember);
         }
     }
 
-    public void SetFontSize(double size, bool final = true)
+    public void SetFontSize(double size, bool remember = true)
     {
         Options.FontSize = size;
         Options.Normalize();
         OptionsChanged();
         if (Selected is TextNote t)
         {
-            Restyle(Committed.Replace(t with { Size = Options.FontSize }), final);
+            Restyle(Committed.Replace(t with { Size = Options.FontSize }), remember);
         }
     }
 
@@ -481,26 +481,26 @@ internal sealed class EditorSession
         return new MagnifyBox(0, source, dest, o.MagnifyOutlineColorValue, o.MagnifyOutline ? o.MagnifyOutlineWidth : 0, o.MagnifySmooth);
     }
 
-    /// <summary>Blur radius for the selection and for new regions; <paramref name="final"/> false while dragging the control.</summary>
-    public void SetBlurRadius(int radius, bool final = true)
+    /// <summary>Blur radius for the selection and for new regions; <paramref name="remember"/> false while dragging the control.</summary>
+    public void SetBlurRadius(int radius, bool remember = true)
     {
         Options.BlurRadius = radius;
         Options.Normalize();
         OptionsChanged();
         if (Selected is BlurRegion { Pixelate: false } b)
         {
-            Restyle(Committed.Replace(b with { Radius = Options.BlurRadius }), final);
+            Restyle(Committed.Replace(b with { Radius = Options.BlurRadius }), remember);
         }
     }
 
-    public void SetPixelateBlock(int block, bool final = true)
+    public void SetPixelateBlock(int block, bool remember = true)
     {
         Options.PixelateBlock = block;
         Options.Normalize();
         OptionsChanged();
         if (Selected is BlurRegion { Pixelate: true } b)
         {
-            Restyle(Committed.Replace(b with { Block = Options.PixelateBlock }), final);
+            Restyle(Committed.Replace(b with { Block = Options.PixelateBlock }), remember);
         }
     }
 
@@ -520,14 +520,14 @@ internal sealed class EditorSession
         }
     }
 
-    public void SetHighlightWidth(double width, bool final = true)
+    public void SetHighlightWidth(double width, bool remember = true)
     {
         Options.HighlightWidth = width;
         Options.Normalize();
         OptionsChanged();
         if (Selected is HighlightStroke s)
         {
-            Restyle(Committed.Replace(s with { Width = Options.HighlightWidth }), final);
+            Restyle(Committed.Replace(s with { Width = Options.HighlightWidth }), remember);
         }
     }
 
@@ -537,25 +537,25 @@ internal sealed class EditorSession
         OptionsChanged();
     }
 
-    public void SetSpotDim(double dim, bool final = true)
+    public void SetSpotDim(double dim, bool remember = true)
     {
         Options.SpotDim = dim;
         Options.Normalize();
         OptionsChanged();
         if (Selected is SpotlightBox s)
         {
-            Restyle(Committed.Replace(s with { Dim = Options.SpotDim }), final);
+            Restyle(Committed.Replace(s with { Dim = Options.SpotDim }), remember);
         }
     }
 
-    public void SetSpotRadius(int radius, bool final = true)
+    public void SetSpotRadius(int radius, bool remember = true)
     {
         Options.SpotRadius = radius;
         Options.Normalize();
         OptionsChanged();
         if (Selected is SpotlightBox s)
         {
-            Restyle(Committed.Replace(s with { Radius = Options.SpotRadius }), final);
+            Restyle(Committed.Replace(s with { Radius = Options.SpotRadius }), remember);
         }
     }
 
@@ -569,20 +569,20 @@ internal sealed class EditorSession
         }
     }
 
-    /// <summary>Spotlight fall-off width as a share of the picture's smaller side; <paramref name="final"/> false while dragging the slider.</summary>
-    public void SetSpotFalloff(int percent, bool final = true)
+    /// <summary>Spotlight fall-off width as a share of the picture's smaller side; <paramref name="remember"/> false while dragging the slider.</summary>
+    public void SetSpotFalloff(int percent, bool remember = true)
     {
         Options.SpotFalloffPercent = percent;
         Options.Normalize();
         OptionsChanged();
         if (Selected is SpotlightBox s)
         {
-            Restyle(Committed.Replace(s with { FalloffPx = FalloffPx() }), final);
+            Restyle(Committed.Replace(s with { FalloffPx = FalloffPx() }), remember);
         }
     }
 
     /// <summary>Magnification for the selected magnify effect, its enlarged copy kept where it is.</summary>
-    public void SetMagnifyZoom(double zoom, bool final = true)
+    public void SetMagnifyZoom(double zoom, bool remember = true)
     {
         Options.MagnifyZoom = zoom;
         Options.Normalize();
@@ -591,7 +591,7 @@ internal sealed class EditorSession
         {
             // Rezooming keeps the enlarged copy's current destination and refits it, rather than
             // placing it anew.
-            Restyle(Committed.Replace(m with { Dest = MagnifyLayout.WithZoom(m.Dest, m.Source, Options.MagnifyZoom, Committed.Base.Bounds) }), final);
+            Restyle(Committed.Replace(m with { Dest = MagnifyLayout.WithZoom(m.Dest, m.Source, Options.MagnifyZoom, Committed.Base.Bounds) }), remember);
         }
     }
 
@@ -625,19 +625,19 @@ internal sealed class EditorSession
         }
     }
 
-    public void SetImageOpacity(double opacity, bool final = true)
+    public void SetImageOpacity(double opacity, bool remember = true)
     {
         Options.ImageOpacity = opacity;
         Options.Normalize();
         OptionsChanged();
         if (Selected is InsertedImage img)
         {
-            Restyle(Committed.Replace(img with { Opacity = Options.ImageOpacity }), final);
+            Restyle(Committed.Replace(img with { Opacity = Options.ImageOpacity }), remember);
         }
     }
 
-    /// <summary>Replaces the whole-picture adjustments, one gesture per call's <paramref name="final"/>; values are clamped, not rejected, so a step can never overshoot the slider.</summary>
-    public void SetAdjust(AdjustmentValues values, bool final = true)
+    /// <summary>Replaces the whole-picture adjustments, one gesture per call's <paramref name="remember"/>; values are clamped, not rejected, so a step can never overshoot the slider.</summary>
+    public void SetAdjust(AdjustmentValues values, bool remember = true)
     {
         values = new AdjustmentValues(
             System.Math.Clamp(values.Brightness, -100, 100),
@@ -646,7 +646,7 @@ internal sealed class EditorSession
         // An unchanged value reuses Committed itself, so Apply finds nothing to push and a final
         // release with no change adds no undo step.
         var next = values.Equals(Committed.Adjust) ? Committed : Committed with { Adjust = values };
-        Restyle(next, final);
+        Restyle(next, remember);
     }
 
     /// <summary>Back to neutral; true when there was something to reset, so the action greys out otherwise.</summary>

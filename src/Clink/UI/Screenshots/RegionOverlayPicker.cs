@@ -163,7 +163,7 @@ internal sealed class RegionOverlayPicker : IRegionPicker
                 first.TakeKeyboard();
 
                 // Place the crosshair at the current cursor position, without sounds.
-                if (TryGetCursor(out var mx, out var my)) sel.MoveCursor(mx, my, sounds: false);
+                if (TryGetCursor(out var mx, out var my)) sel.MoveCursor(mx, my);
                 _watchdog.Start();
             }
             catch (Exception ex)
