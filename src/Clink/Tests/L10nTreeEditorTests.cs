@@ -147,7 +147,7 @@ internal static class L10nTreeEditorTests
             Check.Equal(Array.Empty<string>(), L10nTreeHarness.Unlocalized(bar).ToArray(), "the compact toolbar");
 
             // The sliders need an open picture (they are disabled without one).
-            session.SetAdjust(new AdjustmentValues(25, -10, 40), fireEdited: true);
+            session.SetAdjust(new AdjustmentValues(25, -10, 40), remember: true);
             Check.True(bar.AdjustPopup.Child != null, "the flyout exists");
             Check.Equal(Array.Empty<string>(), L10nTreeHarness.Unlocalized(bar.AdjustPopup).ToArray(), "the Adjust flyout");
 
@@ -188,7 +188,7 @@ internal static class L10nTreeEditorTests
 
         // No model sources and noCaptures make the picker take its empty branch, which shows
         // EmptyText.
-        var empty = new InsertImagePicker(new InsertPickerModel(null, null, null), noCaptures: true);
+        var empty = new InsertImagePicker(new InsertPickerModel(null, null, null), canPaste: true);
         RunLoad(empty);
         Check.Equal(Visibility.Visible, ((FrameworkElement)Find<TextBlock>(empty, "EmptyText")).Visibility,
             "no history: the empty line shows");
@@ -583,15 +583,15 @@ internal static class L10nTreeEditorTests
         var missing = new List<string>();
         // Only calls that start with one of the accepted prefixes count as key uses in these
         // files.
-        var found = L10nSourceScan.CSharp(root, filter: [
+        var found = L10nSourceScan.CSharp(root, files: [
                 "Screenshots\\Editing\\ComposeQueue.cs", "Screenshots\\Editing\\ImageInput.cs",
                 "Screenshots\\ScreenshotService.cs", "Screenshots\\Sources\\GdiScreenshotSource.cs",
                 "Screenshots\\Sources\\FrozenDesktop.cs", "Screenshots\\Geometry\\SelectionMath.cs",
                 "UI\\Screenshots\\EditorCanvas.cs", "UI\\Screenshots\\EditorSession.cs",
                 "UI\\Screenshots\\EditorToolbar.xaml.cs", "UI\\Screenshots\\InsertImagePicker.xaml.cs",
                 "UI\\Screenshots\\RegionOverlayWindow.xaml.cs", "UI\\Screenshots\\ScreenshotEditorWindow.xaml.cs"
-            ], accept: ["L.T(", "L.Plural(", "Tip(", "Note.Of("]);
-        found.AddRange(L10nSourceScan.Xaml(root, filter: [
+            ], callers: ["L.T(", "L.Plural(", "Tip(", "Note.Of("]);
+        found.AddRange(L10nSourceScan.Xaml(root, files: [
                 "UI\\Screenshots\\EditorToolbar.xaml", "UI\\Screenshots\\InsertImagePicker.xaml",
                 "UI\\Screenshots\\RegionOverlayWindow.xaml", "UI\\Screenshots\\ScreenshotEditorWindow.xaml"
             ]));

@@ -142,12 +142,12 @@ internal static class ScreenshotEditorTests
 
         EditorSession session = new EditorSession(s0, null, null);
         session.Select(outline.Id);
-        session.SetWidth(2.0, commit: true);
+        session.SetWidth(2.0, remember: true);
         // The session starts with one state, so depth 1 means setting the same width pushed
         // nothing.
         Check.Equal(1, session.UndoDepth, "no undo step");
         Check.False(session.IsDirty, "not dirty");
-        session.SetWidth(6.0, commit: true);
+        session.SetWidth(6.0, remember: true);
         Check.Equal(2, session.UndoDepth);
         Check.True(session.IsDirty);
     }
@@ -322,11 +322,11 @@ internal static class ScreenshotEditorTests
         session.SetColor(System.Windows.Media.Colors.Blue);
         Check.Equal(System.Windows.Media.Colors.Blue, ((LineShape)session.Selected!).Color);
         Check.Equal("#0000FF", session.Options.Color);
-        session.SetWidth(10, commit: false);
+        session.SetWidth(10, remember: false);
         Check.Equal(10.0, ((LineShape)session.State.Vector[0]).Width, "shown at once");
         Check.Equal(4.0, ((LineShape)session.Committed.Vector[0]).Width, "but only a preview");
         int depth = session.UndoDepth;
-        session.SetWidth(12, commit: false);
+        session.SetWidth(12, remember: false);
         session.CommitPreview();
         Check.Equal(depth + 1, session.UndoDepth, "the release is one undo step");
         Check.Equal(12.0, ((LineShape)session.Selected!).Width);
@@ -344,7 +344,7 @@ internal static class ScreenshotEditorTests
         // text options go to the TextNote; the colour button is the text colour and the line colour is untouched
         EditorObject note = session.Add(new TextNote(0, new Point(5, 5), "hi", 20, System.Windows.Media.Colors.White, false,
             TextBackdrop.None, System.Windows.Media.Colors.Black));
-        session.SetFontSize(40, commit: true);
+        session.SetFontSize(40, remember: true);
         session.SetBold(true);
         session.SetBackdrop(TextBackdrop.Box);
         TextNote styled = (TextNote)session.Selected!;
@@ -429,7 +429,7 @@ internal static class ScreenshotEditorTests
         BgraImage src2 = new BgraImage(1, 1);
         src2.SetPixel(0, 0, 0, 0, 100, 255);               // opaque red
         Blend.OverStraight(dst2, src2, 0, 0, 0.5);
-        Check.True(Math.Abs(dst2.GetPixel(0, 0).r - 50) <= 1, $"half opacity: about half the red, {dst2.GetPixel(0, 0)}");
+        Check.True(Math.Abs(dst2.GetPixel(0, 0).R - 50) <= 1, $"half opacity: about half the red, {dst2.GetPixel(0, 0)}");
 
         BgraImage dst3 = Solid(1, 1, 5, 5, 5);
         Blend.OverStraight(dst3, src2, 0, 0, 0);
@@ -585,7 +585,7 @@ internal static class ScreenshotEditorTests
         var px = Exporter.Export(half).GetPixel(10, 10);
         // Alpha 128 red over grey 200: red about 255 * 0.5 + 200 * 0.5, near 228, and green and
         // blue about 200 * 0.5, near 100. The ranges allow for rounding and antialiasing.
-        Check.True(px.r >= 225 && px.r <= 230 && px.g >= 98 && px.g <= 102 && px.b >= 98 && px.b <= 102 && px.a == 255,
+        Check.True(px.R >= 225 && px.R <= 230 && px.G >= 98 && px.G <= 102 && px.B >= 98 && px.B <= 102 && px.A == 255,
             $"half-transparent red over grey: {px}");
 
         // Black 30 px text near the top-left: enough pixels are near black, and the far corner is still grey.
@@ -595,9 +595,9 @@ internal static class ScreenshotEditorTests
         int dark = 0;
         for (int y = 0; y < img.Height; y++)
             for (int x = 0; x < img.Width; x++)
-                if (img.GetPixel(x, y).b < 80) dark++;
+                if (img.GetPixel(x, y).B < 80) dark++;
         Check.True(dark > 100, $"black text over grey: {dark} dark pixels");
-        Check.True(img.GetPixel(59, 39).b == 200, "the far corner is untouched");
+        Check.True(img.GetPixel(59, 39).B == 200, "the far corner is untouched");
 
         // Text measures what it is: a bold 30 px "WWW" is a real width, and glyph bounds cover it.
         Rect bounds = VectorRenderer.TextBounds((TextNote)text.Vector[0]);

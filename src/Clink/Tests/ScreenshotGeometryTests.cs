@@ -125,7 +125,7 @@ internal static class ScreenshotGeometryTests
         // wrong value.
         var src = Gradient(8, 6);
 
-        var inside = src.Crop(new RectI(2, 1, 3, 2), padded: true);
+        var inside = src.Crop(new RectI(2, 1, 3, 2), pad: true);
         Check.Equal(3, inside.Width);
         Check.Equal(2, inside.Height);
         // The crop's origin maps to the source pixel at the rectangle's top-left, (2, 1).
@@ -137,7 +137,7 @@ internal static class ScreenshotGeometryTests
         Check.NotEqual(9, src.GetPixel(2, 1).B, "a crop is a copy");
 
         // Extends past the right edge: the missing part is transparent black.
-        var sticking = src.Crop(new RectI(6, 4, 4, 4), padded: true);
+        var sticking = src.Crop(new RectI(6, 4, 4, 4), pad: true);
         Check.Equal(4, sticking.Width);
         // The crop starts at (6, 4), so its (1, 1) is source (7, 5), the source's last pixel.
         Check.Equal(src.GetPixel(7, 5), sticking.GetPixel(1, 1));
@@ -146,7 +146,7 @@ internal static class ScreenshotGeometryTests
         Check.Equal((B: (byte)0, G: (byte)0, R: (byte)0, A: (byte)0), sticking.GetPixel(3, 3));
 
         // Negative origin: padding on the left and top too.
-        var negative = src.Crop(new RectI(-2, -1, 4, 3), padded: true);
+        var negative = src.Crop(new RectI(-2, -1, 4, 3), pad: true);
         // With origin (-2, -1), source (0, 0) lands at (2, 1) inside the crop.
         Check.Equal(src.GetPixel(0, 0), negative.GetPixel(2, 1));
         // The padding to the left and above is transparent too, not just the right and bottom.
@@ -303,15 +303,15 @@ internal static class ScreenshotGeometryTests
 
         // Without padding the crop is cut to the image: (6, 4, 4, 4) meets an 8 × 6 image in just
         // a 2 × 2 block.
-        var cut = img.Crop(new RectI(6, 4, 4, 4), padded: false);
+        var cut = img.Crop(new RectI(6, 4, 4, 4), pad: false);
         Check.Equal((2, 2), (cut.Width, cut.Height), "cut to the image: only real pixels");
         Check.Equal(img.GetPixel(7, 5), cut.GetPixel(1, 1));
 
-        var padded = img.Crop(new RectI(6, 4, 4, 4), padded: true);
+        var padded = img.Crop(new RectI(6, 4, 4, 4), pad: true);
         // With padding the crop keeps the requested 4 × 4 size.
         Check.Equal((4, 4), (padded.Width, padded.Height), "padded by default");
 
-        var outside = img.Crop(new RectI(50, 50, 4, 4), padded: false);
+        var outside = img.Crop(new RectI(50, 50, 4, 4), pad: false);
         // An unpadded crop with no overlap gives an empty image.
         Check.Equal(0, outside.Width, "outside: nothing");
     }
@@ -542,7 +542,7 @@ internal static class ScreenshotGeometryTests
         Check.Null(SelectionMath.GameFor("Overwatch", Primary, new RectI(-500, 10, 50, 50)), "on another monitor");
         // Starting at x 1920 only touches the primary's exclusive edge, so it does not overlap it.
         Check.Null(SelectionMath.GameFor("Overwatch", Primary, new RectI(1920, 0, 50, 50)), "touching its edge is not on it");
-        Check.Null(SelectionMath.GameFor("Overwatch", monitor: null, new RectI(10, 10, 50, 50)), "no recorded monitor");
+        Check.Null(SelectionMath.GameFor("Overwatch", recordedMonitor: null, new RectI(10, 10, 50, 50)), "no recorded monitor");
         // A game name of only whitespace counts as no game.
         Check.Null(SelectionMath.GameFor(" ", Primary, new RectI(10, 10, 50, 50)), "no game");
         Check.Null(SelectionMath.GameFor(game: null, Primary, new RectI(10, 10, 50, 50)));
@@ -630,12 +630,12 @@ internal static class ScreenshotGeometryTests
 
         // Up and to the left.
         region.BeginDrag(300, 400);
-        region.MoveCursor(100, 100, shiftKey: false);
+        region.MoveCursor(100, 100, square: false);
         Check.True(region.Dragging);
         // From (300, 400) to (100, 100) inclusive is 201 × 301 pixels.
         Check.Equal(new RectI(100, 100, 201, 301), region.Selection, "the band follows the pointer and holds both corner pixels");
 
-        Check.True(region.EndDrag(100, 100, shiftKey: false, commit: true));
+        Check.True(region.EndDrag(100, 100, square: false, commit: true));
         Check.Equal([new RectI(100, 100, 201, 301)], committed.ToArray());
         // A mouse drag records its outcome as Drag.
         Check.Equal(PickOutcome.Drag, region.Outcome);
@@ -643,7 +643,7 @@ internal static class ScreenshotGeometryTests
         Check.Equal(0, cancelled[0]);
 
         // Finished is final: further input does nothing.
-        region.MoveCursor(5, 5, shiftKey: false);
+        region.MoveCursor(5, 5, square: false);
         // After finishing, movement and Cancel are ignored and raise no events.
         region.Cancel();
         Check.Equal(1, committed.Count);
@@ -657,8 +657,8 @@ internal static class ScreenshotGeometryTests
 
         // From the primary into the left monitor.
         region.BeginDrag(1800, 300);
-        region.MoveCursor(-2000, 900, shiftKey: false);
-        region.EndDrag(-2000, 900, shiftKey: false, commit: true);
+        region.MoveCursor(-2000, 900, square: false);
+        region.EndDrag(-2000, 900, square: false, commit: true);
 
         // From x -2000 to 1800 inclusive is 3801; from y 300 to 900 inclusive is 601.
         Check.Equal(new RectI(-2000, 300, 3801, 601), committed.Single());
@@ -673,11 +673,11 @@ internal static class ScreenshotGeometryTests
         // A click without moving: 1 × 1 px, under the minimum.
         region.BeginDrag(50, 50);
         // A click is a 1 × 1 band, below the three-pixel minimum, so EndDrag reports false.
-        Check.False(region.EndDrag(50, 50, shiftKey: false, commit: true), "a click (1 x 1 px) makes nothing");
+        Check.False(region.EndDrag(50, 50, square: false, commit: true), "a click (1 x 1 px) makes nothing");
 
         // A jitter of a pixel or two is the same.
         region.BeginDrag(50, 50);
-        Check.False(region.EndDrag(51, 52, shiftKey: false, commit: true), "2 x 3 px is under the minimum");
+        Check.False(region.EndDrag(51, 52, square: false, commit: true), "2 x 3 px is under the minimum");
         Check.Equal(0, committed.Count);
         Check.True(region.Selection.IsEmpty);
         // A rejected drag does not finish the capture; the user can drag again.
@@ -685,7 +685,7 @@ internal static class ScreenshotGeometryTests
 
         // The minimum is exactly three pixels.
         region.BeginDrag(50, 50);
-        Check.True(region.EndDrag(52, 52, shiftKey: false, commit: true), "3 x 3 is the smallest drag");
+        Check.True(region.EndDrag(52, 52, square: false, commit: true), "3 x 3 is the smallest drag");
         // From 50 to 52 inclusive is three pixels each way, the smallest accepted band.
         Check.Equal(new RectI(50, 50, 3, 3), committed.Single());
     }
@@ -699,8 +699,8 @@ internal static class ScreenshotGeometryTests
         {
             var region = Region(out var committed, out _);
             region.BeginDrag(sx, sy);
-            region.MoveCursor(ex, ey, shiftKey: false);
-            region.EndDrag(ex, ey, shiftKey: false, commit: true);
+            region.MoveCursor(ex, ey, square: false);
+            region.EndDrag(ex, ey, square: false, commit: true);
 
             // Every direction of a corner-to-corner drag gives exactly the primary's rectangle.
             Check.Equal(Primary, committed.Single(), $"({sx},{sy}) to ({ex},{ey})");
@@ -708,10 +708,10 @@ internal static class ScreenshotGeometryTests
 
         var up = Region(out var a, out _);
         up.BeginDrag(300, 200);
-        up.EndDrag(100, 100, shiftKey: false, commit: true);
+        up.EndDrag(100, 100, square: false, commit: true);
         var down = Region(out var b, out _);
         down.BeginDrag(100, 100);
-        down.EndDrag(300, 200, shiftKey: false, commit: true);
+        down.EndDrag(300, 200, square: false, commit: true);
         // No MoveCursor precedes EndDrag here, so the end point alone must set the band.
         Check.Equal(b.Single(), a.Single(), "a drag left / up is as big as one right / down");
     }
@@ -735,7 +735,7 @@ internal static class ScreenshotGeometryTests
         after.BeginDrag(10, 10);
         after.Changed += () => throw new InvalidOperationException("redraw");
 
-        Check.Throws<InvalidOperationException>(() => after.EndDrag(100, 100, shiftKey: false, commit: true));
+        Check.Throws<InvalidOperationException>(() => after.EndDrag(100, 100, square: false, commit: true));
         // From 10 to 100 inclusive is 91 pixels.
         Check.Equal([new RectI(10, 10, 91, 91)], second.ToArray(), "Committed was raised anyway");
 
@@ -754,26 +754,26 @@ internal static class ScreenshotGeometryTests
         // To the primary's right and bottom edge pixels.
         var region = Region(out var committed, out _);
         region.BeginDrag(1900, 1000);
-        region.MoveCursor(1919, 1079, shiftKey: false);
+        region.MoveCursor(1919, 1079, square: false);
         // From 1900 to 1919 inclusive is 20; from 1000 to 1079 is 80.
         Check.Equal(new RectI(1900, 1000, 20, 80), region.Selection, "up to and including the primary's right and bottom edge pixels");
 
-        region.MoveCursor(1919, 1079, shiftKey: true);
+        region.MoveCursor(1919, 1079, square: true);
         // Only 20 columns fit to the right, so the square shrinks to 20 × 20.
         Check.Equal(new RectI(1900, 1000, 20, 20), region.Selection, "square, shrunk to fit the room on the right");
 
-        region.MoveCursor(1700, 900, shiftKey: true);
+        region.MoveCursor(1700, 900, square: true);
         // The drag is 200 left and 100 up; the longer 200 sets both sides, and inclusive pixels
         // make 201.
         Check.Equal(new RectI(1700, 800, 201, 201), region.Selection, "the longer drag (200) sets the side, both corner pixels inside");
 
-        region.EndDrag(1700, 900, shiftKey: true, commit: true);
+        region.EndDrag(1700, 900, square: true, commit: true);
         Check.Equal(new RectI(1700, 800, 201, 201), committed.Single());
 
         // Up-left to the virtual screen's own top-left pixel.
         var square = Region(out _, out _);
         square.BeginDrag(-2550, -350);
-        square.MoveCursor(-2560, -360, shiftKey: true);
+        square.MoveCursor(-2560, -360, square: true);
         // From -2550 back to -2560 inclusive is 11 pixels each way, and the screen's corner pixel
         // is inside.
         Check.Equal(new RectI(-2560, -360, 11, 11), square.Selection, "the virtual screen's corner pixel is the last one");
@@ -786,7 +786,7 @@ internal static class ScreenshotGeometryTests
 
         // While making a band: this click is spent on it, not on a choice.
         region.BeginDrag(10, 10);
-        region.MoveCursor(100, 100, shiftKey: false);
+        region.MoveCursor(100, 100, square: false);
 
         // RightClick returns false while it only clears a band, and true when it cancels.
         Check.False(region.RightClick(), "clears the band being made");
@@ -809,18 +809,18 @@ internal static class ScreenshotGeometryTests
         // No band: Enter takes the monitor under the pointer.
         var outside = Region(out var wholeMonitor, out _);
         // (-100, 100) is on the left monitor.
-        outside.MoveCursor(-100, 100, shiftKey: false);
+        outside.MoveCursor(-100, 100, square: false);
         outside.Confirm();
         Check.Equal(Left, wholeMonitor.Single(), "the left monitor, whole");
         Check.Equal(Left, outside.Result);
 
         // With a band, Enter commits the band — keyboard takes the monitor only when there is none.
         var band = Region(out var committed, out var cancelled);
-        band.MoveCursor(500, 500, shiftKey: false);
+        band.MoveCursor(500, 500, square: false);
         // MoveCursor before BeginDrag only sets the pointer position; the band starts on
         // BeginDrag.
         band.BeginDrag(500, 500);
-        band.MoveCursor(700, 650, shiftKey: false);
+        band.MoveCursor(700, 650, square: false);
         band.Confirm();
         // From 500 to 700 inclusive is 201; from 500 to 650 inclusive is 151.
         Check.Equal(new RectI(500, 500, 201, 151), committed.Single(), "Enter with a band commits the band");
@@ -877,7 +877,7 @@ internal static class ScreenshotGeometryTests
             {
                 // Jitter 1.5 on a 240-long stroke with width 4 tests that the wobble is smoothed
                 // out.
-                var heading = ArrowGeometry.FreehandDirection(HandStroke(new Point(100, 100), dir, 240, seed, 1.5), strokeWidth: 4);
+                var heading = ArrowGeometry.FreehandDirection(HandStroke(new Point(100, 100), dir, 240, seed, 1.5), width: 4);
 
                 Check.True(heading is not null, $"{name} seed {seed}: a head");
                 var error = Degrees(dir, heading!.Value);
@@ -898,7 +898,7 @@ internal static class ScreenshotGeometryTests
         // The vertical leg starts at -3 so the corner point is not repeated.
         for (var y = -3; y >= -60; y -= 3) stroke.Add(new Point(100, y));
 
-        var heading = ArrowGeometry.FreehandDirection(stroke, strokeWidth: 4)!.Value;
+        var heading = ArrowGeometry.FreehandDirection(stroke, width: 4)!.Value;
 
         // The start-to-end diagonal would point up and right; the head must follow only the last
         // leg.
@@ -909,25 +909,25 @@ internal static class ScreenshotGeometryTests
     public static void A_short_freehand_stroke_uses_first_to_last_and_a_dot_has_no_head()
     {
         // A short stroke: the direction from the first point to the last.
-        var onIt = ArrowGeometry.FreehandDirection([new(0, 0), new(3, 1), new(6, 2)], strokeWidth: 4)!.Value;
+        var onIt = ArrowGeometry.FreehandDirection([new(0, 0), new(3, 1), new(6, 2)], width: 4)!.Value;
         // With three points on a short stroke the head is the unit vector from first to last, (6,
         // 2) / √40.
         Check.Near(new Vector(6, 2).X / new Vector(6, 2).Length, onIt.X, 1e-9);
         Check.Near(new Vector(6, 2).Y / new Vector(6, 2).Length, onIt.Y, 1e-9);
 
         // A dot: 1.1 px.
-        Check.Null(ArrowGeometry.FreehandDirection([new(5, 5), new(6, 5.5)], strokeWidth: 4), "1.1 px: a dot");
+        Check.Null(ArrowGeometry.FreehandDirection([new(5, 5), new(6, 5.5)], width: 4), "1.1 px: a dot");
         Check.Null(ArrowGeometry.FreehandDirection([new(5, 5)], 4), "one point");
         Check.Null(ArrowGeometry.FreehandDirection([], 4));
 
         // A dot has no head, but is still drawn.
-        var shape = ArrowGeometry.Freehand([new(5, 5), new(6, 5.5)], strokeWidth: 4);
+        var shape = ArrowGeometry.Freehand([new(5, 5), new(6, 5.5)], width: 4);
         Check.False(shape.HasHead);
         // The dot has no head but its shaft still has points so it is drawn.
         Check.True(shape.Shaft.Length != 0, "the dot is still drawn");
 
         // A straight arrow one px long has no head even when one is asked for.
-        Check.False(ArrowGeometry.Straight(new(0, 0), new(1, 0), 4, hasHead: true).HasHead,
+        Check.False(ArrowGeometry.Straight(new(0, 0), new(1, 0), 4, arrow: true).HasHead,
             "a straight arrow under 2 px has no head either");
     }
 
@@ -959,20 +959,20 @@ internal static class ScreenshotGeometryTests
     [UnitTest]
     public static void The_arrow_shaft_stops_inside_the_head_so_it_does_not_poke_through()
     {
-        var arrow = ArrowGeometry.Straight(new Point(0, 0), new Point(100, 0), 4, hasHead: true);
+        var arrow = ArrowGeometry.Straight(new Point(0, 0), new Point(100, 0), 4, arrow: true);
         Check.True(arrow.HasHead);
         // 100 - 0.8 × 18: cut inside the head.
         Check.Near(85.6, arrow.Shaft[^1].X, 1e-9);
         Check.Equal(new Point(100, 0), arrow.Tip);
 
-        var plain = ArrowGeometry.Straight(new Point(0, 0), new Point(100, 0), 4, hasHead: false);
+        var plain = ArrowGeometry.Straight(new Point(0, 0), new Point(100, 0), 4, arrow: false);
         Check.False(plain.HasHead);
         Check.Equal(new Point(100, 0), plain.Shaft[^1], "a plain line goes all the way");
 
         // The same for a freehand stroke pulled straight: its cut is measured along itself.
         var straightened = new List<Point>();
         for (var x = 0; x <= 200; x += 4) straightened.Add(new Point(x, 0));
-        var drawn = ArrowGeometry.Freehand(straightened, strokeWidth: 4);
+        var drawn = ArrowGeometry.Freehand(straightened, width: 4);
         Check.True(drawn.HasHead);
         // Length 200, head 18: the shaft ends at 200 - 14.4 = 185.6 measured along the stroke.
         Check.Near(185.6, drawn.Shaft[^1].X, 1e-6, "cut at L - 0.8 * head length");
@@ -1072,19 +1072,19 @@ internal static class ScreenshotGeometryTests
         EmptyDoc().Add(new LineShape(0, new Point(0, 50), new Point(100, 50), Red, 4, false), out var line);
 
         // At 100 %: half the 4 px width plus six screen DIPs.
-        Check.Near(8, HitTest.Tolerance(strokeWidth: 4, zoom: 1), 1e-6);
-        Check.True(HitTest.HitObject(line, new Point(50, 57), zoom: 1, NoText), "7 px away at 100%");
-        Check.False(HitTest.HitObject(line, new Point(50, 59), zoom: 1, NoText), "9 px away at 100%");
+        Check.Near(8, HitTest.Tolerance(width: 4, viewScale: 1), 1e-6);
+        Check.True(HitTest.HitObject(line, new Point(50, 57), viewScale: 1, NoText), "7 px away at 100%");
+        Check.False(HitTest.HitObject(line, new Point(50, 59), viewScale: 1, NoText), "9 px away at 100%");
 
         // At 400 % the six screen DIPs are 1.5 px: the same 7 px is outside.
-        Check.Near(3.5, HitTest.Tolerance(strokeWidth: 4, zoom: 4), 1e-6);
-        Check.False(HitTest.HitObject(line, new Point(50, 57), zoom: 4, NoText), "the same 7 px is far away at 400%");
-        Check.True(HitTest.HitObject(line, new Point(50, 53), zoom: 4, NoText), "3 px at 400%");
+        Check.Near(3.5, HitTest.Tolerance(width: 4, viewScale: 4), 1e-6);
+        Check.False(HitTest.HitObject(line, new Point(50, 57), viewScale: 4, NoText), "the same 7 px is far away at 400%");
+        Check.True(HitTest.HitObject(line, new Point(50, 53), viewScale: 4, NoText), "3 px at 400%");
         // At zoom 0.25 the six DIPs are 24 px: 2 + 24 = 26, so 25 px still hits.
-        Check.True(HitTest.HitObject(line, new Point(50, 75), zoom: 0.25, NoText), "25 px at 25%");
+        Check.True(HitTest.HitObject(line, new Point(50, 75), viewScale: 0.25, NoText), "25 px at 25%");
 
         // Distance is to the segment, not the infinite line, so points past an end are far.
-        Check.False(HitTest.HitObject(line, new Point(120, 50), zoom: 1, NoText), "past the end");
+        Check.False(HitTest.HitObject(line, new Point(120, 50), viewScale: 1, NoText), "past the end");
         // Past the end the distance is to (100, 50): √(3² + 4²) = 5.
         Check.Near(5, HitTest.DistanceToSegment(new Point(103, 54), new Point(0, 50), new Point(100, 50)), 1e-9, "distance to the end point");
         Check.Near(3, HitTest.DistanceToPolyline(new Point(5, 3), [new Point(0, 0), new Point(10, 0)]), 1e-6);
@@ -1104,20 +1104,20 @@ internal static class ScreenshotGeometryTests
         var at = new Point(50, 50);
         // (50, 50) is inside the outline's interior, which does not hit, so the line on top of the
         // blur wins.
-        Check.Equal(line.Id, HitTest.Topmost(doc, at, zoom: 1, NoText)!.Id, "a rectangle outline is hit on its border only: the line under its interior is reachable");
+        Check.Equal(line.Id, HitTest.Topmost(doc, at, viewScale: 1, NoText)!.Id, "a rectangle outline is hit on its border only: the line under its interior is reachable");
 
         // At (20,50) the outline's left border and the line cross: the one added later is on top.
         var cross = new Point(20, 50);
         // Among vector objects the later one is on top.
-        Check.Equal(rect.Id, HitTest.Topmost(doc, cross, zoom: 1, NoText)!.Id, "where both are hit, the one added later is on top");
+        Check.Equal(rect.Id, HitTest.Topmost(doc, cross, viewScale: 1, NoText)!.Id, "where both are hit, the one added later is on top");
         // int.MinValue moves the outline to the back of its band.
         doc = doc.Reorder(rect.Id, int.MinValue);
-        Check.Equal(line.Id, HitTest.Topmost(doc, cross, zoom: 1, NoText)!.Id, "sent to the back: the line is on top now");
+        Check.Equal(line.Id, HitTest.Topmost(doc, cross, viewScale: 1, NoText)!.Id, "sent to the back: the line is on top now");
 
         // The raster band has nothing on top of it at this spot.
-        Check.Equal(blur.Id, HitTest.Topmost(doc, new Point(100, 100), zoom: 1, NoText)!.Id, "only the raster object is there");
+        Check.Equal(blur.Id, HitTest.Topmost(doc, new Point(100, 100), viewScale: 1, NoText)!.Id, "only the raster object is there");
         // Nothing covers (190, 190), so there is no hit.
-        Check.Null(HitTest.Topmost(doc, new Point(190, 190), zoom: 1, NoText));
+        Check.Null(HitTest.Topmost(doc, new Point(190, 190), viewScale: 1, NoText));
     }
 
     [UnitTest]
@@ -1131,10 +1131,10 @@ internal static class ScreenshotGeometryTests
         // The rectangle's bottom-right corner is (60, 60), and the width-6 line at y 60 also
         // covers it.
         var corner = new Point(60, 60); // the corner, and on the line
-        Check.Equal(line.Id, HitTest.Hit(doc, selection: null, corner, 1, NoText).Object!.Id, "nothing selected: the object on top");
+        Check.Equal(line.Id, HitTest.Hit(doc, selected: null, corner, 1, NoText).Object!.Id, "nothing selected: the object on top");
 
         // With the rectangle selected its handle beats the line drawn on top of it.
-        var hit = HitTest.Hit(doc, selection: rect, corner, 1, NoText);
+        var hit = HitTest.Hit(doc, selected: rect, corner, 1, NoText);
         Check.Equal(Handle.BottomRight, hit.Handle);
         Check.Equal(rect.Id, hit.Object!.Id);
 
@@ -1160,7 +1160,7 @@ internal static class ScreenshotGeometryTests
         var rect = new System.Windows.Rect(20, 20, 40, 20);
 
         // Dragging the bottom-right corner keeps the top-left.
-        Check.Equal(new System.Windows.Rect(20, 20, 60, 30), HitTest.ResizeRect(rect, Handle.BottomRight, new Point(80, 50), keepProportions: false, 1));
+        Check.Equal(new System.Windows.Rect(20, 20, 60, 30), HitTest.ResizeRect(rect, Handle.BottomRight, new Point(80, 50), keepAspect: false, 1));
 
         // An edge handle ignores the other axis, so y 999 has no effect.
         Check.Equal(new System.Windows.Rect(10, 20, 50, 20), HitTest.ResizeRect(rect, Handle.Left, new(10, 999), false, 1), "an edge handle moves one side only");
@@ -1169,7 +1169,7 @@ internal static class ScreenshotGeometryTests
         Check.Equal(new System.Windows.Rect(60, 20, 20, 20), HitTest.ResizeRect(rect, Handle.Left, new(80, 5), false, 1), "dragged past the right side: flipped");
 
         // Proportions kept, anchored on the fixed corner.
-        var kept = HitTest.ResizeRect(rect, Handle.BottomRight, new(100, 45), keepProportions: true, 1);
+        var kept = HitTest.ResizeRect(rect, Handle.BottomRight, new(100, 45), keepAspect: true, 1);
         // Proportions 40:20 stay 2:1 with the top-left fixed.
         Check.Near(2, kept.Width / kept.Height, 1e-9, "2:1 stays 2:1");
         Check.Near(20, kept.X, 1e-6);
@@ -1179,7 +1179,7 @@ internal static class ScreenshotGeometryTests
         Check.True(HitTest.ResizeRect(rect, Handle.BottomRight, new(20, 20), false, 5).Width >= 5, "never collapses");
 
         // Anchored on the other side too, shrinking.
-        var flipped = HitTest.ResizeRect(rect, Handle.TopLeft, new(0, 0), keepProportions: true, 1);
+        var flipped = HitTest.ResizeRect(rect, Handle.TopLeft, new(0, 0), keepAspect: true, 1);
         // Dragging the top-left keeps the bottom-right at (60, 40).
         Check.Near(60, flipped.Right, 1e-6);
         Check.Near(40, flipped.Bottom, 1e-6);

@@ -55,7 +55,7 @@ internal static class ScreenshotOverlayEditTests
             Selection.BeginDrag(x1, y1);
             Selection.MoveCursor(x2, y2);
             // snap and shift are fixed here so that the end point is exactly x2,y2.
-            Selection.EndDrag(x2, y2, snap: false, shift: true);
+            Selection.EndDrag(x2, y2, square: false, commit: true);
         }
     }
 
@@ -568,7 +568,7 @@ internal static class ScreenshotOverlayEditTests
             new RectOutline(0, new Rect(30, 28, 20, 12), red, 2),
             new TextNote(0, P(50, 40), "Hi", 16, red, true, TextBackdrop.None, MediaColors.Black),
             new BlurRegion(0, new RectI(45, 35, 15, 12), 2, false, 4),
-            new BlurRegion(0, new RectI(60, 40, 16, 12), 0, Smart: true, Power: 4),
+            new BlurRegion(0, new RectI(60, 40, 16, 12), 0, Pixelate: true, Block: 4),
             new HighlightRect(0, new RectI(70, 25, 15, 8), MediaColors.Yellow),
             new HighlightStroke(0, ImmutableArray.Create(P(35, 50), P(60, 52)), 6, MediaColors.Yellow),
             new SpotlightBox(0, new RectI(50, 30, 30, 20), 0.5, 0, false, 0),

@@ -212,7 +212,7 @@ internal static partial class ScreenshotRasterTests
         Check.True(ops.SpotCache.Count <= 2 && memory.PeakCaches >= ops.SpotCache.Bytes, "the level sets are bounded and the peak of a rebuild is recorded");
         // Several objects may share one bitmap; Distinct counts each shared bitmap once, as the
         // composer is expected to.
-        var inserted = doc.Raster.OfType<InsertedImage>().Select(image => image.Bitmap).Distinct().Sum(image => (long)image.Pixels.Length);
+        var inserted = doc.Raster.OfType<InsertedImage>().Select(image => image.Image).Distinct().Sum(image => (long)image.Pixels.Length);
         Check.Equal(inserted, memory.Inserted, "the inserted images are counted");
         Check.Equal(memory.Pictures + memory.Caches + memory.Inserted, composer.HeldBytes, "HeldBytes is all of it");
         Log.Info($"composer memory with 60 objects at 200x150: {memory}");

@@ -32,7 +32,7 @@ internal static partial class ScreenshotRasterTests
         q.Completed += _ => delivered++;
         var doc = DocumentState.Create(Solid(30, 20, 9, 9, 9)).Add(new HighlightRect(0, new RectI(2, 2, 10, 8), Colors.Red), out _);
 
-        q.Request(doc, immediate: false, interactive: false);
+        q.Request(doc, force: false, interactive: false);
         Check.True(started.Wait(5000));
 
         // The gate opens about 100 ms after the thread starts, from another thread. Shutdown can
@@ -48,7 +48,7 @@ internal static partial class ScreenshotRasterTests
         Check.Equal(0, delivered, "nothing reaches the UI after the shutdown");
 
         // A stale compose cannot start after the shutdown either.
-        q.Request(doc.Replace(((HighlightRect)doc.Raster[0]) with { R = new RectI(5, 5, 4, 4) }), immediate: false, interactive: false);
+        q.Request(doc.Replace(((HighlightRect)doc.Raster[0]) with { R = new RectI(5, 5, 4, 4) }), force: false, interactive: false);
         // This gives a worker time to pick up the request if the queue still accepted work after
         // the shutdown.
         Thread.Sleep(30);
@@ -92,7 +92,7 @@ internal static partial class ScreenshotRasterTests
         // lock is there because Completed may run on the worker thread while the test thread reads
         // the list.
         q.Completed += r => { lock (shown) shown.Add((byte[])r.Image.Pixels.Clone()); };
-        q.Request(doc, immediate: false, interactive: false);
+        q.Request(doc, force: false, interactive: false);
         Check.True(WaitFor(() => { lock (shown) return shown.Count >= 1; }, 3000));
         lock (shown) Check.Equal(lutOnly.Pixels, shown[0], "the first thing shown is the LUT result");
         Check.True(q.WaitIdle(5000));
@@ -120,10 +120,10 @@ internal static partial class ScreenshotRasterTests
         // Only the sharpness changes. The LUT stays the same, so the two sharpened pictures differ
         // only through the unsharp mask.
         var doc150 = doc100 with { Adjust = new(Brightness: 10, Contrast: 0, Sharpness: 150) };
-        q.Request(doc100, immediate: false, interactive: false);
+        q.Request(doc100, force: false, interactive: false);
         Check.True(WaitFor(() => { lock (shown) return shown.Count >= 1; }, 3000));
         Thread.Sleep(30);                                   // the debounce timer of the first request is surely running
-        q.Request(doc150, immediate: false, interactive: false);
+        q.Request(doc150, force: false, interactive: false);
         Check.True(q.WaitIdle(8000));
 
         // A count of two would mean the superseded value's mask was started before being dropped.
@@ -185,7 +185,7 @@ internal static partial class ScreenshotRasterTests
         var doc = DocumentState.Create(img);
         doc = doc.Add(new BlurRegion(0, new RectI(10, 10, 50, 40), 3, false, 0), out _);
         doc = doc.Add(new MagnifyBox(0, new RectI(70, 10, 20, 15), new RectI(100, 60, 40, 30), Colors.White, 2, true), out _);
-        doc = doc.Add(new SpotlightBox(0, new RectI(40, 30, 60, 50), Level: 0.5, Border: 4, Round: true, TransparentPercent: 40), out var spot);
+        doc = doc.Add(new SpotlightBox(0, new RectI(40, 30, 60, 50), Dim: 0.5, Radius: 4, Gradient: true, FalloffPx: 40), out var spot);
 
         var composer = RasterOps.NewComposer();
         composer.DeferSharpness = true;
@@ -222,7 +222,7 @@ internal static partial class ScreenshotRasterTests
         q.Completed += r => { lock (shown) shown.Add((byte[])r.Image.Pixels.Clone()); };
         var doc     = DocumentState.Create(img) with { Adjust = new(Brightness: 10, Contrast: 0, Sharpness: 80) };
 
-        q.Request(doc, immediate: false, interactive: false);
+        q.Request(doc, force: false, interactive: false);
         // WaitIdle succeeds only if the failure leaves no re-armed sharpen job behind.
         Check.True(q.WaitIdle(5000), "idle: the failure does not re-arm the sharpening");
         Thread.Sleep(150);                                   // room for any (wrong) re-arm to run
@@ -299,7 +299,7 @@ internal static partial class ScreenshotRasterTests
         q.Completed += r => delivered.Add((byte[])r.Image.Pixels.Clone());
         var doc = DocumentState.Create(Noise(50, 30, 17)).Add(new HighlightRect(0, new RectI(5, 5, 20, 10), Colors.Yellow), out _);
 
-        q.Request(doc, immediate: false, interactive: false);           // fails twice (once from scratch again) -> given up without delivery
+        q.Request(doc, force: false, interactive: false);           // fails twice (once from scratch again) -> given up without delivery
         Check.Equal(2, q.Started, "the failure was retried once, from scratch");
         Check.Equal(2, q.Failures);
         Check.Equal(0, delivered.Count);
@@ -310,7 +310,7 @@ internal static partial class ScreenshotRasterTests
 
         // If the failed state were remembered as done, this identical request would be skipped and
         // the display would stay at the failed picture.
-        q.Request(doc, immediate: false, interactive: false);           // the same request afterwards: nothing delivered, so it is composed again
+        q.Request(doc, force: false, interactive: false);           // the same request afterwards: nothing delivered, so it is composed again
         Check.Equal(3, q.Started, "an identical request after the failures recomposes");
         Check.Equal(1, delivered.Count);
         Check.Equal(1, recovered, "the status line is told that it works again (the \"Preview failed\" text goes)");
@@ -318,7 +318,7 @@ internal static partial class ScreenshotRasterTests
 
         // After a delivered success the same state is recognised as already shown, so Started does
         // not move.
-        q.Request(doc, immediate: false, interactive: false);
+        q.Request(doc, force: false, interactive: false);
         Check.Equal(3, q.Started, "after a success the same state is again nothing to do");
         Check.Equal(1, recovered, "Recovered is raised once per failure, not on every success");
         q.Shutdown();
@@ -352,9 +352,9 @@ internal static partial class ScreenshotRasterTests
         q.Completed += _ => Interlocked.Increment(ref delivered);
         var doc = DocumentState.Create(Solid(30, 20, 9, 9, 9));
 
-        q.Request(doc.Add(new HighlightRect(0, new RectI(2, 2, 10, 8), Colors.Red), out _), immediate: false, interactive: false);
+        q.Request(doc.Add(new HighlightRect(0, new RectI(2, 2, 10, 8), Colors.Red), out _), force: false, interactive: false);
         Check.True(started.Wait(5000));
-        q.Request(doc.Add(new HighlightRect(0, new RectI(3, 3, 10, 8), Colors.Blue), out _), immediate: false, interactive: false);     // the current state
+        q.Request(doc.Add(new HighlightRect(0, new RectI(3, 3, 10, 8), Colors.Blue), out _), force: false, interactive: false);     // the current state
         // Opening the gate lets the stale compose fail only after the newer request is queued. If
         // its failure used up the retry, Started would stay at 2 and nothing would be delivered.
         gate.Set();                                              // the stale compose fails now; the current one runs and fails once before its retry
@@ -383,7 +383,7 @@ internal static partial class ScreenshotRasterTests
         // The loop runs 40 requests on distinct documents built from the same base. Each one
         // fails.
         for (var i = 0; i < 40; i++)
-            q.Request(doc.Add(new HighlightRect(0, new RectI(i % 10, 2, 10, 8), Colors.Red), out _), immediate: false, interactive: false);
+            q.Request(doc.Add(new HighlightRect(0, new RectI(i % 10, 2, 10, 8), Colors.Red), out _), force: false, interactive: false);
 
         // The check is at least 40 because a request may also fail its retry.
         Check.True(q.Failures >= 40, $"{q.Failures} failures");
@@ -393,17 +393,17 @@ internal static partial class ScreenshotRasterTests
         // An interval of zero makes the next failure count as past the throttle, so it is written
         // instead of suppressed.
         q.ErrorLogIntervalMs = 0;                       // the interval has passed: the next failure is logged again
-        q.Request(doc.Add(new HighlightRect(0, new RectI(1, 1, 9, 8), Colors.Red), out _), immediate: false, interactive: false);
+        q.Request(doc.Add(new HighlightRect(0, new RectI(1, 1, 9, 8), Colors.Red), out _), force: false, interactive: false);
         Check.True(q.ErrorsLogged >= 2, "then another line once the interval has passed (with the count of the ones left out)");
 
         // A single success in between must reset the streak. Without that, the next failure would
         // count as suppressed under the 5000 ms interval.
         fail = false;                                    // a successful compose ends the streak
-        q.Request(doc.Add(new HighlightRect(0, new RectI(2, 1, 9, 8), Colors.Red), out _), immediate: false, interactive: false);
+        q.Request(doc.Add(new HighlightRect(0, new RectI(2, 1, 9, 8), Colors.Red), out _), force: false, interactive: false);
         fail = true;
         q.ErrorLogIntervalMs = 5000;                     // back at the normal interval
         var logged = q.ErrorsLogged;
-        q.Request(doc.Add(new HighlightRect(0, new RectI(3, 1, 9, 8), Colors.Red), out _), immediate: false, interactive: false);
+        q.Request(doc.Add(new HighlightRect(0, new RectI(3, 1, 9, 8), Colors.Red), out _), force: false, interactive: false);
         Check.Equal(logged + 1, q.ErrorsLogged, "a new streak starts with a full line again");
         q.Shutdown();
     }
@@ -428,15 +428,15 @@ internal static partial class ScreenshotRasterTests
         q.Completed += r => { lock (shown) shown.Add((byte[])r.Image.Pixels.Clone()); };
 
         var doc = DocumentState.Create(base1).Add(new HighlightRect(0, new RectI(10, 10, 120, 80), Colors.Yellow), out var rect);
-        var visibleDoc = doc.Add(new SpotlightBox(0, new RectI(150, 90, 100, 80), Level: 0.5, Border: 12, Round: true, TransparentPercent: 40), out var spot);
-        q.Request(visibleDoc, immediate: false, interactive: false);           // the entering picture
+        var visibleDoc = doc.Add(new SpotlightBox(0, new RectI(150, 90, 100, 80), Dim: 0.5, Radius: 12, Gradient: true, FalloffPx: 40), out var spot);
+        q.Request(visibleDoc, force: false, interactive: false);           // the entering picture
         Check.True(q.WaitIdle(5000));
 
         // Gesture: the highlight leaves the spotlight's clip neighborhood (its fresh region area is large, so an
         // interactive clip compose ignores it and re-blends stale spotlight levels); an adjustment follows, so the busy
         // queue only runs the debounced sharpen job for it.
         var gesture = visibleDoc.Replace(((HighlightRect)rect!) with { R = new RectI(120, 60, 120, 80) }) with { Adjust = new(Brightness: 0, Contrast: 0, Sharpness: 80) };
-        q.Request(gesture, immediate: false, interactive: true);
+        q.Request(gesture, force: false, interactive: true);
         Check.True(WaitFor(() => { lock (shown) return shown.Count >= 2; }, 3000));
         // This is the precondition: stale levels were re-blended. Without it, the fresh-levels
         // check at the end proves nothing.
@@ -444,7 +444,7 @@ internal static partial class ScreenshotRasterTests
         Check.True(WaitFor(() => q.SharpenJobs == 1, 3000), "the sharpen job is running (its compose fails)");
         // The commit has the same state as the gesture, so only the failure re-show can replace
         // the picture with stale levels.
-        q.Request(gesture, immediate: false, interactive: false);              // the mouse-up commit: the same state, queued while the job runs
+        q.Request(gesture, force: false, interactive: false);              // the mouse-up commit: the same state, queued while the job runs
         Check.True(q.WaitIdle(8000));
         Check.Equal(1, q.SharpenFailures);
 

@@ -133,7 +133,7 @@ internal static partial class ScreenshotRasterTests
     foreach(bool cancel in new[] { false, true })            // The drag is committed, or cancelled
     {
       var session = new EditorSession(Doc(300, 200), null, null, 200);
-      session.Clipboard = new FakeClipboard { Image = Noise(60, 40, 7, transparent: true) };
+      session.Clipboard = new FakeClipboard { Image = Noise(60, 40, 7, alpha: true) };
       var highlight = session.Add(new HighlightRect(0, new RectI(20, 20, 50, 30), Colors.Yellow));
       int depth = session.UndoDepth;
       var committed = session.Committed;

@@ -116,7 +116,7 @@ internal static partial class ScreenshotRasterTests
             MagnifyBox before = (MagnifyBox)session.Selected!;
             // Handle positions are read from HitTest each time because the previous resize moved
             // them.
-            Point p = HitTest.HandlesOf(before).First(x => x.H == h).P;
+            Point p = HitTest.HandlesOf(before).First(x => x.Handle == h).At;
             cv.BeginSelect(p, 1);
             cv.DragTo(cv.DocToView(new Point(p.X + 14, p.Y + 9)), ModifierKeys.None);
             cv.EndGesture(cv.DocToView(new Point(p.X + 14, p.Y + 9)));

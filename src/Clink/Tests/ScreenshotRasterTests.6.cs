@@ -20,15 +20,15 @@ namespace Clink.Tests
     public static void Picture_sizes_are_read_from_the_png_jpeg_and_bmp_headers_before_any_decoding()
     {
       Check.Equal((20, 10), ImageInput.PeekSize(new MemoryStream(PngFile.Encode(Noise(20, 10, 3, false).ToBitmapSource()))), "png");
-      Check.Equal((13, 7), ImageInput.PeekSize(new MemoryStream(Encoded(new BmpBitmapEncoder(), Noise(13, 7, 1, false)))), "bmp");
-      Check.Equal((21, 9), ImageInput.PeekSize(new MemoryStream(Encoded(new JpegBitmapEncoder(), Noise(21, 9, 2, false)))), "jpeg");
-      Check.Null(ImageInput.PeekSize(new MemoryStream(Encoded(new GifBitmapEncoder(), Noise(5, 5, 2, false)))),
+      Check.Equal((13, 7), ImageInput.PeekSize(new MemoryStream(EncodeBytes(new BmpBitmapEncoder(), Noise(13, 7, 1, false)))), "bmp");
+      Check.Equal((21, 9), ImageInput.PeekSize(new MemoryStream(EncodeBytes(new JpegBitmapEncoder(), Noise(21, 9, 2, false)))), "jpeg");
+      Check.Null(ImageInput.PeekSize(new MemoryStream(EncodeBytes(new GifBitmapEncoder(), Noise(5, 5, 2, false)))),
         "another format: WIC reads it lazily");
       // A JPEG header that says 20 000 pixel by 20 000.
       var jpeg = new List<byte> { 0xFF, 0xD8, 0xFF, 0xE0, 0, 16, 0x4A, 0x46, 0x49, 0x46, 0, 0x01, 1, 0, 0, 1, 0, 1, 0, 0 };
       jpeg.AddRange(new byte[] { 0xFF, 0xC0, 0, 17, 8, 78, 32, 78, 32, 3, 1, 0x22, 0, 0x02, 0x11, 0x01, 0x03, 0x11, 0x01 });
       Check.Equal((20000, 20000), ImageInput.PeekSize(new MemoryStream(jpeg.ToArray())));
-      Check.Null(ImageInput.FromStream(new MemoryStream(jpeg.ToArray()), out string limit, isFile: false));
+      Check.Null(ImageInput.FromStream(new MemoryStream(jpeg.ToArray()), out string limit, pngOnly: false));
       Check.Equal(ImageInput.TooLarge, limit, "jpeg");
       // A BMP that says 20 000 by 20 000: the header is 54 bytes and the pixels are not there.
       var bmp = new byte[54];
@@ -40,7 +40,7 @@ namespace Clink.Tests
       BitConverter.GetBytes((short)1).CopyTo(bmp, 26);
       BitConverter.GetBytes((short)32).CopyTo(bmp, 28);
       Check.Equal((20000, 20000), ImageInput.PeekSize(new MemoryStream(bmp)));
-      Check.Null(ImageInput.FromStream(new MemoryStream(bmp), out limit, isFile: false));
+      Check.Null(ImageInput.FromStream(new MemoryStream(bmp), out limit, pngOnly: false));
       Check.Equal(ImageInput.TooLarge, limit, "bmp");
       Check.Equal((20000, 20000), ImageInput.BmpInfoSize(bmp.AsSpan(14)));
     }
@@ -75,13 +75,13 @@ namespace Clink.Tests
         .Select(i => new ScreenshotEntry { Path = $@"C:\shots\s{i}.png" })
         .ToList();
       var model = new InsertPickerModel(
-        history: () =>
+        source: () =>
         {
           calls.Enqueue(("history", Environment.CurrentManagedThreadId));
           return (entries, new[] { @"C:\shots\s1.png" });
         },
-        fileExists: p => { calls.Enqueue(("file " + p, Environment.CurrentManagedThreadId)); return !p.EndsWith("s3.png"); },
-        thumbnail: p => { calls.Enqueue(("thumbnail " + p, Environment.CurrentManagedThreadId)); return null; });
+        fileOk: p => { calls.Enqueue(("file " + p, Environment.CurrentManagedThreadId)); return !p.EndsWith("s3.png"); },
+        decode: p => { calls.Enqueue(("thumbnail " + p, Environment.CurrentManagedThreadId)); return null; });
       Check.Equal(0, calls.Count, "making the model reads nothing");
       var load = model.LoadAsync();
       Check.True(load.Wait(5000));
@@ -282,7 +282,7 @@ namespace Clink.Tests
       // The saved picture has the full sharpening while the display composer defers it.
       var doc = DocumentState.Create(Noise(60, 40, 4, false));
       var session = new EditorSession(doc, workers: 200) { ComposeSynchronously = false };
-      session.SetAdjust(new AdjustmentValues(Sharpen: 100), true);
+      session.SetAdjust(new AdjustmentValues(Sharpness: 100), true);
       var exported = session.Export();
       var expected = new BgraImage(60, 40);
       Adjustments.Unsharp(session.Committed.Base, expected, expected.Bounds, 1.0, 1.5);

@@ -15,7 +15,7 @@ internal static class ObjectOps
 {
     /// <summary><paramref name="o"/> moved by <c>(<paramref name="dx"/>,
     /// <paramref name="dy"/>)</c>. Pure geometry; every other field is carried.</summary>
-    public static EditorObject Translate(EditorObject o, double dx, double dy) => o switch
+    public static EditorObject Translate(this EditorObject o, double dx, double dy) => o switch
     {
         PenStroke r => r with { Pts = r.Pts.Select(p => new Point(p.X + dx, p.Y + dy)).ToImmutableArray() },
         LineShape r => r with { A = new Point(r.A.X + dx, r.A.Y + dy), B = new Point(r.B.X + dx, r.B.Y + dy) },

@@ -56,7 +56,7 @@ internal static class VectorRenderer
 
     private static void DrawArrow(DrawingContext dc, ArrowShape shape, Color color, double width)
     {
-        DrawPolyline(dc, shape.Body, Stroke(color, width));
+        DrawPolyline(dc, shape.Shaft, Stroke(color, width));
         if (!shape.HasHead) return;
         var head = new StreamGeometry();
         using (var g = head.Open())

@@ -1,10 +1,9 @@
-using System.Collections.Generic;
 using System.Windows;
 
 namespace Clink.Screenshots.Geometry;
 
 /// <summary>
-/// An arrow ready to draw: the body's points and, when it is long enough to have one, the
+/// An arrow ready to draw: the shaft's points and, when it is long enough to have one, the
 /// triangle of its head (the tip and the two corners of its base).
 /// </summary>
-internal sealed record ArrowShape(IReadOnlyList<Point> Body, bool HasHead, Point Tip, Point BaseLeft, Point BaseRight);
+internal sealed record ArrowShape(Point[] Shaft, bool HasHead, Point Tip, Point BaseLeft, Point BaseRight);

@@ -163,7 +163,7 @@ internal sealed class BgraImage
     }
 
     /// <summary>Several already-cropped pieces joined into one image of <paramref name="area"/>, parts landing where their rects say.</summary>
-    public static BgraImage Compose(RectI area, IEnumerable<(RectI rect, BgraImage part)> parts)
+    public static BgraImage Compose(RectI area, params IEnumerable<(RectI rect, BgraImage part)> parts)
     {
         if (area.IsEmpty)
         {

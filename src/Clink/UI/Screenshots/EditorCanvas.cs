@@ -472,7 +472,7 @@ internal sealed class EditorCanvas : System.Windows.Controls.Canvas
                 case EditorTool.StraightArrow or EditorTool.Line: _gestureTool = s.Tool; BeginShape(GestureKind.Line, doc); break;
                 case EditorTool.Rectangle: BeginShape(GestureKind.Rectangle, doc); break;
                 case EditorTool.Text: BeginText(doc, null); e.Handled = true; return;
-                default: BeginSelect(s, doc, e.ClickCount); break;
+                default: BeginSelect(doc, e.ClickCount); break;
             }
         }
         else return;
@@ -480,8 +480,12 @@ internal sealed class EditorCanvas : System.Windows.Controls.Canvas
         e.Handled = true;
     }
 
-    private void BeginSelect(EditorSession s, Point doc, int clicks)
+    /// <summary>A press with the select tool at a picture point: on a handle of the selection it
+    /// resizes, on an object it selects and moves it, a double click on a text edits it, and on
+    /// nothing it drops the selection.</summary>
+    internal void BeginSelect(Point doc, int clicks)
     {
+        if (_session is not { } s) return;
         var hit = HitTest.Hit(s.State, s.Selected, doc, ScaleDip, VectorRenderer.TextBounds);
         if (hit.Object is null)
         {

@@ -31,7 +31,7 @@ public partial class InsertImagePicker
     /// <summary>True when the clipboard's picture was chosen. Valid after ShowDialog() returns true.</summary>
     internal bool PasteChosen { get; private set; }
 
-    internal InsertImagePicker(InsertPickerModel model, bool canPaste)
+    internal InsertImagePicker(InsertPickerModel model, bool canPaste = false)
     {
         InitializeComponent();
         CloseButton.ToolTip = L.T("Close ({keys})", ("keys", L.Ltr("Esc")));
