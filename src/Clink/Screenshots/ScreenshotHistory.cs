@@ -130,7 +130,10 @@ internal sealed class ScreenshotHistory
                     if (string.Equals(key, "Entries", StringComparison.OrdinalIgnoreCase))
                         _entries.AddRange(value?.Deserialize<List<ScreenshotEntry>>(s_json)?.Where(e => e is not null) ?? []);
                     else if (string.Equals(key, "Roots", StringComparison.OrdinalIgnoreCase))
-                        foreach (var r in value?.Deserialize<List<string>>(s_json) ?? []) if (!string.IsNullOrWhiteSpace(r)) AddRoot(r);
+                    {
+                        foreach (var r in value?.Deserialize<List<string>>(s_json) ?? [])
+                            if (!string.IsNullOrWhiteSpace(r)) AddRoot(r);
+                    }
                     else _extra[key] = value?.DeepClone();
                 }
                 // The file is the list: a PNG deleted elsewhere drops its entry. A network path is

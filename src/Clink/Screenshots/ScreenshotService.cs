@@ -32,7 +32,7 @@ internal sealed class ScreenshotService
     private readonly IReadOnlyList<IScreenshotSource> _sources;
     private readonly Func<IReadOnlyList<MonitorInfo>> _monitors;
     private readonly IScreenshotEditor? _editor;
-    private readonly ScreenshotHistory _history;
+    private readonly Lazy<ScreenshotHistory> _historyFile;
     private CancellationTokenSource? _capture;
     private CancellationTokenSource? _upload;
 
@@ -48,9 +48,16 @@ internal sealed class ScreenshotService
         _sources = sources;
         _monitors = monitors;
         _editor = editor;
-        _history = new ScreenshotHistory(ScreenshotHistory.DefaultFile, FolderFor(settings));
-        _history.Changed += () => HistoryChanged?.Invoke();
+        // Read on first use, off the start-up path.
+        _historyFile = new Lazy<ScreenshotHistory>(() =>
+        {
+            var history = new ScreenshotHistory(ScreenshotHistory.DefaultFile, FolderFor(settings));
+            history.Changed += () => HistoryChanged?.Invoke();
+            return history;
+        });
     }
+
+    private ScreenshotHistory History => _historyFile.Value;
 
     /// <summary>True from a trigger until its capture has ended.</summary>
     public bool IsBusy { get; private set; }
@@ -58,7 +65,7 @@ internal sealed class ScreenshotService
     /// <summary>The document behind the last saved edit, for "edit last"; null after a restart.</summary>
     public LastEditInfo? LastEdit { get; set; }
 
-    public IReadOnlyList<ScreenshotEntry> HistoryEntries => _history.Entries;
+    public IReadOnlyList<ScreenshotEntry> HistoryEntries => History.Entries;
 
     /// <summary>Raised when the list of screenshots changed.</summary>
     public event Action? HistoryChanged;
@@ -262,7 +269,7 @@ internal sealed class ScreenshotService
         SaveResult result;
         try
         {
-            result = SaveToDisk(picture, FolderFor(_settings), game, DateTime.Now, _history, editedFrom);
+            result = SaveToDisk(picture, FolderFor(_settings), game, DateTime.Now, History, editedFrom);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
@@ -394,7 +401,7 @@ internal sealed class ScreenshotService
                 if (_saved is null)
                 {
                     var folder = editedFrom is not null ? Path.GetDirectoryName(editedFrom) ?? FolderFor(owner._settings) : FolderFor(owner._settings);
-                    _saved = SaveToDisk(image, folder, game, DateTime.Now, owner._history, editedFrom);
+                    _saved = SaveToDisk(image, folder, game, DateTime.Now, owner.History, editedFrom);
                 }
                 else if (!ReferenceEquals(image, _lastImage))
                 {
@@ -417,7 +424,7 @@ internal sealed class ScreenshotService
                     entry.Size = png.LongLength;
                     entry.Created = DateTime.Now;
                     entry.WrittenUtc = File.GetLastWriteTimeUtc(path);
-                    owner._history.Add(entry);
+                    owner.History.Add(entry);
                     _saved = new SaveResult(entry, png);
                 }
                 _lastImage = image;
@@ -452,7 +459,7 @@ internal sealed class ScreenshotService
             await OpenEditorAsync(last.Document, last.Path);
             return;
         }
-        var newest = _history.Entries.FirstOrDefault(e => IsOpenableFile(e.Path, KnownFolders()));
+        var newest = History.Entries.FirstOrDefault(e => IsOpenableFile(e.Path, KnownFolders()));
         if (newest is null)
         {
             _toasts.ShowNotice(L.T("No screenshot to edit"), L.T("Take a screenshot first"));
@@ -516,7 +523,7 @@ internal sealed class ScreenshotService
 
     private async Task OpenEditorAsync(DocumentState doc, string path)
     {
-        var entry = _history.Find(path);
+        var entry = History.Find(path);
         var session = new EditSave(this, entry?.Game, path);
         var request = new EditorRequest
         {
@@ -542,7 +549,7 @@ internal sealed class ScreenshotService
         var folder = FolderFor(_settings);
         var network = IsUnc(folder);
         var known = new List<string> { folder };
-        foreach (var root in _history.Roots)
+        foreach (var root in History.Roots)
             if ((network || !IsUnc(root)) && !known.Contains(root, StringComparer.OrdinalIgnoreCase))
                 known.Add(root);
         return known;
@@ -558,7 +565,7 @@ internal sealed class ScreenshotService
         var visible = visibleOnScreen.Where(p => !string.IsNullOrWhiteSpace(p)).ToList();
         var known = KnownFolders();
         var skip = new HashSet<string>(visible.Select(p => Normalize(p) ?? p), StringComparer.OrdinalIgnoreCase);
-        var entries = _history.Entries
+        var entries = History.Entries
             .Where(e => IsOpenable(e.Path, known) && !skip.Contains(Normalize(e.Path) ?? e.Path) && IsOpenableFile(e.Path, known))
             .ToList();
         return (entries, visible);
@@ -578,7 +585,7 @@ internal sealed class ScreenshotService
         if (!File.Exists(path))
         {
             if (waitForEditor) return ScreenshotDeleteResult.FileGone;
-            return _history.Remove(path) ? ScreenshotDeleteResult.Deleted : ScreenshotDeleteResult.ListNotUpdated;
+            return History.Remove(path) ? ScreenshotDeleteResult.Deleted : ScreenshotDeleteResult.ListNotUpdated;
         }
         if (!IsOnLocalFixedDrive(path)) return ScreenshotDeleteResult.Refused;
         if (_editor is { IsOpen: true } && LastEdit is { } open && string.Equals(open.Path, path, StringComparison.OrdinalIgnoreCase))
@@ -595,7 +602,7 @@ internal sealed class ScreenshotService
             return ScreenshotDeleteResult.Failed;
         }
         if (LastEdit is { } last && string.Equals(last.Path, path, StringComparison.OrdinalIgnoreCase)) LastEdit = null;
-        var listed = entry.SydalorLink is not null ? _history.Save() : _history.Remove(path);
+        var listed = entry.SydalorLink is not null ? History.Save() : History.Remove(path);
         return listed ? ScreenshotDeleteResult.Deleted : ScreenshotDeleteResult.ListNotUpdated;
     }
 
@@ -674,7 +681,7 @@ internal sealed class ScreenshotService
             entry.SydalorLink = result.Link;
             entry.SydalorPageUrl = result.PageUrl;
             entry.SydalorId = result.Id;
-            _history.Save();
+            History.Save();
             var copied = _settings.ScreenshotCopyLink && ScreenshotClipboard.CopyText(result.Link);
             toast?.Succeeded(result.Link, copied);
             Log.Info($"screenshot: uploaded {Path.GetFileName(entry.Path)}{(manual ? " (asked for)" : "")}{(batchSize is { } n ? $" (1 of {n})" : "")}");
