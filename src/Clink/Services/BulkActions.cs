@@ -51,7 +51,7 @@ internal static class BulkActions
     /// <param name="count">the number of clips selected</param>
     /// <param name="linked">how many of them have a Sydalor link now</param>
     /// <param name="uploadOn">can an upload be started</param>
-    public static IReadOnlyList<BulkActionItem>? ShareMenu(bool hasToken, bool cloudOn, int count, int linked, bool uploadOn,
+    public static IReadOnlyList<BulkActionItem>? ShareMenu(bool hasToken, bool cloudOn, int count, int linked, bool uploadOn = false,
         bool screenshots = false)
     {
         // The menu exists only with the split button, matching ShareIsSplit.

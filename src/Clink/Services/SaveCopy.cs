@@ -99,7 +99,7 @@ internal static class SaveCopy
     /// Copies the whole file into a <c>.clinkpart</c> scratch sibling and renames it into place only
     /// once the data is flushed; the scratch is removed if anything ends the copy first.
     /// </summary>
-    public static async Task CopyAsync(string src, string dst, IProgress<double>? progress, CancellationToken ct, bool overwrite = true)
+    public static async Task CopyAsync(string src, string dst, IProgress<double>? progress = null, CancellationToken ct = default, bool overwrite = true)
     {
         // The scratch file sits next to dst, so the final move stays within one volume.
         string part = dst + ".clinkpart";
@@ -150,7 +150,7 @@ internal static class SaveCopy
     /// <see cref="CopyAsync"/>, retried under another free name when the target was taken between
     /// the free-name probe and the move into place.
     /// </summary>
-    public static async Task<string> CopyUniqueAsync(string src, string folder, string fileName, ISet<string> taken, IProgress<double>? progress, CancellationToken ct, Func<string, bool>? exists = null)
+    public static async Task<string> CopyUniqueAsync(string src, string folder, string fileName, HashSet<string> taken, IProgress<double>? progress, CancellationToken ct, Func<string, bool>? exists = null)
     {
         // Without an exists callback, the same disk check is used as in the retry filter.
         exists ??= Taken;

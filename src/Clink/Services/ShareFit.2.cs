@@ -107,16 +107,16 @@ internal static class ShareFitModel
     }
 
     // Sydalor targets, separate from the Discord targets.
-    public static ShareFitTarget ForSydalor(bool plus)
+    public static ShareFitTarget ForSydalor(bool premium)
     {
-        SizeTargetInfo t = Capabilities.SizeTargetFor(plus ? "copiumplus" : "sydalor200");
+        SizeTargetInfo t = Capabilities.SizeTargetFor(premium ? "copiumplus" : "sydalor200");
         return new ShareFitTarget(
             LimitBytes: t.Bytes,
             MaxSeconds: t.MaxSeconds,
             Label: t.Name)
         {
             Service = "Sydalor",
-            ShortLabel = plus ? "Sydalor Plus" : "Sydalor",
+            ShortLabel = premium ? "Sydalor Plus" : "Sydalor",
             NameKey = t.NameKey
         };
     }

@@ -95,12 +95,12 @@ internal static class ShareFitModelTests
         // The dialog's radio group and the context menu's submenu are this list,
         // label for label and in the same order: never separate copies of them.
         var choices = ShareFitModel.DiscordPlanChoices();
-        // Label holds the plan key and Text holds the display label. The order here is the order
+        // Id holds the plan key and Label holds the display label. The order here is the order
         // in the UI.
-        Check.Equal(new[] { "free", "basic", "nitro" }, choices.Select(c => c.Label).ToArray());
+        Check.Equal(new[] { "free", "basic", "nitro" }, choices.Select(c => c.Id).ToArray());
         Check.Equal(
             new[] { "Discord free (20 MB)", "Discord Nitro Basic (50 MB)", "Discord Nitro (1 GB)" },
-            choices.Select(c => c.Text).ToArray());
+            choices.Select(c => c.Label).ToArray());
         foreach (var (label, text) in choices)
             Check.Equal(ShareFitModel.ForPlan(label).Label, text, $"{label}: one source for the label");
     }
