@@ -93,7 +93,8 @@ internal enum SignOutResult { NotSignedIn, Revoked, Manual, NotSupportedDisconne
 
 internal enum ConnectFailure { Network, RateLimited, Unsupported, Denied, Expired, Cancelled, Unexpected }
 
-internal enum SydalorPanel { SignedOut, Waiting, WaitingForApproval, Finishing, Expired, SignedIn, PastedToken }
+// WaitingForApproval is the main window's name for the card's Waiting panel.
+internal enum SydalorPanel { SignedOut, Waiting, WaitingForApproval = Waiting, Finishing, Expired, SignedIn, PastedToken }
 
 internal enum MediaKind { Video, Image }
 
