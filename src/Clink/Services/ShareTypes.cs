@@ -38,7 +38,9 @@ internal enum ShareCopyStage { Queued, Waiting, Working }
 internal enum ShareCopyError
 {
     None, Failed, LowDisk, StayedTooBig, CacheUnavailable, CacheRedirected, CachePathLinked, GameInFront,
-    FileMissing, Unreadable, Unsupported, DecoderMissing, NoHardwareEncoder, GpuLost, DiskFull, TranscodeFailed,
+    FileMissing, Unreadable, Unsupported, DecoderMissing, NoHardwareEncoder, GpuLost, DiskFull,
+    // A transcode that failed for no more particular reason is reported as Failed.
+    TranscodeFailed = Failed,
 }
 
 internal enum ShareUnavailableKind { Unknown, Elevated, Redirected, Linked }
@@ -100,4 +102,5 @@ internal enum MediaKind { Video, Image }
 
 internal enum BulkAction { ShareFiles, Upload, CopyLinks, SaveCopies, Delete }
 
-internal enum BulkBarButtonKind { ShareFiles, CopyLinks, Split, ShareSplit }
+// ShareSplit is the library pane's name for the split button.
+internal enum BulkBarButtonKind { ShareFiles, CopyLinks, Split, ShareSplit = Split }

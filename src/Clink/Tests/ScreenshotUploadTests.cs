@@ -3,8 +3,9 @@ using System.Runtime.CompilerServices;
 
 namespace Clink.Tests;
 
-/// <summary>The shared waiting helper of the sharing and upload tests.</summary>
-internal static class ScreenshotUploadTests
+/// <summary>The shared waiting helper of the sharing and upload tests (partial: the upload
+/// rig is written beside it).</summary>
+internal static partial class ScreenshotUploadTests
 {
     /// <summary>
     /// Waits until <paramref name="done"/>, failing with <paramref name="what"/> after the deadline.
