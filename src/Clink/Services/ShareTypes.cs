@@ -32,8 +32,9 @@ internal enum ShareFitStateKind { Fits, Over, Waiting, Preparing, Working, Done,
 
 internal enum ShareCopyOutcome { UseOriginal, UseCopy, CantFit, Refused, Failed, Cancelled }
 
-// Queued is the default: the pass has not reported a stage yet.
-internal enum ShareCopyStage { Queued, Waiting, Working }
+// The default (0) is a pass that has not reported a stage yet. Queued is the share view's name
+// for a copy Waiting for its turn.
+internal enum ShareCopyStage { Waiting = 1, Queued = Waiting, Working }
 
 internal enum ShareCopyError
 {
