@@ -144,7 +144,7 @@ internal static class BulkActions
 
     /// <summary>the summary of an upload run - what actually happened, a reason only when there is one</summary>
     public static string UploadSummary(int uploaded, int alreadyLinked, int total, int refused, int busy, int failed,
-        string? firstError, bool cancelled, bool screenshots, string? stopError = null, int notTried = 0,
+        string? firstError, bool cancelled, bool screenshots = false, string? stopError = null, int notTried = 0,
         bool notCopied = false, bool canRetryCopy = false) =>
         UploadSummaryNote(uploaded, alreadyLinked, total, refused, busy, failed, Reason(firstError), cancelled, screenshots, Reason(stopError), notTried, notCopied,
             canRetryCopy)

@@ -175,7 +175,7 @@ internal static class BulkUploadTests
         Check.Equal(0, t.Clipboard.Count, "no clipboard write");
         Check.Equal(0, t.Notices.Count, "no notice");
         // The declined result reads as consent not enabled, not as a failure.
-        Check.Equal("Not uploaded: sharing with Sydalor is not enabled", BulkActions.UploadStatus(r, encoding: false));
+        Check.Equal("Not uploaded: sharing with Sydalor is not enabled", BulkActions.UploadStatus(r, screenshots: false));
         Check.Equal(1, t.Asked.Count);
     }
 
@@ -191,7 +191,7 @@ internal static class BulkUploadTests
             // The token is checked before consent, so a user without a token is never asked.
             Check.Equal(0, t.Asked.Count, "no question without a token");
             Check.Equal(0, t.Clipboard.Count);
-            Check.Equal(AppController.BulkNoTokenText, BulkActions.UploadStatus(r, encoding: false));
+            Check.Equal(AppController.BulkNoTokenText, BulkActions.UploadStatus(r, screenshots: false));
         }
 
         // Cloud sharing off: same honest result.
@@ -367,7 +367,7 @@ internal static class BulkUploadTests
         Check.Equal("Uploaded 2 clips. 2 links are ready but couldn't be copied to the clipboard. Use Copy links to try again.",
                     t.Notices.Single().Text);
         Check.Equal("Uploaded 2 clips. 2 links are ready but couldn't be copied to the clipboard. Use Copy links to try again.",
-                    BulkActions.UploadStatus(r, encoding: false), "the bar says the same");
+                    BulkActions.UploadStatus(r, screenshots: false), "the bar says the same");
         Check.True(r.NotCopied);
         // Links are stored on the entries, so Copy links can try the clipboard again later.
         Check.False(string.IsNullOrEmpty(clips[0].SydalorLink), "the links stay on the entries");
@@ -388,10 +388,10 @@ internal static class BulkUploadTests
         Check.Equal("Uploaded 1 of 2 clips. 1 link is ready but couldn't be copied to the clipboard. 1 is too large to share.",
                     t.Notices.Single().Text);
         Check.Equal("Uploaded 1 of 2 clips. 1 link is ready but couldn't be copied to the clipboard. 1 is too large to share.",
-                    BulkActions.UploadStatus(r, encoding: false));
+                    BulkActions.UploadStatus(r, screenshots: false));
         // When every clip has a link, the sentence keeps its "Copy links" (the test above).
         Check.Equal("Uploaded 1 clip. 1 link is ready but couldn't be copied to the clipboard. Use Copy links to try again.",
-                    BulkActions.UploadSummary(1, 0, 1, 0, 0, 0, null, false, false, null, 0, notCopied: true, allHaveLinks: true));
+                    BulkActions.UploadSummary(1, 0, 1, 0, 0, 0, null, false, false, null, 0, notCopied: true, canRetryCopy: true));
     }
 
     [UnitTest]
@@ -417,7 +417,7 @@ internal static class BulkUploadTests
         // the end.
         Check.Contains(text, "Stopped: " + r.StopError.TrimEnd('.') + ".");
         Check.True(text.EndsWith(" 2 were not tried."), text);
-        Check.Equal(text, BulkActions.UploadStatus(r, encoding: false));
+        Check.Equal(text, BulkActions.UploadStatus(r, screenshots: false));
     }
 
     [UnitTest]

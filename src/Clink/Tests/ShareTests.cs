@@ -78,23 +78,23 @@ internal static class ShareTests
     {
         // "Over" plus the label, and the label names the tier.
         Check.Equal("Sydalor's free limit (200 MB / 10 min)",
-            Capabilities.SydalorLimits(false).label);
+            Capabilities.SydalorLimits(false).Label);
         Check.Equal("Sydalor Plus's limit (2 GB / 60 min)",
-            Capabilities.SydalorLimits(true).label);
+            Capabilities.SydalorLimits(true).Label);
 
         // Both sides of each limit, for both tiers.
         foreach (bool plus in new[] { false, true })
         {
             var lim = Capabilities.SydalorLimits(plus);
             // One byte over maxBytes is enough to refuse, for both tiers.
-            Check.Equal("Over " + lim.label,
-                AppController.ShareRefusalFor(lim.maxBytes + 1, 10, plus),
+            Check.Equal("Over " + lim.Label,
+                AppController.ShareRefusalFor(lim.Bytes + 1, 10, plus),
                 $"one byte over, plus={plus}");
-            Check.Equal("Over " + lim.label,
-                AppController.ShareRefusalFor(1, lim.maxSeconds + 1, plus),
+            Check.Equal("Over " + lim.Label,
+                AppController.ShareRefusalFor(1, lim.Seconds + 1, plus),
                 $"a second over, plus={plus}");
             // The limits themselves are inclusive for both size and length.
-            Check.Null(AppController.ShareRefusalFor(lim.maxBytes, lim.maxSeconds, plus),
+            Check.Null(AppController.ShareRefusalFor(lim.Bytes, lim.Seconds, plus),
                 $"at the limits, plus={plus}");
         }
     }

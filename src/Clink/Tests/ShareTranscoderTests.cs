@@ -36,14 +36,14 @@ internal static class ShareTranscoderTests
     /// tone track per name. Returns its path.
     /// </summary>
     internal static unsafe string MakeClip(TempDir dir, string name, int width, int height, int fps,
-        double seconds, string[] tracks)
+        double seconds, params string[] tracks)
     {
         const long Origin = 1_000_000_000;
         const int Rate = 48000, PacketFrames = 960;
         string path = dir.File(name);
         var frame = new byte[width * height * 3 / 2];
         int frameCount = (int)Math.Round(seconds * fps);
-        using var enc = new SoftwareH264Encoder(width, height, fps, 8_000_000, 1.0);
+        using var enc = new SoftwareH264Encoder(width, height, (uint)fps, 8_000_000, 1.0);
         for (int f = 0; f < frameCount; f++)
         {
             // A diagonal ramp that moves each frame, over grey chroma.
