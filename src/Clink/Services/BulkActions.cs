@@ -322,6 +322,8 @@ internal static class BulkActions
         SaveSummaryNote(saved, total, Reason(firstError), unreachable, busy);
 
     /// <summary>the same summary, from a Note - for when the caller holds that and not just its text</summary>
+    // A bare null reason picks this overload rather than being ambiguous with the text one.
+    [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
     public static Note SaveSummaryNote(int saved, int total, Note? firstError, int unreachable = 0, int busy = 0)
     {
         return Note.Build(() =>

@@ -334,16 +334,16 @@ internal static class L10nTreeSydalorTests
 			Marked(SydalorPopupModel.SignInLink, "SignInLink");
 			Marked(SydalorPopupModel.PastedTokenLine, "PastedTokenLine");
 			Marked(SydalorPopupModel.From(new SignInState(SignInStatus.SignedOut, 0, null, null, false, false, false, null,
-					false, false, null, null, null, false, 0, false), autoUpload: false, copyToClipboard: false).Line,
+					false, false, null, null, null, false, 0, false), cloudOn: false, uploadOn: false).Line,
 				"the cloud-off popup line");
 			foreach (var model in new[]
 			{
 				SydalorPopupModel.From(new SignInState(SignInStatus.SignedIn, 0, null, null, false, true, true, "Robin",
-					false, false, null, null, null, false, 0, false), autoUpload: true, copyToClipboard: false),
+					false, false, null, null, null, false, 0, false), cloudOn: true, uploadOn: false),
 				SydalorPopupModel.From(new SignInState(SignInStatus.SignedIn, 0, null, null, false, true, true, "  ",
-					false, false, null, null, null, false, 0, false), autoUpload: true, copyToClipboard: false),
+					false, false, null, null, null, false, 0, false), cloudOn: true, uploadOn: false),
 				SydalorPopupModel.From(new SignInState(SignInStatus.SignedIn, 0, null, null, false, true, false, null,
-					false, false, null, null, null, false, 0, false), autoUpload: true, copyToClipboard: false),
+					false, false, null, null, null, false, 0, false), cloudOn: true, uploadOn: false),
 			})
 				Marked(model.Line, "the popup account line " + model.Kind);
 
