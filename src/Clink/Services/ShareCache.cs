@@ -133,8 +133,8 @@ internal sealed class ShareCache : IDisposable
             {
                 // The cleanup sees the mark before its next delete; give it a moment to stop.
                 var until = DateTime.UtcNow + MarkWait;
-                while (_deleting.Contains(key) && DateTime.UtcNow < until)
-                    Monitor.Wait(_lock, until - DateTime.UtcNow);
+                for (var left = MarkWait; _deleting.Contains(key) && left > TimeSpan.Zero; left = until - DateTime.UtcNow)
+                    Monitor.Wait(_lock, left);
             }
         }
         return new Hold(this, key);
