@@ -72,7 +72,7 @@ internal enum ConsentContext
     TrimShare,
     Trim = TrimShare,
     ScreenshotUploadManual,
-    // A manual screenshot upload is the first upload the prompt offers automatic uploads on.
+    // The gate's name for a manual screenshot upload, where the prompt offers automatic uploads.
     FirstUpload = ScreenshotUploadManual,
     ScreenshotUploadHotkey,
     ScreenshotUploadLibrary,
