@@ -32,13 +32,16 @@ internal enum ShareFitStateKind { Fits, Over, Waiting, Preparing, Working, Done,
 
 internal enum ShareCopyOutcome { UseOriginal, UseCopy, CantFit, Refused, Failed, Cancelled }
 
-// Queued is the default: the pass has not reported a stage yet.
-internal enum ShareCopyStage { Queued, Waiting, Working }
+// The default (0) is a pass that has not reported a stage yet. Queued is the share view's name
+// for a copy Waiting for its turn.
+internal enum ShareCopyStage { Waiting = 1, Queued = Waiting, Working }
 
 internal enum ShareCopyError
 {
     None, Failed, LowDisk, StayedTooBig, CacheUnavailable, CacheRedirected, CachePathLinked, GameInFront,
-    FileMissing, Unreadable, Unsupported, DecoderMissing, NoHardwareEncoder, GpuLost, DiskFull, TranscodeFailed,
+    FileMissing, Unreadable, Unsupported, DecoderMissing, NoHardwareEncoder, GpuLost, DiskFull,
+    // A transcode that failed for no more particular reason is reported as Failed.
+    TranscodeFailed = Failed,
 }
 
 internal enum ShareUnavailableKind { Unknown, Elevated, Redirected, Linked }
@@ -69,7 +72,7 @@ internal enum ConsentContext
     TrimShare,
     Trim = TrimShare,
     ScreenshotUploadManual,
-    // A manual screenshot upload is the first upload the prompt offers automatic uploads on.
+    // The gate's name for a manual screenshot upload, where the prompt offers automatic uploads.
     FirstUpload = ScreenshotUploadManual,
     ScreenshotUploadHotkey,
     ScreenshotUploadLibrary,
@@ -93,10 +96,12 @@ internal enum SignOutResult { NotSignedIn, Revoked, Manual, NotSupportedDisconne
 
 internal enum ConnectFailure { Network, RateLimited, Unsupported, Denied, Expired, Cancelled, Unexpected }
 
-internal enum SydalorPanel { SignedOut, Waiting, WaitingForApproval, Finishing, Expired, SignedIn, PastedToken }
+// WaitingForApproval is the main window's name for the card's Waiting panel.
+internal enum SydalorPanel { SignedOut, Waiting, WaitingForApproval = Waiting, Finishing, Expired, SignedIn, PastedToken }
 
 internal enum MediaKind { Video, Image }
 
 internal enum BulkAction { ShareFiles, Upload, CopyLinks, SaveCopies, Delete }
 
-internal enum BulkBarButtonKind { ShareFiles, CopyLinks, Split, ShareSplit }
+// ShareSplit is the library pane's name for the split button.
+internal enum BulkBarButtonKind { ShareFiles, CopyLinks, Split, ShareSplit = Split }
