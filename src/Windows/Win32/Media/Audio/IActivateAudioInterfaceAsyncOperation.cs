@@ -54,6 +54,23 @@ internal unsafe partial struct IActivateAudioInterfaceAsyncOperation : IVTable<I
 
 
     // VTable layout for the interface.
+    internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->QueryInterface_1((IActivateAudioInterfaceAsyncOperation*)Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal unsafe uint AddRef()
+        => ((Vtbl*)lpVtbl)->AddRef_2((IActivateAudioInterfaceAsyncOperation*)Unsafe.AsPointer(ref this));
+
+    internal unsafe uint Release()
+        => ((Vtbl*)lpVtbl)->Release_3((IActivateAudioInterfaceAsyncOperation*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT GetActivateResult(HRESULT* activateResult, global::Windows.Win32.System.Com.IUnknown** activatedInterface)
+        => ((Vtbl*)lpVtbl)->GetActivateResult_4((IActivateAudioInterfaceAsyncOperation*)Unsafe.AsPointer(ref this), activateResult, activatedInterface);
+
+    public static unsafe void PopulateVTable(Vtbl* vtable)
+    {
+        vtable->GetActivateResult_4 = &GetActivateResult;
+    }
+
     internal struct Vtbl
     {
         /// <summary>

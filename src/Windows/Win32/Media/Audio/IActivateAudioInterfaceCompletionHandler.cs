@@ -53,6 +53,23 @@ internal unsafe partial struct IActivateAudioInterfaceCompletionHandler : IVTabl
 
 
     // VTable layout for the interface.
+    internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->QueryInterface_1((IActivateAudioInterfaceCompletionHandler*)Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal unsafe uint AddRef()
+        => ((Vtbl*)lpVtbl)->AddRef_2((IActivateAudioInterfaceCompletionHandler*)Unsafe.AsPointer(ref this));
+
+    internal unsafe uint Release()
+        => ((Vtbl*)lpVtbl)->Release_3((IActivateAudioInterfaceCompletionHandler*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT ActivateCompleted(global::Windows.Win32.Media.Audio.IActivateAudioInterfaceAsyncOperation* activateOperation)
+        => ((Vtbl*)lpVtbl)->ActivateCompleted_4((IActivateAudioInterfaceCompletionHandler*)Unsafe.AsPointer(ref this), activateOperation);
+
+    public static unsafe void PopulateVTable(Vtbl* vtable)
+    {
+        vtable->ActivateCompleted_4 = &ActivateCompleted;
+    }
+
     internal struct Vtbl
     {
         /// <summary>

@@ -61,6 +61,31 @@ internal unsafe partial struct IAudioCaptureClient : IVTable<IAudioCaptureClient
 
 
     // VTable layout for the interface.
+    internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->QueryInterface_1((IAudioCaptureClient*)Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal unsafe uint AddRef()
+        => ((Vtbl*)lpVtbl)->AddRef_2((IAudioCaptureClient*)Unsafe.AsPointer(ref this));
+
+    internal unsafe uint Release()
+        => ((Vtbl*)lpVtbl)->Release_3((IAudioCaptureClient*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT GetBuffer(byte** ppData, uint* pNumFramesToRead, uint* pdwFlags, [Optional] ulong* pu64DevicePosition, [Optional] ulong* pu64QPCPosition)
+        => ((Vtbl*)lpVtbl)->GetBuffer_4((IAudioCaptureClient*)Unsafe.AsPointer(ref this), ppData, pNumFramesToRead, pdwFlags, pu64DevicePosition, pu64QPCPosition);
+
+    internal unsafe HRESULT ReleaseBuffer(uint NumFramesRead)
+        => ((Vtbl*)lpVtbl)->ReleaseBuffer_5((IAudioCaptureClient*)Unsafe.AsPointer(ref this), NumFramesRead);
+
+    internal unsafe HRESULT GetNextPacketSize(uint* pNumFramesInNextPacket)
+        => ((Vtbl*)lpVtbl)->GetNextPacketSize_6((IAudioCaptureClient*)Unsafe.AsPointer(ref this), pNumFramesInNextPacket);
+
+    public static unsafe void PopulateVTable(Vtbl* vtable)
+    {
+        vtable->GetBuffer_4 = &GetBuffer;
+        vtable->ReleaseBuffer_5 = &ReleaseBuffer;
+        vtable->GetNextPacketSize_6 = &GetNextPacketSize;
+    }
+
     internal struct Vtbl
     {
         /// <summary>

@@ -496,6 +496,67 @@ internal partial struct IAudioClient : IVTable<IAudioClient, IAudioClient.Vtbl>,
         unsafe HRESULT GetService(global::System.Guid* riid, void** ppv);
     }
 
+    internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->QueryInterface_1((IAudioClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal unsafe uint AddRef()
+        => ((Vtbl*)lpVtbl)->AddRef_2((IAudioClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this));
+
+    internal unsafe uint Release()
+        => ((Vtbl*)lpVtbl)->Release_3((IAudioClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this));
+
+    internal unsafe global::Windows.Win32.Foundation.HRESULT Initialize(global::Windows.Win32.Media.Audio.AUDCLNT_SHAREMODE ShareMode, uint StreamFlags, long hnsBufferDuration, long hnsPeriodicity, global::Windows.Win32.Media.Audio.WAVEFORMATEX* pFormat, [global::System.Runtime.InteropServices.Optional] global::System.Guid* AudioSessionGuid)
+        => ((Vtbl*)lpVtbl)->Initialize_4((IAudioClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this), ShareMode, StreamFlags, hnsBufferDuration, hnsPeriodicity, pFormat, AudioSessionGuid);
+
+    internal unsafe global::Windows.Win32.Foundation.HRESULT GetBufferSize(uint* pNumBufferFrames)
+        => ((Vtbl*)lpVtbl)->GetBufferSize_5((IAudioClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this), pNumBufferFrames);
+
+    internal unsafe global::Windows.Win32.Foundation.HRESULT GetStreamLatency(long* phnsLatency)
+        => ((Vtbl*)lpVtbl)->GetStreamLatency_6((IAudioClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this), phnsLatency);
+
+    internal unsafe global::Windows.Win32.Foundation.HRESULT GetCurrentPadding(uint* pNumPaddingFrames)
+        => ((Vtbl*)lpVtbl)->GetCurrentPadding_7((IAudioClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this), pNumPaddingFrames);
+
+    internal unsafe global::Windows.Win32.Foundation.HRESULT IsFormatSupported(global::Windows.Win32.Media.Audio.AUDCLNT_SHAREMODE ShareMode, global::Windows.Win32.Media.Audio.WAVEFORMATEX* pFormat, [global::System.Runtime.InteropServices.Optional] global::Windows.Win32.Media.Audio.WAVEFORMATEX** ppClosestMatch)
+        => ((Vtbl*)lpVtbl)->IsFormatSupported_8((IAudioClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this), ShareMode, pFormat, ppClosestMatch);
+
+    internal unsafe global::Windows.Win32.Foundation.HRESULT GetMixFormat(global::Windows.Win32.Media.Audio.WAVEFORMATEX** ppDeviceFormat)
+        => ((Vtbl*)lpVtbl)->GetMixFormat_9((IAudioClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this), ppDeviceFormat);
+
+    internal unsafe global::Windows.Win32.Foundation.HRESULT GetDevicePeriod([global::System.Runtime.InteropServices.Optional] long* phnsDefaultDevicePeriod, [global::System.Runtime.InteropServices.Optional] long* phnsMinimumDevicePeriod)
+        => ((Vtbl*)lpVtbl)->GetDevicePeriod_10((IAudioClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this), phnsDefaultDevicePeriod, phnsMinimumDevicePeriod);
+
+    internal unsafe global::Windows.Win32.Foundation.HRESULT Start()
+        => ((Vtbl*)lpVtbl)->Start_11((IAudioClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this));
+
+    internal unsafe global::Windows.Win32.Foundation.HRESULT Stop()
+        => ((Vtbl*)lpVtbl)->Stop_12((IAudioClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this));
+
+    internal unsafe global::Windows.Win32.Foundation.HRESULT Reset()
+        => ((Vtbl*)lpVtbl)->Reset_13((IAudioClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this));
+
+    internal unsafe global::Windows.Win32.Foundation.HRESULT SetEventHandle(global::Windows.Win32.Foundation.HANDLE eventHandle)
+        => ((Vtbl*)lpVtbl)->SetEventHandle_14((IAudioClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this), eventHandle);
+
+    internal unsafe global::Windows.Win32.Foundation.HRESULT GetService(global::System.Guid* riid, void** ppv)
+        => ((Vtbl*)lpVtbl)->GetService_15((IAudioClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this), riid, ppv);
+
+    public static unsafe void PopulateVTable(Vtbl* vtable)
+    {
+        vtable->Initialize_4 = &Initialize;
+        vtable->GetBufferSize_5 = &GetBufferSize;
+        vtable->GetStreamLatency_6 = &GetStreamLatency;
+        vtable->GetCurrentPadding_7 = &GetCurrentPadding;
+        vtable->IsFormatSupported_8 = &IsFormatSupported;
+        vtable->GetMixFormat_9 = &GetMixFormat;
+        vtable->GetDevicePeriod_10 = &GetDevicePeriod;
+        vtable->Start_11 = &Start;
+        vtable->Stop_12 = &Stop;
+        vtable->Reset_13 = &Reset;
+        vtable->SetEventHandle_14 = &SetEventHandle;
+        vtable->GetService_15 = &GetService;
+    }
+
     /// <summary>
     /// The order of the fields matches the native vtable slots. The first three are the IUnknown
     /// methods, and reordering any of them would call the wrong native function.

@@ -111,6 +111,27 @@ internal partial struct IAudioRenderClient : IVTable<IAudioRenderClient, IAudioR
         HRESULT ReleaseBuffer(uint NumFramesWritten, uint dwFlags);
     }
 
+    internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->QueryInterface_1((IAudioRenderClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal unsafe uint AddRef()
+        => ((Vtbl*)lpVtbl)->AddRef_2((IAudioRenderClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this));
+
+    internal unsafe uint Release()
+        => ((Vtbl*)lpVtbl)->Release_3((IAudioRenderClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this));
+
+    internal unsafe global::Windows.Win32.Foundation.HRESULT GetBuffer(uint NumFramesRequested, byte** ppData)
+        => ((Vtbl*)lpVtbl)->GetBuffer_4((IAudioRenderClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this), NumFramesRequested, ppData);
+
+    internal unsafe global::Windows.Win32.Foundation.HRESULT ReleaseBuffer(uint NumFramesWritten, uint dwFlags)
+        => ((Vtbl*)lpVtbl)->ReleaseBuffer_5((IAudioRenderClient*)global::System.Runtime.CompilerServices.Unsafe.AsPointer(ref this), NumFramesWritten, dwFlags);
+
+    public static unsafe void PopulateVTable(Vtbl* vtable)
+    {
+        vtable->GetBuffer_4 = &GetBuffer;
+        vtable->ReleaseBuffer_5 = &ReleaseBuffer;
+    }
+
     /// <summary>
     /// Slot order follows the native layout: the three IUnknown methods, then GetBuffer and
     /// ReleaseBuffer.

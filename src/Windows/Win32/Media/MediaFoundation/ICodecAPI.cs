@@ -379,6 +379,79 @@ internal unsafe partial struct ICodecAPI : IVTable<ICodecAPI, ICodecAPI.Vtbl>, I
         }
     }
 
+    internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->QueryInterface_1((ICodecAPI*)Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal unsafe uint AddRef()
+        => ((Vtbl*)lpVtbl)->AddRef_2((ICodecAPI*)Unsafe.AsPointer(ref this));
+
+    internal unsafe uint Release()
+        => ((Vtbl*)lpVtbl)->Release_3((ICodecAPI*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT IsSupported(Guid* Api)
+        => ((Vtbl*)lpVtbl)->IsSupported_4((ICodecAPI*)Unsafe.AsPointer(ref this), Api);
+
+    internal unsafe HRESULT IsModifiable(Guid* Api)
+        => ((Vtbl*)lpVtbl)->IsModifiable_5((ICodecAPI*)Unsafe.AsPointer(ref this), Api);
+
+    internal unsafe HRESULT GetParameterRange(Guid* Api, global::Windows.Win32.System.Variant.VARIANT* ValueMin, global::Windows.Win32.System.Variant.VARIANT* ValueMax, global::Windows.Win32.System.Variant.VARIANT* SteppingDelta)
+        => ((Vtbl*)lpVtbl)->GetParameterRange_6((ICodecAPI*)Unsafe.AsPointer(ref this), Api, ValueMin, ValueMax, SteppingDelta);
+
+    internal unsafe HRESULT GetParameterValues(Guid* Api, global::Windows.Win32.System.Variant.VARIANT** Values, uint* ValuesCount)
+        => ((Vtbl*)lpVtbl)->GetParameterValues_7((ICodecAPI*)Unsafe.AsPointer(ref this), Api, Values, ValuesCount);
+
+    internal unsafe HRESULT GetDefaultValue(Guid* Api, global::Windows.Win32.System.Variant.VARIANT* Value)
+        => ((Vtbl*)lpVtbl)->GetDefaultValue_8((ICodecAPI*)Unsafe.AsPointer(ref this), Api, Value);
+
+    internal unsafe HRESULT GetValue(Guid* Api, global::Windows.Win32.System.Variant.VARIANT* Value)
+        => ((Vtbl*)lpVtbl)->GetValue_9((ICodecAPI*)Unsafe.AsPointer(ref this), Api, Value);
+
+    internal unsafe HRESULT SetValue(Guid* Api, global::Windows.Win32.System.Variant.VARIANT* Value)
+        => ((Vtbl*)lpVtbl)->SetValue_10((ICodecAPI*)Unsafe.AsPointer(ref this), Api, Value);
+
+    internal unsafe HRESULT RegisterForEvent(Guid* Api, nint userData)
+        => ((Vtbl*)lpVtbl)->RegisterForEvent_11((ICodecAPI*)Unsafe.AsPointer(ref this), Api, userData);
+
+    internal unsafe HRESULT UnregisterForEvent(Guid* Api)
+        => ((Vtbl*)lpVtbl)->UnregisterForEvent_12((ICodecAPI*)Unsafe.AsPointer(ref this), Api);
+
+    internal unsafe HRESULT SetAllDefaults()
+        => ((Vtbl*)lpVtbl)->SetAllDefaults_13((ICodecAPI*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT SetValueWithNotify(Guid* Api, global::Windows.Win32.System.Variant.VARIANT* Value, Guid** ChangedParam, uint* ChangedParamCount)
+        => ((Vtbl*)lpVtbl)->SetValueWithNotify_14((ICodecAPI*)Unsafe.AsPointer(ref this), Api, Value, ChangedParam, ChangedParamCount);
+
+    internal unsafe HRESULT SetAllDefaultsWithNotify(Guid** ChangedParam, uint* ChangedParamCount)
+        => ((Vtbl*)lpVtbl)->SetAllDefaultsWithNotify_15((ICodecAPI*)Unsafe.AsPointer(ref this), ChangedParam, ChangedParamCount);
+
+    internal unsafe HRESULT GetAllSettings(global::Windows.Win32.System.Com.IStream* __MIDL__ICodecAPI0000)
+        => ((Vtbl*)lpVtbl)->GetAllSettings_16((ICodecAPI*)Unsafe.AsPointer(ref this), __MIDL__ICodecAPI0000);
+
+    internal unsafe HRESULT SetAllSettings(global::Windows.Win32.System.Com.IStream* __MIDL__ICodecAPI0001)
+        => ((Vtbl*)lpVtbl)->SetAllSettings_17((ICodecAPI*)Unsafe.AsPointer(ref this), __MIDL__ICodecAPI0001);
+
+    internal unsafe HRESULT SetAllSettingsWithNotify(global::Windows.Win32.System.Com.IStream* __MIDL__ICodecAPI0002, Guid** ChangedParam, uint* ChangedParamCount)
+        => ((Vtbl*)lpVtbl)->SetAllSettingsWithNotify_18((ICodecAPI*)Unsafe.AsPointer(ref this), __MIDL__ICodecAPI0002, ChangedParam, ChangedParamCount);
+
+    public static unsafe void PopulateVTable(Vtbl* vtable)
+    {
+        vtable->IsSupported_4 = &IsSupported;
+        vtable->IsModifiable_5 = &IsModifiable;
+        vtable->GetParameterRange_6 = &GetParameterRange;
+        vtable->GetParameterValues_7 = &GetParameterValues;
+        vtable->GetDefaultValue_8 = &GetDefaultValue;
+        vtable->GetValue_9 = &GetValue;
+        vtable->SetValue_10 = &SetValue;
+        vtable->RegisterForEvent_11 = &RegisterForEvent;
+        vtable->UnregisterForEvent_12 = &UnregisterForEvent;
+        vtable->SetAllDefaults_13 = &SetAllDefaults;
+        vtable->SetValueWithNotify_14 = &SetValueWithNotify;
+        vtable->SetAllDefaultsWithNotify_15 = &SetAllDefaultsWithNotify;
+        vtable->GetAllSettings_16 = &GetAllSettings;
+        vtable->SetAllSettings_17 = &SetAllSettings;
+        vtable->SetAllSettingsWithNotify_18 = &SetAllSettingsWithNotify;
+    }
+
     internal struct Vtbl
     {
         internal delegate* unmanaged[Stdcall]<ICodecAPI*, Guid*, void**, HRESULT> QueryInterface_1;

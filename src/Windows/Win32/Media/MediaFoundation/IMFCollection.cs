@@ -145,6 +145,43 @@ internal partial struct IMFCollection : IVTable<IMFCollection, IMFCollection.Vtb
         }
     }
 
+    internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->QueryInterface_1((IMFCollection*)Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal unsafe uint AddRef()
+        => ((Vtbl*)lpVtbl)->AddRef_2((IMFCollection*)Unsafe.AsPointer(ref this));
+
+    internal unsafe uint Release()
+        => ((Vtbl*)lpVtbl)->Release_3((IMFCollection*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT GetElementCount(uint* pcElements)
+        => ((Vtbl*)lpVtbl)->GetElementCount_4((IMFCollection*)Unsafe.AsPointer(ref this), pcElements);
+
+    internal unsafe HRESULT GetElement(uint dwElementIndex, global::Windows.Win32.System.Com.IUnknown** ppUnkElement)
+        => ((Vtbl*)lpVtbl)->GetElement_5((IMFCollection*)Unsafe.AsPointer(ref this), dwElementIndex, ppUnkElement);
+
+    internal unsafe HRESULT AddElement(global::Windows.Win32.System.Com.IUnknown* pUnkElement)
+        => ((Vtbl*)lpVtbl)->AddElement_6((IMFCollection*)Unsafe.AsPointer(ref this), pUnkElement);
+
+    internal unsafe HRESULT RemoveElement(uint dwElementIndex, global::Windows.Win32.System.Com.IUnknown** ppUnkElement)
+        => ((Vtbl*)lpVtbl)->RemoveElement_7((IMFCollection*)Unsafe.AsPointer(ref this), dwElementIndex, ppUnkElement);
+
+    internal unsafe HRESULT InsertElementAt(uint dwIndex, global::Windows.Win32.System.Com.IUnknown* pUnknown)
+        => ((Vtbl*)lpVtbl)->InsertElementAt_8((IMFCollection*)Unsafe.AsPointer(ref this), dwIndex, pUnknown);
+
+    internal unsafe HRESULT RemoveAllElements()
+        => ((Vtbl*)lpVtbl)->RemoveAllElements_9((IMFCollection*)Unsafe.AsPointer(ref this));
+
+    public static unsafe void PopulateVTable(Vtbl* vtable)
+    {
+        vtable->GetElementCount_4 = &GetElementCount;
+        vtable->GetElement_5 = &GetElement;
+        vtable->AddElement_6 = &AddElement;
+        vtable->RemoveElement_7 = &RemoveElement;
+        vtable->InsertElementAt_8 = &InsertElementAt;
+        vtable->RemoveAllElements_9 = &RemoveAllElements;
+    }
+
     internal struct Vtbl
     {
         internal unsafe delegate* unmanaged[Stdcall]<IMFCollection*, Guid*, void**, HRESULT> QueryInterface_1;

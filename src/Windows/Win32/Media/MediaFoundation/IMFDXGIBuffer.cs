@@ -144,6 +144,35 @@ internal partial struct IMFDXGIBuffer : IVTable<IMFDXGIBuffer, IMFDXGIBuffer.Vtb
         }
     }
 
+    internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->QueryInterface_1((IMFDXGIBuffer*)Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal unsafe uint AddRef()
+        => ((Vtbl*)lpVtbl)->AddRef_2((IMFDXGIBuffer*)Unsafe.AsPointer(ref this));
+
+    internal unsafe uint Release()
+        => ((Vtbl*)lpVtbl)->Release_3((IMFDXGIBuffer*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT GetResource(Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->GetResource_4((IMFDXGIBuffer*)Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal unsafe HRESULT GetUnknown(Guid* guid, Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->GetUnknown_6((IMFDXGIBuffer*)Unsafe.AsPointer(ref this), guid, riid, ppvObject);
+
+    internal unsafe HRESULT GetSubresourceIndex(uint* puSubresource)
+        => ((Vtbl*)lpVtbl)->GetSubresourceIndex_5((IMFDXGIBuffer*)Unsafe.AsPointer(ref this), puSubresource);
+
+    internal unsafe HRESULT SetUnknown(Guid* guid, [Optional] global::Windows.Win32.System.Com.IUnknown* pUnkData)
+        => ((Vtbl*)lpVtbl)->SetUnknown_7((IMFDXGIBuffer*)Unsafe.AsPointer(ref this), guid, pUnkData);
+
+    public static unsafe void PopulateVTable(Vtbl* vtable)
+    {
+        vtable->GetResource_4 = &GetResource;
+        vtable->GetUnknown_6 = &GetUnknown;
+        vtable->GetSubresourceIndex_5 = &GetSubresourceIndex;
+        vtable->SetUnknown_7 = &SetUnknown;
+    }
+
     internal struct Vtbl
     {
         internal unsafe delegate* unmanaged[Stdcall]<IMFDXGIBuffer*, Guid*, void**, HRESULT> QueryInterface_1;

@@ -187,6 +187,47 @@ internal partial struct IMFDXGIDeviceManager : IVTable<IMFDXGIDeviceManager, IMF
         }
     }
 
+    internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->QueryInterface_1((IMFDXGIDeviceManager*)Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal unsafe uint AddRef()
+        => ((Vtbl*)lpVtbl)->AddRef_2((IMFDXGIDeviceManager*)Unsafe.AsPointer(ref this));
+
+    internal unsafe uint Release()
+        => ((Vtbl*)lpVtbl)->Release_3((IMFDXGIDeviceManager*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT CloseDeviceHandle(HANDLE hDevice)
+        => ((Vtbl*)lpVtbl)->CloseDeviceHandle_4((IMFDXGIDeviceManager*)Unsafe.AsPointer(ref this), hDevice);
+
+    internal unsafe HRESULT GetVideoService(HANDLE hDevice, Guid* riid, void** ppService)
+        => ((Vtbl*)lpVtbl)->GetVideoService_5((IMFDXGIDeviceManager*)Unsafe.AsPointer(ref this), hDevice, riid, ppService);
+
+    internal unsafe HRESULT LockDevice(HANDLE hDevice, Guid* riid, void** ppUnkDevice, BOOL fBlock)
+        => ((Vtbl*)lpVtbl)->LockDevice_6((IMFDXGIDeviceManager*)Unsafe.AsPointer(ref this), hDevice, riid, ppUnkDevice, fBlock);
+
+    internal unsafe HRESULT OpenDeviceHandle(HANDLE* phDevice)
+        => ((Vtbl*)lpVtbl)->OpenDeviceHandle_7((IMFDXGIDeviceManager*)Unsafe.AsPointer(ref this), phDevice);
+
+    internal unsafe HRESULT ResetDevice(global::Windows.Win32.System.Com.IUnknown* pUnkDevice, uint resetToken)
+        => ((Vtbl*)lpVtbl)->ResetDevice_8((IMFDXGIDeviceManager*)Unsafe.AsPointer(ref this), pUnkDevice, resetToken);
+
+    internal unsafe HRESULT TestDevice(HANDLE hDevice)
+        => ((Vtbl*)lpVtbl)->TestDevice_9((IMFDXGIDeviceManager*)Unsafe.AsPointer(ref this), hDevice);
+
+    internal unsafe HRESULT UnlockDevice(HANDLE hDevice, BOOL fSaveState)
+        => ((Vtbl*)lpVtbl)->UnlockDevice_10((IMFDXGIDeviceManager*)Unsafe.AsPointer(ref this), hDevice, fSaveState);
+
+    public static unsafe void PopulateVTable(Vtbl* vtable)
+    {
+        vtable->CloseDeviceHandle_4 = &CloseDeviceHandle;
+        vtable->GetVideoService_5 = &GetVideoService;
+        vtable->LockDevice_6 = &LockDevice;
+        vtable->OpenDeviceHandle_7 = &OpenDeviceHandle;
+        vtable->ResetDevice_8 = &ResetDevice;
+        vtable->TestDevice_9 = &TestDevice;
+        vtable->UnlockDevice_10 = &UnlockDevice;
+    }
+
     internal struct Vtbl
     {
         internal unsafe delegate* unmanaged[Stdcall]<IMFDXGIDeviceManager*, Guid*, void**, HRESULT> QueryInterface_1;

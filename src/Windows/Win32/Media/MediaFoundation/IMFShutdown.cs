@@ -96,6 +96,27 @@ internal partial struct IMFShutdown : IVTable<IMFShutdown, IMFShutdown.Vtbl>, IV
             return this.GetShutdownStatus(pStatus_local);
     }
 
+    internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->QueryInterface_1((IMFShutdown*)Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal unsafe uint AddRef()
+        => ((Vtbl*)lpVtbl)->AddRef_2((IMFShutdown*)Unsafe.AsPointer(ref this));
+
+    internal unsafe uint Release()
+        => ((Vtbl*)lpVtbl)->Release_3((IMFShutdown*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT Shutdown()
+        => ((Vtbl*)lpVtbl)->Shutdown_4((IMFShutdown*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT GetShutdownStatus(MFSHUTDOWN_STATUS* pStatus)
+        => ((Vtbl*)lpVtbl)->GetShutdownStatus_5((IMFShutdown*)Unsafe.AsPointer(ref this), pStatus);
+
+    public static unsafe void PopulateVTable(Vtbl* vtable)
+    {
+        vtable->Shutdown_4 = &Shutdown;
+        vtable->GetShutdownStatus_5 = &GetShutdownStatus;
+    }
+
     internal struct Vtbl
     {
         internal unsafe delegate* unmanaged[Stdcall]<IMFShutdown*, Guid*, void**, HRESULT> QueryInterface_1;

@@ -377,6 +377,59 @@ internal partial struct IMFSourceReader : IVTable<IMFSourceReader, IMFSourceRead
         }
     }
 
+    internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->QueryInterface_1((IMFSourceReader*)Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal unsafe uint AddRef()
+        => ((Vtbl*)lpVtbl)->AddRef_2((IMFSourceReader*)Unsafe.AsPointer(ref this));
+
+    internal unsafe uint Release()
+        => ((Vtbl*)lpVtbl)->Release_3((IMFSourceReader*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT GetStreamSelection(uint dwStreamIndex, BOOL* pfSelected)
+        => ((Vtbl*)lpVtbl)->GetStreamSelection_4((IMFSourceReader*)Unsafe.AsPointer(ref this), dwStreamIndex, pfSelected);
+
+    internal unsafe HRESULT SetStreamSelection(uint dwStreamIndex, BOOL fSelected)
+        => ((Vtbl*)lpVtbl)->SetStreamSelection_5((IMFSourceReader*)Unsafe.AsPointer(ref this), dwStreamIndex, fSelected);
+
+    internal unsafe HRESULT GetNativeMediaType(uint dwStreamIndex, uint dwMediaTypeIndex, IMFMediaType** ppMediaType)
+        => ((Vtbl*)lpVtbl)->GetNativeMediaType_6((IMFSourceReader*)Unsafe.AsPointer(ref this), dwStreamIndex, dwMediaTypeIndex, ppMediaType);
+
+    internal unsafe HRESULT GetCurrentMediaType(uint dwStreamIndex, IMFMediaType** ppMediaType)
+        => ((Vtbl*)lpVtbl)->GetCurrentMediaType_7((IMFSourceReader*)Unsafe.AsPointer(ref this), dwStreamIndex, ppMediaType);
+
+    internal unsafe HRESULT SetCurrentMediaType(uint dwStreamIndex, [Optional] uint* pdwReserved, IMFMediaType* pMediaType)
+        => ((Vtbl*)lpVtbl)->SetCurrentMediaType_8((IMFSourceReader*)Unsafe.AsPointer(ref this), dwStreamIndex, pdwReserved, pMediaType);
+
+    internal unsafe HRESULT SetCurrentPosition(Guid* guidTimeFormat, PROPVARIANT* varPosition)
+        => ((Vtbl*)lpVtbl)->SetCurrentPosition_9((IMFSourceReader*)Unsafe.AsPointer(ref this), guidTimeFormat, varPosition);
+
+    internal unsafe HRESULT ReadSample(uint dwStreamIndex, uint dwControlFlags, [Optional] uint* pdwActualStreamIndex, [Optional] uint* pdwStreamFlags, [Optional] long* pllTimestamp, [Optional] IMFSample** ppSample)
+        => ((Vtbl*)lpVtbl)->ReadSample_10((IMFSourceReader*)Unsafe.AsPointer(ref this), dwStreamIndex, dwControlFlags, pdwActualStreamIndex, pdwStreamFlags, pllTimestamp, ppSample);
+
+    internal unsafe HRESULT Flush(uint dwStreamIndex)
+        => ((Vtbl*)lpVtbl)->Flush_11((IMFSourceReader*)Unsafe.AsPointer(ref this), dwStreamIndex);
+
+    internal unsafe HRESULT GetServiceForStream(uint dwStreamIndex, Guid* guidService, Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->GetServiceForStream_12((IMFSourceReader*)Unsafe.AsPointer(ref this), dwStreamIndex, guidService, riid, ppvObject);
+
+    internal unsafe HRESULT GetPresentationAttribute(uint dwStreamIndex, Guid* guidAttribute, PROPVARIANT* pvarAttribute)
+        => ((Vtbl*)lpVtbl)->GetPresentationAttribute_13((IMFSourceReader*)Unsafe.AsPointer(ref this), dwStreamIndex, guidAttribute, pvarAttribute);
+
+    public static unsafe void PopulateVTable(Vtbl* vtable)
+    {
+        vtable->GetStreamSelection_4 = &GetStreamSelection;
+        vtable->SetStreamSelection_5 = &SetStreamSelection;
+        vtable->GetNativeMediaType_6 = &GetNativeMediaType;
+        vtable->GetCurrentMediaType_7 = &GetCurrentMediaType;
+        vtable->SetCurrentMediaType_8 = &SetCurrentMediaType;
+        vtable->SetCurrentPosition_9 = &SetCurrentPosition;
+        vtable->ReadSample_10 = &ReadSample;
+        vtable->Flush_11 = &Flush;
+        vtable->GetServiceForStream_12 = &GetServiceForStream;
+        vtable->GetPresentationAttribute_13 = &GetPresentationAttribute;
+    }
+
     internal struct Vtbl
     {
         internal unsafe delegate* unmanaged[Stdcall]<IMFSourceReader*, Guid*, void**, HRESULT> QueryInterface_1;

@@ -80,6 +80,35 @@ internal unsafe partial struct IMFVideoSampleAllocator : IVTable<IMFVideoSampleA
     }
 
     // VTable layout for the interface.
+    internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->QueryInterface_1((IMFVideoSampleAllocator*)Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal unsafe uint AddRef()
+        => ((Vtbl*)lpVtbl)->AddRef_2((IMFVideoSampleAllocator*)Unsafe.AsPointer(ref this));
+
+    internal unsafe uint Release()
+        => ((Vtbl*)lpVtbl)->Release_3((IMFVideoSampleAllocator*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT SetDirectXManager(IUnknown* pManager)
+        => ((Vtbl*)lpVtbl)->SetDirectXManager_4((IMFVideoSampleAllocator*)Unsafe.AsPointer(ref this), pManager);
+
+    internal unsafe HRESULT UninitializeSampleAllocator()
+        => ((Vtbl*)lpVtbl)->UninitializeSampleAllocator_5((IMFVideoSampleAllocator*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT InitializeSampleAllocator(uint cRequestedFrames, IMFMediaType* pMediaType)
+        => ((Vtbl*)lpVtbl)->InitializeSampleAllocator_6((IMFVideoSampleAllocator*)Unsafe.AsPointer(ref this), cRequestedFrames, pMediaType);
+
+    internal unsafe HRESULT AllocateSample(IMFSample** ppSample)
+        => ((Vtbl*)lpVtbl)->AllocateSample_7((IMFVideoSampleAllocator*)Unsafe.AsPointer(ref this), ppSample);
+
+    public static unsafe void PopulateVTable(Vtbl* vtable)
+    {
+        vtable->SetDirectXManager_4 = &SetDirectXManager;
+        vtable->UninitializeSampleAllocator_5 = &UninitializeSampleAllocator;
+        vtable->InitializeSampleAllocator_6 = &InitializeSampleAllocator;
+        vtable->AllocateSample_7 = &AllocateSample;
+    }
+
     internal struct Vtbl
     {
         internal delegate* unmanaged[Stdcall]<IMFVideoSampleAllocator*, Guid*, void**, HRESULT> QueryInterface_1;
@@ -237,6 +266,39 @@ internal unsafe partial struct IMFVideoSampleAllocatorEx : IVTable<IMFVideoSampl
     }
 
     // VTable layout for the interface.
+    internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->QueryInterface_1((IMFVideoSampleAllocatorEx*)Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal unsafe uint AddRef()
+        => ((Vtbl*)lpVtbl)->AddRef_2((IMFVideoSampleAllocatorEx*)Unsafe.AsPointer(ref this));
+
+    internal unsafe uint Release()
+        => ((Vtbl*)lpVtbl)->Release_3((IMFVideoSampleAllocatorEx*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT SetDirectXManager(IUnknown* pManager)
+        => ((Vtbl*)lpVtbl)->SetDirectXManager_4((IMFVideoSampleAllocatorEx*)Unsafe.AsPointer(ref this), pManager);
+
+    internal unsafe HRESULT UninitializeSampleAllocator()
+        => ((Vtbl*)lpVtbl)->UninitializeSampleAllocator_5((IMFVideoSampleAllocatorEx*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT InitializeSampleAllocator(uint cRequestedFrames, IMFMediaType* pMediaType)
+        => ((Vtbl*)lpVtbl)->InitializeSampleAllocator_6((IMFVideoSampleAllocatorEx*)Unsafe.AsPointer(ref this), cRequestedFrames, pMediaType);
+
+    internal unsafe HRESULT AllocateSample(IMFSample** ppSample)
+        => ((Vtbl*)lpVtbl)->AllocateSample_7((IMFVideoSampleAllocatorEx*)Unsafe.AsPointer(ref this), ppSample);
+
+    internal unsafe HRESULT InitializeSampleAllocatorEx(uint cInitialSamples, uint cMaximumSamples, [Optional] IMFAttributes* pAttributes, IMFMediaType* pMediaType)
+        => ((Vtbl*)lpVtbl)->InitializeSampleAllocatorEx_8((IMFVideoSampleAllocatorEx*)Unsafe.AsPointer(ref this), cInitialSamples, cMaximumSamples, pAttributes, pMediaType);
+
+    public static unsafe void PopulateVTable(Vtbl* vtable)
+    {
+        vtable->SetDirectXManager_4 = &SetDirectXManager;
+        vtable->UninitializeSampleAllocator_5 = &UninitializeSampleAllocator;
+        vtable->InitializeSampleAllocator_6 = &InitializeSampleAllocator;
+        vtable->AllocateSample_7 = &AllocateSample;
+        vtable->InitializeSampleAllocatorEx_8 = &InitializeSampleAllocatorEx;
+    }
+
     internal struct Vtbl
     {
         internal delegate* unmanaged[Stdcall]<IMFVideoSampleAllocatorEx*, Guid*, void**, HRESULT> QueryInterface_1;
