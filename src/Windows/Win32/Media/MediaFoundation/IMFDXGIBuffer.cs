@@ -144,6 +144,12 @@ internal partial struct IMFDXGIBuffer : IVTable<IMFDXGIBuffer, IMFDXGIBuffer.Vtb
         }
     }
 
+    internal unsafe HRESULT GetResource(Guid* riid, out void* ppvObject)
+    {
+        fixed (void** ppvObject_local = &ppvObject)
+            return this.GetResource(riid, ppvObject_local);
+    }
+
     internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
         => ((Vtbl*)lpVtbl)->QueryInterface_1((IMFDXGIBuffer*)Unsafe.AsPointer(ref this), riid, ppvObject);
 

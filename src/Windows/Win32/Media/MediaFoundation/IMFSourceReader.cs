@@ -377,6 +377,19 @@ internal partial struct IMFSourceReader : IVTable<IMFSourceReader, IMFSourceRead
         }
     }
 
+    [OverloadResolutionPriority(1)]
+    internal unsafe HRESULT GetNativeMediaType(uint dwStreamIndex, uint dwMediaTypeIndex, out IMFMediaType* ppMediaType)
+    {
+        fixed (IMFMediaType** ppMediaType_local = &ppMediaType)
+            return this.GetNativeMediaType(dwStreamIndex, dwMediaTypeIndex, ppMediaType_local);
+    }
+
+    internal unsafe HRESULT ReadSample(uint dwStreamIndex, uint dwControlFlags, out uint pdwActualStreamIndex, out uint pdwStreamFlags, out long pllTimestamp, out IMFSample* ppSample)
+    {
+        fixed (IMFSample** ppSample_local = &ppSample)
+            return this.ReadSample(dwStreamIndex, dwControlFlags, out pdwActualStreamIndex, out pdwStreamFlags, out pllTimestamp, ppSample_local);
+    }
+
     internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
         => ((Vtbl*)lpVtbl)->QueryInterface_1((IMFSourceReader*)Unsafe.AsPointer(ref this), riid, ppvObject);
 

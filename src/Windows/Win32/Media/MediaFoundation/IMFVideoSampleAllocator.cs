@@ -266,6 +266,13 @@ internal unsafe partial struct IMFVideoSampleAllocatorEx : IVTable<IMFVideoSampl
     }
 
     // VTable layout for the interface.
+    [OverloadResolutionPriority(1)]
+    internal unsafe HRESULT AllocateSample(out IMFSample* ppSample)
+    {
+        fixed (IMFSample** ppSample_local = &ppSample)
+            return this.AllocateSample(ppSample_local);
+    }
+
     internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
         => ((Vtbl*)lpVtbl)->QueryInterface_1((IMFVideoSampleAllocatorEx*)Unsafe.AsPointer(ref this), riid, ppvObject);
 
