@@ -53,7 +53,6 @@ internal unsafe partial struct IActivateAudioInterfaceAsyncOperation : IVTable<I
     }
 
 
-    // VTable layout for the interface.
     internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
         => ((Vtbl*)lpVtbl)->QueryInterface_1((IActivateAudioInterfaceAsyncOperation*)Unsafe.AsPointer(ref this), riid, ppvObject);
 
@@ -71,6 +70,7 @@ internal unsafe partial struct IActivateAudioInterfaceAsyncOperation : IVTable<I
         vtable->GetActivateResult_4 = &GetActivateResult;
     }
 
+    // VTable layout for the interface.
     internal struct Vtbl
     {
         /// <summary>

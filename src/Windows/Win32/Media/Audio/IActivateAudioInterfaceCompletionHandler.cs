@@ -52,7 +52,6 @@ internal unsafe partial struct IActivateAudioInterfaceCompletionHandler : IVTabl
     }
 
 
-    // VTable layout for the interface.
     internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
         => ((Vtbl*)lpVtbl)->QueryInterface_1((IActivateAudioInterfaceCompletionHandler*)Unsafe.AsPointer(ref this), riid, ppvObject);
 
@@ -70,6 +69,7 @@ internal unsafe partial struct IActivateAudioInterfaceCompletionHandler : IVTabl
         vtable->ActivateCompleted_4 = &ActivateCompleted;
     }
 
+    // VTable layout for the interface.
     internal struct Vtbl
     {
         /// <summary>

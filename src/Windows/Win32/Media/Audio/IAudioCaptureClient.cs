@@ -60,7 +60,6 @@ internal unsafe partial struct IAudioCaptureClient : IVTable<IAudioCaptureClient
     }
 
 
-    // VTable layout for the interface.
     internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
         => ((Vtbl*)lpVtbl)->QueryInterface_1((IAudioCaptureClient*)Unsafe.AsPointer(ref this), riid, ppvObject);
 
@@ -86,6 +85,7 @@ internal unsafe partial struct IAudioCaptureClient : IVTable<IAudioCaptureClient
         vtable->GetNextPacketSize_6 = &GetNextPacketSize;
     }
 
+    // VTable layout for the interface.
     internal struct Vtbl
     {
         /// <summary>

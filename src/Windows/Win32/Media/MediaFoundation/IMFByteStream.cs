@@ -66,78 +66,78 @@ namespace Windows.Win32.Media.MediaFoundation
 			HRESULT Close();
 		}
 
-    internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
-        => ((Vtbl*)lpVtbl)->QueryInterface_1((IMFByteStream*)Unsafe.AsPointer(ref this), riid, ppvObject);
+		internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
+			=> ((Vtbl*)lpVtbl)->QueryInterface_1((IMFByteStream*)Unsafe.AsPointer(ref this), riid, ppvObject);
 
-    internal unsafe uint AddRef()
-        => ((Vtbl*)lpVtbl)->AddRef_2((IMFByteStream*)Unsafe.AsPointer(ref this));
+		internal unsafe uint AddRef()
+			=> ((Vtbl*)lpVtbl)->AddRef_2((IMFByteStream*)Unsafe.AsPointer(ref this));
 
-    internal unsafe uint Release()
-        => ((Vtbl*)lpVtbl)->Release_3((IMFByteStream*)Unsafe.AsPointer(ref this));
+		internal unsafe uint Release()
+			=> ((Vtbl*)lpVtbl)->Release_3((IMFByteStream*)Unsafe.AsPointer(ref this));
 
-    internal unsafe HRESULT GetCapabilities(uint* pdwCapabilities)
-        => ((Vtbl*)lpVtbl)->GetCapabilities_4((IMFByteStream*)Unsafe.AsPointer(ref this), pdwCapabilities);
+		internal unsafe HRESULT GetCapabilities(uint* pdwCapabilities)
+			=> ((Vtbl*)lpVtbl)->GetCapabilities_4((IMFByteStream*)Unsafe.AsPointer(ref this), pdwCapabilities);
 
-    internal unsafe HRESULT GetLength(ulong* pqwLength)
-        => ((Vtbl*)lpVtbl)->GetLength_5((IMFByteStream*)Unsafe.AsPointer(ref this), pqwLength);
+		internal unsafe HRESULT GetLength(ulong* pqwLength)
+			=> ((Vtbl*)lpVtbl)->GetLength_5((IMFByteStream*)Unsafe.AsPointer(ref this), pqwLength);
 
-    internal unsafe HRESULT SetLength(ulong qwLength)
-        => ((Vtbl*)lpVtbl)->SetLength_6((IMFByteStream*)Unsafe.AsPointer(ref this), qwLength);
+		internal unsafe HRESULT SetLength(ulong qwLength)
+			=> ((Vtbl*)lpVtbl)->SetLength_6((IMFByteStream*)Unsafe.AsPointer(ref this), qwLength);
 
-    internal unsafe HRESULT GetCurrentPosition(ulong* pqwPosition)
-        => ((Vtbl*)lpVtbl)->GetCurrentPosition_7((IMFByteStream*)Unsafe.AsPointer(ref this), pqwPosition);
+		internal unsafe HRESULT GetCurrentPosition(ulong* pqwPosition)
+			=> ((Vtbl*)lpVtbl)->GetCurrentPosition_7((IMFByteStream*)Unsafe.AsPointer(ref this), pqwPosition);
 
-    internal unsafe HRESULT SetCurrentPosition(ulong qwPosition)
-        => ((Vtbl*)lpVtbl)->SetCurrentPosition_8((IMFByteStream*)Unsafe.AsPointer(ref this), qwPosition);
+		internal unsafe HRESULT SetCurrentPosition(ulong qwPosition)
+			=> ((Vtbl*)lpVtbl)->SetCurrentPosition_8((IMFByteStream*)Unsafe.AsPointer(ref this), qwPosition);
 
-    internal unsafe HRESULT IsEndOfStream(BOOL* pfEndOfStream)
-        => ((Vtbl*)lpVtbl)->IsEndOfStream_9((IMFByteStream*)Unsafe.AsPointer(ref this), pfEndOfStream);
+		internal unsafe HRESULT IsEndOfStream(BOOL* pfEndOfStream)
+			=> ((Vtbl*)lpVtbl)->IsEndOfStream_9((IMFByteStream*)Unsafe.AsPointer(ref this), pfEndOfStream);
 
-    internal unsafe HRESULT Read(byte* pb, uint cb, uint* pcbRead)
-        => ((Vtbl*)lpVtbl)->Read_10((IMFByteStream*)Unsafe.AsPointer(ref this), pb, cb, pcbRead);
+		internal unsafe HRESULT Read(byte* pb, uint cb, uint* pcbRead)
+			=> ((Vtbl*)lpVtbl)->Read_10((IMFByteStream*)Unsafe.AsPointer(ref this), pb, cb, pcbRead);
 
-    internal unsafe HRESULT BeginRead(byte* pb, uint cb, IMFAsyncCallback* pCallback, IUnknown* punkState)
-        => ((Vtbl*)lpVtbl)->BeginRead_11((IMFByteStream*)Unsafe.AsPointer(ref this), pb, cb, pCallback, punkState);
+		internal unsafe HRESULT BeginRead(byte* pb, uint cb, IMFAsyncCallback* pCallback, IUnknown* punkState)
+			=> ((Vtbl*)lpVtbl)->BeginRead_11((IMFByteStream*)Unsafe.AsPointer(ref this), pb, cb, pCallback, punkState);
 
-    internal unsafe HRESULT EndRead(IMFAsyncResult* pResult, uint* pcbRead)
-        => ((Vtbl*)lpVtbl)->EndRead_12((IMFByteStream*)Unsafe.AsPointer(ref this), pResult, pcbRead);
+		internal unsafe HRESULT EndRead(IMFAsyncResult* pResult, uint* pcbRead)
+			=> ((Vtbl*)lpVtbl)->EndRead_12((IMFByteStream*)Unsafe.AsPointer(ref this), pResult, pcbRead);
 
-    internal unsafe HRESULT Write(byte* pb, uint cb, uint* pcbWritten)
-        => ((Vtbl*)lpVtbl)->Write_13((IMFByteStream*)Unsafe.AsPointer(ref this), pb, cb, pcbWritten);
+		internal unsafe HRESULT Write(byte* pb, uint cb, uint* pcbWritten)
+			=> ((Vtbl*)lpVtbl)->Write_13((IMFByteStream*)Unsafe.AsPointer(ref this), pb, cb, pcbWritten);
 
-    internal unsafe HRESULT BeginWrite(byte* pb, uint cb, IMFAsyncCallback* pCallback, IUnknown* punkState)
-        => ((Vtbl*)lpVtbl)->BeginWrite_14((IMFByteStream*)Unsafe.AsPointer(ref this), pb, cb, pCallback, punkState);
+		internal unsafe HRESULT BeginWrite(byte* pb, uint cb, IMFAsyncCallback* pCallback, IUnknown* punkState)
+			=> ((Vtbl*)lpVtbl)->BeginWrite_14((IMFByteStream*)Unsafe.AsPointer(ref this), pb, cb, pCallback, punkState);
 
-    internal unsafe HRESULT EndWrite(IMFAsyncResult* pResult, uint* pcbWritten)
-        => ((Vtbl*)lpVtbl)->EndWrite_15((IMFByteStream*)Unsafe.AsPointer(ref this), pResult, pcbWritten);
+		internal unsafe HRESULT EndWrite(IMFAsyncResult* pResult, uint* pcbWritten)
+			=> ((Vtbl*)lpVtbl)->EndWrite_15((IMFByteStream*)Unsafe.AsPointer(ref this), pResult, pcbWritten);
 
-    internal unsafe HRESULT Seek(MFBYTESTREAM_SEEK_ORIGIN SeekOrigin, long llSeekOffset, uint dwSeekFlags, ulong* pqwCurrentPosition)
-        => ((Vtbl*)lpVtbl)->Seek_16((IMFByteStream*)Unsafe.AsPointer(ref this), SeekOrigin, llSeekOffset, dwSeekFlags, pqwCurrentPosition);
+		internal unsafe HRESULT Seek(MFBYTESTREAM_SEEK_ORIGIN SeekOrigin, long llSeekOffset, uint dwSeekFlags, ulong* pqwCurrentPosition)
+			=> ((Vtbl*)lpVtbl)->Seek_16((IMFByteStream*)Unsafe.AsPointer(ref this), SeekOrigin, llSeekOffset, dwSeekFlags, pqwCurrentPosition);
 
-    internal unsafe HRESULT Flush()
-        => ((Vtbl*)lpVtbl)->Flush_17((IMFByteStream*)Unsafe.AsPointer(ref this));
+		internal unsafe HRESULT Flush()
+			=> ((Vtbl*)lpVtbl)->Flush_17((IMFByteStream*)Unsafe.AsPointer(ref this));
 
-    internal unsafe HRESULT Close()
-        => ((Vtbl*)lpVtbl)->Close_18((IMFByteStream*)Unsafe.AsPointer(ref this));
+		internal unsafe HRESULT Close()
+			=> ((Vtbl*)lpVtbl)->Close_18((IMFByteStream*)Unsafe.AsPointer(ref this));
 
-    public static unsafe void PopulateVTable(Vtbl* vtable)
-    {
-        vtable->GetCapabilities_4 = &GetCapabilities;
-        vtable->GetLength_5 = &GetLength;
-        vtable->SetLength_6 = &SetLength;
-        vtable->GetCurrentPosition_7 = &GetCurrentPosition;
-        vtable->SetCurrentPosition_8 = &SetCurrentPosition;
-        vtable->IsEndOfStream_9 = &IsEndOfStream;
-        vtable->Read_10 = &Read;
-        vtable->BeginRead_11 = &BeginRead;
-        vtable->EndRead_12 = &EndRead;
-        vtable->Write_13 = &Write;
-        vtable->BeginWrite_14 = &BeginWrite;
-        vtable->EndWrite_15 = &EndWrite;
-        vtable->Seek_16 = &Seek;
-        vtable->Flush_17 = &Flush;
-        vtable->Close_18 = &Close;
-    }
+		public static unsafe void PopulateVTable(Vtbl* vtable)
+		{
+			vtable->GetCapabilities_4 = &GetCapabilities;
+			vtable->GetLength_5 = &GetLength;
+			vtable->SetLength_6 = &SetLength;
+			vtable->GetCurrentPosition_7 = &GetCurrentPosition;
+			vtable->SetCurrentPosition_8 = &SetCurrentPosition;
+			vtable->IsEndOfStream_9 = &IsEndOfStream;
+			vtable->Read_10 = &Read;
+			vtable->BeginRead_11 = &BeginRead;
+			vtable->EndRead_12 = &EndRead;
+			vtable->Write_13 = &Write;
+			vtable->BeginWrite_14 = &BeginWrite;
+			vtable->EndWrite_15 = &EndWrite;
+			vtable->Seek_16 = &Seek;
+			vtable->Flush_17 = &Flush;
+			vtable->Close_18 = &Close;
+		}
 
 		internal struct Vtbl
 		{

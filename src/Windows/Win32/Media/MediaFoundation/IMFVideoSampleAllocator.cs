@@ -79,7 +79,6 @@ internal unsafe partial struct IMFVideoSampleAllocator : IVTable<IMFVideoSampleA
         return __result;
     }
 
-    // VTable layout for the interface.
     internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
         => ((Vtbl*)lpVtbl)->QueryInterface_1((IMFVideoSampleAllocator*)Unsafe.AsPointer(ref this), riid, ppvObject);
 
@@ -109,6 +108,7 @@ internal unsafe partial struct IMFVideoSampleAllocator : IVTable<IMFVideoSampleA
         vtable->AllocateSample_7 = &AllocateSample;
     }
 
+    // VTable layout for the interface.
     internal struct Vtbl
     {
         internal delegate* unmanaged[Stdcall]<IMFVideoSampleAllocator*, Guid*, void**, HRESULT> QueryInterface_1;
@@ -265,7 +265,6 @@ internal unsafe partial struct IMFVideoSampleAllocatorEx : IVTable<IMFVideoSampl
         return __result;
     }
 
-    // VTable layout for the interface.
     [OverloadResolutionPriority(1)]
     internal unsafe HRESULT AllocateSample(out IMFSample* ppSample)
     {
@@ -306,6 +305,7 @@ internal unsafe partial struct IMFVideoSampleAllocatorEx : IVTable<IMFVideoSampl
         vtable->InitializeSampleAllocatorEx_8 = &InitializeSampleAllocatorEx;
     }
 
+    // VTable layout for the interface.
     internal struct Vtbl
     {
         internal delegate* unmanaged[Stdcall]<IMFVideoSampleAllocatorEx*, Guid*, void**, HRESULT> QueryInterface_1;
