@@ -26,9 +26,6 @@ internal unsafe partial struct IMFActivate : IComIID
     internal HRESULT ActivateObject(Guid* riid, void** ppv)
         => ((Vtbl*)lpVtbl)->ActivateObject_34((IMFActivate*)Unsafe.AsPointer(ref this), riid, ppv);
 
-    internal HRESULT ShutdownObject()
-        => ((Vtbl*)lpVtbl)->ShutdownObject_35((IMFActivate*)Unsafe.AsPointer(ref this));
-
     internal struct Vtbl
     {
         internal delegate* unmanaged[Stdcall]<IMFActivate*, Guid*, void**, HRESULT> QueryInterface_1;
@@ -65,7 +62,6 @@ internal unsafe partial struct IMFActivate : IComIID
         internal void* GetItemByIndex_32;
         internal void* CopyAllItems_33;
         internal delegate* unmanaged[Stdcall]<IMFActivate*, Guid*, void**, HRESULT> ActivateObject_34;
-        internal delegate* unmanaged[Stdcall]<IMFActivate*, HRESULT> ShutdownObject_35;
     }
 
     [ComImport]

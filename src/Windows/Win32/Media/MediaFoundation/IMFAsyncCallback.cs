@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;
 
@@ -11,13 +10,6 @@ internal unsafe partial struct IMFAsyncCallback : IComIID
     private void** lpVtbl;
 
     internal static readonly Guid IID_Guid = new Guid(0xA27003CF, 0x2354, 0x4F2A, 0x8D, 0x6A, 0xAB, 0x7C, 0xFF, 0x15, 0x43, 0x7E);
-
-    internal struct Vtbl
-    {
-        internal delegate* unmanaged[Stdcall]<IMFAsyncCallback*, Guid*, void**, HRESULT> QueryInterface_1;
-        internal delegate* unmanaged[Stdcall]<IMFAsyncCallback*, uint> AddRef_2;
-        internal delegate* unmanaged[Stdcall]<IMFAsyncCallback*, uint> Release_3;
-    }
 
     [ComImport]
     [Guid("A27003CF-2354-4F2A-8D6A-AB7CFF15437E")]

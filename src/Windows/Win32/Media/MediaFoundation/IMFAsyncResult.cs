@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;
 
@@ -11,11 +10,4 @@ internal unsafe partial struct IMFAsyncResult : IComIID
     private void** lpVtbl;
 
     internal static readonly Guid IID_Guid = new Guid(0xAC6B7889, 0x0740, 0x4D51, 0x86, 0x19, 0x90, 0x59, 0x94, 0xA5, 0x5C, 0xC6);
-
-    internal struct Vtbl
-    {
-        internal delegate* unmanaged[Stdcall]<IMFAsyncResult*, Guid*, void**, HRESULT> QueryInterface_1;
-        internal delegate* unmanaged[Stdcall]<IMFAsyncResult*, uint> AddRef_2;
-        internal delegate* unmanaged[Stdcall]<IMFAsyncResult*, uint> Release_3;
-    }
 }

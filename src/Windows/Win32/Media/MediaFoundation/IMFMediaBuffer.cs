@@ -33,9 +33,6 @@ internal unsafe partial struct IMFMediaBuffer : IComIID
     internal HRESULT SetCurrentLength(uint cbCurrentLength)
         => ((Vtbl*)lpVtbl)->SetCurrentLength_7((IMFMediaBuffer*)Unsafe.AsPointer(ref this), cbCurrentLength);
 
-    internal HRESULT GetMaxLength(uint* pcbMaxLength)
-        => ((Vtbl*)lpVtbl)->GetMaxLength_8((IMFMediaBuffer*)Unsafe.AsPointer(ref this), pcbMaxLength);
-
     [OverloadResolutionPriority(1)]
     internal HRESULT Lock(out byte* ppbBuffer, out uint pcbMaxLength, out uint pcbCurrentLength)
     {
@@ -54,7 +51,6 @@ internal unsafe partial struct IMFMediaBuffer : IComIID
         internal delegate* unmanaged[Stdcall]<IMFMediaBuffer*, HRESULT> Unlock_5;
         internal delegate* unmanaged[Stdcall]<IMFMediaBuffer*, uint*, HRESULT> GetCurrentLength_6;
         internal delegate* unmanaged[Stdcall]<IMFMediaBuffer*, uint, HRESULT> SetCurrentLength_7;
-        internal delegate* unmanaged[Stdcall]<IMFMediaBuffer*, uint*, HRESULT> GetMaxLength_8;
     }
 
     [ComImport]

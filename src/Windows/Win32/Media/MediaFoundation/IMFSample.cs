@@ -29,9 +29,6 @@ internal unsafe partial struct IMFSample : IComIID
     internal HRESULT SetSampleTime(long hnsSampleTime)
         => ((Vtbl*)lpVtbl)->SetSampleTime_37((IMFSample*)Unsafe.AsPointer(ref this), hnsSampleTime);
 
-    internal HRESULT GetSampleDuration(long* phnsSampleDuration)
-        => ((Vtbl*)lpVtbl)->GetSampleDuration_38((IMFSample*)Unsafe.AsPointer(ref this), phnsSampleDuration);
-
     internal HRESULT SetSampleDuration(long hnsSampleDuration)
         => ((Vtbl*)lpVtbl)->SetSampleDuration_39((IMFSample*)Unsafe.AsPointer(ref this), hnsSampleDuration);
 
@@ -97,7 +94,7 @@ internal unsafe partial struct IMFSample : IComIID
         internal void* SetSampleFlags_35;
         internal delegate* unmanaged[Stdcall]<IMFSample*, long*, HRESULT> GetSampleTime_36;
         internal delegate* unmanaged[Stdcall]<IMFSample*, long, HRESULT> SetSampleTime_37;
-        internal delegate* unmanaged[Stdcall]<IMFSample*, long*, HRESULT> GetSampleDuration_38;
+        internal void* GetSampleDuration_38;
         internal delegate* unmanaged[Stdcall]<IMFSample*, long, HRESULT> SetSampleDuration_39;
         internal void* GetBufferCount_40;
         internal delegate* unmanaged[Stdcall]<IMFSample*, uint, IMFMediaBuffer**, HRESULT> GetBufferByIndex_41;
