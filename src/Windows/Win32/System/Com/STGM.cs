@@ -5,4 +5,5 @@ namespace Windows.Win32.System.Com;
 internal enum STGM : uint
 {
     STGM_DIRECT = 0x00000000U,
+    STGM_READ = 0x00000000U,
 }

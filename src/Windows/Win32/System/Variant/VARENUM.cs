@@ -9,4 +9,5 @@ internal enum VARENUM : ushort
     VT_UI4 = 19,
     VT_I8 = 20,
     VT_UI8 = 21,
+    VT_BLOB = 65,
 }
