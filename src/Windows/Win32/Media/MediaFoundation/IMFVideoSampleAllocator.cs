@@ -79,6 +79,35 @@ internal unsafe partial struct IMFVideoSampleAllocator : IVTable<IMFVideoSampleA
         return __result;
     }
 
+    internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->QueryInterface_1((IMFVideoSampleAllocator*)Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal unsafe uint AddRef()
+        => ((Vtbl*)lpVtbl)->AddRef_2((IMFVideoSampleAllocator*)Unsafe.AsPointer(ref this));
+
+    internal unsafe uint Release()
+        => ((Vtbl*)lpVtbl)->Release_3((IMFVideoSampleAllocator*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT SetDirectXManager(IUnknown* pManager)
+        => ((Vtbl*)lpVtbl)->SetDirectXManager_4((IMFVideoSampleAllocator*)Unsafe.AsPointer(ref this), pManager);
+
+    internal unsafe HRESULT UninitializeSampleAllocator()
+        => ((Vtbl*)lpVtbl)->UninitializeSampleAllocator_5((IMFVideoSampleAllocator*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT InitializeSampleAllocator(uint cRequestedFrames, IMFMediaType* pMediaType)
+        => ((Vtbl*)lpVtbl)->InitializeSampleAllocator_6((IMFVideoSampleAllocator*)Unsafe.AsPointer(ref this), cRequestedFrames, pMediaType);
+
+    internal unsafe HRESULT AllocateSample(IMFSample** ppSample)
+        => ((Vtbl*)lpVtbl)->AllocateSample_7((IMFVideoSampleAllocator*)Unsafe.AsPointer(ref this), ppSample);
+
+    public static unsafe void PopulateVTable(Vtbl* vtable)
+    {
+        vtable->SetDirectXManager_4 = &SetDirectXManager;
+        vtable->UninitializeSampleAllocator_5 = &UninitializeSampleAllocator;
+        vtable->InitializeSampleAllocator_6 = &InitializeSampleAllocator;
+        vtable->AllocateSample_7 = &AllocateSample;
+    }
+
     // VTable layout for the interface.
     internal struct Vtbl
     {
@@ -234,6 +263,46 @@ internal unsafe partial struct IMFVideoSampleAllocatorEx : IVTable<IMFVideoSampl
         HRESULT __result = this.QueryInterface(&guid, &local_ppvObject);
         ppvObject = (T*)local_ppvObject;
         return __result;
+    }
+
+    [OverloadResolutionPriority(1)]
+    internal unsafe HRESULT AllocateSample(out IMFSample* ppSample)
+    {
+        fixed (IMFSample** ppSample_local = &ppSample)
+            return this.AllocateSample(ppSample_local);
+    }
+
+    internal unsafe HRESULT QueryInterface(Guid* riid, void** ppvObject)
+        => ((Vtbl*)lpVtbl)->QueryInterface_1((IMFVideoSampleAllocatorEx*)Unsafe.AsPointer(ref this), riid, ppvObject);
+
+    internal unsafe uint AddRef()
+        => ((Vtbl*)lpVtbl)->AddRef_2((IMFVideoSampleAllocatorEx*)Unsafe.AsPointer(ref this));
+
+    internal unsafe uint Release()
+        => ((Vtbl*)lpVtbl)->Release_3((IMFVideoSampleAllocatorEx*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT SetDirectXManager(IUnknown* pManager)
+        => ((Vtbl*)lpVtbl)->SetDirectXManager_4((IMFVideoSampleAllocatorEx*)Unsafe.AsPointer(ref this), pManager);
+
+    internal unsafe HRESULT UninitializeSampleAllocator()
+        => ((Vtbl*)lpVtbl)->UninitializeSampleAllocator_5((IMFVideoSampleAllocatorEx*)Unsafe.AsPointer(ref this));
+
+    internal unsafe HRESULT InitializeSampleAllocator(uint cRequestedFrames, IMFMediaType* pMediaType)
+        => ((Vtbl*)lpVtbl)->InitializeSampleAllocator_6((IMFVideoSampleAllocatorEx*)Unsafe.AsPointer(ref this), cRequestedFrames, pMediaType);
+
+    internal unsafe HRESULT AllocateSample(IMFSample** ppSample)
+        => ((Vtbl*)lpVtbl)->AllocateSample_7((IMFVideoSampleAllocatorEx*)Unsafe.AsPointer(ref this), ppSample);
+
+    internal unsafe HRESULT InitializeSampleAllocatorEx(uint cInitialSamples, uint cMaximumSamples, [Optional] IMFAttributes* pAttributes, IMFMediaType* pMediaType)
+        => ((Vtbl*)lpVtbl)->InitializeSampleAllocatorEx_8((IMFVideoSampleAllocatorEx*)Unsafe.AsPointer(ref this), cInitialSamples, cMaximumSamples, pAttributes, pMediaType);
+
+    public static unsafe void PopulateVTable(Vtbl* vtable)
+    {
+        vtable->SetDirectXManager_4 = &SetDirectXManager;
+        vtable->UninitializeSampleAllocator_5 = &UninitializeSampleAllocator;
+        vtable->InitializeSampleAllocator_6 = &InitializeSampleAllocator;
+        vtable->AllocateSample_7 = &AllocateSample;
+        vtable->InitializeSampleAllocatorEx_8 = &InitializeSampleAllocatorEx;
     }
 
     // VTable layout for the interface.
