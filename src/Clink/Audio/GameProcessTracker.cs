@@ -531,7 +531,7 @@ internal static partial class GameProcessTracker
     /// name only that app qualifies, so the "game" voice source (a CUSTOM
     /// strip) stops mapping to whatever app happens to be in voice.
     /// </summary>
-    public static (uint pid, string name)? FindVoiceApp(string? preferredName)
+    public static (uint Pid, string Name)? FindVoiceApp(string? preferredName)
     {
         // With a chosen name, a one-element list keeps the same loop. The names are tried in list
         // order and the first one running wins.
@@ -550,7 +550,7 @@ internal static partial class GameProcessTracker
     /// that name is running. Discord, Chrome and the rest run as a tree of
     /// same-named processes, so one instance has to be picked.
     /// </summary>
-    public static (uint pid, string name)? FindProcessByName(string name)
+    public static (uint Pid, string Name)? FindProcessByName(string name)
     {
         var trimmed = name.Trim();
         // Only one trailing ".exe" is stripped, since GetProcessesByName expects the bare name.

@@ -130,5 +130,24 @@ internal sealed unsafe partial class AacEncoder : IDisposable
         Drain(onFrame);
     }
 
+    /// <summary>Hands every encoded frame the transform has ready to <paramref name="onFrame"/>, with its time.</summary>
+    private void Drain(Action<long, byte[]?> onFrame)
+    {
+        while (true)
+        {
+            // The AAC encoder takes the caller's output samples.
+            HRESULT hr = Mf.ProcessOutput(_mft, false, _outSize, out var sample);
+            if (hr == HRESULT.MF_E_TRANSFORM_NEED_MORE_INPUT) return;
+            if (hr.Failed) { Log.Warn($"AAC ProcessOutput failed 0x{(uint)hr.Value:X8}"); return; }
+            try
+            {
+                long pts;
+                sample->GetSampleTime(&pts);
+                onFrame(pts, Mf.ReadSampleBytes(sample));
+            }
+            finally { sample->Release(); }
+        }
+    }
+
     public void Dispose() => ComUtil.Release(ref _mft);
 }

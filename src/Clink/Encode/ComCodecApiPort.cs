@@ -40,6 +40,24 @@ sealed unsafe partial class ComCodecApiPort : ICodecApiPort
         finally { Clear(&v); }
     }
 
+    // Writes a VT_UI4 value; the HRESULT is returned as it is.
+    public int SetU32(Guid key, uint value)
+    {
+        VARIANT v = default;
+        v.Anonymous.Anonymous.vt = VARENUM.VT_UI4;
+        v.Anonymous.Anonymous.Anonymous.ulVal = value;
+        return _c->SetValue(&key, &v).Value;
+    }
+
+    // Writes a VT_BOOL value (VARIANT_TRUE is -1).
+    public int SetBool(Guid key, bool value)
+    {
+        VARIANT v = default;
+        v.Anonymous.Anonymous.vt = VARENUM.VT_BOOL;
+        v.Anonymous.Anonymous.Anonymous.boolVal = value ? VARIANT_BOOL.VARIANT_TRUE : VARIANT_BOOL.VARIANT_FALSE;
+        return _c->SetValue(&key, &v).Value;
+    }
+
     /// <summary>
     /// Clearing errors are swallowed so cleanup never throws out of a finally.
     /// </summary>

@@ -25,7 +25,7 @@ static internal class EncoderExperiments
         _ => "off",
     };
 
-    public static (EncoderMode, string?) Parse(string? value)
+    public static (EncoderMode Mode, string? ErrorText) Parse(string? value)
     {
         // Null, blank and differently cased values all normalize before matching; empty means off.
         string s = (value ?? "").Trim().ToLowerInvariant();

@@ -206,7 +206,7 @@ internal sealed partial class Mp4Muxer : IDisposable
     }
 
     public static Mp4Muxer CreateProgressive(
-        string inProgressPath, string finalPath, VideoTrackDesc video, IEnumerable<AudioTrackDesc> audio, long origin100ns, bool aligned = true)
+        string inProgressPath, string finalPath, VideoTrackDesc video, IEnumerable<AudioTrackDesc> audio, long origin100ns, bool enableEditLists = true)
     {
         var d0 = Path.GetPathRoot(Path.GetFullPath(inProgressPath)) ?? "";
         var d1 = Path.GetPathRoot(Path.GetFullPath(finalPath)) ?? "";
@@ -216,7 +216,7 @@ internal sealed partial class Mp4Muxer : IDisposable
             throw new ArgumentException($"The in-progress file ({d0}) and the final file ({d1}) must be on the same volume");
         var tracks = audio.ToList();
 
-        var m = new Mp4Muxer(finalPath, inProgressPath, video, tracks, origin100ns, aligned, true, false);
+        var m = new Mp4Muxer(finalPath, inProgressPath, video, tracks, origin100ns, enableEditLists, true, false);
         try
         {
             m.WriteFileHead(0);
@@ -227,8 +227,8 @@ internal sealed partial class Mp4Muxer : IDisposable
             // _journal.
             m._idx = new FileStream(idxPath, FileMode.CreateNew, FileAccess.Write, FileShare.Read, 1);
             m._idxPath = idxPath;
-            m.WriteJournalHeader(video, tracks, origin100ns, aligned);
-            m.Flush(durable: false);
+            m.WriteJournalHeader(video, tracks, origin100ns, enableEditLists);
+            m.Flush(unconditional: false);
             return m;
         }
         catch
@@ -327,12 +327,12 @@ internal sealed partial class Mp4Muxer : IDisposable
         _journalLength = 0;
     }
 
-    public void Flush(bool durable)
+    public void Flush(bool unconditional)
     {
         if (!_progressive || _finished) return;
-        _temp.Flush(durable);
+        _temp.Flush(unconditional);
         DrainJournal();
-        _idx?.Flush(durable);
+        _idx?.Flush(unconditional);
     }
 
     /// <summary>

@@ -1,3 +1,8 @@
+using Clink.Native;
+using Windows.Win32;
+using Windows.Win32.Foundation;
+using Windows.Win32.Media.MediaFoundation;
+
 namespace Clink.Encode;
 
 sealed class VideoTrackDesc
@@ -29,4 +34,111 @@ sealed class AudioTrackDesc
     /// 1024 samples per frame at 48000 Hz is about 21.3 ms per frame.
     /// </summary>
     public int SamplesPerFrame = 1024;
+}
+
+// The encoder's search, its output and its teardown (the rest is in VideoEncoder.2.cs).
+internal sealed partial class VideoEncoder
+{
+    /// <summary>The first hardware encoder Media Foundation lists for the subtype, activated.</summary>
+    private static unsafe IMFTransform* FindHardwareEncoder(Guid subtype, out string name)
+    {
+        var output = new MFT_REGISTER_TYPE_INFO { guidMajorType = PInvoke.MFMediaType_Video, guidSubtype = subtype };
+        IMFActivate** list = null;
+        uint count = 0;
+        ComUtil.Check(PInvoke.MFTEnumEx(PInvoke.MFT_CATEGORY_VIDEO_ENCODER,
+            MFT_ENUM_FLAG.MFT_ENUM_FLAG_HARDWARE | MFT_ENUM_FLAG.MFT_ENUM_FLAG_SORTANDFILTER, null, &output, &list, &count), "MFTEnumEx");
+        try
+        {
+            for (uint i = 0; i < count; i++)
+            {
+                var found = GetString((IMFAttributes*)list[i], PInvoke.MFT_FRIENDLY_NAME_Attribute) ?? "hardware encoder";
+                var iid = typeof(IMFTransform).GUID;
+                void* mft;
+                var hr = list[i]->ActivateObject(&iid, &mft);
+                if (hr.Succeeded) { name = found; return (IMFTransform*)mft; }
+                Log.Warn($"Video encoder {found} could not be activated: 0x{(uint)hr.Value:X8}");
+            }
+        }
+        finally
+        {
+            for (uint i = 0; i < count; i++) list[i]->Release();
+            PInvoke.CoTaskMemFree(list);
+        }
+        throw new InvalidOperationException("No hardware video encoder for this codec was found.");
+    }
+
+    /// <summary>One METransformHaveOutput: the frame goes to <see cref="OnOutput"/>.</summary>
+    private unsafe void DrainOutput()
+    {
+        var hr = Mf.ProcessOutput(_mft, _providesSamples, _outputSize, out var sample);
+        if (hr == HRESULT.MF_E_TRANSFORM_STREAM_CHANGE)
+        {
+            // The encoder renegotiated its output: take its new type and the parameter sets in it.
+            if (_mft->GetOutputAvailableType(0, 0, out var type).Succeeded)
+            {
+                _mft->SetOutputType(0, type, 0);
+                type->Release();
+            }
+            RefreshSequenceHeader();
+            return;
+        }
+        if (hr.Failed)
+        {
+            if (hr != HRESULT.MF_E_TRANSFORM_NEED_MORE_INPUT)
+            {
+                Log.Warn($"ProcessOutput failed 0x{(uint)hr.Value:X8}");
+                if (_options.Blocking) Interlocked.Increment(ref OutputFailures);
+            }
+            return;
+        }
+        try
+        {
+            long pts = 0;
+            sample->GetSampleTime(&pts);
+            var attrs = (IMFAttributes*)sample;
+            bool key = Mf.GetU32(attrs, PInvoke.MFSampleExtension_CleanPoint, 0) != 0;
+            if (Mf.GetU64(attrs, PInvoke.MFSampleExtension_DecodeTimestamp, ulong.MaxValue) != ulong.MaxValue)
+                Interlocked.Increment(ref OutputsWithDts);
+            var data = Mf.ReadSampleBytes(sample);
+            if (SequenceHeader == null) RefreshSequenceHeader();
+            if (_cfg.Av1) key = InspectAv1(data, key);
+            Interlocked.Increment(ref FramesOut);
+            OnOutput?.Invoke(pts, key, data);
+        }
+        finally { sample->Release(); }
+    }
+
+    private static unsafe void SetCodecApiU32(ICodecAPI* api, Guid key, uint value)
+    {
+        int hr = new ComCodecApiPort(api).SetU32(key, value);
+        if (hr < 0) Log.Warn($"ICodecAPI {key} = {value} refused: 0x{(uint)hr:X8}");
+    }
+
+    private static unsafe void SetCodecApiBool(ICodecAPI* api, Guid key, bool value)
+    {
+        int hr = new ComCodecApiPort(api).SetBool(key, value);
+        if (hr < 0) Log.Warn($"ICodecAPI {key} = {value} refused: 0x{(uint)hr:X8}");
+    }
+
+    /// <summary>Stops the event loop and releases the transform, the allocator and what is still queued.</summary>
+    public unsafe void Dispose()
+    {
+        _stop = true;
+        if (_mft != null)
+        {
+            try { _mft->ProcessMessage(MFT_MESSAGE_TYPE.MFT_MESSAGE_NOTIFY_END_STREAMING, 0); } catch { }
+            // Shutting the transform down ends a GetEvent that is waiting in the event loop.
+            var shutdown = ComUtil.TryQuery<IMFShutdown>(_mft);
+            if (shutdown != null) { shutdown->Shutdown(); ComUtil.Release(ref shutdown); }
+        }
+        _thread?.Join(2000);
+        _thread = null;
+        lock (_lock)
+            while (_pending.Count > 0) ((IMFSample*)_pending.Dequeue())->Release();
+        ComUtil.Release(ref _alloc);
+        ComUtil.Release(ref _inputType);
+        ComUtil.Release(ref _gen);
+        ComUtil.Release(ref _mft);
+        _drained.Dispose();
+    }
 }

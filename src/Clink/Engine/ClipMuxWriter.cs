@@ -36,9 +36,20 @@ internal sealed class ClipMuxWriter : IDisposable
 
     private long _prev = long.MinValue;
 
-    public ClipMuxWriter(ClipOutput output, ClipVideoConfig video, IReadOnlyList<AudioTrackDesc> audio, long origin100ns, bool aligned = true)
+    /// <summary>Why a recording whose disk budget ran out ended.</summary>
+    public const string BudgetError = "The disk is nearly full: the recording ends with what it holds";
+    // An extendable writer grows its file only while the disk keeps this much free; past it the
+    // samples are refused and the file is finished with what it holds.
+    private const long BudgetReserve = 256L << 20;
+    private readonly bool _extendable;
+    private long _budget;          // bytes that may be written before the free space is asked again
+
+    /// <summary>An extendable writer ran out of disk and takes no more samples.</summary>
+    public bool BudgetExhausted { get; private set; }
+
+    public ClipMuxWriter(ClipOutput output, ClipVideoConfig video, IReadOnlyList<AudioTrackDesc> audio, long origin100ns, bool aligned = true, bool extendable = false)
     {
-        _output = output; _video = video; _audio = audio; _origin = origin100ns; _aligned = aligned;
+        _output = output; _video = video; _audio = audio; _origin = origin100ns; _aligned = aligned; _extendable = extendable;
         _av1 = video.Codec == "av1";
         _hevc = video.Codec == "hevc";
         // A frame rate of 0 gives no grid; Snap then only keeps timestamps strictly increasing.
@@ -134,6 +145,7 @@ internal sealed class ClipMuxWriter : IDisposable
                 {
                     // Held video is written with the same value as both its decode and
                     // presentation time, as live frames are.
+                    if (!Spend(p.Data.Length)) continue;
                     if (p.Track < 0) _mux.WriteVideo(p.Pts, p.Pts, p.Keyframe, p.Data);
                     else _mux.WriteAudio(p.Track, p.Pts, p.Data);
                 }
@@ -141,7 +153,25 @@ internal sealed class ClipMuxWriter : IDisposable
                 _pendingBytes = 0;
             }
         }
-        _mux.WriteVideo(snapped, snapped, keyframe, sample);
+        if (Spend(sample.Length)) _mux.WriteVideo(snapped, snapped, keyframe, sample);
+    }
+
+    // Whether an extendable writer may still write this many bytes; the free space is asked again
+    // only once what it allowed last time is spent.
+    private bool Spend(int bytes)
+    {
+        if (!_extendable) return true;
+        if (BudgetExhausted) return false;
+        if (bytes > _budget)
+        {
+            long free;
+            try { free = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(_output.Path))!).AvailableFreeSpace; }
+            catch { free = long.MaxValue; }
+            _budget = free == long.MaxValue ? long.MaxValue : free - BudgetReserve;
+            if (bytes > _budget) { BudgetExhausted = true; return false; }
+        }
+        if (_budget != long.MaxValue) _budget -= bytes;
+        return true;
     }
 
     private void CheckPendingCap(long? videoPts)
@@ -172,7 +202,7 @@ internal sealed class ClipMuxWriter : IDisposable
             CheckPendingCap(null);
             return;
         }
-        _mux.WriteAudio(track, frame.Pts, frame.Data);
+        if (Spend(frame.Data.Length)) _mux.WriteAudio(track, frame.Pts, frame.Data);
     }
 
     private Mp4Muxer CreateMuxer()
@@ -190,13 +220,13 @@ internal sealed class ClipMuxWriter : IDisposable
     }
 
     // Only a progressive file is pushed towards disk before Finish.
-    public void Flush(bool durable)
+    public void Flush(bool sync)
     {
         if (!_output.IsProgressive || _finished)
         {
             return;
         }
-        _mux?.Flush(durable);
+        _mux?.Flush(sync);
     }
 
     public ClipMuxResult Finish()

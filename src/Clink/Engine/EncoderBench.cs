@@ -628,7 +628,7 @@ internal static class EncoderBench
                     // already exists; the sizes, grid and origin are set before feeding starts.
                     mux ??= new ClipMuxWriter(ClipOutput.FastStart(mp4),
                         new ClipVideoConfig(a.Codec, w, h, gridFps, encoder!.SequenceHeader), [],
-                        origin: origin, confirmProducers: false);
+                        origin);
                     mux.AddVideo(output.Pts, output.Key, output.AnnexB);
                     samples.Add((output.Pts, output.AnnexB.Length));
                     payload += output.AnnexB.Length;

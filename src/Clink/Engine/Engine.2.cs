@@ -628,7 +628,7 @@ sealed class Engine : IDisposable
         get
         {
             var rng = _ring?.Range();
-            return rng == null ? 0 : (rng.Value.end - rng.Value.start) / 1e7;
+            return rng == null ? 0 : (rng.Value.last - rng.Value.first) / 1e7;
         }
     }
 
@@ -663,7 +663,7 @@ sealed class Engine : IDisposable
                     kind,
                     trk.Source?.IsRunning ?? false,
                     detail,
-                    IsMuted: !trk.Enabled));
+                    MixOnly: !trk.Enabled));
             }
         }
         return new EngineStats(
@@ -676,7 +676,7 @@ sealed class Engine : IDisposable
             _ring?.Capacity ?? 0,
             tracks,
             _gameName,
-            IsHdr: _capture?.IsHdr ?? false,
+            Hdr: _capture?.IsHdr ?? false,
             RingSeconds: _ring != null ? _ringSeconds : _cfg.BufferSeconds,
             Codec: _cfg.Codec);
     }
@@ -918,7 +918,7 @@ sealed class Engine : IDisposable
         var rec = Volatile.Read(ref _sink);
         if (rec != null)
         {
-            rec.Stop(RecordingEndReason.UserStopped, join: true);
+            rec.Stop(RecordingEndReason.UserStopped, catchUp: true);
             return rec.Completion;
         }
         // With no recording running, the last one's result is returned; never having recorded

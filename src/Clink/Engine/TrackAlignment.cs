@@ -311,10 +311,10 @@ internal static class TrimCli
         }
         if (gains.Count is 0 && drops.Count is 0)
         {
-            Engine.Trimmer.Trim(clip, output, from, to, null); // every track copied
+            Trimmer.Trim(clip, output, from, to, null); // every track copied
             return;
         }
-        var tracks = Engine.Trimmer.ReadAudioTracks(clip) ?? throw new System.InvalidOperationException(
+        var tracks = Trimmer.ReadAudioTracks(clip) ?? throw new System.InvalidOperationException(
             "--gain and --drop need a clip written by Clink (its audio tracks have names)");
         var names = tracks.Select(t => t.Name).ToArray();
         var volumes = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(1f, names.Length));
@@ -331,7 +331,7 @@ internal static class TrimCli
         }
         var mix = MixPlan.Export(roles, included, volumes);
         for (int i = 0; i < mix.Length; i++) System.Console.WriteLine("  " + Describe(i, names, mix[i]));
-        Engine.Trimmer.Trim(clip, output, from, to, names, mix);
+        Trimmer.Trim(clip, output, from, to, names, mix);
     }
 
     internal static (string Track, float Gain) ParseGain(string text)

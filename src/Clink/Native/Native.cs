@@ -34,6 +34,32 @@ static class ComUtil
         return h;
     }
 
+    /// <summary>Releases the interface and clears the pointer; a null pointer is left alone.</summary>
+    public static unsafe void Release<T>(ref T* p) where T : unmanaged
+    {
+        var q = p;
+        p = null;
+        if (q != null) ((IUnknown*)q)->Release();
+    }
+
+    /// <summary>The object's interface T (by the struct's [Guid]), or null when it has none.</summary>
+    public static unsafe T* TryQuery<T>(void* obj) where T : unmanaged
+    {
+        if (obj == null) return null;
+        Guid iid = typeof(T).GUID;
+        void* pv;
+        return ((IUnknown*)obj)->QueryInterface(&iid, &pv).Succeeded ? (T*)pv : null;
+    }
+
+    /// <summary>The object's interface T; throws, naming <paramref name="what"/>, when it has none.</summary>
+    public static unsafe T* Query<T>(void* obj, string what) where T : unmanaged
+    {
+        Guid iid = typeof(T).GUID;
+        void* pv;
+        ((IUnknown*)obj)->QueryInterface(&iid, &pv).Check(what);
+        return (T*)pv;
+    }
+
     /// <summary>QueryPerformanceCounter time in 100ns units, via Stopwatch.GetTimestamp.</summary>
     public static long QpcNow100ns()
     {
@@ -285,6 +311,39 @@ internal sealed unsafe class D3DDevice : IDisposable
         }
     }
 
+    /// <summary>A device on the adapter the monitor is attached to (the first hardware adapter when none is found).</summary>
+    public static D3DDevice CreateForMonitor(HMONITOR monitor)
+    {
+        IDXGIFactory1* factory = null;
+        LUID? luid = null;
+        try
+        {
+            var iid = IDXGIFactory1.IID_Guid;
+            void* factoryPtr;
+            PInvoke.CreateDXGIFactory1(&iid, &factoryPtr).Check("CreateDXGIFactory1");
+            factory = (IDXGIFactory1*)factoryPtr;
+            IDXGIAdapter1* adapter;
+            for (uint a = 0; luid == null && factory->EnumAdapters1(a, &adapter).Succeeded; a++)
+            {
+                IDXGIOutput* output;
+                for (uint o = 0; luid == null && adapter->EnumOutputs(o, &output).Succeeded; o++)
+                {
+                    DXGI_OUTPUT_DESC od;
+                    if (output->GetDesc(&od).Succeeded && od.Monitor == monitor)
+                    {
+                        DXGI_ADAPTER_DESC1 ad;
+                        adapter->GetDesc1(&ad);
+                        luid = ad.AdapterLuid;
+                    }
+                    ComUtil.Release(ref output);
+                }
+                ComUtil.Release(ref adapter);
+            }
+        }
+        finally { ComUtil.Release(ref factory); }
+        return CreateForAdapter(luid, lowPriority: false);
+    }
+
     /// <summary>A single-mip, single-slice texture.</summary>
     public ID3D11Texture2D* CreateTexture(uint width, uint height, DXGI_FORMAT format,
         D3D11_BIND_FLAG bind, D3D11_USAGE usage = D3D11_USAGE.D3D11_USAGE_DEFAULT,
@@ -458,6 +517,32 @@ static unsafe class Mf
             // leaves the buffer alive inside the returned sample.
             buffer->Release();
         }
+    }
+
+    /// <summary>
+    /// One ProcessOutput call on stream 0. When the transform does not provide its samples, one with a
+    /// buffer of <paramref name="size"/> bytes is handed in. On success the caller owns <paramref name="sample"/>.
+    /// </summary>
+    public static HRESULT ProcessOutput(IMFTransform* mft, bool providesSamples, uint size, out IMFSample* sample)
+    {
+        IMFSample* own = null;
+        if (!providesSamples)
+        {
+            IMFMediaBuffer* buffer;
+            PInvoke.MFCreateSample(&own).Check("MFCreateSample");
+            PInvoke.MFCreateMemoryBuffer(Math.Max(1u, size), &buffer).Check("MFCreateMemoryBuffer");
+            own->AddBuffer(buffer);
+            buffer->Release();
+        }
+        var data = new MFT_OUTPUT_DATA_BUFFER { dwStreamID = 0, pSample = own };
+        uint status;
+        var hr = mft->ProcessOutput(0, 1, &data, &status);
+        if (data.pEvents != null) data.pEvents->Release();
+        sample = hr.Succeeded ? data.pSample : null;
+        // A transform that failed may still have handed back (or kept) the sample given to it.
+        if (hr.Failed && data.pSample != null) data.pSample->Release();
+        else if (hr.Failed && own != null && data.pSample != own) own->Release();
+        return hr;
     }
 
     public static byte[] ReadSampleBytes(IMFSample* sample)

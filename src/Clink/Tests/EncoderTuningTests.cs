@@ -908,7 +908,7 @@ internal static class EncoderTuningTests
         {
             // preferHardware is false, so the adapter is not chosen for hardware here; the probe
             // logs which one it got.
-            using var d3d = D3DDevice.CreateForAdapter(null, preferHardware: false);
+            using var d3d = D3DDevice.CreateForAdapter(null, lowPriority: false);
             Say("adapter: " + d3d.AdapterName);
             var opened = 0;
             foreach (var codec in new[] { "h264", "hevc" })
@@ -976,7 +976,7 @@ internal static class EncoderTuningTests
         }
         ShareTranscoderTests.OnMta(() =>
         {
-            using var d3d = D3DDevice.CreateForAdapter(null, preferHardware: false);
+            using var d3d = D3DDevice.CreateForAdapter(null, lowPriority: false);
             SayQvs("adapter: " + d3d.AdapterName);
             var opened = 0;
             foreach (var codec in new[] { "h264", "hevc" })
@@ -1066,7 +1066,7 @@ internal static class EncoderTuningTests
         }
         ShareTranscoderTests.OnMta(() =>
         {
-            using var d3d = D3DDevice.CreateForAdapter(null, preferHardware: false);
+            using var d3d = D3DDevice.CreateForAdapter(null, lowPriority: false);
             SayQvs("adapter: " + d3d.AdapterName);
             var opened = 0;
             foreach (var codec in new[] { "h264", "hevc" })
