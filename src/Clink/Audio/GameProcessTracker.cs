@@ -41,6 +41,16 @@ internal static partial class GameProcessTracker
     /// Called once per top-level window by EnumWindows. It appends to this thread's list, so that
     /// list must be non-null on the enumerating thread before enumeration starts.
     /// </summary>
+    /// <summary>The top-level windows, in the z-order EnumWindows gives them.</summary>
+    private static unsafe List<IntPtr> TopLevelWindows()
+    {
+        t_windows = new List<IntPtr>();
+        PInvoke.EnumWindows(&EnumProc, default);
+        var found = t_windows;
+        t_windows = null;
+        return found;
+    }
+
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvStdcall)])]
     private static unsafe BOOL EnumProc(HWND hwnd, LPARAM lparam)
     {
@@ -233,7 +243,7 @@ internal static partial class GameProcessTracker
                     var hit = FindProcessByName(name);
                     if (hit is not null)
                     {
-                        return new GameResult(hit.Value.pid, hit.Value.name, "custom");
+                        return new GameResult(hit.Value.Pid, hit.Value.Name, "custom");
                     }
                 }
             }

@@ -36,8 +36,8 @@ internal sealed record AppliedTuning(
     uint BFrames,
     uint? QualityVsSpeed,
     uint Gop,
-    string Fallback,
-    string Report,
+    string? Fallback = null,
+    string? Report = null,
     // Post-type-negotiation B-frames state; "" if not observed.
     string BFramesState = "")
 {

@@ -18,8 +18,8 @@ internal sealed partial class Mp4Muxer : IDisposable
     internal sealed class DurationLimitException(string message) : InvalidOperationException(message);
 
     public Mp4Muxer(
-        string path, VideoTrackDesc video, IEnumerable<AudioTrackDesc> audio, long origin100ns, bool aligned = true) :
-        this(path, path + ".tmp", video, audio, origin100ns, aligned, false, false)
+        string path, VideoTrackDesc video, IEnumerable<AudioTrackDesc> audio, long origin100ns, bool enableEditLists = true) :
+        this(path, path + ".tmp", video, audio, origin100ns, enableEditLists, false, false)
     { }
 
     /// <summary>Brand marking files whose video timestamps are already on the recording clock.</summary>

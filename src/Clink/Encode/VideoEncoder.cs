@@ -74,7 +74,8 @@ internal sealed partial class VideoEncoder
         if (hr == HRESULT.MF_E_TRANSFORM_STREAM_CHANGE)
         {
             // The encoder renegotiated its output: take its new type and the parameter sets in it.
-            if (_mft->GetOutputAvailableType(0, 0, out var type).Succeeded)
+            IMFMediaType* type;
+            if (_mft->GetOutputAvailableType(0, 0, &type).Succeeded)
             {
                 _mft->SetOutputType(0, type, 0);
                 type->Release();

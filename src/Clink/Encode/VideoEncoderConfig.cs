@@ -7,7 +7,7 @@ namespace Clink.Encode;
 /// <param name="BitrateBps">Target bits per second.</param>
 /// <param name="Codec">The codec to produce.</param>
 /// <param name="GopSeconds">The keyframe interval.</param>
-internal sealed record VideoEncoderConfig(uint Width, uint Height, uint Fps, uint BitrateBps, string Codec, float GopSeconds)
+internal sealed record VideoEncoderConfig(uint Width, uint Height, uint Fps, uint BitrateBps, string Codec = "h264", float GopSeconds = 1)
 {
     /// <summary>Creates a configuration for H.264 or HEVC.</summary>
     /// <param name="width">Frame width.</param>

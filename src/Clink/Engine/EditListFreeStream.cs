@@ -160,6 +160,17 @@ internal sealed partial class EditListFreeStream : IStream, ISequentialStream, I
         }
     }
 
+    /// <summary>The stream's size, for Media Foundation's byte stream; no name is handed out.</summary>
+    public unsafe HRESULT Stat(Windows.Win32.System.Com.STATSTG* pstatstg, Windows.Win32.System.Com.STATFLAG grfStatFlag)
+    {
+        if (pstatstg == null) return STG_E_INVALIDPOINTER;
+        if (_file is null) return COR_E_OBJECTDISPOSED;
+        *pstatstg = default;
+        pstatstg->type = 2;                             // STGTY_STREAM
+        pstatstg->cbSize = (ulong)_length;
+        return default;
+    }
+
     public unsafe HRESULT SetSize(ulong libNewSize) => E_NOTIMPL;
 
     public unsafe HRESULT CopyTo(Windows.Win32.System.Com.IStream* pstm, ulong cb, ulong* pcbRead, ulong* pcbWritten) => E_NOTIMPL;

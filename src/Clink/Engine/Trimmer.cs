@@ -18,6 +18,8 @@ namespace Clink.Engine;
 /// mix changes.
 /// </summary>
 internal static partial class Trimmer {
+    static void Check(HRESULT hr, string what) => hr.Check(what);
+
     private const uint AnyStream = 0xFFFFFFFE;
     private const uint AllStreams = 0xFFFFFFFE;
 

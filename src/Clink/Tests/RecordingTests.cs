@@ -149,8 +149,8 @@ internal static class RecordingTests
         Check.Equal(ka.Audio.Select(x => x.StartOffset).ToArray(), kb.Audio.Select(x => x.StartOffset).ToArray(), what + ": offsets");
         Check.Equal(ka.AudioEditBoxes.Length, kb.AudioEditBoxes.Length, what + ": one edit list box per audio track");
 
-        var (da, sa) = MediaProbe.Probe(a, timelineShift: true);
-        var (db, sb) = MediaProbe.Probe(b, timelineShift: true);
+        var (da, sa) = MediaProbe.Probe(a, hideEditLists: true);
+        var (db, sb) = MediaProbe.Probe(b, hideEditLists: true);
         SameMoov(a, b, what);
         // Samples and timestamps per track, and the delta runs: the timeline has to be the
         // same too, not only the bytes.
