@@ -50,14 +50,18 @@ internal static partial class ClipSource
             // Only the audio streams are read, so no other stream's queue fills up.
             reader->SetStreamSelection(0xFFFFFFFE, false);
             foreach (var s in streams) reader->SetStreamSelection(s, true);
-            var first = streams.Select(s => new[] { NextTimestamp(reader, s), NextTimestamp(reader, s), NextTimestamp(reader, s) }).ToArray();
+            var first = new long[streams.Count][];
+            for (int i = 0; i < first.Length; i++)
+                first[i] = [NextTimestamp(reader, streams[i]), NextTimestamp(reader, streams[i]), NextTimestamp(reader, streams[i])];
             if (!seek) return new ProbeReading(first, []);
             var at = new PROPVARIANT();
             at.Anonymous.Anonymous.vt = VARENUM.VT_I8;
             at.Anonymous.Anonymous.Anonymous.hVal = SeekTo;
             var format = Guid.Empty;
             ComUtil.Check(reader->SetCurrentPosition(&format, &at), "SetCurrentPosition");
-            return new ProbeReading(first, streams.Select(s => NextTimestamp(reader, s)).ToArray());
+            var seeked = new long[streams.Count];
+            for (int i = 0; i < seeked.Length; i++) seeked[i] = NextTimestamp(reader, streams[i]);
+            return new ProbeReading(first, seeked);
         }
         finally
         {

@@ -330,9 +330,9 @@ sealed class Engine : IDisposable
         _ready.Set();
 
         // Falls back to a plain waitable timer when the high-resolution flag is refused.
-        timer = PInvoke.CreateWaitableTimerEx(null, null, TimerHighResolution, TimerAllAccess);
+        unsafe { timer = PInvoke.CreateWaitableTimerEx(null, null, TimerHighResolution, TimerAllAccess); }
         if (timer.IsNull)
-            timer = PInvoke.CreateWaitableTimerEx(null, null, 0, TimerAllAccess);
+            unsafe { timer = PInvoke.CreateWaitableTimerEx(null, null, 0, TimerAllAccess); }
 
         // Interval in 100 ns units: at 60 fps it is 166,666, about 16.7 ms.
         long interval = 10_000_000 / _cfg.Fps;

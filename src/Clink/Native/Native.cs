@@ -312,7 +312,7 @@ internal sealed unsafe class D3DDevice : IDisposable
     }
 
     /// <summary>A device on the adapter the monitor is attached to (the first hardware adapter when none is found).</summary>
-    public static D3DDevice CreateForMonitor(HMONITOR monitor)
+    public static D3DDevice CreateForMonitor(nint monitor)
     {
         IDXGIFactory1* factory = null;
         LUID? luid = null;
@@ -329,7 +329,7 @@ internal sealed unsafe class D3DDevice : IDisposable
                 for (uint o = 0; luid == null && adapter->EnumOutputs(o, &output).Succeeded; o++)
                 {
                     DXGI_OUTPUT_DESC od;
-                    if (output->GetDesc(&od).Succeeded && od.Monitor == monitor)
+                    if (output->GetDesc(&od).Succeeded && od.Monitor == (HMONITOR)monitor)
                     {
                         DXGI_ADAPTER_DESC1 ad;
                         adapter->GetDesc1(&ad);

@@ -1,3 +1,4 @@
+using Clink.Services.Localization;
 using Windows.Win32.Foundation;
 using Windows.Win32.Media.MediaFoundation;
 using Windows.Win32.System.Com.StructuredStorage;
@@ -19,4 +20,10 @@ internal sealed unsafe partial class ClipPlayer
         var format = Guid.Empty;
         Check(reader->SetCurrentPosition(&format, &at), "SetCurrentPosition");
     }
+}
+
+/// <summary>The preview could not open a clip; the note is what the user is shown, its English the message.</summary>
+internal sealed class ClipPlayerException : Exception
+{
+    public ClipPlayerException(Services.Note note) : base(note.English) => this.Attach(note);
 }
