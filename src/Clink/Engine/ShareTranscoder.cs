@@ -1099,6 +1099,38 @@ internal static partial class ShareTranscoder
     }
 
     /// <summary>
+    /// The system-memory path of <see cref="CopyFrame"/>: the sample's NV12 bytes, at the decoder's stride or
+    /// tightly packed, go through a staging texture made on first use.
+    /// </summary>
+    private static unsafe void Upload(D3DDevice d3d, IMFSample* sample, ID3D11Texture2D* dst, uint dstSub, int width, int height, int defaultStride, D3D11_BOX* box, ref ID3D11Texture2D* staging)
+    {
+        if (staging == null)
+            staging = d3d.CreateTexture((uint)width, (uint)height, DXGI_FORMAT.DXGI_FORMAT_NV12, 0,
+                D3D11_USAGE.D3D11_USAGE_STAGING, D3D11_CPU_ACCESS_FLAG.D3D11_CPU_ACCESS_WRITE);
+        IMFMediaBuffer* buffer;
+        ComUtil.Check(sample->ConvertToContiguousBuffer(&buffer), "ConvertToContiguousBuffer");
+        try
+        {
+            byte* data;
+            uint max, length;
+            ComUtil.Check(buffer->Lock(&data, &max, &length), "IMFMediaBuffer.Lock");
+            try
+            {
+                int pitch = defaultStride > 0 ? defaultStride : width;
+                int rows = Nv12LumaRows(length, pitch, width, height);
+                if (rows == 0)
+                    throw new ShareTranscodeException(ShareTranscodeFailure.Unsupported, Note.Of("reason|the video decoder gave {bytes} bytes for a {size} NV12 frame",
+                        ("bytes", length.ToString(System.Globalization.CultureInfo.InvariantCulture)), ("size", $"{width}x{height}")), null);
+                // The row size that explains the length: the stride, or else the width.
+                long row = rows * 3L * pitch / 2 == length ? pitch : width;
+                CopyPlanes(d3d, data, row, data + rows * row, width, height, dst, dstSub, box, staging);
+            }
+            finally { buffer->Unlock(); }
+        }
+        finally { buffer->Release(); }
+    }
+
+    /// <summary>
     /// Copy the luma and chroma planes of one NV12 frame into the staging texture, row by row at the
     /// source's pitch, then on the GPU into the encoder's texture slice.
     /// </summary>

@@ -52,6 +52,43 @@ internal static class Monitors
         return true;
     }
 
+    /// <summary>
+    /// Every monitor attached to the desktop, in GDI's order: its place and size, whether it is the primary one
+    /// and whether it shows HDR, with DXGI's color space and DisplayConfig's name and SDR white level.
+    /// </summary>
+    public static unsafe List<MonitorInfo> Enumerate()
+    {
+        t_handles = new List<nint>();
+        List<nint> handles;
+        try
+        {
+            EnumDisplayMonitors(default, null, &EnumProc, default);
+            handles = t_handles;
+        }
+        finally { t_handles = null; }
+
+        var dxgi = QueryDxgiOutputs();
+        var cfg = QueryDisplayConfig();
+        var list = new List<MonitorInfo>();
+        foreach (var h in handles)
+        {
+            var info = new MONITORINFOEXW();
+            info.monitorInfo.cbSize = (uint)sizeof(MONITORINFOEXW);
+            if (!GetMonitorInfo((HMONITOR)h, (MONITORINFO*)&info)) continue;
+            var r = info.monitorInfo.rcMonitor;
+            string device = info.szDevice.ToString();
+            dxgi.TryGetValue(h, out var d);
+            bool known = cfg.TryGetValue(device, out var c);
+            // A monitor shows HDR when Windows has advanced color on for it, or DXGI reports the PQ color space.
+            bool hdr = known && c.AdvancedColorEnabled
+                || d.ColorSpace == DXGI_COLOR_SPACE_TYPE.DXGI_COLOR_SPACE_RGB_FULL_G2084_NONE_P2020;
+            list.Add(new MonitorInfo(h, device, known ? c.Friendly : "", r.left, r.top, r.right - r.left, r.bottom - r.top,
+                (info.monitorInfo.dwFlags & 1) != 0, hdr, known && c.SdrWhiteNits > 0 ? c.SdrWhiteNits : 80f,
+                d.MaxLuminance, d.Adapter ?? ""));
+        }
+        return list;
+    }
+
     private readonly record struct DxgiInfo(
         DXGI_COLOR_SPACE_TYPE ColorSpace,
         float                MaxLuminance,

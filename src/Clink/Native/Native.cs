@@ -278,6 +278,11 @@ internal sealed unsafe class D3DDevice : IDisposable
                 ComUtil.Release(ref mt);
             }
             result.DxgiDevice = ComUtil.Query<IDXGIDevice>(device, "QI IDXGIDevice");
+            // The WinRT wrapper the capture frame pool is made on.
+            IInspectable* inspectable;
+            PInvoke.CreateDirect3D11DeviceFromDXGIDevice(result.DxgiDevice, &inspectable).Check("CreateDirect3D11DeviceFromDXGIDevice");
+            try { result.WinRTDevice = WinRT.MarshalInterface<IDirect3DDevice>.FromAbi((nint)inspectable); }
+            finally { ComUtil.Release(ref inspectable); }
 
             if (lowPriority)
             {

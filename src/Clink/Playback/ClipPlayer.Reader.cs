@@ -25,5 +25,5 @@ internal sealed unsafe partial class ClipPlayer
 /// <summary>The preview could not open a clip; the note is what the user is shown, its English the message.</summary>
 internal sealed class ClipPlayerException : Exception
 {
-    public ClipPlayerException(Services.Note note) : base(note.English) => this.Attach(note);
+    public ClipPlayerException(Services.Note note) : base(note.English) => UserText.Attach(this, note);
 }

@@ -488,7 +488,7 @@ static class TrimShareSplitTests {
             string path = Path.Combine(_clips, "source.mp4");
             // The synthetic clip is 6 s long, which matches the duration registered with the
             // library.
-            SyntheticClip.Write(path, 6, faststart: true);
+            SyntheticClip.Write(path, 6);
             Entry = App.Library.Add(path, 6, new FileInfo(path).Length);
             } catch { Dispose(); throw; }
         }
