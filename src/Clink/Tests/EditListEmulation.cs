@@ -297,6 +297,16 @@ internal sealed class EditListEmulation : IClipSourceHook
             => _inner != null ? _inner->SetCurrentMediaType(dwStreamIndex, pdwReserved, pMediaType) : Disposed;
         public HRESULT Flush(uint dwStreamIndex)
             => _inner != null ? _inner->Flush(dwStreamIndex) : Disposed;
+        // A seek, when the emulation moves seeks, lands where the selected audio stream's opening edit puts it.
+        public HRESULT SetCurrentPosition(Guid* guidTimeFormat, PROPVARIANT* varPosition)
+        {
+            if (_inner == null) return Disposed;
+            if (!_movesSeeks || varPosition == null || varPosition->vt != Windows.Win32.System.Variant.VARENUM.VT_I8)
+                return _inner->SetCurrentPosition(guidTimeFormat, varPosition);
+            var moved = *varPosition;
+            moved.Anonymous.Anonymous.Anonymous.hVal = Math.Max(0, moved.Anonymous.Anonymous.Anonymous.hVal - SelectedOffset());
+            return _inner->SetCurrentPosition(guidTimeFormat, &moved);
+        }
         public HRESULT GetServiceForStream(uint dwStreamIndex, Guid* guidService, Guid* riid, void** ppvObject)
             => _inner != null ? _inner->GetServiceForStream(dwStreamIndex, guidService, riid, ppvObject) : Disposed;
         public HRESULT GetPresentationAttribute(uint dwStreamIndex, Guid* guidAttribute, PROPVARIANT* pvarAttribute)
