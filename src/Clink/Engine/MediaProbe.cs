@@ -142,6 +142,75 @@ internal static class MediaProbe
         }
     }
 
+    /// <summary>
+    /// The first video frame at or after <paramref name="at100ns"/>, decoded to packed 32-bit BGRA; null when the
+    /// file has no video or nothing decodes there.
+    /// </summary>
+    public static unsafe (int W, int H, byte[] Bgra)? DecodeFrame(string path, long at100ns)
+    {
+        Mf.EnsureStarted();
+        var attrs = Mf.CreateAttributes(1);
+        IMFSourceReader* reader;
+        IDisposable? owner;
+        try
+        {
+            // The reader's own video processor turns the decoder's output into RGB32.
+            Mf.SetU32(attrs, PInvoke.MF_SOURCE_READER_ENABLE_ADVANCED_VIDEO_PROCESSING, 1);
+            reader = ClipSource.Open(path, attrs, out owner);
+        }
+        finally { attrs->Release(); }
+        try
+        {
+            reader->SetStreamSelection(AnyStream, false);
+            if (reader->SetStreamSelection(FirstVideo, true).Failed) return null;
+            var mt = Mf.CreateMediaType();
+            try
+            {
+                Mf.SetGuid((IMFAttributes*)mt, PInvoke.MF_MT_MAJOR_TYPE, PInvoke.MFMediaType_Video);
+                Mf.SetGuid((IMFAttributes*)mt, PInvoke.MF_MT_SUBTYPE, PInvoke.MFVideoFormat_RGB32);
+                ComUtil.Check(reader->SetCurrentMediaType(FirstVideo, null, mt), "SetCurrentMediaType(RGB32)");
+            }
+            finally { mt->Release(); }
+            IMFMediaType* current;
+            ComUtil.Check(reader->GetCurrentMediaType(FirstVideo, &current), "GetCurrentMediaType");
+            ulong size = Mf.GetU64((IMFAttributes*)current, PInvoke.MF_MT_FRAME_SIZE, 0);
+            current->Release();
+            int w = (int)(size >> 32), h = (int)(size & 0xFFFFFFFF);
+            if (w <= 0 || h <= 0) return null;
+            if (at100ns > 0)
+            {
+                var position = new PROPVARIANT();
+                position.Anonymous.Anonymous.vt = Windows.Win32.System.Variant.VARENUM.VT_I8;
+                position.Anonymous.Anonymous.Anonymous.hVal = at100ns;
+                var format = Guid.Empty;
+                ComUtil.Check(reader->SetCurrentPosition(&format, &position), "SetCurrentPosition");
+            }
+            while (true)
+            {
+                uint stream, flags;
+                long ts;
+                IMFSample* sample;
+                ComUtil.Check(reader->ReadSample(FirstVideo, 0, &stream, &flags, &ts, &sample), "ReadSample");
+                // 0x1 and 0x2 are the end of the stream and an error: nothing more decodes.
+                if ((flags & 0x3) != 0) { if (sample != null) sample->Release(); return null; }
+                if (sample == null) continue;
+                try
+                {
+                    // A seek lands on the keyframe before the time asked for; frames before it are passed over.
+                    if (ts < at100ns) continue;
+                    var bytes = Mf.ReadSampleBytes(sample);
+                    return bytes.Length < w * h * 4 ? null : (w, h, bytes[..(w * h * 4)]);
+                }
+                finally { sample->Release(); }
+            }
+        }
+        finally
+        {
+            reader->Release();
+            owner?.Dispose();
+        }
+    }
+
     // Writes a packed BGRA buffer as a PNG, overwriting any existing file.
     public static void SavePng(string pngPath, int w, int h, byte[] bgra)
     {

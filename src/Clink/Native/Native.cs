@@ -255,12 +255,12 @@ internal sealed unsafe class D3DDevice : IDisposable
             D3D_FEATURE_LEVEL gotLevel;
             // DRIVER_TYPE_UNKNOWN is required when an explicit adapter is passed. BGRA support is
             // needed for interop with capture surfaces.
-            var hr = PInvoke.D3D11CreateDevice((IDXGIAdapter*)adapter, D3D_DRIVER_TYPE.D3D_DRIVER_TYPE_UNKNOWN, (HMODULE)0, flags,
+            var hr = PInvoke.D3D11CreateDevice((IDXGIAdapter*)adapter, D3D_DRIVER_TYPE.D3D_DRIVER_TYPE_UNKNOWN, default(HMODULE), flags,
                 levels, 2, PInvoke.D3D11_SDK_VERSION, &device, &gotLevel, &context);
             if (hr.Failed)
             {
                 // No video support on this adapter (rare) — proceed without it rather than failing.
-                hr = PInvoke.D3D11CreateDevice((IDXGIAdapter*)adapter, D3D_DRIVER_TYPE.D3D_DRIVER_TYPE_UNKNOWN, (HMODULE)0,
+                hr = PInvoke.D3D11CreateDevice((IDXGIAdapter*)adapter, D3D_DRIVER_TYPE.D3D_DRIVER_TYPE_UNKNOWN, default(HMODULE),
                     flags & ~D3D11_CREATE_DEVICE_FLAG.D3D11_CREATE_DEVICE_VIDEO_SUPPORT,
                     levels, 2, PInvoke.D3D11_SDK_VERSION, &device, &gotLevel, &context);
                 hr.Check("D3D11CreateDevice");

@@ -227,16 +227,16 @@ namespace Clink.Services
         }
 
         // How Program.Main asks. Returns false for anything but a command line starting with --dev-make-samples; that command only runs together with --dev.
-        public static bool TryRunCli(string[] args, Action attachConsole, out int exitCode)
+        public static bool TryRunCli(string[] args, Action onStart, out int exitCode)
         {
             exitCode = 0;
             if (args.Length == 0 || !args[0].Equals("--dev-make-samples", StringComparison.OrdinalIgnoreCase)) return false;
             // The exit code is 2, the same as a refusal, and nothing is logged or written.
-            if (!HasDevFlag(args)) { attachConsole(); Console.WriteLine("Clink: --dev-make-samples only runs as a --dev command: Clink.exe --dev-make-samples <clips folder> [--index <clips.json>] --dev"); exitCode = 2; return true; }
+            if (!HasDevFlag(args)) { onStart(); Console.WriteLine("Clink: --dev-make-samples only runs as a --dev command: Clink.exe --dev-make-samples <clips folder> [--index <clips.json>] --dev"); exitCode = 2; return true; }
             // The log goes under the temp folder, never into the target folders, which have not
             // been checked yet at this point.
             Log.Init(Path.Combine(Path.GetTempPath(), "clink-samples"), "clink-cli.log"); // before anything engine-side can ask for a log line
-            attachConsole(); // this Exe is built for a GUI, so without an attached console the lines below are lost
+            onStart(); // this Exe is built for a GUI, so without an attached console the lines below are lost
             int code = 0;
             // Run executes on its own MTA thread and is joined at once, so the apartment the
             // encoder runs in does not depend on Main's apartment.
