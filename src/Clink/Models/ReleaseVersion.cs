@@ -1,7 +1,7 @@
 using System;
 using System.Text.RegularExpressions;
 
-namespace Clink.Models;
+namespace Clink.Services;
 
 /// <summary>
 /// A release number the updater can reason about: a SemVer-shaped

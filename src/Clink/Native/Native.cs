@@ -42,6 +42,9 @@ static class ComUtil
         if (q != null) ((IUnknown*)q)->Release();
     }
 
+    /// <summary>The interface ID of the COM struct T, from its [Guid].</summary>
+    public static Guid Iid<T>() where T : unmanaged => typeof(T).GUID;
+
     /// <summary>The object's interface T (by the struct's [Guid]), or null when it has none.</summary>
     public static unsafe T* TryQuery<T>(void* obj) where T : unmanaged
     {
