@@ -85,6 +85,20 @@ internal sealed partial class Mp4Muxer
     }
 
     /// <summary>
+    /// The journal, opened only if no writer holds it: a recording still being written is not recovered.
+    /// A journal held open elsewhere throws as a sharing violation on every platform.
+    /// </summary>
+    static FileStream OpenAlone(string idxPath)
+    {
+        try { return new FileStream(idxPath, FileMode.Open, FileAccess.Read, FileShare.None, 1 << 16); }
+        // Windows says ERROR_SHARING_VIOLATION; elsewhere the lock refusal is EWOULDBLOCK (11).
+        catch (IOException e) when (e.HResult is 11 or unchecked((int)0x80070020))
+        {
+            throw new IOException($"{idxPath} is in use", unchecked((int)0x80070020));
+        }
+    }
+
+    /// <summary>
     /// Rebuilds an unfinished progressive recording from its journal: every whole sample the journal lists and the
     /// data file holds, nothing after it. Null when the journal is not one, or lists no whole video sample; both
     /// files are then left as they are. On success the file is at <paramref name="finalPath"/> (or the next free
@@ -94,7 +108,7 @@ internal sealed partial class Mp4Muxer
     {
         (VideoTrackDesc video, List<AudioTrackDesc> audio, long origin, bool aligned, long dataStart) head;
         var records = new List<byte[]>();
-        using (var i = new FileStream(idxPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 16))
+        using (var i = OpenAlone(idxPath))
         {
             if (ReadJournalHeader(i) is not { } h) return null;
             head = h;

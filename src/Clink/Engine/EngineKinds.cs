@@ -12,7 +12,7 @@ internal enum EngineStopCause { None, Technical, Pause, GameEnded, Shutdown }
 /// <summary>Why a recording to disk ended.</summary>
 internal enum RecordingEndReason
 {
-    UserStopped, Requested, EngineStopped, MaxDuration, MaxSize, DiskFull, WriteFailed,
+    UserStopped, EngineStopped, MaxDuration, MaxSize, DiskFull, WriteFailed,
     Overflow, Discontinuity, Empty, Recovered, Unrecoverable,
 }
 

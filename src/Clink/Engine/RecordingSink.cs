@@ -440,7 +440,7 @@ internal sealed class RecordingSink
 	private RecordingResult Empty(RecordingEndReason reason, string error, long dropped)
 	{
 		// A clip that stopped before it recorded anything is reported as empty.
-		if (reason is RecordingEndReason.Requested or RecordingEndReason.EngineStopped) reason = RecordingEndReason.Empty;
+		if (reason is RecordingEndReason.UserStopped or RecordingEndReason.EngineStopped) reason = RecordingEndReason.Empty;
 		return new RecordingResult(null, 0, 0, _cfg.Game, Array.Empty<string>(), reason, error ?? "Nothing recorded", dropped);
 	}
 
