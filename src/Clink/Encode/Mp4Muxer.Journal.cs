@@ -129,6 +129,7 @@ internal sealed partial class Mp4Muxer
         }
         if (!records.Any(r => r[0] == 0)) return null;
 
+        long originalLength = new FileInfo(dataPath).Length;
         var m = new Mp4Muxer(finalPath, dataPath, head.video, head.audio, head.origin, head.aligned, true, true);
         long duration100ns;
         try
@@ -152,7 +153,14 @@ internal sealed partial class Mp4Muxer
         }
         finally { m._finished = true; m._temp.Dispose(); }
 
-        var path = MoveUnique(dataPath, finalPath);
+        string path;
+        try { path = MoveUnique(dataPath, finalPath); }
+        catch
+        {
+            // The data file goes back to its length, so the sample torn at its end stays torn for the next try.
+            try { using var data = new FileStream(dataPath, FileMode.Open, FileAccess.Write, FileShare.None); data.SetLength(originalLength); } catch { }
+            throw;
+        }
         try { File.Delete(idxPath); } catch { }
         return new RecoveryResult(path, duration100ns, new FileInfo(path).Length, m.WrittenAudioTracks,
             records.Count(r => r[0] == 0));
