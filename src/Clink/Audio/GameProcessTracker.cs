@@ -41,6 +41,16 @@ internal static partial class GameProcessTracker
     /// Called once per top-level window by EnumWindows. It appends to this thread's list, so that
     /// list must be non-null on the enumerating thread before enumeration starts.
     /// </summary>
+    /// <summary>The top-level windows, in the z-order EnumWindows gives them.</summary>
+    private static unsafe List<IntPtr> TopLevelWindows()
+    {
+        t_windows = new List<IntPtr>();
+        PInvoke.EnumWindows(&EnumProc, default);
+        var found = t_windows;
+        t_windows = null;
+        return found;
+    }
+
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvStdcall)])]
     private static unsafe BOOL EnumProc(HWND hwnd, LPARAM lparam)
     {
@@ -233,7 +243,7 @@ internal static partial class GameProcessTracker
                     var hit = FindProcessByName(name);
                     if (hit is not null)
                     {
-                        return new GameResult(hit.Value.pid, hit.Value.name, "custom");
+                        return new GameResult(hit.Value.Pid, hit.Value.Name, "custom");
                     }
                 }
             }
@@ -531,7 +541,7 @@ internal static partial class GameProcessTracker
     /// name only that app qualifies, so the "game" voice source (a CUSTOM
     /// strip) stops mapping to whatever app happens to be in voice.
     /// </summary>
-    public static (uint pid, string name)? FindVoiceApp(string? preferredName)
+    public static (uint Pid, string Name)? FindVoiceApp(string? preferredName)
     {
         // With a chosen name, a one-element list keeps the same loop. The names are tried in list
         // order and the first one running wins.
@@ -550,7 +560,7 @@ internal static partial class GameProcessTracker
     /// that name is running. Discord, Chrome and the rest run as a tree of
     /// same-named processes, so one instance has to be picked.
     /// </summary>
-    public static (uint pid, string name)? FindProcessByName(string name)
+    public static (uint Pid, string Name)? FindProcessByName(string name)
     {
         var trimmed = name.Trim();
         // Only one trailing ".exe" is stripped, since GetProcessesByName expects the bare name.

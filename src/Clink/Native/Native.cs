@@ -34,6 +34,35 @@ static class ComUtil
         return h;
     }
 
+    /// <summary>Releases the interface and clears the pointer; a null pointer is left alone.</summary>
+    public static unsafe void Release<T>(ref T* p) where T : unmanaged
+    {
+        var q = p;
+        p = null;
+        if (q != null) ((IUnknown*)q)->Release();
+    }
+
+    /// <summary>The interface ID of the COM struct T, from its [Guid].</summary>
+    public static Guid Iid<T>() where T : unmanaged => typeof(T).GUID;
+
+    /// <summary>The object's interface T (by the struct's [Guid]), or null when it has none.</summary>
+    public static unsafe T* TryQuery<T>(void* obj) where T : unmanaged
+    {
+        if (obj == null) return null;
+        Guid iid = typeof(T).GUID;
+        void* pv;
+        return ((IUnknown*)obj)->QueryInterface(&iid, &pv).Succeeded ? (T*)pv : null;
+    }
+
+    /// <summary>The object's interface T; throws, naming <paramref name="what"/>, when it has none.</summary>
+    public static unsafe T* Query<T>(void* obj, string what) where T : unmanaged
+    {
+        Guid iid = typeof(T).GUID;
+        void* pv;
+        ((IUnknown*)obj)->QueryInterface(&iid, &pv).Check(what);
+        return (T*)pv;
+    }
+
     /// <summary>QueryPerformanceCounter time in 100ns units, via Stopwatch.GetTimestamp.</summary>
     public static long QpcNow100ns()
     {
@@ -229,12 +258,12 @@ internal sealed unsafe class D3DDevice : IDisposable
             D3D_FEATURE_LEVEL gotLevel;
             // DRIVER_TYPE_UNKNOWN is required when an explicit adapter is passed. BGRA support is
             // needed for interop with capture surfaces.
-            var hr = PInvoke.D3D11CreateDevice((IDXGIAdapter*)adapter, D3D_DRIVER_TYPE.D3D_DRIVER_TYPE_UNKNOWN, (HMODULE)0, flags,
+            var hr = PInvoke.D3D11CreateDevice((IDXGIAdapter*)adapter, D3D_DRIVER_TYPE.D3D_DRIVER_TYPE_UNKNOWN, default(HMODULE), flags,
                 levels, 2, PInvoke.D3D11_SDK_VERSION, &device, &gotLevel, &context);
             if (hr.Failed)
             {
                 // No video support on this adapter (rare) — proceed without it rather than failing.
-                hr = PInvoke.D3D11CreateDevice((IDXGIAdapter*)adapter, D3D_DRIVER_TYPE.D3D_DRIVER_TYPE_UNKNOWN, (HMODULE)0,
+                hr = PInvoke.D3D11CreateDevice((IDXGIAdapter*)adapter, D3D_DRIVER_TYPE.D3D_DRIVER_TYPE_UNKNOWN, default(HMODULE),
                     flags & ~D3D11_CREATE_DEVICE_FLAG.D3D11_CREATE_DEVICE_VIDEO_SUPPORT,
                     levels, 2, PInvoke.D3D11_SDK_VERSION, &device, &gotLevel, &context);
                 hr.Check("D3D11CreateDevice");
@@ -252,6 +281,11 @@ internal sealed unsafe class D3DDevice : IDisposable
                 ComUtil.Release(ref mt);
             }
             result.DxgiDevice = ComUtil.Query<IDXGIDevice>(device, "QI IDXGIDevice");
+            // The WinRT wrapper the capture frame pool is made on.
+            IInspectable* inspectable;
+            PInvoke.CreateDirect3D11DeviceFromDXGIDevice(result.DxgiDevice, &inspectable).Check("CreateDirect3D11DeviceFromDXGIDevice");
+            try { result.WinRTDevice = WinRT.MarshalInterface<IDirect3DDevice>.FromAbi((nint)inspectable); }
+            finally { ComUtil.Release(ref inspectable); }
 
             if (lowPriority)
             {
@@ -283,6 +317,39 @@ internal sealed unsafe class D3DDevice : IDisposable
             ComUtil.Release(ref adapter);
             ComUtil.Release(ref factory);
         }
+    }
+
+    /// <summary>A device on the adapter the monitor is attached to (the first hardware adapter when none is found).</summary>
+    public static D3DDevice CreateForMonitor(nint monitor)
+    {
+        IDXGIFactory1* factory = null;
+        LUID? luid = null;
+        try
+        {
+            var iid = IDXGIFactory1.IID_Guid;
+            void* factoryPtr;
+            PInvoke.CreateDXGIFactory1(&iid, &factoryPtr).Check("CreateDXGIFactory1");
+            factory = (IDXGIFactory1*)factoryPtr;
+            IDXGIAdapter1* adapter;
+            for (uint a = 0; luid == null && factory->EnumAdapters1(a, &adapter).Succeeded; a++)
+            {
+                IDXGIOutput* output;
+                for (uint o = 0; luid == null && adapter->EnumOutputs(o, &output).Succeeded; o++)
+                {
+                    DXGI_OUTPUT_DESC od;
+                    if (output->GetDesc(&od).Succeeded && od.Monitor == (HMONITOR)monitor)
+                    {
+                        DXGI_ADAPTER_DESC1 ad;
+                        adapter->GetDesc1(&ad);
+                        luid = ad.AdapterLuid;
+                    }
+                    ComUtil.Release(ref output);
+                }
+                ComUtil.Release(ref adapter);
+            }
+        }
+        finally { ComUtil.Release(ref factory); }
+        return CreateForAdapter(luid, lowPriority: false);
     }
 
     /// <summary>A single-mip, single-slice texture.</summary>
@@ -458,6 +525,32 @@ static unsafe class Mf
             // leaves the buffer alive inside the returned sample.
             buffer->Release();
         }
+    }
+
+    /// <summary>
+    /// One ProcessOutput call on stream 0. When the transform does not provide its samples, one with a
+    /// buffer of <paramref name="size"/> bytes is handed in. On success the caller owns <paramref name="sample"/>.
+    /// </summary>
+    public static HRESULT ProcessOutput(IMFTransform* mft, bool providesSamples, uint size, out IMFSample* sample)
+    {
+        IMFSample* own = null;
+        if (!providesSamples)
+        {
+            IMFMediaBuffer* buffer;
+            PInvoke.MFCreateSample(&own).Check("MFCreateSample");
+            PInvoke.MFCreateMemoryBuffer(Math.Max(1u, size), &buffer).Check("MFCreateMemoryBuffer");
+            own->AddBuffer(buffer);
+            buffer->Release();
+        }
+        var data = new MFT_OUTPUT_DATA_BUFFER { dwStreamID = 0, pSample = own };
+        uint status;
+        var hr = mft->ProcessOutput(0, 1, &data, &status);
+        if (data.pEvents != null) data.pEvents->Release();
+        sample = hr.Succeeded ? data.pSample : null;
+        // A transform that failed may still have handed back (or kept) the sample given to it.
+        if (hr.Failed && data.pSample != null) data.pSample->Release();
+        else if (hr.Failed && own != null && data.pSample != own) own->Release();
+        return hr;
     }
 
     public static byte[] ReadSampleBytes(IMFSample* sample)
