@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Windows;
+using Clink.Diagnostics;
 using Clink.Services;
 using Clink.Services.Localization;
 using Windows.Win32;
@@ -200,7 +201,7 @@ public partial class App : System.Windows.Application
 
         // Any sample-clip command ends the process here with its own exit code, before the
         // single-instance check.
-        if (SampleClips.TryRunCli(args, onStart: () => AttachParentConsole(), out var offerExit)) { Shutdown(offerExit); return; }
+        if (SampleClips.TryRunCli(args, attachConsole: () => AttachParentConsole(), out var offerExit)) { Shutdown(offerExit); return; }
 
         try
         {
@@ -276,8 +277,8 @@ public partial class App : System.Windows.Application
                 var warning = AppController.OlderRunningCopy(
                     AppController.RunningClinks(), Environment.ProcessPath,
                     AppController.OwnFileVersion(), Environment.ProcessId, AppController.CurrentSessionId,
-                    AppController.CommandFromArgs(args), takeoverMissedIt: false,
-                    fromUpdate: restartOf is not null);
+                    AppController.CommandFromArgs(args), dev: false,
+                    restart: restartOf is not null);
                 if (warning is not null)
                     try { UI.Dialog.Show(null, warning, MessageBoxButton.OK, MessageBoxImage.Information); } catch { }
             }

@@ -50,7 +50,7 @@ sealed partial class AppController : IDisposable
     readonly object _recoverGate = new();
     readonly UpdateNoticeGate _updateNotices = new();
 
-    readonly Dictionary<ClipEntry, (Task<ShareOutcome>, bool)> _uploads = new(ReferenceEqualityComparer.Instance);
+    readonly Dictionary<ClipEntry, (Task<ShareOutcome> Task, bool Joined)> _uploads = new(ReferenceEqualityComparer.Instance);
     readonly List<CancellationTokenSource> _uploadCancels = new();
 
     internal System.Action<ProcessStartInfo> StartProcess { get; set; } = psi => TestGuard.Start(psi)?.Dispose();

@@ -584,7 +584,7 @@ internal sealed partial class AppController : IDisposable
         // The buffer is held to between 5 seconds and an hour before the bitrate is worked out
         // from it, so the bitrate and the engine see the same buffer length.
         int buf = Math.Clamp(Settings.BufferSeconds, 5, 3600);
-        double bitrate = Capabilities.ResolveBitrate(Settings, AudioTrackCount, buf).Chosen;
+        double bitrate = Capabilities.ResolveBitrate(Settings, AudioTrackCount, buf).Mbps;
 
         return new EngineConfig
         {

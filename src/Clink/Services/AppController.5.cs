@@ -436,7 +436,7 @@ internal sealed partial class AppController : IDisposable
         if (RestartClink(out var error)) return true;
         DevLanguage = devLanguage;
         ContinueAfterFailedRestart(wasRunning);
-        var note = Note.Of("Clink could not restart itself ({error}), so the new language applies the next time Clink starts", new("error", error));
+        var note = Note.Of("Clink could not restart itself ({error}), so the new language applies the next time Clink starts", ("error", error));
         Say(note);
         ShowBalloon("Clink", note.Shown);
         return false;
@@ -470,7 +470,7 @@ internal sealed partial class AppController : IDisposable
             if (!existing.IsRecording) { existing.IsRecording = true; Library.Update(existing); }
             return;
         }
-        Library.Add(path, duration, size, game, audioTracks, general: false, stream: null, recording: true);
+        Library.Add(path, duration, size, game, audioTracks, isTrim: false, sourcePath: null, isRecording: true);
     }
 
     bool AwaitingTechnicalRestart => DateTime.UtcNow < _technicalRestartUntil;
@@ -551,7 +551,7 @@ internal sealed partial class AppController : IDisposable
         if (Settings.ClickSound) ClickSound.Play(Settings.ClickVolume);
         SayT("Recording started", System.Array.Empty<System.ValueTuple<string, object>>());
         var hotkey = RecordHotkeyLabel;
-        var hint = hotkey is not null ? L.T("Press {keys} to stop", new("keys", L.Ltr(hotkey))) : L.T("Stop it from the tray menu", System.Array.Empty<System.ValueTuple<string, object>>());
+        var hint = hotkey is not null ? L.T("Press {keys} to stop", ("keys", L.Ltr(hotkey))) : L.T("Stop it from the tray menu", System.Array.Empty<System.ValueTuple<string, object>>());
         Toasts.ShowRecordStarted(CurrentGame is not null ? L.T("{game} · {hint}", new("game", L.Isolate(CurrentGame)), new("hint", hint)) : hint);
         RaiseStateChanged();
     }
@@ -597,7 +597,7 @@ internal sealed partial class AppController : IDisposable
     /// <summary>The recording-start failure a full disk earns, from the numbers that disk reported — words only,
     /// so a unit test can name the reason without recording a gigabyte.</summary>
     internal static Note NotEnoughSpaceNote(Clink.Engine.NotEnoughFreeSpaceException ex) =>
-        Note.Of("Not enough free space to record. {error}", new("error", Note.Of("Not enough free disk space to record ({free} MB free, {needed} MB needed)",
+        Note.Of("Not enough free space to record. {error}", ("error", Note.Of("Not enough free disk space to record ({free} MB free, {needed} MB needed)",
             new("free", ex.FreeBytes / (1024 * 1024)), new("needed", ex.NeededBytes / (1024 * 1024)))));
 
     Note? TryStartRecording()
@@ -605,8 +605,8 @@ internal sealed partial class AppController : IDisposable
         // The game's title, when there is one, goes onto the recording's name and its library row.
         try { Engine.StartRecording(new Clink.Engine.RecordingOptions(RecordingsFolder), CurrentGame); return null; }
         catch (Clink.Engine.NotEnoughFreeSpaceException ex) { Log.Warn("Start recording: " + ex.Message); return NotEnoughSpaceNote(ex); }
-        catch (IOException ex) { Log.Warn("Start recording: " + ex.Message); return Note.Of("Could not write the recording: {error}", new("error", ex.Message)); }
-        catch (UnauthorizedAccessException ex) { Log.Warn("Start recording: " + ex.Message); return Note.Of("Could not write the recording: {error}", new("error", ex.Message)); }
+        catch (IOException ex) { Log.Warn("Start recording: " + ex.Message); return Note.Of("Could not write the recording: {error}", ("error", ex.Message)); }
+        catch (UnauthorizedAccessException ex) { Log.Warn("Start recording: " + ex.Message); return Note.Of("Could not write the recording: {error}", ("error", ex.Message)); }
         catch (Clink.Engine.AlreadyRecordingException ex) { Log.Warn("Start recording: " + ex.Message); return Note.Of("Already recording"); }
         catch (Clink.Engine.EngineNotRunningException ex) { Log.Warn("Start recording: " + ex.Message); return Note.Of("Not recording: the engine is not running"); }
         catch (Exception ex) { Log.Warn("Start recording: " + ex.Message); return Note.Verbatim(ex.Message); }
@@ -724,7 +724,7 @@ internal sealed partial class AppController : IDisposable
         {
             // An empty part is continued without a word.
             if (result.Reason != Clink.Engine.RecordingEndReason.Empty && result.Path is not null)
-                SayT("Recording part saved ({summary}), continuing in a new file", new("summary", summary));
+                SayT("Recording part saved ({summary}), continuing in a new file", ("summary", summary));
         }
         else if (result.Reason == Clink.Engine.RecordingEndReason.Empty || result.Path is null)
         {
@@ -733,7 +733,7 @@ internal sealed partial class AppController : IDisposable
         }
         else
         {
-            SayT("Recording saved ({summary})", new("summary", summary));
+            SayT("Recording saved ({summary})", ("summary", summary));
             Toasts.ShowRecordSaved(result.Game is not null ? L.T("{game} · {summary}", new("game", L.Isolate(result.Game)), new("summary", summary.Shown)) : summary.Shown);
         }
 

@@ -40,7 +40,7 @@ namespace Clink.Services
                     // Any stage other than Queued shows as Copying, so the phase for this path is
                     // set to the last stage this copy reported.
                     _app._sharePhases[_entry.Path] =
-                        value.Stage == ShareCopyStage.Queued ? SharePhase.Queued : SharePhase.Copying;
+                        value.Stage == ShareCopyStage.Queued ? SharePhase.Waiting : SharePhase.Copying;
                     // The first-start call goes off only once per copy, on the first Working
                     // report. Queued and later Working reports only move the bar.
                     if (!_started && value.Stage == ShareCopyStage.Working)

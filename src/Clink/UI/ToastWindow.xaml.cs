@@ -4,6 +4,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Clink.Screenshots;
 using Clink.Services;
+using Localization = Clink.Services.Localization;
 using WpfApp = System.Windows.Application;
 using WpfColor = System.Windows.Media.Color;
 using WpfColorConverter = System.Windows.Media.ColorConverter;
@@ -66,7 +67,7 @@ public partial class ToastWindow : Window, ICaptureExcludedWindow
         }
     }
 
-    internal ToastWindow(Toasts? owner, string kind, ClipEntry? entry, string? link, string title, string subtitle, TimeSpan duration, bool preview, ScreenshotEntry? shot = null, bool canUpload = false)
+    internal ToastWindow(Toasts? owner, string kind, ClipEntry? entry, string? link, string title, string subtitle, TimeSpan duration, bool dismissOnClick, ScreenshotEntry? shot = null, bool offerUpload = false)
     {
         InitializeComponent();
         // A wide yellow border and the tag mark a toast shown in test mode.
@@ -83,7 +84,7 @@ public partial class ToastWindow : Window, ICaptureExcludedWindow
         Link = link;
         Shot = shot;
         _duration = duration;
-        _preview = preview;
+        _preview = dismissOnClick;
         TitleText.Text = title;
         Subtitle.Text = subtitle;
         Subtitle.ToolTip = kind == "shared" ? Localization.L.Ltr(subtitle) : subtitle; // a shared link's URL reads wrong inside an RTL sentence
@@ -109,7 +110,7 @@ public partial class ToastWindow : Window, ICaptureExcludedWindow
                 _shotLink = shot.SydalorLink;
                 ShowLinkButton();
             }
-            else if (canUpload && CloudOn)
+            else if (offerUpload && CloudOn)
             {
                 ShotUploadButton.Visibility = Visibility.Visible;
             }
@@ -540,7 +541,7 @@ public partial class ToastWindow : Window, ICaptureExcludedWindow
             TestGuard.CheckLaunch("the trim window");
             // The trim window gets the main window as its owner only while that window is visible.
             // Otherwise it opens unowned.
-            new TrimWindow(Entry, standalone: true) { Owner = owner?.IsVisible == true ? owner : null }.Show();
+            new TrimWindow(Entry, trimMode: true) { Owner = owner?.IsVisible == true ? owner : null }.Show();
         }
     }
 
