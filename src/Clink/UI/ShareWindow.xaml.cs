@@ -23,6 +23,8 @@ public partial class ShareWindow : Window, ICaptureExcludedWindow
 {
     /// Set alongside the file list so a drop target prefers copying the file over moving it.
     internal const string PreferredDropEffect = "Preferred DropEffect";
+    /// <summary>DROPEFFECT_COPY, the value written under <see cref="PreferredDropEffect"/>.</summary>
+    internal const int DropEffectCopy = (int)System.Windows.DragDropEffects.Copy;
 
     /// What the drag offers a drop target: copy only, so a library file is never moved or linked away.
     internal const System.Windows.DragDropEffects DragEffects = System.Windows.DragDropEffects.Copy;
@@ -130,7 +132,7 @@ public partial class ShareWindow : Window, ICaptureExcludedWindow
         var data = new DataObject(DataFormats.FileDrop, paths.ToArray());
         // The preferred drop effect is a 4-byte little-endian DROPEFFECT value in a stream, as
         // Explorer expects; Copy is 1.
-        data.SetData(PreferredDropEffect, new MemoryStream(BitConverter.GetBytes((int)System.Windows.DragDropEffects.Copy)));
+        data.SetData(PreferredDropEffect, new MemoryStream(BitConverter.GetBytes(DropEffectCopy)));
         return data;
     }
 

@@ -57,6 +57,10 @@ internal static class ThemeManager
     // Implementation
     // ─────────────────────────────────────────────────────────────────────────
 
+    /// <summary>What a fresh install gets: the first theme and the first accent.</summary>
+    public static string DefaultTheme => Themes[0].Id;
+    public static string DefaultAccent => Accents[0].Id;
+
     /// <summary>The current theme — one of <see cref="Themes"/>.</summary>
     public static string Theme { get; private set; } = "dark";
 
@@ -106,8 +110,8 @@ internal static class ThemeManager
         foreach (string name in TokenNames)
         {
             var brush = new SolidColorBrush(t[name]);
-            if (name == "WarnTint") brush.Opacity = WarnTintOpacity;
-            if (name == "DangerTint") brush.Opacity = DangerTintOpacity;
+            if (name == "WarnTint") brush.Opacity = TintAlpha;
+            if (name == "DangerTint") brush.Opacity = HoverAlpha;
             brush.Freeze();
             dict[name] = brush;
         }
@@ -115,8 +119,8 @@ internal static class ThemeManager
     }
 
     /// <summary>The opacities of the tint brushes.</summary>
-    public const double WarnTintOpacity = 0.12;
-    public const double DangerTintOpacity = 0.44;
+    public const double TintAlpha = 0.12;
+    public const double HoverAlpha = 0.44;
 
 
     /// <summary>Switch the current palette; legacy accent ids forward to their successors.
