@@ -519,7 +519,7 @@ internal sealed partial class AppController : IDisposable
             // as being handled, so no problem toast is shown for it.
             joined = _uploads.TryGetValue(target, out var u) && u.Joined;
 
-            shared = await ShareAsync(target, consent: ConsentContext.ShareLast, afterCopy: reason => afterCopy = reason);
+            shared = await ShareAsync(target, consentContext: ConsentContext.ShareLast, afterCopy: reason => afterCopy = reason);
             var outcome = LastShareOutcome;
             // When the file share opens or consent is declined, the user already saw the outcome.
             // A problem toast would repeat it.

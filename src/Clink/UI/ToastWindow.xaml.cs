@@ -476,7 +476,7 @@ public partial class ToastWindow : Window, ICaptureExcludedWindow
         var progress = new Progress<double>(p => SetShareStatus(AppController.Instance.ShareProgressText(Entry, p)));
         string? afterCopy = null;
         bool ok = await AppController.Instance.ShareAsync(Entry, progress, consentAlreadyGranted: false, consentContext: ConsentContext.ClipShare, showResult: false,
-            onProgress: null, protectLocalShare: true, onAfterCopyLink: reason => afterCopy = reason);
+            release: null, protectLocalShare: true, afterCopy: reason => afterCopy = reason);
         _busy = false;
         if (ok)
         {

@@ -1,0 +1,389 @@
+using System.Windows;
+using Clink.Screenshots;
+using Clink.Services.Localization;
+using Clink.UI;
+using Windows.Win32.Foundation;
+
+namespace Clink.Services;
+
+// The share entry points behind the library rows, the toasts, the trim editor and the share window:
+// upload to Sydalor, the share window, a copy made to fit a size target, and saved copies.
+internal sealed partial class AppController
+{
+    // Names of the fit jobs: one copy per clip, size limit, codec and fit version.
+    private const string ShareCodec = "h264", FitVersion = "fit-v1";
+
+    /// <summary>What the footer and the toast say once a copy for an upload starts.</summary>
+    internal static string CopyingToastText => L.T("Making a copy that Sydalor accepts…");
+
+    // Seams the tests set; the program leaves them null.
+    internal Func<ClipEntry, bool>? ShareWindowOpener { get; set; }
+    internal Func<ClipEntry, string?>? SaveTargetPicker { get; set; }
+    internal Action<string, string>? UploadToastSink { get; set; }
+    internal ShareCache? ShareCacheOverride { get; init; }
+    internal Func<LUID?>? AdapterLuidOverride { get; set; }
+    internal static Action<IProgress<ShareCopyProgress>>? ListenGapHook { get; set; }
+    internal static Action<IProgress<ShareCopyProgress>>? ListeningDisposedHook { get; set; }
+
+    private ShareCache Cache => ShareCacheOverride ?? ShareCache.Current;
+
+    /// <summary>False where no copy can be made, such as under an administrator's account.</summary>
+    internal bool ShareCopiesAvailable => Cache.IsAvailable;
+
+    /// <summary>A game or a full-screen program is in front.</summary>
+    private bool OverGame => GameOrFullScreenProbe();
+
+    /// <summary>A copy is not encoded over a game unless the settings allow it: it takes the GPU.</summary>
+    private bool ShareGameBlocks() => !Settings.ShareCopiesDuringGames && OverGame;
+
+    /// <summary>The GPU of the recorded monitor, so the copy is encoded where the clip was.</summary>
+    private LUID? ShareAdapterLuid() => AdapterLuidOverride is { } over ? over()
+        : SelectedMonitor is { } m && Capabilities.TryGetAdapterLuid(m.Handle, out var luid, out _) ? luid : null;
+
+    // ------------------------------------------------------------------ the share window
+
+    /// <summary>Opens the share window on the clip; nothing is uploaded.</summary>
+    public bool ShareFile(ClipEntry entry)
+    {
+        bool opened;
+        try
+        {
+            if (ShareWindowOpener is { } opener) opened = opener(entry);
+            else
+            {
+                TestGuard.CheckLaunch("the share window");
+                var window = new ShareWindow(entry);
+                _shareWindows.Add(window);
+                window.Closed += (_, _) => _shareWindows.Remove(window);
+                if (OverGame) window.ShowOverGame(SelectedMonitor, Settings.ToastPosition);
+                else window.Show();
+                opened = true;
+            }
+        }
+        catch (Exception ex) { Log.Error("share window", ex); opened = false; }
+        LastShareOutcome = opened ? ShareOutcome.FileShareOpened : ShareOutcome.WindowFailed;
+        _shareError = opened ? null : Note.Of("Could not open the share window");
+        return opened;
+    }
+
+    // ------------------------------------------------------------------ copies that fit a size target
+
+    /// <summary>Makes (or joins the making of) the copy of the clip that fits <paramref name="target"/>.
+    /// A clip already under the limit is its own answer. Progress goes to <paramref name="progress"/>
+    /// until the ask is left (<see cref="LeaveShareAsk"/>) or the copy is done.</summary>
+    internal Task<ShareCopyResult> MakeShareCopyAsync(ClipEntry entry, ShareFitTarget target,
+        IProgress<ShareCopyProgress>? progress, CancellationToken ct) => AskAsync(entry, target, progress, ct, make: true)!;
+
+    /// <summary>The copy already made or being made for <paramref name="target"/>; null when there is none.</summary>
+    internal Task<ShareCopyResult?> FindShareCopyAsync(ClipEntry entry, ShareFitTarget target,
+        IProgress<ShareCopyProgress>? progress, CancellationToken ct) => AskAsync(entry, target, progress, ct, make: false);
+
+    /// <summary>A panel gives up its ask: its progress stops and its hold on the copy is let go.</summary>
+    internal static void LeaveShareAsk(Task pending)
+    {
+        if (s_shareAsks.TryGetValue(pending, out var ask)) ask.Leave();
+    }
+
+    private Task<ShareCopyResult?> AskAsync(ClipEntry entry, ShareFitTarget target,
+        IProgress<ShareCopyProgress>? progress, CancellationToken ct, bool make)
+    {
+        var ask = new ShareAsk(progress ?? new Progress<ShareCopyProgress>());
+        var task = AnswerAsync(entry, target, ask, ct, make);
+        s_shareAsks.AddOrUpdate(task, ask);
+        return task;
+    }
+
+    private async Task<ShareCopyResult?> AnswerAsync(ClipEntry entry, ShareFitTarget target, ShareAsk ask,
+        CancellationToken ct, bool make)
+    {
+        await Task.Yield();
+        try
+        {
+            long size = File.Exists(entry.Path) ? new FileInfo(entry.Path).Length : throw new ClipFileGoneException();
+            var original = new ShareCopyResult(ShareCopyOutcome.UseOriginal, entry.Path, size) { OriginalBytes = size };
+            if (size <= target.LimitBytes) return original;
+            var cache = Cache;
+            string key = ShareCache.KeyFor(entry.Path, target.LimitBytes, ShareCodec, FitVersion);
+            string name = Path.GetFileName(entry.Path);
+            ShareJob? job;
+            lock (_shareJobs)
+            {
+                if (!_shareJobs.TryGetValue(key, out job) && make)
+                {
+                    job = new ShareJob(key, _cts.Token);
+                    _shareJobs[key] = job;
+                    var state = new ShareJobState();
+                    var started = job;
+                    job.Task = Task.Run(() => RunShareJobAsync(started, cache, state, entry, size, target, original));
+                }
+            }
+            if (job is null)
+            {
+                // Nothing running: a copy finished earlier is the answer, else there is none.
+                if (!make && ReusableCopy(cache, key, name, original) is { } kept) return kept with { Lease = cache.MarkInUse(key, out _) };
+                return null;
+            }
+            ask.Listen(job);
+            var result = await job.Task!.WaitAsync(ct);
+            // The copy is held for this asker until it disposes the result.
+            return result.Outcome == ShareCopyOutcome.UseCopy ? result with { Lease = cache.MarkInUse(key, out _) } : result;
+        }
+        finally { ask.Done(); }
+    }
+
+    private async Task<ShareCopyResult> RunShareJobAsync(ShareJob job, ShareCache cache, ShareJobState state,
+        ClipEntry entry, long size, ShareFitTarget target, ShareCopyResult original)
+    {
+        ShareCopyResult Failed(ShareCopyError kind, Note? why, int maxSeconds) => original with
+        {
+            Outcome = ShareCopyOutcome.Failed, ErrorKind = kind, ErrorNote = why, Error = why?.English, MaxSeconds = maxSeconds,
+        };
+        try
+        {
+            return await ShareCopyCoreAsync(job, cache, state, entry.Path, entry.Duration, size, target, original, Failed);
+        }
+        catch (OperationCanceledException) { throw; }
+        catch (ClipFileGoneException) { return Failed(ShareCopyError.Unreadable, FileGone, 0); }
+        catch (ShareTranscodeException ex) { Log.Warn("share copy: " + ex.Message); return Failed(ErrorKindOf(ex.Kind), Wrong, 0); }
+        catch (Exception ex) { Log.Error("share copy", ex); return Failed(ShareCopyError.Failed, Wrong, 0); }
+        finally
+        {
+            // A copy that did not finish leaves no part file behind.
+            if (!state.Finished && state.Part is { } part) try { File.Delete(part); } catch (Exception ex) { Log.Warn("share copy: " + ex.Message); }
+            if (state.HoldsGate) _shareGate.Release();
+            lock (_shareJobs) if (_shareJobs.TryGetValue(job.Key, out var now) && ReferenceEquals(now, job)) _shareJobs.Remove(job.Key);
+        }
+    }
+
+    /// <summary>The finished copy already in the cache, if any.</summary>
+    private static ShareCopyResult? ReusableCopy(ShareCache cache, string key, string name, ShareCopyResult original)
+    {
+        string path = cache.PathFor(key, name);
+        if (!File.Exists(path)) return null;
+        return original with { Outcome = ShareCopyOutcome.UseCopy, Path = path, Bytes = new FileInfo(path).Length, Reused = true };
+    }
+
+    // ------------------------------------------------------------------ upload to Sydalor
+
+    /// <summary>
+    /// Uploads the clip to Sydalor and puts the link on the clipboard. A clip over the plan's limits
+    /// is sent as a copy that fits, where copies can be made. Consent is asked first unless the caller
+    /// already has it. <paramref name="showResult"/> says the outcome; <paramref name="quiet"/> shows no
+    /// toast; <paramref name="release"/> runs once the upload no longer needs the caller's slot;
+    /// <paramref name="protectLocalShare"/> lets a copy that fits go in place of a clip over the limits;
+    /// <paramref name="afterCopy"/> hears a refusal that only the copy found.
+    /// </summary>
+    public async Task<bool> ShareAsync(ClipEntry entry, IProgress<double>? progress = null, bool consentAlreadyGranted = false,
+        ConsentContext consentContext = ConsentContext.ClipShare, bool showResult = true, Action? release = null,
+        bool protectLocalShare = true, Action<string>? afterCopy = null, bool quiet = false)
+    {
+        _refusal = null; _shareError = null; RefusalKind = ShareRefusalKind.None; ShareTokenRejected = false;
+        bool Done(ShareOutcome outcome, Note? error = null)
+        {
+            LastShareOutcome = outcome;
+            if (error is not null) { _shareError = error; if (showResult) Say(error); }
+            release?.Invoke();
+            RaiseStateChanged();
+            return outcome is ShareOutcome.Uploaded or ShareOutcome.LinkCopied;
+        }
+        if (!string.IsNullOrEmpty(entry.SydalorLink))
+        {
+            // Already uploaded: the link is all there is to share.
+            TryCopyToClipboard(entry.SydalorLink);
+            return Done(ShareOutcome.LinkCopied);
+        }
+        if (!Settings.CloudSharingEnabled) return Done(ShareOutcome.Declined, CloudOffNote);
+        Task<ShareOutcome>? running;
+        lock (_uploads) running = _uploads.TryGetValue(entry, out var u) ? u.Task : null;
+        if (running is not null)
+        {
+            // The clip is on its way already: this ask joins that upload instead of sending it twice.
+            lock (_uploads) if (_uploads.TryGetValue(entry, out var u)) _uploads[entry] = (u.Task, true);
+            SayT("Already uploading to Sydalor…");
+            if (!quiet) Toast(entry, L.T("Already uploading to Sydalor…"));
+            return Done(await running);
+        }
+        if (!File.Exists(entry.Path)) return Done(ShareOutcome.Failed, Note.Of(Gone));
+        if (!consentAlreadyGranted && !await EnsureSydalorConsentAsync(consentContext))
+            return Done(ShareOutcome.Declined, Note.Of("Not uploaded: sharing with Sydalor is not enabled"));
+
+        bool plus = Settings.SydalorPlus;
+        string path = entry.Path;
+        ShareCopyResult? copy = null;
+        try
+        {
+            if (ShareRefusalFor(entry.Size, entry.Duration, plus) is { } refusal)
+            {
+                // Over the limits: a copy that fits goes instead, where one can be made.
+                if (!protectLocalShare || !ShareCopiesAvailable || ShareLengthRefusalFor(entry.Duration, plus) is not null)
+                {
+                    _refusal = Note.Verbatim(refusal);
+                    RefusalKind = ShareRefusalKind.OverLimit;
+                    return Done(ShareOutcome.Refused, _refusal);
+                }
+                bool toasted = false;
+                var reports = new CopyReports(this, entry, progress, () =>
+                {
+                    toasted = true;
+                    Say(Note.Verbatim(CopyingToastText));
+                    if (!quiet) Toast(entry, CopyingToastText);
+                });
+                try { copy = await MakeShareCopyAsync(entry, ShareFitModel.ForSydalor(plus), reports, _cts.Token); }
+                finally { reports.Close(); lock (_sharePhases) _sharePhases.Remove(entry.Path); }
+                if (copy.Outcome == ShareCopyOutcome.Refused)
+                {
+                    _refusal = ShareFitModel.GameRefusalNote(ShareFitModel.ForSydalor(plus));
+                    RefusalKind = ShareRefusalKind.GameInFront;
+                    return Done(ShareOutcome.Refused, _refusal);
+                }
+                if (copy.Outcome is not (ShareCopyOutcome.UseCopy or ShareCopyOutcome.UseOriginal))
+                {
+                    var why = copy.ErrorNote ?? Note.Verbatim(refusal);
+                    if (toasted) afterCopy?.Invoke(why.Shown);
+                    return Done(ShareOutcome.Refused, why);
+                }
+                path = copy.Path;
+            }
+
+            var upload = Task.Run(() => SydalorClient.UploadAsync(path, Settings.SydalorToken, progress, _cts.Token));
+            lock (_uploads) _uploads[entry] = (upload.ContinueWith(t => t.IsCompletedSuccessfully ? ShareOutcome.Uploaded : ShareOutcome.Failed), false);
+            SydalorUpload done;
+            try { done = await upload; }
+            finally { lock (_uploads) _uploads.Remove(entry); }
+            entry.SydalorLink = done.Link;
+            try { Library.Update(entry); } catch (Exception ex) { Log.Warn("share: library: " + ex.Message); }
+            bool copied = TryCopyToClipboard(done.Link);
+            if (showResult) SayT(copied ? "Uploaded · link copied" : "Uploaded · the link could not be copied");
+            if (showResult && !quiet && Settings.ToastShared.Enabled) Toasts.ShowShared(entry, done.Link);
+            return Done(ShareOutcome.Uploaded);
+        }
+        catch (OperationCanceledException) { return Done(ShareOutcome.Failed, Note.Of("Upload cancelled")); }
+        catch (SydalorHttpException ex)
+        {
+            ShareTokenRejected = SydalorClient.IsTokenRejection(ex.StatusCode, ex.ErrorText);
+            return Done(ShareOutcome.Failed, Note.Of("Upload failed: {error}", ("error", ex.Message)));
+        }
+        catch (Exception ex)
+        {
+            Log.Error("share", ex);
+            return Done(ShareOutcome.Failed, Note.Of("Upload failed: {error}", ("error", ex.Message)));
+        }
+        finally { copy?.Dispose(); }
+    }
+
+    private void Toast(ClipEntry entry, string text)
+    {
+        if (UploadToastSink is { } sink) sink(Path.GetFileName(entry.Path), text);
+        else Toasts.ShowUploading(entry, text);
+    }
+
+    // ------------------------------------------------------------------ saved copies
+
+    /// <summary>Saves a copy of the clip where the user picks; the library is left as it is.</summary>
+    internal async Task<SaveResult> SaveCopyAsync(ClipEntry entry, Window? owner = null, IProgress<double>? progress = null)
+    {
+        string? target = SaveTargetPicker is { } picker ? picker(entry) : PickSaveTarget(entry, owner);
+        if (target is null) return new SaveResult(SaveOutcome.Cancelled, null!, null);
+        if (SaveCopy.TargetProblemNote(target, entry.Path, Settings.ClipsFolder) is { } problem)
+            return new SaveResult(SaveOutcome.Refused, null!, problem.Shown);
+        var save = SaveCopy.CopyAsync(entry.Path, target, progress, _cts.Token);
+        lock (_saves) _saves.Add(save);
+        try { await save; }
+        catch (Exception ex)
+        {
+            Log.Warn("save copy: " + ex.Message);
+            return new SaveResult(SaveOutcome.Failed, null!, ex.Message);
+        }
+        finally { lock (_saves) _saves.Remove(save); }
+        RememberSaveFolder(Path.GetDirectoryName(target));
+        return new SaveResult(SaveOutcome.Saved, target, null);
+    }
+
+    /// <summary>Saves copies of the clips into one picked folder, numbering names that are taken.</summary>
+    internal async Task<BulkSaveResult> SaveCopiesAsync(IReadOnlyList<ClipEntry> entries, Window? owner = null,
+        Action<int, double>? progress = null, CancellationToken ct = default, Func<int, bool>? begin = null)
+    {
+        string? folder = SaveFolderPicker is { } picker ? picker() : PickSaveFolder(owner);
+        if (folder is null) return new BulkSaveResult(0, entries.Count, null!, null!, true);
+        if (FolderProblem(folder) is { } problem) return new BulkSaveResult(0, entries.Count, folder, problem.Shown, false);
+        int saved = 0, busy = 0, unreachable = 0;
+        string? firstError = null;
+        var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        for (int i = 0; i < entries.Count; i++)
+        {
+            if (ct.IsCancellationRequested) return new BulkSaveResult(saved, entries.Count, folder, firstError!, true, unreachable, busy);
+            if (begin is not null && !begin(i)) { busy++; continue; }
+            var entry = entries[i];
+            if (!File.Exists(entry.Path)) { unreachable++; firstError ??= Note.Of(Gone).Shown; continue; }
+            int index = i;
+            try
+            {
+                string to = await SaveCopy.CopyUniqueAsync(entry.Path, folder, Path.GetFileName(entry.Path), taken,
+                    new DirectProgress(p => progress?.Invoke(index, p)), ct);
+                taken.Add(Path.GetFileName(to));
+                saved++;
+            }
+            catch (OperationCanceledException) { return new BulkSaveResult(saved, entries.Count, folder, firstError!, true, unreachable, busy); }
+            catch (Exception ex)
+            {
+                Log.Warn("save copies: " + ex.Message);
+                firstError ??= FolderStillThere(folder) ? ex.Message : FolderGoneText;
+            }
+        }
+        if (saved > 0) RememberSaveFolder(folder);
+        return new BulkSaveResult(saved, entries.Count, folder, firstError!, false, unreachable, busy);
+    }
+
+    // Only a folder on a local fixed drive is offered again next time.
+    private void RememberSaveFolder(string? folder)
+    {
+        if (folder is null || !ScreenshotService.IsOnLocalFixedDrive(folder)) return;
+        Settings.SaveCopyFolder = folder;
+        try { Settings.Save(); } catch (Exception ex) { Log.Warn("settings: " + ex.Message); }
+    }
+
+    private string? PickSaveTarget(ClipEntry entry, Window? owner)
+    {
+        var dialog = new Microsoft.Win32.SaveFileDialog
+        {
+            Title = L.T("Save a copy"),
+            FileName = SaveCopy.DefaultFileName(entry.Path),
+            InitialDirectory = SaveCopy.InitialFolder(Settings.SaveCopyFolder,
+                Environment.GetFolderPath(Environment.SpecialFolder.MyVideos)),
+            Filter = L.T("Video") + " (*" + Path.GetExtension(entry.Path) + ")|*" + Path.GetExtension(entry.Path),
+        };
+        TestGuard.CheckLaunch("the save-a-copy dialog");
+        return (owner != null ? dialog.ShowDialog(owner) : dialog.ShowDialog()) == true ? dialog.FileName : null;
+    }
+
+    // ------------------------------------------------------------------ recordings in parts
+
+    /// <summary>Starts the next part of a recording that ended without the user asking, unless a
+    /// stop or another start came in meanwhile (the generations say so).</summary>
+    private async void ContinueRecordingAsync(int recordingGen, int runGen, bool now, TimeSpan pause)
+    {
+        if (!now) await Task.Delay(pause == TimeSpan.Zero ? TimeSpan.FromSeconds(1) : pause);
+        var deadline = DateTime.UtcNow + ContinueWindow;
+        // The engine may be restarting: wait for it, within the window.
+        while (!Engine.IsRunning && DateTime.UtcNow < deadline && !_disposed && !_exiting)
+            await Task.Delay(250);
+        if (_disposed || _exiting || !_wantRecording || Volatile.Read(ref _recordingGen) != recordingGen || Engine.IsRecording) return;
+        if (!Engine.IsRunning)
+        {
+            _wantRecording = false;
+            SayT("Recording stopped: the recorder did not come back");
+            RaiseStateChanged();
+            return;
+        }
+        if (runGen != _engineRunGen) Log.Info("recording: the next part records on a restarted engine");
+        var failure = TryStartRecording();
+        if (failure is not null)
+        {
+            _wantRecording = false;
+            Say(failure);
+            NotifyProblem(L.T("Recording stopped"), failure.Shown);
+        }
+        else { _autoPart = true; _partRunGen = _engineRunGen; }
+        RaiseStateChanged();
+    }
+}
