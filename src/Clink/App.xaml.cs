@@ -317,6 +317,8 @@ public partial class App : System.Windows.Application
         // Set before any window is built, because a window takes its culture and flow direction
         // when it is created.
         ApplyLanguage(settings);
+        var firstRun = FirstRunFlow(args, dev, settings, fresh);
+        if (firstRun is null) { AppController.ReleaseSingleInstance(); Shutdown(0); return; }
         var updater = new Updater(settings);
         updater.LogSource();
 
@@ -367,8 +369,8 @@ public partial class App : System.Windows.Application
         var startCommand = AppController.CommandFromArgs(args);
         // The start-minimized setting, a start command and --minimized keep the window hidden;
         // --show wins over all of them.
-        bool startHidden = settings.StartMinimized || startCommand is not null
-            || args.Any(a => a.Equals("--minimized", StringComparison.OrdinalIgnoreCase));
+        bool startHidden = firstRun == FirstRunMode.None && (settings.StartMinimized || startCommand is not null)
+            || firstRun == FirstRunMode.None && args.Any(a => a.Equals("--minimized", StringComparison.OrdinalIgnoreCase));
         // --show wins over the start-minimized setting, a start command and --minimized.
         if (args.Any(a => a.Equals("--show", StringComparison.OrdinalIgnoreCase)) || !startHidden)
             window.Show();
@@ -377,6 +379,53 @@ public partial class App : System.Windows.Application
         // The startup command runs only after the window and the controller are ready.
         if (startCommand is not null)
             _controller.RunStartupCommand(startCommand);
+    }
+
+    /// <summary>
+    /// The first-run step of this launch (FirstRun.Decide). A full first run installs Clink into the
+    /// user's Programs folder with a Start-menu shortcut and hands over to the installed copy: null
+    /// then, and this process ends. The installed copy's continuation recycles the file the user
+    /// started from. Any first run shows the window.
+    /// </summary>
+    private static FirstRunMode? FirstRunFlow(string[] args, DevOptions? dev, Settings settings, bool fresh)
+    {
+        string exe = Environment.ProcessPath ?? "";
+        int moved = Array.FindIndex(args, a => a.Equals("--setup-moved-from", StringComparison.OrdinalIgnoreCase));
+        string? movedFrom = moved >= 0 && moved + 2 < args.Length ? args[moved + 1] : null;
+        string? movedSha = moved >= 0 && moved + 2 < args.Length ? args[moved + 2] : null;
+        bool elevated = Environment.IsPrivilegedProcess;
+        var inputs = new FirstRunInputs(
+            Dev: dev is not null,
+            DevFirstRun: args.Any(a => a.Equals("--dev-first-run", StringComparison.OrdinalIgnoreCase)),
+            SettingsLoadedFromFile: !fresh,
+            SettingsImported: settings.ImportedFrom is not null,
+            ForwardedCommand: AppController.CommandFromArgs(args) is not null,
+            Minimized: args.Any(a => a.Equals("--minimized", StringComparison.OrdinalIgnoreCase)),
+            SetupContinue: args.Any(a => a.Equals("--setup-continue", StringComparison.OrdinalIgnoreCase)),
+            Elevated: elevated,
+            Location: InstallLocation.Classify(exe, InstallEnvironment.ForThisMachine()),
+            MovedFrom: movedFrom!, MovedFromSha256: movedSha!);
+        var mode = FirstRun.Decide(inputs);
+        Log.Info("first run: " + mode);
+        var sys = new SelfInstallSystem();
+        if (inputs.IsContinuation)
+        {
+            var cleanup = SelfInstall.CleanupOldCopy(movedFrom!, movedSha!, exe, sys, elevated);
+            Log.Info("first run: the copy started from: " + cleanup);
+            return mode;
+        }
+        if (mode != FirstRunMode.Full || AppController.OwnFileVersion() is not { } version) return mode;
+        string target = SelfInstall.DefaultTargetFolder(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+        var plan = SelfInstall.Plan(exe, dev?.Folder ?? target, elevated, version, sys, dev?.Folder);
+        var result = SelfInstall.Execute(plan, Environment.ProcessId, null, sys);
+        if (result.Error is not null) Log.Warn("first run: install: " + result.Error);
+        if (result.Outcome == RelocationOutcome.Moved)
+        {
+            var shortcut = Shortcuts.Create(dev?.Folder ?? Environment.GetFolderPath(Environment.SpecialFolder.Programs),
+                plan.Target, devFolder: dev?.Folder);
+            Log.Info("first run: shortcut: " + shortcut.Outcome);
+        }
+        return result.ShouldExit ? null : mode;
     }
 
     private static void ApplyLanguage(Settings settings)
