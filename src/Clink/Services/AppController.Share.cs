@@ -72,11 +72,11 @@ internal sealed partial class AppController
     /// A clip already under the limit is its own answer. Progress goes to <paramref name="progress"/>
     /// until the ask is left (<see cref="LeaveShareAsk"/>) or the copy is done.</summary>
     internal Task<ShareCopyResult> MakeShareCopyAsync(ClipEntry entry, ShareFitTarget target,
-        IProgress<ShareCopyProgress>? progress, CancellationToken ct) => AskAsync(entry, target, progress, ct, make: true)!;
+        IProgress<ShareCopyProgress>? progress = null, CancellationToken ct = default) => AskAsync(entry, target, progress, ct, make: true)!;
 
     /// <summary>The copy already made or being made for <paramref name="target"/>; null when there is none.</summary>
     internal Task<ShareCopyResult?> FindShareCopyAsync(ClipEntry entry, ShareFitTarget target,
-        IProgress<ShareCopyProgress>? progress, CancellationToken ct) => AskAsync(entry, target, progress, ct, make: false);
+        IProgress<ShareCopyProgress>? progress = null, CancellationToken ct = default) => AskAsync(entry, target, progress, ct, make: false);
 
     /// <summary>A panel gives up its ask: its progress stops and its hold on the copy is let go.</summary>
     internal static void LeaveShareAsk(Task pending)

@@ -10,6 +10,7 @@ using System.Windows.Interop;
 using Clink.Engine;
 using Clink.Services;
 using Clink.UI;
+using Localization = Clink.Services.Localization;
 
 namespace Clink.Tests;
 

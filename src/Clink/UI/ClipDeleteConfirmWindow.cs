@@ -24,17 +24,17 @@ public partial class ClipDeleteConfirmWindow : Window
     /// <summary>
     /// no trims and no blocked text, so the single delete button is shown
     /// </summary>
-    internal ClipDeleteConfirmWindow(string body, Window? owner) : this(body, owner, trimCount: 0, blockedText: null)
+    internal ClipDeleteConfirmWindow(string body, Window? owner) : this(body, owner, trims: 0, withTrimsBlocked: null)
     { }
 
     // with trims to offer, the single delete button becomes two: the clip alone, or the
     // clip together with its trims. ClipDeleter decides when that applies
-    internal ClipDeleteConfirmWindow(string body, Window? owner, int trimCount, string? blockedText)
+    internal ClipDeleteConfirmWindow(string body, Window? owner, int trims, string? withTrimsBlocked)
     {
         InitializeComponent();
         BodyText.Text = body;
 
-        if (ClipDeleter.TrimsMode(trimCount))
+        if (ClipDeleter.TrimsMode(trims))
         {
             // the two finishing buttons need the wider window
             Width = 560;
@@ -43,15 +43,15 @@ public partial class ClipDeleteConfirmWindow : Window
             DoNotAskCheck.Visibility = Visibility.Collapsed;
             ClipOnlyButton.Visibility = Visibility.Visible;
             WithTrimsButton.Visibility = Visibility.Visible;
-            WithTrimsButton.Content = L.Plural("Delete clip and {count} trims", trimCount);
-            if (!string.IsNullOrEmpty(blockedText))
+            WithTrimsButton.Content = L.Plural("Delete clip and {count} trims", trims);
+            if (!string.IsNullOrEmpty(withTrimsBlocked))
             {
                 // a trim that is in use stays: deleting the clip with its trims is not
                 // on offer, and the reason is shown
-                BlockedText.Text = blockedText;
+                BlockedText.Text = withTrimsBlocked;
                 BlockedText.Visibility = Visibility.Visible;
                 WithTrimsButton.IsEnabled = false;
-                System.Windows.Automation.AutomationProperties.SetHelpText(WithTrimsButton, blockedText);
+                System.Windows.Automation.AutomationProperties.SetHelpText(WithTrimsButton, withTrimsBlocked);
             }
         }
 

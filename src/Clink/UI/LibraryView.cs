@@ -73,8 +73,8 @@ internal static class LibraryView
     /// Upload shows only while cloud sharing is on, there is no Sydalor link yet and
     /// the file is still there. Uploading is what brings the link.
     /// </summary>
-    public static bool UploadVisible(bool cloudOn, bool hasLink, bool hasFile)
-        => cloudOn && !hasLink && hasFile;
+    public static bool UploadVisible(bool cloudSharing, bool hasLink, bool hasFile)
+        => cloudSharing && !hasLink && hasFile;
 
     /// <summary>
     /// Filters a snapshot by level, and to trimmed items only when asked.
@@ -85,13 +85,13 @@ internal static class LibraryView
         => items.Where(i => ((level == LibraryLevel.Local ? isLocal : isShared)(i))
             && (!trimmedOnly || isTrim(i))).ToList();
 
-    public static (int local, int shared) Counts<T>(IEnumerable<T> items, bool trimmedOnly,
+    public static (int local, int shared) Counts<T>(IEnumerable<T> items, bool trimmed,
         System.Func<T, bool> isLocal, System.Func<T, bool> isShared, System.Func<T, bool> isTrim)
     {
         // Materialized once, so a lazy source is not enumerated twice for the two counts.
         IReadOnlyCollection<T> all = items as IReadOnlyCollection<T> ?? items.ToList();
-        return (Pick(all, LibraryLevel.Local, trimmedOnly, isLocal, isShared, isTrim).Count,
-                Pick(all, LibraryLevel.Shared, trimmedOnly, isLocal, isShared, isTrim).Count);
+        return (Pick(all, LibraryLevel.Local, trimmed, isLocal, isShared, isTrim).Count,
+                Pick(all, LibraryLevel.Shared, trimmed, isLocal, isShared, isTrim).Count);
     }
 
     /// <summary>

@@ -27,8 +27,8 @@ internal sealed class ScreenshotListModel
 
     public ScreenshotListModel(Func<IReadOnlyList<ScreenshotEntry>> source,
         Func<string, bool>? exists = null,
-        Func<string, (int, int)?>? size = null,
-        Func<string, BitmapSource?>? decode = null,
+        Func<string, (int, int)?>? sizes = null,
+        Func<string, BitmapSource?>? thumbnails = null,
         Func<IReadOnlyList<string>>? folders = null)
     {
         _folders = folders;
@@ -40,8 +40,8 @@ internal sealed class ScreenshotListModel
             try { return File.Exists(p); }
             catch { return false; }
         });
-        _size = size ?? PngFile.ReadSize;
-        _decode = decode ?? InsertPickerModel.DecodeThumbnail;
+        _size = sizes ?? PngFile.ReadSize;
+        _decode = thumbnails ?? InsertPickerModel.DecodeThumbnail;
     }
 
     /// <summary>Entries without a path, and outside the open folders when those are

@@ -32,17 +32,17 @@ public partial class ShareFilesWindow : Window, ICaptureExcludedWindow
 
     static ShareFilesWindow() => CaptureExclusion.Register();
 
-    internal ShareFilesWindow(IReadOnlyList<ShareFileItem> items, bool screenshots)
+    internal ShareFilesWindow(IReadOnlyList<ShareFileItem> items, bool isScreenshot)
     {
         _items = items;
-        _screenshots = screenshots;
+        _screenshots = isScreenshot;
         InitializeComponent();
         CloseIconButton.ToolTip = L.T("Close ({keys})", ("keys", L.Ltr("Esc")));
         CopyButton.ToolTip = L.T("Copy the files, then paste them into Discord or a folder with {paste} ({copy} in this window does the same)",
             ("paste", L.Ltr("Ctrl+V")), ("copy", L.Ltr("Ctrl+C")));
         DiscordText.Text = L.Plural("Discord takes up to {count} files per message", DiscordLimit);
         AppIcons.Attach(this);
-        Title = TitleText.Text = TitleFor(items.Count, screenshots);
+        Title = TitleText.Text = TitleFor(items.Count, isScreenshot);
 
         // Ready when cloud sharing is off or a Sydalor token is set; only then is the setup button hidden.
         bool sydalorReady = AppController.Instance is { Settings.CloudSharingEnabled: false } ||
@@ -181,9 +181,9 @@ public partial class ShareFilesWindow : Window, ICaptureExcludedWindow
     /// Note on how many of the files are over the share target's size cap.
     /// Null for screenshots.
     /// </summary>
-    internal static string OverNoteFor(IEnumerable<ShareFileItem> items, bool screenshots, ShareFitTarget target)
+    internal static string OverNoteFor(IEnumerable<ShareFileItem> items, bool isScreenshot, ShareFitTarget target)
     {
-        if (screenshots) return null;
+        if (isScreenshot) return null;
         // One file over the cap is enough for MultiFileNote to be asked; a count of zero is left
         // to it to decide.
         int over = items.Count(i => ShareFitModel.StateFor(i.Size, target).Kind == ShareFitStateKind.Over);

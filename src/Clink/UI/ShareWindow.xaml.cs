@@ -201,7 +201,7 @@ public partial class ShareWindow : Window, ICaptureExcludedWindow
         if (_closed) return;
         // The fit block is refreshed even when a probe is already running; only the file probe
         // below is guarded against running twice.
-        RefreshFit(comingForward: true);
+        RefreshFit(settingChanged: true);
         // A second caller returns at once; the loop below picks up its change through the entry
         // and drag checks at the end.
         if (_checking) return;
@@ -457,19 +457,19 @@ public partial class ShareWindow : Window, ICaptureExcludedWindow
         return null;
     }
 
-    /// A changed limit or file size starts the fit check over; coming forward re-checks an over-limit state or a
-    /// finished copy while nothing is running.
-    internal void RefreshFit(bool comingForward)
+    /// A changed limit or file size starts the fit check over; with <paramref name="settingChanged"/> an unchanged one
+    /// re-checks an over-limit state or a finished copy while nothing is running.
+    internal void RefreshFit(bool settingChanged)
     {
         if (_closed || AppController.Instance is not { } app) return;
         var target = ShareFitModel.ForSettings(app.Settings);
         var size = Entry.Size;
-        // Same limit and same size as the last ask: only a coming-forward re-check of "over" or
+        // Same limit and same size as the last ask: only a settingChanged re-check of "over" or
         // "done" is started, and only when no job is running, so repeated state ticks do not
         // restart work.
         if (_fitAsked && target.LimitBytes == _fitTarget.LimitBytes && size == _fitSize)
         {
-            if (comingForward && _fitPending is null
+            if (settingChanged && _fitPending is null
                 && _fit.Kind is ShareFitStateKind.Over or ShareFitStateKind.Done)
                 BeginFit(app, target, size, make: false);
             return;

@@ -642,7 +642,7 @@ public partial class ToastWindow : Window, ICaptureExcludedWindow
         System.Windows.Automation.AutomationProperties.SetName(ShotUploadButton, Localization.L.T("Upload the screenshot to Sydalor"));
     }
 
-    internal void UploadSucceeded(string link, bool linkCopied)
+    internal void UploadSucceeded(string link, bool copied)
     {
         // _busy is cleared before the dismissed check, so even a toast that went away is no longer
         // marked busy.
@@ -650,7 +650,7 @@ public partial class ToastWindow : Window, ICaptureExcludedWindow
         if (_dismissed || Shot is null) return;
         EndUploadState();
         _shotLink = link;
-        TitleText.Text = linkCopied ? Localization.L.T("Screenshot saved · link copied") : Localization.L.T("Screenshot saved · uploaded");
+        TitleText.Text = copied ? Localization.L.T("Screenshot saved · link copied") : Localization.L.T("Screenshot saved · uploaded");
         Subtitle.Text = link;
         Subtitle.ToolTip = Localization.L.Ltr(link); // URL kept left-to-right inside an RTL sentence
         ShowLinkButton();
