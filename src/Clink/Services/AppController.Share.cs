@@ -183,7 +183,6 @@ internal sealed partial class AppController
             LastShareOutcome = outcome;
             if (error is not null) { _shareError = error; if (showResult) Say(error); }
             release?.Invoke();
-            RaiseStateChanged();
             return outcome is ShareOutcome.Uploaded or ShareOutcome.LinkCopied;
         }
         if (!string.IsNullOrEmpty(entry.SydalorLink))
@@ -245,7 +244,9 @@ internal sealed partial class AppController
                 path = copy.Path;
             }
 
-            var upload = Task.Run(() => SydalorClient.UploadAsync(path, Settings.SydalorToken, progress, _cts.Token));
+            // The title on Sydalor is the game, else the clip's own name.
+            string title = entry.Game ?? Path.GetFileNameWithoutExtension(entry.Path);
+            var upload = Task.Run(() => SydalorClient.UploadAsync(Settings.SydalorToken, path, title, progress, _cts.Token));
             lock (_uploads) _uploads[entry] = (upload.ContinueWith(t => t.IsCompletedSuccessfully ? ShareOutcome.Uploaded : ShareOutcome.Failed), false);
             SydalorUpload done;
             try { done = await upload; }
