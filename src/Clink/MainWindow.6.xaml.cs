@@ -15,6 +15,7 @@ using System.Windows.Controls.Primitives;
 using Clink.Screenshots;
 using Clink.Services;
 using Clink.Services.Localization;
+using Clink.UI;
 
 namespace Clink;
 

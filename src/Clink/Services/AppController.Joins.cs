@@ -3,6 +3,7 @@ using System.Windows;
 using Clink.Engine;
 using Clink.Native;
 using Clink.Screenshots;
+using Clink.Screenshots.Sources;
 using Clink.Services.Localization;
 using Microsoft.Win32;
 using WinForms = System.Windows.Forms;

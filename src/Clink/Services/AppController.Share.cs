@@ -1,4 +1,5 @@
 using System.Windows;
+using Clink.Engine;
 using Clink.Screenshots;
 using Clink.Services.Localization;
 using Clink.UI;
