@@ -29,7 +29,7 @@ public partial class ClipDeleteConfirmWindow : Window
 
     // with trims to offer, the single delete button becomes two: the clip alone, or the
     // clip together with its trims. ClipDeleter decides when that applies
-    internal ClipDeleteConfirmWindow(string body, Window? owner, int trims, string? withTrimsBlocked)
+    internal ClipDeleteConfirmWindow(string body, Window? owner, int trims, string? withTrimsBlocked = null)
     {
         InitializeComponent();
         BodyText.Text = body;
@@ -66,7 +66,7 @@ public partial class ClipDeleteConfirmWindow : Window
 
     // for other uses of the same window: its own heading and delete button wording,
     // without the "do not ask again" check
-    internal ClipDeleteConfirmWindow(string title, string body, string deleteLabel, Window? owner)
+    internal ClipDeleteConfirmWindow(string title, string body, string deleteLabel, Window? owner = null)
         : this(body, owner)
     {
         Title = title;
