@@ -23,6 +23,8 @@ public partial class ShareWindow : Window, ICaptureExcludedWindow
 {
     /// Set alongside the file list so a drop target prefers copying the file over moving it.
     internal const string PreferredDropEffect = "Preferred DropEffect";
+    /// <summary>DROPEFFECT_COPY, the value written under <see cref="PreferredDropEffect"/>.</summary>
+    internal const int DropEffectCopy = (int)System.Windows.DragDropEffects.Copy;
 
     /// What the drag offers a drop target: copy only, so a library file is never moved or linked away.
     internal const System.Windows.DragDropEffects DragEffects = System.Windows.DragDropEffects.Copy;
@@ -130,7 +132,7 @@ public partial class ShareWindow : Window, ICaptureExcludedWindow
         var data = new DataObject(DataFormats.FileDrop, paths.ToArray());
         // The preferred drop effect is a 4-byte little-endian DROPEFFECT value in a stream, as
         // Explorer expects; Copy is 1.
-        data.SetData(PreferredDropEffect, new MemoryStream(BitConverter.GetBytes((int)System.Windows.DragDropEffects.Copy)));
+        data.SetData(PreferredDropEffect, new MemoryStream(BitConverter.GetBytes(DropEffectCopy)));
         return data;
     }
 
@@ -199,7 +201,7 @@ public partial class ShareWindow : Window, ICaptureExcludedWindow
         if (_closed) return;
         // The fit block is refreshed even when a probe is already running; only the file probe
         // below is guarded against running twice.
-        RefreshFit(comingForward: true);
+        RefreshFit(settingChanged: true);
         // A second caller returns at once; the loop below picks up its change through the entry
         // and drag checks at the end.
         if (_checking) return;
@@ -455,19 +457,19 @@ public partial class ShareWindow : Window, ICaptureExcludedWindow
         return null;
     }
 
-    /// A changed limit or file size starts the fit check over; coming forward re-checks an over-limit state or a
-    /// finished copy while nothing is running.
-    internal void RefreshFit(bool comingForward)
+    /// A changed limit or file size starts the fit check over; with <paramref name="settingChanged"/> an unchanged one
+    /// re-checks an over-limit state or a finished copy while nothing is running.
+    internal void RefreshFit(bool settingChanged)
     {
         if (_closed || AppController.Instance is not { } app) return;
         var target = ShareFitModel.ForSettings(app.Settings);
         var size = Entry.Size;
-        // Same limit and same size as the last ask: only a coming-forward re-check of "over" or
+        // Same limit and same size as the last ask: only a settingChanged re-check of "over" or
         // "done" is started, and only when no job is running, so repeated state ticks do not
         // restart work.
         if (_fitAsked && target.LimitBytes == _fitTarget.LimitBytes && size == _fitSize)
         {
-            if (comingForward && _fitPending is null
+            if (settingChanged && _fitPending is null
                 && _fit.Kind is ShareFitStateKind.Over or ShareFitStateKind.Done)
                 BeginFit(app, target, size, make: false);
             return;
