@@ -75,6 +75,50 @@ internal static partial class Hotkeys
     private static extern void KeybdEvent(byte vk, byte scan, uint flags, nuint extraInfo);
 
     /// <summary>The bound actions.</summary>
+    /// <summary>The name a virtual-key code is shown under, the way the keyboard labels it.</summary>
+    internal static string KeyName(int vk) => vk switch
+    {
+        >= 0x41 and <= 0x5A or >= 0x30 and <= 0x39 => ((char)vk).ToString(),
+        >= 0x70 and <= 0x87 => "F" + (vk - 0x6F),
+        >= 0x60 and <= 0x69 => "Num" + (vk - 0x60),
+        0x03 => "Break",
+        0x08 => "Backspace",
+        0x09 => "Tab",
+        0x0D => "Enter",
+        0x13 => "Pause",
+        0x1B => "Esc",
+        0x20 => "Space",
+        0x21 => "PageUp",
+        0x22 => "PageDown",
+        0x23 => "End",
+        0x24 => "Home",
+        0x25 => "Left",
+        0x26 => "Up",
+        0x27 => "Right",
+        0x28 => "Down",
+        0x2C => "PrintScreen",
+        0x2D => "Insert",
+        0x2E => "Delete",
+        0x6A => "Num*",
+        0x6B => "Num+",
+        0x6D => "Num-",
+        0x6E => "Num.",
+        0x6F => "Num/",
+        0x91 => "ScrollLock",
+        0xBA => ";",
+        0xBB => "=",
+        0xBC => ",",
+        0xBD => "-",
+        0xBE => ".",
+        0xBF => "/",
+        0xC0 => "`",
+        0xDB => "[",
+        0xDC => "\\",
+        0xDD => "]",
+        0xDE => "'",
+        _ => "Key" + vk.ToString("X2"),
+    };
+
     public static IReadOnlyList<HotkeyAction> Actions => s_actions;
     private static HotkeyAction[] s_actions = [];
 

@@ -167,7 +167,7 @@ internal sealed class Settings
     public bool ScreenshotUpload { get; set; }
     public bool ScreenshotCopyLink { get; set; }
     public string? SydalorImageUploadUrl { get; set; }
-    public bool? SydalorConsent { get; set; }
+    public bool SydalorConsent { get; set; }
     public bool SydalorConsentDontAsk { get; set; }
     public DateTime? SydalorConsentPromptedUtc { get; set; }
     public int SydalorConsentPromptCount { get; set; }

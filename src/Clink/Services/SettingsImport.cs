@@ -40,6 +40,9 @@ internal static class SettingsImport
     /// will not unlock it.
     /// </summary>
     internal const string UnusableTokenNote = "the incoming Sydalor token cannot be used on this machine";
+
+    /// <summary>The difference an import lists for a token this machine can't unlock (UnusableTokenNote).</summary>
+    internal const string LockedTokenDifference = UnusableTokenNote;
     /// <summary>What the "something else" group of <see cref="Differences"/> is called.</summary>
     private const string OtherLabel = "other settings";
     private static Func<string> s_clipsNotice;

@@ -517,4 +517,10 @@ internal sealed class UpdateNoticeGate
             return _shown.Add(notice.Key);
         }
     }
+
+    /// <summary>Asks for <paramref name="show"/> once for each notice not shown before.</summary>
+    public void NoticeReady(UpdateNotice? notice, Action show)
+    {
+        if (notice is not null && ShouldShow(notice)) show();
+    }
 }

@@ -446,7 +446,14 @@ internal sealed class Updater : IDisposable
     /// <summary>A check the user asked for; never throws.</summary>
     public Task<UpdateInfo?> CheckNowAsync() => CheckAsync(CancellationToken.None, force: true);
 
-    public void CheckNow() => _ = CheckNowAsync();
+    /// <summary>A check now: <paramref name="manual"/> as if asked for; <paramref name="notify"/> sends a failure notice to the UI.</summary>
+    public Task<UpdateInfo?> CheckNow(bool manual = true, bool notify = true)
+    {
+        _notify = notify;
+        return CheckAsync(CancellationToken.None, force: manual);
+    }
+
+    private bool _notify = true;
 
     /// <summary>The background check and download once; the caller's cancellation propagates.</summary>
     public async Task<UpdateInfo?> RunBackgroundPassAsync(CancellationToken ct)
@@ -566,7 +573,9 @@ internal sealed class Updater : IDisposable
         }
         finally
         {
-            CheckFinished?.Invoke(null);
+            CheckFinished?.Invoke(CheckFailed && _notify && LastErrorNote is { } why
+                ? new UpdateNotice("check-failed:" + why.English, Note.Of("Update check failed"), why)
+                : null);
         }
     }
 
