@@ -71,8 +71,8 @@ internal static class DevInstanceMarker
 
     public static string WindowTitle(string folder) => $"Clink TEST ({FolderLeaf(folder)})";
 
-    public static string BadgeText(string folder, bool shortForm)
-        => shortForm ? "TEST" : $"TEST · {FolderLeaf(folder)}";
+    public static string BadgeText(string folder, bool compact)
+        => compact ? "TEST" : $"TEST · {FolderLeaf(folder)}";
 
     public static string BadgeTooltip(string folder)
         => $"Test instance (--dev {(folder ?? "").Trim()}). Your main Clink is separate.";
@@ -89,9 +89,9 @@ internal static class DevInstanceMarker
     /// beside the lead, two lines when only the badge fits, three lines otherwise. Without a
     /// badge the header is one line.</summary>
     public static (bool OneLine, bool ThreeLine) FitHeader(
-        double available, double lead, double fullBadge, double minStatus, bool hasBadge)
+        double available, double lead, double fullBadge, double minStatus, bool badge)
     {
-        if (!hasBadge) return (true, false);
+        if (!badge) return (true, false);
         // The width left beside the lead. For example, 300 − 100 = 200 fits a 120 badge plus an 80
         // minimum status on one line.
         var a = available - lead;

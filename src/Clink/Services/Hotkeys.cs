@@ -231,7 +231,7 @@ internal static partial class Hotkeys
 
     // True means capture a key and continue. False means the capture request
     // is stale: no foreground, or some other process is in front.
-    internal static bool CaptureLive(bool armed, bool ownsForeground) => armed && ownsForeground;
+    internal static bool CaptureLive(bool armedNow, bool foreground) => armedNow && foreground;
 
     /// <summary>
     /// Is one of this process's windows the foreground one? Capture must stand down when

@@ -536,7 +536,7 @@ internal static class SettingsImport
         return null;
     }
 
-    internal static string KeepOurOwn(string theirs, string ours, bool keepOurToken, List<string> networkPathsKept = null)
+    internal static string KeepOurOwn(string theirs, string ours, bool keepOurToken = false, List<string> networkPathsKept = null)
     {
         // A root that is not an object is returned as it is. Text that is not valid JSON throws
         // here, so Import fails before anything is written.

@@ -70,13 +70,13 @@ internal static class HotkeyEditorTests
     public static void The_length_combo_lists_the_shorter_lengths_and_keeps_what_the_row_saved()
     {
         var items = HotkeyListEditor.LengthChoices(45, 30);
-        Check.Equal(new[] { 5, 10, 15, 20, 30 }, items.Select(c => c.Seconds).ToArray());
+        Check.Equal(new[] { 5, 10, 15, 20, 30 }, items.Select(c => c.Length).ToArray());
         Check.Equal(new[] { "5 s", "10 s", "15 s", "20 s", "30 s" }, items.Select(c => c.Label).ToArray());
 
         // A saved 0 is the full replay: it is appended after the scale, labelled with the replay
         // length in M:SS.
         var plain = HotkeyListEditor.LengthChoices(45, 0);
-        Check.Equal(new[] { 5, 10, 15, 20, 30, 0 }, plain.Select(c => c.Seconds).ToArray());
+        Check.Equal(new[] { 5, 10, 15, 20, 30, 0 }, plain.Select(c => c.Length).ToArray());
         Check.Equal("Full replay (0:45)", plain[^1].Label);
 
         // A saved length at or past the replay stays selectable as a last entry, in M:SS when a
@@ -92,8 +92,8 @@ internal static class HotkeyEditorTests
         // A saved length inside the range that is not on the scale is sorted into place, not
         // appended.
         var inside = HotkeyListEditor.LengthChoices(45, 25);
-        Check.Equal(new[] { 5, 10, 15, 20, 25, 30 }, inside.Select(c => c.Seconds).ToArray());
-        Check.Equal("25 s", inside.First(c => c.Seconds == 25).Label);
+        Check.Equal(new[] { 5, 10, 15, 20, 25, 30 }, inside.Select(c => c.Length).ToArray());
+        Check.Equal("25 s", inside.First(c => c.Length == 25).Label);
 
         // A five-second replay has no shorter length to offer: still a working choice.
         Check.Equal(new[] { (0, "Full replay (0:05)") },
@@ -112,7 +112,7 @@ internal static class HotkeyEditorTests
         const int fullValue = 0;
         // Negative values count as the full replay; the saved -3 is not kept, the entry holds 0.
         var negative = HotkeyListEditor.LengthChoices(45, -3);
-        Check.Equal(fullValue, negative[^1].Seconds, "a negative length is the full replay too");
+        Check.Equal(fullValue, negative[^1].Length, "a negative length is the full replay too");
 
         // The combo must never be empty, or a row would have no selection to show.
         foreach (int replayS in new[] { 5, 45, 3600 })

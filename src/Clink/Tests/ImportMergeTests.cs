@@ -130,7 +130,7 @@ internal static class ImportMergeTests
         Check.Equal("{ damaged", File.ReadAllText(ours.File("clips.json")), "ours is not replaced by a guess");
         var pending = SettingsImport.PendingClipMerge();
         Check.NotNull(pending);
-        Check.Equal(theirsDir, pending!.Value.Dir);
+        Check.Equal(theirsDir, pending!.Value.From);
         Check.Equal(1, pending.Value.Attempts);
         Check.Contains(pending.Value.Reason, "your clip list cannot be read");
         Check.True(File.Exists(SettingsImport.ClipsMarkerPath));

@@ -105,7 +105,7 @@ internal sealed class CatalogSet
                 // Same shape as Build's catch (one defensive catch, logged, keys-only):
                 // opening the walk-through panel is UI-thread work and must never crash
                 // an app whose pseudo catalog failed to build.
-                Services.Log.Error("[l10n] could not make the pseudo-locale", ex);
+                Log.Error("[l10n] could not make the pseudo-locale", ex);
                 // This is the empty pseudo-catalog that every failed build returns. The Lazy
                 // caches this result, so a failed build is not retried on later access.
                 return new Catalog("qps-ploc", new Dictionary<string, Entry>());
@@ -123,7 +123,7 @@ internal sealed class CatalogSet
         try { return BuildCore(sources, glossaryJson); }
         catch (System.Exception ex)
         {
-            Services.Log.Error("[l10n] could not build the catalogs, using English keys", ex);
+            Log.Error("[l10n] could not build the catalogs, using English keys", ex);
             var problems = new Dictionary<string, IReadOnlyList<string>>
             { ["*"] = new[] { $"internal error: {ex.GetType().Name}: {ex.Message}" } };
             // The empty locale dictionary makes the constructor create an empty English catalog
@@ -314,7 +314,7 @@ internal sealed class CatalogSet
         // Diagnostics events list. One summary line per problem locale (the first problem
         // carries the cause; the count covers the rest).
         foreach (var (locale, list) in problems)
-            Services.Log.Warn($"[l10n] {(locale == "*" ? "glossary" : $"catalog {locale}")} problem: {list[0]}"
+            Log.Warn($"[l10n] {(locale == "*" ? "glossary" : $"catalog {locale}")} problem: {list[0]}"
                 + (list.Count > 1 ? $" (+{list.Count - 1} more)" : ""));
         // The lists are cast rather than copied, and are shared with the returned set.
         return new CatalogSet(locales, glossary,
