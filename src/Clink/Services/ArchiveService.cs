@@ -217,7 +217,7 @@ internal sealed class ArchiveService : IDisposable
             {
                 var result = Move(ArchiveScope.DueByRules, () => true, null, cts.Token);
                 if (result.Moved > 0)
-                    _lastResult = L.Plural("{count} clip archived", result.Moved);
+                    _lastResult = L.Plural("{count} clips archived", result.Moved);
                 Changed?.Invoke();
             }
             finally

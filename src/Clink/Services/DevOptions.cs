@@ -400,7 +400,7 @@ internal sealed record DevOptions(string Folder, bool BindHotkeys)
     /// folder with no settings file); an existing folder that already has a <c>settings.json</c> keeps whatever
     /// the test wrote there. Returns a note for every change.
     /// </summary>
-    public List<string> Isolate(Settings s, bool freshStore)
+    public List<string> Isolate(Settings s, bool freshStore = false)
     {
         var notes = new List<string>();
         if (s.AutoUpdate) { s.AutoUpdate = false; notes.Add("automatic updates off"); }

@@ -189,19 +189,26 @@ internal sealed class Updater : IDisposable
 
     public string DevModeNoteText => DevModeDisplay;
 
-    /// <summary>The short reason of a failed download, for the user: never the exception's own text.</summary>
+    /// <summary>The short reason of a failed download, for the user: chosen by the kind of failure, never the exception's own text.</summary>
     public static Note DownloadErrorNote(Exception ex, string url)
     {
         string host = Uri.TryCreate(url, UriKind.Absolute, out var u) ? u.Host : "the server";
         for (Exception? e = ex; e is not null; e = e.InnerException)
         {
-            if (e is HttpRequestException { StatusCode: { } status }) return Note.Verbatim($"HTTP {(int)status}");
-            if (e is TimeoutException or OperationCanceledException) return Note.Of("no answer from {host}", ("host", Note.Ltr(host)));
-            if (e is SocketException) return Note.Of("network error ({host})", ("host", Note.Ltr(host)));
-            if (e is InvalidDataException) return Note.Of("the download did not match the signed update");
+            switch (e)
+            {
+                case HttpRequestException { StatusCode: { } status }: return Note.Verbatim($"HTTP {(int)status}");
+                case SocketException: return Note.Of("network error ({host})", ("host", Note.Ltr(host)));
+                case UnauthorizedAccessException: return Note.Of("the download could not be saved in the updates folder");
+                case OperationCanceledException or TimeoutException:
+                    return Note.Of("no answer within {seconds} s",
+                        ("seconds", (int)(DownloadAnswerTimeoutOverride ?? TimeSpan.FromSeconds(30)).TotalSeconds));
+                case InvalidDataException d: return Note.Of(d.Message.StartsWith("update|", StringComparison.Ordinal) ? d.Message : "update|SHA-256 mismatch");
+            }
         }
-        if (ex is IOException or HttpRequestException) return Note.Of("network error ({host})", ("host", Note.Ltr(host)));
-        return Note.Of("the download failed");
+        return ex is IOException or HttpRequestException
+            ? Note.Of("network error ({host})", ("host", Note.Ltr(host)))
+            : Note.Of("unexpected error (details in the log)");
     }
 
     /// <summary>What to tell the user about an exception: its note when it has one, else its message.</summary>
@@ -339,7 +346,12 @@ internal sealed class Updater : IDisposable
         if (string.IsNullOrEmpty(sha) || !string.Equals(sha, signed, StringComparison.OrdinalIgnoreCase)) return false;
         string file = FileFor(v, packaging);
         if (!File.Exists(file) || File.Exists(file + ".failed")) return false;
-        if (!string.Equals(HashOf(file), sha, StringComparison.OrdinalIgnoreCase)) return false;
+        if (!string.Equals(HashOf(file), sha, StringComparison.OrdinalIgnoreCase))
+        {
+            // The signed mark belongs to other bytes: the file is no download of the feed's.
+            try { TestGuard.Check(file); File.Delete(file); } catch (IOException) { }
+            return false;
+        }
         if (InstallProblemFor(Environment.ProcessPath ?? "") is { } problem)
         {
             InstallProblem = problem;
@@ -365,14 +377,16 @@ internal sealed class Updater : IDisposable
         return true;
     }
 
-    /// <summary>Forgets a pending update that is no longer to be installed (another channel, or older).</summary>
-    public void DropStalePending()
+    /// <summary>Forgets a pending update that is no longer to be installed (another channel, or not newer); true when it did.</summary>
+    public bool DropStalePending()
     {
         var p = OwnPackaging;
-        if (Record(p).Version is null) return;
+        if (ReleaseVersion.ParseCanonical(Record(p).Version) is not { } v) return false;
+        if (ShouldInstall(v, _current, _settings.UseDevBuilds, forImmediateUpdate: false)) return false;
         SetRecord(p, null, null, null);
         _settings.Save();
         PendingCleared?.Invoke();
+        return true;
     }
 
     private static string HashOf(string path)
@@ -545,21 +559,34 @@ internal sealed class Updater : IDisposable
                     Log.Warn($"update: {channel} feed: {e.Message}");
                 }
             }
-            if (failure is not null && best is null)
+            if (failure is not null)
             {
+                // A channel that failed makes the check a failed one, even beside a verified offer.
                 CheckFailed = true;
-                LastError = failure is FeedUnreachableException { UserDetail: { } d }
-                    ? $"the update feed could not be reached ({d})"
-                    : "the update feed was refused: " + failure.Message;
-                LastErrorNote = Note.Verbatim(LastError);
-                return null;
+                LastErrorNote = failure is FeedUnreachableException unreachable
+                    ? Note.Of("Couldn't reach the update server ({host}): {detail}",
+                        ("host", Note.Ltr(HostOf(feed.FeedUrl))), ("detail", unreachable.UserDetail ?? unreachable.Message))
+                    : Note.Of("Couldn't verify the update server's answer");
+                LastError = LastErrorNote.English;
             }
             _settings.Save();
             if (best is null) return null;
             offered = UpdateFeed.ToUpdateInfo(best, OwnPackaging, DotNetRuntimes.InstalledDesktop());
             UpdateAvailable?.Invoke(offered);
             if (PendingVersion is { } pending && pending >= offered.Version) return offered;
-            await DownloadAsync(offered, ct).ConfigureAwait(false);
+            try
+            {
+                await DownloadAsync(offered, null, ct).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+            catch (Exception ex)
+            {
+                Log.Warn($"update: download of {offered.Version} failed: {ex.Message}");
+                CheckFailed = true;
+                LastErrorNote = Note.Of("downloading v{version} failed: {reason}",
+                    ("version", Note.Ltr(offered.Version.ToString())), ("reason", DownloadErrorNote(ex, offered.ExeUrl)));
+                LastError = LastErrorNote.English;
+            }
             return offered;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
@@ -579,6 +606,8 @@ internal sealed class Updater : IDisposable
         }
     }
 
+    private static string HostOf(string? url) => Uri.TryCreate(url, UriKind.Absolute, out var u) ? u.Host : "";
+
     private static ReleaseVersion? Max(ReleaseVersion? a, ReleaseVersion? b)
         => a is null ? b : b is null ? a : (a.Value > b.Value ? a : b);
 
@@ -597,19 +626,25 @@ internal sealed class Updater : IDisposable
 
     /// <summary>
     /// Downloads the offered executable to its file, within the deadline and a minimum rate, checks
-    /// the signed size and hash, and records it as pending. A file already there with the signed
-    /// hash is reused.
+    /// the signed size and hash, records it as pending and returns its path. A file already there
+    /// with the signed hash is reused. A download that does not match throws InvalidDataException.
     /// </summary>
-    public async Task<bool> DownloadAsync(UpdateInfo info, CancellationToken ct)
+    public async Task<string> DownloadAsync(UpdateInfo info, IProgress<double>? progress = null, CancellationToken ct = default)
     {
-        if (!await _gate.WaitAsync(0, ct).ConfigureAwait(false)) return false;
+        if (!await _gate.WaitAsync(0, ct).ConfigureAwait(false))
+            throw new InvalidOperationException("a check or download is running");
         IsDownloading = true;
         string file = FileFor(info.Version, info.Flavour);
         try
         {
+            if (!UpdateFeed.IsHttps(info.ExeUrl) || string.IsNullOrEmpty(info.Sha256))
+                throw new InvalidDataException("update|the offer carries no signed SHA-256");
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
             if (File.Exists(file) && string.Equals(HashOf(file), info.Sha256, StringComparison.OrdinalIgnoreCase))
-                return TrySetPending(file, info.Version, "already downloaded", signed: true);
+            {
+                TrySetPending(file, info.Version, "already downloaded", signed: true);
+                return file;
+            }
             string temp = file + ".part";
             TestGuard.Check(temp);
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -622,27 +657,23 @@ internal sealed class Updater : IDisposable
                     throw new HttpRequestException($"HTTP {(int)response.StatusCode}", null, response.StatusCode);
                 await using var body = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
                 await using (var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
-                    await CopyPacedAsync(body, output, info.ExeSize, deadline.Token).ConfigureAwait(false);
+                    await CopyPacedAsync(body, output, info.ExeSize, progress, deadline.Token).ConfigureAwait(false);
             }
-            if (new FileInfo(temp).Length != info.ExeSize || !string.Equals(HashOf(temp), info.Sha256, StringComparison.OrdinalIgnoreCase))
+            if (new FileInfo(temp).Length != info.ExeSize)
             {
                 File.Delete(temp);
-                throw new InvalidDataException("the download does not match the signed size and hash");
+                throw new InvalidDataException("update|size mismatch");
+            }
+            if (!string.Equals(HashOf(temp), info.Sha256, StringComparison.OrdinalIgnoreCase))
+            {
+                File.Delete(temp);
+                throw new InvalidDataException("update|SHA-256 mismatch");
             }
             TestGuard.Check(file);
             File.Move(temp, file, overwrite: true);
             File.Delete(file + ".failed");
-            return TrySetPending(file, info.Version, "downloaded and verified", signed: true);
-        }
-        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-        catch (Exception ex)
-        {
-            Log.Warn($"update: download of {info.Version} failed: {ex.Message}");
-            CheckFailed = true;
-            LastErrorNote = Note.Of("Update v{version} found, but the download failed: {error}",
-                ("version", Note.Ltr(info.Version.ToString())), ("error", DownloadErrorNote(ex, info.ExeUrl)));
-            LastError = LastErrorNote.English;
-            return false;
+            TrySetPending(file, info.Version, "downloaded and verified", signed: true);
+            return file;
         }
         finally
         {
@@ -655,7 +686,7 @@ internal sealed class Updater : IDisposable
     public int RateSamplesPeak { get; private set; }
 
     /// <summary>Copies at most <paramref name="size"/> bytes, failing a read that stalls or a rate under the minimum.</summary>
-    private async Task CopyPacedAsync(Stream body, Stream output, long size, CancellationToken ct)
+    private async Task CopyPacedAsync(Stream body, Stream output, long size, IProgress<double>? progress, CancellationToken ct)
     {
         var buffer = new byte[81920];
         long total = 0;
@@ -671,10 +702,12 @@ internal sealed class Updater : IDisposable
             int n = await body.ReadAsync(buffer, read.Token).ConfigureAwait(false);
             if (n == 0) break;
             total += n;
-            if (total > size) throw new InvalidDataException("the download is larger than the signed size");
+            if (total > size) throw new InvalidDataException("update|size mismatch");
             await output.WriteAsync(buffer.AsMemory(0, n), ct).ConfigureAwait(false);
+            progress?.Report(size > 0 ? (double)total / size : 1);
             var now = Now;
-            samples.Enqueue((now, total));
+            // One sample a second at most, so the window holds as many samples as it has seconds.
+            if (samples.Count == 0 || now - samples.Last().At >= TimeSpan.FromSeconds(1)) samples.Enqueue((now, total));
             while (samples.Count > 1 && now - samples.Peek().At > window) samples.Dequeue();
             RateSamplesPeak = Math.Max(RateSamplesPeak, samples.Count);
             if (now - started >= window && samples.Count > 0)
@@ -788,7 +821,7 @@ internal sealed class Updater : IDisposable
     }
 
     /// <summary>Verifies the pending file at the moment of use (record, hash, embedded version, preflight).</summary>
-    public ApplyToken PrepareApply(string file)
+    public ApplyToken PrepareApply(string file, TimeSpan? timeout = null)
     {
         if (IsElevated)
             throw new ApplyRefusedException(ElevatedReason, ElevatedReason, false) { ReasonNote = Note.Of(ElevatedReason) };
@@ -809,7 +842,7 @@ internal sealed class Updater : IDisposable
                 MarkFailed(file, reason);
                 throw new ApplyRefusedException("update not applied: " + reason, reason, false);
             }
-            if (PreflightProblem(file, PreflightTimeout, PreflightOverride ?? RunPreflight, packaging) is { } problem)
+            if (PreflightProblem(file, timeout ?? PreflightTimeout, PreflightOverride ?? RunPreflight, packaging) is { } problem)
             {
                 MarkFailed(file, "preflight failed: " + problem);
                 throw new ApplyRefusedException("update not applied: " + problem, problem, false);

@@ -333,11 +333,11 @@ internal static partial class UpdateFeedTests
         var own = new Settings { FeedFloorStable = "0.1.0" }.ToJson();
         // The first argument is this copy's own file and the second the one being imported; the
         // floor of 0.4.2 in the file kept here stays as it is.
-        var kept = SettingsImport.KeepOurOwn(own, json, ownLint: true);
+        var kept = SettingsImport.KeepOurOwn(own, json, true);
         Check.Equal("0.4.2", Settings.FromJson(kept).FeedFloorStable);
         // With no floor in the file kept here, the imported file's 0.1.0 still does not fill the
         // gap.
-        Check.Null(Settings.FromJson(SettingsImport.KeepOurOwn(own, new Settings().ToJson(), ownLint: true)).FeedFloorStable, "left out when we have none");
+        Check.Null(Settings.FromJson(SettingsImport.KeepOurOwn(own, new Settings().ToJson(), true)).FeedFloorStable, "left out when we have none");
 
         // The outage window is the same kind of single dated note: only ever written to this build's own file, every
         // copy in between treats it as this copy's business, and its shape is checked before anything reads it.
@@ -351,7 +351,7 @@ internal static partial class UpdateFeedTests
         Check.Equal("0.4.2@2026-10-28T09:00:00.0000000Z", since);
         var mine = new Settings { FeedFloorFailingSince = since };
         Check.Equal(since, Settings.FromJson(mine.ToJson()).FeedFloorFailingSince);
-        Check.Null(Settings.FromJson(SettingsImport.KeepOurOwn(mine.ToJson(), new Settings().ToJson(), ownLint: true)).FeedFloorFailingSince, "another copy's streak does not arrive");
+        Check.Null(Settings.FromJson(SettingsImport.KeepOurOwn(mine.ToJson(), new Settings().ToJson(), true)).FeedFloorFailingSince, "another copy's streak does not arrive");
         // Written by an older build: none of it is understood here, and none of it is echoed into the next time this copy writes its settings file.
         var old = Settings.FromJson("{\"FeedFloorStableUpToDate\":\"0.4.2@2026-10-28T09:00:00.0000000Z\",\"FeedFloorDevGitHubConfirm\":\"x\",\"FeedFloorStableSoftSince\":\"x\",\r\n \"FeedFloorDevSoftGrace\":\"x\",\"PendingUpdateSigned\":true,\"PendingUpdateFxSigned\":true,\"SomethingNewer\":1}");
         Check.Null(old.FeedFloorFailingSince);
