@@ -35,7 +35,7 @@ internal sealed class ClipEntry
     [System.Text.Json.Serialization.JsonIgnore]
     public bool IsArchived => ArchivedAt != null;
     [System.Text.Json.Serialization.JsonIgnore]
-    public string FileName => System.IO.Path.GetFileName(Path);
+    public string FileName => Path[(Path.LastIndexOfAny(['\\', '/']) + 1)..];
     [System.Text.Json.Serialization.JsonIgnore]
     public bool Exists => System.IO.File.Exists(Path);
 }
