@@ -310,9 +310,9 @@ internal sealed class ClipDeleter
     /// <summary>
     /// Why the trims can't be deleted, for the dialog; null when nothing blocks them.
     /// </summary>
-    internal static string TrimsBlockedText(System.Nullable<ClipDeleteResult> failure, bool oneDeleting = false)
+    internal static string TrimsBlockedText(System.Nullable<ClipDeleteResult> failure, bool openWindow = false)
     {
-        if (oneDeleting) return Services.Localization.L.T("Its trims can't be deleted right now: one is already being deleted.");
+        if (openWindow) return Services.Localization.L.T("Its trims can't be deleted right now: one is already being deleted.");
         if (failure is not { } result) return null;
         return result switch
         {
@@ -472,7 +472,7 @@ internal sealed class ClipDeleter
             ? Services.Localization.L.Plural("Delete {count} screenshots?", n)
             : Services.Localization.L.Plural("Delete {count} clips?", n);
 
-    internal static string BulkConfirmBody(int n, int shared, int unselectedTrims, int blocked, bool screenshots, int withoutFile = 0)
+    internal static string BulkConfirmBody(int n, int shared, int trimsLeft, int skipped, bool screenshots, int noFile = 0)
     {
         var lines = new System.Collections.Generic.List<string>
         {
@@ -484,12 +484,12 @@ internal sealed class ClipDeleter
             lines.Add(screenshots
                 ? Services.Localization.L.T("The links stay on Sydalor.")
                 : Services.Localization.L.T("The shared links keep working."));
-        if (unselectedTrims > 0)
-            lines.Add(Services.Localization.L.Plural("{count} trims of the selected clips are not selected: they stay in the list and move to the top level.", unselectedTrims));
-        if (blocked > 0)
-            lines.Add(Services.Localization.L.Plural("{count} can't be deleted right now and will be skipped.", blocked));
-        if (withoutFile > 0)
-            lines.Add(WithoutFileText(withoutFile));
+        if (trimsLeft > 0)
+            lines.Add(Services.Localization.L.Plural("{count} trims of the selected clips are not selected: they stay in the list and move to the top level.", trimsLeft));
+        if (skipped > 0)
+            lines.Add(Services.Localization.L.Plural("{count} can't be deleted right now and will be skipped.", skipped));
+        if (noFile > 0)
+            lines.Add(WithoutFileText(noFile));
         return Services.Localization.L.JoinSentences(lines);
     }
 
@@ -521,7 +521,7 @@ internal sealed class ClipDeleter
     /// The status line for a bulk delete that kept some files. Empty when all
     /// of them were deleted.
     /// </summary>
-    internal static string BulkProblemText(int deleted, int total, System.Nullable<ClipDeleteResult> first)
+    internal static string BulkProblemText(int deleted, int total, System.Nullable<ClipDeleteResult> first = null)
     {
         int kept = total - deleted;
         // Nothing is shown when nothing was kept, and a negative count is treated the same way.

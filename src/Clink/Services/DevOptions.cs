@@ -396,11 +396,11 @@ internal sealed record DevOptions(string Folder, bool BindHotkeys)
     /// <summary>
     /// Forces an isolated state: a --dev instance must not depend on the developer's own Clink settings.
     /// Drops the Sydalor token unless --dev-token was given.
-    /// Also switches off the "Recording started" toast when <paramref name="freshStore"/> is true (a brand new
+    /// Also switches off the "Recording started" toast when <paramref name="fresh"/> is true (a brand new
     /// folder with no settings file); an existing folder that already has a <c>settings.json</c> keeps whatever
     /// the test wrote there. Returns a note for every change.
     /// </summary>
-    public List<string> Isolate(Settings s, bool freshStore = false)
+    public List<string> Isolate(Settings s, bool fresh = false)
     {
         var notes = new List<string>();
         if (s.AutoUpdate) { s.AutoUpdate = false; notes.Add("automatic updates off"); }
@@ -435,7 +435,7 @@ internal sealed record DevOptions(string Folder, bool BindHotkeys)
         }
         // only a brand new folder gets the "Recording started" toast switched off; a folder
         // that already has a settings.json keeps what the test wrote there
-        if (freshStore && s.ToastRecording.Enabled)
+        if (fresh && s.ToastRecording.Enabled)
         {
             s.ToastRecording.Enabled = false;
             notes.Add("\"Recording started\" toast off");

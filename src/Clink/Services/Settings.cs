@@ -251,7 +251,7 @@ internal sealed class Settings
 
     /// <summary>The copy these settings were imported from at this start, if any.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.Always)]
-    public string? ImportedFrom { get; set; }
+    public ForeignSettings? ImportedFrom { get; set; }
 
     /// <summary>The text of the older file this was migrated from, kept once on the first save.</summary>
     private string? _olderFileText;

@@ -107,7 +107,7 @@ internal static class SetupPresets
     /// pins it so later codec changes leave it alone. Returns whether the
     /// value actually changed. Shared by the setup window and Settings.
     /// </summary>
-    public static bool PickBitrate(Settings s, int picked, bool byUser)
+    public static bool PickBitrate(Settings s, int picked, bool userChanged)
     {
         // Zero, negative or unchanged picks leave settings, including BitrateChosen, untouched and
         // report no change.
@@ -119,7 +119,7 @@ internal static class SetupPresets
         s.BitrateMbps = picked;
         // A codec-driven pick changes the value but keeps it unpinned, so the next codec switch
         // can still move it.
-        if (byUser)
+        if (userChanged)
         {
             s.BitrateChosen = true;
         }

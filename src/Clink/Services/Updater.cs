@@ -856,7 +856,7 @@ internal sealed class Updater : IDisposable
     }
 
     /// <summary>Starts <c>file --apply-update target pid args...</c>; the apply waits for this process to end.</summary>
-    public static void StartApply(ApplyToken token, string? target, IReadOnlyList<string> args)
+    public static void StartApply(ApplyToken token, string? target, IEnumerable<string> args)
     {
         string file = token.File;
         var psi = new ProcessStartInfo(file) { UseShellExecute = false };
@@ -896,7 +896,7 @@ internal sealed class Updater : IDisposable
     }
 
     /// <summary>PrepareApply and StartApply in one.</summary>
-    public void LaunchApply(string file, string target, IReadOnlyList<string> args)
+    public void LaunchApply(string file, string target, IEnumerable<string> args)
         => StartApply(PrepareApply(file), target, args);
 
     /// <summary>

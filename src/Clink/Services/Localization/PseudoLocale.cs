@@ -8,6 +8,9 @@ namespace Clink.Services.Localization
 {
     internal static class PseudoLocale
     {
+        /// <summary>The pseudo-locale's tag (L.PseudoCode).</summary>
+        public const string Code = L.PseudoCode;
+
         public const string Open = "[!! ";
 
         public const string Close = " !!]";
