@@ -636,7 +636,7 @@ internal static class SelfInstall
     /// </summary>
     public static CleanupOutcome CleanupOldCopy(string movedFrom, string expectedSha256, string currentExe,
         ISelfInstallSystem sys, bool elevated, nint? ownerHwnd = null,
-        int attempts = 8, int delayMs = 500)
+        int retries = 8, int retryDelayMs = 500)
     {
         try
         {
@@ -657,9 +657,9 @@ internal static class SelfInstall
 
             // First the final judgements (hash, recyclable): they do not get better by waiting. Only the
             // actual deletion waits for the handle of the just-ended instance to be released.
-            for (var attempt = 0; attempt < Math.Max(1, attempts); attempt++)
+            for (var attempt = 0; attempt < Math.Max(1, retries); attempt++)
             {
-                if (attempt > 0) sys.Sleep(delayMs);
+                if (attempt > 0) sys.Sleep(retryDelayMs);
                 try
                 {
                     if (!sys.FileExists(old)) return CleanupOutcome.AlreadyGone;
