@@ -18,8 +18,16 @@ namespace Clink.Services;
 internal static class TestGuard
 {
     private static readonly List<string> s_violations = [];
-    internal static readonly List<Window> AllowedWindows = [];
-    private static readonly ConditionalWeakTable<Window, object> s_handled = [];
+    internal static List<Window> AllowedWindows => WindowSets.Allowed;
+    private static ConditionalWeakTable<Window, object> s_handled => WindowSets.Handled;
+
+    // Kept apart so that Check and CheckLaunch run where WPF's runtime is absent (the Linux test
+    // host): only code that touches a window loads these.
+    private static class WindowSets
+    {
+        internal static readonly List<Window> Allowed = [];
+        internal static readonly ConditionalWeakTable<Window, object> Handled = [];
+    }
 
     internal static bool Active { get; private set; }
 
