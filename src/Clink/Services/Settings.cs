@@ -130,7 +130,6 @@ internal sealed class Settings
     public bool AudioSetupSeen { get; set; }
     public bool CaptureBorderNoticeDismissed { get; set; }
     public bool ClipDeleteConfirmDismissed { get; set; }
-    public bool ClipboardToFile { get; set; }
     public bool ArchiveEnabled { get; set; }
     public string? ArchivePath { get; set; }
     public int ArchiveAfterDays { get; set; } = 30;
@@ -248,6 +247,10 @@ internal sealed class Settings
 
     [JsonIgnore(Condition = JsonIgnoreCondition.Always)]
     public List<string> AddedHotkeyDefaults { get; } = [];
+
+    /// <summary>Copying a clip puts the file itself on the clipboard; off on a fresh install, and no saved setting yet.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.Always)]
+    public bool ClipboardToFile { get; set; }
 
     /// <summary>The copy these settings were imported from at this start, if any.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.Always)]
