@@ -74,6 +74,3 @@ internal enum QuietForegroundAction { None, Remembered, Exempt, Restore, Nothing
 /// stamped, and why the two disagreed when they did.
 /// </summary>
 internal sealed record PackagingDecision(Packaging Packaging, Packaging RuntimeSays, string? BuildLabel, string? Disagreement);
-
-/// <summary>What making or removing a shortcut did.</summary>
-internal enum ShortcutOutcome { Created, Updated, Replaced, LeftAlone, AlreadyShown, Refused, Missing, NotOurs, Removed, Failed }

@@ -14,16 +14,6 @@ internal static class SettingsSchema
     public const int Version = 3;
 }
 
-/// <summary>On/off and how long one kind of toast stays.</summary>
-internal sealed class ToastSetting
-{
-    public bool Enabled { get; set; } = true;
-    public int Seconds { get; set; } = 7;
-
-    [JsonExtensionData]
-    public Dictionary<string, JsonElement>? Unknown { get; set; }
-}
-
 /// <summary>
 /// The settings of the whole app, kept as settings.json in <see cref="Dir"/>. Loading is tolerant:
 /// a value that can't be read keeps its default (and the file is kept aside as .unreadable), a
