@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Clink.Screenshots;
+using Clink.Screenshots.Editing;
 using Clink.Services.Localization;
 
 namespace Clink.Services;
