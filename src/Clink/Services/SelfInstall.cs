@@ -73,7 +73,7 @@ internal interface ISelfInstallSystem
 }
 
 /// Result of the relocation decision — decided without touching anything.
-internal sealed record RelocationPlan(RelocationKind Kind, string Source, string Target, string? Reason, string? UserReason = null)
+internal sealed record RelocationPlan(RelocationKind Kind, string Source, string Target, string? Reason = null, string? UserReason = null)
 {
     /// <summary>
     /// Staging name for step 1; it sits next to the target so the later move stays on one volume

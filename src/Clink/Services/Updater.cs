@@ -233,7 +233,7 @@ internal sealed class Updater : IDisposable
 
     // ---- elevation and install problems ----
 
-    private static bool IsElevated
+    internal static bool IsElevated
     {
         get
         {
@@ -895,9 +895,9 @@ internal sealed class Updater : IDisposable
         }
     }
 
-    /// <summary>PrepareApply and StartApply in one.</summary>
-    public void LaunchApply(string file, string target, IEnumerable<string> args)
-        => StartApply(PrepareApply(file), target, args);
+    /// <summary>PrepareApply and StartApply in one; <paramref name="timeout"/> is the preflight's (longer at start-up).</summary>
+    public void LaunchApply(string file, string target, IEnumerable<string> args, TimeSpan? timeout = null)
+        => StartApply(PrepareApply(file, timeout), target, args);
 
     /// <summary>
     /// <c>Clink.exe --apply-update TARGET PID [args]</c>, run from the downloaded file: waits for the
