@@ -225,7 +225,7 @@ namespace Clink.Services
                             output->Release();
                             // Returns the first adapter that has an output on this monitor. The
                             // finally block still releases that adapter on return.
-                            if (oDesc.Monitor.Value == hmonitor)
+                            if ((nint)oDesc.Monitor.Value == hmonitor)
                             {
                                 DXGI_ADAPTER_DESC1 ad;
                                 adapter->GetDesc1(&ad);
