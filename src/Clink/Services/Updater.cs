@@ -326,12 +326,40 @@ internal sealed class Updater : IDisposable
         }
     }
 
-    public ReleaseVersion? PendingVersion => TryGetPendingUpdate(out _, out var v) ? v : null;
-    public string? PendingPath => TryGetPendingUpdate(out var p, out _) ? p : null;
+    public ReleaseVersion? PendingVersion => PendingFile(out _, out var v, out _) ? v : null;
+    public string? PendingPath => PendingFile(out var p, out _, out _) ? p : null;
 
     /// <summary>
-    /// The verified download to install: recorded with a hash the signed feed gave, still that hash
-    /// on disk, not marked failed, and newer than this build on the current channel.
+    /// The recorded download of this copy's packaging, when it is still there with the recorded
+    /// hash, not marked failed, and newer than this build on the current channel. A file whose bytes
+    /// are not the recorded ones is no download of the feed's and is deleted.
+    /// </summary>
+    private bool PendingFile(out string? path, out ReleaseVersion version, out bool signed)
+    {
+        path = null;
+        version = default;
+        signed = false;
+        var packaging = OwnPackaging;
+        var (text, sha, signedSha) = Record(packaging);
+        if (ReleaseVersion.ParseCanonical(text) is not { } v || string.IsNullOrEmpty(sha)) return false;
+        if (!ShouldInstall(v, _current, _settings.UseDevBuilds, forImmediateUpdate: false)) return false;
+        string file = FileFor(v, packaging);
+        if (!File.Exists(file) || File.Exists(file + ".failed")) return false;
+        if (!string.Equals(HashOf(file), sha, StringComparison.OrdinalIgnoreCase))
+        {
+            try { TestGuard.Check(file); File.Delete(file); } catch (IOException) { }
+            return false;
+        }
+        path = file;
+        version = v;
+        signed = string.Equals(sha, signedSha, StringComparison.OrdinalIgnoreCase);
+        return true;
+    }
+
+    /// <summary>
+    /// The verified download to install: recorded with the hash the signed feed gave, still that
+    /// hash on disk, not marked failed, newer than this build on the current channel, and a process
+    /// that may install it.
     /// </summary>
     public bool TryGetPendingUpdate(out string? path, out ReleaseVersion version)
     {
@@ -339,19 +367,7 @@ internal sealed class Updater : IDisposable
         version = default;
         InstallProblem = null;
         if (!Feed.On) return false;
-        var packaging = OwnPackaging;
-        var (text, sha, signed) = Record(packaging);
-        if (ReleaseVersion.ParseCanonical(text) is not { } v) return false;
-        if (!ShouldInstall(v, _current, _settings.UseDevBuilds, forImmediateUpdate: false)) return false;
-        if (string.IsNullOrEmpty(sha) || !string.Equals(sha, signed, StringComparison.OrdinalIgnoreCase)) return false;
-        string file = FileFor(v, packaging);
-        if (!File.Exists(file) || File.Exists(file + ".failed")) return false;
-        if (!string.Equals(HashOf(file), sha, StringComparison.OrdinalIgnoreCase))
-        {
-            // The signed mark belongs to other bytes: the file is no download of the feed's.
-            try { TestGuard.Check(file); File.Delete(file); } catch (IOException) { }
-            return false;
-        }
+        if (!PendingFile(out var file, out var v, out bool signed) || !signed) return false;
         if (InstallProblemFor(Environment.ProcessPath ?? "") is { } problem)
         {
             InstallProblem = problem;
@@ -573,7 +589,17 @@ internal sealed class Updater : IDisposable
             if (best is null) return null;
             offered = UpdateFeed.ToUpdateInfo(best, OwnPackaging, DotNetRuntimes.InstalledDesktop());
             UpdateAvailable?.Invoke(offered);
-            if (PendingVersion is { } pending && pending >= offered.Version) return offered;
+            if (PendingFile(out var pendingPath, out var pending, out bool pendingSigned))
+            {
+                // A newer download stays the pending one; the same version is reused only when it is
+                // the file this signed offer describes, and is fetched again otherwise.
+                if (pending > offered.Version) return offered;
+                var (_, pendingSha, _) = Record(OwnPackaging);
+                if (pending == offered.Version && pendingSigned && string.Equals(pendingSha, offered.Sha256, StringComparison.OrdinalIgnoreCase))
+                    return offered;
+                try { TestGuard.Check(pendingPath!); File.Delete(pendingPath!); } catch (IOException) { }
+                SetRecord(OwnPackaging, null, null, null);
+            }
             try
             {
                 await DownloadAsync(offered, null, ct).ConfigureAwait(false);
@@ -637,40 +663,42 @@ internal sealed class Updater : IDisposable
         string file = FileFor(info.Version, info.Flavour);
         try
         {
+            // Only the hash the signed manifest gave is trusted; without one nothing is fetched.
             if (!UpdateFeed.IsHttps(info.ExeUrl) || string.IsNullOrEmpty(info.Sha256))
-                throw new InvalidDataException("update|the offer carries no signed SHA-256");
+                throw new InvalidOperationException("update|the offer carries no signed SHA-256");
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-            if (File.Exists(file) && string.Equals(HashOf(file), info.Sha256, StringComparison.OrdinalIgnoreCase))
-            {
-                TrySetPending(file, info.Version, "already downloaded", signed: true);
+            var (recorded, _, recordedSigned) = Record(info.Flavour);
+            if (recorded == info.Version.ToString() && string.Equals(recordedSigned, info.Sha256, StringComparison.OrdinalIgnoreCase)
+                && File.Exists(file) && string.Equals(HashOf(file), info.Sha256, StringComparison.OrdinalIgnoreCase))
                 return file;
-            }
-            string temp = file + ".part";
+            string temp = file + ".partial";
             TestGuard.Check(temp);
-            using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            deadline.CancelAfter(DownloadTotalTimeoutOverride ?? DownloadDeadline(info.ExeSize));
-            using (var answer = CancellationTokenSource.CreateLinkedTokenSource(deadline.Token))
+            try
             {
+                using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                deadline.CancelAfter(DownloadTotalTimeoutOverride ?? DownloadDeadline(info.ExeSize));
+                using var answer = CancellationTokenSource.CreateLinkedTokenSource(deadline.Token);
                 answer.CancelAfter(DownloadAnswerTimeoutOverride ?? TimeSpan.FromSeconds(30));
                 using var response = await SendAsync(new HttpRequestMessage(HttpMethod.Get, info.ExeUrl), answer.Token).ConfigureAwait(false);
+                // The answer came: from here the deadline and the read and rate limits apply.
+                answer.CancelAfter(Timeout.InfiniteTimeSpan);
                 if (!response.IsSuccessStatusCode)
                     throw new HttpRequestException($"HTTP {(int)response.StatusCode}", null, response.StatusCode);
-                await using var body = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
+                await using (var body = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false))
                 await using (var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
                     await CopyPacedAsync(body, output, info.ExeSize, progress, deadline.Token).ConfigureAwait(false);
+                if (new FileInfo(temp).Length != info.ExeSize) throw new InvalidDataException("update|size mismatch");
+                if (!string.Equals(HashOf(temp), info.Sha256, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException("update|SHA-256 mismatch");
+                TestGuard.Check(file);
+                File.Move(temp, file, overwrite: true);
             }
-            if (new FileInfo(temp).Length != info.ExeSize)
+            catch
             {
-                File.Delete(temp);
-                throw new InvalidDataException("update|size mismatch");
+                // A failed or cancelled download leaves no partial file behind.
+                try { File.Delete(temp); } catch (IOException) { }
+                throw;
             }
-            if (!string.Equals(HashOf(temp), info.Sha256, StringComparison.OrdinalIgnoreCase))
-            {
-                File.Delete(temp);
-                throw new InvalidDataException("update|SHA-256 mismatch");
-            }
-            TestGuard.Check(file);
-            File.Move(temp, file, overwrite: true);
             File.Delete(file + ".failed");
             TrySetPending(file, info.Version, "downloaded and verified", signed: true);
             return file;
