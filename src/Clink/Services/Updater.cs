@@ -411,26 +411,38 @@ internal sealed class Updater : IDisposable
         return Convert.ToHexString(SHA256.HashData(stream));
     }
 
-    /// <summary>Deletes the downloads of this copy's packaging that are neither pending nor newer than this build.</summary>
+    /// <summary>
+    /// Clears out the updates folder of this copy's packaging: every update file but a pending one
+    /// newer than this build goes, with its markers. In the other packaging's folder only what was
+    /// applied (marked .installed) goes; neither folder is searched below its top.
+    /// </summary>
     public void CleanupUpdatesFolder()
     {
-        string dir = UpdatesDir;
+        var own = OwnPackaging;
+        string? keep = Record(own).Version;
+        Sweep(UpdatesDirFor(own), (file, v) => !(v.ToString() == keep && v > _current) || File.Exists(file + ".installed"));
+        var other = own == Packaging.Framework ? Packaging.SelfContained : Packaging.Framework;
+        Sweep(UpdatesDirFor(other), (file, _) => File.Exists(file + ".installed"));
+    }
+
+    private static void Sweep(string dir, Func<string, ReleaseVersion, bool> goes)
+    {
         if (!Directory.Exists(dir)) return;
-        string? keep = Record(OwnPackaging).Version;
-        foreach (string file in Directory.EnumerateFiles(dir))
+        foreach (string file in Directory.EnumerateFiles(dir, "Clink-*.exe"))
         {
-            string name = Path.GetFileName(file);
-            var v = VersionFromFile(name.EndsWith(".failed", StringComparison.Ordinal) ? name[..^7] : name);
-            if (v is null) continue;
-            if (v.Value.ToString() == keep && v > _current) continue;
-            try
+            if (VersionFromFile(file) is not { } v || !goes(file, v)) continue;
+            foreach (string path in new[] { file, file + ".installed", file + ".failed" })
             {
-                TestGuard.Check(file);
-                File.Delete(file);
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-            {
-                Log.Warn($"update: could not remove {name}: {ex.Message}");
+                try
+                {
+                    if (!File.Exists(path)) continue;
+                    TestGuard.Check(path);
+                    File.Delete(path);
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    Log.Warn($"update: could not remove {Path.GetFileName(path)}: {ex.Message}");
+                }
             }
         }
     }
@@ -963,6 +975,8 @@ internal sealed class Updater : IDisposable
                 }
                 catch (IOException) when (attempt < 40) { Thread.Sleep(250); }
             }
+            // The download is marked applied, so the next start of either packaging clears it away.
+            try { File.WriteAllBytes(self + ".installed", []); } catch (IOException) { }
             var psi = new ProcessStartInfo(target) { UseShellExecute = false };
             foreach (string a in args.Skip(at + 3)) psi.ArgumentList.Add(a);
             TestGuard.CheckLaunch(target);
