@@ -273,6 +273,18 @@ internal sealed class Updater : IDisposable
     {
         _settings = settings;
         _current = current ?? Running;
+        // A dev instance says from the start why it never updates.
+        if (AppController.IsDev) SetDevMode();
+    }
+
+    private const string DevModeError = "updates are off in dev mode";
+
+    private void SetDevMode()
+    {
+        LastErrorIsDevMode = true;
+        CheckFailed = true;
+        LastErrorNote = NoUpdatesReason(true);
+        LastError = DevModeError;
     }
 
     public Settings Settings => _settings;
@@ -549,9 +561,7 @@ internal sealed class Updater : IDisposable
             var feed = Feed;
             if (AppController.IsDev)
             {
-                LastErrorIsDevMode = true;
-                LastErrorNote = NoUpdatesReason(true);
-                LastError = LastErrorNote.English;
+                SetDevMode();
                 return null;
             }
             if (!feed.On)
@@ -669,6 +679,7 @@ internal sealed class Updater : IDisposable
     /// </summary>
     public async Task<string> DownloadAsync(UpdateInfo info, IProgress<double>? progress = null, CancellationToken ct = default)
     {
+        if (AppController.IsDev) throw new InvalidOperationException(DevModeError);
         if (!await _gate.WaitAsync(0, ct).ConfigureAwait(false))
             throw new InvalidOperationException("a check or download is running");
         IsDownloading = true;
@@ -863,6 +874,7 @@ internal sealed class Updater : IDisposable
     /// <summary>Verifies the pending file at the moment of use (record, hash, embedded version, preflight).</summary>
     public ApplyToken PrepareApply(string file, TimeSpan? timeout = null)
     {
+        if (AppController.IsDev) throw new InvalidOperationException(DevModeError);
         if (IsElevated)
             throw new ApplyRefusedException(ElevatedReason, ElevatedReason, false) { ReasonNote = Note.Of(ElevatedReason) };
         if (!_gate.Wait(0))
