@@ -264,7 +264,6 @@ internal sealed class Updater : IDisposable
     private readonly ReleaseVersion _current;
     /// <summary>One check, download or apply preparation at a time (tests look at it).</summary>
     internal readonly SemaphoreSlim _gate = new(1, 1);
-    private readonly UpdateNoticeGate _notices = new();
     private Timer? _timer;
     private int _failedPasses;
     private bool _disposed;
@@ -498,60 +497,84 @@ internal sealed class Updater : IDisposable
         => SendAsync(new HttpRequestMessage(HttpMethod.Get, url), ct);
 
     /// <summary>A check the user asked for; never throws.</summary>
-    public Task<UpdateInfo?> CheckNowAsync() => CheckAsync(CancellationToken.None, force: true);
+    public Task<UpdateInfo?> CheckNowAsync() => PassAsync(CancellationToken.None, manual: true, notify: false);
 
-    /// <summary>A check now: <paramref name="manual"/> as if asked for; <paramref name="notify"/> sends a failure notice to the UI.</summary>
+    /// <summary>A check now: a manual one, or a background pass that may <paramref name="notify"/> a failing streak.</summary>
     public Task<UpdateInfo?> CheckNow(bool manual = true, bool notify = true)
-    {
-        _notify = notify;
-        return CheckAsync(CancellationToken.None, force: manual);
-    }
-
-    private bool _notify = true;
+        => PassAsync(CancellationToken.None, manual, notify);
 
     /// <summary>The background check and download once; the caller's cancellation propagates.</summary>
-    public async Task<UpdateInfo?> RunBackgroundPassAsync(CancellationToken ct)
+    public Task<UpdateInfo?> RunBackgroundPassAsync(CancellationToken ct) => PassAsync(ct, manual: false, notify: true);
+
+    /// <summary>A check and, when something newer is offered, its download: a background pass unless <paramref name="force"/>.</summary>
+    public Task<UpdateInfo?> CheckAsync(CancellationToken ct, bool force) => PassAsync(ct, manual: force, notify: true);
+
+    /// <summary>
+    /// One pass under the gate (no apply is prepared meanwhile). A background pass keeps the failure
+    /// streak; its end is reported after the gate is free, with a notice when the streak deserves one.
+    /// A cancelled pass reports nothing.
+    /// </summary>
+    private async Task<UpdateInfo?> PassAsync(CancellationToken ct, bool manual, bool notify)
     {
-        var info = await CheckAsync(ct, force: false).ConfigureAwait(false);
-        if (CheckFailed)
+        UpdateInfo? info;
+        UpdateNotice? notice = null;
+        await _gate.WaitAsync(ct).ConfigureAwait(false);
+        try
         {
-            _failedPasses++;
-            NoteFailing();
+            info = await CheckCoreAsync(ct, manual).ConfigureAwait(false);
+            if (!manual) notice = TrackStreak(notify);
         }
-        else
+        finally
         {
-            _failedPasses = 0;
-            _settings.FeedFloorFailingSince = null;
+            _gate.Release();
         }
+        CheckFinished?.Invoke(notice);
         return info;
     }
 
-    /// <summary>After a streak of failed background passes over three days long, one notice a session.</summary>
-    private void NoteFailing()
+    /// <summary>
+    /// The failure streak of background passes: it starts at the first failure (kept in the
+    /// settings, so it outlives a restart) and ends with a success. After two failed passes in
+    /// this session and over three days of failing, the pass earns a notice naming the host.
+    /// </summary>
+    private UpdateNotice? TrackStreak(bool notify)
     {
         var now = Now.UtcDateTime;
+        if (!CheckFailed)
+        {
+            _failedPasses = 0;
+            if (_settings.FeedFloorFailingSince is not null)
+            {
+                _settings.FeedFloorFailingSince = null;
+                _settings.Save();
+            }
+            return null;
+        }
+        if (LastErrorIsDevMode || !Feed.On) return null;
+        _failedPasses++;
         if (ParseStamp(_settings.FeedFloorFailingSince, _current, now) is not { } since)
         {
             _settings.FeedFloorFailingSince = FormatStamp(_current, now);
             _settings.Save();
-            return;
+            return null;
         }
-        if (_failedPasses >= 2 && now - since > FailingNoticeAfter)
-        {
-            var notice = new UpdateNotice("failing", Note.Of("Clink can't check for updates"),
-                Note.Of("The update check has failed for over three days: {error}", ("error", LastErrorText ?? "")));
-            if (_notices.ShouldShow(notice)) CheckFinished?.Invoke(notice);
-        }
+        if (!notify || _failedPasses < 2 || now - since <= FailingNoticeAfter) return null;
+        return new UpdateNotice("checkfailed:" + (_failedChannel ?? "stable"), Note.Of("Clink can't check for updates"),
+            Note.Of("Clink hasn't reached the update server ({host}) for {days} days; it keeps trying",
+                ("host", Note.Ltr(_failedHost ?? "")), ("days", (int)(now - since).TotalDays)));
     }
+
+    private string? _failedChannel, _failedHost;
 
     /// <summary>
     /// Fetches and verifies the manifest(s) of the channel, applies the floors, and when a newer
     /// build is offered downloads it (unless it is already pending). Never throws but for the
     /// caller's cancellation.
     /// </summary>
-    public async Task<UpdateInfo?> CheckAsync(CancellationToken ct, bool force)
+    private async Task<UpdateInfo?> CheckCoreAsync(CancellationToken ct, bool force)
     {
         CheckFailed = false;
+        _failedChannel = _failedHost = null;
         LastError = null;
         LastErrorNote = null;
         LastErrorIsDevMode = false;
@@ -593,6 +616,11 @@ internal sealed class Updater : IDisposable
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (Exception e) when (e is FeedRejectedException or FeedUnreachableException)
                 {
+                    if (failure is null)
+                    {
+                        _failedChannel = channel;
+                        _failedHost = HostOf(root);
+                    }
                     failure ??= e;
                     Log.Warn($"update: {channel} feed: {e.Message}");
                 }
@@ -624,7 +652,7 @@ internal sealed class Updater : IDisposable
             }
             try
             {
-                await DownloadAsync(offered, null, ct).ConfigureAwait(false);
+                await DownloadCoreAsync(offered, null, ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)
@@ -645,12 +673,6 @@ internal sealed class Updater : IDisposable
             LastError = "the update check failed (details in the log)";
             LastErrorNote = Note.Of("the update check failed (details in the log)");
             return offered;
-        }
-        finally
-        {
-            CheckFinished?.Invoke(CheckFailed && _notify && LastErrorNote is { } why
-                ? new UpdateNotice("check-failed:" + why.English, Note.Of("Update check failed"), why)
-                : null);
         }
     }
 
@@ -680,8 +702,19 @@ internal sealed class Updater : IDisposable
     public async Task<string> DownloadAsync(UpdateInfo info, IProgress<double>? progress = null, CancellationToken ct = default)
     {
         if (AppController.IsDev) throw new InvalidOperationException(DevModeError);
-        if (!await _gate.WaitAsync(0, ct).ConfigureAwait(false))
-            throw new InvalidOperationException("a check or download is running");
+        await _gate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            return await DownloadCoreAsync(info, progress, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    private async Task<string> DownloadCoreAsync(UpdateInfo info, IProgress<double>? progress, CancellationToken ct)
+    {
         IsDownloading = true;
         string file = FileFor(info.Version, info.Flavour);
         try
@@ -729,7 +762,6 @@ internal sealed class Updater : IDisposable
         finally
         {
             IsDownloading = false;
-            _gate.Release();
         }
     }
 
