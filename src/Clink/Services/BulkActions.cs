@@ -51,7 +51,7 @@ internal static class BulkActions
     /// <param name="count">the number of clips selected</param>
     /// <param name="linked">how many of them have a Sydalor link now</param>
     /// <param name="uploadOn">can an upload be started</param>
-    public static IReadOnlyList<BulkActionItem>? ShareMenu(bool hasToken, bool cloudOn, int count, int linked, bool uploadOn,
+    public static IReadOnlyList<BulkActionItem>? ShareMenu(bool hasToken, bool cloudOn, int count, int linked, bool uploadOn = false,
         bool screenshots = false)
     {
         // The menu exists only with the split button, matching ShareIsSplit.
@@ -144,7 +144,7 @@ internal static class BulkActions
 
     /// <summary>the summary of an upload run - what actually happened, a reason only when there is one</summary>
     public static string UploadSummary(int uploaded, int alreadyLinked, int total, int refused, int busy, int failed,
-        string? firstError, bool cancelled, bool screenshots, string? stopError = null, int notTried = 0,
+        string? firstError, bool cancelled, bool screenshots = false, string? stopError = null, int notTried = 0,
         bool notCopied = false, bool canRetryCopy = false) =>
         UploadSummaryNote(uploaded, alreadyLinked, total, refused, busy, failed, Reason(firstError), cancelled, screenshots, Reason(stopError), notTried, notCopied,
             canRetryCopy)
@@ -322,6 +322,8 @@ internal static class BulkActions
         SaveSummaryNote(saved, total, Reason(firstError), unreachable, busy);
 
     /// <summary>the same summary, from a Note - for when the caller holds that and not just its text</summary>
+    // A bare null reason picks this overload rather than being ambiguous with the text one.
+    [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
     public static Note SaveSummaryNote(int saved, int total, Note? firstError, int unreachable = 0, int busy = 0)
     {
         return Note.Build(() =>
