@@ -15,6 +15,9 @@ internal unsafe partial struct IPersistFile : IComIID
     internal HRESULT Load(PCWSTR pszFileName, STGM dwMode)
         => ((Vtbl*)lpVtbl)->Load_6((IPersistFile*)Unsafe.AsPointer(ref this), pszFileName, dwMode);
 
+    internal HRESULT Save(PCWSTR pszFileName, BOOL fRemember)
+        => ((Vtbl*)lpVtbl)->Save_7((IPersistFile*)Unsafe.AsPointer(ref this), pszFileName, fRemember);
+
     internal struct Vtbl
     {
         internal delegate* unmanaged[Stdcall]<IPersistFile*, Guid*, void**, HRESULT> QueryInterface_1;
@@ -25,5 +28,6 @@ internal unsafe partial struct IPersistFile : IComIID
         internal void* GetClassID_4;
         internal void* IsDirty_5;
         internal delegate* unmanaged[Stdcall]<IPersistFile*, PCWSTR, STGM, HRESULT> Load_6;
+        internal delegate* unmanaged[Stdcall]<IPersistFile*, PCWSTR, BOOL, HRESULT> Save_7;
     }
 }
