@@ -22,6 +22,7 @@ internal partial struct __char_32
     public override readonly string ToString()
     {
         ReadOnlySpan<char> chars = this;
-        return chars.SliceAtNull().ToString();
+        int end = chars.IndexOf('\0');
+        return (end < 0 ? chars : chars[..end]).ToString();
     }
 }
