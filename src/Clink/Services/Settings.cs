@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Clink.Screenshots;
+using Clink.Screenshots.Editing;
 using Clink.Services.Localization;
 
 namespace Clink.Services;
@@ -12,16 +13,6 @@ namespace Clink.Services;
 internal static class SettingsSchema
 {
     public const int Version = 3;
-}
-
-/// <summary>On/off and how long one kind of toast stays.</summary>
-internal sealed class ToastSetting
-{
-    public bool Enabled { get; set; } = true;
-    public int Seconds { get; set; } = 7;
-
-    [JsonExtensionData]
-    public Dictionary<string, JsonElement>? Unknown { get; set; }
 }
 
 /// <summary>
@@ -130,7 +121,6 @@ internal sealed class Settings
     public bool AudioSetupSeen { get; set; }
     public bool CaptureBorderNoticeDismissed { get; set; }
     public bool ClipDeleteConfirmDismissed { get; set; }
-    public bool ClipboardToFile { get; set; }
     public bool ArchiveEnabled { get; set; }
     public string? ArchivePath { get; set; }
     public int ArchiveAfterDays { get; set; } = 30;
@@ -167,7 +157,7 @@ internal sealed class Settings
     public bool ScreenshotUpload { get; set; }
     public bool ScreenshotCopyLink { get; set; }
     public string? SydalorImageUploadUrl { get; set; }
-    public bool? SydalorConsent { get; set; }
+    public bool SydalorConsent { get; set; }
     public bool SydalorConsentDontAsk { get; set; }
     public DateTime? SydalorConsentPromptedUtc { get; set; }
     public int SydalorConsentPromptCount { get; set; }
@@ -249,9 +239,13 @@ internal sealed class Settings
     [JsonIgnore(Condition = JsonIgnoreCondition.Always)]
     public List<string> AddedHotkeyDefaults { get; } = [];
 
+    /// <summary>Copying a clip puts the file itself on the clipboard; off on a fresh install, and no saved setting yet.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.Always)]
+    public bool ClipboardToFile { get; set; }
+
     /// <summary>The copy these settings were imported from at this start, if any.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.Always)]
-    public string? ImportedFrom { get; set; }
+    public ForeignSettings? ImportedFrom { get; set; }
 
     /// <summary>The text of the older file this was migrated from, kept once on the first save.</summary>
     private string? _olderFileText;

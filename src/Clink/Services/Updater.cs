@@ -189,19 +189,26 @@ internal sealed class Updater : IDisposable
 
     public string DevModeNoteText => DevModeDisplay;
 
-    /// <summary>The short reason of a failed download, for the user: never the exception's own text.</summary>
+    /// <summary>The short reason of a failed download, for the user: chosen by the kind of failure, never the exception's own text.</summary>
     public static Note DownloadErrorNote(Exception ex, string url)
     {
         string host = Uri.TryCreate(url, UriKind.Absolute, out var u) ? u.Host : "the server";
         for (Exception? e = ex; e is not null; e = e.InnerException)
         {
-            if (e is HttpRequestException { StatusCode: { } status }) return Note.Verbatim($"HTTP {(int)status}");
-            if (e is TimeoutException or OperationCanceledException) return Note.Of("no answer from {host}", ("host", Note.Ltr(host)));
-            if (e is SocketException) return Note.Of("network error ({host})", ("host", Note.Ltr(host)));
-            if (e is InvalidDataException) return Note.Of("the download did not match the signed update");
+            switch (e)
+            {
+                case HttpRequestException { StatusCode: { } status }: return Note.Verbatim($"HTTP {(int)status}");
+                case SocketException: return Note.Of("network error ({host})", ("host", Note.Ltr(host)));
+                case UnauthorizedAccessException: return Note.Of("the download could not be saved in the updates folder");
+                case OperationCanceledException or TimeoutException:
+                    return Note.Of("no answer within {seconds} s",
+                        ("seconds", (int)(DownloadAnswerTimeoutOverride ?? TimeSpan.FromSeconds(30)).TotalSeconds));
+                case InvalidDataException d: return Note.Of(d.Message.StartsWith("update|", StringComparison.Ordinal) ? d.Message : "update|SHA-256 mismatch");
+            }
         }
-        if (ex is IOException or HttpRequestException) return Note.Of("network error ({host})", ("host", Note.Ltr(host)));
-        return Note.Of("the download failed");
+        return ex is IOException or HttpRequestException
+            ? Note.Of("network error ({host})", ("host", Note.Ltr(host)))
+            : Note.Of("unexpected error (details in the log)");
     }
 
     /// <summary>What to tell the user about an exception: its note when it has one, else its message.</summary>
@@ -226,7 +233,7 @@ internal sealed class Updater : IDisposable
 
     // ---- elevation and install problems ----
 
-    private static bool IsElevated
+    internal static bool IsElevated
     {
         get
         {
@@ -257,7 +264,6 @@ internal sealed class Updater : IDisposable
     private readonly ReleaseVersion _current;
     /// <summary>One check, download or apply preparation at a time (tests look at it).</summary>
     internal readonly SemaphoreSlim _gate = new(1, 1);
-    private readonly UpdateNoticeGate _notices = new();
     private Timer? _timer;
     private int _failedPasses;
     private bool _disposed;
@@ -266,6 +272,18 @@ internal sealed class Updater : IDisposable
     {
         _settings = settings;
         _current = current ?? Running;
+        // A dev instance says from the start why it never updates.
+        if (AppController.IsDev) SetDevMode();
+    }
+
+    private const string DevModeError = "updates are off in dev mode";
+
+    private void SetDevMode()
+    {
+        LastErrorIsDevMode = true;
+        CheckFailed = true;
+        LastErrorNote = NoUpdatesReason(true);
+        LastError = DevModeError;
     }
 
     public Settings Settings => _settings;
@@ -319,12 +337,40 @@ internal sealed class Updater : IDisposable
         }
     }
 
-    public ReleaseVersion? PendingVersion => TryGetPendingUpdate(out _, out var v) ? v : null;
-    public string? PendingPath => TryGetPendingUpdate(out var p, out _) ? p : null;
+    public ReleaseVersion? PendingVersion => PendingFile(out _, out var v, out _) ? v : null;
+    public string? PendingPath => PendingFile(out var p, out _, out _) ? p : null;
 
     /// <summary>
-    /// The verified download to install: recorded with a hash the signed feed gave, still that hash
-    /// on disk, not marked failed, and newer than this build on the current channel.
+    /// The recorded download of this copy's packaging, when it is still there with the recorded
+    /// hash, not marked failed, and newer than this build on the current channel. A file whose bytes
+    /// are not the recorded ones is no download of the feed's and is deleted.
+    /// </summary>
+    private bool PendingFile(out string? path, out ReleaseVersion version, out bool signed)
+    {
+        path = null;
+        version = default;
+        signed = false;
+        var packaging = OwnPackaging;
+        var (text, sha, signedSha) = Record(packaging);
+        if (ReleaseVersion.ParseCanonical(text) is not { } v || string.IsNullOrEmpty(sha)) return false;
+        if (!ShouldInstall(v, _current, _settings.UseDevBuilds, forImmediateUpdate: false)) return false;
+        string file = FileFor(v, packaging);
+        if (!File.Exists(file) || File.Exists(file + ".failed")) return false;
+        if (!string.Equals(HashOf(file), sha, StringComparison.OrdinalIgnoreCase))
+        {
+            try { TestGuard.Check(file); File.Delete(file); } catch (IOException) { }
+            return false;
+        }
+        path = file;
+        version = v;
+        signed = string.Equals(sha, signedSha, StringComparison.OrdinalIgnoreCase);
+        return true;
+    }
+
+    /// <summary>
+    /// The verified download to install: recorded with the hash the signed feed gave, still that
+    /// hash on disk, not marked failed, newer than this build on the current channel, and a process
+    /// that may install it.
     /// </summary>
     public bool TryGetPendingUpdate(out string? path, out ReleaseVersion version)
     {
@@ -332,14 +378,7 @@ internal sealed class Updater : IDisposable
         version = default;
         InstallProblem = null;
         if (!Feed.On) return false;
-        var packaging = OwnPackaging;
-        var (text, sha, signed) = Record(packaging);
-        if (ReleaseVersion.ParseCanonical(text) is not { } v) return false;
-        if (!ShouldInstall(v, _current, _settings.UseDevBuilds, forImmediateUpdate: false)) return false;
-        if (string.IsNullOrEmpty(sha) || !string.Equals(sha, signed, StringComparison.OrdinalIgnoreCase)) return false;
-        string file = FileFor(v, packaging);
-        if (!File.Exists(file) || File.Exists(file + ".failed")) return false;
-        if (!string.Equals(HashOf(file), sha, StringComparison.OrdinalIgnoreCase)) return false;
+        if (!PendingFile(out var file, out var v, out bool signed) || !signed) return false;
         if (InstallProblemFor(Environment.ProcessPath ?? "") is { } problem)
         {
             InstallProblem = problem;
@@ -365,14 +404,16 @@ internal sealed class Updater : IDisposable
         return true;
     }
 
-    /// <summary>Forgets a pending update that is no longer to be installed (another channel, or older).</summary>
-    public void DropStalePending()
+    /// <summary>Forgets a pending update that is no longer to be installed (another channel, or not newer); true when it did.</summary>
+    public bool DropStalePending()
     {
         var p = OwnPackaging;
-        if (Record(p).Version is null) return;
+        if (ReleaseVersion.ParseCanonical(Record(p).Version) is not { } v) return false;
+        if (ShouldInstall(v, _current, _settings.UseDevBuilds, forImmediateUpdate: false)) return false;
         SetRecord(p, null, null, null);
         _settings.Save();
         PendingCleared?.Invoke();
+        return true;
     }
 
     private static string HashOf(string path)
@@ -381,26 +422,38 @@ internal sealed class Updater : IDisposable
         return Convert.ToHexString(SHA256.HashData(stream));
     }
 
-    /// <summary>Deletes the downloads of this copy's packaging that are neither pending nor newer than this build.</summary>
+    /// <summary>
+    /// Clears out the updates folder of this copy's packaging: every update file but a pending one
+    /// newer than this build goes, with its markers. In the other packaging's folder only what was
+    /// applied (marked .installed) goes; neither folder is searched below its top.
+    /// </summary>
     public void CleanupUpdatesFolder()
     {
-        string dir = UpdatesDir;
+        var own = OwnPackaging;
+        string? keep = Record(own).Version;
+        Sweep(UpdatesDirFor(own), (file, v) => !(v.ToString() == keep && v > _current) || File.Exists(file + ".installed"));
+        var other = own == Packaging.Framework ? Packaging.SelfContained : Packaging.Framework;
+        Sweep(UpdatesDirFor(other), (file, _) => File.Exists(file + ".installed"));
+    }
+
+    private static void Sweep(string dir, Func<string, ReleaseVersion, bool> goes)
+    {
         if (!Directory.Exists(dir)) return;
-        string? keep = Record(OwnPackaging).Version;
-        foreach (string file in Directory.EnumerateFiles(dir))
+        foreach (string file in Directory.EnumerateFiles(dir, "Clink-*.exe"))
         {
-            string name = Path.GetFileName(file);
-            var v = VersionFromFile(name.EndsWith(".failed", StringComparison.Ordinal) ? name[..^7] : name);
-            if (v is null) continue;
-            if (v.Value.ToString() == keep && v > _current) continue;
-            try
+            if (VersionFromFile(file) is not { } v || !goes(file, v)) continue;
+            foreach (string path in new[] { file, file + ".installed", file + ".failed" })
             {
-                TestGuard.Check(file);
-                File.Delete(file);
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-            {
-                Log.Warn($"update: could not remove {name}: {ex.Message}");
+                try
+                {
+                    if (!File.Exists(path)) continue;
+                    TestGuard.Check(path);
+                    File.Delete(path);
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    Log.Warn($"update: could not remove {Path.GetFileName(path)}: {ex.Message}");
+                }
             }
         }
     }
@@ -444,53 +497,84 @@ internal sealed class Updater : IDisposable
         => SendAsync(new HttpRequestMessage(HttpMethod.Get, url), ct);
 
     /// <summary>A check the user asked for; never throws.</summary>
-    public Task<UpdateInfo?> CheckNowAsync() => CheckAsync(CancellationToken.None, force: true);
+    public Task<UpdateInfo?> CheckNowAsync() => PassAsync(CancellationToken.None, manual: true, notify: false);
 
-    public void CheckNow() => _ = CheckNowAsync();
+    /// <summary>A check now: a manual one, or a background pass that may <paramref name="notify"/> a failing streak.</summary>
+    public Task<UpdateInfo?> CheckNow(bool manual = true, bool notify = true)
+        => PassAsync(CancellationToken.None, manual, notify);
 
     /// <summary>The background check and download once; the caller's cancellation propagates.</summary>
-    public async Task<UpdateInfo?> RunBackgroundPassAsync(CancellationToken ct)
+    public Task<UpdateInfo?> RunBackgroundPassAsync(CancellationToken ct) => PassAsync(ct, manual: false, notify: true);
+
+    /// <summary>A check and, when something newer is offered, its download: a background pass unless <paramref name="force"/>.</summary>
+    public Task<UpdateInfo?> CheckAsync(CancellationToken ct, bool force) => PassAsync(ct, manual: force, notify: true);
+
+    /// <summary>
+    /// One pass under the gate (no apply is prepared meanwhile). A background pass keeps the failure
+    /// streak; its end is reported after the gate is free, with a notice when the streak deserves one.
+    /// A cancelled pass reports nothing.
+    /// </summary>
+    private async Task<UpdateInfo?> PassAsync(CancellationToken ct, bool manual, bool notify)
     {
-        var info = await CheckAsync(ct, force: false).ConfigureAwait(false);
-        if (CheckFailed)
+        UpdateInfo? info;
+        UpdateNotice? notice = null;
+        await _gate.WaitAsync(ct).ConfigureAwait(false);
+        try
         {
-            _failedPasses++;
-            NoteFailing();
+            info = await CheckCoreAsync(ct, manual).ConfigureAwait(false);
+            if (!manual) notice = TrackStreak(notify);
         }
-        else
+        finally
         {
-            _failedPasses = 0;
-            _settings.FeedFloorFailingSince = null;
+            _gate.Release();
         }
+        CheckFinished?.Invoke(notice);
         return info;
     }
 
-    /// <summary>After a streak of failed background passes over three days long, one notice a session.</summary>
-    private void NoteFailing()
+    /// <summary>
+    /// The failure streak of background passes: it starts at the first failure (kept in the
+    /// settings, so it outlives a restart) and ends with a success. After two failed passes in
+    /// this session and over three days of failing, the pass earns a notice naming the host.
+    /// </summary>
+    private UpdateNotice? TrackStreak(bool notify)
     {
         var now = Now.UtcDateTime;
+        if (!CheckFailed)
+        {
+            _failedPasses = 0;
+            if (_settings.FeedFloorFailingSince is not null)
+            {
+                _settings.FeedFloorFailingSince = null;
+                _settings.Save();
+            }
+            return null;
+        }
+        if (LastErrorIsDevMode || !Feed.On) return null;
+        _failedPasses++;
         if (ParseStamp(_settings.FeedFloorFailingSince, _current, now) is not { } since)
         {
             _settings.FeedFloorFailingSince = FormatStamp(_current, now);
             _settings.Save();
-            return;
+            return null;
         }
-        if (_failedPasses >= 2 && now - since > FailingNoticeAfter)
-        {
-            var notice = new UpdateNotice("failing", Note.Of("Clink can't check for updates"),
-                Note.Of("The update check has failed for over three days: {error}", ("error", LastErrorText ?? "")));
-            if (_notices.ShouldShow(notice)) CheckFinished?.Invoke(notice);
-        }
+        if (!notify || _failedPasses < 2 || now - since <= FailingNoticeAfter) return null;
+        return new UpdateNotice("checkfailed:" + (_failedChannel ?? "stable"), Note.Of("Clink can't check for updates"),
+            Note.Of("Clink hasn't reached the update server ({host}) for {days} days; it keeps trying",
+                ("host", Note.Ltr(_failedHost ?? "")), ("days", (int)(now - since).TotalDays)));
     }
+
+    private string? _failedChannel, _failedHost;
 
     /// <summary>
     /// Fetches and verifies the manifest(s) of the channel, applies the floors, and when a newer
     /// build is offered downloads it (unless it is already pending). Never throws but for the
     /// caller's cancellation.
     /// </summary>
-    public async Task<UpdateInfo?> CheckAsync(CancellationToken ct, bool force)
+    private async Task<UpdateInfo?> CheckCoreAsync(CancellationToken ct, bool force)
     {
         CheckFailed = false;
+        _failedChannel = _failedHost = null;
         LastError = null;
         LastErrorNote = null;
         LastErrorIsDevMode = false;
@@ -500,9 +584,7 @@ internal sealed class Updater : IDisposable
             var feed = Feed;
             if (AppController.IsDev)
             {
-                LastErrorIsDevMode = true;
-                LastErrorNote = NoUpdatesReason(true);
-                LastError = LastErrorNote.English;
+                SetDevMode();
                 return null;
             }
             if (!feed.On)
@@ -534,25 +616,53 @@ internal sealed class Updater : IDisposable
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (Exception e) when (e is FeedRejectedException or FeedUnreachableException)
                 {
+                    if (failure is null)
+                    {
+                        _failedChannel = channel;
+                        _failedHost = HostOf(root);
+                    }
                     failure ??= e;
                     Log.Warn($"update: {channel} feed: {e.Message}");
                 }
             }
-            if (failure is not null && best is null)
+            if (failure is not null)
             {
+                // A channel that failed makes the check a failed one, even beside a verified offer.
                 CheckFailed = true;
-                LastError = failure is FeedUnreachableException { UserDetail: { } d }
-                    ? $"the update feed could not be reached ({d})"
-                    : "the update feed was refused: " + failure.Message;
-                LastErrorNote = Note.Verbatim(LastError);
-                return null;
+                LastErrorNote = failure is FeedUnreachableException unreachable
+                    ? Note.Of("Couldn't reach the update server ({host}): {detail}",
+                        ("host", Note.Ltr(HostOf(feed.FeedUrl))), ("detail", unreachable.UserDetail ?? unreachable.Message))
+                    : Note.Of("Couldn't verify the update server's answer");
+                LastError = LastErrorNote.English;
             }
             _settings.Save();
             if (best is null) return null;
             offered = UpdateFeed.ToUpdateInfo(best, OwnPackaging, DotNetRuntimes.InstalledDesktop());
             UpdateAvailable?.Invoke(offered);
-            if (PendingVersion is { } pending && pending >= offered.Version) return offered;
-            await DownloadAsync(offered, ct).ConfigureAwait(false);
+            if (PendingFile(out var pendingPath, out var pending, out bool pendingSigned))
+            {
+                // A newer download stays the pending one; the same version is reused only when it is
+                // the file this signed offer describes, and is fetched again otherwise.
+                if (pending > offered.Version) return offered;
+                var (_, pendingSha, _) = Record(OwnPackaging);
+                if (pending == offered.Version && pendingSigned && string.Equals(pendingSha, offered.Sha256, StringComparison.OrdinalIgnoreCase))
+                    return offered;
+                try { TestGuard.Check(pendingPath!); File.Delete(pendingPath!); } catch (IOException) { }
+                SetRecord(OwnPackaging, null, null, null);
+            }
+            try
+            {
+                await DownloadCoreAsync(offered, null, ct).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+            catch (Exception ex)
+            {
+                Log.Warn($"update: download of {offered.Version} failed: {ex.Message}");
+                CheckFailed = true;
+                LastErrorNote = Note.Of("downloading v{version} failed: {reason}",
+                    ("version", Note.Ltr(offered.Version.ToString())), ("reason", DownloadErrorNote(ex, offered.ExeUrl)));
+                LastError = LastErrorNote.English;
+            }
             return offered;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
@@ -564,11 +674,9 @@ internal sealed class Updater : IDisposable
             LastErrorNote = Note.Of("the update check failed (details in the log)");
             return offered;
         }
-        finally
-        {
-            CheckFinished?.Invoke(null);
-        }
     }
+
+    private static string HostOf(string? url) => Uri.TryCreate(url, UriKind.Absolute, out var u) ? u.Host : "";
 
     private static ReleaseVersion? Max(ReleaseVersion? a, ReleaseVersion? b)
         => a is null ? b : b is null ? a : (a.Value > b.Value ? a : b);
@@ -588,57 +696,72 @@ internal sealed class Updater : IDisposable
 
     /// <summary>
     /// Downloads the offered executable to its file, within the deadline and a minimum rate, checks
-    /// the signed size and hash, and records it as pending. A file already there with the signed
-    /// hash is reused.
+    /// the signed size and hash, records it as pending and returns its path. A file already there
+    /// with the signed hash is reused. A download that does not match throws InvalidDataException.
     /// </summary>
-    public async Task<bool> DownloadAsync(UpdateInfo info, CancellationToken ct)
+    public async Task<string> DownloadAsync(UpdateInfo info, IProgress<double>? progress = null, CancellationToken ct = default)
     {
-        if (!await _gate.WaitAsync(0, ct).ConfigureAwait(false)) return false;
+        if (AppController.IsDev) throw new InvalidOperationException(DevModeError);
+        await _gate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            return await DownloadCoreAsync(info, progress, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    private async Task<string> DownloadCoreAsync(UpdateInfo info, IProgress<double>? progress, CancellationToken ct)
+    {
         IsDownloading = true;
         string file = FileFor(info.Version, info.Flavour);
         try
         {
+            // Only the hash the signed manifest gave is trusted; without one nothing is fetched.
+            if (!UpdateFeed.IsHttps(info.ExeUrl) || string.IsNullOrEmpty(info.Sha256))
+                throw new InvalidOperationException("update|the offer carries no signed SHA-256");
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-            if (File.Exists(file) && string.Equals(HashOf(file), info.Sha256, StringComparison.OrdinalIgnoreCase))
-                return TrySetPending(file, info.Version, "already downloaded", signed: true);
-            string temp = file + ".part";
+            var (recorded, _, recordedSigned) = Record(info.Flavour);
+            if (recorded == info.Version.ToString() && string.Equals(recordedSigned, info.Sha256, StringComparison.OrdinalIgnoreCase)
+                && File.Exists(file) && string.Equals(HashOf(file), info.Sha256, StringComparison.OrdinalIgnoreCase))
+                return file;
+            string temp = file + ".partial";
             TestGuard.Check(temp);
-            using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            deadline.CancelAfter(DownloadTotalTimeoutOverride ?? DownloadDeadline(info.ExeSize));
-            using (var answer = CancellationTokenSource.CreateLinkedTokenSource(deadline.Token))
+            try
             {
+                using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                deadline.CancelAfter(DownloadTotalTimeoutOverride ?? DownloadDeadline(info.ExeSize));
+                using var answer = CancellationTokenSource.CreateLinkedTokenSource(deadline.Token);
                 answer.CancelAfter(DownloadAnswerTimeoutOverride ?? TimeSpan.FromSeconds(30));
                 using var response = await SendAsync(new HttpRequestMessage(HttpMethod.Get, info.ExeUrl), answer.Token).ConfigureAwait(false);
+                // The answer came: from here the deadline and the read and rate limits apply.
+                answer.CancelAfter(Timeout.InfiniteTimeSpan);
                 if (!response.IsSuccessStatusCode)
                     throw new HttpRequestException($"HTTP {(int)response.StatusCode}", null, response.StatusCode);
-                await using var body = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
+                await using (var body = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false))
                 await using (var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
-                    await CopyPacedAsync(body, output, info.ExeSize, deadline.Token).ConfigureAwait(false);
+                    await CopyPacedAsync(body, output, info.ExeSize, progress, deadline.Token).ConfigureAwait(false);
+                if (new FileInfo(temp).Length != info.ExeSize) throw new InvalidDataException("update|size mismatch");
+                if (!string.Equals(HashOf(temp), info.Sha256, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException("update|SHA-256 mismatch");
+                TestGuard.Check(file);
+                File.Move(temp, file, overwrite: true);
             }
-            if (new FileInfo(temp).Length != info.ExeSize || !string.Equals(HashOf(temp), info.Sha256, StringComparison.OrdinalIgnoreCase))
+            catch
             {
-                File.Delete(temp);
-                throw new InvalidDataException("the download does not match the signed size and hash");
+                // A failed or cancelled download leaves no partial file behind.
+                try { File.Delete(temp); } catch (IOException) { }
+                throw;
             }
-            TestGuard.Check(file);
-            File.Move(temp, file, overwrite: true);
             File.Delete(file + ".failed");
-            return TrySetPending(file, info.Version, "downloaded and verified", signed: true);
-        }
-        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-        catch (Exception ex)
-        {
-            Log.Warn($"update: download of {info.Version} failed: {ex.Message}");
-            CheckFailed = true;
-            LastErrorNote = Note.Of("Update v{version} found, but the download failed: {error}",
-                ("version", Note.Ltr(info.Version.ToString())), ("error", DownloadErrorNote(ex, info.ExeUrl)));
-            LastError = LastErrorNote.English;
-            return false;
+            TrySetPending(file, info.Version, "downloaded and verified", signed: true);
+            return file;
         }
         finally
         {
             IsDownloading = false;
-            _gate.Release();
         }
     }
 
@@ -646,7 +769,7 @@ internal sealed class Updater : IDisposable
     public int RateSamplesPeak { get; private set; }
 
     /// <summary>Copies at most <paramref name="size"/> bytes, failing a read that stalls or a rate under the minimum.</summary>
-    private async Task CopyPacedAsync(Stream body, Stream output, long size, CancellationToken ct)
+    private async Task CopyPacedAsync(Stream body, Stream output, long size, IProgress<double>? progress, CancellationToken ct)
     {
         var buffer = new byte[81920];
         long total = 0;
@@ -662,10 +785,12 @@ internal sealed class Updater : IDisposable
             int n = await body.ReadAsync(buffer, read.Token).ConfigureAwait(false);
             if (n == 0) break;
             total += n;
-            if (total > size) throw new InvalidDataException("the download is larger than the signed size");
+            if (total > size) throw new InvalidDataException("update|size mismatch");
             await output.WriteAsync(buffer.AsMemory(0, n), ct).ConfigureAwait(false);
+            progress?.Report(size > 0 ? (double)total / size : 1);
             var now = Now;
-            samples.Enqueue((now, total));
+            // One sample a second at most, so the window holds as many samples as it has seconds.
+            if (samples.Count == 0 || now - samples.Last().At >= TimeSpan.FromSeconds(1)) samples.Enqueue((now, total));
             while (samples.Count > 1 && now - samples.Peek().At > window) samples.Dequeue();
             RateSamplesPeak = Math.Max(RateSamplesPeak, samples.Count);
             if (now - started >= window && samples.Count > 0)
@@ -779,8 +904,9 @@ internal sealed class Updater : IDisposable
     }
 
     /// <summary>Verifies the pending file at the moment of use (record, hash, embedded version, preflight).</summary>
-    public ApplyToken PrepareApply(string file)
+    public ApplyToken PrepareApply(string file, TimeSpan? timeout = null)
     {
+        if (AppController.IsDev) throw new InvalidOperationException(DevModeError);
         if (IsElevated)
             throw new ApplyRefusedException(ElevatedReason, ElevatedReason, false) { ReasonNote = Note.Of(ElevatedReason) };
         if (!_gate.Wait(0))
@@ -800,7 +926,7 @@ internal sealed class Updater : IDisposable
                 MarkFailed(file, reason);
                 throw new ApplyRefusedException("update not applied: " + reason, reason, false);
             }
-            if (PreflightProblem(file, PreflightTimeout, PreflightOverride ?? RunPreflight, packaging) is { } problem)
+            if (PreflightProblem(file, timeout ?? PreflightTimeout, PreflightOverride ?? RunPreflight, packaging) is { } problem)
             {
                 MarkFailed(file, "preflight failed: " + problem);
                 throw new ApplyRefusedException("update not applied: " + problem, problem, false);
@@ -814,7 +940,7 @@ internal sealed class Updater : IDisposable
     }
 
     /// <summary>Starts <c>file --apply-update target pid args...</c>; the apply waits for this process to end.</summary>
-    public static void StartApply(ApplyToken token, string? target, IReadOnlyList<string> args)
+    public static void StartApply(ApplyToken token, string? target, IEnumerable<string> args)
     {
         string file = token.File;
         var psi = new ProcessStartInfo(file) { UseShellExecute = false };
@@ -853,9 +979,9 @@ internal sealed class Updater : IDisposable
         }
     }
 
-    /// <summary>PrepareApply and StartApply in one.</summary>
-    public void LaunchApply(string file, string target, IReadOnlyList<string> args)
-        => StartApply(PrepareApply(file), target, args);
+    /// <summary>PrepareApply and StartApply in one; <paramref name="timeout"/> is the preflight's (longer at start-up).</summary>
+    public void LaunchApply(string file, string target, IEnumerable<string> args, TimeSpan? timeout = null)
+        => StartApply(PrepareApply(file, timeout), target, args);
 
     /// <summary>
     /// <c>Clink.exe --apply-update TARGET PID [args]</c>, run from the downloaded file: waits for the
@@ -893,6 +1019,8 @@ internal sealed class Updater : IDisposable
                 }
                 catch (IOException) when (attempt < 40) { Thread.Sleep(250); }
             }
+            // The download is marked applied, so the next start of either packaging clears it away.
+            try { File.WriteAllBytes(self + ".installed", []); } catch (IOException) { }
             var psi = new ProcessStartInfo(target) { UseShellExecute = false };
             foreach (string a in args.Skip(at + 3)) psi.ArgumentList.Add(a);
             TestGuard.CheckLaunch(target);
