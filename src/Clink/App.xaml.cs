@@ -201,7 +201,7 @@ public partial class App : System.Windows.Application
 
         // Any sample-clip command ends the process here with its own exit code, before the
         // single-instance check.
-        if (SampleClips.TryRunCli(args, attachConsole: () => AttachParentConsole(), out var offerExit)) { Shutdown(offerExit); return; }
+        if (SampleClips.TryRunCli(args, onStart: () => AttachParentConsole(), out var offerExit)) { Shutdown(offerExit); return; }
 
         try
         {

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using Windows.Win32.Foundation;
 using Clink.Native;
 using Windows.Win32.Graphics.Direct3D;
-using Windows.Win32.Graphics.Direct3D.Fxc;
 using Windows.Win32.Graphics.Dxgi.Common;
 
 /// <summary>

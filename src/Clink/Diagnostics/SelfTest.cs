@@ -114,7 +114,7 @@ internal static class SelfTest
         // Whatever the automatic choice returns is held to 0.5..200 Mbps.
         double bitrate = Math.Clamp(autoBitrate, 0.5, 200);
         Say($"  bitrate {bitrate:0.#} Mbps ({codec}){(bitrateNote != null ? ": " + bitrateNote : "")}; " +
-            $"{Capabilities.DescribeEstimate(bitrate, trackCount, bufSec)}; {Capabilities.DescribeRing(bitrate, bufSec).text}");
+            $"{Capabilities.DescribeEstimate(bitrate, trackCount, bufSec)}; {Capabilities.DescribeRing(bitrate, bufSec).Text}");
         // The engine buffer is held to 10..60 seconds here even though the estimates above use
         // bufSec up to 3600.
         EngineConfig config = new()

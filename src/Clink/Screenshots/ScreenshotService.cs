@@ -70,6 +70,9 @@ internal sealed class ScreenshotService
     /// <summary>Raised when the list of screenshots changed.</summary>
     public event Action? HistoryChanged;
 
+    /// <summary>Held around every recycle, shared with SelfInstall, so only one Shell dialog shows at a time.</summary>
+    internal static readonly object s_recycleLock = new();
+
     /// <summary>Sends a file to the recycle bin (full path, owner window).</summary>
     internal Action<string, nint> Recycler { get; set; } = RecycleBin.Recycle;
 
@@ -594,7 +597,7 @@ internal sealed class ScreenshotService
         {
             var full = Path.GetFullPath(path);
             var recycler = Recycler;
-            await Task.Run(() => recycler(full, ownerWindow));
+            await Task.Run(() => { lock (s_recycleLock) recycler(full, ownerWindow); });
         }
         catch (Exception ex)
         {

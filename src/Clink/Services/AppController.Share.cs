@@ -233,7 +233,7 @@ internal sealed partial class AppController
                 if (copy.Outcome == ShareCopyOutcome.Refused)
                 {
                     _refusal = ShareFitModel.GameRefusalNote(ShareFitModel.ForSydalor(plus));
-                    RefusalKind = ShareRefusalKind.GameInFront;
+                    RefusalKind = ShareRefusalKind.SmallerCopy;
                     return Done(ShareOutcome.Refused, _refusal);
                 }
                 if (copy.Outcome is not (ShareCopyOutcome.UseCopy or ShareCopyOutcome.UseOriginal))

@@ -7,7 +7,7 @@ namespace Clink.Services;
 internal sealed class ToastSetting
 {
     public bool Enabled { get; set; } = true;
-    public int Seconds { get; set; } = 4;
+    public int Seconds { get; set; } = 7;
 
     /// <summary>Keys a newer version wrote here, kept so that saving does not drop them.</summary>
     [JsonExtensionData]

@@ -91,7 +91,7 @@ internal sealed class Updater : IDisposable
 
     private static string FileFor(ReleaseVersion version, Packaging packaging)
     {
-        if (!version.IsCanonical) throw new ArgumentException($"'{version}' is not a canonical version", nameof(version));
+        if (ReleaseVersion.ParseCanonical(version.ToString()) is null) throw new ArgumentException($"'{version}' is not a canonical version", nameof(version));
         return Path.Combine(UpdatesDirFor(packaging), $"Clink-{version}.exe");
     }
 
@@ -187,7 +187,7 @@ internal sealed class Updater : IDisposable
     public static Note NoUpdatesReason(bool dev)
         => dev ? Note.Of("Updates are off in dev mode") : Note.Of("Updates aren't available in this build");
 
-    public string DevModeNoteText => DevModeDisplay;
+    public Note DevModeNoteText => Note.Of("Updates are off in dev mode");
 
     /// <summary>The short reason of a failed download, for the user: chosen by the kind of failure, never the exception's own text.</summary>
     public static Note DownloadErrorNote(Exception ex, string url)

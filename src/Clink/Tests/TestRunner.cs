@@ -212,17 +212,28 @@ internal static class TestRunner
     /// Puts the seams back the way a test starts with them, inside the current
     /// test's scratch folder.
     /// </summary>
-    internal static void ResetSharedForTest()
+    internal static void ResetSharedForTest(bool toasts = true)
     {
         // A null override means no test is in progress, so this reset has no folder to point at.
         string scratch = Settings.DirOverride
             ?? throw new TestFailure("ResetSharedForTest must run inside a test (no scratch folder)");
         // The current values serve as the "before" state, so seams that are not redirected to
         // scratch keep whatever the running test set.
-        ResetShared(Shared.Capture(), scratch);
+        if (toasts) ResetShared(Shared.Capture(), scratch);
+        else ResetSeams(Shared.Capture(), scratch);
     }
 
     private static void ResetShared(Shared before, string? scratch)
+    {
+        ResetSeams(before, scratch);
+        // No toast shows during a test.
+        Toasts.ShowOverride = scratch is not null
+            ? _ => { }
+            : null;
+    }
+
+    /// <summary>Every seam but the toasts, which are WPF's: the part a run without WPF's runtime can set.</summary>
+    private static void ResetSeams(Shared before, string? scratch)
     {
         AppController.InstanceSuffix = before.InstanceSuffix;
         AppController.DevHotkeys = before.DevHotkeys;
@@ -305,10 +316,6 @@ internal static class TestRunner
             : before.Preflight;
         // The runtimes: as found outside a test, a fixed one inside.
         DotNetRuntimes.Override = scratch is not null ? [new Version(10, 0, 0)] : before.Runtimes;
-        // No toast shows during a test.
-        Toasts.ShowOverride = scratch is not null
-            ? _ => { }
-            : null;
         // This is null both inside and outside a test, so a launch fake never outlives the test
         // that set it.
         Updater.LaunchOverride = null;

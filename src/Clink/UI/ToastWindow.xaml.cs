@@ -733,7 +733,7 @@ public partial class ToastWindow : Window, ICaptureExcludedWindow
         bool ok = false;
         try
         {
-            ok = await AppController.Instance.Screenshots.UploadAsync(Shot, auto: true, consentContext: ConsentContext.ScreenshotUploadManual); // manual: the ask above already granted consent for this upload
+            ok = await AppController.Instance.Screenshots.UploadAsync(Shot, manual: true, consentContext: ConsentContext.ScreenshotUploadManual); // manual: the ask above already granted consent for this upload
         }
         catch (Exception ex)
         {

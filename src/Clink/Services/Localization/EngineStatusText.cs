@@ -39,7 +39,7 @@ internal static class EngineStatusText
 
     /// <summary>The error as a <see cref="Note"/>; <see cref="Error"/> shows it.</summary>
     public static Note ErrorNote(EngineError error)
-        => error.Kind == EngineErrorKind.DeviceRemoved
+        => error.Kind == EngineErrorKind.GpuReset
             ? Note.Of("engine-error|The GPU was reset (graphics driver crash or TDR)")
             // Free text from the engine, shown as it is.
             : Note.Verbatim(error.Arg ?? "");

@@ -11,7 +11,7 @@ internal static class UserText
     /// </summary>
     internal const string Key = "Clink.UserText";
 
-    internal static T Attach<T>(T ex, Note note) where T : Exception
+    internal static T Attach<T>(this T ex, Note note) where T : Exception
     {
         ex.Data[Key] = note;
         return ex;
