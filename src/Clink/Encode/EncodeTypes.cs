@@ -15,7 +15,7 @@ internal sealed record LiveEncoderTuning(
     public bool WantsVbr => Mode is EncoderMode.Vbr or EncoderMode.VbrLowLatencyOff;
 
     /// <summary>True when LowLatencyMode must be forced on.</summary>
-    public bool LowLatency => Mode is <= EncoderMode.LowLatencyOn;
+    public bool LowLatency => Mode is <= EncoderMode.Vbr;
 
     /// <summary>
     /// The CBR note appears only when ForceCbr meets a VBR mode; ForceCbr alone changes nothing in

@@ -1,8 +1,8 @@
 namespace Clink.Encode;
 
 /// <summary>The live encoder experiment: off keeps CBR with low latency on. Modes up to
-/// <see cref="LowLatencyOn"/> keep low latency forced on (<see cref="LiveEncoderTuning.LowLatency"/>).</summary>
-internal enum EncoderMode { Off, Vbr, LowLatencyOn, LowLatencyOff, VbrLowLatencyOff }
+/// <see cref="Vbr"/> keep low latency forced on (<see cref="LiveEncoderTuning.LowLatency"/>).</summary>
+internal enum EncoderMode { Off, Vbr, LowLatencyOff, VbrLowLatencyOff }
 
 /// <summary>The encoder's ICodecAPI as the tuning code asks it; results are HRESULTs.</summary>
 internal interface ICodecApiPort

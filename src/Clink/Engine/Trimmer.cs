@@ -39,7 +39,7 @@ internal static partial class Trimmer {
     }
 
     public static string[] Trim(string src, string dst, double startSec, double endSec,
-        string[]? audioNames) => Trim(src, dst, startSec, endSec, audioNames, null);
+        string[]? audioNames = null) => Trim(src, dst, startSec, endSec, audioNames, null);
 
     public static unsafe string[] Trim(string src, string dst,
         double startSec, double endSec, string[]? audioNames, TrackMix[]? mix) {

@@ -287,12 +287,12 @@ internal static class EncoderTuningTests
         var other = new Settings { EncoderExperiment = "lowlatency-off" }.ToJson();
         // KeepOurOwn keeps the value from the second JSON for this key; the first one's value is
         // dropped.
-        var kept = Settings.FromJson(SettingsImport.KeepOurOwn(ours, other, includeScreenShare: true));
+        var kept = Settings.FromJson(SettingsImport.KeepOurOwn(ours, other, true));
         Equal("lowlatency-off", kept.EncoderExperiment, "ours stays");
 
         // and another copy's experiment does not arrive here
         var theirs = Settings.FromJson(SettingsImport.KeepOurOwn(
-            new Settings { EncoderExperiment = "vbr" }.ToJson(), new Settings().ToJson(), includeScreenShare: true));
+            new Settings { EncoderExperiment = "vbr" }.ToJson(), new Settings().ToJson(), true));
         // When the second copy has no value, the first one's is not carried over, so the setting
         // stays absent.
         Null(theirs.EncoderExperiment, "another copy's experiment does not arrive");

@@ -143,7 +143,7 @@ internal static class L10nEngineStatusTests
                 foreach (var mixOnly in new[] { false, true })
                 {
                     // The case without a detail.
-                    var bare = new AudioTrackStatus(trackKind, running, mixOnly: mixOnly);
+                    var bare = new AudioTrackStatus(trackKind, running, MixOnly: mixOnly);
                     // Without a detail, the mix-only flag alone becomes the detail "mix only".
                     // With a detail, it becomes a ", mix only" suffix, as shown below.
                     var expectDetail = mixOnly ? "mix only" : null;
@@ -175,7 +175,7 @@ internal static class L10nEngineStatusTests
         var line = EngineStatusText.AudioLine([
             new AudioTrackStatus(TrackKind.Mix, true, AudioDetail.MixParts),
             new AudioTrackStatus(TrackKind.Game, true, AudioDetail.Named("Overwatch")),
-            new AudioTrackStatus(TrackKind.Voice, false, AudioDetail.WaitingForApp, mixOnly: true),
+            new AudioTrackStatus(TrackKind.Voice, false, AudioDetail.WaitingForApp, MixOnly: true),
         ]);
         // Entries are joined by three plain spaces, and every space inside an entry is a no-break
         // space. A wrapping status line can then break only between two entries, never between a
@@ -251,14 +251,14 @@ internal static class L10nEngineStatusTests
         }
 
         // The mix-only suffix, alone and after a name.
-        Marked(EngineStatusText.Detail(new AudioTrackStatus(TrackKind.Mic, true, mixOnly: true)), "mix only");
-        Marked(EngineStatusText.Detail(new AudioTrackStatus(TrackKind.Mic, true, AudioDetail.Named("USB Microphone"), mixOnly: true)), "name, mix only");
+        Marked(EngineStatusText.Detail(new AudioTrackStatus(TrackKind.Mic, true, MixOnly: true)), "mix only");
+        Marked(EngineStatusText.Detail(new AudioTrackStatus(TrackKind.Mic, true, AudioDetail.Named("USB Microphone"), MixOnly: true)), "name, mix only");
         foreach (var (trackKind, _) in OldTracks)
             foreach (var running in new[] { true, false })
             {
                 Marked(EngineStatusText.AudioEntry(new AudioTrackStatus(trackKind, running)), "entry (no detail) " + trackKind);
                 Marked(EngineStatusText.AudioEntry(new AudioTrackStatus(trackKind, running, AudioDetail.Named("USB Microphone"))), "entry (device) " + trackKind);
-                Marked(EngineStatusText.AudioEntry(new AudioTrackStatus(trackKind, running, AudioDetail.EverythingExcept("Discord"), mixOnly: true)), "entry (except, mix only) " + trackKind);
+                Marked(EngineStatusText.AudioEntry(new AudioTrackStatus(trackKind, running, AudioDetail.EverythingExcept("Discord"), MixOnly: true)), "entry (except, mix only) " + trackKind);
             }
         NoMissing("engine status texts");
     }

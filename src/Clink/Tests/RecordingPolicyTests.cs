@@ -198,8 +198,8 @@ internal static class RecordingPolicyTests
             File.WriteAllText(clip, "x");
 
             var library = new ClipLibrary();
-            library.Add(afterRecording, 10, 1, chapters: null, hotkeyLabels: Array.Empty<string>(),
-                        analysed: false, fm: null, isRecording: true);
+            library.Add(afterRecording, 10, 1, null, Array.Empty<string>(),
+                        false, null, isRecording: true);
             // A plain clip is added with the flag false so the reload can show the two entries
             // stay distinct.
             library.Add(clip, 10, 1, null, Array.Empty<string>(), false, null, isRecording: false);

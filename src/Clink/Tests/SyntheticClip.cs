@@ -42,8 +42,8 @@ internal static class SyntheticClip
     /// stamps can be shifted per source, and the tone can be replaced by a wave.</summary>
     public static unsafe string[] Write(string path, double seconds, bool voiceTrack = true,
         float level = Level, double[] hz = null, double[] delays = null,
-        double noiseScale = 1, long[] stampLag = null, bool aligned = true,
-        Func<int, long, float> wave = null)
+        double cutAt = 1, long[] offsets = null, bool marked = true,
+        Func<int, long, float> tone = null)
     {
         hz ??= [GameHz, MicHz, VoiceHz, DesktopHz];
         // Per-source delays in seconds, in the same order as the sources below, and added to each
@@ -86,12 +86,12 @@ internal static class SyntheticClip
                         // floor the gate closes to.
                         seed[si] = seed[si] * 1664525 + 1013904223;
                         float noise = ((seed[si] >> 8) / 16777216f - 0.5f) * Noise
-                            * (level / Level) * (float)noiseScale;
+                            * (level / Level) * (float)cutAt;
                         // The phase is taken modulo one second; for whole-hertz tones that repeats
                         // exactly and keeps the sine argument small.
                         long global = (p * PacketFrames + j) % Rate;
-                        float shape = wave != null
-                            ? wave(si, global)
+                        float shape = tone != null
+                            ? tone(si, global)
                             : (float)Math.Sin(2 * Math.PI * f * global / Rate);
                         float sample = level * shape + noise;
                         buffer[j * 2] = sample;
@@ -125,10 +125,10 @@ internal static class SyntheticClip
                 var frames2 = t.Snapshot(Origin, endPts);
                 // Gives -1 for the mix, so the mix is never lagged.
                 int source = Array.IndexOf(sources.Select(s => s.track).ToArray(), t);
-                if (stampLag != null && source >= 0 && stampLag[source] != 0)
+                if (offsets != null && source >= 0 && offsets[source] != 0)
                 {
                     // Lag is given in samples; stamps are in ticks.
-                    long units = (long)Math.Round(stampLag[source] * 10_000_000.0 / Rate);
+                    long units = (long)Math.Round(offsets[source] * 10_000_000.0 / Rate);
                     frames2 = frames2.Select(f => new AacFrame(f.Pts + units, f.Data)).ToList();
                 }
                 descs.Add((new AudioTrackDesc
@@ -142,7 +142,7 @@ internal static class SyntheticClip
             }
             // The video is only there to carry the clip's timeline; 16 by 16 is its size.
             return ClipWriter.Write(path, Video(seconds), "h264", 16, 16, null, descs,
-                Origin, 0, aligned);
+                Origin, 0, marked);
         }
         finally
         {

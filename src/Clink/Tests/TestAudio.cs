@@ -129,10 +129,10 @@ internal static class TestAudio
 
     // The raw stream's timestamps: nothing the reader adjusted, decoded, or
     // resampled.
-    public static unsafe List<long> Timestamps(string path, int track, bool hideEditLists = true)
+    public static unsafe List<long> Timestamps(string path, int track, bool exact = true)
     {
         uint stream = StreamOf(path, track);
-        IMFSourceReader* reader = Open(path, stream, false, out IDisposable owner, hideEditLists);
+        IMFSourceReader* reader = Open(path, stream, false, out IDisposable owner, exact);
         try
         {
             var times = new List<long>();
@@ -264,7 +264,7 @@ internal static class TestAudio
         return best;
     }
 
-    public static double Correlation(float[] a, float[] b, int length, int aStart, int bStart, int range)
+    public static double Correlation(float[] a, float[] b, int length, int aStart, int bStart, int range = 4)
     {
         double best = 0;
         for (int lag = -range; lag <= range; lag++)

@@ -109,7 +109,7 @@ static class TrimShareSplitTests {
                     return target;
                 };
                 rig.App.ConsentPromptOverride = _ =>
-                    Task.FromResult(new ConsentAnswer(ConsentChoice.NotNow, Remember: false));
+                    Task.FromResult(new ConsentAnswer(ConsentChoice.NotNow, false));
 
                 // A FAILED save first (a selection too short to trim): the choice is not run,
                 // nothing is uploaded and no file is left.
@@ -209,7 +209,7 @@ static class TrimShareSplitTests {
 
         // A declined upload reports through ShareAsync on the saved trim and closes nothing.
         rig.App.ConsentPromptOverride = _ =>
-            Task.FromResult(new ConsentAnswer(ConsentChoice.NotNow, Remember: false));
+            Task.FromResult(new ConsentAnswer(ConsentChoice.NotNow, false));
         Wait(w.SaveAsync(share: true));
         Check.Contains(w.StatusText.Text, "not shared. Choose again to share it.");
         Check.Equal(1, rig.TrimsOnDisk(), "the declined upload did not trim again");
@@ -220,7 +220,7 @@ static class TrimShareSplitTests {
         SydalorClient.HttpOverride = new HttpClient(offline);
         try {
             rig.App.ConsentPromptOverride = _ =>
-                Task.FromResult(new ConsentAnswer(ConsentChoice.Enable, Remember: false));
+                Task.FromResult(new ConsentAnswer(ConsentChoice.Enable, false));
             Wait(w.SaveAsync(share: true));
             // Run twice: the second attempt must reuse the file the first one saved.
             Wait(w.SaveAsync(share: true));

@@ -201,11 +201,11 @@ internal static class ClipGrouping
   public static List<ClipListItem<T>> View<T>(
     IReadOnlyList<T> all,
     IReadOnlyList<T> filtered,
-    bool trimmedOnly,
+    bool chipOn,
     Func<T, ClipEntry> entryOf,
     ICollection<string> expanded
   ) =>
-    trimmedOnly
+    chipOn
       ? filtered.Select(i => new ClipListItem<T>(i, ClipRowKind.Plain, 0, 0, Key(entryOf(i).Path), false)).ToList()
       : Flatten(all, entryOf, expanded);
 
@@ -243,13 +243,13 @@ internal static class ClipGrouping
   );
 
   // Patches target toward rows in place, or resets it when that takes too many edits.
-  public static void SyncRows<T>(IList<T> target, IReadOnlyList<T> rows, int maxEdits = MaxEdits)
+  public static void SyncRows<T>(IList<T> target, IReadOnlyList<T> rows, int limit = MaxEdits)
     where T : class
   {
     // Large tails fall back to Clear+Add rather than patching thousands of positions.
     var cap =
-      maxEdits == int.MaxValue ? int.MaxValue : Math.Min(maxEdits, Math.Max(8, Math.Max(target.Count, rows.Count) / 2));
-    // The trial runs on a copy, so target is untouched when the budget is exceeded. With maxEdits
+      limit == int.MaxValue ? int.MaxValue : Math.Min(limit, Math.Max(8, Math.Max(target.Count, rows.Count) / 2));
+    // The trial runs on a copy, so target is untouched when the budget is exceeded. With limit
     // at int.MaxValue the trial is skipped and the list is always patched.
     if (cap != int.MaxValue && SyncCore(new List<T>(target), rows, cap) > cap)
     {
@@ -341,7 +341,7 @@ internal static class ClipGrouping
     IReadOnlyList<T> items,
     Func<T, ClipEntry> entryOf,
     HashSet<string> seen,
-    bool seed
+    bool nestOn
   )
   {
     var p = Analyze(items, entryOf);
@@ -349,11 +349,11 @@ internal static class ClipGrouping
     for (var i = 0; i < items.Count; i++)
     {
       // seen.Add runs before any other check, so seeding and skipped items are still marked as
-      // seen. With seed set, only the seen set fills and nothing is returned.
+      // seen. With nestOn set, only the seen set fills and nothing is returned.
       var alreadySeen = !seen.Add(p.Keys[i]);
       // Plain clips, unresolved trims and archived trims are skipped. Only a newly seen live trim
       // reports its root's key.
-      if (alreadySeen || seed || p.Root[i] < 0 || p.Entries[i].IsArchived)
+      if (alreadySeen || nestOn || p.Root[i] < 0 || p.Entries[i].IsArchived)
         continue;
       var root = p.Keys[p.Root[i]];
       if (!fresh.Contains(root, StringComparer.OrdinalIgnoreCase))

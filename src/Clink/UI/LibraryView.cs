@@ -80,10 +80,10 @@ internal static class LibraryView
     /// Filters a snapshot by level, and to trimmed items only when asked.
     /// </summary>
     public static List<T> Pick<T>(IEnumerable<T> items,
-        LibraryLevel level, bool trimmedOnly,
+        LibraryLevel level, bool archiveHasTrims,
         System.Func<T, bool> isLocal, System.Func<T, bool> isShared, System.Func<T, bool> isTrim)
         => items.Where(i => ((level == LibraryLevel.Local ? isLocal : isShared)(i))
-            && (!trimmedOnly || isTrim(i))).ToList();
+            && (!archiveHasTrims || isTrim(i))).ToList();
 
     public static (int local, int shared) Counts<T>(IEnumerable<T> items, bool trimmed,
         System.Func<T, bool> isLocal, System.Func<T, bool> isShared, System.Func<T, bool> isTrim)
