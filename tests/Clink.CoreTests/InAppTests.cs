@@ -14,26 +14,12 @@ namespace Clink.CoreTests;
 /// </summary>
 public class InAppTests
 {
-    /// <summary>Classes whose tests need WPF's runtime or a Windows API, with the reason.</summary>
-    internal static readonly Dictionary<string, string> WindowsOnly = new()
-    {
-        ["AppTabTests"] = "builds the App tab's WPF controls",
-        ["BulkActionsTests"] = "drives the library's bulk bar, a WPF control",
-        ["HotkeyEditorTests"] = "drives the hotkey editor, a WPF UserControl",
-        ["L10nCrossSliceTests"] = "shows texts in WPF windows",
-        ["L10nTreeHarness"] = "walks the element trees of WPF windows",
-        ["LocalizationBidiTests"] = "lays out text with WPF's FlowDirection",
-        ["ScreenshotEditorTests"] = "runs the editor on WPF's canvas and bitmaps",
-        ["ScreenshotOverlayEditTests"] = "uses WPF's geometry types (Point, Rect) and the overlay window",
-        ["ScreenshotServiceTests"] = "encodes PNGs with WPF's imaging and calls GDI",
-        ["ShareCopyJobTests"] = "its settings carry WPF colours (PresentationCore)",
-        ["ShareSydalorFitTests"] = "opens the share window, a WPF window",
-        ["ShareTests"] = "opens the share windows, WPF windows",
-        ["ShareWindowTests"] = "opens the share window, a WPF window",
-        ["SydalorSignInTests"] = "its settings carry WPF colours (PresentationCore)",
-        ["WindowBoundsTests"] = "places WPF windows on the work area",
-        ["TestRunnerTests"] = "runs the suite's watchdog, which puts its thread in a COM apartment",
-    };
+    /// <summary>
+    /// The tests that need WPF's runtime or a Windows API, by class: why, and which of its tests
+    /// (none named: the whole class). Kept in WindowsOnly.cs.
+    /// </summary>
+    private static bool LeftOut(string type, string test) =>
+        WindowsOnly.Tests.TryGetValue(type, out var entry) && (entry.Tests.Length == 0 || entry.Tests.Contains(test));
 
     private static readonly Assembly App = typeof(UnitTestAttribute).Assembly;
 
@@ -49,10 +35,10 @@ public class InAppTests
 
     public static IEnumerable<object[]> Cases() =>
         Loadable()
-            .Where(t => InTests(t) && !WindowsOnly.ContainsKey(t.Name))
+            .Where(InTests)
             .SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static
                     | BindingFlags.Instance | BindingFlags.DeclaredOnly)
-                .Where(m => m.GetCustomAttribute<UnitTestAttribute>() != null)
+                .Where(m => m.GetCustomAttribute<UnitTestAttribute>() != null && !LeftOut(t.Name, m.Name))
                 .Select(m => t.Name + "." + m.Name))
             .OrderBy(n => n, StringComparer.Ordinal)
             .Select(n => new object[] { n });
