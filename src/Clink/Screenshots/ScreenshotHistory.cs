@@ -80,7 +80,8 @@ internal sealed class ScreenshotHistory
         bool saved;
         lock (_lock)
         {
-            _entries.RemoveAll(e => Same(e.Path, path));
+            // Nothing to take out: the file is not rewritten and nobody is told.
+            if (_entries.RemoveAll(e => Same(e.Path, path)) == 0) return false;
             saved = SaveLocked();
         }
         Changed?.Invoke();
@@ -93,6 +94,20 @@ internal sealed class ScreenshotHistory
         bool saved;
         lock (_lock) saved = SaveLocked();
         Changed?.Invoke();
+        return saved;
+    }
+
+    /// <summary>Writes an entry changed in place; a recorded Sydalor link is news for the list too.</summary>
+    public bool Update(ScreenshotEntry entry, bool sydalorLink = false)
+    {
+        bool saved;
+        lock (_lock)
+        {
+            var i = _entries.FindIndex(e => Same(e.Path, entry.Path));
+            if (i >= 0) _entries[i] = entry;
+            saved = SaveLocked();
+        }
+        if (sydalorLink) Changed?.Invoke();
         return saved;
     }
 

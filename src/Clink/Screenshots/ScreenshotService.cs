@@ -684,7 +684,7 @@ internal sealed class ScreenshotService
             entry.SydalorLink = result.Link;
             entry.SydalorPageUrl = result.PageUrl;
             entry.SydalorId = result.Id;
-            History.Save();
+            History.Update(entry, sydalorLink: true);
             var copied = _settings.ScreenshotCopyLink && ScreenshotClipboard.CopyText(result.Link);
             toast?.Succeeded(result.Link, copied);
             Log.Info($"screenshot: uploaded {Path.GetFileName(entry.Path)}{(manual ? " (asked for)" : "")}{(batchSize is { } n ? $" (1 of {n})" : "")}");

@@ -754,7 +754,7 @@ internal static class ClipDeleteTests
 
         // A shown window with no choice is a cancel: it never defaults to either option.
         var w = new UI.ClipDeleteConfirmWindow("Body", null, trims: 2, withTrimsBlocked: null);
-        Check.True(w.Choice == ClipDeleteChoice.Cancel, "Cancel until a button is pressed");
+        Check.True(w.Choice == UI.ClipDeleteChoice.Cancel, "Cancel until a button is pressed");
         Check.False(w.DoNotAskAgain);
         Check.True(w.DoNotAskCheck.Visibility == System.Windows.Visibility.Collapsed, "no Do not ask again in the trims mode");
         Check.True(w.WithTrimsButton.IsEnabled, "enabled when nothing blocks");
@@ -764,7 +764,7 @@ internal static class ClipDeleteTests
         // is blocked and openWindow is false.
         var reason = ClipDeleter.TrimsBlockedText(ClipDeleteResult.Uploading, openWindow: false)!;
         var blocked = new UI.ClipDeleteConfirmWindow("Body", null, trims: 2, withTrimsBlocked: reason);
-        Check.True(blocked.Choice == ClipDeleteChoice.Cancel);
+        Check.True(blocked.Choice == UI.ClipDeleteChoice.Cancel);
         Check.False(blocked.WithTrimsButton.IsEnabled, "the with-trims button is off");
         // The reason must also be the automation help text, so a screen reader gets it, not only
         // the visible BlockedText.
@@ -857,7 +857,7 @@ internal static class ClipDeleteTests
         Check.Contains(one, "Everything goes to the Recycle Bin, where you can restore it.");
         Check.False(one.Contains("link"), "no link line when not shared");
 
-        var two = ClipDeleter.ConfirmBodyWithTrims("Game", 2, shared: true, dontShowEveryTime: false);
+        var two = ClipDeleter.ConfirmBodyWithTrims("Game", 2, shared: true, isTrim: false);
         Check.Contains(two, "Game has 2 trims.");
         Check.Contains(two, "the clip and its trims?");
         Check.Contains(two, "The shared link keeps working.");

@@ -75,7 +75,7 @@
         }
 
         /// <summary>Every double-quoted string literal passed as the key of one of the calls.</summary>
-        public static List<ScanHit> CSharp(string root, IEnumerable<string> files, IEnumerable<string> callers)
+        public static List<ScanHit> CSharp(string root, IEnumerable<string> files, params IEnumerable<string> callers)
         {
             // The lookbehind stops "SkippedBy(" from matching inside a longer name, and "Tr(" from
             // matching inside "L.Tr(" or "XTr(".
@@ -91,7 +91,7 @@
         }
 
         /// <summary>Every {l:T 'KEY'} markup in the XAML files.</summary>
-        public static List<ScanHit> Xaml(string root, IEnumerable<string> files)
+        public static List<ScanHit> Xaml(string root, params IEnumerable<string> files)
         {
             var trigger = new Regex(@"\{l:T '((?:[^'\\]|\\.)*)'\}", RegexOptions.Compiled);
             var hits = new List<ScanHit>();

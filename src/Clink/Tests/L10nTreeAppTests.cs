@@ -227,7 +227,7 @@ internal static class L10nTreeAppTests
             L.ClearMissing();
             ScreenshotEntry shot = SampleShot();
             string title = L.T("Screenshot saved");
-            string subtitle = ScreenshotService.Subtitle(shot, new ScreenshotToastState(cloud: true, sydalorUploaded: false, locked: false));
+            string subtitle = ScreenshotService.Subtitle(shot, new ScreenshotToastState(true, false, false));
 
             ToastWindow window = Toast("screenshot", title, subtitle, null, null, shot, canUpload: true);
             NoneUnlocalized(window, "saved, with the Upload button");

@@ -560,7 +560,7 @@ internal static class LibraryViewTests
                                     new ScreenshotEntry { Path = notPng, Size = 100 },
                                     new ScreenshotEntry { Path = @"\\clink-test-no-such-host\s\x.png", Size = 100 } })
         {
-            var t = rig.Service.UploadAsync(bad, requireInteractive: true);
+            var t = rig.Service.UploadAsync(bad, manual: true);
             Pump(t);
             Check.False(t.Result, bad.Path);
         }
@@ -568,7 +568,7 @@ internal static class LibraryViewTests
         // file that is not a PNG, and a network path.
         Check.Equal(0, rig.Calls.Count, "the uploader was never called");
 
-        var okTask = rig.Service.UploadAsync(ok, requireInteractive: true);
+        var okTask = rig.Service.UploadAsync(ok, manual: true);
         Pump(okTask);
         Check.True(okTask.Result);
         Check.Equal(1, rig.Calls.Count);

@@ -88,8 +88,8 @@ internal sealed class SydalorCardModel
     /// connected means a token that came from the website sign-in. A token that was pasted in
     /// leaves connected false, even after the Starting state.
     /// </summary>
-    public static SydalorCardModel From(SignInState state, bool cloudSharingOn, bool isDev, bool devKeepsToken,
-                                       string defaultTokenName, string savedTokenName)
+    public static SydalorCardModel From(SignInState state, bool cloudSharingOn = true, bool isDev = false, bool devKeepsToken = false,
+                                       string defaultTokenName = "", string savedTokenName = "")
     {
         var connected = state.LinkedViaConnect && state.HasToken;
         var contacting = state.Status == SignInStatus.Starting && !connected;
