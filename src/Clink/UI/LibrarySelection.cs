@@ -33,7 +33,7 @@ internal sealed class LibrarySelection<T> where T : class
             ? -1 : IndexOf(visible, Anchor);
 
         // Same thing as a plain click when there is no anchor yet, or either one is not in the list.
-        if (gesture == SelectGesture.Replace || anchor < 0 || at < 0)
+        if (gesture is SelectGesture.Replace or SelectGesture.Toggle || anchor < 0 || at < 0)
         {
             // Remove first and Add only when Remove found nothing, so a click on a picked item
             // unpicks it and on any other item picks it; either way the set changes, so changed is
