@@ -588,7 +588,7 @@ internal sealed class ScreenshotService
         if (!File.Exists(path))
         {
             if (waitForEditor) return ScreenshotDeleteResult.FileGone;
-            return History.Remove(path) ? ScreenshotDeleteResult.Deleted : ScreenshotDeleteResult.ListNotUpdated;
+            return Unlist(path) ? ScreenshotDeleteResult.Deleted : ScreenshotDeleteResult.ListNotUpdated;
         }
         if (!IsOnLocalFixedDrive(path)) return ScreenshotDeleteResult.Refused;
         if (_editor is { IsOpen: true } && LastEdit is { } open && string.Equals(open.Path, path, StringComparison.OrdinalIgnoreCase))
@@ -605,9 +605,12 @@ internal sealed class ScreenshotService
             return ScreenshotDeleteResult.Failed;
         }
         if (LastEdit is { } last && string.Equals(last.Path, path, StringComparison.OrdinalIgnoreCase)) LastEdit = null;
-        var listed = entry.SydalorLink is not null ? History.Save() : History.Remove(path);
+        var listed = entry.SydalorLink is not null ? History.Save() : Unlist(path);
         return listed ? ScreenshotDeleteResult.Deleted : ScreenshotDeleteResult.ListNotUpdated;
     }
+
+    /// <summary>Takes the path's entry out of the list; a path that is not listed is out already.</summary>
+    private bool Unlist(string path) => History.Find(path) is null || History.Remove(path);
 
     // ---------------- upload ----------------
 
