@@ -22,7 +22,12 @@ internal sealed partial class AppController
     internal ScreenshotService Screenshots => _screenshots ??= new ScreenshotService(Settings, Toasts,
         new UI.Screenshots.RegionOverlayPicker((title, text) => ShowBalloon(title, text)), () => CurrentGame,
         () => Engine.IsRunning ? SelectedMonitor : null, [new GdiScreenshotSource()], () => Monitors,
-        _screenshotEditor ??= new UI.Screenshots.EditorWindowHost());
+        _screenshotEditor ??= new UI.Screenshots.EditorWindowHost())
+    {
+        // The signed-in account's token, read at each upload, so a sign-in later is used.
+        Uploader = (path, progress, ct) => SydalorClient.UploadAsync(Settings.SydalorToken ?? "", path, null, progress, ct,
+            Settings.SydalorImageUploadUrl),
+    };
 
     /// <summary>A test's own screenshot service, in place of the real one.</summary>
     internal void UseScreenshotsForTests(ScreenshotService service) => _screenshots = service;
