@@ -48,6 +48,9 @@ internal sealed partial class AppController
     /// <summary>The tooltip: the app's name and its status, cut to what the shell shows.</summary>
     internal static string TrayText(string app, string status) => CutForShell(app + " · " + status, TrayTextLimit);
 
+    /// <summary>The app's name in the tray: a dev instance keeps its TEST mark there, even for doc shots.</summary>
+    private static string TrayName => IsDev ? DevInstanceMarker.TrayText("Clink") : "Clink";
+
     /// <summary>The tray's status line: an engine error is spelled out, every other state is shown as it is.</summary>
     internal static string TrayStatusFor(string status, RecordingState state, EngineError? error) =>
         state == RecordingState.Error && error is not null
@@ -112,7 +115,7 @@ internal sealed partial class AppController
         // A copy of its own, not AppIcons' cached one: Dispose disposes it.
         try { _trayIcon = System.Drawing.Icon.ExtractIcon(Environment.ProcessPath!, 0, AppIcons.SmallIconSize()); }
         catch (Exception ex) { Log.Warn("tray icon: " + ex.Message); }
-        _tray = new WinForms.NotifyIcon { Icon = _trayIcon ?? System.Drawing.SystemIcons.Application, ContextMenuStrip = BuildTrayMenu(), Text = TrayText("Clink", TrayStatus), Visible = true };
+        _tray = new WinForms.NotifyIcon { Icon = _trayIcon ?? System.Drawing.SystemIcons.Application, ContextMenuStrip = BuildTrayMenu(), Text = TrayText(TrayName, TrayStatus), Visible = true };
         _tray.MouseClick += (_, e) => { if (e.Button == WinForms.MouseButtons.Left) ShowRequested?.Invoke(); };
     }
 
@@ -130,7 +133,7 @@ internal sealed partial class AppController
         if (status == _trayText) return;
         _trayText = status;
         if (_statusItem is not null) _statusItem.Text = RtlFirst(status);
-        if (_tray is not null) _tray.Text = TrayText("Clink", status);
+        if (_tray is not null) _tray.Text = TrayText(TrayName, status);
     }
 
     // ------------------------------------------------------------------ the status dot, startup, folders
