@@ -273,8 +273,8 @@ internal sealed class ArchiveService : IDisposable
     private ArchiveProblem? LocationProblem()
     {
         string? path = _settings.ArchivePath;
-        if (string.IsNullOrWhiteSpace(path)) return ArchiveProblem.Of("Choose an archive location first").AsSetting();
-        if (!Settings.IsFullPath(path)) return ArchiveProblem.Of("Use a full path such as D:\\Clips or \\\\nas\\clips").AsSetting();
+        if (string.IsNullOrWhiteSpace(path)) return ArchiveProblem.Of("no archive location is set").AsSetting();
+        if (!Settings.IsFullPath(path)) return ArchiveProblem.Of("{path} is not a full path", ("path", path)).AsSetting();
         if (IsSameFolder(path, _settings.ClipsFolder))
             return ArchiveProblem.Of("The archive location is the clips folder itself").AsSetting();
         if (!Directory.Exists(path)) return ArchiveProblem.Of("The archive location can't be reached: {path}", ("path", path));
@@ -349,8 +349,7 @@ internal sealed class ArchiveService : IDisposable
                 switch (outcome.Result)
                 {
                     case GuardResult.Ready: moved++; bytes += info.Length; break;
-                    case GuardResult.InUse: inUse++; break;
-                    case GuardResult.Changed: break;
+                    case GuardResult.InUse or GuardResult.Changed: inUse++; break;
                     default: failed++; problem ??= outcome.Problem?.Shown; break;
                 }
                 progress?.Report(new ArchiveProgress(i + 1, picked.Count, name, 100));
@@ -363,7 +362,7 @@ internal sealed class ArchiveService : IDisposable
             {
                 failed++;
                 problem ??= ex is UnauthorizedAccessException
-                    ? L.T("{file} may not be read", ("file", name))
+                    ? L.T("{file} may not be read: access denied", ("file", name))
                     : UserText.Of(ex);
                 Log.Warn($"archive: {name}: {ex.Message}");
             }
@@ -376,20 +375,25 @@ internal sealed class ArchiveService : IDisposable
     {
         long length = info.Length;
         DateTime written = info.LastWriteTimeUtc;
+        // A copy an earlier run left complete is adopted; a different file of that name is never
+        // overwritten: the clip takes the first free name with " (2)", " (3)"... before the extension.
+        bool adopted = false;
+        string folder = Path.GetDirectoryName(target)!, stem = Path.GetFileNameWithoutExtension(target), ext = Path.GetExtension(target);
+        for (int n = 2; File.Exists(target); n++)
+        {
+            if (new FileInfo(target).Length == length && SameBytes(info.FullName, target)) { adopted = true; break; }
+            target = Path.Combine(folder, $"{stem} ({n}){ext}");
+        }
         string part = target + PartSuffix;
-        // A copy an earlier run left complete is adopted; a different file of that name is never overwritten.
-        bool adopted = File.Exists(target) && new FileInfo(target).Length == length && SameBytes(info.FullName, target);
         if (!adopted)
         {
-            if (File.Exists(target))
-                return (GuardResult.CopyDiffers, ArchiveProblem.Of("A different {file} is already in the archive", ("file", info.Name)));
             try
             {
                 TestGuard.Check(part);
                 using (var source = new FileStream(info.FullName, FileMode.Open, FileAccess.Read, FileShare.Read))
                 using (var copy = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
-                    var buffer = new byte[1 << 20];
+                    var buffer = new byte[1 << 19];
                     long done = 0;
                     int n;
                     while ((n = source.Read(buffer, 0, buffer.Length)) > 0)
@@ -399,7 +403,7 @@ internal sealed class ArchiveService : IDisposable
                         done += n;
                         percent(length == 0 ? 100 : (int)(done * 100 / length));
                         bool gentle;
-                        try { gentle = throttle(); } catch (Exception) { gentle = false; }
+                        try { gentle = throttle(); } catch (Exception) { gentle = true; }
                         if (gentle) Thread.Sleep(5);
                     }
                     copy.Flush(flushToDisk: true);
@@ -531,9 +535,10 @@ internal sealed class ArchiveService : IDisposable
                 copyStream = new FileStream(copy, FileMode.Open, FileAccess.Read, FileShare.Read);
                 if (copyStream.Length != length)
                 {
+                    problem = ArchiveProblem.Of("The archive copy of {file} is not complete: {copy} of {length} bytes",
+                        ("file", name), ("copy", copyStream.Length), ("length", length));
                     copyStream.Dispose();
                     result = GuardResult.CopyDiffers;
-                    problem = ArchiveProblem.Of("The archive copy of {file} is not complete", ("file", name));
                     return null;
                 }
                 var info = new FileInfo(clip);
@@ -547,7 +552,7 @@ internal sealed class ArchiveService : IDisposable
                 {
                     copyStream.Dispose();
                     result = GuardResult.Denied;
-                    problem = ArchiveProblem.Of("{file} may not be deleted", ("file", name));
+                    problem = ArchiveProblem.Of("Clink cannot delete the local clip {file}", ("file", name));
                     return null;
                 }
                 if (info.Length != length || info.LastWriteTimeUtc != lastWriteUtc)
@@ -565,7 +570,7 @@ internal sealed class ArchiveService : IDisposable
                 {
                     copyStream.Dispose();
                     result = GuardResult.Denied;
-                    problem = ArchiveProblem.Of("{file} may not be deleted", ("file", name));
+                    problem = ArchiveProblem.Of("Clink cannot delete the local clip {file}", ("file", name));
                     return null;
                 }
                 catch (IOException)

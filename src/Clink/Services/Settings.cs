@@ -84,7 +84,7 @@ internal sealed class Settings
     /// <summary>The Sydalor token as DPAPI protected it for this Windows user; never the plain text.</summary>
     public string? SydalorTokenProtected { get; set; }
     public bool StartMinimized { get; set; }
-    public bool RunAtStartup { get; set; } = true;
+    public bool RunAtStartup { get; set; }
     /// <summary>The v1 toast switch; false in a file without ToastClip turns the clip toast off.</summary>
     public bool ShowToast { get; set; } = true;
     public float HdrKnee { get; set; } = 0.75f;

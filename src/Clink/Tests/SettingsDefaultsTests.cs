@@ -30,7 +30,7 @@ public class SettingsDefaultsTests
         Assert.False(hotkey.Shift);
         Assert.False(hotkey.Win);
         // 0x43 is the virtual-key code for the C key, set in SettingsDefaults.MainHotkey.
-        Assert.Equal(0x43u, hotkey.Vk); // 'C'
+        Assert.Equal(0x43, hotkey.Vk); // 'C'
     }
 
     [Fact]
