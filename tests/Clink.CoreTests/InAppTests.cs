@@ -31,7 +31,11 @@ public class InAppTests
         typeof(TestGuard).GetProperty(nameof(TestGuard.Active), BindingFlags.Static | BindingFlags.NonPublic)!
             .SetValue(null, true);
         Log.Init(Path.Combine(Path.GetTempPath(), "clink-unittest"), Log.CliFile);
+        s_before = TestRunner.Shared.Capture();
     }
+
+    /// <summary>The seams as the suite found them, which every test starts from, as under TestRunner.Run.</summary>
+    private static readonly TestRunner.Shared s_before;
 
     public static IEnumerable<object[]> Cases() =>
         Loadable()
@@ -70,15 +74,14 @@ public class InAppTests
         // test point into it.
         string scratch = Path.Combine(Path.GetTempPath(), "clink-unittest", "core-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(scratch);
-        Settings.DirOverride = scratch;
-        TestRunner.ResetSharedForTest(toasts: false);
+        TestRunner.ResetSeams(s_before, scratch);
         TestGuard.CurrentTest = name;
         TestOutcome outcome;
         try { outcome = TestRunner.Execute(method, noSkip: false); }
         finally
         {
             TestGuard.CurrentTest = null;
-            TestRunner.ResetSharedForTest(toasts: false);
+            TestRunner.ResetSeams(s_before, scratch);
             try { Directory.Delete(scratch, recursive: true); }
             catch (IOException) { /* a file still open; temp is cleaned elsewhere */ }
         }

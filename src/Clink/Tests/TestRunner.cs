@@ -212,15 +212,14 @@ internal static class TestRunner
     /// Puts the seams back the way a test starts with them, inside the current
     /// test's scratch folder.
     /// </summary>
-    internal static void ResetSharedForTest(bool toasts = true)
+    internal static void ResetSharedForTest()
     {
         // A null override means no test is in progress, so this reset has no folder to point at.
         string scratch = Settings.DirOverride
             ?? throw new TestFailure("ResetSharedForTest must run inside a test (no scratch folder)");
         // The current values serve as the "before" state, so seams that are not redirected to
         // scratch keep whatever the running test set.
-        if (toasts) ResetShared(Shared.Capture(), scratch);
-        else ResetSeams(Shared.Capture(), scratch);
+        ResetShared(Shared.Capture(), scratch);
     }
 
     private static void ResetShared(Shared before, string? scratch)
@@ -233,7 +232,7 @@ internal static class TestRunner
     }
 
     /// <summary>Every seam but the toasts, which are WPF's: the part a run without WPF's runtime can set.</summary>
-    private static void ResetSeams(Shared before, string? scratch)
+    internal static void ResetSeams(Shared before, string? scratch)
     {
         AppController.InstanceSuffix = before.InstanceSuffix;
         AppController.DevHotkeys = before.DevHotkeys;
@@ -748,7 +747,7 @@ internal static class TestRunner
     /// <summary>
     /// The seams as found before the run, which ResetShared puts back.
     /// </summary>
-    private sealed record Shared(
+    internal sealed record Shared(
         string? SettingsDir,
         string? ClipIndex,
         string? UpdatesDir,
