@@ -82,6 +82,9 @@ internal sealed class ScreenshotService
     /// </summary>
     internal Func<string, IProgress<double>?, CancellationToken, Task<SydalorUpload>>? Uploader { get; set; }
 
+    /// <summary>Puts a share link on the clipboard; false when it could not.</summary>
+    internal Func<string, bool> CopyLink { get; set; } = ScreenshotClipboard.CopyText;
+
     /// <summary>How many uploads Sydalor refused for the token.</summary>
     public int TokenRejections { get; private set; }
 
@@ -685,7 +688,8 @@ internal sealed class ScreenshotService
             entry.SydalorPageUrl = result.PageUrl;
             entry.SydalorId = result.Id;
             History.Update(entry, sydalorLink: true);
-            var copied = _settings.ScreenshotCopyLink && ScreenshotClipboard.CopyText(result.Link);
+            // A batch copies every link at once when it is through.
+            var copied = !canContinueSydalor && _settings.ScreenshotCopyLink && CopyLink(result.Link);
             toast?.Succeeded(result.Link, copied);
             Log.Info($"screenshot: uploaded {Path.GetFileName(entry.Path)}{(manual ? " (asked for)" : "")}{(batchSize is { } n ? $" (1 of {n})" : "")}");
             return true;
@@ -706,6 +710,7 @@ internal sealed class ScreenshotService
             Log.Warn("screenshot: upload failed: " + ex.Message);
             onNote?.Invoke(Note.Verbatim(UserText.Of(ex)));
             toast?.Failed();
+            if (!canContinueSydalor) _toasts.ShowProblem(L.T("Screenshot not uploaded"), UserText.Of(ex));
             return false;
         }
         finally

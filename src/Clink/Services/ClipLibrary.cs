@@ -117,7 +117,7 @@ internal sealed class ClipLibrary
     public IReadOnlyList<ClipEntry> Entries { get { lock (_gate) return _entries.ToList(); } }
     public ClipEntry? Find(string path) { lock (_gate) return _entries.FirstOrDefault(e => string.Equals(e.Path, path, StringComparison.OrdinalIgnoreCase)); }
 
-    public ClipEntry Add(string path, double duration, long size, string? game, string[]? audioTracks, bool isTrim = false, string? sourcePath = null, bool isRecording = false)
+    public ClipEntry Add(string path, double duration, long size, string? game, string[]? audioTracks = null, bool isTrim = false, string? sourcePath = null, bool isRecording = false)
     {
         var entry = new ClipEntry
         {

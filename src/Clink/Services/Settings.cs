@@ -193,7 +193,7 @@ internal sealed class Settings
     public void SetSydalorToken(string? token, string? accountName, bool linkedViaConnect)
     {
         SydalorToken = token;
-        SydalorAccountName = _token is null || string.IsNullOrWhiteSpace(accountName) ? null : accountName;
+        SydalorAccountName = _token is null || string.IsNullOrWhiteSpace(accountName) ? null : accountName.Trim();
         SydalorLinkedViaConnect = _token is not null && linkedViaConnect;
     }
 
@@ -639,6 +639,8 @@ internal sealed class Settings
         }
         ScreenshotEditor ??= new();
         ScreenshotEditor.Normalize();
+        // One feature always stays on: with both off, screenshots come back.
+        if (!ClipsEnabled && !ScreenshotsEnabled) ScreenshotsEnabled = true;
 
         // A number JSON cannot hold goes back to its default ("let Windows place it" for the window).
         if (WindowX is { } x && !double.IsFinite(x)) WindowX = null;

@@ -320,8 +320,7 @@ internal static class ShareFitModel
         var limit = ("limit", (object)target.LabelNote);
         var trim = ("trim", (object)Capabilities.FormatClipLength(maxSeconds));
         return Note.Of(
-            "Couldn't make a smaller copy: the copy stayed too big. The original is " +
-            "{size}, over {limit}. Trim it to about {trim}.",
+            "Couldn't make a smaller copy: the copy stayed too big. The original is {size}, over {limit}. Trim it to about {trim}.",
             size, limit, trim);
     }
 
@@ -336,15 +335,11 @@ internal static class ShareFitModel
         return why switch
         {
             ShareUnavailableKind.Elevated => Note.Of(
-                "Smaller copies are not available while Clink runs as administrator. " +
-                "The original is {size}, over {limit}.", size, limit),
+                "Smaller copies are not available while Clink runs as administrator. The original is {size}, over {limit}.", size, limit),
             ShareUnavailableKind.Redirected => Note.Of(
-                "Smaller copies are not available because the share cache folder is " +
-                "redirected somewhere else (a junction or link). The original is {size}, " +
-                "over {limit}.", size, limit),
+                "Smaller copies are not available because the share cache folder is redirected somewhere else (a junction or link). The original is {size}, over {limit}.", size, limit),
             ShareUnavailableKind.Linked => Note.Of(
-                "Smaller copies are not available because the share cache folder for " +
-                "this copy is a junction or link. The original is {size}, over {limit}.", size, limit),
+                "Smaller copies are not available because the share cache folder for this copy is a junction or link. The original is {size}, over {limit}.", size, limit),
             _ => Note.Of("Smaller copies are not available. The original is {size}, over {limit}.", size, limit),
         };
     }
@@ -453,8 +448,8 @@ internal static class ShareFitModel
             ShareFitStateKind.Over => true,
             ShareFitStateKind.Failed =>
                 state.ErrorKind is ShareCopyError.None or ShareCopyError.LowDisk
-                    or ShareCopyError.StayedTooBig or ShareCopyError.CacheRedirected
-                    or ShareCopyError.CachePathLinked,
+                    or ShareCopyError.DiskFull or ShareCopyError.GpuLost
+                    or ShareCopyError.Failed,
             ShareFitStateKind.Refused => true,
             _ => false,
         };

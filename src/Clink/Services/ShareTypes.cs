@@ -32,13 +32,13 @@ internal enum ShareFitStateKind { Fits, Over, Waiting, Preparing, Working, Done,
 
 internal enum ShareCopyOutcome { UseOriginal, UseCopy, CantFit, Refused, Failed, Cancelled }
 
-// The default (0) is a pass that has not reported a stage yet. Queued is the share view's name
+// The default is Waiting: a pass that has not reported yet waits. Queued is the share view's name
 // for a copy Waiting for its turn.
-internal enum ShareCopyStage { Waiting = 1, Queued = Waiting, Working }
+internal enum ShareCopyStage { Waiting, Queued = Waiting, Working }
 
 internal enum ShareCopyError
 {
-    None, Failed, LowDisk, StayedTooBig, CacheUnavailable, CacheRedirected, CachePathLinked, GameInFront,
+    None, Failed, LowDisk, StayedTooBig, CacheUnavailable, GameInFront,
     FileMissing, Unreadable, Unsupported, DecoderMissing, NoHardwareEncoder, GpuLost, DiskFull,
     // A transcode that failed for no more particular reason is reported as Failed.
     TranscodeFailed = Failed,

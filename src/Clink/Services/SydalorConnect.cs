@@ -249,13 +249,23 @@ internal static class SydalorConnect
     private static ConnectException Fail(ConnectFailure failure, string step, int code)
     {
         Log.Info($"sydalor connect: {step}: {failure}{(code > 0 ? $" (HTTP {code})" : "")}");
-        return new ConnectException(failure, failure switch
+        // Plain English for the log and the session; the card shows the catalog line of the failure.
+        return new ConnectException(failure, (failure, step) switch
         {
-            ConnectFailure.Network => "Can't reach Sydalor - check your connection",
-            ConnectFailure.RateLimited => "Too many tries, wait a bit",
-            ConnectFailure.Unsupported => "This Sydalor does not support signing in from Clink",
-            ConnectFailure.Denied => "Sydalor refused the sign-in",
-            ConnectFailure.Expired => "The sign-in code expired",
+            (ConnectFailure.Network, _) when code >= 500 => "Sydalor is having trouble, try again later",
+            (ConnectFailure.Network, _) when code == 403 => "Sydalor could not be reached properly, try again later",
+            (ConnectFailure.Network, _) => "Can't reach Sydalor - check your connection",
+            (ConnectFailure.RateLimited, "start") => "Too many tries, wait a few minutes",
+            (ConnectFailure.RateLimited, _) => "Too many tries, wait a bit",
+            (ConnectFailure.Unsupported, _) => "This version of Sydalor cannot connect Clink yet",
+            (ConnectFailure.Denied, "account") => "Sydalor does not accept this token",
+            (ConnectFailure.Denied, _) => "The connection was cancelled in the browser",
+            (ConnectFailure.Expired, _) when code == 410 => "That connection expired - press Sign in again",
+            (ConnectFailure.Expired, _) => "The code ran out - press Sign in again",
+            (_, "approval") => "Sydalor sent an unexpected answer (token)",
+            (_, "account") when code == 200 => "Sydalor sent an unexpected answer (no username)",
+            _ when code is >= 300 and < 400 => $"Sydalor sent an unexpected redirect (HTTP {code})",
+            _ when code is > 0 and not (200 or 201) => $"Sydalor sent an unexpected answer (HTTP {code})",
             _ => "Sydalor sent an unexpected answer",
         });
     }

@@ -1026,14 +1026,14 @@ internal static class SydalorConnectTests {
         var a = Settings.FromJson("{}");
         a.SetSydalorToken(Token, "SampleUser", true);
         // Isolate returns the messages it produced. One of them must say the token was left out.
-        Check.Contains(string.Join("; ", dev.Isolate(a, freshStore: false)), "no Sydalor token");
+        Check.Contains(string.Join("; ", dev.Isolate(a, fresh: false)), "no Sydalor token");
         Check.Null(a.SydalorTokenProtected);
         Check.Null(a.SydalorAccountName);
         Check.False(a.SydalorLinkedViaConnect);
         var b = Settings.FromJson("{}");
         b.SetSydalorToken(Token, "SampleUser", true);
         // With --dev-token, the token and its name stay together.
-        _ = DevOptions.Parse(["--dev", temp.Path, "--dev-token"]).Isolate(b, freshStore: false);
+        _ = DevOptions.Parse(["--dev", temp.Path, "--dev-token"]).Isolate(b, fresh: false);
         Check.Equal("SampleUser", b.SydalorAccountName, "--dev-token keeps the token and its name");
     }
 
