@@ -116,6 +116,8 @@ internal sealed class Updater : IDisposable
     {
         if (candidate.IsPrerelease && !candidate.IsDevBuild) return false;
         if (candidate.IsDevBuild && !useDevBuilds) return false;
+        // Leaving the dev channel: only an update the user asked for goes back to a release.
+        if (forImmediateUpdate && !useDevBuilds && current.IsDevBuild && !candidate.IsPrerelease) return candidate != current;
         return candidate > current;
     }
 
@@ -274,6 +276,16 @@ internal sealed class Updater : IDisposable
         _current = current ?? Running;
         // A dev instance says from the start why it never updates.
         if (AppController.IsDev) SetDevMode();
+        else if (Feed.Misconfigured) SetMisconfigured();
+    }
+
+    private const string MisconfiguredError = "update configuration invalid: this build's signed update settings (feed.json) are broken, so it does not check for or install updates (details in the log)";
+
+    private void SetMisconfigured()
+    {
+        CheckFailed = true;
+        LastErrorNote = Note.Of(MisconfiguredError);
+        LastError = LastErrorNote.English;
     }
 
     private const string DevModeError = "updates are off in dev mode";
@@ -353,7 +365,7 @@ internal sealed class Updater : IDisposable
         var packaging = OwnPackaging;
         var (text, sha, signedSha) = Record(packaging);
         if (ReleaseVersion.ParseCanonical(text) is not { } v || string.IsNullOrEmpty(sha)) return false;
-        if (!ShouldInstall(v, _current, _settings.UseDevBuilds, forImmediateUpdate: false)) return false;
+        if (!ShouldInstall(v, _current, _settings.UseDevBuilds, AcceptedHere(packaging))) return false;
         string file = FileFor(v, packaging);
         if (!File.Exists(file) || File.Exists(file + ".failed")) return false;
         if (!string.Equals(HashOf(file), sha, StringComparison.OrdinalIgnoreCase))
@@ -389,15 +401,26 @@ internal sealed class Updater : IDisposable
         return true;
     }
 
-    /// <summary>Records a downloaded file as the pending update, with its hash (signed when the feed gave it).</summary>
-    public bool TrySetPending(string path, ReleaseVersion version, string why, bool signed)
+    /// <summary>Whether the pending download was accepted by this very build (a deliberate download, which may leave the dev channel).</summary>
+    private bool AcceptedHere(Packaging p)
+        => (p == Packaging.Framework ? _settings.PendingUpdateFxFrom : _settings.PendingUpdateFrom) == _current.ToString();
+
+    /// <summary>
+    /// Records a downloaded file as the pending update, with its hash, when it is one to install on
+    /// the current channel (<paramref name="forImmediateUpdate"/>: the user asked for it). The signed
+    /// hash recorded for this version stays when the file still has it.
+    /// </summary>
+    public bool TrySetPending(string path, ReleaseVersion version, string why, bool forImmediateUpdate)
     {
         if (!File.Exists(path)) return false;
+        if (!ShouldInstall(version, _current, _settings.UseDevBuilds, forImmediateUpdate)) return false;
         string sha = HashOf(path);
         var packaging = string.Equals(Path.GetDirectoryName(Path.GetFullPath(path)),
             Path.GetFullPath(UpdatesDirFor(Packaging.Framework)), StringComparison.OrdinalIgnoreCase)
             ? Packaging.Framework : OwnPackaging;
-        SetRecord(packaging, version.ToString(), sha, signed ? sha : null);
+        var (was, _, signed) = Record(packaging);
+        SetRecord(packaging, version.ToString(), sha,
+            was == version.ToString() && string.Equals(signed, sha, StringComparison.OrdinalIgnoreCase) ? sha : null);
         _settings.Save();
         Log.Info($"update: {version} pending ({why})");
         UpdateReady?.Invoke(version);
@@ -409,7 +432,7 @@ internal sealed class Updater : IDisposable
     {
         var p = OwnPackaging;
         if (ReleaseVersion.ParseCanonical(Record(p).Version) is not { } v) return false;
-        if (ShouldInstall(v, _current, _settings.UseDevBuilds, forImmediateUpdate: false)) return false;
+        if (File.Exists(FileFor(v, p)) && ShouldInstall(v, _current, _settings.UseDevBuilds, AcceptedHere(p))) return false;
         SetRecord(p, null, null, null);
         _settings.Save();
         PendingCleared?.Invoke();
@@ -518,15 +541,24 @@ internal sealed class Updater : IDisposable
     {
         UpdateInfo? info;
         UpdateNotice? notice = null;
-        await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            info = await CheckCoreAsync(ct, manual).ConfigureAwait(false);
-            if (!manual) notice = TrackStreak(notify);
+            await _gate.WaitAsync(ct).ConfigureAwait(false);
+            try
+            {
+                info = await CheckCoreAsync(ct, manual).ConfigureAwait(false);
+                if (!manual) notice = TrackStreak(notify);
+            }
+            finally
+            {
+                _gate.Release();
+            }
         }
-        finally
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            _gate.Release();
+            LastErrorNote = null;
+            LastError = "cancelled";
+            return null;
         }
         CheckFinished?.Invoke(notice);
         return info;
@@ -589,15 +621,22 @@ internal sealed class Updater : IDisposable
             }
             if (!feed.On)
             {
-                LastErrorNote = feed.Misconfigured ? Note.Verbatim(feed.Describe()) : NoUpdatesReason(false);
+                if (feed.Misconfigured)
+                {
+                    Log.Warn("update: " + feed.Describe());
+                    SetMisconfigured();
+                    return null;
+                }
+                LastErrorNote = NoUpdatesReason(false);
                 LastError = LastErrorNote.English;
-                CheckFailed = feed.Misconfigured;
+                CheckFailed = true;
                 return null;
             }
             _settings.LastUpdateCheck = Now.UtcDateTime;
             var channels = _settings.UseDevBuilds ? new[] { "stable", "dev" } : new[] { "stable" };
             FeedManifest? best = null;
             Exception? failure = null;
+            bool belowFloor = false;
             foreach (string channel in channels)
             {
                 string? root = feed.BaseFor(channel);
@@ -608,9 +647,12 @@ internal sealed class Updater : IDisposable
                         channel, feed.KeysFor(channel), ct, FeedTimeoutOverride, root).ConfigureAwait(false);
                     ReleaseVersion? floor = Max(FloorOf(channel), FloorSeed(channel));
                     if (UpdateFeed.FloorReason(m, floor) is { } refused)
+                    {
+                        belowFloor |= failure is null;
                         throw new FeedRejectedException(refused);
+                    }
                     RaiseFloor(channel, m.Version);
-                    if (ShouldInstall(m.Version, _current, _settings.UseDevBuilds, false) && (best is null || m.Version > best.Version))
+                    if (ShouldInstall(m.Version, _current, _settings.UseDevBuilds, force) && (best is null || m.Version > best.Version))
                         best = m;
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
@@ -629,10 +671,15 @@ internal sealed class Updater : IDisposable
             {
                 // A channel that failed makes the check a failed one, even beside a verified offer.
                 CheckFailed = true;
+                // Only what this build says: never the server's or the network stack's own text.
+                var host = ("host", Note.Ltr(_failedHost ?? ""));
                 LastErrorNote = failure is FeedUnreachableException unreachable
-                    ? Note.Of("Couldn't reach the update server ({host}): {detail}",
-                        ("host", Note.Ltr(HostOf(feed.FeedUrl))), ("detail", unreachable.UserDetail ?? unreachable.Message))
-                    : Note.Of("Couldn't verify the update server's answer");
+                    ? unreachable.UserDetail is { } detail
+                        ? Note.Of("Couldn't reach the update server ({host}): {detail}", host, ("detail", detail))
+                        : Note.Of("Couldn't reach the update server ({host})", host)
+                    : belowFloor
+                        ? Note.Of("The update server ({host}) offered an older version than before, so it was not used", host)
+                        : Note.Of("Couldn't verify the update server's answer ({host})", host);
                 LastError = LastErrorNote.English;
             }
             _settings.Save();
@@ -672,7 +719,7 @@ internal sealed class Updater : IDisposable
             CheckFailed = true;
             LastError = "the update check failed (details in the log)";
             LastErrorNote = Note.Of("the update check failed (details in the log)");
-            return offered;
+            return null;
         }
     }
 
@@ -756,7 +803,10 @@ internal sealed class Updater : IDisposable
                 throw;
             }
             File.Delete(file + ".failed");
-            TrySetPending(file, info.Version, "downloaded and verified", signed: true);
+            SetRecord(info.Flavour, info.Version.ToString(), info.Sha256.ToUpperInvariant(), info.Sha256.ToUpperInvariant());
+            _settings.Save();
+            Log.Info($"update: {info.Version} pending (downloaded and verified)");
+            UpdateReady?.Invoke(info.Version);
             return file;
         }
         finally
@@ -907,6 +957,11 @@ internal sealed class Updater : IDisposable
     public ApplyToken PrepareApply(string file, TimeSpan? timeout = null)
     {
         if (AppController.IsDev) throw new InvalidOperationException(DevModeError);
+        if (!Feed.On)
+        {
+            const string off = "this build does not install updates";
+            throw new ApplyRefusedException("update not applied: " + off, off, false);
+        }
         if (IsElevated)
             throw new ApplyRefusedException(ElevatedReason, ElevatedReason, false) { ReasonNote = Note.Of(ElevatedReason) };
         if (!_gate.Wait(0))

@@ -39,9 +39,9 @@ internal static partial class UpdateFeedTests
     /// A feed trusting these keys at <paramref name="feedBase"/> (a channel given no key gets a
     /// spare one, so the feed is on). It becomes the updater's feed at once.
     /// </summary>
-    private static FeedTrust Trust(IEnumerable<string> stable, IEnumerable<string>? dev, string feedBase = Base)
+    private static FeedTrust Trust(IEnumerable<string>? stable, IEnumerable<string>? dev, string feedBase = Base)
     {
-        var trust = FeedTrust.Create(feedBase, stable, dev ?? new[] { SparePub() });
+        var trust = FeedTrust.Create(feedBase, stable ?? new[] { SparePub() }, dev ?? new[] { SparePub() });
         Updater.FeedOverride = trust;
         return trust;
     }
