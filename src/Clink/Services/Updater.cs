@@ -126,9 +126,9 @@ internal sealed class Updater : IDisposable
         => embedded.Number == expected.Number && embedded.Prerelease == expected.Prerelease ? null
             : $"the file says it is {embedded}, not {expected}";
 
-    /// <summary>How long a download of this size may take in all: 16 s a MiB, and never under ten minutes.</summary>
+    /// <summary>How long a download of this size may take in all: 16 s a MiB, never under ten minutes, and no more than for 512 MiB.</summary>
     public static TimeSpan DownloadDeadline(long bytes)
-        => TimeSpan.FromSeconds(Math.Max(600, bytes / 65536.0));
+        => TimeSpan.FromSeconds(Math.Max(600, Math.Min(bytes, 512L << 20) / 65536.0));
 
     // ---- floors: the lowest version a channel may offer (a replayed old manifest is refused) ----
 
@@ -202,6 +202,7 @@ internal sealed class Updater : IDisposable
                 case HttpRequestException { StatusCode: { } status }: return Note.Verbatim($"HTTP {(int)status}");
                 case SocketException: return Note.Of("network error ({host})", ("host", Note.Ltr(host)));
                 case UnauthorizedAccessException: return Note.Of("the download could not be saved in the updates folder");
+                case DownloadTimeoutException t: return t.Note;
                 case OperationCanceledException or TimeoutException:
                     return Note.Of("no answer within {seconds} s",
                         ("seconds", (int)(DownloadAnswerTimeoutOverride ?? TimeSpan.FromSeconds(30)).TotalSeconds));
@@ -572,6 +573,8 @@ internal sealed class Updater : IDisposable
     private UpdateNotice? TrackStreak(bool notify)
     {
         var now = Now.UtcDateTime;
+        var download = _downloadNotice;
+        _downloadNotice = null;
         if (!CheckFailed)
         {
             _failedPasses = 0;
@@ -580,7 +583,7 @@ internal sealed class Updater : IDisposable
                 _settings.FeedFloorFailingSince = null;
                 _settings.Save();
             }
-            return null;
+            return notify ? download : null;
         }
         if (LastErrorIsDevMode || !Feed.On) return null;
         _failedPasses++;
@@ -606,6 +609,7 @@ internal sealed class Updater : IDisposable
     private async Task<UpdateInfo?> CheckCoreAsync(CancellationToken ct, bool force)
     {
         CheckFailed = false;
+        _downloadNotice = null;
         _failedChannel = _failedHost = null;
         LastError = null;
         LastErrorNote = null;
@@ -697,18 +701,26 @@ internal sealed class Updater : IDisposable
                 try { TestGuard.Check(pendingPath!); File.Delete(pendingPath!); } catch (IOException) { }
                 SetRecord(OwnPackaging, null, null, null);
             }
+            if (!_settings.AutoUpdate) return offered;
+            // A version whose download failed DownloadAttempts times is not fetched again by the
+            // background loop: the pass reports the same failure. A manual check tries again.
+            if (_downloadFailed.Version != offered.Version.ToString()) _downloadFailed = (offered.Version.ToString(), 0, null);
+            if (!force && _downloadFailed.Count >= DownloadAttempts)
+            {
+                DownloadFailed(offered, _downloadFailed.Reason!);
+                return offered;
+            }
             try
             {
                 await DownloadCoreAsync(offered, null, ct).ConfigureAwait(false);
+                _downloadFailed = (null, 0, null);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
                 Log.Warn($"update: download of {offered.Version} failed: {ex.Message}");
-                CheckFailed = true;
-                LastErrorNote = Note.Of("downloading v{version} failed: {reason}",
-                    ("version", Note.Ltr(offered.Version.ToString())), ("reason", DownloadErrorNote(ex, offered.ExeUrl)));
-                LastError = LastErrorNote.English;
+                _downloadFailed = (offered.Version.ToString(), _downloadFailed.Count + 1, DownloadErrorNote(ex, offered.ExeUrl));
+                DownloadFailed(offered, _downloadFailed.Reason);
             }
             return offered;
         }
@@ -721,6 +733,23 @@ internal sealed class Updater : IDisposable
             LastErrorNote = Note.Of("the update check failed (details in the log)");
             return null;
         }
+    }
+
+    private const int DownloadAttempts = 3;
+    private (string? Version, int Count, Note? Reason) _downloadFailed;
+    private UpdateNotice? _downloadNotice;
+
+    /// <summary>A failed download is the download's failure, not the check's: the check itself worked.</summary>
+    private void DownloadFailed(UpdateInfo offered, Note reason)
+    {
+        string version = offered.Version.ToString();
+        LastErrorNote = Note.Of("downloading v{version} failed: {reason}", ("version", Note.Ltr(version)), ("reason", reason));
+        LastError = LastErrorNote.English;
+        // The attempt that reaches the cap, and every capped pass after it, earn the notice.
+        _downloadNotice = _downloadFailed.Count < DownloadAttempts ? null
+            : new UpdateNotice("download:" + version, Note.Of("Clink update not downloaded"),
+                Note.PluralOf("Downloading v{version} failed {count} times ({reason}). To retry, click Check now under App → Updates.",
+                    _downloadFailed.Count, ("version", Note.Ltr(version)), ("reason", reason)));
     }
 
     private static string HostOf(string? url) => Uri.TryCreate(url, UriKind.Absolute, out var u) ? u.Host : "";
@@ -781,25 +810,43 @@ internal sealed class Updater : IDisposable
                 using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 deadline.CancelAfter(DownloadTotalTimeoutOverride ?? DownloadDeadline(info.ExeSize));
                 using var answer = CancellationTokenSource.CreateLinkedTokenSource(deadline.Token);
-                answer.CancelAfter(DownloadAnswerTimeoutOverride ?? TimeSpan.FromSeconds(30));
-                using var response = await SendAsync(new HttpRequestMessage(HttpMethod.Get, info.ExeUrl), answer.Token).ConfigureAwait(false);
-                // The answer came: from here the deadline and the read and rate limits apply.
-                answer.CancelAfter(Timeout.InfiniteTimeSpan);
-                if (!response.IsSuccessStatusCode)
-                    throw new HttpRequestException($"HTTP {(int)response.StatusCode}", null, response.StatusCode);
-                await using (var body = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false))
-                await using (var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
-                    await CopyPacedAsync(body, output, info.ExeSize, progress, deadline.Token).ConfigureAwait(false);
+                var answerTime = DownloadAnswerTimeoutOverride ?? TimeSpan.FromSeconds(30);
+                answer.CancelAfter(answerTime);
+                HttpResponseMessage response;
+                try
+                {
+                    response = await SendAsync(new HttpRequestMessage(HttpMethod.Get, info.ExeUrl), answer.Token).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException) when (!deadline.IsCancellationRequested)
+                {
+                    throw new DownloadTimeoutException(Note.Of("the server did not answer within {seconds} s", ("seconds", Seconds(answerTime))));
+                }
+                using (response)
+                {
+                    // The answer came: from here the deadline and the read and rate limits apply.
+                    answer.CancelAfter(Timeout.InfiniteTimeSpan);
+                    if (!response.IsSuccessStatusCode)
+                        throw new HttpRequestException($"HTTP {(int)response.StatusCode}", null, response.StatusCode);
+                    await using (var body = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false))
+                    await using (var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
+                        await CopyPacedAsync(body, output, info.ExeSize, progress, deadline.Token).ConfigureAwait(false);
+                }
                 if (new FileInfo(temp).Length != info.ExeSize) throw new InvalidDataException("update|size mismatch");
                 if (!string.Equals(HashOf(temp), info.Sha256, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("update|SHA-256 mismatch");
+                // An executable starts with "MZ"; anything else is not an update, whatever was signed.
+                using (var head = File.OpenRead(temp))
+                    if (head.ReadByte() != 'M' || head.ReadByte() != 'Z')
+                        throw new InvalidDataException("update|the downloaded file is not a Windows executable");
                 TestGuard.Check(file);
                 File.Move(temp, file, overwrite: true);
             }
-            catch
+            catch (Exception ex)
             {
                 // A failed or cancelled download leaves no partial file behind.
                 try { File.Delete(temp); } catch (IOException) { }
+                if (ex is OperationCanceledException && !ct.IsCancellationRequested)
+                    throw new DownloadTimeoutException(Note.Of("the download took too long"));
                 throw;
             }
             File.Delete(file + ".failed");
@@ -832,7 +879,12 @@ internal sealed class Updater : IDisposable
         {
             using var read = CancellationTokenSource.CreateLinkedTokenSource(ct);
             read.CancelAfter(readTimeout);
-            int n = await body.ReadAsync(buffer, read.Token).ConfigureAwait(false);
+            int n;
+            try { n = await body.ReadAsync(buffer, read.Token).ConfigureAwait(false); }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+            {
+                throw new DownloadTimeoutException(Note.Of("the download stalled (nothing came for {seconds} s)", ("seconds", Seconds(readTimeout))));
+            }
             if (n == 0) break;
             total += n;
             if (total > size) throw new InvalidDataException("update|size mismatch");
@@ -848,7 +900,7 @@ internal sealed class Updater : IDisposable
                 var (at, then) = samples.Peek();
                 double seconds = Math.Max(1, (now - at).TotalSeconds);
                 if ((total - then) / seconds < minRate && now - at >= window / 2)
-                    throw new TimeoutException("the download is too slow");
+                    throw new DownloadTimeoutException(Note.Of("the download is too slow"));
             }
         }
     }
@@ -1104,6 +1156,14 @@ internal sealed class Updater : IDisposable
         /// <summary>The reason in the user's language, when there is one.</summary>
         public Note? ReasonNote { get; init; }
     }
+
+    /// <summary>A download that ran out of time: which limit it hit, in the user's words.</summary>
+    private sealed class DownloadTimeoutException(Note note) : TimeoutException(note.English)
+    {
+        public Note Note { get; } = note;
+    }
+
+    private static string Seconds(TimeSpan t) => t.TotalSeconds.ToString("0.##", CultureInfo.InvariantCulture);
 
     /// <summary>The update process could not be started or ended at once; the message stays English.</summary>
     public sealed class UpdateStartException(string message, Note? userNote) : InvalidOperationException(message)

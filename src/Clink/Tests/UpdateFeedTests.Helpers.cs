@@ -87,7 +87,7 @@ internal static partial class UpdateFeedTests
     /// <summary>
     /// One check of <paramref name="trust"/> through <paramref name="net"/>, from an installed
     /// version, on the dev channel when <paramref name="includeDev"/>; a manual check or a
-    /// background pass.
+    /// background pass. Only the check: automatic downloads are off, so the requests are the feed's.
     /// </summary>
     private static Result Run(FakeNet net, FeedTrust trust, bool includeDev = false, string installed = "0.4.1", bool manual = false,
         Settings? settings = null, CancellationToken ct = default)
@@ -96,6 +96,7 @@ internal static partial class UpdateFeedTests
         Updater.FeedOverride = trust;
         settings ??= new Settings();
         settings.UseDevBuilds = includeDev;
+        settings.AutoUpdate = false;
         var up = new Updater(settings, V(installed));
         var info = OffUi(() => manual ? up.CheckAsync(ct, force: true) : up.RunBackgroundPassAsync(ct));
         return new Result(info, up, settings);
