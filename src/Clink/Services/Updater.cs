@@ -168,7 +168,7 @@ internal sealed class Updater : IDisposable
     private static string? SeedText(string channel)
     {
         if (FloorSeedOverride is { } o) return channel == "dev" ? o.Dev : o.Stable;
-        string key = channel == "dev" ? "FeedFloorDev" : "FeedFloorStable";
+        string key = channel == "dev" ? "ClinkMinDev" : "ClinkMinStable";
         return typeof(Updater).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(a => a.Key == key)?.Value;
     }
@@ -391,6 +391,25 @@ internal sealed class Updater : IDisposable
         version = default;
         InstallProblem = null;
         if (!Feed.On) return false;
+        var own = OwnPackaging;
+        var (text, sha, signedSha) = Record(own);
+        if (ReleaseVersion.ParseCanonical(text) is { } recorded && File.Exists(FileFor(recorded, own)))
+        {
+            string candidate = FileFor(recorded, own);
+            // While the feed is on, a download without the signed hash of its own bytes is not
+            // an update: it goes quietly, with any marker beside it.
+            if (string.IsNullOrEmpty(signedSha) || !string.Equals(sha, signedSha, StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(HashOf(candidate), signedSha, StringComparison.OrdinalIgnoreCase))
+            {
+                Discard(candidate);
+                return false;
+            }
+            if (File.Exists(candidate + ".failed"))
+            {
+                InstallProblem = FailedProblem(recorded, candidate);
+                return false;
+            }
+        }
         if (!PendingFile(out var file, out var v, out bool signed) || !signed) return false;
         if (InstallProblemFor(Environment.ProcessPath ?? "") is { } problem)
         {
@@ -488,9 +507,40 @@ internal sealed class Updater : IDisposable
         bool deferred = ex is ApplyRefusedException { Deferred: true };
         string reason = ex is ApplyRefusedException r ? r.Reason : ex.Message;
         Log.Warn($"update: {version} not installed: {reason}");
-        if (!deferred) MarkFailed(file, reason);
+        if (!deferred)
+        {
+            MarkFailed(file, reason);
+            InstallProblem = FailedProblem(version, file);
+        }
         LastErrorNote = ex is ApplyRefusedException refused ? RefusalNote(refused, version) : Note.Verbatim(Short(reason));
         LastError = LastErrorNote.English;
+    }
+
+    /// <summary>What the user is told about a download whose install failed before: the version and the marker's reason.</summary>
+    private static string FailedProblem(ReleaseVersion version, string file)
+    {
+        string reason;
+        try { reason = File.ReadLines(file + ".failed").FirstOrDefault() ?? ""; }
+        catch (IOException) { reason = ""; }
+        return $"v{version} could not be installed{(reason.Length > 0 ? ": " + Short(reason) : "")}. To retry, click Check now under App → Updates.";
+    }
+
+    /// <summary>Deletes a download that is not to be installed, with its markers.</summary>
+    private static void Discard(string file)
+    {
+        foreach (string path in new[] { file, file + ".failed", file + ".installed" })
+        {
+            try
+            {
+                if (!File.Exists(path)) continue;
+                TestGuard.Check(path);
+                File.Delete(path);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                Log.Warn($"update: could not remove {Path.GetFileName(path)}: {e.Message}");
+            }
+        }
     }
 
     private static string Short(string text) => text.Length <= 200 ? text : text[..199] + "…";
@@ -671,9 +721,9 @@ internal sealed class Updater : IDisposable
                     Log.Warn($"update: {channel} feed: {e.Message}");
                 }
             }
-            if (failure is not null)
+            if (failure is not null && best is null)
             {
-                // A channel that failed makes the check a failed one, even beside a verified offer.
+                // A channel that failed makes the check a failed one, unless the other one made a verified offer.
                 CheckFailed = true;
                 // Only what this build says: never the server's or the network stack's own text.
                 var host = ("host", Note.Ltr(_failedHost ?? ""));
@@ -1022,16 +1072,29 @@ internal sealed class Updater : IDisposable
         {
             if (VersionFromFile(file) is not { } version)
                 throw new ApplyRefusedException($"update not applied: {file} is no update file", "it is not an update file", false);
-            var packaging = string.Equals(Path.GetDirectoryName(Path.GetFullPath(file)),
-                Path.GetFullPath(UpdatesDirFor(Packaging.Framework)), StringComparison.OrdinalIgnoreCase)
-                ? Packaging.Framework : Packaging.SelfContained;
-            var (text, sha, signed) = Record(packaging);
-            if (text != version.ToString() || string.IsNullOrEmpty(signed) || !string.Equals(sha, signed, StringComparison.OrdinalIgnoreCase)
-                || !File.Exists(file) || !string.Equals(HashOf(file), signed, StringComparison.OrdinalIgnoreCase))
+            // A file is verified against the record of the folder it sits in; one elsewhere is no download of ours.
+            string folder = Path.GetDirectoryName(Path.GetFullPath(file)) ?? "";
+            Packaging? found = null;
+            foreach (var p in new[] { Packaging.SelfContained, Packaging.Framework })
+                if (string.Equals(folder, Path.GetFullPath(UpdatesDirFor(p)).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
+                    found = p;
+            if (found is not { } packaging)
             {
-                const string reason = "the file does not match the signed download";
-                MarkFailed(file, reason);
-                throw new ApplyRefusedException("update not applied: " + reason, reason, false);
+                const string elsewhere = "the file is not in the updates folder";
+                throw new ApplyRefusedException("update not applied: " + elsewhere, elsewhere, false);
+            }
+            var (text, sha, signed) = Record(packaging);
+            string? mismatch = text != version.ToString() || string.IsNullOrEmpty(signed) || !string.Equals(sha, signed, StringComparison.OrdinalIgnoreCase)
+                ? "the file was not checked against a signed manifest"
+                : !File.Exists(file) || !string.Equals(HashOf(file), signed, StringComparison.OrdinalIgnoreCase)
+                    ? "the file no longer matches the signed manifest"
+                    : null;
+            if (mismatch is not null)
+            {
+                // Never run: thrown away, so nothing offers it again.
+                Discard(file);
+                if (text == version.ToString()) SetRecord(packaging, null, null, null);
+                throw new ApplyRefusedException("update not applied: " + mismatch, mismatch, false);
             }
             if (PreflightProblem(file, timeout ?? PreflightTimeout, PreflightOverride ?? RunPreflight, packaging) is { } problem)
             {
