@@ -360,7 +360,7 @@ internal static class UpdateFeed
             }
 
             return new FeedManifest(chan, v, tag, publishedAt, notesUrl,
-                StringOf(root, "minRuntime"), exe, installer, exeFramework);
+                root.TryGetProperty("minRuntime", out _) ? StringOf(root, "minRuntime") : null, exe, installer, exeFramework);
         }
         catch (JsonException)
         {
@@ -378,10 +378,10 @@ internal static class UpdateFeed
             ? $"v{m.Version} is older than v{f}, verified before"
             : null;
 
-    /// <summary>Whether <paramref name="url"/> is an absolute https URL with a host, the only
+    /// <summary>Whether <paramref name="url"/> is a well-formed absolute https URL with a host, the only
     /// form the executable is ever fetched over.</summary>
     internal static bool IsHttps(string url)
-        => Uri.TryCreate(url, UriKind.Absolute, out Uri u)
+        => Uri.IsWellFormedUriString(url, UriKind.Absolute) && Uri.TryCreate(url, UriKind.Absolute, out Uri u)
             && u.Scheme == Uri.UriSchemeHttps && !string.IsNullOrEmpty(u.Host) && u.UserInfo.Length == 0;
 
     /// <summary>Which manifest asset this pass installs, and how it is laid out: the
@@ -394,7 +394,8 @@ internal static class UpdateFeed
         // self-contained executable.
         if (packaging != Packaging.Framework || m.ExeFramework is null)
             return (m.Exe, Packaging.SelfContained);
-        string floor = m.MinRuntime;
+        // A manifest that names no minimum still needs the runtime this build was made for.
+        string floor = m.MinRuntime ?? "10.0";
         // If the installed runtimes do not meet MinRuntime, the self-contained asset is the
         // fallback, so the pick never depends on a runtime the machine lacks.
         if (!DotNetRuntimes.MeetsMinimum(floor, installedRuntimes ?? DotNetRuntimes.InstalledDesktop()))

@@ -828,6 +828,7 @@ internal sealed class Updater : IDisposable
     public async Task<string> DownloadAsync(UpdateInfo info, IProgress<double>? progress = null, CancellationToken ct = default)
     {
         if (AppController.IsDev) throw new InvalidOperationException(DevModeError);
+        if (!Feed.On) throw new InvalidOperationException("updates are off in this build: no signed feed to download from");
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {

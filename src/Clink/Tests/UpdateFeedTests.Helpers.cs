@@ -60,10 +60,10 @@ internal static partial class UpdateFeedTests
         string exe = exeUrl ?? url ?? $"{Base}releases/v{version}/Clink.exe";
         var assets = new List<string>();
         if (exe.Length > 0)
-            assets.Add($"\"exe\": {{ \"url\": \"{exe}\", \"size\": {exeSize ?? size}, \"sha256\": \"{sha}\" }}");
+            assets.Add($"\"exe\":{{\"url\":\"{exe}\",\"size\":{exeSize ?? size},\"sha256\":\"{sha}\"}}");
         if (installer)
-            assets.Add("\"installer\": { \"url\": \"https://cdn.example/clink/releases/Clink-Setup.exe\", " +
-                       $"\"size\": {size}, \"sha256\": \"{sha}\"{(installerFile.Length > 0 ? $", \"file\": \"{installerFile}\"" : "")} }}");
+            assets.Add("\"installer\":{\"url\":\"https://cdn.example/clink/releases/Clink-Setup.exe\"," +
+                       $"\"size\":{size},\"sha256\":\"{sha}\"{(installerFile.Length > 0 ? $",\"file\":\"{installerFile}\"" : "")}}}");
         string when = published ?? (withPublished ? "2026-10-01T00:00:00Z" : "");
         var fields = new List<string>
         {
