@@ -354,9 +354,9 @@ internal sealed class Updater : IDisposable
     public string? PendingPath => PendingFile(out var p, out _, out _) ? p : null;
 
     /// <summary>
-    /// The recorded download of this copy's packaging, when it is still there with the recorded
-    /// hash, not marked failed, and newer than this build on the current channel. A file whose bytes
-    /// are not the recorded ones is no download of the feed's and is deleted.
+    /// The recorded download of this copy's packaging, when it is still there, not marked failed,
+    /// and newer than this build on the current channel. Its bytes are checked where it is used
+    /// (TryGetPendingUpdate, PrepareApply).
     /// </summary>
     private bool PendingFile(out string? path, out ReleaseVersion version, out bool signed)
     {
@@ -369,11 +369,6 @@ internal sealed class Updater : IDisposable
         if (!ShouldInstall(v, _current, _settings.UseDevBuilds, AcceptedHere(packaging))) return false;
         string file = FileFor(v, packaging);
         if (!File.Exists(file) || File.Exists(file + ".failed")) return false;
-        if (!string.Equals(HashOf(file), sha, StringComparison.OrdinalIgnoreCase))
-        {
-            try { TestGuard.Check(file); File.Delete(file); } catch (IOException) { }
-            return false;
-        }
         path = file;
         version = v;
         signed = string.Equals(sha, signedSha, StringComparison.OrdinalIgnoreCase);
@@ -482,10 +477,14 @@ internal sealed class Updater : IDisposable
     private static void Sweep(string dir, Func<string, ReleaseVersion, bool> goes)
     {
         if (!Directory.Exists(dir)) return;
+        // A marker whose download is gone goes too.
+        foreach (string marker in Directory.EnumerateFiles(dir, "Clink-*.exe.*"))
+            if (Path.GetExtension(marker) is ".installed" or ".failed" or ".timeout" && !File.Exists(marker[..marker.LastIndexOf('.')]))
+                DeleteMarker(marker);
         foreach (string file in Directory.EnumerateFiles(dir, "Clink-*.exe"))
         {
             if (VersionFromFile(file) is not { } v || !goes(file, v)) continue;
-            foreach (string path in new[] { file, file + ".installed", file + ".failed" })
+            foreach (string path in new[] { file, file + ".installed", file + ".failed", file + ".timeout" })
             {
                 try
                 {
@@ -507,9 +506,12 @@ internal sealed class Updater : IDisposable
         bool deferred = ex is ApplyRefusedException { Deferred: true };
         string reason = ex is ApplyRefusedException r ? r.Reason : ex.Message;
         Log.Warn($"update: {version} not installed: {reason}");
-        if (!deferred)
+        if (deferred)
+            InstallProblem = $"v{version} was not installed this time: {Short(reason, 120)}. It will be tried again.";
+        else
         {
-            MarkFailed(file, reason);
+            // A marker the apply already wrote says more than the exception: it stays.
+            if (!File.Exists(file + ".failed")) MarkFailed(file, reason);
             InstallProblem = FailedProblem(version, file);
         }
         LastErrorNote = ex is ApplyRefusedException refused ? RefusalNote(refused, version) : Note.Verbatim(Short(reason));
@@ -522,28 +524,18 @@ internal sealed class Updater : IDisposable
         string reason;
         try { reason = File.ReadLines(file + ".failed").FirstOrDefault() ?? ""; }
         catch (IOException) { reason = ""; }
-        return $"v{version} could not be installed{(reason.Length > 0 ? ": " + Short(reason) : "")}. To retry, click Check now under App → Updates.";
+        if (reason.StartsWith("preflight failed: ", StringComparison.Ordinal)) reason = reason["preflight failed: ".Length..];
+        return $"v{version} could not be installed{(reason.Length > 0 ? ": " + Short(reason, 120) : "")}. To retry, click Check now under App → Updates.";
     }
 
     /// <summary>Deletes a download that is not to be installed, with its markers.</summary>
     private static void Discard(string file)
     {
-        foreach (string path in new[] { file, file + ".failed", file + ".installed" })
-        {
-            try
-            {
-                if (!File.Exists(path)) continue;
-                TestGuard.Check(path);
-                File.Delete(path);
-            }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-            {
-                Log.Warn($"update: could not remove {Path.GetFileName(path)}: {e.Message}");
-            }
-        }
+        foreach (string path in new[] { file, file + ".failed", file + ".installed", file + ".timeout" })
+            DeleteMarker(path);
     }
 
-    private static string Short(string text) => text.Length <= 200 ? text : text[..199] + "…";
+    private static string Short(string text, int max = 200) => text.Length <= max ? text : text[..(max - 1)] + "…";
 
     private static void MarkFailed(string file, string reason)
     {
@@ -900,7 +892,10 @@ internal sealed class Updater : IDisposable
                     throw new DownloadTimeoutException(Note.Of("the download took too long"));
                 throw;
             }
-            File.Delete(file + ".failed");
+            DeleteMarker(file + ".failed");
+            DeleteMarker(file + ".timeout");
+            // One download per folder: this one replaces the others.
+            Sweep(Path.GetDirectoryName(file)!, (other, _) => !string.Equals(other, file, StringComparison.OrdinalIgnoreCase));
             SetRecord(info.Flavour, info.Version.ToString(), info.Sha256.ToUpperInvariant(), info.Sha256.ToUpperInvariant());
             _settings.Save();
             Log.Info($"update: {info.Version} pending (downloaded and verified)");
@@ -1057,7 +1052,17 @@ internal sealed class Updater : IDisposable
     }
 
     /// <summary>Verifies the pending file at the moment of use (record, hash, embedded version, preflight).</summary>
-    public ApplyToken PrepareApply(string file, TimeSpan? timeout = null)
+    public ApplyToken PrepareApply(string file, TimeSpan? timeout = null) => Prepare(file, timeout ?? PreflightTimeout, startup: false);
+
+    /// <summary>How many start-up preflights may time out before the download counts as failed.</summary>
+    private const int PreflightTimeoutCap = 3;
+
+    /// <summary>
+    /// The checks of PrepareApply. At start-up (<paramref name="startup"/>) a preflight that does not
+    /// finish is counted in the file's .timeout marker, and the last one allowed fails the download;
+    /// otherwise it only defers. A passing preflight clears the count.
+    /// </summary>
+    private ApplyToken Prepare(string file, TimeSpan timeout, bool startup)
     {
         if (AppController.IsDev) throw new InvalidOperationException(DevModeError);
         if (!Feed.On)
@@ -1094,14 +1099,28 @@ internal sealed class Updater : IDisposable
             {
                 // Never run: thrown away, so nothing offers it again.
                 Discard(file);
-                if (text == version.ToString()) SetRecord(packaging, null, null, null);
                 throw new ApplyRefusedException("update not applied: " + mismatch, mismatch, false);
             }
-            if (PreflightProblem(file, timeout ?? PreflightTimeout, PreflightOverride ?? RunPreflight, packaging) is { } problem)
+            var run = PreflightOverride ?? RunPreflight;
+            bool timedOut = false;
+            if (PreflightProblem(file, timeout, (f, t) => { var r = run(f, t); timedOut = r.TimedOut; return r; }, packaging) is { } problem)
             {
+                if (timedOut)
+                {
+                    // Not the file's fault by itself: a busy machine. Only at start-up are the tries counted.
+                    int count = startup ? TimeoutCount(file) + 1 : 0;
+                    if (count < PreflightTimeoutCap)
+                    {
+                        if (startup) WriteMarker(file + ".timeout", count.ToString(CultureInfo.InvariantCulture));
+                        throw new ApplyRefusedException("update deferred: " + problem, problem, true);
+                    }
+                    DeleteMarker(file + ".timeout");
+                    problem = $"its start-up check did not finish {count} times";
+                }
                 MarkFailed(file, "preflight failed: " + problem);
                 throw new ApplyRefusedException("update not applied: " + problem, problem, false);
             }
+            DeleteMarker(file + ".timeout");
             return new ApplyToken(file);
         }
         finally
@@ -1152,7 +1171,25 @@ internal sealed class Updater : IDisposable
 
     /// <summary>PrepareApply and StartApply in one; <paramref name="timeout"/> is the preflight's (longer at start-up).</summary>
     public void LaunchApply(string file, string target, IEnumerable<string> args, TimeSpan? timeout = null)
-        => StartApply(PrepareApply(file, timeout), target, args);
+        => StartApply(Prepare(file, timeout ?? StartupPreflightTimeout, startup: true), target, args);
+
+    private static int TimeoutCount(string file)
+    {
+        try { return int.TryParse(File.ReadLines(file + ".timeout").FirstOrDefault()?.Trim(), out int n) ? n : 0; }
+        catch (IOException) { return 0; }
+    }
+
+    private static void WriteMarker(string path, string text)
+    {
+        try { TestGuard.Check(path); File.WriteAllText(path, text + "\n"); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Log.Warn($"update: could not write {Path.GetFileName(path)}: {e.Message}"); }
+    }
+
+    private static void DeleteMarker(string path)
+    {
+        try { if (File.Exists(path)) { TestGuard.Check(path); File.Delete(path); } }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Log.Warn($"update: could not remove {Path.GetFileName(path)}: {e.Message}"); }
+    }
 
     /// <summary>
     /// <c>Clink.exe --apply-update TARGET PID [args]</c>, run from the downloaded file: waits for the
@@ -1168,7 +1205,7 @@ internal sealed class Updater : IDisposable
         if (IsElevated)
         {
             Log.Warn("update: " + ElevatedReason);
-            return 5;
+            return 3;
         }
         try
         {
