@@ -199,7 +199,7 @@ internal sealed class Updater : IDisposable
         {
             switch (e)
             {
-                case HttpRequestException { StatusCode: { } status }: return Note.Verbatim($"HTTP {(int)status}");
+                case HttpRequestException { StatusCode: { } status }: return Note.Of("HTTP {code}", ("code", (int)status));
                 case SocketException: return Note.Of("network error ({host})", ("host", Note.Ltr(host)));
                 case UnauthorizedAccessException: return Note.Of("the download could not be saved in the updates folder");
                 case DownloadTimeoutException t: return t.Note;
@@ -847,11 +847,13 @@ internal sealed class Updater : IDisposable
                 && File.Exists(file) && string.Equals(HashOf(file), info.Sha256, StringComparison.OrdinalIgnoreCase))
                 return file;
             string temp = file + ".partial";
+            var total = TimeSpan.Zero;
             TestGuard.Check(temp);
             try
             {
                 using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                deadline.CancelAfter(DownloadTotalTimeoutOverride ?? DownloadDeadline(info.ExeSize));
+                total = DownloadTotalTimeoutOverride ?? DownloadDeadline(info.ExeSize);
+                deadline.CancelAfter(total);
                 using var answer = CancellationTokenSource.CreateLinkedTokenSource(deadline.Token);
                 var answerTime = DownloadAnswerTimeoutOverride ?? TimeSpan.FromSeconds(30);
                 answer.CancelAfter(answerTime);
@@ -862,7 +864,7 @@ internal sealed class Updater : IDisposable
                 }
                 catch (OperationCanceledException) when (!deadline.IsCancellationRequested)
                 {
-                    throw new DownloadTimeoutException(Note.Of("the server did not answer within {seconds} s", ("seconds", Seconds(answerTime))));
+                    throw new DownloadTimeoutException(Note.Of("update|the download server did not answer within {seconds} s", ("seconds", Seconds(answerTime))));
                 }
                 using (response)
                 {
@@ -889,7 +891,7 @@ internal sealed class Updater : IDisposable
                 // A failed or cancelled download leaves no partial file behind.
                 try { File.Delete(temp); } catch (IOException) { }
                 if (ex is OperationCanceledException && !ct.IsCancellationRequested)
-                    throw new DownloadTimeoutException(Note.Of("the download took too long"));
+                    throw new DownloadTimeoutException(Note.Of("update|download took too long (over {seconds} s)", ("seconds", Seconds(total))));
                 throw;
             }
             DeleteMarker(file + ".failed");
@@ -929,7 +931,7 @@ internal sealed class Updater : IDisposable
             try { n = await body.ReadAsync(buffer, read.Token).ConfigureAwait(false); }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {
-                throw new DownloadTimeoutException(Note.Of("the download stalled (nothing came for {seconds} s)", ("seconds", Seconds(readTimeout))));
+                throw new DownloadTimeoutException(Note.Of("update|download stalled (no data for {seconds} s)", ("seconds", Seconds(readTimeout))));
             }
             if (n == 0) break;
             total += n;
@@ -946,7 +948,8 @@ internal sealed class Updater : IDisposable
                 var (at, then) = samples.Peek();
                 double seconds = Math.Max(1, (now - at).TotalSeconds);
                 if ((total - then) / seconds < minRate && now - at >= window / 2)
-                    throw new DownloadTimeoutException(Note.Of("the download is too slow"));
+                    throw new DownloadTimeoutException(Note.Of("update|download too slow (under {rate} KB/s)",
+                        ("rate", (minRate / 1024.0).ToString("0.#", CultureInfo.InvariantCulture))));
             }
         }
     }
