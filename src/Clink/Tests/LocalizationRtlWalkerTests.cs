@@ -220,7 +220,7 @@ internal static class LocalizationRtlWalkerTests
 
         // The trim window needs a prepared clip, so its own rig is built, and the language scope
         // is opened before the window is created.
-        using (var rig = new TrimShareSplitTests.Rig(video: true, replay: true))
+        using (var rig = new TrimShareSplitTests.Rig(true, true))
         using (L.Scope("qps-plocm"))
         using (var one = new TrimShareSplitTests.Win(rig.Entry))
         {
