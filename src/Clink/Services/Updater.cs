@@ -116,6 +116,8 @@ internal sealed class Updater : IDisposable
     {
         if (candidate.IsPrerelease && !candidate.IsDevBuild) return false;
         if (candidate.IsDevBuild && !useDevBuilds) return false;
+        // Leaving the dev channel: only an update the user asked for goes back to a release.
+        if (forImmediateUpdate && !useDevBuilds && current.IsDevBuild && !candidate.IsPrerelease) return candidate != current;
         return candidate > current;
     }
 
@@ -124,9 +126,9 @@ internal sealed class Updater : IDisposable
         => embedded.Number == expected.Number && embedded.Prerelease == expected.Prerelease ? null
             : $"the file says it is {embedded}, not {expected}";
 
-    /// <summary>How long a download of this size may take in all: 16 s a MiB, and never under ten minutes.</summary>
+    /// <summary>How long a download of this size may take in all: 16 s a MiB, never under ten minutes, and no more than for 512 MiB.</summary>
     public static TimeSpan DownloadDeadline(long bytes)
-        => TimeSpan.FromSeconds(Math.Max(600, bytes / 65536.0));
+        => TimeSpan.FromSeconds(Math.Max(600, Math.Min(bytes, 512L << 20) / 65536.0));
 
     // ---- floors: the lowest version a channel may offer (a replayed old manifest is refused) ----
 
@@ -166,7 +168,7 @@ internal sealed class Updater : IDisposable
     private static string? SeedText(string channel)
     {
         if (FloorSeedOverride is { } o) return channel == "dev" ? o.Dev : o.Stable;
-        string key = channel == "dev" ? "FeedFloorDev" : "FeedFloorStable";
+        string key = channel == "dev" ? "ClinkMinDev" : "ClinkMinStable";
         return typeof(Updater).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(a => a.Key == key)?.Value;
     }
@@ -197,9 +199,10 @@ internal sealed class Updater : IDisposable
         {
             switch (e)
             {
-                case HttpRequestException { StatusCode: { } status }: return Note.Verbatim($"HTTP {(int)status}");
+                case HttpRequestException { StatusCode: { } status }: return Note.Of("HTTP {code}", ("code", (int)status));
                 case SocketException: return Note.Of("network error ({host})", ("host", Note.Ltr(host)));
                 case UnauthorizedAccessException: return Note.Of("the download could not be saved in the updates folder");
+                case DownloadTimeoutException t: return t.Note;
                 case OperationCanceledException or TimeoutException:
                     return Note.Of("no answer within {seconds} s",
                         ("seconds", (int)(DownloadAnswerTimeoutOverride ?? TimeSpan.FromSeconds(30)).TotalSeconds));
@@ -274,6 +277,16 @@ internal sealed class Updater : IDisposable
         _current = current ?? Running;
         // A dev instance says from the start why it never updates.
         if (AppController.IsDev) SetDevMode();
+        else if (Feed.Misconfigured) SetMisconfigured();
+    }
+
+    private const string MisconfiguredError = "update configuration invalid: this build's signed update settings (feed.json) are broken, so it does not check for or install updates (details in the log)";
+
+    private void SetMisconfigured()
+    {
+        CheckFailed = true;
+        LastErrorNote = Note.Of(MisconfiguredError);
+        LastError = LastErrorNote.English;
     }
 
     private const string DevModeError = "updates are off in dev mode";
@@ -341,9 +354,9 @@ internal sealed class Updater : IDisposable
     public string? PendingPath => PendingFile(out var p, out _, out _) ? p : null;
 
     /// <summary>
-    /// The recorded download of this copy's packaging, when it is still there with the recorded
-    /// hash, not marked failed, and newer than this build on the current channel. A file whose bytes
-    /// are not the recorded ones is no download of the feed's and is deleted.
+    /// The recorded download of this copy's packaging, when it is still there, not marked failed,
+    /// and newer than this build on the current channel. Its bytes are checked where it is used
+    /// (TryGetPendingUpdate, PrepareApply).
     /// </summary>
     private bool PendingFile(out string? path, out ReleaseVersion version, out bool signed)
     {
@@ -353,14 +366,9 @@ internal sealed class Updater : IDisposable
         var packaging = OwnPackaging;
         var (text, sha, signedSha) = Record(packaging);
         if (ReleaseVersion.ParseCanonical(text) is not { } v || string.IsNullOrEmpty(sha)) return false;
-        if (!ShouldInstall(v, _current, _settings.UseDevBuilds, forImmediateUpdate: false)) return false;
+        if (!ShouldInstall(v, _current, _settings.UseDevBuilds, AcceptedHere(packaging))) return false;
         string file = FileFor(v, packaging);
         if (!File.Exists(file) || File.Exists(file + ".failed")) return false;
-        if (!string.Equals(HashOf(file), sha, StringComparison.OrdinalIgnoreCase))
-        {
-            try { TestGuard.Check(file); File.Delete(file); } catch (IOException) { }
-            return false;
-        }
         path = file;
         version = v;
         signed = string.Equals(sha, signedSha, StringComparison.OrdinalIgnoreCase);
@@ -378,6 +386,25 @@ internal sealed class Updater : IDisposable
         version = default;
         InstallProblem = null;
         if (!Feed.On) return false;
+        var own = OwnPackaging;
+        var (text, sha, signedSha) = Record(own);
+        if (ReleaseVersion.ParseCanonical(text) is { } recorded && File.Exists(FileFor(recorded, own)))
+        {
+            string candidate = FileFor(recorded, own);
+            // While the feed is on, a download without the signed hash of its own bytes is not
+            // an update: it goes quietly, with any marker beside it.
+            if (string.IsNullOrEmpty(signedSha) || !string.Equals(sha, signedSha, StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(HashOf(candidate), signedSha, StringComparison.OrdinalIgnoreCase))
+            {
+                Discard(candidate);
+                return false;
+            }
+            if (File.Exists(candidate + ".failed"))
+            {
+                InstallProblem = FailedProblem(recorded, candidate);
+                return false;
+            }
+        }
         if (!PendingFile(out var file, out var v, out bool signed) || !signed) return false;
         if (InstallProblemFor(Environment.ProcessPath ?? "") is { } problem)
         {
@@ -389,15 +416,26 @@ internal sealed class Updater : IDisposable
         return true;
     }
 
-    /// <summary>Records a downloaded file as the pending update, with its hash (signed when the feed gave it).</summary>
-    public bool TrySetPending(string path, ReleaseVersion version, string why, bool signed)
+    /// <summary>Whether the pending download was accepted by this very build (a deliberate download, which may leave the dev channel).</summary>
+    private bool AcceptedHere(Packaging p)
+        => (p == Packaging.Framework ? _settings.PendingUpdateFxFrom : _settings.PendingUpdateFrom) == _current.ToString();
+
+    /// <summary>
+    /// Records a downloaded file as the pending update, with its hash, when it is one to install on
+    /// the current channel (<paramref name="forImmediateUpdate"/>: the user asked for it). The signed
+    /// hash recorded for this version stays when the file still has it.
+    /// </summary>
+    public bool TrySetPending(string path, ReleaseVersion version, string why, bool forImmediateUpdate)
     {
         if (!File.Exists(path)) return false;
+        if (!ShouldInstall(version, _current, _settings.UseDevBuilds, forImmediateUpdate)) return false;
         string sha = HashOf(path);
         var packaging = string.Equals(Path.GetDirectoryName(Path.GetFullPath(path)),
             Path.GetFullPath(UpdatesDirFor(Packaging.Framework)), StringComparison.OrdinalIgnoreCase)
             ? Packaging.Framework : OwnPackaging;
-        SetRecord(packaging, version.ToString(), sha, signed ? sha : null);
+        var (was, _, signed) = Record(packaging);
+        SetRecord(packaging, version.ToString(), sha,
+            was == version.ToString() && string.Equals(signed, sha, StringComparison.OrdinalIgnoreCase) ? sha : null);
         _settings.Save();
         Log.Info($"update: {version} pending ({why})");
         UpdateReady?.Invoke(version);
@@ -409,7 +447,7 @@ internal sealed class Updater : IDisposable
     {
         var p = OwnPackaging;
         if (ReleaseVersion.ParseCanonical(Record(p).Version) is not { } v) return false;
-        if (ShouldInstall(v, _current, _settings.UseDevBuilds, forImmediateUpdate: false)) return false;
+        if (File.Exists(FileFor(v, p)) && ShouldInstall(v, _current, _settings.UseDevBuilds, AcceptedHere(p))) return false;
         SetRecord(p, null, null, null);
         _settings.Save();
         PendingCleared?.Invoke();
@@ -439,10 +477,14 @@ internal sealed class Updater : IDisposable
     private static void Sweep(string dir, Func<string, ReleaseVersion, bool> goes)
     {
         if (!Directory.Exists(dir)) return;
+        // A marker whose download is gone goes too.
+        foreach (string marker in Directory.EnumerateFiles(dir, "Clink-*.exe.*"))
+            if (Path.GetExtension(marker) is ".installed" or ".failed" or ".timeout" && !File.Exists(marker[..marker.LastIndexOf('.')]))
+                DeleteMarker(marker);
         foreach (string file in Directory.EnumerateFiles(dir, "Clink-*.exe"))
         {
             if (VersionFromFile(file) is not { } v || !goes(file, v)) continue;
-            foreach (string path in new[] { file, file + ".installed", file + ".failed" })
+            foreach (string path in new[] { file, file + ".installed", file + ".failed", file + ".timeout" })
             {
                 try
                 {
@@ -464,12 +506,36 @@ internal sealed class Updater : IDisposable
         bool deferred = ex is ApplyRefusedException { Deferred: true };
         string reason = ex is ApplyRefusedException r ? r.Reason : ex.Message;
         Log.Warn($"update: {version} not installed: {reason}");
-        if (!deferred) MarkFailed(file, reason);
+        if (deferred)
+            InstallProblem = $"v{version} was not installed this time: {Short(reason, 120)}. It will be tried again.";
+        else
+        {
+            // A marker the apply already wrote says more than the exception: it stays.
+            if (!File.Exists(file + ".failed")) MarkFailed(file, reason);
+            InstallProblem = FailedProblem(version, file);
+        }
         LastErrorNote = ex is ApplyRefusedException refused ? RefusalNote(refused, version) : Note.Verbatim(Short(reason));
         LastError = LastErrorNote.English;
     }
 
-    private static string Short(string text) => text.Length <= 200 ? text : text[..199] + "…";
+    /// <summary>What the user is told about a download whose install failed before: the version and the marker's reason.</summary>
+    private static string FailedProblem(ReleaseVersion version, string file)
+    {
+        string reason;
+        try { reason = File.ReadLines(file + ".failed").FirstOrDefault() ?? ""; }
+        catch (IOException) { reason = ""; }
+        if (reason.StartsWith("preflight failed: ", StringComparison.Ordinal)) reason = reason["preflight failed: ".Length..];
+        return $"v{version} could not be installed{(reason.Length > 0 ? ": " + Short(reason, 120) : "")}. To retry, click Check now under App → Updates.";
+    }
+
+    /// <summary>Deletes a download that is not to be installed, with its markers.</summary>
+    private static void Discard(string file)
+    {
+        foreach (string path in new[] { file, file + ".failed", file + ".installed", file + ".timeout" })
+            DeleteMarker(path);
+    }
+
+    private static string Short(string text, int max = 200) => text.Length <= max ? text : text[..(max - 1)] + "…";
 
     private static void MarkFailed(string file, string reason)
     {
@@ -518,15 +584,24 @@ internal sealed class Updater : IDisposable
     {
         UpdateInfo? info;
         UpdateNotice? notice = null;
-        await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            info = await CheckCoreAsync(ct, manual).ConfigureAwait(false);
-            if (!manual) notice = TrackStreak(notify);
+            await _gate.WaitAsync(ct).ConfigureAwait(false);
+            try
+            {
+                info = await CheckCoreAsync(ct, manual).ConfigureAwait(false);
+                if (!manual) notice = TrackStreak(notify);
+            }
+            finally
+            {
+                _gate.Release();
+            }
         }
-        finally
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            _gate.Release();
+            LastErrorNote = null;
+            LastError = "cancelled";
+            return null;
         }
         CheckFinished?.Invoke(notice);
         return info;
@@ -540,6 +615,8 @@ internal sealed class Updater : IDisposable
     private UpdateNotice? TrackStreak(bool notify)
     {
         var now = Now.UtcDateTime;
+        var download = _downloadNotice;
+        _downloadNotice = null;
         if (!CheckFailed)
         {
             _failedPasses = 0;
@@ -548,7 +625,7 @@ internal sealed class Updater : IDisposable
                 _settings.FeedFloorFailingSince = null;
                 _settings.Save();
             }
-            return null;
+            return notify ? download : null;
         }
         if (LastErrorIsDevMode || !Feed.On) return null;
         _failedPasses++;
@@ -574,6 +651,7 @@ internal sealed class Updater : IDisposable
     private async Task<UpdateInfo?> CheckCoreAsync(CancellationToken ct, bool force)
     {
         CheckFailed = false;
+        _downloadNotice = null;
         _failedChannel = _failedHost = null;
         LastError = null;
         LastErrorNote = null;
@@ -589,15 +667,22 @@ internal sealed class Updater : IDisposable
             }
             if (!feed.On)
             {
-                LastErrorNote = feed.Misconfigured ? Note.Verbatim(feed.Describe()) : NoUpdatesReason(false);
+                if (feed.Misconfigured)
+                {
+                    Log.Warn("update: " + feed.Describe());
+                    SetMisconfigured();
+                    return null;
+                }
+                LastErrorNote = NoUpdatesReason(false);
                 LastError = LastErrorNote.English;
-                CheckFailed = feed.Misconfigured;
+                CheckFailed = true;
                 return null;
             }
             _settings.LastUpdateCheck = Now.UtcDateTime;
             var channels = _settings.UseDevBuilds ? new[] { "stable", "dev" } : new[] { "stable" };
             FeedManifest? best = null;
             Exception? failure = null;
+            bool belowFloor = false;
             foreach (string channel in channels)
             {
                 string? root = feed.BaseFor(channel);
@@ -608,9 +693,12 @@ internal sealed class Updater : IDisposable
                         channel, feed.KeysFor(channel), ct, FeedTimeoutOverride, root).ConfigureAwait(false);
                     ReleaseVersion? floor = Max(FloorOf(channel), FloorSeed(channel));
                     if (UpdateFeed.FloorReason(m, floor) is { } refused)
+                    {
+                        belowFloor |= failure is null;
                         throw new FeedRejectedException(refused);
+                    }
                     RaiseFloor(channel, m.Version);
-                    if (ShouldInstall(m.Version, _current, _settings.UseDevBuilds, false) && (best is null || m.Version > best.Version))
+                    if (ShouldInstall(m.Version, _current, _settings.UseDevBuilds, force) && (best is null || m.Version > best.Version))
                         best = m;
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
@@ -625,14 +713,19 @@ internal sealed class Updater : IDisposable
                     Log.Warn($"update: {channel} feed: {e.Message}");
                 }
             }
-            if (failure is not null)
+            if (failure is not null && best is null)
             {
-                // A channel that failed makes the check a failed one, even beside a verified offer.
+                // A channel that failed makes the check a failed one, unless the other one made a verified offer.
                 CheckFailed = true;
+                // Only what this build says: never the server's or the network stack's own text.
+                var host = ("host", Note.Ltr(_failedHost ?? ""));
                 LastErrorNote = failure is FeedUnreachableException unreachable
-                    ? Note.Of("Couldn't reach the update server ({host}): {detail}",
-                        ("host", Note.Ltr(HostOf(feed.FeedUrl))), ("detail", unreachable.UserDetail ?? unreachable.Message))
-                    : Note.Of("Couldn't verify the update server's answer");
+                    ? unreachable.UserDetail is { } detail
+                        ? Note.Of("Couldn't reach the update server ({host}): {detail}", host, ("detail", detail))
+                        : Note.Of("Couldn't reach the update server ({host})", host)
+                    : belowFloor
+                        ? Note.Of("The update server ({host}) offered an older version than before, so it was not used", host)
+                        : Note.Of("Couldn't verify the update server's answer ({host})", host);
                 LastError = LastErrorNote.English;
             }
             _settings.Save();
@@ -650,18 +743,26 @@ internal sealed class Updater : IDisposable
                 try { TestGuard.Check(pendingPath!); File.Delete(pendingPath!); } catch (IOException) { }
                 SetRecord(OwnPackaging, null, null, null);
             }
+            if (!_settings.AutoUpdate) return offered;
+            // A version whose download failed DownloadAttempts times is not fetched again by the
+            // background loop: the pass reports the same failure. A manual check tries again.
+            if (_downloadFailed.Version != offered.Version.ToString()) _downloadFailed = (offered.Version.ToString(), 0, null);
+            if (!force && _downloadFailed.Count >= DownloadAttempts)
+            {
+                DownloadFailed(offered, _downloadFailed.Reason!);
+                return offered;
+            }
             try
             {
                 await DownloadCoreAsync(offered, null, ct).ConfigureAwait(false);
+                _downloadFailed = (null, 0, null);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
                 Log.Warn($"update: download of {offered.Version} failed: {ex.Message}");
-                CheckFailed = true;
-                LastErrorNote = Note.Of("downloading v{version} failed: {reason}",
-                    ("version", Note.Ltr(offered.Version.ToString())), ("reason", DownloadErrorNote(ex, offered.ExeUrl)));
-                LastError = LastErrorNote.English;
+                _downloadFailed = (offered.Version.ToString(), _downloadFailed.Count + 1, DownloadErrorNote(ex, offered.ExeUrl));
+                DownloadFailed(offered, _downloadFailed.Reason);
             }
             return offered;
         }
@@ -672,8 +773,25 @@ internal sealed class Updater : IDisposable
             CheckFailed = true;
             LastError = "the update check failed (details in the log)";
             LastErrorNote = Note.Of("the update check failed (details in the log)");
-            return offered;
+            return null;
         }
+    }
+
+    private const int DownloadAttempts = 3;
+    private (string? Version, int Count, Note? Reason) _downloadFailed;
+    private UpdateNotice? _downloadNotice;
+
+    /// <summary>A failed download is the download's failure, not the check's: the check itself worked.</summary>
+    private void DownloadFailed(UpdateInfo offered, Note reason)
+    {
+        string version = offered.Version.ToString();
+        LastErrorNote = Note.Of("downloading v{version} failed: {reason}", ("version", Note.Ltr(version)), ("reason", reason));
+        LastError = LastErrorNote.English;
+        // The attempt that reaches the cap, and every capped pass after it, earn the notice.
+        _downloadNotice = _downloadFailed.Count < DownloadAttempts ? null
+            : new UpdateNotice("download:" + version, Note.Of("Clink update not downloaded"),
+                Note.PluralOf("Downloading v{version} failed {count} times ({reason}). To retry, click Check now under App → Updates.",
+                    _downloadFailed.Count, ("version", Note.Ltr(version)), ("reason", reason)));
     }
 
     private static string HostOf(string? url) => Uri.TryCreate(url, UriKind.Absolute, out var u) ? u.Host : "";
@@ -702,6 +820,7 @@ internal sealed class Updater : IDisposable
     public async Task<string> DownloadAsync(UpdateInfo info, IProgress<double>? progress = null, CancellationToken ct = default)
     {
         if (AppController.IsDev) throw new InvalidOperationException(DevModeError);
+        if (!Feed.On) throw new InvalidOperationException("updates are off in this build: no signed feed to download from");
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
@@ -728,35 +847,61 @@ internal sealed class Updater : IDisposable
                 && File.Exists(file) && string.Equals(HashOf(file), info.Sha256, StringComparison.OrdinalIgnoreCase))
                 return file;
             string temp = file + ".partial";
+            var total = TimeSpan.Zero;
             TestGuard.Check(temp);
             try
             {
                 using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                deadline.CancelAfter(DownloadTotalTimeoutOverride ?? DownloadDeadline(info.ExeSize));
+                total = DownloadTotalTimeoutOverride ?? DownloadDeadline(info.ExeSize);
+                deadline.CancelAfter(total);
                 using var answer = CancellationTokenSource.CreateLinkedTokenSource(deadline.Token);
-                answer.CancelAfter(DownloadAnswerTimeoutOverride ?? TimeSpan.FromSeconds(30));
-                using var response = await SendAsync(new HttpRequestMessage(HttpMethod.Get, info.ExeUrl), answer.Token).ConfigureAwait(false);
-                // The answer came: from here the deadline and the read and rate limits apply.
-                answer.CancelAfter(Timeout.InfiniteTimeSpan);
-                if (!response.IsSuccessStatusCode)
-                    throw new HttpRequestException($"HTTP {(int)response.StatusCode}", null, response.StatusCode);
-                await using (var body = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false))
-                await using (var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
-                    await CopyPacedAsync(body, output, info.ExeSize, progress, deadline.Token).ConfigureAwait(false);
+                var answerTime = DownloadAnswerTimeoutOverride ?? TimeSpan.FromSeconds(30);
+                answer.CancelAfter(answerTime);
+                HttpResponseMessage response;
+                try
+                {
+                    response = await SendAsync(new HttpRequestMessage(HttpMethod.Get, info.ExeUrl), answer.Token).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException) when (!deadline.IsCancellationRequested)
+                {
+                    throw new DownloadTimeoutException(Note.Of("update|the download server did not answer within {seconds} s", ("seconds", Seconds(answerTime))));
+                }
+                using (response)
+                {
+                    // The answer came: from here the deadline and the read and rate limits apply.
+                    answer.CancelAfter(Timeout.InfiniteTimeSpan);
+                    if (!response.IsSuccessStatusCode)
+                        throw new HttpRequestException($"HTTP {(int)response.StatusCode}", null, response.StatusCode);
+                    await using (var body = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false))
+                    await using (var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
+                        await CopyPacedAsync(body, output, info.ExeSize, progress, deadline.Token).ConfigureAwait(false);
+                }
                 if (new FileInfo(temp).Length != info.ExeSize) throw new InvalidDataException("update|size mismatch");
                 if (!string.Equals(HashOf(temp), info.Sha256, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("update|SHA-256 mismatch");
+                // An executable starts with "MZ"; anything else is not an update, whatever was signed.
+                using (var head = File.OpenRead(temp))
+                    if (head.ReadByte() != 'M' || head.ReadByte() != 'Z')
+                        throw new InvalidDataException("update|the downloaded file is not a Windows executable");
                 TestGuard.Check(file);
                 File.Move(temp, file, overwrite: true);
             }
-            catch
+            catch (Exception ex)
             {
                 // A failed or cancelled download leaves no partial file behind.
                 try { File.Delete(temp); } catch (IOException) { }
+                if (ex is OperationCanceledException && !ct.IsCancellationRequested)
+                    throw new DownloadTimeoutException(Note.Of("update|download took too long (over {seconds} s)", ("seconds", Seconds(total))));
                 throw;
             }
-            File.Delete(file + ".failed");
-            TrySetPending(file, info.Version, "downloaded and verified", signed: true);
+            DeleteMarker(file + ".failed");
+            DeleteMarker(file + ".timeout");
+            // One download per folder: this one replaces the others.
+            Sweep(Path.GetDirectoryName(file)!, (other, _) => !string.Equals(other, file, StringComparison.OrdinalIgnoreCase));
+            SetRecord(info.Flavour, info.Version.ToString(), info.Sha256.ToUpperInvariant(), info.Sha256.ToUpperInvariant());
+            _settings.Save();
+            Log.Info($"update: {info.Version} pending (downloaded and verified)");
+            UpdateReady?.Invoke(info.Version);
             return file;
         }
         finally
@@ -782,7 +927,12 @@ internal sealed class Updater : IDisposable
         {
             using var read = CancellationTokenSource.CreateLinkedTokenSource(ct);
             read.CancelAfter(readTimeout);
-            int n = await body.ReadAsync(buffer, read.Token).ConfigureAwait(false);
+            int n;
+            try { n = await body.ReadAsync(buffer, read.Token).ConfigureAwait(false); }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+            {
+                throw new DownloadTimeoutException(Note.Of("update|download stalled (no data for {seconds} s)", ("seconds", Seconds(readTimeout))));
+            }
             if (n == 0) break;
             total += n;
             if (total > size) throw new InvalidDataException("update|size mismatch");
@@ -798,7 +948,8 @@ internal sealed class Updater : IDisposable
                 var (at, then) = samples.Peek();
                 double seconds = Math.Max(1, (now - at).TotalSeconds);
                 if ((total - then) / seconds < minRate && now - at >= window / 2)
-                    throw new TimeoutException("the download is too slow");
+                    throw new DownloadTimeoutException(Note.Of("update|download too slow (under {rate} KB/s)",
+                        ("rate", (minRate / 1024.0).ToString("0.#", CultureInfo.InvariantCulture))));
             }
         }
     }
@@ -904,9 +1055,24 @@ internal sealed class Updater : IDisposable
     }
 
     /// <summary>Verifies the pending file at the moment of use (record, hash, embedded version, preflight).</summary>
-    public ApplyToken PrepareApply(string file, TimeSpan? timeout = null)
+    public ApplyToken PrepareApply(string file, TimeSpan? timeout = null) => Prepare(file, timeout ?? PreflightTimeout, startup: false);
+
+    /// <summary>How many start-up preflights may time out before the download counts as failed.</summary>
+    private const int PreflightTimeoutCap = 3;
+
+    /// <summary>
+    /// The checks of PrepareApply. At start-up (<paramref name="startup"/>) a preflight that does not
+    /// finish is counted in the file's .timeout marker, and the last one allowed fails the download;
+    /// otherwise it only defers. A passing preflight clears the count.
+    /// </summary>
+    private ApplyToken Prepare(string file, TimeSpan timeout, bool startup)
     {
         if (AppController.IsDev) throw new InvalidOperationException(DevModeError);
+        if (!Feed.On)
+        {
+            const string off = "this build does not install updates";
+            throw new ApplyRefusedException("update not applied: " + off, off, false);
+        }
         if (IsElevated)
             throw new ApplyRefusedException(ElevatedReason, ElevatedReason, false) { ReasonNote = Note.Of(ElevatedReason) };
         if (!_gate.Wait(0))
@@ -915,22 +1081,49 @@ internal sealed class Updater : IDisposable
         {
             if (VersionFromFile(file) is not { } version)
                 throw new ApplyRefusedException($"update not applied: {file} is no update file", "it is not an update file", false);
-            var packaging = string.Equals(Path.GetDirectoryName(Path.GetFullPath(file)),
-                Path.GetFullPath(UpdatesDirFor(Packaging.Framework)), StringComparison.OrdinalIgnoreCase)
-                ? Packaging.Framework : Packaging.SelfContained;
-            var (text, sha, signed) = Record(packaging);
-            if (text != version.ToString() || string.IsNullOrEmpty(signed) || !string.Equals(sha, signed, StringComparison.OrdinalIgnoreCase)
-                || !File.Exists(file) || !string.Equals(HashOf(file), signed, StringComparison.OrdinalIgnoreCase))
+            // A file is verified against the record of the folder it sits in; one elsewhere is no download of ours.
+            string folder = Path.GetDirectoryName(Path.GetFullPath(file)) ?? "";
+            Packaging? found = null;
+            foreach (var p in new[] { Packaging.SelfContained, Packaging.Framework })
+                if (string.Equals(folder, Path.GetFullPath(UpdatesDirFor(p)).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
+                    found = p;
+            if (found is not { } packaging)
             {
-                const string reason = "the file does not match the signed download";
-                MarkFailed(file, reason);
-                throw new ApplyRefusedException("update not applied: " + reason, reason, false);
+                const string elsewhere = "the file is not in the updates folder";
+                throw new ApplyRefusedException("update not applied: " + elsewhere, elsewhere, false);
             }
-            if (PreflightProblem(file, timeout ?? PreflightTimeout, PreflightOverride ?? RunPreflight, packaging) is { } problem)
+            var (text, sha, signed) = Record(packaging);
+            string? mismatch = text != version.ToString() || string.IsNullOrEmpty(signed) || !string.Equals(sha, signed, StringComparison.OrdinalIgnoreCase)
+                ? "the file was not checked against a signed manifest"
+                : !File.Exists(file) || !string.Equals(HashOf(file), signed, StringComparison.OrdinalIgnoreCase)
+                    ? "the file no longer matches the signed manifest"
+                    : null;
+            if (mismatch is not null)
             {
+                // Never run: thrown away, so nothing offers it again.
+                Discard(file);
+                throw new ApplyRefusedException("update not applied: " + mismatch, mismatch, false);
+            }
+            var run = PreflightOverride ?? RunPreflight;
+            bool timedOut = false;
+            if (PreflightProblem(file, timeout, (f, t) => { var r = run(f, t); timedOut = r.TimedOut; return r; }, packaging) is { } problem)
+            {
+                if (timedOut)
+                {
+                    // Not the file's fault by itself: a busy machine. Only at start-up are the tries counted.
+                    int count = startup ? TimeoutCount(file) + 1 : 0;
+                    if (count < PreflightTimeoutCap)
+                    {
+                        if (startup) WriteMarker(file + ".timeout", count.ToString(CultureInfo.InvariantCulture));
+                        throw new ApplyRefusedException("update deferred: " + problem, problem, true);
+                    }
+                    DeleteMarker(file + ".timeout");
+                    problem = $"its start-up check did not finish {count} times";
+                }
                 MarkFailed(file, "preflight failed: " + problem);
                 throw new ApplyRefusedException("update not applied: " + problem, problem, false);
             }
+            DeleteMarker(file + ".timeout");
             return new ApplyToken(file);
         }
         finally
@@ -981,7 +1174,25 @@ internal sealed class Updater : IDisposable
 
     /// <summary>PrepareApply and StartApply in one; <paramref name="timeout"/> is the preflight's (longer at start-up).</summary>
     public void LaunchApply(string file, string target, IEnumerable<string> args, TimeSpan? timeout = null)
-        => StartApply(PrepareApply(file, timeout), target, args);
+        => StartApply(Prepare(file, timeout ?? StartupPreflightTimeout, startup: true), target, args);
+
+    private static int TimeoutCount(string file)
+    {
+        try { return int.TryParse(File.ReadLines(file + ".timeout").FirstOrDefault()?.Trim(), out int n) ? n : 0; }
+        catch (IOException) { return 0; }
+    }
+
+    private static void WriteMarker(string path, string text)
+    {
+        try { TestGuard.Check(path); File.WriteAllText(path, text + "\n"); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Log.Warn($"update: could not write {Path.GetFileName(path)}: {e.Message}"); }
+    }
+
+    private static void DeleteMarker(string path)
+    {
+        try { if (File.Exists(path)) { TestGuard.Check(path); File.Delete(path); } }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Log.Warn($"update: could not remove {Path.GetFileName(path)}: {e.Message}"); }
+    }
 
     /// <summary>
     /// <c>Clink.exe --apply-update TARGET PID [args]</c>, run from the downloaded file: waits for the
@@ -997,7 +1208,7 @@ internal sealed class Updater : IDisposable
         if (IsElevated)
         {
             Log.Warn("update: " + ElevatedReason);
-            return 5;
+            return 3;
         }
         try
         {
@@ -1049,6 +1260,14 @@ internal sealed class Updater : IDisposable
         /// <summary>The reason in the user's language, when there is one.</summary>
         public Note? ReasonNote { get; init; }
     }
+
+    /// <summary>A download that ran out of time: which limit it hit, in the user's words.</summary>
+    private sealed class DownloadTimeoutException(Note note) : TimeoutException(note.English)
+    {
+        public Note Note { get; } = note;
+    }
+
+    private static string Seconds(TimeSpan t) => t.TotalSeconds.ToString("0.##", CultureInfo.InvariantCulture);
 
     /// <summary>The update process could not be started or ended at once; the message stays English.</summary>
     public sealed class UpdateStartException(string message, Note? userNote) : InvalidOperationException(message)

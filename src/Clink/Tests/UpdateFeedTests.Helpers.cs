@@ -39,9 +39,9 @@ internal static partial class UpdateFeedTests
     /// A feed trusting these keys at <paramref name="feedBase"/> (a channel given no key gets a
     /// spare one, so the feed is on). It becomes the updater's feed at once.
     /// </summary>
-    private static FeedTrust Trust(IEnumerable<string> stable, IEnumerable<string>? dev, string feedBase = Base)
+    private static FeedTrust Trust(IEnumerable<string>? stable, IEnumerable<string>? dev, string feedBase = Base)
     {
-        var trust = FeedTrust.Create(feedBase, stable, dev ?? new[] { SparePub() });
+        var trust = FeedTrust.Create(feedBase, stable ?? new[] { SparePub() }, dev ?? new[] { SparePub() });
         Updater.FeedOverride = trust;
         return trust;
     }
@@ -60,10 +60,10 @@ internal static partial class UpdateFeedTests
         string exe = exeUrl ?? url ?? $"{Base}releases/v{version}/Clink.exe";
         var assets = new List<string>();
         if (exe.Length > 0)
-            assets.Add($"\"exe\": {{ \"url\": \"{exe}\", \"size\": {exeSize ?? size}, \"sha256\": \"{sha}\" }}");
+            assets.Add($"\"exe\":{{\"url\":\"{exe}\",\"size\":{exeSize ?? size},\"sha256\":\"{sha}\"}}");
         if (installer)
-            assets.Add("\"installer\": { \"url\": \"https://cdn.example/clink/releases/Clink-Setup.exe\", " +
-                       $"\"size\": {size}, \"sha256\": \"{sha}\"{(installerFile.Length > 0 ? $", \"file\": \"{installerFile}\"" : "")} }}");
+            assets.Add("\"installer\":{\"url\":\"https://cdn.example/clink/releases/Clink-Setup.exe\"," +
+                       $"\"size\":{size},\"sha256\":\"{sha}\"{(installerFile.Length > 0 ? $",\"file\":\"{installerFile}\"" : "")}}}");
         string when = published ?? (withPublished ? "2026-10-01T00:00:00Z" : "");
         var fields = new List<string>
         {
@@ -87,7 +87,7 @@ internal static partial class UpdateFeedTests
     /// <summary>
     /// One check of <paramref name="trust"/> through <paramref name="net"/>, from an installed
     /// version, on the dev channel when <paramref name="includeDev"/>; a manual check or a
-    /// background pass.
+    /// background pass. Only the check: automatic downloads are off, so the requests are the feed's.
     /// </summary>
     private static Result Run(FakeNet net, FeedTrust trust, bool includeDev = false, string installed = "0.4.1", bool manual = false,
         Settings? settings = null, CancellationToken ct = default)
@@ -96,6 +96,7 @@ internal static partial class UpdateFeedTests
         Updater.FeedOverride = trust;
         settings ??= new Settings();
         settings.UseDevBuilds = includeDev;
+        settings.AutoUpdate = false;
         var up = new Updater(settings, V(installed));
         var info = OffUi(() => manual ? up.CheckAsync(ct, force: true) : up.RunBackgroundPassAsync(ct));
         return new Result(info, up, settings);
