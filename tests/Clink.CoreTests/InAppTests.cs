@@ -15,8 +15,8 @@ namespace Clink.CoreTests;
 public class InAppTests
 {
     /// <summary>
-    /// The tests that need WPF's runtime or a Windows API, by class: why, and which of its tests
-    /// (none named: the whole class). Kept in WindowsOnly.cs.
+    /// The tests left out here, by class (WindowsOnly.cs): those that need WPF's runtime or a
+    /// Windows API, and the few that need what this machine or this source does not have.
     /// </summary>
     private static bool LeftOut(string type, string test) =>
         WindowsOnly.Tests.TryGetValue(type, out var entry) && (entry.Tests.Length == 0 || entry.Tests.Contains(test));

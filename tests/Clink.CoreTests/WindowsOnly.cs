@@ -1,8 +1,9 @@
 namespace Clink.CoreTests;
 
 /// <summary>
-/// The in-app tests that need WPF's runtime or a Windows API, by class: why, and which tests of it
-/// (none named: the whole class). Every other in-app test runs here.
+/// The in-app tests the Linux run leaves out, by class: why, and which tests of it (none named: the
+/// whole class). Nearly all need WPF's runtime or a Windows API; the few others say what they need
+/// that this machine or this source does not have. Every other in-app test runs here.
 /// </summary>
 internal static class WindowsOnly
 {
@@ -27,18 +28,26 @@ internal static class WindowsOnly
         ["FirstRunTests"] = ("its setup continuations are drive-letter paths", []),
         ["HotkeyEditorTests"] = ("drives the hotkey editor, a WPF UserControl", ["A_list_without_a_main_hotkey_gets_an_unset_one_in_front", "A_new_hotkey_starts_on_the_longest_of_30_15_10_5_below_the_replay", "A_row_can_be_switched_to_start_stop_recording_and_a_saved_record_row_is_kept", "A_row_switched_to_clip_gets_a_fixed_length_and_a_removed_row_goes", "Add_hotkey_adds_a_shorter_clip_row_and_waits_for_its_keys", "Additional_lengths_are_the_scale_strictly_below_the_replay_length", "The_editor_shows_the_main_hotkey_on_top_and_the_other_hotkeys_as_rows", "The_length_combo_lists_the_shorter_lengths_and_keeps_what_the_row_saved", "The_length_tooltip_spells_out_what_the_closed_box_cuts_short", "The_main_hotkey_can_be_cleared_but_not_removed"]),
         ["ImportMergeTests"] = ("its settings carry WPF colours (PresentationCore)", []),
-        ["L10nCrossSliceTests"] = ("shows texts in WPF windows", ["The_updater_s_last_error_reaches_the_main_window_in_the_users_language_and_dev_mode_is_told_by_its_flag"]),
-        ["L10nEngineStatusTests"] = ("needs WPF's runtime (PresentationFramework)", ["English_footer_lines_are_unchanged_with_and_without_the_kinds", "Under_the_pseudo_locale_the_footer_follows_the_kinds_not_the_english_strings"]),
+        ["L10nCrossSliceTests"] = ("shows texts in WPF windows; its source scans read the files by their Windows paths", ["Engine_errors_are_shown_through_the_helper_and_kept_english_for_the_log", "Not_enough_free_space_is_told_by_the_exception_type_not_by_its_words", "The_updater_s_last_error_reaches_the_main_window_in_the_users_language_and_dev_mode_is_told_by_its_flag"]),
+        ["L10nEngineStatusTests"] = ("needs WPF's runtime (PresentationFramework); its source scans read the files by their Windows paths", ["English_footer_lines_are_unchanged_with_and_without_the_kinds", "Every_key_the_status_helper_asks_for_is_in_the_catalog_and_every_engine_json_key_is_used", "The_main_window_shows_the_engine_and_audio_status_only_through_the_helper", "Under_the_pseudo_locale_the_footer_follows_the_kinds_not_the_english_strings"]),
+        ["L10nI2bTests"] = ("opens the screenshot editor and trim window (WPF) and uses drive-letter paths", []),
         ["L10nShareReasonTests"] = ("needs WPF's runtime (PresentationCore, PresentationFramework)", ["A_failed_copy_is_shown_translated_while_the_result_and_the_log_stay_english", "The_game_refusal_result_stores_the_english_text_and_the_window_shows_it_in_the_users_language", "The_job_s_own_failures_carry_catalog_reasons_by_kind", "The_job_says_why_the_cache_is_unavailable_as_an_enum"]),
         ["L10nTreeAppTests"] = ("shows the toasts and the status dot, WPF windows", []),
         ["L10nTreeEditorTests"] = ("shows the editor's windows and encodes PNGs with WPF's imaging", []),
         ["L10nTreeHarness"] = ("walks the element trees of WPF windows", ["A_hard_coded_fragment_next_to_a_catalog_text_is_flagged", "Context_menus_and_tooltip_trees_are_walked", "Items_and_data_templates_are_materialised_before_walking", "Nested_pseudo_frames_are_stripped_and_a_hard_coded_tail_is_still_flagged", "Raw_sizes_are_flagged_but_L_output_and_L_dates_are_not", "The_harness_checks_titles_headers_inlines_and_automation_text", "The_harness_flags_a_hard_coded_literal_and_passes_a_localized_one"]),
         ["L10nTreeMainTests"] = ("shows the main window and the hotkey editor, WPF controls", []),
-        ["L10nTreeSydalorTests"] = ("needs WPF's runtime; one relies on Windows' mandatory file locks", ["A_file_that_cannot_be_read_during_the_upload_says_so_in_both_languages", "The_consent_window_is_localized_in_both_modes", "The_gate_the_popup_model_and_the_welcome_model_texts_are_from_the_catalog", "The_plus_tick_rule_has_no_text_of_its_own", "The_screenshot_service_logs_the_english_message_and_shows_the_users_text", "The_share_choices_labels_tips_and_menu_items_come_from_the_catalog", "The_share_window_intro_is_localized_for_both_audiences", "The_share_window_is_localized_in_every_state_of_its_file", "The_sign_in_session_messages_are_plain_english_whatever_the_language", "The_welcome_window_is_localized_for_a_named_an_unnamed_and_a_long_account"]),
+        ["L10nTreeSydalorTests"] = ("needs WPF's runtime; one relies on Windows' mandatory file locks; its source scan reads the files by their Windows paths", ["A_file_that_cannot_be_read_during_the_upload_says_so_in_both_languages", "Every_key_in_the_slice_sources_is_in_a_catalog_and_every_sydalor_key_is_used", "The_consent_window_is_localized_in_both_modes", "The_gate_the_popup_model_and_the_welcome_model_texts_are_from_the_catalog", "The_plus_tick_rule_has_no_text_of_its_own", "The_screenshot_service_logs_the_english_message_and_shows_the_users_text", "The_share_choices_labels_tips_and_menu_items_come_from_the_catalog", "The_share_window_intro_is_localized_for_both_audiences", "The_share_window_is_localized_in_every_state_of_its_file", "The_sign_in_session_messages_are_plain_english_whatever_the_language", "The_welcome_window_is_localized_for_a_named_an_unnamed_and_a_long_account"]),
         ["LanguageSettingTests"] = ("builds the language card and the quit questions, WPF controls", []),
         ["LibraryViewTests"] = ("the screenshot list decodes and encodes PNGs with WPF's imaging", []),
+        ["LocalizationBidiSiteTests"] = ("builds WPF windows, menus and tooltips", []),
         ["LocalizationBidiTests"] = ("lays out text with WPF's FlowDirection", ["Isolate_keeps_a_size_in_order_in_right_to_left_text_and_changes_nothing_in_left_to_right", "Ltr_keeps_a_size_in_order_in_right_to_left_text_and_changes_nothing_in_left_to_right", "WPF_ignores_embeddings_and_isolates_but_honours_the_left_to_right_mark"]),
+        ["LocalizationCatalogLayoutTests"] = ("one needs the translated glossary, which this source does not hold", ["The_glossary_terms_that_are_English_keys_live_in_core_json"]),
+        ["LocalizationCatalogTests"] = ("the {l:T} markup extension and the runner's toast reset are WPF's", []),
+        ["LocalizationLayoutTests"] = ("lays out WPF windows and toasts", []),
+        ["LocalizationNegotiationTests"] = ("one needs the translated catalogs of all sixteen languages, which this source does not hold", ["With_the_real_catalogs_all_sixteen_languages_are_available_and_regional_tags_resolve"]),
+        ["LocalizationRtlWalkerTests"] = ("walks WPF element trees", []),
         ["NestedTrimTests"] = ("drive-letter paths and the library's WPF rows", ["A_parent_keeps_its_place_and_only_the_expanded_ones_list_their_trims", "A_recording_can_hold_trims", "A_trim_is_listed_under_the_clip_it_was_cut_from", "A_trim_of_a_trim_goes_under_the_root_and_several_trims_are_newest_first", "A_trim_whose_clip_is_not_listed_stays_where_it_is", "A_user_toggle_keeps_the_one_way_binding_to_the_row", "Older_trims_without_a_source_are_matched_by_file_name_when_it_is_unambiguous", "Paths_are_compared_without_regard_to_case_or_spelling", "The_chevron_has_a_label_and_a_screen_reader_name_and_a_row_knows_its_place", "The_trimmed_filter_and_the_shared_level_stay_flat"]),
+        ["PackagingTests"] = ("denies a folder with a Windows ACL (WindowsIdentity)", []),
         ["QuietModeTests"] = ("places windows with WPF's geometry (WindowsBase)", []),
         ["RecordingPolicyTests"] = ("needs WPF's runtime (PresentationFramework)", ["RecordingPolicy_status_dot_is_red_for_a_manual_recording_and_green_for_the_buffer"]),
         ["RecordingSinkTests"] = ("encodes audio through Media Foundation", ["AudioTrack_attaching_a_tap_loses_and_repeats_no_frame"]),
@@ -67,6 +76,8 @@ internal static class WindowsOnly
         ["TestRunnerTests"] = ("runs the suite's watchdog, which puts its thread in a COM apartment", []),
         ["ThemeTests"] = ("loads the WPF theme dictionaries and styles", []),
         ["TrimShareSplitTests"] = ("opens the trim window, a WPF window", ["A_cancelled_picker_keeps_the_trim_and_choosing_again_copies_it_without_trimming_again", "Any_share_action_reuses_the_saved_trim_after_a_failure_or_a_refusal", "Changing_the_selection_makes_the_next_share_trim_again_and_Save_trimmed_always_saves_anew", "Each_menu_choice_runs_on_the_saved_trim_and_only_after_it_is_saved", "The_buttons_follow_the_gate_in_each_state", "The_split_button_fits_the_trim_windows_button_row_at_minimum_width_with_slack_and_no_overlap", "With_Replace_original_the_copy_is_taken_from_the_replaced_file_and_a_retry_does_not_trim_again"]),
+        ["UpdateFeedTests"] = ("its settings carry WPF colours (PresentationCore), and one drains WPF's dispatcher", []),
+        ["UpdaterChannelTests"] = ("installs only from a runner that is not elevated, and this machine runs the tests as root", []),
         ["WindowBoundsTests"] = ("places WPF windows on the work area", []),
     };
 }
