@@ -83,6 +83,7 @@ internal sealed class Updater : IDisposable
     {
         string root = UpdatesDirOverride
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Clink", "updates");
+        TestGuard.Check(root);
         return packaging == Packaging.Framework ? Path.Combine(root, "fx") : root;
     }
 
