@@ -205,7 +205,7 @@ internal sealed class Updater : IDisposable
                 case DownloadTimeoutException t: return t.Note;
                 case OperationCanceledException or TimeoutException:
                     return Note.Of("no answer within {seconds} s",
-                        ("seconds", (int)(DownloadAnswerTimeoutOverride ?? TimeSpan.FromSeconds(30)).TotalSeconds));
+                        ("seconds", ((int)(DownloadAnswerTimeoutOverride ?? TimeSpan.FromSeconds(30)).TotalSeconds).ToString(L.FormatCulture)));
                 case InvalidDataException d: return Note.Of(d.Message.StartsWith("update|", StringComparison.Ordinal) ? d.Message : "update|SHA-256 mismatch");
             }
         }
@@ -864,7 +864,7 @@ internal sealed class Updater : IDisposable
                 }
                 catch (OperationCanceledException) when (!deadline.IsCancellationRequested)
                 {
-                    throw new DownloadTimeoutException(Note.Of("update|the download server did not answer within {seconds} s", ("seconds", Seconds(answerTime))));
+                    throw new DownloadTimeoutException(Note.Of("update|the download server did not answer within {seconds} s", ("seconds", Seconds(answerTime).ToString("0.##", L.FormatCulture))));
                 }
                 using (response)
                 {
@@ -891,7 +891,7 @@ internal sealed class Updater : IDisposable
                 // A failed or cancelled download leaves no partial file behind.
                 try { File.Delete(temp); } catch (IOException) { }
                 if (ex is OperationCanceledException && !ct.IsCancellationRequested)
-                    throw new DownloadTimeoutException(Note.Of("update|download took too long (over {seconds} s)", ("seconds", Seconds(total))));
+                    throw new DownloadTimeoutException(Note.Of("update|download took too long (over {seconds} s)", ("seconds", Seconds(total).ToString("0.##", L.FormatCulture))));
                 throw;
             }
             DeleteMarker(file + ".failed");
@@ -931,7 +931,7 @@ internal sealed class Updater : IDisposable
             try { n = await body.ReadAsync(buffer, read.Token).ConfigureAwait(false); }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {
-                throw new DownloadTimeoutException(Note.Of("update|download stalled (no data for {seconds} s)", ("seconds", Seconds(readTimeout))));
+                throw new DownloadTimeoutException(Note.Of("update|download stalled (no data for {seconds} s)", ("seconds", Seconds(readTimeout).ToString("0.##", L.FormatCulture))));
             }
             if (n == 0) break;
             total += n;
@@ -949,7 +949,7 @@ internal sealed class Updater : IDisposable
                 double seconds = Math.Max(1, (now - at).TotalSeconds);
                 if ((total - then) / seconds < minRate && now - at >= window / 2)
                     throw new DownloadTimeoutException(Note.Of("update|download too slow (under {rate} KB/s)",
-                        ("rate", (minRate / 1024.0).ToString("0.#", CultureInfo.InvariantCulture))));
+                        ("rate", (minRate / 1024.0).ToString("0.#", L.FormatCulture))));
             }
         }
     }
@@ -1267,7 +1267,7 @@ internal sealed class Updater : IDisposable
         public Note Note { get; } = note;
     }
 
-    private static string Seconds(TimeSpan t) => t.TotalSeconds.ToString("0.##", CultureInfo.InvariantCulture);
+    private static double Seconds(TimeSpan t) => t.TotalSeconds;
 
     /// <summary>The update process could not be started or ended at once; the message stays English.</summary>
     public sealed class UpdateStartException(string message, Note? userNote) : InvalidOperationException(message)
