@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using Clink;
 using Clink.Services;
@@ -30,6 +31,10 @@ public class InAppTests
         // its switch is thrown.
         typeof(TestGuard).GetProperty(nameof(TestGuard.Active), BindingFlags.Static | BindingFlags.NonPublic)!
             .SetValue(null, true);
+        // A Windows user always has a regional format; this machine's C locale gives the invariant
+        // one, which no Windows machine has. Run as an English (United States) machine does.
+        if (CultureInfo.CurrentCulture.Name.Length == 0)
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
         Log.Init(Path.Combine(Path.GetTempPath(), "clink-unittest"), Log.CliFile);
         s_before = TestRunner.Shared.Capture();
     }
