@@ -158,9 +158,9 @@ internal sealed class Updater : IDisposable
             problem = $"the {channel} floor '{text}' is not a version";
             return null;
         }
-        if (v.IsDevBuild && channel != "dev")
+        if (v.IsDevBuild != (channel == "dev"))
         {
-            problem = $"the {channel} floor '{text}' is a dev build";
+            problem = v.IsDevBuild ? $"the {channel} floor '{text}' is a dev build" : $"the {channel} floor '{text}' is not a dev build";
             return null;
         }
         return v;
