@@ -36,6 +36,8 @@ public class InAppTests
         if (CultureInfo.CurrentCulture.Name.Length == 0)
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
         Log.Init(Path.Combine(Path.GetTempPath(), "clink-unittest"), Log.CliFile);
+        // Under Clink.exe the app is the entry assembly; its build label is read from there.
+        Assembly.SetEntryAssembly(App);
         s_before = TestRunner.Shared.Capture();
     }
 
