@@ -12,8 +12,8 @@ namespace Clink.Screenshots.Editing;
 /// </summary>
 internal sealed class ScreenshotEditorOptions
 {
-    private const string DefaultColor = "#E53935", DefaultTextColor = "#FFFFFF", DefaultBackdropColor = "#000000";
-    private const string DefaultHighlightColor = "#FFEB3B", DefaultMagnifyOutlineColor = "#FFFFFF";
+    internal const string DefaultColor = "#E53935", DefaultTextColor = "#FFFFFF", DefaultBackdropColor = "#000000";
+    internal const string DefaultHighlightColor = "#FFEB3B", DefaultMagnifyOutlineColor = "#FFFFFF";
     private const double DefaultWidth = 4, DefaultFontSize = 28, DefaultHighlightWidth = 18;
     private const double DefaultSpotDim = 0.55, DefaultMagnifyZoom = 2.0, DefaultMagnifyOutlineWidth = 3, DefaultImageOpacity = 1.0;
 
@@ -44,12 +44,6 @@ internal sealed class ScreenshotEditorOptions
 
     /// <summary>Keys a newer version wrote; kept and written back.</summary>
     [JsonExtensionData] public Dictionary<string, JsonElement>? Unknown { get; set; }
-
-    [JsonIgnore] public Color ColorValue => Parse(Color, DefaultColor);
-    [JsonIgnore] public Color TextColorValue => Parse(TextColor, DefaultTextColor);
-    [JsonIgnore] public Color BackdropColorValue => Parse(BackdropColor, DefaultBackdropColor);
-    [JsonIgnore] public Color HighlightColorValue => Parse(HighlightColor, DefaultHighlightColor);
-    [JsonIgnore] public Color MagnifyOutlineColorValue => Parse(MagnifyOutlineColor, DefaultMagnifyOutlineColor);
 
     public ScreenshotEditorOptions Clone()
     {
@@ -88,22 +82,45 @@ internal sealed class ScreenshotEditorOptions
     /// <summary>Reads "#RRGGBB" or "#AARRGGBB"; anything else is not a colour.</summary>
     public static bool TryParseColor(string? hex, out Color color)
     {
-        color = Colors.Black;
+        var ok = TryParseArgb(hex, out var v);
+        color = ok ? System.Windows.Media.Color.FromArgb((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v) : Colors.Black;
+        return ok;
+    }
+
+    /// <summary>The same reading as one ARGB number, so that tidying the settings needs no WPF.</summary>
+    private static bool TryParseArgb(string? hex, out uint argb)
+    {
+        argb = 0;
         var s = hex?.Trim();
         if (s is null || s.Length is not (7 or 9) || s[0] != '#'
             || !uint.TryParse(s.AsSpan(1), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var v))
             return false;
-        var a = s.Length == 9 ? (byte)(v >> 24) : (byte)255;
-        color = System.Windows.Media.Color.FromArgb(a, (byte)(v >> 16), (byte)(v >> 8), (byte)v);
+        argb = s.Length == 9 ? v : 0xFF000000 | v;
         return true;
     }
 
-    private static Color Parse(string? hex, string fallback) =>
+    internal static Color Parse(string? hex, string fallback) =>
         TryParseColor(hex, out var c) ? c : TryParseColor(fallback, out var f) ? f : Colors.Black;
 
     private static string Tidy(string? hex, string fallback) =>
-        TryParseColor(hex, out var c) ? ToHex(c) : fallback;
+        TryParseArgb(hex, out var v) ? v >> 24 == 255 ? $"#{v & 0xFFFFFF:X6}" : $"#{v:X8}" : fallback;
 
     private static double Clamp(double v, double min, double max, double fallback) =>
         double.IsFinite(v) ? Math.Clamp(v, min, max) : fallback;
+}
+
+/// <summary>
+/// The options' colours as WPF colours. They stand outside the class so that reading and writing the
+/// settings file, which walks the class's properties, never loads WPF.
+/// </summary>
+internal static class ScreenshotEditorColors
+{
+    extension(ScreenshotEditorOptions o)
+    {
+        public Color ColorValue => ScreenshotEditorOptions.Parse(o.Color, ScreenshotEditorOptions.DefaultColor);
+        public Color TextColorValue => ScreenshotEditorOptions.Parse(o.TextColor, ScreenshotEditorOptions.DefaultTextColor);
+        public Color BackdropColorValue => ScreenshotEditorOptions.Parse(o.BackdropColor, ScreenshotEditorOptions.DefaultBackdropColor);
+        public Color HighlightColorValue => ScreenshotEditorOptions.Parse(o.HighlightColor, ScreenshotEditorOptions.DefaultHighlightColor);
+        public Color MagnifyOutlineColorValue => ScreenshotEditorOptions.Parse(o.MagnifyOutlineColor, ScreenshotEditorOptions.DefaultMagnifyOutlineColor);
+    }
 }
