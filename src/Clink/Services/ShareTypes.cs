@@ -76,10 +76,11 @@ internal enum ConsentContext
     FirstUpload = ScreenshotUploadManual,
     ScreenshotUploadHotkey,
     ScreenshotUploadLibrary,
+    // The gate's name for an upload asked for again from the library's row, where the prompt offers automatic uploads too.
+    Retry = ScreenshotUploadLibrary,
     ScreenshotUploadSetting,
     TokenSaved,
     Proactive,
-    Retry,
 }
 
 internal enum ConsentChoice { NotNow, Enable, DontAskAgain }
