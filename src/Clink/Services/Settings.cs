@@ -82,7 +82,7 @@ internal sealed class Settings
     public double ClickVolume { get; set; } = 0.5;
     public string ClipsFolder { get; set; } = DefaultClipsFolder;
     /// <summary>The Sydalor token as DPAPI protected it for this Windows user; never the plain text.</summary>
-    public string? SydalorTokenProtected { get; set; }
+    public string? SydalorTokenProtected { get => _tokenProtected; set { _tokenProtected = value; _token = null; } }
     public bool StartMinimized { get; set; }
     public bool RunAtStartup { get; set; }
     /// <summary>The v1 toast switch; false in a file without ToastClip turns the clip toast off.</summary>
@@ -183,11 +183,12 @@ internal sealed class Settings
         get => _token ??= Unprotect(SydalorTokenProtected);
         set
         {
-            _token = string.IsNullOrEmpty(value) ? null : value;
-            SydalorTokenProtected = _token is null ? null : Protect(_token);
+            var token = string.IsNullOrEmpty(value) ? null : value;
+            SydalorTokenProtected = token is null ? null : Protect(token);
+            _token = token;
         }
     }
-    private string? _token;
+    private string? _token, _tokenProtected;
 
     /// <summary>Signs in or out: the token with the account it belongs to and how it was linked.</summary>
     public void SetSydalorToken(string? token, string? accountName, bool linkedViaConnect)

@@ -109,7 +109,7 @@ internal static class SydalorConnect
             try { await Delay(step, ct).ConfigureAwait(false); }
             catch (OperationCanceledException) { throw Cancelled(); }
             waited += step;
-            if (waited >= limit) throw Fail(ConnectFailure.Expired, "wait", 0);
+            if (waited >= limit || clock.Elapsed >= limit) throw Fail(ConnectFailure.Expired, "wait", 0);
 
             int code;
             string body;
