@@ -132,16 +132,24 @@ internal sealed class Settings
     /// <summary>The hash the signed feed gave for the staged download; only such a download is installed.</summary>
     public string? PendingUpdateSignedSha256 { get; set; }
     public string? PendingUpdateFrom { get; set; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? PendingUpdateFxVersion { get; set; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? PendingUpdateFxSha256 { get; set; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? PendingUpdateFxSignedSha256 { get; set; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? PendingUpdateFxFrom { get; set; }
     /// <summary>The lowest version the stable feed may offer (a rollback guard), this copy's own.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? FeedFloorStable { get; set; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? FeedFloorDev { get; set; }
     /// <summary>"version@time" since the feed has been failing for this version; this copy's own.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? FeedFloorFailingSince { get; set; }
     /// <summary>An encoder tuning being tried (EncoderExperiments); an unknown value is kept as it is.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? EncoderExperiment { get; set; }
     public string Theme { get; set; } = SettingsDefaults.Theme;
     public string Accent { get; set; } = SettingsDefaults.Accent;
@@ -691,11 +699,12 @@ internal sealed class Settings
             w.WriteStartObject();
             foreach (var p in s_saved)
             {
-                // The outage note is written only while there is one (UpdateFeedTests).
-                if (p.Name == nameof(FeedFloorFailingSince) && FeedFloorFailingSince is null) continue;
+                object? value = p.GetValue(this);
+                // A member marked WhenWritingNull is written only while it has a value.
+                if (value is null && p.GetCustomAttribute<JsonIgnoreAttribute>()?.Condition == JsonIgnoreCondition.WhenWritingNull) continue;
                 w.WritePropertyName(p.Name);
                 if (p.Name == nameof(SchemaVersion)) w.WriteNumberValue(CurrentSchemaVersion);
-                else JsonSerializer.Serialize(w, p.GetValue(this), p.PropertyType, s_write);
+                else JsonSerializer.Serialize(w, value, p.PropertyType, s_write);
             }
             if (Unknown is not null)
                 foreach (var (key, value) in Unknown)

@@ -386,9 +386,12 @@ internal sealed class Updater : IDisposable
         path = null;
         version = default;
         InstallProblem = null;
-        if (!Feed.On) return false;
+        // A dev instance leaves the updates folder alone.
+        if (!UpdatesEnabled) return false;
         var own = OwnPackaging;
         var (text, sha, signedSha) = Record(own);
+        // With no record of its own, nothing in its folder can be verified: it goes quietly too.
+        if (ReleaseVersion.ParseCanonical(text) is null) Sweep(UpdatesDirFor(own), (_, _) => true);
         if (ReleaseVersion.ParseCanonical(text) is { } recorded && File.Exists(FileFor(recorded, own)))
         {
             string candidate = FileFor(recorded, own);
