@@ -193,7 +193,8 @@ internal sealed class Settings
         {
             var token = string.IsNullOrEmpty(value) ? null : value;
             SydalorTokenProtected = token is null ? null : Protect(token);
-            _token = token;
+            // A token that could not be protected is not kept: the sign-in sees the difference.
+            _token = SydalorTokenProtected is null ? null : token;
         }
     }
     private string? _token, _tokenProtected;
