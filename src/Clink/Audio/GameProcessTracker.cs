@@ -37,10 +37,6 @@ internal static partial class GameProcessTracker
     [ThreadStatic]
     private static List<IntPtr> t_windows;
 
-    /// <summary>
-    /// Called once per top-level window by EnumWindows. It appends to this thread's list, so that
-    /// list must be non-null on the enumerating thread before enumeration starts.
-    /// </summary>
     /// <summary>The top-level windows, in the z-order EnumWindows gives them.</summary>
     private static unsafe List<IntPtr> TopLevelWindows()
     {
@@ -51,6 +47,10 @@ internal static partial class GameProcessTracker
         return found;
     }
 
+    /// <summary>
+    /// Called once per top-level window by EnumWindows. It appends to this thread's list, so that
+    /// list must be non-null on the enumerating thread before enumeration starts.
+    /// </summary>
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvStdcall)])]
     private static unsafe BOOL EnumProc(HWND hwnd, LPARAM lparam)
     {

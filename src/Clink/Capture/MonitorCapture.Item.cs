@@ -10,8 +10,6 @@ namespace Clink.Capture;
 
 unsafe internal sealed partial class MonitorCapture
 {
-    static readonly Guid IID_IGraphicsCaptureItem = new("79C3F95B-31F7-4EC2-A464-632EF5D30760");
-
     /// <summary>A capture item for the whole monitor, made through IGraphicsCaptureItemInterop.</summary>
     static GraphicsCaptureItem CreateItemForMonitor(nint hmonitor)
     {
@@ -23,7 +21,7 @@ unsafe internal sealed partial class MonitorCapture
             void* factory;
             ComUtil.Check(PInvoke.RoGetActivationFactory(name, &iid, &factory), "RoGetActivationFactory(GraphicsCaptureItem)");
             interop = (IGraphicsCaptureItemInterop*)factory;
-            var itemIid = IID_IGraphicsCaptureItem;
+            var itemIid = IID_GraphicsCaptureItem;
             void* item;
             ComUtil.Check(interop->CreateForMonitor((HMONITOR)hmonitor, &itemIid, &item), "IGraphicsCaptureItemInterop.CreateForMonitor");
             try { return MarshalInterface<GraphicsCaptureItem>.FromAbi((nint)item); }

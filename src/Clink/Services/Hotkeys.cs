@@ -74,7 +74,6 @@ internal static partial class Hotkeys
     [DllImport("user32.dll", EntryPoint = "keybd_event")]
     private static extern void KeybdEvent(byte vk, byte scan, uint flags, nuint extraInfo);
 
-    /// <summary>The bound actions.</summary>
     /// <summary>The name a virtual-key code is shown under, the way the keyboard labels it.</summary>
     internal static string KeyName(int vk) => vk switch
     {
@@ -119,6 +118,7 @@ internal static partial class Hotkeys
         _ => "Key" + vk.ToString("X2"),
     };
 
+    /// <summary>The bound actions.</summary>
     public static IReadOnlyList<HotkeyAction> Actions => s_actions;
     private static HotkeyAction[] s_actions = [];
 
