@@ -400,7 +400,10 @@ public partial class MainWindow
         new TrimWindow(entry, trim) { Owner = IsVisible ? this : null }.Show();
     }
 
-    private void Folder_Click(object sender, RoutedEventArgs e) => _app.OpenFolder();
+    // The settings' Open buttons carry their folder in Tag; the footer's has none and opens the clips
+    // folder. The "." makes OpenFolder open the folder itself rather than its parent.
+    private void Folder_Click(object sender, RoutedEventArgs e)
+        => _app.OpenFolder((sender as FrameworkElement)?.Tag is string { Length: > 0 } folder ? Path.Combine(folder, ".") : null);
 
     /// <summary>Saves a clip from the replay buffer now.</summary>
     private void ClipNow_Click(object sender, RoutedEventArgs e) => _app.ClipNow();
