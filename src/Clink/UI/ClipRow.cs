@@ -137,11 +137,11 @@ internal sealed class ClipRow : INotifyPropertyChanged
 
 	// ---- Share link state, which stays readable while the upload menu is closed ----
 
-	public string ShareLabel => ShareChoices.ButtonLabel(HasToken, CloudOn, HasLink);
-	public string ShareName => ShareChoices.ButtonName(HasToken, CloudOn, HasLink);
-	public bool ShareSplit => ShareChoices.IsSplit(HasToken, CloudOn, HasLink);
-	public bool SharePlainVisible => ShareChoices.PlainVisible(HasToken, CloudOn, HasLink);
-	public IReadOnlyList<ShareChoiceItem> ShareMenuItems => ShareChoices.For(HasToken, CloudOn, HasLink);
+	public string ShareLabel => ShareChoices.ButtonLabel(CloudOn, HasToken, HasLink);
+	public string ShareName => ShareChoices.ButtonName(CloudOn, HasToken, HasLink);
+	public bool ShareSplit => ShareChoices.IsSplit(CloudOn, HasToken, HasLink);
+	public bool SharePlainVisible => ShareChoices.PlainVisible(CloudOn, HasToken, HasLink);
+	public IReadOnlyList<ShareChoiceItem> ShareMenuItems => ShareChoices.For(CloudOn, HasToken, HasLink);
 
 	/// <summary>Whether the signed-in account owns a Sydalor account.</summary>
 	private static bool HasToken

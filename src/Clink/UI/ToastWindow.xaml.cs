@@ -122,7 +122,7 @@ public partial class ToastWindow : Window, ICaptureExcludedWindow
         }
         if (kind == "clip")
         {
-            ShareButton.Content = ShareChoices.ToastLabel(HasToken, CloudOn, entry?.IsShared == true);
+            ShareButton.Content = ShareChoices.ToastLabel(CloudOn, HasToken, entry?.IsShared == true);
             string? shareName = ShareChoices.ButtonName(HasToken, CloudOn, entry?.IsShared == true);
             if (shareName is not null) // default name otherwise: the visible label says what the button does
             {
@@ -437,7 +437,7 @@ public partial class ToastWindow : Window, ICaptureExcludedWindow
     /// <summary>Back to the clip's own share label and tooltip.</summary>
     private void RestoreShareLabel()
     {
-        ShareButton.Content = ShareChoices.ToastLabel(HasToken, CloudOn, Entry?.IsShared == true);
+        ShareButton.Content = ShareChoices.ToastLabel(CloudOn, HasToken, Entry?.IsShared == true);
         string? name = ShareChoices.ButtonName(HasToken, CloudOn, Entry?.IsShared == true);
         if (name is not null)
         {
