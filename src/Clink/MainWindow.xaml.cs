@@ -92,6 +92,10 @@ public partial class MainWindow
         {
             _filling = wasFilling;
         }
+        // The button and its note are in the running language; only the hint above them follows the choice.
+        LanguageRestartButton.Content = T("Restart now");
+        LanguageRestartNote.Text = T("Restarting Clink clears the replay buffer: the moments recorded just before the restart are not kept.");
+        LanguageRestartButton.ToolTip = LanguageRestartNote.Text;
         UpdateLanguageHint();
     }
 
