@@ -555,9 +555,10 @@ internal sealed class EditorCanvas : System.Windows.Controls.Canvas
             FontWeight = (existing?.Bold ?? s.Options.Bold) ? FontWeights.Bold : FontWeights.Normal,
         };
         _textBox.LostKeyboardFocus += (_, _) => { if (_textBox is not null) CommitText(); };
+        // Enter finishes the text, as the tool's tip says; Shift+Enter is a new line (AcceptsReturn).
         _textBox.PreviewKeyDown += (_, e) =>
         {
-            if (e.Key == Key.Escape) { CommitText(); Focus(); e.Handled = true; }
+            if (e.Key == Key.Escape || e.Key == Key.Enter && !Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) { CommitText(); Focus(); e.Handled = true; }
         };
         Children.Add(_textBox);
         PlaceTextBox();
@@ -622,7 +623,6 @@ internal sealed class EditorCanvas : System.Windows.Controls.Canvas
                 case Key.Y: s.Redo(); return true;
                 case Key.D: s.Duplicate(); return true;
                 case Key.V: PasteRequested?.Invoke(); return true;
-                case Key.I: InsertImageRequested?.Invoke(); return true;
                 case Key.D0 or Key.NumPad0: ZoomToFit(); return true;
                 case Key.D1 or Key.NumPad1: ZoomActual(); return true;
                 case Key.OemPlus or Key.Add: ZoomBy(1.25, new Point(ActualWidth / 2, ActualHeight / 2)); return true;
@@ -645,6 +645,8 @@ internal sealed class EditorCanvas : System.Windows.Controls.Canvas
                 return true;
             case Key.PageUp: return s.Reorder(1);
             case Key.PageDown: return s.Reorder(-1);
+            // The plain key the Insert button's tip names.
+            case Key.I: InsertImageRequested?.Invoke(); return true;
         }
         EditorTool? tool = key switch
         {
