@@ -44,6 +44,7 @@ public partial class ScreenshotEditorWindow : Window, ICaptureExcludedWindow
         _request = request;
         _session = new EditorSession(request.Document, request.Options, request.PersistOptions, 200);
 
+        Title = L.T("Clink screenshot editor");
         TitleText.Text = request.Title;
         if (!string.IsNullOrWhiteSpace(request.Hint))
         {
@@ -53,6 +54,7 @@ public partial class ScreenshotEditorWindow : Window, ICaptureExcludedWindow
         // A new capture offers Discard; reopening an existing picture offers Close. Both go
         // through the same close path.
         DiscardButton.Content = request.IsNewCapture ? L.T("Discard") : L.T("Close");
+        DoneButton.Content = L.T("Done");
         CloseButton.ToolTip = L.T("Close ({keys})", ("keys", L.Ltr("Esc")));
         DiscardButton.ToolTip = L.T("Close without saving ({keys})", ("keys", L.Ltr("Esc")));
         DoneButton.ToolTip = L.T("Save the picture, copy it and close ({keys})", ("keys", L.Ltr("Ctrl+Enter")));
