@@ -125,7 +125,7 @@ namespace Clink.Tests
     [UnitTest]
     public static void Fifty_raster_objects_warn_once_and_the_warning_comes_back_after_dropping_below()
     {
-      var session = new EditorSession(Doc(300, 200), workers: 200);
+      var session = new EditorSession(Doc(300, 200), undoLimit: 200);
       var notices = new List<string>();
       session.Notice += notices.Add;
       for (int i = 0; i < 49; i++)
@@ -148,7 +148,7 @@ namespace Clink.Tests
     [UnitTest]
     public static void Closing_the_session_stops_the_queue_and_gives_back_the_blur_planes()
     {
-      var session = new EditorSession(Doc(120, 90), workers: 200);
+      var session = new EditorSession(Doc(120, 90), undoLimit: 200);
       var canvas = CanvasOf(session, 1000, 800);
       session.Add(new SpotlightBox(0, new RectI(10, 10, 40, 30), 0.5, 4, true, 20));
       PlanePool.Return(PlanePool.Rent(131072));
@@ -163,7 +163,7 @@ namespace Clink.Tests
     [UnitTest]
     public static void The_canvas_shows_the_composite_and_only_rewrites_the_changed_part_of_the_bitmap()
     {
-      var session = new EditorSession(DocumentState.Create(Solid(100, 60, 200, 200, 200)), workers: 200);
+      var session = new EditorSession(DocumentState.Create(Solid(100, 60, 200, 200, 200)), undoLimit: 200);
       var canvas = CanvasOf(session, 1000, 800);
       Check.Equal((200, 200, 200, 255), canvas.ShownPixel(10, 10).Value, "the picture");
       var rect = session.Add(new HighlightRect(0, new RectI(5, 5, 30, 20), Color.FromRgb(255, 255, 0)));
@@ -189,7 +189,7 @@ namespace Clink.Tests
     [UnitTest]
     public static void With_the_background_queue_the_composite_arrives_on_the_dispatcher()
     {
-      var session = new EditorSession(DocumentState.Create(Solid(100, 60, 200, 200, 200)), workers: 200);
+      var session = new EditorSession(DocumentState.Create(Solid(100, 60, 200, 200, 200)), undoLimit: 200);
       var canvas = new EditorCanvas();
       canvas.Measure(new Size(800, 600));
       canvas.Arrange(new Rect(0, 0, 800, 600));
@@ -208,7 +208,7 @@ namespace Clink.Tests
       // A document reopened with effects: the user sees the empty canvas, not the raw original.
       var edited = DocumentState.Create(Solid(100, 60, 200, 200, 200))
         .Add(new HighlightRect(0, new RectI(5, 5, 30, 20), Color.FromRgb(255, 255, 0)), out _);
-      var session = new EditorSession(edited, workers: 200);
+      var session = new EditorSession(edited, undoLimit: 200);
       var canvas = new EditorCanvas();
       canvas.Measure(new Size(800, 600));
       canvas.Arrange(new Rect(0, 0, 800, 600));
@@ -227,7 +227,7 @@ namespace Clink.Tests
 
       // An adjustment-only document waits the same way.
       var adjusted = DocumentState.Create(Solid(40, 30, 200, 200, 200)) with { Adjust = new AdjustmentValues(Brightness: -50) };
-      var second = new EditorSession(adjusted, workers: 200);
+      var second = new EditorSession(adjusted, undoLimit: 200);
       var canvas2 = new EditorCanvas();
       canvas2.Attach(second);
       Check.True(canvas2.FirstCompositePending);
@@ -236,7 +236,7 @@ namespace Clink.Tests
       second.Release();
 
       // No effects at all: the base is the first composite.
-      var plain = new EditorSession(DocumentState.Create(Solid(40, 30, 200, 200, 200)), workers: 200);
+      var plain = new EditorSession(DocumentState.Create(Solid(40, 30, 200, 200, 200)), undoLimit: 200);
       var canvas3 = new EditorCanvas();
       canvas3.Attach(plain);
       Check.False(canvas3.FirstCompositePending);
@@ -269,7 +269,7 @@ namespace Clink.Tests
           Check.Equal(px(paper, x, y), px(picked, x, y), $"the source area is untouched at {x},{y}");
       Check.Equal(Magnifier.OuterRing.R, px(picked, 70, 40).R, "the copy and its outline are drawn");
       // Selected or not, the export is the same picture.
-      var session = new EditorSession(DocumentState.Create(paper), workers: 200);
+      var session = new EditorSession(DocumentState.Create(paper), undoLimit: 200);
       var selected = session.Add(new MagnifyBox(0, source, new RectI(70, 40, 40, 28), Colors.White, 3, false));
       Check.Equal(selected.Id, session.SelectedId);
       Check.Equal(picked.Pixels, session.Export().Pixels, "selected or not, the same pixels");
@@ -281,7 +281,7 @@ namespace Clink.Tests
     {
       // The saved picture has the full sharpening while the display composer defers it.
       var doc = DocumentState.Create(Noise(60, 40, 4, false));
-      var session = new EditorSession(doc, workers: 200) { ComposeSynchronously = false };
+      var session = new EditorSession(doc, undoLimit: 200) { ComposeSynchronously = false };
       session.SetAdjust(new AdjustmentValues(Sharpness: 100), true);
       var exported = session.Export();
       var expected = new BgraImage(60, 40);

@@ -48,9 +48,9 @@ internal sealed class EditorSession
     private readonly Dispatcher _dispatcher = Dispatcher.CurrentDispatcher;
 
     /// <param name="save">Where changes to the editor options are saved, on the UI thread: <see langword="null"/> in tests.</param>
-    public EditorSession(DocumentState initial, ScreenshotEditorOptions? loadedOptions = null, System.Action<ScreenshotEditorOptions>? save = null, int workers = 200)
+    public EditorSession(DocumentState initial, ScreenshotEditorOptions? loadedOptions = null, System.Action<ScreenshotEditorOptions>? save = null, int undoLimit = 200)
     {
-        _undo = new UndoStack<DocumentState>(initial, workers);
+        _undo = new UndoStack<DocumentState>(initial, undoLimit);
         _saved = initial;
         // Cloned so that normalizing and editing here never touch the caller's instance;
         // FlushOptions hands out another clone for the same reason.
