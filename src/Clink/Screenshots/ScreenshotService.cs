@@ -82,6 +82,12 @@ internal sealed class ScreenshotService
     /// </summary>
     internal Func<string, IProgress<double>?, CancellationToken, Task<SydalorUpload>>? Uploader { get; set; }
 
+    /// <summary>
+    /// Asks the consent gate in a context (its pop-up while consent is not given); set by whoever
+    /// holds the gate. Without it nothing is asked.
+    /// </summary>
+    internal Func<ConsentContext, Task<bool>>? AskConsent { get; set; }
+
     /// <summary>Puts a share link on the clipboard; false when it could not.</summary>
     internal Func<string, bool> CopyLink { get; set; } = ScreenshotClipboard.CopyText;
 
@@ -302,6 +308,13 @@ internal sealed class ScreenshotService
             _toasts.ShowScreenshot(result.Entry, state);
         }
         if (AutoUpload) _ = UploadAsync(result.Entry);
+        // Once the screenshots make the nudge due, the gate asks unasked; the ask is recorded
+        // first, so a capture while its pop-up is open does not ask again.
+        if (AskConsent is { } ask && SydalorNudge.IsDue(_settings, DateTime.UtcNow))
+        {
+            SydalorNudge.MarkPrompted(_settings, DateTime.UtcNow);
+            _ = ask(ConsentContext.Proactive);
+        }
     }
 
     private bool AutoUpload => _settings.ScreenshotUpload && _settings.SydalorConsent && _settings.CloudSharingEnabled;
@@ -670,6 +683,10 @@ internal sealed class ScreenshotService
             else _toasts.ShowProblem(L.T("Screenshot not uploaded"), skip.Toast);
             return false;
         }
+        // One upload the user asked for asks the gate first, in its own context, as the toast
+        // does; a batch item was asked for once, up front.
+        if (manual && !canContinueSydalor && !_settings.SydalorConsent && AskConsent is { } ask)
+            await ask(consentContext);
         if (!_settings.CloudSharingEnabled || !_settings.SydalorConsent || string.IsNullOrWhiteSpace(_settings.SydalorToken) || Uploader is not { } upload)
         {
             Log.Info($"screenshot: upload of {Path.GetFileName(entry.Path)} declined ({consentContext}): sharing is off or not set up");

@@ -27,6 +27,7 @@ internal sealed partial class AppController
         // The signed-in account's token, read at each upload, so a sign-in later is used.
         Uploader = (path, progress, ct) => SydalorClient.UploadAsync(Settings.SydalorToken ?? "", path, null, progress, ct,
             Settings.SydalorImageUploadUrl),
+        AskConsent = EnsureSydalorConsentAsync,
     };
 
     /// <summary>A test's own screenshot service, in place of the real one.</summary>
