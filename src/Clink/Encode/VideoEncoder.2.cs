@@ -105,7 +105,11 @@ internal sealed partial class VideoEncoder : IDisposable
             throw new InvalidOperationException(
                 $"H.264 encoders stop at {MaxH264Side} px per side and the output is {cfg.Width}x{cfg.Height}; pick HEVC or a lower resolution.");
         var outSub = SubtypeFor(cfg.Codec);
-        _mft = FindHardwareEncoder(outSub, out var name);
+        // On the adapter of the device, the capture's GPU: an encoder on another GPU can't take its frames.
+        IMFTransform* mft = null;
+        var name = FindHardwareEncoder(outSub, _d3d.AdapterLuid, &mft)
+            ?? throw new InvalidOperationException("No hardware video encoder for this codec was found.");
+        _mft = mft;
         EncoderName = name;
         Log.Info($"Video encoder: {name} ({cfg.CodecName}{(cfg.Av1 ? ", experimental" : "")}) {cfg.Width}x{cfg.Height}@{cfg.Fps} {cfg.BitrateBps / 1e6:0.#} Mbps");
 

@@ -39,32 +39,48 @@ sealed class AudioTrackDesc
 // The encoder's search, its output and its teardown (the rest is in VideoEncoder.2.cs).
 internal sealed partial class VideoEncoder
 {
-    /// <summary>The first hardware encoder Media Foundation lists for the subtype, activated.</summary>
-    private static unsafe IMFTransform* FindHardwareEncoder(Guid subtype, out string name)
+    /// <summary>
+    /// The friendly name of the first hardware encoder Media Foundation lists for the subtype on the
+    /// adapter with <paramref name="adapter"/> (any adapter when null; MFTEnum2 with
+    /// MFT_ENUM_ADAPTER_LUID), or null when there is none. With <paramref name="mft"/>, the first of
+    /// them that activates is handed out there, named: the encoder must belong to the GPU of the
+    /// device it is given (MFT_MESSAGE_SET_D3D_MANAGER). The codec probe (Capabilities) only names it.
+    /// </summary>
+    internal static unsafe string? FindHardwareEncoder(Guid subtype, LUID? adapter, IMFTransform** mft = null)
     {
         var output = new MFT_REGISTER_TYPE_INFO { guidMajorType = PInvoke.MFMediaType_Video, guidSubtype = subtype };
+        IMFAttributes* attributes = null;
         IMFActivate** list = null;
         uint count = 0;
-        ComUtil.Check(PInvoke.MFTEnumEx(PInvoke.MFT_CATEGORY_VIDEO_ENCODER,
-            MFT_ENUM_FLAG.MFT_ENUM_FLAG_HARDWARE | MFT_ENUM_FLAG.MFT_ENUM_FLAG_SORTANDFILTER, null, &output, &list, &count), "MFTEnumEx");
         try
         {
+            if (adapter is { } luid)
+            {
+                ComUtil.Check(PInvoke.MFCreateAttributes(&attributes, 1), "MFCreateAttributes");
+                var key = PInvoke.MFT_ENUM_ADAPTER_LUID;
+                ComUtil.Check(attributes->SetBlob(&key, (byte*)&luid, (uint)sizeof(LUID)), "SetBlob(MFT_ENUM_ADAPTER_LUID)");
+            }
+            ComUtil.Check(PInvoke.MFTEnum2Native(PInvoke.MFT_CATEGORY_VIDEO_ENCODER,
+                (uint)(MFT_ENUM_FLAG.MFT_ENUM_FLAG_HARDWARE | MFT_ENUM_FLAG.MFT_ENUM_FLAG_SORTANDFILTER),
+                null, &output, attributes, &list, &count), "MFTEnum2");
             for (uint i = 0; i < count; i++)
             {
                 var found = GetString((IMFAttributes*)list[i], PInvoke.MFT_FRIENDLY_NAME_Attribute) ?? "hardware encoder";
+                if (mft == null) return found;
                 var iid = typeof(IMFTransform).GUID;
-                void* mft;
-                var hr = list[i]->ActivateObject(&iid, &mft);
-                if (hr.Succeeded) { name = found; return (IMFTransform*)mft; }
+                void* activated;
+                var hr = list[i]->ActivateObject(&iid, &activated);
+                if (hr.Succeeded) { *mft = (IMFTransform*)activated; return found; }
                 Log.Warn($"Video encoder {found} could not be activated: 0x{(uint)hr.Value:X8}");
             }
+            return null;
         }
         finally
         {
             for (uint i = 0; i < count; i++) list[i]->Release();
-            PInvoke.CoTaskMemFree(list);
+            if (list != null) PInvoke.CoTaskMemFree(list);
+            if (attributes != null) attributes->Release();
         }
-        throw new InvalidOperationException("No hardware video encoder for this codec was found.");
     }
 
     /// <summary>One METransformHaveOutput: the frame goes to <see cref="OnOutput"/>.</summary>

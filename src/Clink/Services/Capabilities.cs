@@ -146,7 +146,7 @@ namespace Clink.Services
             return effective;
         }
 
-        static IReadOnlyList<CodecInfo> Probe(MonitorInfo? monitor)
+        static unsafe IReadOnlyList<CodecInfo> Probe(MonitorInfo? monitor)
         {
             // Probe against the adapter driving the monitor; without one, any adapter's encoder counts.
             LUID luid = default;
@@ -177,7 +177,7 @@ namespace Clink.Services
                     // When the monitor's adapter isn't found, a null LUID is passed, so any
                     // adapter's hardware encoder counts as support.
                     LUID? probedLuid = haveAdapter ? luid : null;
-                    encoderName = FirstHardwareEncoder(subtype, probedLuid);
+                    encoderName = VideoEncoder.FindHardwareEncoder(subtype, probedLuid);
                     if (encoderName == null)
                         reason = NotSupportedReason;
                 }
