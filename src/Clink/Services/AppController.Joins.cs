@@ -248,7 +248,8 @@ internal sealed partial class AppController
 
     // ------------------------------------------------------------------ recordings, saves and the exit
 
-    /// <summary>Recordings left unfinished by a crash are rebuilt and put in the library, off the UI thread.</summary>
+    /// <summary>Recordings left unfinished by a crash are rebuilt and put in the library, off the UI thread;
+    /// the count is said, and each one that could not be recovered (its files are kept) is a problem notice.</summary>
     internal Task RecoverRecordingsAsync() => Task.Run(() =>
     {
         lock (_recoverGate)
@@ -259,6 +260,11 @@ internal sealed partial class AppController
             foreach (var r in found.Where(r => r.Path is not null))
                 _ui.BeginInvoke(() => AddRecording(r.Path!, r.DurationSeconds, r.SizeBytes, r.Game, r.AudioTracks));
             if (found.Count > 0) Log.Info($"recovered {found.Count} unfinished recording(s)");
+            var recovered = found.Count(r => r.Path is not null);
+            if (recovered > 0) _ui.BeginInvoke(() => Say(RecordingPolicy.RecoveredTitleNote(recovered)));
+            foreach (var r in found)
+                if (RecordingPolicy.Problem(r) is { } problem)
+                    _ui.BeginInvoke(() => NotifyProblem(problem.title, problem.detail));
         }
     });
 
