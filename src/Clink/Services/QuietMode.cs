@@ -4,6 +4,7 @@ using System.Windows.Media;
 using Clink.Services.Localization;
 using Windows.Win32;
 using Windows.Win32.Foundation;
+using Windows.Win32.UI.WindowsAndMessaging;
 
 namespace Clink.Services;
 
@@ -72,9 +73,11 @@ internal static class QuietMode
     private static readonly QuietForegroundGuard s_guard = new();
     private static Windows.Win32.UI.Accessibility.WINEVENTPROC? s_proc;
     private static nint s_hook;
+    private static nint s_showHook;
     private static readonly HashSet<nint> s_hidden = [];
 
-    /// <summary>Watches foreground changes, to hand the foreground back when one of ours takes it.</summary>
+    /// <summary>Watches foreground changes, to hand the foreground back when one of ours takes it, and the
+    /// windows this process shows, to conceal each of ours as it appears (message boxes and popups too).</summary>
     public static void InstallWindowHook()
     {
         if (s_hook != 0) return;
@@ -82,17 +85,23 @@ internal static class QuietMode
         s_hook = PInvoke.SetWinEventHook(PInvoke.EVENT_SYSTEM_FOREGROUND, PInvoke.EVENT_SYSTEM_FOREGROUND, 0, s_proc, 0, 0,
             PInvoke.WINEVENT_OUTOFCONTEXT);
         if (s_hook == 0) Log.Warn("quiet: the foreground hook could not be set");
+        s_showHook = PInvoke.SetWinEventHook(PInvoke.EVENT_OBJECT_SHOW, PInvoke.EVENT_OBJECT_SHOW, 0, s_proc,
+            (uint)Environment.ProcessId, 0, PInvoke.WINEVENT_OUTOFCONTEXT);
+        if (s_showHook == 0) Log.Warn("quiet: the window hook could not be set");
     }
 
     public static void RemoveWindowHook()
     {
         if (s_hook != 0) PInvoke.UnhookWinEvent(s_hook);
+        if (s_showHook != 0) PInvoke.UnhookWinEvent(s_showHook);
         s_hook = 0;
+        s_showHook = 0;
         s_proc = null;
         s_guard.Reset();
     }
 
-    /// <summary>Every window of ours is concealed as it gets its handle, unless it is an overlay.</summary>
+    /// <summary>Every WPF window of ours is concealed once more when it has loaded, after its first layout,
+    /// unless it is an overlay (the window hook concealed it as it was shown).</summary>
     public static void RegisterWindowHandlers()
     {
         EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent, new RoutedEventHandler((sender, _) =>
@@ -107,6 +116,11 @@ internal static class QuietMode
     {
         try
         {
+            if (evt == PInvoke.EVENT_OBJECT_SHOW)
+            {
+                if (idObject == PInvoke.OBJID_WINDOW && idChild == 0 && Classify(hwnd) == QuietWindowKind.Ours) Conceal(hwnd);
+                return;
+            }
             uint pid = 0;
             PInvoke.GetWindowThreadProcessId((HWND)hwnd, &pid);
             bool own = pid == (uint)Environment.ProcessId;
@@ -118,6 +132,22 @@ internal static class QuietMode
         {
             Log.Warn("quiet: foreground " + ex.Message);
         }
+    }
+
+    /// <summary>What a window of this process is, by what Windows says of it (QuietWindows.Classify).</summary>
+    private static unsafe QuietWindowKind Classify(nint hwnd)
+    {
+        var h = (HWND)hwnd;
+        var style = (uint)PInvoke.GetWindowLongPtr(h, WINDOW_LONG_PTR_INDEX.GWL_STYLE);
+        // A top-level window's parent is the desktop; a message-only window's is the message root
+        // (a child's is its parent window, which Classify tells by the child style).
+        bool messageOnly = PInvoke.GetAncestor(h, GET_ANCESTOR_FLAGS.GA_PARENT) != PInvoke.GetDesktopWindow();
+        Span<char> name = stackalloc char[257];
+        var className = new string(name[..PInvoke.GetClassName(h, name)]);
+        var text = stackalloc char[256];
+        var title = new string(text, 0, PInvoke.GetWindowText(h, (PWSTR)text, 256));
+        // GetClassName spells the standard dialog's atom as "#32770", which Classify takes as well.
+        return QuietWindows.Classify(messageOnly, style, 0, className, title, IsCreatingOverlay);
     }
 
     private static unsafe bool IsUsable(nint hwnd)
@@ -147,8 +177,12 @@ internal static class QuietMode
     /// <summary>Leaves a window one pixel column over the right-most monitor, so Windows still counts it as on screen.</summary>
     public static void Conceal(nint hwnd)
     {
-        if (HwndSource.FromHwnd(hwnd)?.RootVisual is not Window w) return;
         s_hidden.Add(hwnd);
+        if (HwndSource.FromHwnd(hwnd)?.RootVisual is not Window w)
+        {
+            ConcealNative(hwnd);
+            return;
+        }
         var size = new Size(double.IsNaN(w.Width) ? w.ActualWidth : w.Width, double.IsNaN(w.Height) ? w.ActualHeight : w.Height);
         var dpi = VisualTreeHelper.GetDpi(w);
         var monitors = System.Windows.Forms.Screen.AllScreens
@@ -158,6 +192,20 @@ internal static class QuietMode
         var at = QuietPlacement.Sliver(monitors, size) ?? QuietPlacement.OffScreen(VirtualScreen, size);
         w.Left = at.X;
         w.Top = at.Y;
+    }
+
+    /// <summary>A window that is no WPF Window (a message box, a dialog, a popup such as a combo's drop-down)
+    /// is moved in pixels, without activating it.</summary>
+    private static void ConcealNative(nint hwnd)
+    {
+        if (!PInvoke.GetWindowRect((HWND)hwnd, out var r)) return;
+        var size = new Size(r.right - r.left, r.bottom - r.top);
+        var monitors = System.Windows.Forms.Screen.AllScreens
+            .Select(s => new Rect(s.Bounds.X, s.Bounds.Y, s.Bounds.Width, s.Bounds.Height)).ToList();
+        var all = System.Windows.Forms.SystemInformation.VirtualScreen;
+        var at = QuietPlacement.Sliver(monitors, size) ?? QuietPlacement.OffScreen(new Rect(all.X, all.Y, all.Width, all.Height), size);
+        PInvoke.SetWindowPos((HWND)hwnd, default, (int)at.X, (int)at.Y, 0, 0,
+            SET_WINDOW_POS_FLAGS.SWP_NOSIZE | SET_WINDOW_POS_FLAGS.SWP_NOZORDER | SET_WINDOW_POS_FLAGS.SWP_NOACTIVATE);
     }
 
     private static Rect VirtualScreen => new(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop,
