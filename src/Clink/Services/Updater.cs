@@ -81,8 +81,10 @@ internal sealed class Updater : IDisposable
 
     public static string UpdatesDirFor(Packaging packaging)
     {
+        // Every mode's updates folder is the layout's; without a usable %LOCALAPPDATA% there is none.
         string root = UpdatesDirOverride
-            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Clink", "updates");
+            ?? AppLayout.ForCurrentProcess(AppController.IsDev).UpdatesDir
+            ?? throw new InvalidOperationException("no usable local app data folder for the updates");
         TestGuard.Check(root);
         return packaging == Packaging.Framework ? Path.Combine(root, "fx") : root;
     }
