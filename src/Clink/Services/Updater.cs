@@ -1216,6 +1216,8 @@ internal sealed class Updater : IDisposable
             Log.Warn("update: " + ElevatedReason);
             return 3;
         }
+        // Opened only once the refusal is past, so a refused apply writes nothing anywhere.
+        Log.Init(Settings.Dir, Log.CliFile);
         try
         {
             if (int.TryParse(args[at + 2], NumberStyles.None, CultureInfo.InvariantCulture, out int pid))
