@@ -403,7 +403,7 @@ public partial class App : System.Windows.Application
             Minimized: args.Any(a => a.Equals("--minimized", StringComparison.OrdinalIgnoreCase)),
             SetupContinue: args.Any(a => a.Equals("--setup-continue", StringComparison.OrdinalIgnoreCase)),
             Elevated: elevated,
-            Location: InstallLocation.Classify(exe, InstallEnvironment.ForThisMachine()),
+            Location: InstallLocation.Classify(exe, InstallEnvironment.FromSystem()),
             MovedFrom: movedFrom!, MovedFromSha256: movedSha!);
         var mode = FirstRun.Decide(inputs);
         Log.Info("first run: " + mode);
