@@ -27,6 +27,8 @@ internal sealed record DevOptions(string Folder, bool BindHotkeys)
     private const string DemoStatus_ = "--dev-demo-status";
     private const string Language_ = "--dev-language";
     private const string AcceptImport_ = "--dev-accept-import";
+    // Read by the first run (FirstRunInputs.DevFirstRun); here it only has to pass as a dev switch.
+    private const string FirstRun_ = "--dev-first-run";
     private const string PackagesRoot_ = "--packages-root";
 
     /// <summary>The fake Packages folder given with --packages-root (the real one is refused).</summary>
@@ -135,6 +137,7 @@ internal sealed record DevOptions(string Folder, bool BindHotkeys)
         var token = false;
         var record = false;
         var acceptImport = false;
+        var firstRun = false;
         var packagesRootSeen = false;
         var quiet = false;
         var quietRecord = false;
@@ -189,6 +192,7 @@ internal sealed record DevOptions(string Folder, bool BindHotkeys)
                         string.Join(", ", Clink.Services.Localization.L.Known.Select(k => k.Code)));
             }
             else if (Is(a, AcceptImport_)) acceptImport = true;
+            else if (Is(a, FirstRun_)) firstRun = true;
             else if (Is(a, PackagesRoot_))
             {
                 packagesRootSeen = true;
@@ -198,15 +202,15 @@ internal sealed record DevOptions(string Folder, bool BindHotkeys)
             {
                 // written with level dashes or anything else around it, a switch must not
                 // pass as a folder or be ignored: say it, the user wrote two plain hyphens
-                throw new ArgumentException(Shown(a) + " is not a dev switch (they are --dev [folder] or --dev=<folder>, --dev-hotkeys, --dev-record, --dev-quiet, --dev-quiet-record, --dev-no-marker, --dev-demo-status <game>, --dev-language <code>, --dev-token, --dev-accept-import and --packages-root <folder>, written with two plain hyphens and nothing around them; a folder is written with its path, like .\\devdata)");
+                throw new ArgumentException(Shown(a) + " is not a dev switch (they are --dev [folder] or --dev=<folder>, --dev-hotkeys, --dev-record, --dev-quiet, --dev-quiet-record, --dev-no-marker, --dev-demo-status <game>, --dev-language <code>, --dev-token, --dev-accept-import, --dev-first-run and --packages-root <folder>, written with two plain hyphens and nothing around them; a folder is written with its path, like .\\devdata)");
             }
         }
 
         if (!devSeen)
         {
             // switches that only work with --dev must not pass silently as normal launches
-            if (hotkeys || token || record || acceptImport || packagesRootSeen || quiet || quietRecord || noMarker || demoStatusSeen || languageSeen)
-                throw new ArgumentException("--dev-hotkeys, --dev-record, --dev-quiet, --dev-quiet-record, --dev-no-marker, --dev-demo-status, --dev-language, --dev-token, --dev-accept-import and --packages-root only work together with --dev [folder]");
+            if (hotkeys || token || record || acceptImport || firstRun || packagesRootSeen || quiet || quietRecord || noMarker || demoStatusSeen || languageSeen)
+                throw new ArgumentException("--dev-hotkeys, --dev-record, --dev-quiet, --dev-quiet-record, --dev-no-marker, --dev-demo-status, --dev-language, --dev-token, --dev-accept-import, --dev-first-run and --packages-root only work together with --dev [folder]");
             return null;
         }
 
@@ -493,7 +497,7 @@ internal sealed record DevOptions(string Folder, bool BindHotkeys)
             }
             if (a.StartsWith(DevEquals, StringComparison.OrdinalIgnoreCase) ||
                 Is(a, Hotkeys) || Is(a, Token) || Is(a, Record_) ||
-                Is(a, Quiet_) || Is(a, QuietRecord_) || Is(a, NoMarker_) || Is(a, AcceptImport_))
+                Is(a, Quiet_) || Is(a, QuietRecord_) || Is(a, NoMarker_) || Is(a, AcceptImport_) || Is(a, FirstRun_))
                 continue;
             list.Add(a);
         }
