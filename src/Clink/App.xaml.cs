@@ -382,9 +382,9 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>
-    /// The first-run step of this launch (FirstRun.Decide). A full first run installs Clink into the
-    /// user's Programs folder with a Start-menu shortcut and hands over to the installed copy: null
-    /// then, and this process ends. The installed copy's continuation recycles the file the user
+    /// The first-run step of this launch (FirstRun.Decide). A full first run asks, then installs Clink
+    /// into the user's Programs folder with a Start-menu shortcut and hands over to the installed copy:
+    /// null then, and this process ends. The installed copy's continuation recycles the file the user
     /// started from. Any first run shows the window.
     /// </summary>
     private static FirstRunMode? FirstRunFlow(string[] args, DevOptions? dev, Settings settings, bool fresh)
@@ -412,20 +412,33 @@ public partial class App : System.Windows.Application
         {
             var cleanup = SelfInstall.CleanupOldCopy(movedFrom!, movedSha!, exe, sys, elevated);
             Log.Info("first run: the copy started from: " + cleanup);
-            return mode;
         }
-        if (mode != FirstRunMode.Full || AppController.OwnFileVersion() is not { } version) return mode;
-        string target = SelfInstall.DefaultTargetFolder(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
-        var plan = SelfInstall.Plan(exe, dev?.Folder ?? target, elevated, version, sys, dev?.Folder);
-        var result = SelfInstall.Execute(plan, Environment.ProcessId, null, sys);
-        if (result.Error is not null) Log.Warn("first run: install: " + result.Error);
-        if (result.Outcome == RelocationOutcome.Moved)
+        else if (mode == FirstRunMode.Full && AppController.OwnFileVersion() is { } version)
         {
-            var shortcut = Shortcuts.Create(dev?.Folder ?? Environment.GetFolderPath(Environment.SpecialFolder.Programs),
-                plan.Target, devFolder: dev?.Folder);
-            Log.Info("first run: shortcut: " + shortcut.Outcome);
+            string target = SelfInstall.DefaultTargetFolder(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+            var plan = SelfInstall.Plan(exe, dev?.Folder ?? target, elevated, version, sys, dev?.Folder);
+            // The confirmation the plan is made for: only a move or a start of the installed copy
+            // is asked, and on No this copy runs from where it is.
+            if (plan.Kind is RelocationKind.Install or RelocationKind.LaunchExisting
+                && UI.Dialog.Show(null, L.T("Install Clink in {folder} and run it from there?\n\nChoose No to run Clink from where it is now.",
+                    ("folder", L.Ltr(Path.GetDirectoryName(plan.Target) ?? plan.Target))),
+                    MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) != MessageBoxResult.Yes)
+                Log.Info("first run: install declined, running from " + exe);
+            else
+            {
+                // A dev instance's installed copy keeps its dev switches, or it would start as a real one.
+                var result = SelfInstall.Execute(plan, Environment.ProcessId, dev is not null ? AppController.DevSwitches() : null, sys);
+                if (result.Error is not null) Log.Warn("first run: install: " + result.Error);
+                if (result.Outcome == RelocationOutcome.Moved)
+                {
+                    var shortcut = Shortcuts.Create(dev?.Folder ?? Environment.GetFolderPath(Environment.SpecialFolder.Programs),
+                        plan.Target, devFolder: dev?.Folder);
+                    Log.Info("first run: shortcut: " + shortcut.Outcome);
+                }
+                if (result.ShouldExit) return null;
+            }
         }
-        return result.ShouldExit ? null : mode;
+        return mode;
     }
 
     private static void ApplyLanguage(Settings settings)
