@@ -385,7 +385,7 @@ public partial class App : System.Windows.Application
     /// The first-run step of this launch (FirstRun.Decide). A full first run asks, then installs Clink
     /// into the user's Programs folder with a Start-menu shortcut and hands over to the installed copy:
     /// null then, and this process ends. The installed copy's continuation recycles the file the user
-    /// started from. Any first run shows the window.
+    /// started from. Any first run that goes on here shows the setup window, then the main window.
     /// </summary>
     private static FirstRunMode? FirstRunFlow(string[] args, DevOptions? dev, Settings settings, bool fresh)
     {
@@ -437,6 +437,15 @@ public partial class App : System.Windows.Application
                 }
                 if (result.ShouldExit) return null;
             }
+        }
+        if (mode is FirstRunMode.Full or FirstRunMode.OptionsOnly)
+        {
+            // The Options step, before the main window exists: closing it must not count as the
+            // app's last window closing.
+            var shutdownMode = Current.ShutdownMode;
+            Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            try { new UI.SetupWindow(settings).ShowDialog(); }
+            finally { Current.ShutdownMode = shutdownMode; }
         }
         return mode;
     }
