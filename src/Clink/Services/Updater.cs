@@ -81,8 +81,10 @@ internal sealed class Updater : IDisposable
 
     public static string UpdatesDirFor(Packaging packaging)
     {
+        // Every mode's updates folder is the layout's; without a usable %LOCALAPPDATA% there is none.
         string root = UpdatesDirOverride
-            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Clink", "updates");
+            ?? AppLayout.ForCurrentProcess(AppController.IsDev).UpdatesDir
+            ?? throw new InvalidOperationException("no usable local app data folder for the updates");
         TestGuard.Check(root);
         return packaging == Packaging.Framework ? Path.Combine(root, "fx") : root;
     }
@@ -1214,6 +1216,8 @@ internal sealed class Updater : IDisposable
             Log.Warn("update: " + ElevatedReason);
             return 3;
         }
+        // Opened only once the refusal is past, so a refused apply writes nothing anywhere.
+        Log.Init(Settings.Dir, Log.CliFile);
         try
         {
             if (int.TryParse(args[at + 2], NumberStyles.None, CultureInfo.InvariantCulture, out int pid))
