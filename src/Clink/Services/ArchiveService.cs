@@ -1,5 +1,10 @@
 using System.Globalization;
+using System.Runtime.InteropServices;
 using Clink.Services.Localization;
+using Microsoft.Win32.SafeHandles;
+using Windows.Win32;
+using Windows.Win32.Foundation;
+using Windows.Win32.Storage.FileSystem;
 
 namespace Clink.Services;
 
@@ -16,7 +21,7 @@ internal sealed class ArchiveService : IDisposable
     private const string PartSuffix = ".clinkpart";
 
     /// <summary>A clip written to this recently may still be being written: it waits for a later run.</summary>
-    public const int MinAgeSeconds = 60;
+    public const int MinAgeSeconds = 30;
 
     private static readonly TimeSpan Period = TimeSpan.FromMinutes(5);
     private static readonly TimeSpan SoonAfterManual = TimeSpan.FromMinutes(1);
@@ -110,14 +115,15 @@ internal sealed class ArchiveService : IDisposable
         catch (Exception) { return -1; }
     }
 
-    private List<ClipEntry> Candidates(ArchiveScope scope)
+    /// <summary>The clips a run takes now, leaving out those that <paramref name="stayed"/> in this run: they still count in the folder's size.</summary>
+    private List<ClipEntry> Candidates(ArchiveScope scope, ISet<string>? stayed = null)
     {
         string folder = _settings.ClipsFolder;
         var entries = _library.Entries;
         long localBytes = entries.Where(e => !e.IsArchived && IsSameFolder(DirOf(e.Path), folder))
             .Select(SizeOf).Where(s => s > 0).Sum();
-        return SelectCandidates(entries, folder, scope, _settings.ArchiveAfterDays, _settings.ArchiveWhenLocalExceedsGB,
-            localBytes, DateTime.Now, SizeOf);
+        return SelectCandidates(stayed is null ? entries : entries.Where(e => !stayed.Contains(e.Path)), folder, scope,
+            _settings.ArchiveAfterDays, _settings.ArchiveWhenLocalExceedsGB, localBytes, DateTime.Now, SizeOf);
     }
 
     public ArchivePreview Preview()
@@ -323,13 +329,24 @@ internal sealed class ArchiveService : IDisposable
 
     private ArchiveRunResult Move(ArchiveScope scope, Func<bool> throttle, IProgress<ArchiveProgress>? progress, CancellationToken ct)
     {
-        var picked = Candidates(scope == ArchiveScope.DueByRules ? ArchiveScope.Due : scope);
+        var rules = scope == ArchiveScope.DueByRules ? ArchiveScope.Due : scope;
+        var picked = Candidates(rules);
+        var stayed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         string archive = _settings.ArchivePath!;
-        int moved = 0, inUse = 0, tooNew = 0, failed = 0;
+        int moved = 0, inUse = 0, tooNew = 0, failed = 0, movedBefore = 0;
         long bytes = 0;
         string? problem = null;
-        for (int i = 0; i < picked.Count; i++)
+        for (int i = 0; ; i++)
         {
+            if (i > 0 && moved == movedBefore)
+            {
+                // The clip before stayed (open, too new, refused) and still counts in the folder's
+                // size: the rules choose again without it, so the size rule takes the next clip.
+                stayed.Add(picked[i - 1].Path);
+                picked = [.. picked.Take(i), .. Candidates(rules, stayed)];
+            }
+            if (i >= picked.Count) break;
+            movedBefore = moved;
             if (ct.IsCancellationRequested)
                 return new ArchiveRunResult(picked.Count, moved, inUse, tooNew, failed, bytes, problem, true);
             var entry = picked[i];
@@ -473,7 +490,7 @@ internal sealed class ArchiveService : IDisposable
 
     internal enum FileVerdict { Movable, TooNew, Link, Gone }
 
-    /// <summary>A link (symbolic, junction) is never moved or deleted through; a clip written in the last minute is too new.</summary>
+    /// <summary>A link (symbolic, junction) is never moved or deleted through; a clip written in the last <see cref="MinAgeSeconds"/> is too new.</summary>
     internal static FileVerdict Judge(FileInfo file, DateTime nowUtc)
     {
         if (IsLink(file)) return FileVerdict.Link;
@@ -495,24 +512,25 @@ internal sealed class ArchiveService : IDisposable
     internal enum GuardResult { Ready, CopyMissing, CopyDiffers, Changed, InUse, Denied, SameFile, Gone }
 
     /// <summary>
-    /// Holds the archive copy open (so nothing can change or remove it) and the clip open with no
-    /// sharing but delete, having checked that the copy is complete and distinct and that the clip
-    /// is still the file that was copied; only then may the clip be deleted, through this guard.
+    /// Holds the archive copy open (so nothing can change or remove it) and the clip open, with the
+    /// right to delete it, sharing nothing but delete, having checked that the copy is complete and
+    /// distinct and that the clip is still the file that was copied; only then may the clip be
+    /// deleted, through this guard's handle.
     /// </summary>
     internal sealed class DeleteGuard : IDisposable
     {
         private readonly FileStream _copy;
-        private readonly FileStream _clip;
+        private readonly SafeFileHandle _clip;
         private readonly string _clipPath;
 
-        private DeleteGuard(FileStream copy, FileStream clip, string clipPath)
+        private DeleteGuard(FileStream copy, SafeFileHandle clip, string clipPath)
         {
             _copy = copy;
             _clip = clip;
             _clipPath = clipPath;
         }
 
-        internal static DeleteGuard? OpenCore(string clip, string copy, long length, DateTime lastWriteUtc,
+        internal static unsafe DeleteGuard? OpenCore(string clip, string copy, long length, DateTime lastWriteUtc,
             out GuardResult result, out ArchiveProblem? problem)
         {
             problem = null;
@@ -552,7 +570,7 @@ internal sealed class ArchiveService : IDisposable
                 {
                     copyStream.Dispose();
                     result = GuardResult.Denied;
-                    problem = ArchiveProblem.Of("Clink cannot delete the local clip {file}", ("file", name));
+                    problem = ArchiveProblem.Of("Clink cannot delete the local clip {file}: access denied", ("file", name));
                     return null;
                 }
                 if (info.Length != length || info.LastWriteTimeUtc != lastWriteUtc)
@@ -561,26 +579,25 @@ internal sealed class ArchiveService : IDisposable
                     result = GuardResult.Changed;
                     return null;
                 }
-                FileStream clipStream;
-                try
-                {
-                    clipStream = new FileStream(clip, FileMode.Open, FileAccess.Read, FileShare.Delete);
-                }
-                catch (UnauthorizedAccessException)
-                {
-                    copyStream.Dispose();
-                    result = GuardResult.Denied;
-                    problem = ArchiveProblem.Of("Clink cannot delete the local clip {file}", ("file", name));
-                    return null;
-                }
-                catch (IOException)
+                HANDLE opened;
+                fixed (char* path = clip)
+                    opened = PInvoke.CreateFile(path, PInvoke.GENERIC_READ | PInvoke.DELETE, FILE_SHARE_MODE.FILE_SHARE_DELETE, null,
+                        FILE_CREATION_DISPOSITION.OPEN_EXISTING, FILE_FLAGS_AND_ATTRIBUTES.FILE_ATTRIBUTE_NORMAL, default);
+                int error = Marshal.GetLastPInvokeError();
+                var clipHandle = new SafeFileHandle((nint)opened.Value, ownsHandle: true);
+                if (clipHandle.IsInvalid)
                 {
                     copyStream.Dispose();
-                    result = GuardResult.InUse;
+                    if (error == (int)WIN32_ERROR.ERROR_ACCESS_DENIED)
+                    {
+                        result = GuardResult.Denied;
+                        problem = ArchiveProblem.Of("Clink cannot delete the local clip {file}: access denied", ("file", name));
+                    }
+                    else result = GuardResult.InUse;
                     return null;
                 }
                 result = GuardResult.Ready;
-                return new DeleteGuard(copyStream, clipStream, clip);
+                return new DeleteGuard(copyStream, clipHandle, clip);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
@@ -590,29 +607,30 @@ internal sealed class ArchiveService : IDisposable
             }
         }
 
-        /// <summary>Deletes the clip while both are held; false with the reason when Windows refuses.</summary>
-        internal bool DeleteCore(out GuardResult result, out ArchiveProblem? problem)
+        /// <summary>
+        /// Deletes the clip while both are held, through the handle that was checked: a file a trim's
+        /// "Replace the original" put under the clip's name meanwhile is not the one deleted. False
+        /// with the reason when Windows refuses.
+        /// </summary>
+        internal unsafe bool DeleteCore(out GuardResult result, out ArchiveProblem? problem)
         {
             problem = null;
-            try
+            TestGuard.Check(_clipPath);
+            var disposition = new FILE_DISPOSITION_INFO { DeleteFile = true };
+            if (PInvoke.SetFileInformationByHandle(new HANDLE(_clip.DangerousGetHandle()), FILE_INFO_BY_HANDLE_CLASS.FileDispositionInfo,
+                    &disposition, (uint)sizeof(FILE_DISPOSITION_INFO)))
             {
-                TestGuard.Check(_clipPath);
-                File.Delete(_clipPath);
+                // The file goes when its last handle closes: the guard's, closed here, so it is gone
+                // before the library points at the archive.
+                _clip.Dispose();
                 result = GuardResult.Ready;
                 return true;
             }
-            catch (UnauthorizedAccessException ex)
-            {
-                result = GuardResult.Denied;
-                problem = ArchiveProblem.Of("{file} could not be deleted: {reason}", ("file", Path.GetFileName(_clipPath)), ("reason", ex.Message));
-                return false;
-            }
-            catch (IOException ex)
-            {
-                result = GuardResult.InUse;
-                problem = ArchiveProblem.Of("{file} could not be deleted: {reason}", ("file", Path.GetFileName(_clipPath)), ("reason", ex.Message));
-                return false;
-            }
+            int error = Marshal.GetLastPInvokeError();
+            result = error == (int)WIN32_ERROR.ERROR_ACCESS_DENIED ? GuardResult.Denied : GuardResult.InUse;
+            problem = ArchiveProblem.Of("{file} could not be deleted: {reason}", ("file", Path.GetFileName(_clipPath)),
+                ("reason", Marshal.GetPInvokeErrorMessage(error)));
+            return false;
         }
 
         public void Dispose()

@@ -4,5 +4,6 @@ namespace Windows.Win32.Foundation;
 internal enum WIN32_ERROR : uint
 {
     ERROR_SUCCESS = 0U,
+    ERROR_ACCESS_DENIED = 5U,
     ERROR_INSUFFICIENT_BUFFER = 122U,
 }
