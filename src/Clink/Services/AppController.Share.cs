@@ -316,20 +316,37 @@ internal sealed partial class AppController
             if (ct.IsCancellationRequested) return new BulkSaveResult(saved, entries.Count, folder, firstError!, true, unreachable, busy);
             if (begin is not null && !begin(i)) { busy++; continue; }
             var entry = entries[i];
-            if (!File.Exists(entry.Path)) { unreachable++; firstError ??= Note.Of(Gone).Shown; continue; }
+            // A clip whose file is gone is counted, not made the batch's error text.
+            if (!File.Exists(entry.Path)) { unreachable++; continue; }
             int index = i;
             try
             {
-                string to = await SaveCopy.CopyUniqueAsync(entry.Path, folder, Path.GetFileName(entry.Path), taken,
-                    new DirectProgress(p => progress?.Invoke(index, p)), ct);
+                // The clip's start is told before its part file is opened.
+                progress?.Invoke(index, 0);
+                string to;
+                try
+                {
+                    to = await SaveCopy.CopyUniqueAsync(entry.Path, folder, Path.GetFileName(entry.Path), taken,
+                        new DirectProgress(p => progress?.Invoke(index, p)), ct);
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException && !FolderStillThere(folder))
+                {
+                    throw new FolderGoneException(ex);
+                }
                 taken.Add(Path.GetFileName(to));
                 saved++;
             }
             catch (OperationCanceledException) { return new BulkSaveResult(saved, entries.Count, folder, firstError!, true, unreachable, busy); }
+            catch (FolderGoneException ex)
+            {
+                // The rest would fail the same way (a drive pulled out): the batch stops here.
+                Log.Warn("save copies: " + ex.Message);
+                return new BulkSaveResult(saved, entries.Count, folder, firstError ?? FolderGoneText, false, unreachable, busy);
+            }
             catch (Exception ex)
             {
                 Log.Warn("save copies: " + ex.Message);
-                firstError ??= FolderStillThere(folder) ? ex.Message : FolderGoneText;
+                firstError ??= ex.Message;
             }
         }
         if (saved > 0) RememberSaveFolder(folder);
