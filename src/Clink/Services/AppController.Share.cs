@@ -100,34 +100,64 @@ internal sealed partial class AppController
         await Task.Yield();
         try
         {
-            long size = File.Exists(entry.Path) ? new FileInfo(entry.Path).Length : throw new ClipFileGoneException();
+            // A clip that is gone is answered as such, with the library's size, by Make and Find alike.
+            bool there = File.Exists(entry.Path);
+            long size = there ? new FileInfo(entry.Path).Length : entry.Size;
             var original = new ShareCopyResult(ShareCopyOutcome.UseOriginal, entry.Path, size) { OriginalBytes = size };
+            if (!there) return FailedCopy(original, ShareCopyError.FileMissing, FileGone, 0);
             if (size <= target.LimitBytes) return original;
             var cache = Cache;
+            // Where no copy can be made, both say why at once, before anything is looked at.
+            if (cache.Unavailable() is { } refused) return UnavailableCopy(original, refused);
             string key = ShareCache.KeyFor(entry.Path, target.LimitBytes, ShareCodec, FitVersion);
             string name = Path.GetFileName(entry.Path);
-            ShareJob? job;
-            lock (_shareJobs)
+            bool toldWaiting = false;
+            while (true)
             {
-                if (!_shareJobs.TryGetValue(key, out job) && make)
+                ShareJob? job;
+                bool dying;
+                lock (_shareJobs)
                 {
-                    job = new ShareJob(key, _cts.Token);
-                    _shareJobs[key] = job;
-                    var state = new ShareJobState();
-                    var started = job;
-                    job.Task = Task.Run(() => RunShareJobAsync(started, cache, state, entry, size, target, original));
+                    dying = _shareJobs.TryGetValue(key, out job) && job.Cts.IsCancellationRequested;
+                    if (job is null && make)
+                    {
+                        job = new ShareJob(key, _cts.Token);
+                        _shareJobs[key] = job;
+                        var state = new ShareJobState();
+                        var started = job;
+                        job.Task = Task.Run(() => RunShareJobAsync(started, cache, state, entry, size, target, original));
+                    }
                 }
+                if (dying)
+                {
+                    // A job that is being cancelled is nothing to show or join: a new one waits until
+                    // it has cleaned up, so it never writes over what that job is still deleting.
+                    if (!make) return null;
+                    if (!toldWaiting) { toldWaiting = true; ask.Say(new ShareCopyProgress(ShareCopyStage.Waiting, 0, null)); }
+                    try { await job!.Task!.WaitAsync(ct); }
+                    catch (OperationCanceledException) when (ct.IsCancellationRequested) { return original with { Outcome = ShareCopyOutcome.Cancelled }; }
+                    continue;
+                }
+                if (job is null)
+                {
+                    // Nothing running: a copy finished earlier is the answer, else there is none.
+                    if (!make && ReusableCopy(cache, key, name, original) is { } kept) return Held(kept);
+                    return null;
+                }
+                ask.Listen(job);
+                ShareCopyResult result;
+                // A cancel on any asker's token ends the job for every asker of it; the job answers Cancelled.
+                using (ct.Register(job.Cancel)) result = await job.Task!;
+                // The copy is held for this asker until it disposes the result or leaves the ask.
+                return result.Outcome == ShareCopyOutcome.UseCopy ? Held(result) : result;
             }
-            if (job is null)
+
+            ShareCopyResult Held(ShareCopyResult copy)
             {
-                // Nothing running: a copy finished earlier is the answer, else there is none.
-                if (!make && ReusableCopy(cache, key, name, original) is { } kept) return kept with { Lease = cache.MarkInUse(key, out _) };
-                return null;
+                var lease = cache.MarkInUse(key, out _);
+                ask.Hold(lease);
+                return copy with { Lease = lease };
             }
-            ask.Listen(job);
-            var result = await job.Task!.WaitAsync(ct);
-            // The copy is held for this asker until it disposes the result.
-            return result.Outcome == ShareCopyOutcome.UseCopy ? result with { Lease = cache.MarkInUse(key, out _) } : result;
         }
         finally { ask.Done(); }
     }
@@ -135,17 +165,20 @@ internal sealed partial class AppController
     private async Task<ShareCopyResult> RunShareJobAsync(ShareJob job, ShareCache cache, ShareJobState state,
         ClipEntry entry, long size, ShareFitTarget target, ShareCopyResult original)
     {
-        ShareCopyResult Failed(ShareCopyError kind, Note? why, int maxSeconds) => original with
-        {
-            Outcome = ShareCopyOutcome.Failed, ErrorKind = kind, ErrorNote = why, Error = why?.English, MaxSeconds = maxSeconds,
-        };
+        ShareCopyResult Failed(ShareCopyError kind, Note? why, int maxSeconds) => FailedCopy(original, kind, why, maxSeconds);
+        string name = Path.GetFileName(entry.Path);
         try
         {
             return await ShareCopyCoreAsync(job, cache, state, entry.Path, entry.Duration, size, target, original, Failed);
         }
-        catch (OperationCanceledException) { throw; }
-        catch (ClipFileGoneException) { return Failed(ShareCopyError.Unreadable, FileGone, 0); }
-        catch (ShareTranscodeException ex) { Log.Warn("share copy: " + ex.Message); return Failed(ErrorKindOf(ex.Kind), Wrong, 0); }
+        catch (OperationCanceledException) { return original with { Outcome = ShareCopyOutcome.Cancelled }; }
+        catch (ClipFileGoneException) { return Failed(ShareCopyError.FileMissing, FileGone, 0); }
+        catch (ShareCacheUnavailableException ex) { return UnavailableCopy(original, ex); }
+        catch (ShareTranscodeException ex)
+        {
+            Log.Warn($"share copy of {name} failed ({ex.Kind}): {ex.Message}");
+            return Failed(ErrorKindOf(ex.Kind), ex.Reason, 0);
+        }
         catch (Exception ex) { Log.Error("share copy", ex); return Failed(ShareCopyError.Failed, Wrong, 0); }
         finally
         {
@@ -155,6 +188,15 @@ internal sealed partial class AppController
             lock (_shareJobs) if (_shareJobs.TryGetValue(job.Key, out var now) && ReferenceEquals(now, job)) _shareJobs.Remove(job.Key);
         }
     }
+
+    private static ShareCopyResult FailedCopy(ShareCopyResult original, ShareCopyError kind, Note? why, int maxSeconds) => original with
+    {
+        Outcome = ShareCopyOutcome.Failed, ErrorKind = kind, ErrorNote = why, Error = why?.English, MaxSeconds = maxSeconds,
+    };
+
+    /// <summary>The original, with the reason the cache gave for making no copy.</summary>
+    private static ShareCopyResult UnavailableCopy(ShareCopyResult original, ShareCacheUnavailableException why) =>
+        original with { ErrorKind = ShareCopyError.CacheUnavailable, Error = why.Message, Unavailable = why.Why };
 
     /// <summary>The finished copy already in the cache, if any.</summary>
     private static ShareCopyResult? ReusableCopy(ShareCache cache, string key, string name, ShareCopyResult original)

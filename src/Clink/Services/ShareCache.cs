@@ -92,7 +92,7 @@ internal sealed class ShareCache : IDisposable
     }
 
     /// <summary>Why no copy can be kept right now, or null when the cache can be used.</summary>
-    private ShareCacheUnavailableException? Unavailable()
+    internal ShareCacheUnavailableException? Unavailable()
     {
         if (_isElevated())
             return new(ShareFitModel.UnavailableReason(ShareUnavailableKind.Elevated), ShareUnavailableKind.Elevated);
