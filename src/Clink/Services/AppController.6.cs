@@ -314,7 +314,7 @@ internal sealed partial class AppController : IDisposable
     private async Task<Step> UploadClipStepAsync(ClipEntry entry, IProgress<double>? progress, Action release)
     {
         if (await ShareAsync(entry, progress, false, ConsentContext.ClipShare,
-                true, release, false))
+                true, release, false, quiet: true))
             return new Step(StepKind.Uploaded, null);
         if (_cts.IsCancellationRequested) return new Step(StepKind.Stop, Note.Of("Clink is closing"));
         // A failed upload with no usable Sydalor token stops the run; a rejected token names
@@ -405,7 +405,7 @@ internal sealed partial class AppController : IDisposable
             Step step;
             // The same release delegate is created on the first upload and handed to every later
             // one. An item already uploading elsewhere gets a null progress.
-            try { step = await upload(item, captured ? null : progressFor(item), release ??= () => { }); }
+            try { step = await upload(item, captured ? null : progressFor(item), release ??= () => begin?.Invoke(-1)); }
             catch (OperationCanceledException) { step = new Step(StepKind.Stop, Note.Of("Upload cancelled")); }
             catch (Exception ex)
             {

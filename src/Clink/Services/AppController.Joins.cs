@@ -237,13 +237,17 @@ internal sealed partial class AppController
     internal static string UploadingPercentText(double progress) =>
         L.T("Uploading… {percent}", ("percent", progress.ToString("P0", L.FormatCulture)));
 
-    /// <summary>While a copy of the clip is being made, the copy's line; otherwise the upload's.</summary>
+    /// <summary>While a copy of the clip waits for its turn or is being made, the copy's line; otherwise the upload's.</summary>
     internal string ShareProgressText(ClipEntry entry, double progress)
     {
-        bool copying;
-        lock (_sharePhases) copying = _sharePhases.TryGetValue(entry.Path, out var phase) && phase == SharePhase.Copying;
-        return copying ? ShareFitModel.WorkingText(ShareFitModel.ForSydalor(Settings.SydalorPlus), null, progress)
-            : UploadingPercentText(progress);
+        SharePhase? phase;
+        lock (_sharePhases) phase = _sharePhases.TryGetValue(entry.Path, out var p) ? p : null;
+        return phase switch
+        {
+            SharePhase.Waiting => ShareFitModel.WaitingText,
+            SharePhase.Copying => ShareFitModel.WorkingText(ShareFitModel.ForSydalor(Settings.SydalorPlus), null, progress),
+            _ => UploadingPercentText(progress),
+        };
     }
 
     // ------------------------------------------------------------------ recordings, saves and the exit

@@ -210,109 +210,196 @@ internal sealed partial class AppController
 
     /// <summary>
     /// Uploads the clip to Sydalor and puts the link on the clipboard. A clip over the plan's limits
-    /// is sent as a copy that fits, where copies can be made. Consent is asked first unless the caller
-    /// already has it. <paramref name="showResult"/> says the outcome; <paramref name="quiet"/> shows no
-    /// toast; <paramref name="release"/> runs once the upload no longer needs the caller's slot;
-    /// <paramref name="protectLocalShare"/> lets a copy that fits go in place of a clip over the limits;
-    /// <paramref name="afterCopy"/> hears a refusal that only the copy found.
+    /// is sent as a copy that fits, where copies can be made. Without a Sydalor token the share
+    /// window opens instead; consent is asked where it was not given yet. A refusal or failure is always
+    /// said; <paramref name="showResult"/> says a success too; <paramref name="quiet"/> shows no toast, writes no clipboard and opens no
+    /// window; <paramref name="release"/> runs when this ask joins an upload already running, which
+    /// needs no slot of the caller's; <paramref name="protectLocalShare"/> lets a copy that fits go in
+    /// place of a clip over the limits; <paramref name="afterCopy"/> hears a reason that only came
+    /// once the copy was under way.
     /// </summary>
     public async Task<bool> ShareAsync(ClipEntry entry, IProgress<double>? progress = null, bool consentAlreadyGranted = false,
         ConsentContext consentContext = ConsentContext.ClipShare, bool showResult = true, Action? release = null,
         bool protectLocalShare = true, Action<string>? afterCopy = null, bool quiet = false)
     {
         _refusal = null; _shareError = null; RefusalKind = ShareRefusalKind.None; ShareTokenRejected = false;
+        var final = ShareOutcome.None;
         bool Done(ShareOutcome outcome, Note? error = null)
         {
-            LastShareOutcome = outcome;
-            if (error is not null) { _shareError = error; if (showResult) Say(error); }
-            release?.Invoke();
+            LastShareOutcome = final = outcome;
+            if (error is not null) { _shareError = error; Say(error); }
             return outcome is ShareOutcome.Uploaded or ShareOutcome.LinkCopied;
         }
-        if (!string.IsNullOrEmpty(entry.SydalorLink))
-        {
-            // Already uploaded: the link is all there is to share.
-            TryCopyToClipboard(entry.SydalorLink);
-            return Done(ShareOutcome.LinkCopied);
-        }
-        if (!Settings.CloudSharingEnabled) return Done(ShareOutcome.Declined, CloudOffNote);
-        Task<ShareOutcome>? running;
-        lock (_uploads) running = _uploads.TryGetValue(entry, out var u) ? u.Task : null;
-        if (running is not null)
+        async Task<bool> JoinAsync(Task<ShareOutcome> running)
         {
             // The clip is on its way already: this ask joins that upload instead of sending it twice.
             lock (_uploads) if (_uploads.TryGetValue(entry, out var u)) _uploads[entry] = (u.Task, true);
             SayT("Already uploading to Sydalor…");
             if (!quiet) Toast(entry, L.T("Already uploading to Sydalor…"));
+            release?.Invoke();
+            // The refusal or error of that upload stays as it said it.
             return Done(await running);
         }
+        if (!string.IsNullOrEmpty(entry.SydalorLink))
+        {
+            // Already uploaded: the link is all there is to share.
+            if (!quiet) TryCopyToClipboard(entry.SydalorLink);
+            return Done(ShareOutcome.LinkCopied);
+        }
+        if (!Settings.CloudSharingEnabled) return Done(ShareOutcome.Declined, CloudOffNote);
+        Task<ShareOutcome>? running;
+        lock (_uploads) running = _uploads.TryGetValue(entry, out var u) ? u.Task : null;
+        if (running is not null) return await JoinAsync(running);
         if (!File.Exists(entry.Path)) return Done(ShareOutcome.Failed, Note.Of(Gone));
-        if (!consentAlreadyGranted && !await EnsureSydalorConsentAsync(consentContext))
-            return Done(ShareOutcome.Declined, Note.Of("Not uploaded: sharing with Sydalor is not enabled"));
+        if (string.IsNullOrWhiteSpace(Settings.SydalorToken))
+        {
+            // Nothing to agree to yet: the share window offers the file itself. A quiet share opens nothing.
+            if (quiet) return Done(ShareOutcome.Failed, BulkNoTokenNote);
+            ShareFile(entry);
+            return Done(LastShareOutcome);
+        }
+        // consentAlreadyGranted spares no prompt the gate would ask: the gate reads the consent live.
+        if (!Settings.SydalorConsent && consentContext == ConsentContext.ShareLast && OverGame)
+            // No dialog over a game; the hotkey says where to give the consent.
+            return Done(ShareOutcome.Failed, Note.Of("Sharing needs your OK once — open Clink and press Share"));
+        if (!await EnsureSydalorConsentAsync(consentContext)) return Done(ShareOutcome.Declined);
 
+        var finished = new TaskCompletionSource<ShareOutcome>(TaskCreationOptions.RunContinuationsAsynchronously);
+        lock (_uploads)
+        {
+            running = _uploads.TryGetValue(entry, out var u) ? u.Task : null;
+            // From here the clip counts as uploading, its copy included: a second ask joins it and the
+            // deleter sees it busy.
+            if (running is null) _uploads[entry] = (finished.Task, false);
+        }
+        if (running is not null) return await JoinAsync(running);
+        // Turning cloud sharing off cancels the copy and the upload through this.
+        var cancel = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
+        lock (_uploadCancels) _uploadCancels.Add(cancel);
+        string token = Settings.SydalorToken;
         bool plus = Settings.SydalorPlus;
-        string path = entry.Path;
-        ShareCopyResult? copy = null;
+        bool toasted = false;
+        FitOutcome? fit = null;
         try
         {
-            if (ShareRefusalFor(entry.Size, entry.Duration, plus) is { } refusal)
+            var reports = new CopyReports(this, entry, progress, () =>
             {
-                // Over the limits: a copy that fits goes instead, where one can be made.
-                if (!protectLocalShare || !ShareCopiesAvailable || ShareLengthRefusalFor(entry.Duration, plus) is not null)
-                {
-                    _refusal = Note.Verbatim(refusal);
-                    RefusalKind = ShareRefusalKind.OverLimit;
-                    return Done(ShareOutcome.Refused, _refusal);
-                }
-                bool toasted = false;
-                var reports = new CopyReports(this, entry, progress, () =>
-                {
-                    toasted = true;
-                    Say(Note.Verbatim(CopyingToastText));
-                    if (!quiet) Toast(entry, CopyingToastText);
-                });
-                try { copy = await MakeShareCopyAsync(entry, ShareFitModel.ForSydalor(plus), reports, _cts.Token); }
-                finally { reports.Close(); lock (_sharePhases) _sharePhases.Remove(entry.Path); }
-                if (copy.Outcome == ShareCopyOutcome.Refused)
-                {
-                    _refusal = ShareFitModel.GameRefusalNote(ShareFitModel.ForSydalor(plus));
-                    RefusalKind = ShareRefusalKind.SmallerCopy;
-                    return Done(ShareOutcome.Refused, _refusal);
-                }
-                if (copy.Outcome is not (ShareCopyOutcome.UseCopy or ShareCopyOutcome.UseOriginal))
-                {
-                    var why = copy.ErrorNote ?? Note.Verbatim(refusal);
-                    if (toasted) afterCopy?.Invoke(why.Shown);
-                    return Done(ShareOutcome.Refused, why);
-                }
-                path = copy.Path;
+                toasted = true;
+                Say(Note.Verbatim(CopyingToastText));
+                if (!quiet) Toast(entry, CopyingToastText);
+            });
+            fit = await FitForSydalorAsync(entry, plus, protectLocalShare, reports, cancel.Token);
+            if (fit.Refusal is { } refusal)
+            {
+                _refusal = refusal;
+                RefusalKind = fit.Kind;
+                if (toasted) afterCopy?.Invoke(refusal.Shown);
+                return Done(ShareOutcome.Refused, fit.Notice ?? refusal);
+            }
+            // The copy took a while: what the share was asked under must still hold.
+            if (toasted && ChangedDuringCopy(token, plus) is { } changed)
+            {
+                afterCopy?.Invoke(changed.Shown);
+                return Done(ShareOutcome.Declined, changed);
             }
 
             // The title on Sydalor is the game, else the clip's own name.
             string title = entry.Game ?? Path.GetFileNameWithoutExtension(entry.Path);
-            var upload = Task.Run(() => SydalorClient.UploadAsync(Settings.SydalorToken, path, title, progress, _cts.Token));
-            lock (_uploads) _uploads[entry] = (upload.ContinueWith(t => t.IsCompletedSuccessfully ? ShareOutcome.Uploaded : ShareOutcome.Failed), false);
-            SydalorUpload done;
-            try { done = await upload; }
-            finally { lock (_uploads) _uploads.Remove(entry); }
+            var done = await Task.Run(() => SydalorClient.UploadAsync(token, fit.Path, title, progress, cancel.Token));
+            // The result is the clip's, not the copy's.
             entry.SydalorLink = done.Link;
+            entry.SydalorPageUrl = done.PageUrl;
+            entry.SydalorId = done.Id;
             try { Library.Update(entry); } catch (Exception ex) { Log.Warn("share: library: " + ex.Message); }
-            bool copied = TryCopyToClipboard(done.Link);
-            if (showResult) SayT(copied ? "Uploaded · link copied" : "Uploaded · the link could not be copied");
-            if (showResult && !quiet && Settings.ToastShared.Enabled) Toasts.ShowShared(entry, done.Link);
+            if (!quiet)
+            {
+                bool copied = TryCopyToClipboard(done.Link);
+                if (showResult) SayT(copied ? "Uploaded · link copied" : "Uploaded · the link could not be copied");
+                if (showResult && Settings.ToastShared.Enabled) Toasts.ShowShared(entry, done.Link);
+            }
             return Done(ShareOutcome.Uploaded);
         }
-        catch (OperationCanceledException) { return Done(ShareOutcome.Failed, Note.Of("Upload cancelled")); }
+        catch (OperationCanceledException)
+        {
+            // Turning cloud sharing off is no failure: the share says sharing is off.
+            if (!Settings.CloudSharingEnabled) return Done(ShareOutcome.Declined, CloudOffNote);
+            return Done(ShareOutcome.Failed, Note.Of("Upload cancelled"));
+        }
         catch (SydalorHttpException ex)
         {
             ShareTokenRejected = SydalorClient.IsTokenRejection(ex.StatusCode, ex.ErrorText);
-            return Done(ShareOutcome.Failed, Note.Of("Upload failed: {error}", ("error", ex.Message)));
+            return Done(ShareOutcome.Failed, Note.Of("Upload failed: {error}", ("error", UserText.NoteOf(ex))));
         }
         catch (Exception ex)
         {
             Log.Error("share", ex);
-            return Done(ShareOutcome.Failed, Note.Of("Upload failed: {error}", ("error", ex.Message)));
+            return Done(ShareOutcome.Failed, Note.Of("Upload failed: {error}", ("error", UserText.NoteOf(ex))));
         }
-        finally { copy?.Dispose(); }
+        finally
+        {
+            fit?.Copy.Dispose();
+            lock (_uploadCancels) _uploadCancels.Remove(cancel);
+            cancel.Dispose();
+            lock (_uploads) _uploads.Remove(entry);
+            finished.TrySetResult(final);
+        }
+    }
+
+    /// <summary>What to upload for the clip under the plan's limits: the clip, or a copy that fits;
+    /// else the refusal, with the notice the footer says when it differs.</summary>
+    private async Task<FitOutcome> FitForSydalorAsync(ClipEntry entry, bool plus, bool makeCopy, CopyReports reports,
+        CancellationToken ct)
+    {
+        var target = ShareFitModel.ForSydalor(plus);
+        var original = new ShareCopyResult(ShareCopyOutcome.UseOriginal, entry.Path, entry.Size) { OriginalBytes = entry.Size };
+        FitOutcome OverLimit(long size, double seconds) => new(entry.Path, OverLimitNote(plus),
+            ShareRefusalNoteFor(size, seconds, plus), original, ShareRefusalKind.OverLimit);
+        if (!ShareSizeOver(entry.Size, plus))
+            return ShareLengthRefusalFor(entry.Duration, plus) is null ? new FitOutcome(entry.Path, null, null, original)
+                : OverLimit(entry.Size, entry.Duration);
+        // A folder-scanned clip has no length yet: it is read before a copy is made of a clip too long for any.
+        double seconds = entry.Duration;
+        if (seconds <= 0 && makeCopy && ShareCopiesAvailable)
+        {
+            try { seconds = await Task.Run(() => ShareTranscoderImpl.Probe(entry.Path, Settings.KeyframeSeconds).DurationSeconds, ct); }
+            catch (Exception ex) when (ex is not OperationCanceledException) { Log.Warn("share: length: " + ex.Message); }
+        }
+        if (!makeCopy || ShareLengthRefusalFor(seconds, plus) is not null) return OverLimit(entry.Size, seconds);
+
+        ShareCopyResult copy;
+        try { copy = await MakeShareCopyAsync(entry, target, reports, ct); }
+        finally { reports.Close(); lock (_sharePhases) _sharePhases.Remove(entry.Path); }
+        switch (copy.Outcome)
+        {
+            case ShareCopyOutcome.Cancelled:
+                copy.Dispose();
+                throw new OperationCanceledException(ct);
+            case ShareCopyOutcome.UseCopy when ShareSizeOver(copy.Bytes, plus):
+                // What Sydalor gets is the file on disk, whatever the encoder measured.
+                return new FitOutcome(copy.Path, ShareFitModel.StayedTooBigNote(target, copy.OriginalBytes, 0), null, copy,
+                    ShareRefusalKind.SmallerCopy);
+            case ShareCopyOutcome.UseCopy when ShareLengthRefusalFor(copy.Seconds, plus) is not null:
+                return OverLimit(entry.Size, copy.Seconds) with { Copy = copy };
+            case ShareCopyOutcome.UseCopy:
+            case ShareCopyOutcome.UseOriginal when copy.Error is null:
+                return new FitOutcome(copy.Path, null, null, copy);
+            default:
+                // No copy to send: the window's own words for why, a game in front as a phrase.
+                var why = ShareFitModel.TextNote(ShareFitModel.StateFor(copy), target, copy.OriginalBytes, seconds);
+                return new FitOutcome(entry.Path, why, null, copy,
+                    copy.ErrorKind == ShareCopyError.GameInFront ? ShareRefusalKind.Phrase : ShareRefusalKind.SmallerCopy);
+        }
+    }
+
+    /// <summary>Why a copy made for an upload must not go up: the sign-in, the plan, the consent or cloud
+    /// sharing changed while it was made; null when nothing did.</summary>
+    private Note? ChangedDuringCopy(string token, bool plus)
+    {
+        if (!Settings.CloudSharingEnabled) return CloudOffNote;
+        if (!Settings.SydalorConsent) return Note.Of("Not shared: sharing with Sydalor is not enabled");
+        if (Settings.SydalorToken != token) return Note.Of("Not shared: the Sydalor sign-in changed while the copy was made");
+        if (Settings.SydalorPlus != plus) return Note.Of("Not shared: your Sydalor plan changed while the copy was made. Share it again");
+        return null;
     }
 
     private void Toast(ClipEntry entry, string text)
