@@ -50,6 +50,12 @@ internal sealed partial class AppController
         try
         {
             if (ShareWindowOpener is { } opener) opened = opener(entry);
+            else if (_shareWindows.FirstOrDefault(w => string.Equals(w.Entry.Path, entry.Path, StringComparison.OrdinalIgnoreCase)) is { } open)
+            {
+                // One window per clip: sharing it again brings that one forward, without taking the focus from a game.
+                open.BringForward(activate: !OverGame);
+                opened = true;
+            }
             else
             {
                 TestGuard.CheckLaunch("the share window");
@@ -224,6 +230,8 @@ internal sealed partial class AppController
     {
         _refusal = null; _shareError = null; RefusalKind = ShareRefusalKind.None; ShareTokenRejected = false;
         var final = ShareOutcome.None;
+        // Only the hotkey's share has no row, toast or window of its own to show its progress: it alone toasts.
+        bool toasts = !quiet && consentContext == ConsentContext.ShareLast;
         bool Done(ShareOutcome outcome, Note? error = null)
         {
             LastShareOutcome = final = outcome;
@@ -235,7 +243,7 @@ internal sealed partial class AppController
             // The clip is on its way already: this ask joins that upload instead of sending it twice.
             lock (_uploads) if (_uploads.TryGetValue(entry, out var u)) _uploads[entry] = (u.Task, true);
             SayT("Already uploading to Sydalor…");
-            if (!quiet) Toast(entry, L.T("Already uploading to Sydalor…"));
+            if (toasts) Toast(entry, L.T("Already uploading to Sydalor…"));
             release?.Invoke();
             // The refusal or error of that upload stays as it said it.
             return Done(await running);
@@ -286,7 +294,7 @@ internal sealed partial class AppController
             {
                 toasted = true;
                 Say(Note.Verbatim(CopyingToastText));
-                if (!quiet) Toast(entry, CopyingToastText);
+                if (toasts) Toast(entry, CopyingToastText);
             });
             fit = await FitForSydalorAsync(entry, plus, protectLocalShare, reports, cancel.Token);
             if (fit.Refusal is { } refusal)
