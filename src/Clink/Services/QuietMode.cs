@@ -100,8 +100,8 @@ internal static class QuietMode
         s_guard.Reset();
     }
 
-    /// <summary>Every WPF window of ours is concealed once more when it has loaded, after its first layout,
-    /// unless it is an overlay (the window hook concealed it as it was shown).</summary>
+    /// <summary>Every WPF window of ours is concealed when it has loaded (inside Show, at its first size),
+    /// unless it is an overlay; the window hook conceals the rest of ours (message boxes, popups).</summary>
     public static void RegisterWindowHandlers()
     {
         EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent, new RoutedEventHandler((sender, _) =>
@@ -118,7 +118,10 @@ internal static class QuietMode
         {
             if (evt == PInvoke.EVENT_OBJECT_SHOW)
             {
-                if (idObject == PInvoke.OBJID_WINDOW && idChild == 0 && Classify(hwnd) == QuietWindowKind.Ours) Conceal(hwnd);
+                // The event comes after Show has returned and an overlay's scope has closed, so a WPF
+                // Window is left to the Loaded handler, which runs inside Show and knows an overlay.
+                if (idObject == PInvoke.OBJID_WINDOW && idChild == 0 && HwndSource.FromHwnd(hwnd)?.RootVisual is not Window
+                    && Classify(hwnd) == QuietWindowKind.Ours) Conceal(hwnd);
                 return;
             }
             uint pid = 0;
