@@ -364,8 +364,12 @@ internal sealed partial class AppController : IDisposable
     {
         int total = items.Count;
         var links = new List<string>();
-        BulkShareResult Declined(Note why, bool consent) => new(0, 0, total, links, 0, 0, 0, null, consent, false,
-            null, 0, false);
+        // The reason is said, and is the result's error, so the bar shows why nothing went.
+        BulkShareResult Declined(Note why, bool consent)
+        {
+            Say(why);
+            return new(0, 0, total, links, 0, 0, 0, why.Shown, consent, false, null, 0, false);
+        }
         // Cloud off, no token: no item has anything to say about it.
         if (!Settings.CloudSharingEnabled) return Declined(CloudOffNote, false);
         if (string.IsNullOrWhiteSpace(Settings.SydalorToken)) return Declined(BulkNoTokenNote, false);
