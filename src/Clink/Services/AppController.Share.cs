@@ -238,6 +238,14 @@ internal sealed partial class AppController
             if (error is not null) { _shareError = error; Say(error); }
             return outcome is ShareOutcome.Uploaded or ShareOutcome.LinkCopied;
         }
+        bool UploadFailed(Exception ex)
+        {
+            // The notice says what failed; the share error is the reason alone, which the clip row, the
+            // toast, the trim editor and a bulk summary each put in a sentence of their own.
+            Done(ShareOutcome.Failed, Note.Of("Upload failed: {error}", ("error", UserText.NoteOf(ex))));
+            _shareError = UserText.NoteOf(ex);
+            return false;
+        }
         async Task<bool> JoinAsync(Task<ShareOutcome> running)
         {
             // The clip is on its way already: this ask joins that upload instead of sending it twice.
@@ -336,12 +344,12 @@ internal sealed partial class AppController
         catch (SydalorHttpException ex)
         {
             ShareTokenRejected = SydalorClient.IsTokenRejection(ex.StatusCode, ex.ErrorText);
-            return Done(ShareOutcome.Failed, Note.Of("Upload failed: {error}", ("error", UserText.NoteOf(ex))));
+            return UploadFailed(ex);
         }
         catch (Exception ex)
         {
             Log.Error("share", ex);
-            return Done(ShareOutcome.Failed, Note.Of("Upload failed: {error}", ("error", UserText.NoteOf(ex))));
+            return UploadFailed(ex);
         }
         finally
         {
