@@ -204,12 +204,14 @@ internal sealed partial class AppController
     private static ShareCopyResult UnavailableCopy(ShareCopyResult original, ShareCacheUnavailableException why) =>
         original with { ErrorKind = ShareCopyError.CacheUnavailable, Error = why.Message, Unavailable = why.Why };
 
-    /// <summary>The finished copy already in the cache, if any.</summary>
-    private static ShareCopyResult? ReusableCopy(ShareCache cache, string key, string name, ShareCopyResult original)
+    /// <summary>The finished copy already in the cache, if any, with its length and label read from the copy.</summary>
+    private ShareCopyResult? ReusableCopy(ShareCache cache, string key, string name, ShareCopyResult original)
     {
         string path = cache.PathFor(key, name);
         if (!File.Exists(path)) return null;
-        return original with { Outcome = ShareCopyOutcome.UseCopy, Path = path, Bytes = new FileInfo(path).Length, Reused = true };
+        var probe = ShareTranscoderImpl.Probe(path, Settings.KeyframeSeconds);
+        return original with { Outcome = ShareCopyOutcome.UseCopy, Path = path, Bytes = new FileInfo(path).Length, Reused = true,
+            Seconds = probe.DurationSeconds, Label = probe.Label };
     }
 
     // ------------------------------------------------------------------ upload to Sydalor

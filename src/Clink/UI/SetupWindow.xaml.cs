@@ -29,8 +29,8 @@ public partial class SetupWindow : Window
         QualityCombo.ItemsSource = presets;
         QualityCombo.SelectedItem = presets.FirstOrDefault(c => (QualityPreset)c.Value == SetupPresets.PresetOf(settings));
 
-        // The same lengths and labels as the main window's replay spinner; a length that is not one
-        // of them is kept unless another is picked.
+        // The lengths of SetupPresets.ReplayChoices, labelled by SetupPresets.ReplayLabel; a length that
+        // is not one of them is kept unless another is picked.
         var lengths = SetupPresets.ReplayChoices.Select(s => new Choice(SetupPresets.ReplayLabel(s), s)).ToArray();
         ReplayCombo.ItemsSource = lengths;
         ReplayCombo.SelectedItem = lengths.FirstOrDefault(c => (int)c.Value == settings.BufferSeconds);
