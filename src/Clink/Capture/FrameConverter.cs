@@ -208,6 +208,12 @@ unsafe internal sealed class FrameConverter : IDisposable
     {
         ComUtil.Release(ref _shader); ComUtil.Release(ref _cb); ComUtil.Release(ref _sampler);
         ComUtil.Release(ref _srv);
+        foreach (var (y, uv) in _uavs.Values)
+        {
+            ((ID3D11UnorderedAccessView*)y)->Release();
+            ((ID3D11UnorderedAccessView*)uv)->Release();
+        }
+        _uavs.Clear();
     }
     ID3D11ShaderResourceView* _srv;
 }
