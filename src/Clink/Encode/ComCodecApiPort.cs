@@ -16,9 +16,9 @@ sealed unsafe partial class ComCodecApiPort : ICodecApiPort
     public ComCodecApiPort(ICodecAPI* codec) => _c = codec;
 
     /// <summary>
-    /// Any success HRESULT counts as supported, not only S_OK.
+    /// Only S_OK counts as supported; S_FALSE and failure codes do not.
     /// </summary>
-    public bool IsSupported(Guid key) => _c->IsSupported(&key).Succeeded;
+    public bool IsSupported(Guid key) => _c->IsSupported(&key).Value == 0;
 
     // Reads a numeric value; a value of a non-numeric type fails with E_FAIL.
     public int GetU32(Guid key, out uint value)
