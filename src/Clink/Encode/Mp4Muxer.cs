@@ -346,6 +346,8 @@ internal sealed partial class Mp4Muxer : IDisposable
     {
         if (_finished) { return; }
         if (_progressive) { if (_faulted) throw new InvalidOperationException("A sample could not be written: the recording is not whole and cannot be finished here. Recover it from its journal (Mp4Muxer.Recover)."); FinishProgressive(); return; }
+        ThrowIfFaulted();
+        if (_video.Sizes.Count == 0) throw new InvalidOperationException("Nothing recorded");
         _temp.Flush();
 
         var tracks = new List<Track> { _video }; tracks.AddRange(_audio.Where(a => a.Sizes.Count > 0));

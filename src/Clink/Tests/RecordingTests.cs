@@ -606,6 +606,13 @@ internal static class RecordingTests
         // A second Discard and a Dispose after Discard must not throw.
         mux.Discard();
         mux.Dispose();
+
+        // A fast-start file with no video sample is refused the same way, and no file is made.
+        string fast = dir.File("none-fast.mp4");
+        using Mp4Muxer fastMux = new(fast, input.Video, input.Audio, Origin, enableEditLists: true);
+        fastMux.WriteAudio(0, first.Pts, first.Data);
+        Check.Contains(Check.Throws<InvalidOperationException>(() => fastMux.Finish(), "nothing to finish fast").Message, "Nothing recorded");
+        Check.False(File.Exists(fast), "no fast-start file was made");
     }
 
     [UnitTest]
