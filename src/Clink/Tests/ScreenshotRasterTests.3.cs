@@ -246,6 +246,14 @@ internal static partial class ScreenshotRasterTests
         composer.Compose(doc with { Adjust = new(Brightness: 30, Contrast: 0, Sharpness: 90) });
         Check.NotNull(composer.PendingSharpen, "another sharpness is tried");
         q.Shutdown();
+
+        // Sharpening inline, a failed pair is remembered too: the next compose is not sharpened again.
+        var inline = new RasterComposer();
+        var inlineCalls = 0;
+        inline.SharpenBase = (_, _) => { inlineCalls++; throw new InvalidOperationException("no memory for the sharpened base"); };
+        Check.Throws<InvalidOperationException>(() => inline.Compose(doc), "the inline sharpen fails");
+        inline.Compose(doc);
+        Check.Equal(1, inlineCalls, "the failed pair is not sharpened again inline");
     }
 
     // A failed compose drops the caches and the cache bases, so the next compose builds from scratch — after a UI

@@ -878,7 +878,16 @@ internal sealed class RasterComposer
                 }
                 else
                 {
-                    sharpBase = SharpenBase(v.Sharpness, b);
+                    try
+                    {
+                        sharpBase = SharpenBase(v.Sharpness, b);
+                    }
+                    catch
+                    {
+                        _sharpFailed = (b, v.Sharpness);
+                        throw;
+                    }
+
                     _sharpBase = (b, v.Sharpness, sharpBase);
                 }
             }
