@@ -263,7 +263,7 @@ internal static class L10nI2bTests {
         var root = L10nSourceScan.Root() ?? throw new TestFailure($"Clink.csproj was not found above {AppContext.BaseDirectory}");
         // Flags a Say call whose first argument is a translated call or a string literal; such a
         // text would reach the log in the user's language.
-        var banned = new[] { new System.Text.RegularExpressions.Regex(@"\bSay\(\s*(?:L\.(?:T|Plural)\(|\$?@?""") };
+        var banned = new[] { new System.Text.RegularExpressions.Regex(@"\bSay\(\s*(?:L\.(?:T|Plural)\(|\$?@?"")") };
         var found = new List<string>();
         foreach (var file in new[] { "MainWindow.xaml.cs", @"UI\ClipsPane.xaml.cs", @"UI\ClipsPane.Selection.cs" }) {
             var lines = File.ReadAllLines(Path.Combine(root, file));
