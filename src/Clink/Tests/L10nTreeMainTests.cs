@@ -455,7 +455,7 @@ internal static class L10nTreeMainTests
     {
         var limited = Capabilities.SizeTargets.Where(t => t.MaxSeconds > 0).Select(t => t.Id)
             .OrderBy(x => x, StringComparer.Ordinal).ToArray();
-        Check.Equal(new[] { "sydalor200", "copiumplus" }, limited);
+        Check.Equal(new[] { "copiumplus", "sydalor200" }, limited);
         Check.Equal(600, Capabilities.SizeTargetFor("sydalor200").MaxSeconds);
         Check.Equal(3600, Capabilities.SizeTargetFor("copiumplus").MaxSeconds);
     }
