@@ -345,7 +345,12 @@ internal static class RecordingTests
             {
                 finished = Feed(mux, input, videoCount: 30, after: i =>
                 {
-                    if (i == 19) mux.Flush(unconditional: true);
+                    if (i == 19)
+                    {
+                        mux.Flush(unconditional: true);
+                        CopyOpen(rec, r4); CopyOpen(journal, j4);
+                        CopyOpen(rec, r5); CopyOpen(journal, j5);
+                    }
                 });
                 int videos = 0;
                 // Counts the writes up to and including the 20th video sample, the one that
@@ -357,8 +362,6 @@ internal static class RecordingTests
                     if (s.Track == 0) videos++;
                     return before;
                 }).Count();
-                CopyOpen(rec, r4); CopyOpen(journal, j4);
-                CopyOpen(rec, r5); CopyOpen(journal, j5);
                 mux.Discard();
             }
             Check.False(File.Exists(rec) || File.Exists(journal), "Discard took the live recording away");
