@@ -1413,7 +1413,7 @@ internal static class SettingsTests
         Check.Equal(30, s.Fps);
         Check.Null(s.LoadProblem, "a key called LoadProblem is not the member");
         Check.False(s.UnreadableValues.Any());
-        Check.Equal(new[] { "SydalorToken", "HotkeysFromFile", "LoadProblem", "MainHotkey", "Migrated", "Unknown" },
+        Check.Equal(new[] { "HotkeysFromFile", "LoadProblem", "MainHotkey", "Migrated", "SydalorToken", "Unknown" },
             s.Unknown!.Keys.OrderBy(k => k, StringComparer.Ordinal).ToArray());
         // The plain "x" under SydalorToken must not become SydalorTokenProtected, which holds only
         // the protected form.
