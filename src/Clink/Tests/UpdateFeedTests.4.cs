@@ -319,7 +319,7 @@ internal static partial class UpdateFeedTests
         // Saved and read back as settings.
         var s = new Settings { FeedFloorStable = "0.4.2", FeedFloorDev = "0.4.3-dev.1" };
         var json = s.ToJson();
-        Check.Contains("\"FeedFloorStable\": \"0.4.2\"", json);
+        Check.Contains(json, "\"FeedFloorStable\": \"0.4.2\"");
         var read = Settings.FromJson(json);
         Check.Equal("0.4.2", read.FeedFloorStable);
         Check.Equal("0.4.3-dev.1", read.FeedFloorDev);
