@@ -20,18 +20,18 @@ internal unsafe partial struct IDXGIOutput4 : IVTable<IDXGIOutput4, IDXGIOutput4
         where T : unmanaged
     {
         var __iid = typeof(T).GUID;
-        void* __mango___ppvObject;
-        var __result = this.QueryInterface(&__iid, &__mango___ppvObject);
-        ppvObject = (T*)__mango___ppvObject;
+        void* __ppvObject;
+        var __result = this.QueryInterface(&__iid, &__ppvObject);
+        ppvObject = (T*)__ppvObject;
         return __result;
     }
 
     internal HRESULT SetPrivateData(in Guid Name, ReadOnlySpan<byte> pData)
     {
-        fixed (byte* __mangoPinned__pData = &pData.GetPinnableReference())
+        fixed (byte* __pinned__pData = &pData.GetPinnableReference())
         fixed (Guid* peName = &Name)
         {
-            return this.SetPrivateData(peName, (uint)(pData.Length), __mangoPinned__pData);
+            return this.SetPrivateData(peName, (uint)(pData.Length), __pinned__pData);
         }
     }
 
@@ -85,11 +85,11 @@ internal unsafe partial struct IDXGIOutput4 : IVTable<IDXGIOutput4, IDXGIOutput4
     [global::System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
     internal HRESULT GetPrivateData(in Guid Name, ref uint pDataSize, global::System.Span<byte> pData)
     {
-        fixed (byte* __mangoPinned__pData = &pData.GetPinnableReference())
-        fixed (uint* __mangoPinned__pDataSize = &pDataSize)
+        fixed (byte* __pinned__pData = &pData.GetPinnableReference())
+        fixed (uint* __pinned__pDataSize = &pDataSize)
         fixed (Guid* peName = &Name)
         {
-            return this.GetPrivateData(peName, __mangoPinned__pDataSize, __mangoPinned__pData);
+            return this.GetPrivateData(peName, __pinned__pDataSize, __pinned__pData);
         }
     }
 
@@ -116,9 +116,9 @@ internal unsafe partial struct IDXGIOutput4 : IVTable<IDXGIOutput4, IDXGIOutput4
         where T : unmanaged
     {
         var __iid = typeof(T).GUID;
-        void* __mango___ppParent;
-        var __result = this.GetParent(&__iid, &__mango___ppParent);
-        ppParent = (T*)__mango___ppParent;
+        void* __ppParent;
+        var __result = this.GetParent(&__iid, &__ppParent);
+        ppParent = (T*)__ppParent;
         return __result;
     }
 
@@ -172,10 +172,10 @@ internal unsafe partial struct IDXGIOutput4 : IVTable<IDXGIOutput4, IDXGIOutput4
     [global::System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
     internal HRESULT GetDisplayModeList(global::Windows.Win32.Graphics.Dxgi.Common.DXGI_FORMAT EnumFormat, DXGI_ENUM_MODES Flags, ref uint pNumModes, [global::System.Runtime.InteropServices.Optional] global::System.Span<global::Windows.Win32.Graphics.Dxgi.Common.DXGI_MODE_DESC> pDesc)
     {
-        fixed (global::Windows.Win32.Graphics.Dxgi.Common.DXGI_MODE_DESC* __mangoPinned__pDesc = &pDesc.GetPinnableReference())
-        fixed (uint* __mangoPinned__pNumModes = &pNumModes)
+        fixed (global::Windows.Win32.Graphics.Dxgi.Common.DXGI_MODE_DESC* __pinned__pDesc = &pDesc.GetPinnableReference())
+        fixed (uint* __pinned__pNumModes = &pNumModes)
         {
-            return this.GetDisplayModeList(EnumFormat, Flags, __mangoPinned__pNumModes, __mangoPinned__pDesc);
+            return this.GetDisplayModeList(EnumFormat, Flags, __pinned__pNumModes, __pinned__pDesc);
         }
     }
 
@@ -201,10 +201,10 @@ internal unsafe partial struct IDXGIOutput4 : IVTable<IDXGIOutput4, IDXGIOutput4
     [global::System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
     internal HRESULT FindClosestMatchingMode(in global::Windows.Win32.Graphics.Dxgi.Common.DXGI_MODE_DESC pModeToMatch, out global::Windows.Win32.Graphics.Dxgi.Common.DXGI_MODE_DESC pClosestMatch, [global::System.Runtime.InteropServices.Optional] global::Windows.Win32.System.Com.IUnknown* pConcernedDevice)
     {
-        fixed (global::Windows.Win32.Graphics.Dxgi.Common.DXGI_MODE_DESC* __mangoPinned__pClosestMatch = &pClosestMatch)
-        fixed (global::Windows.Win32.Graphics.Dxgi.Common.DXGI_MODE_DESC* pmmangopModeToMatch = &pModeToMatch)
+        fixed (global::Windows.Win32.Graphics.Dxgi.Common.DXGI_MODE_DESC* __pinned__pClosestMatch = &pClosestMatch)
+        fixed (global::Windows.Win32.Graphics.Dxgi.Common.DXGI_MODE_DESC* peModeToMatch = &pModeToMatch)
         {
-            return this.FindClosestMatchingMode(pmmangopModeToMatch, __mangoPinned__pClosestMatch, pConcernedDevice);
+            return this.FindClosestMatchingMode(peModeToMatch, __pinned__pClosestMatch, pConcernedDevice);
         }
     }
 
@@ -434,10 +434,10 @@ internal unsafe partial struct IDXGIOutput4 : IVTable<IDXGIOutput4, IDXGIOutput4
     [global::System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
     internal HRESULT GetDisplayModeList1(global::Windows.Win32.Graphics.Dxgi.Common.DXGI_FORMAT EnumFormat, DXGI_ENUM_MODES Flags, ref uint pNumModes, [global::System.Runtime.InteropServices.Optional] global::System.Span<DXGI_MODE_DESC1> pDesc)
     {
-        fixed (DXGI_MODE_DESC1* __mangoPinned__pDesc = &pDesc.GetPinnableReference())
-        fixed (uint* __mangoPinned__pNumModes = &pNumModes)
+        fixed (DXGI_MODE_DESC1* __pinned__pDesc = &pDesc.GetPinnableReference())
+        fixed (uint* __pinned__pNumModes = &pNumModes)
         {
-            return this.GetDisplayModeList1(EnumFormat, Flags, __mangoPinned__pNumModes, __mangoPinned__pDesc);
+            return this.GetDisplayModeList1(EnumFormat, Flags, __pinned__pNumModes, __pinned__pDesc);
         }
     }
 
@@ -464,9 +464,9 @@ internal unsafe partial struct IDXGIOutput4 : IVTable<IDXGIOutput4, IDXGIOutput4
     internal HRESULT FindClosestMatchingMode1(in DXGI_MODE_DESC1 pModeToMatch, out DXGI_MODE_DESC1 pClosestMatch, [global::System.Runtime.InteropServices.Optional] global::Windows.Win32.System.Com.IUnknown* pConcernedDevice)
     {
         fixed (DXGI_MODE_DESC1* peClosestMatch = &pClosestMatch)
-        fixed (DXGI_MODE_DESC1* pmmangopModeToMatch = &pModeToMatch)
+        fixed (DXGI_MODE_DESC1* peModeToMatch = &pModeToMatch)
         {
-            return this.FindClosestMatchingMode1(pmmangopModeToMatch, peClosestMatch, pConcernedDevice);
+            return this.FindClosestMatchingMode1(peModeToMatch, peClosestMatch, pConcernedDevice);
         }
     }
 
