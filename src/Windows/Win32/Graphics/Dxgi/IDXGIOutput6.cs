@@ -60,11 +60,11 @@ namespace Windows.Win32.Graphics.Dxgi
                 // This recovers the managed implementation that stands behind pThis. If pThis does
                 // not wrap a managed object, its failure code goes back to the native caller
                 // without touching any argument.
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.SetPrivateData(Name, DataSize, pData);
+                return comObject.SetPrivateData(Name, DataSize, pData);
             }
             catch (Exception __exception)
             {
@@ -92,11 +92,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.SetPrivateDataInterface(Name, pUnknown);
+                return comObject.SetPrivateDataInterface(Name, pUnknown);
             }
             catch (Exception __exception)
             {
@@ -122,11 +122,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.GetPrivateData(Name, pDataSize, pData);
+                return comObject.GetPrivateData(Name, pDataSize, pData);
             }
             catch (Exception __exception)
             {
@@ -151,11 +151,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.GetParent(riid, ppParent);
+                return comObject.GetParent(riid, ppParent);
             }
             catch (Exception __exception)
             {
@@ -177,11 +177,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.GetDesc(pDesc);
+                return comObject.GetDesc(pDesc);
             }
             catch (Exception __exception)
             {
@@ -207,11 +207,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.GetDisplayModeList(EnumFormat, Flags, pNumModes, pDesc);
+                return comObject.GetDisplayModeList(EnumFormat, Flags, pNumModes, pDesc);
             }
             catch (Exception __exception)
             {
@@ -236,11 +236,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.FindClosestMatchingMode(pModeToMatch, pClosestMatch, pConcernedDevice);
+                return comObject.FindClosestMatchingMode(pModeToMatch, pClosestMatch, pConcernedDevice);
             }
             catch (Exception __exception)
             {
@@ -253,11 +253,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.WaitForVBlank();
+                return comObject.WaitForVBlank();
             }
             catch (Exception __exception)
             {
@@ -270,11 +270,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.TakeOwnership(pDevice, Exclusive);
+                return comObject.TakeOwnership(pDevice, Exclusive);
             }
             catch (Exception __exception)
             {
@@ -291,10 +291,10 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 hr.ThrowOnFailure();
 
-                score.ReleaseOwnership();
+                comObject.ReleaseOwnership();
             }
             catch (Exception __exception)
             {
@@ -322,11 +322,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.GetGammaControlCapabilities(pGammaCaps);
+                return comObject.GetGammaControlCapabilities(pGammaCaps);
             }
             catch (Exception __exception)
             {
@@ -348,11 +348,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.SetGammaControl(pArray);
+                return comObject.SetGammaControl(pArray);
             }
             catch (Exception __exception)
             {
@@ -374,11 +374,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.GetGammaControl(pArray);
+                return comObject.GetGammaControl(pArray);
             }
             catch (Exception __exception)
             {
@@ -391,11 +391,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.SetDisplaySurface(pScanoutSurface);
+                return comObject.SetDisplaySurface(pScanoutSurface);
             }
             catch (Exception __exception)
             {
@@ -408,11 +408,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.GetDisplaySurfaceData(pDestination);
+                return comObject.GetDisplaySurfaceData(pDestination);
             }
             catch (Exception __exception)
             {
@@ -434,11 +434,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.GetFrameStatistics(pStats);
+                return comObject.GetFrameStatistics(pStats);
             }
             catch (Exception __exception)
             {
@@ -463,11 +463,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.GetDisplayModeList1(EnumFormat, Flags, pNumModes, pDesc);
+                return comObject.GetDisplayModeList1(EnumFormat, Flags, pNumModes, pDesc);
             }
             catch (Exception __exception)
             {
@@ -490,11 +490,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.FindClosestMatchingMode1(pModeToMatch, pClosestMatch, pConcernedDevice);
+                return comObject.FindClosestMatchingMode1(pModeToMatch, pClosestMatch, pConcernedDevice);
             }
             catch (Exception __exception)
             {
@@ -507,11 +507,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.GetDisplaySurfaceData1(pDestination);
+                return comObject.GetDisplaySurfaceData1(pDestination);
             }
             catch (Exception __exception)
             {
@@ -524,13 +524,13 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
                 // The implementation fills ppOutputDuplication directly, and this method adds no
                 // reference handling of its own.
-                return score.DuplicateOutput(pDevice, ppOutputDuplication);
+                return comObject.DuplicateOutput(pDevice, ppOutputDuplication);
             }
             catch (Exception __exception)
             {
@@ -543,12 +543,12 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 // Throwing here sends an unwrap failure to FailFast below, because a BOOL result
                 // has no slot for an error code.
                 hr.ThrowOnFailure();
 
-                return score.SupportsOverlays();
+                return comObject.SupportsOverlays();
             }
             catch (Exception __exception)
             {
@@ -576,11 +576,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.CheckOverlaySupport(EnumFormat, pConcernedDevice, pFlags);
+                return comObject.CheckOverlaySupport(EnumFormat, pConcernedDevice, pFlags);
             }
             catch (Exception __exception)
             {
@@ -602,11 +602,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.CheckOverlayColorSpaceSupport(Format, ColorSpace, pConcernedDevice, pFlags);
+                return comObject.CheckOverlayColorSpaceSupport(Format, ColorSpace, pConcernedDevice, pFlags);
             }
             catch (Exception __exception)
             {
@@ -630,13 +630,13 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
                 // ppOutputDuplication is passed through unchanged, so the implementation is
                 // responsible for writing it and for the reference it hands out.
-                return score.DuplicateOutput1(pDevice, Flags, SupportedFormatsCount, pSupportedFormats, ppOutputDuplication);
+                return comObject.DuplicateOutput1(pDevice, Flags, SupportedFormatsCount, pSupportedFormats, ppOutputDuplication);
             }
             catch (Exception __exception)
             {
@@ -658,11 +658,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.GetDesc1(pDesc);
+                return comObject.GetDesc1(pDesc);
             }
             catch (Exception __exception)
             {
@@ -684,11 +684,11 @@ namespace Windows.Win32.Graphics.Dxgi
         {
             try
             {
-                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var score);
+                HRESULT hr = ComHelpers.UnwrapCCW<IDXGIOutput6, Interface>(pThis, out var comObject);
                 if (hr.Failed)
                     return hr;
 
-                return score.CheckHardwareCompositionSupport(pFlags);
+                return comObject.CheckHardwareCompositionSupport(pFlags);
             }
             catch (Exception __exception)
             {
