@@ -1440,7 +1440,7 @@ internal partial struct ID3D11Device : IVTable<ID3D11Device, ID3D11Device.Vtbl>,
     /// This value must equal the Guid attribute on the struct and on Interface. Interface lookups
     /// by IID compare against it, so a mismatch would make queries for this interface fail.
     /// </summary>
-    internal static readonly global::System.Guid IID_Guid = new global::System.Guid(0xDB6F6DDBu, (ushort)0xAC77, (ushort)0x4E88, 0x82, 0x53, 0x81, 0x9D, 0xF9, 0xBB, 0xF1, 0x40);
+    internal static readonly global::System.Guid IID_Guid = new global::System.Guid(0xDB6F6DDBu, 0xAC77, 0x4E88, 0x82, 0x53, 0x81, 0x9D, 0xF9, 0xBB, 0xF1, 0x40);
 
     /// <summary>
     /// Managed implementations of the device are written against this interface. Its members follow

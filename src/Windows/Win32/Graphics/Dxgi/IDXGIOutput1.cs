@@ -54,9 +54,9 @@ internal partial struct IDXGIOutput1 : IVTable<IDXGIOutput1, IDXGIOutput1.Vtbl>,
         fixed (global::System.Guid* _Name = &Name)
         {
             return this.SetPrivateData(
-                (global::System.Guid*)_Name,
+                _Name,
                 (uint)pData.Length,
-                (void*)pSpanData);
+                pSpanData);
         }
     }
 
@@ -108,7 +108,7 @@ internal partial struct IDXGIOutput1 : IVTable<IDXGIOutput1, IDXGIOutput1.Vtbl>,
         fixed (global::System.Guid* _Name = &Name)
         {
             return this.SetPrivateDataInterface(
-                (global::System.Guid*)_Name,
+                _Name,
                 pUnknown);
         }
     }
@@ -151,9 +151,9 @@ internal partial struct IDXGIOutput1 : IVTable<IDXGIOutput1, IDXGIOutput1.Vtbl>,
         fixed (global::System.Guid* _Name = &Name)
         {
             return this.GetPrivateData(
-                (global::System.Guid*)_Name,
-                (uint*)_pDataSize,
-                (void*)pSpanData);
+                _Name,
+                _pDataSize,
+                pSpanData);
         }
     }
 
@@ -285,8 +285,8 @@ internal partial struct IDXGIOutput1 : IVTable<IDXGIOutput1, IDXGIOutput1.Vtbl>,
             return this.GetDisplayModeList(
                 EnumFormat,
                 Flags,
-                (uint*)_pNumModes,
-                (Windows.Win32.Graphics.Dxgi.Common.DXGI_MODE_DESC*)pSpanDesc);
+                _pNumModes,
+                pSpanDesc);
         }
     }
 
@@ -334,8 +334,8 @@ internal partial struct IDXGIOutput1 : IVTable<IDXGIOutput1, IDXGIOutput1.Vtbl>,
         fixed (Windows.Win32.Graphics.Dxgi.Common.DXGI_MODE_DESC* _pModeToMatch = &pModeToMatch)
         {
             return this.FindClosestMatchingMode(
-                (Windows.Win32.Graphics.Dxgi.Common.DXGI_MODE_DESC*)_pModeToMatch,
-                (Windows.Win32.Graphics.Dxgi.Common.DXGI_MODE_DESC*)_pClosestMatch,
+                _pModeToMatch,
+                _pClosestMatch,
                 pConcernedDevice);
         }
     }
@@ -652,8 +652,8 @@ internal partial struct IDXGIOutput1 : IVTable<IDXGIOutput1, IDXGIOutput1.Vtbl>,
             return this.GetDisplayModeList1(
                 EnumFormat,
                 Flags,
-                (uint*)_pNumModes,
-                (DXGI_MODE_DESC1*)pSpanDesc);
+                _pNumModes,
+                pSpanDesc);
         }
     }
 
@@ -700,8 +700,8 @@ internal partial struct IDXGIOutput1 : IVTable<IDXGIOutput1, IDXGIOutput1.Vtbl>,
         fixed (DXGI_MODE_DESC1* _pModeToMatch = &pModeToMatch)
         {
             return this.FindClosestMatchingMode1(
-                (DXGI_MODE_DESC1*)_pModeToMatch,
-                (DXGI_MODE_DESC1*)_pClosestMatch,
+                _pModeToMatch,
+                _pClosestMatch,
                 pConcernedDevice);
         }
     }

@@ -161,7 +161,7 @@ internal unsafe partial struct IDXGIOutput4 : IVTable<IDXGIOutput4, IDXGIOutput4
                 return __result;
             }
 
-            return __managedThis.GetDesc((global::Windows.Win32.Graphics.Dxgi.DXGI_OUTPUT_DESC*)pDesc);
+            return __managedThis.GetDesc(pDesc);
         }
         catch (global::System.Exception __exception)
         {
@@ -376,7 +376,7 @@ internal unsafe partial struct IDXGIOutput4 : IVTable<IDXGIOutput4, IDXGIOutput4
                 return __result;
             }
 
-            return __managedThis.SetDisplaySurface((global::Windows.Win32.Graphics.Dxgi.IDXGISurface*)pScanoutSurface);
+            return __managedThis.SetDisplaySurface(pScanoutSurface);
         }
         catch (global::System.Exception __exception)
         {
@@ -395,7 +395,7 @@ internal unsafe partial struct IDXGIOutput4 : IVTable<IDXGIOutput4, IDXGIOutput4
                 return __result;
             }
 
-            return __managedThis.GetDisplaySurfaceData((global::Windows.Win32.Graphics.Dxgi.IDXGISurface*)pDestination);
+            return __managedThis.GetDisplaySurfaceData(pDestination);
         }
         catch (global::System.Exception __exception)
         {
@@ -423,7 +423,7 @@ internal unsafe partial struct IDXGIOutput4 : IVTable<IDXGIOutput4, IDXGIOutput4
                 return __result;
             }
 
-            return __managedThis.GetFrameStatistics((global::Windows.Win32.Graphics.Dxgi.DXGI_FRAME_STATISTICS*)pStats);
+            return __managedThis.GetFrameStatistics(pStats);
         }
         catch (global::System.Exception __exception)
         {
@@ -452,7 +452,7 @@ internal unsafe partial struct IDXGIOutput4 : IVTable<IDXGIOutput4, IDXGIOutput4
                 return __result;
             }
 
-            return __managedThis.GetDisplayModeList1(EnumFormat, Flags, pNumModes, (global::Windows.Win32.Graphics.Dxgi.DXGI_MODE_DESC1*)pDesc);
+            return __managedThis.GetDisplayModeList1(EnumFormat, Flags, pNumModes, pDesc);
         }
         catch (global::System.Exception __exception)
         {
@@ -481,7 +481,7 @@ internal unsafe partial struct IDXGIOutput4 : IVTable<IDXGIOutput4, IDXGIOutput4
                 return __result;
             }
 
-            return __managedThis.FindClosestMatchingMode1((global::Windows.Win32.Graphics.Dxgi.DXGI_MODE_DESC1*)pModeToMatch, (global::Windows.Win32.Graphics.Dxgi.DXGI_MODE_DESC1*)pClosestMatch, pConcernedDevice);
+            return __managedThis.FindClosestMatchingMode1(pModeToMatch, pClosestMatch, pConcernedDevice);
         }
         catch (global::System.Exception __exception)
         {
@@ -500,7 +500,7 @@ internal unsafe partial struct IDXGIOutput4 : IVTable<IDXGIOutput4, IDXGIOutput4
                 return __result;
             }
 
-            return __managedThis.GetDisplaySurfaceData1((global::Windows.Win32.Graphics.Dxgi.IDXGIResource*)pDestination);
+            return __managedThis.GetDisplaySurfaceData1(pDestination);
         }
         catch (global::System.Exception __exception)
         {

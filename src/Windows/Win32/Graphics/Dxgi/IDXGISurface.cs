@@ -117,7 +117,7 @@ internal unsafe partial struct IDXGISurface : IVTable<IDXGISurface, IDXGISurface
         Guid iid = typeof(T).GUID;
         HRESULT __result;
         void* ppParent_;
-        __result = GetParent(&iid, (void**)(&ppParent_));
+        __result = GetParent(&iid, &ppParent_);
         ppParent = (T*)ppParent_;
         return __result;
     }
@@ -148,7 +148,7 @@ internal unsafe partial struct IDXGISurface : IVTable<IDXGISurface, IDXGISurface
         Guid iid = typeof(T).GUID;
         HRESULT __result;
         void* ppDevice_;
-        __result = GetDevice(&iid, (void**)(&ppDevice_));
+        __result = GetDevice(&iid, &ppDevice_);
         ppDevice = (T*)ppDevice_;
         return __result;
     }
