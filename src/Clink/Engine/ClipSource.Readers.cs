@@ -48,7 +48,7 @@ internal static partial class ClipSource
             else ComUtil.Check(PInvoke.MFCreateSourceReaderFromURL(probe, null, &reader), "MFCreateSourceReaderFromURL");
             var streams = Trimmer.AudioStreamsOf(reader);
             // Only the audio streams are read, so no other stream's queue fills up.
-            reader->SetStreamSelection(0xFFFFFFFE, false);
+            reader->SetStreamSelection(AllStreams, false);
             foreach (var s in streams) reader->SetStreamSelection(s, true);
             var first = new long[streams.Count][];
             for (int i = 0; i < first.Length; i++)

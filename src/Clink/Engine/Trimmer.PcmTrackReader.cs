@@ -25,7 +25,7 @@ internal static partial class Trimmer
             _reader = ClipSource.Open(path, null, out _owner);
             try
             {
-                _reader->SetStreamSelection(0xFFFFFFFE, false);
+                _reader->SetStreamSelection(AllStreams, false);
                 Check(_reader->SetStreamSelection(stream, true), "SetStreamSelection(audio)");
                 var mt = Mf.CreateMediaType();
                 try

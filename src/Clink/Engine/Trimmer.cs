@@ -585,7 +585,7 @@ internal static partial class Trimmer {
                     // 100-ns ticks to 48 kHz frames.
                     long pts = (long)Math.Round(ts * 0.0048) + _offset;
                     // Decoding stops a second past the end, like the video read.
-                    if (pts > _end + 48000) { _eos = true; return false; }
+                    if (pts > _end + Rate) { _eos = true; return false; }
 
                     var bytes = Mf.ReadSampleBytes(sample);
                     int n = bytes.Length / 8; // float32 stereo
