@@ -334,9 +334,9 @@ internal static partial class ClipSource
             long ts;
             IMFSample* sample;
             ComUtil.Check(reader->ReadSample(stream, 0, &actual, &flags, &ts, &sample), "ReadSample");
-            // 0x1 and 0x2 are ended and error flags; each stops the probe at once, since a stream
-            // that ends early cannot be checked.
-            if ((flags & (0x1 | 0x2)) != 0)
+            // The end of the stream and an error each stop the probe at once, since a stream that
+            // ends early cannot be checked.
+            if ((flags & (uint)(MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ERROR | MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ENDOFSTREAM)) != 0)
             {
                 if (sample != null) sample->Release();
                 throw new InvalidOperationException("the probe clip ended early or could not be read");

@@ -191,8 +191,8 @@ internal static class MediaProbe
                 long ts;
                 IMFSample* sample;
                 ComUtil.Check(reader->ReadSample(FirstVideo, 0, &stream, &flags, &ts, &sample), "ReadSample");
-                // 0x1 and 0x2 are the end of the stream and an error: nothing more decodes.
-                if ((flags & 0x3) != 0) { if (sample != null) sample->Release(); return null; }
+                // An error or the end of the stream: nothing more decodes.
+                if ((flags & (uint)(MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ERROR | MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ENDOFSTREAM)) != 0) { if (sample != null) sample->Release(); return null; }
                 if (sample == null) continue;
                 try
                 {

@@ -646,9 +646,8 @@ internal sealed unsafe partial class ClipPlayer : IDisposable {
 		var hr = t.Reader->ReadSample(t.Stream, 0, null, &flags, &ts, &sample);
 		// A failing ReadSample ends that track's audio (the video keeps going)
 		if (hr.Failed) { Log.Warn($"Preview audio ReadSample failed 0x{(uint)hr.Value:X8}"); t.Eos = true; return; }
-		// Flag bits 1 and 2 are treated as end of stream (MF_SOURCE_READERF_ERROR and
-		// MF_SOURCE_READERF_ENDOFSTREAM).
-		if ((flags & 3) != 0) t.Eos = true;
+		// An error is treated as the end of the stream.
+		if ((flags & (uint)(MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ERROR | MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ENDOFSTREAM)) != 0) t.Eos = true;
 		if ((nuint)sample == 0) return;
 		try {
 			var raw = ReadSampleBytes(sample);
@@ -695,7 +694,7 @@ internal sealed unsafe partial class ClipPlayer : IDisposable {
 			var hr = _video->ReadSample(_videoStream, 0, null, &flags, &ts, &sample);
 			if (hr.Failed) { Log.Warn($"Preview video ReadSample failed 0x{(uint)hr.Value:X8}"); _videoEos = true; return null; }
 			if ((flags & (uint)MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_CURRENTMEDIATYPECHANGED) != 0) RefreshVideoType(initial: false);
-			if ((flags & 3) != 0) { if ((nuint)sample != 0) sample->Release(); _videoEos = true; return null; }
+			if ((flags & (uint)(MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ERROR | MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ENDOFSTREAM)) != 0) { if ((nuint)sample != 0) sample->Release(); _videoEos = true; return null; }
 			if ((nuint)sample == 0) continue;
 			try {
 				// The continue still runs the finally, so the sample is released.
