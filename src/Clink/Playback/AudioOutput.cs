@@ -1,5 +1,6 @@
 using Clink.Audio;
 using Clink.Native;
+using Windows.Win32;
 using Windows.Win32.Media.Audio;
 
 namespace Clink.Playback;
@@ -29,7 +30,7 @@ internal sealed unsafe class AudioOutput : IDisposable
         {
             var format = WasapiSource.Float48kStereo();
             // 200 ms of buffer, converted by Windows to the device's own format.
-            ComUtil.Check(_client->Initialize(AUDCLNT_SHAREMODE.AUDCLNT_SHAREMODE_SHARED, 0x80000000 | 0x08000000, 2_000_000, 0, &format, null),
+            ComUtil.Check(_client->Initialize(AUDCLNT_SHAREMODE.AUDCLNT_SHAREMODE_SHARED, PInvoke.AUDCLNT_STREAMFLAGS_AUTOCONVERTPCM | PInvoke.AUDCLNT_STREAMFLAGS_SRC_DEFAULT_QUALITY, 2_000_000, 0, &format, null),
                 "IAudioClient.Initialize(render)");
             ComUtil.Check(_client->GetBufferSize(out _bufferFrames), "GetBufferSize");
             ComUtil.Check(_client->GetService(out IAudioRenderClient* render), "GetService(render)");
