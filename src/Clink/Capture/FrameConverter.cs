@@ -61,8 +61,7 @@ unsafe internal sealed class FrameConverter : IDisposable
             s.ReadExactly(src);
         }
         ID3DBlob* blob = null, err = null;
-        // 32768 = optimization level 3
-        var hr = PInvoke.D3DCompile(src, "Convert.hlsl", null, null, "main", "cs_5_0", 32768, 0, &blob, &err);
+        var hr = PInvoke.D3DCompile(src, "Convert.hlsl", null, null, "main", "cs_5_0", PInvoke.D3DCOMPILE_OPTIMIZATION_LEVEL3, 0, &blob, &err);
         // When the compiler gives an error blob, its text is the message; otherwise the HRESULT is
         // used.
         if (hr.Failed)

@@ -166,7 +166,7 @@ internal sealed partial class EditListFreeStream : IStream, ISequentialStream, I
         if (pstatstg == null) return STG_E_INVALIDPOINTER;
         if (_file is null) return COR_E_OBJECTDISPOSED;
         *pstatstg = default;
-        pstatstg->type = 2;                             // STGTY_STREAM
+        pstatstg->type = (uint)STGTY.STGTY_STREAM;
         pstatstg->cbSize = (ulong)_length;
         return default;
     }

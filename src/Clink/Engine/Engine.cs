@@ -212,7 +212,6 @@ sealed class Engine : IDisposable
     const int HeaderOnlyBytes = 512;
     // An empty recording's file may run this far beyond the end its journal names.
     const long EmptyRecordingSlackBytes = 4096;
-    const uint TimerHighResolution = 0x2;
     const uint TimerAllAccess = 0x1F0003;
 
     /// <summary>Start capturing to the ring buffer. Returns when the pipeline is running.</summary>
@@ -330,7 +329,7 @@ sealed class Engine : IDisposable
         _ready.Set();
 
         // Falls back to a plain waitable timer when the high-resolution flag is refused.
-        unsafe { timer = PInvoke.CreateWaitableTimerEx(null, null, TimerHighResolution, TimerAllAccess); }
+        unsafe { timer = PInvoke.CreateWaitableTimerEx(null, null, PInvoke.CREATE_WAITABLE_TIMER_HIGH_RESOLUTION, TimerAllAccess); }
         if (timer.IsNull)
             unsafe { timer = PInvoke.CreateWaitableTimerEx(null, null, 0, TimerAllAccess); }
 

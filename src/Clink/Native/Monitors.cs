@@ -83,7 +83,7 @@ internal static class Monitors
             bool hdr = known && c.AdvancedColorEnabled
                 || d.ColorSpace == DXGI_COLOR_SPACE_TYPE.DXGI_COLOR_SPACE_RGB_FULL_G2084_NONE_P2020;
             list.Add(new MonitorInfo(h, device, known ? c.Friendly : "", r.left, r.top, r.right - r.left, r.bottom - r.top,
-                (info.monitorInfo.dwFlags & 1) != 0, hdr, known && c.SdrWhiteNits > 0 ? c.SdrWhiteNits : 80f,
+                (info.monitorInfo.dwFlags & MONITORINFOF_PRIMARY) != 0, hdr, known && c.SdrWhiteNits > 0 ? c.SdrWhiteNits : 80f,
                 d.MaxLuminance, d.Adapter ?? ""));
         }
         return list;

@@ -412,7 +412,7 @@ static unsafe class Mf
     public static void EnsureStarted()
     {
         if (Interlocked.Exchange(ref s_started, 1) == 0)
-            PInvoke.MFStartup(PInvoke.MF_SDK_VERSION << 16 | PInvoke.MF_API_VERSION, 0).Check("MFStartup");
+            PInvoke.MFStartup(PInvoke.MF_SDK_VERSION << 16 | PInvoke.MF_API_VERSION, PInvoke.MFSTARTUP_FULL).Check("MFStartup");
     }
 
     // Raw FACILITY_MF HRESULTs.
