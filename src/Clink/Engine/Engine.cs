@@ -862,7 +862,7 @@ sealed class Engine : IDisposable
                 new AudioTrackDesc
                 {
                     Name = t.Name, AudioSpecificConfig = t.AudioSpecificConfig, Bitrate = t.Bitrate,
-                    SampleRate = 48000, Channels = 2,
+                    SampleRate = AudioTrack.Rate, Channels = 2,
                 },
                 t.Snapshot(origin, end))).ToList();
         }
@@ -990,7 +990,7 @@ sealed class Engine : IDisposable
                 descs = enabled.Select(t => new AudioTrackDesc
                 {
                     Name = t.Name, AudioSpecificConfig = t.AudioSpecificConfig, Bitrate = t.Bitrate,
-                    SampleRate = 48000, Channels = 2,
+                    SampleRate = AudioTrack.Rate, Channels = 2,
                 }).ToList();
             }
 

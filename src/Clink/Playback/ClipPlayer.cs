@@ -34,7 +34,7 @@ internal sealed unsafe partial class ClipPlayer : IDisposable {
 		public bool Eos;
 		public float Current;   // ramp level as of frame EndFrame
 		public bool SrcFloat = true;
-		public int SrcChannels = 2, SrcRate = 48000;
+		public int SrcChannels = 2, SrcRate = Rate;
 
 		int _start, _count;        // _data[_start*2 ..], _start.. are track frames
 		long _firstFrame;
