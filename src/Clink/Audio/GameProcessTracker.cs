@@ -56,7 +56,7 @@ internal static partial class GameProcessTracker
     {
         t_windows.Add((nint)hwnd.Value);
         // Returning true tells EnumWindows to keep going, so every top-level window is collected.
-        return (BOOL)true;
+        return true;
     }
 
     // System plumbing that merely happens to be on screen; fullscreen none the less

@@ -57,7 +57,7 @@ unsafe internal sealed partial class MonitorCapture : IDisposable
         // above 1.0 for tone mapping.
         PixelFormat = hdr ? DirectXPixelFormat.R16G16B16A16Float : DirectXPixelFormat.B8G8R8A8UIntNormalized;
         // 3/4 of the minimum source interval for rate targetFps so jitter never skips a needed frame
-        long interval = targetFps > 0 ? 10_000_000L / (long)(targetFps * 5) : 0;
+        long interval = targetFps > 0 ? 10_000_000L / (targetFps * 5) : 0;
         _minCopyInterval = interval * 3 / 4;
         _item = CreateItemForMonitor(hmonitor);
         _size = _item.Size;

@@ -415,8 +415,8 @@ internal static partial class ShareTranscoder
     {
         // All streams are deselected first, so the reader decodes and queues only the video stream
         // chosen below.
-        reader->SetStreamSelection(AllStreams, (BOOL)false);
-        var found = (SourceVideo?)null;
+        reader->SetStreamSelection(AllStreams, false);
+        SourceVideo? found = null;
         // The loop stops at the first video stream, or at the first index the reader refuses,
         // which ends the stream list.
         for (uint idx = 0; found is null; idx++)
@@ -447,7 +447,7 @@ internal static partial class ShareTranscoder
         if (found is null)
             throw new ShareTranscodeException(ShareTranscodeFailure.Unsupported, Note.Of("reason|the clip has no video"), null);
         // Only the video stream stays selected on this reader.
-        ComUtil.Check(reader->SetStreamSelection(found.Stream, (BOOL)true), "SetStreamSelection(video)");
+        ComUtil.Check(reader->SetStreamSelection(found.Stream, true), "SetStreamSelection(video)");
         // The duration, from the media source's presentation attribute.
         var dur = new PROPVARIANT();
         var durKey = PInvoke.MF_PD_DURATION;
@@ -564,11 +564,11 @@ internal static partial class ShareTranscoder
                 ComUtil.Check(reader->ReadSample(video.Stream, 0, &streamIndex, &flags, &pts, &sample), "ReadSample(video)");
                 if ((flags & (uint)MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ERROR) != 0)
                 {
-                    if ((nuint)sample != 0) sample->Release();
+                    if (sample != null) sample->Release();
                     throw new InvalidOperationException("The video could not be read");
                 }
                 done = (flags & (uint)MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ENDOFSTREAM) != 0;
-                if ((nuint)sample != 0)
+                if (sample != null)
                 {
                     try
                     {
@@ -623,7 +623,7 @@ internal static partial class ShareTranscoder
             // The muxer is closed before the feeder and the readers it reads from.
             mux?.Dispose();
             feeder?.Dispose();
-            if ((nuint)reader != 0) reader->Release();
+            if (reader != null) reader->Release();
             readerOwner?.Dispose();
         }
     }
@@ -829,13 +829,13 @@ internal static partial class ShareTranscoder
                 ComUtil.Check(reader->ReadSample(video.Stream, 0, &streamIndex, &flags, &pts, &sample), "ReadSample(decoded video)");
                 if ((flags & (uint)MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ERROR) != 0)
                 {
-                    if ((nuint)sample != 0) sample->Release();
+                    if (sample != null) sample->Release();
                     throw new InvalidOperationException("The video could not be decoded");
                 }
                 if ((flags & (uint)MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_CURRENTMEDIATYPECHANGED) != 0)
                     asked = CheckDecodedType(reader, video.Stream, req.Width, req.Height);
                 done = (flags & (uint)MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ENDOFSTREAM) != 0;
-                if ((nuint)sample != 0)
+                if (sample != null)
                 {
                     try
                     {
@@ -923,7 +923,7 @@ internal static partial class ShareTranscoder
             encoder?.Dispose();
             mux?.Dispose();
             feeder?.Dispose();
-            if ((nuint)reader != 0) reader->Release();
+            if (reader != null) reader->Release();
             readerOwner?.Dispose();
             // The staging texture exists only if some frame took the upload path.
             ComUtil.Release(ref staging);
@@ -1022,11 +1022,11 @@ internal static partial class ShareTranscoder
         try
         {
             var dxgiBuffer = ComUtil.TryQuery<IMFDXGIBuffer>((void*)buffer);
-            if ((nuint)dxgiBuffer != 0)
+            if (dxgiBuffer != null)
             {
                 // The decoder's textures may be larger than the frame (padded to the macroblock grid),
                 // so the copy takes the requested width/height from the slice the subresource index picks.
-                var tex = (ID3D11Texture2D*)null;
+                ID3D11Texture2D* tex = null;
                 try
                 {
                     var iidTex = ID3D11Texture2D.IID_Guid;
@@ -1056,7 +1056,7 @@ internal static partial class ShareTranscoder
                 }
                 finally
                 {
-                    if ((nuint)tex != 0) tex->Release();
+                    if (tex != null) tex->Release();
                     dxgiBuffer->Release();
                 }
             }
@@ -1187,8 +1187,8 @@ internal static partial class ShareTranscoder
             try
             {
                 // Only the Mix stream stays selected, so this reader queues nothing else.
-                reader->SetStreamSelection(AllStreams, (BOOL)false);
-                ComUtil.Check(reader->SetStreamSelection(_stream, (BOOL)true), "SetStreamSelection(Mix)");
+                reader->SetStreamSelection(AllStreams, false);
+                ComUtil.Check(reader->SetStreamSelection(_stream, true), "SetStreamSelection(Mix)");
             }
             catch
             {
@@ -1207,11 +1207,11 @@ internal static partial class ShareTranscoder
                 ComUtil.Check(_reader->ReadSample(_stream, 0, &streamIndex, &flags, &pts, &sample), "ReadSample(Mix)");
                 if ((flags & (uint)MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ERROR) != 0)
                 {
-                    if ((nuint)sample != 0) sample->Release();
+                    if (sample != null) sample->Release();
                     throw new InvalidOperationException("The Mix track could not be read");
                 }
                 if ((flags & (uint)MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ENDOFSTREAM) != 0) _eos = true;
-                if ((nuint)sample != 0)
+                if (sample != null)
                 {
                     try
                     {

@@ -277,7 +277,7 @@ internal sealed unsafe class D3DDevice : IDisposable
             var mt = ComUtil.TryQuery<ID3D11Multithread>(context);
             if (mt != null)
             {
-                mt->SetMultithreadProtected((BOOL)true);
+                mt->SetMultithreadProtected(true);
                 ComUtil.Release(ref mt);
             }
             result.DxgiDevice = ComUtil.Query<IDXGIDevice>(device, "QI IDXGIDevice");

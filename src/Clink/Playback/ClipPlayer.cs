@@ -267,7 +267,7 @@ internal sealed unsafe partial class ClipPlayer : IDisposable {
 				// Scaled sizes are kept even; the height keeps the aspect ratio and is at least 2.
 				// Example: 1920x1080 at max 1280 gives 1280x720.
 				outW = previewMaxWidth & ~1;
-				outH = Math.Max(2, (int)Math.Round(nativeH * (double)outW / (double)nativeW) & ~1);
+				outH = Math.Max(2, (int)Math.Round(nativeH * (double)outW / nativeW) & ~1);
 			}
 			hr = SetVideoType(outW, outH, withSize: outW != nativeW);
 			// If the decoder rejects the scaled size, native size is tried instead.
@@ -648,7 +648,7 @@ internal sealed unsafe partial class ClipPlayer : IDisposable {
 		if (hr.Failed) { Log.Warn($"Preview audio ReadSample failed 0x{(uint)hr.Value:X8}"); t.Eos = true; return; }
 		// An error is treated as the end of the stream.
 		if ((flags & (uint)(MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ERROR | MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ENDOFSTREAM)) != 0) t.Eos = true;
-		if ((nuint)sample == 0) return;
+		if (sample == null) return;
 		try {
 			var raw = ReadSampleBytes(sample);
 			if (raw.Length == 0) return;
@@ -694,8 +694,8 @@ internal sealed unsafe partial class ClipPlayer : IDisposable {
 			var hr = _video->ReadSample(_videoStream, 0, null, &flags, &ts, &sample);
 			if (hr.Failed) { Log.Warn($"Preview video ReadSample failed 0x{(uint)hr.Value:X8}"); _videoEos = true; return null; }
 			if ((flags & (uint)MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_CURRENTMEDIATYPECHANGED) != 0) RefreshVideoType(initial: false);
-			if ((flags & (uint)(MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ERROR | MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ENDOFSTREAM)) != 0) { if ((nuint)sample != 0) sample->Release(); _videoEos = true; return null; }
-			if ((nuint)sample == 0) continue;
+			if ((flags & (uint)(MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ERROR | MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ENDOFSTREAM)) != 0) { if (sample != null) sample->Release(); _videoEos = true; return null; }
+			if (sample == null) continue;
 			try {
 				// The continue still runs the finally, so the sample is released.
 				if (_sizeMismatch) continue;
