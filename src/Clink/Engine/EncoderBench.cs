@@ -497,11 +497,9 @@ internal static class EncoderBench
             foreach (double mbps in a.Mbps)
                 foreach (var rm in runModes)
                 {
-                    var mode = rm.Mode;
-                    bool quality = rm.Quality;
                     // A failed run returns with Error set instead of throwing, so the loop goes on
                     // and still writes its JSON.
-                    BenchRunResult run = RunOne(d3d, a, mode, quality, mbps, ref referenceLogged);
+                    BenchRunResult run = RunOne(d3d, a, rm.Mode, rm.Quality, mbps, ref referenceLogged);
                     run.AdapterName = d3d.AdapterName;
                     run.AdapterLuid = luid;
                     if (run.Error is not null) failures++;
@@ -564,10 +562,9 @@ internal static class EncoderBench
         var assembly = typeof(EncoderBench).Assembly;
         // Tries the informational version first, then the assembly version, then the text
         // "unknown".
-        string v = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+        return assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
             ?? assembly.GetName().Version?.ToString()
             ?? "unknown";
-        return v;
     }
 
     /// <summary>The one reference line <see cref="RunAll"/> logs per batch.

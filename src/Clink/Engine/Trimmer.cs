@@ -113,8 +113,7 @@ internal static partial class Trimmer {
                     // The microphone cannot be mixed with a track whose offset
                     // was never measured: they would not be in step.
                     throw new TrimAlignmentException(TrimAlignmentRefusal.OlderClink);
-                uint s2 = t;
-                Check(reader->GetNativeMediaType(s2, 0, out var nmt), "GetNativeMediaType(audio)");
+                Check(reader->GetNativeMediaType(t, 0, out var nmt), "GetNativeMediaType(audio)");
                 try {
                     var nattrs = (IMFAttributes*)nmt;
                     // A gain within 0.001 of 1.0 counts as unchanged, so the track is copied as it
@@ -123,7 +122,7 @@ internal static partial class Trimmer {
                     var inputs = !reencode ? Array.Empty<(uint, float, long)>()
                         : tm.Sum != null
                         ? [.. tm.Sum.Select(s => (StreamOf(audioIdx, s.Track), s.Gain, delayOf(s.Track)))]
-                        : [(s2, 1f, delayOf(i))];
+                        : [(t, 1f, delayOf(i))];
                     var blob = Mf.GetBlob(nattrs, PInvoke.MF_MT_USER_DATA);
                     // The audio specific config is taken past the first 12 bytes of the user data;
                     // when the blob is missing or too short a fixed two-byte config is used.
@@ -136,13 +135,13 @@ internal static partial class Trimmer {
                         Bitrate = (int)(reencode ? 192000u : Mf.GetU32(nattrs, PInvoke.MF_MT_AUDIO_AVG_BYTES_PER_SECOND, 24000u) * 8),
                     };
                     planned.Add(new PlannedTrack {
-                        Stream = s2, Desc = desc, Gain = tm.Gain,
+                        Stream = t, Desc = desc, Gain = tm.Gain,
                         Inputs = inputs, Reencode = reencode, Knee = tm.Sum != null,
                         Shift = ClipAlignment.To100ns(delayOf(i)),
                     });
                     // Re-encoded tracks are decoded by their own readers in RenderTrack, so this
                     // reader only carries the tracks that are copied.
-                    reader->SetStreamSelection(s2, !reencode);
+                    reader->SetStreamSelection(t, !reencode);
                 } finally { nmt->Release(); }
             }
 
@@ -242,11 +241,10 @@ internal static partial class Trimmer {
                 p.Desc.AudioSpecificConfig = asc;
             }
             // Output times are written relative to origin.
-            string[] written = ClipWriter.Write(dst, videoFrames, hev1, w, h, extra, prebuilt, origin, 0,
+            return ClipWriter.Write(dst, videoFrames, hev1, w, h, extra, prebuilt, origin, 0,
                 // The alignment is carried over only when the source's
                 // offsets fit its tracks and are trusted.
                 placed && align.Aligned);
-            return written;
         } finally {
             reader->Release();
             enumerator?.Dispose();
@@ -494,8 +492,7 @@ internal static partial class Trimmer {
                     // 16-bit little-endian samples; the 4096-byte buffer holds 1024 stereo frames.
                     pcmOut[j * 2] = (byte)s; pcmOut[j * 2 + 1] = (byte)(s >> 8);
                 }
-                long n = inBlocks++;
-                enc.Encode(pcmOut, FramePts(origin, n), (_, data) => {
+                enc.Encode(pcmOut, FramePts(origin, inBlocks++), (_, data) => {
                     // Output times are counted per encoded frame, not taken from the input block,
                     // so the encoder's delay does not move them.
                     long pts = FramePts(origin, outIndex++);
