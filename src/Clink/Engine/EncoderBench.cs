@@ -598,7 +598,7 @@ internal static class EncoderBench
         };
         var total = Stopwatch.StartNew();
         IMFSourceReader* reader = null;
-        IDisposable? readerEpoch = null;
+        IDisposable? readerOwner = null;
         VideoEncoder? encoder = null;
         ClipMuxWriter? mux = null;
         ID3D11Texture2D* bufferTexture = null;
@@ -647,7 +647,7 @@ internal static class EncoderBench
                 Mf.SetUnknown(sourceAttrs, PInvoke.MF_SOURCE_READER_D3D_MANAGER, d3d.DeviceManager);
                 Mf.SetU32(sourceAttrs, PInvoke.MF_READWRITE_ENABLE_HARDWARE_TRANSFORMS, 1);
                 Mf.SetU32(sourceAttrs, PInvoke.MF_SOURCE_READER_ENABLE_ADVANCED_VIDEO_PROCESSING, 1);
-                reader = ClipSource.Open(a.Reference, sourceAttrs, out readerEpoch);
+                reader = ClipSource.Open(a.Reference, sourceAttrs, out readerOwner);
             }
             finally { sourceAttrs->Release(); }
             ShareTranscoder.SourceVideo source = ShareTranscoder.FindVideo(reader);
@@ -849,7 +849,7 @@ internal static class EncoderBench
             encoder?.Dispose();
             mux?.Dispose();
             if (reader != null) reader->Release();
-            readerEpoch?.Dispose();
+            readerOwner?.Dispose();
             ComUtil.Release(ref bufferTexture);
         }
         return result;

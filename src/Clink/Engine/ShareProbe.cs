@@ -43,7 +43,7 @@ internal static class ShareProbe
 
     static unsafe ShareProbeResult ReadCore(string path, double keyframeSeconds)
     {
-        var reader = ClipSource.Open(path, null, out var doc, true);
+        var reader = ClipSource.Open(path, null, out var owner, true);
         try
         {
             var video = MediaSource;
@@ -106,7 +106,7 @@ internal static class ShareProbe
         finally
         {
             reader->Release();
-            doc?.Dispose();
+            owner?.Dispose();
         }
     }
 

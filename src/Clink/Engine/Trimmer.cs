@@ -49,7 +49,7 @@ internal static partial class Trimmer {
         long end = (long)Math.Round(endSec * 1e7);
         if (end <= start) throw new ArgumentException("End must be after start");
 
-        var reader = ClipSource.Open(src, null, out var enumerator);
+        var reader = ClipSource.Open(src, null, out var owner);
         try {
             int video = -1, w = 0, h = 0;
             bool hev1 = false;
@@ -247,7 +247,7 @@ internal static partial class Trimmer {
                 placed && align.Aligned);
         } finally {
             reader->Release();
-            enumerator?.Dispose();
+            owner?.Dispose();
         }
     }
 
@@ -265,9 +265,9 @@ internal static partial class Trimmer {
     /// </summary>
     internal static unsafe List<uint> AudioStreamsOf(string path) {
         Mf.EnsureStarted();
-        var reader = ClipSource.Open(path, null, out var enumerator);
+        var reader = ClipSource.Open(path, null, out var owner);
         try { return AudioStreamsOf(reader); }
-        finally { reader->Release(); enumerator?.Dispose(); }
+        finally { reader->Release(); owner?.Dispose(); }
     }
 
     /// <summary>An open reader's audio streams, in the same order.</summary>
