@@ -601,7 +601,7 @@ internal static class EncoderBench
         IDisposable? readerOwner = null;
         VideoEncoder? encoder = null;
         ClipMuxWriter? mux = null;
-        ID3D11Texture2D* bufferTexture = null;
+        ID3D11Texture2D* staging = null;
         Log.Info($"[encoder-bench] run {name}");
         try
         {
@@ -659,7 +659,7 @@ internal static class EncoderBench
             w = source.Width; h = source.Height;
             // Rounded with a floor of 1; for example 29.97 becomes 30.
             uint fps = (uint)Math.Max(1, Math.Round(source.Fps));
-            int processorKind = ShareTranscoder.SetDecodedType(reader, source, w, h);
+            int stride = ShareTranscoder.SetDecodedType(reader, source, w, h);
             result.Width = w; result.Height = h; result.Fps = fps; result.SourceFps = source.Fps;
             result.ReferenceInfo = DescribeReference(a.Reference, source);
             if (!referenceLogged)
@@ -719,7 +719,7 @@ internal static class EncoderBench
                     if (sample != null) sample->Release();
                     throw new InvalidOperationException("The reference could not be decoded");
                 }
-                if ((flags & (uint)MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_CURRENTMEDIATYPECHANGED) != 0) processorKind = ShareTranscoder.CheckDecodedType(reader, source.Stream, w, h);
+                if ((flags & (uint)MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_CURRENTMEDIATYPECHANGED) != 0) stride = ShareTranscoder.CheckDecodedType(reader, source.Stream, w, h);
                 bool endOfStream = (flags & (uint)MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ENDOFSTREAM) != 0;
 
                 if (sample != null)
@@ -751,7 +751,7 @@ internal static class EncoderBench
                     maxWaitMs = Math.Max(maxWaitMs, sw.Elapsed.TotalMilliseconds);
                     // On a copy failure the acquired input sample goes back to the pool; on
                     // success Submit takes it over.
-                    try { ShareTranscoder.CopyFrame(d3d, sample, encoderTexture, encoderSubresource, w, h, processorKind, &box, ref bufferTexture); }
+                    try { ShareTranscoder.CopyFrame(d3d, sample, encoderTexture, encoderSubresource, w, h, stride, &box, ref staging); }
                     catch { encoderSample->Release(); throw; }
                     finally { encoderTexture->Release(); }
                     encoder.Submit(encoderSample, sampleTime);
@@ -850,7 +850,7 @@ internal static class EncoderBench
             mux?.Dispose();
             if (reader != null) reader->Release();
             readerOwner?.Dispose();
-            ComUtil.Release(ref bufferTexture);
+            ComUtil.Release(ref staging);
         }
         return result;
     }

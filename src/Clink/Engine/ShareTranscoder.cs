@@ -794,12 +794,12 @@ internal static partial class ShareTranscoder
                 throw new ShareRequestException($"A smaller copy is never larger than the clip ({req.Width}x{req.Height} asked, the clip is {video.Width}x{video.Height})", nameof(req));
             // Never a denser timeline than the source: cap at the source's own rate, a fractional source
             // (29.97, 59.94) at its integer ceiling.
-            var fps2 = video.Fps > 0 ? Math.Min(req.Fps, (int)Math.Ceiling(video.Fps - 0.01)) : req.Fps;
-            var asked = SetDecodedType(reader, video, req.Width, req.Height);
+            var fps = video.Fps > 0 ? Math.Min(req.Fps, (int)Math.Ceiling(video.Fps - 0.01)) : req.Fps;
+            var stride = SetDecodedType(reader, video, req.Width, req.Height);
             try
             {
                 encoder = new VideoEncoder(d3d, new VideoEncoderConfig(
-                    (uint)req.Width, (uint)req.Height, (uint)fps2, (uint)req.VideoBitrateBps,
+                    (uint)req.Width, (uint)req.Height, (uint)fps, (uint)req.VideoBitrateBps,
                     "h264", req.GopSeconds), VideoEncoderOptions.Offline(System.Threading.ThreadPriority.BelowNormal, null));
             }
             catch (Exception ex) when (ex is InvalidOperationException or COMException)
@@ -817,8 +817,8 @@ internal static partial class ShareTranscoder
             var lastSlot = -1L;         // decimation only
             long decoded = 0, submitted = 0;
             var first = 0L; var last = 0L; // content-time span of the submitted frames, for their real average rate
-            gridFps = MuxGridFps(video.Fps, fps2);
-            var sdr = new Windows.Win32.Graphics.Direct3D11.D3D11_BOX { left = 0, top = 0, front = 0, right = (uint)req.Width, bottom = (uint)req.Height, back = 1 };
+            gridFps = MuxGridFps(video.Fps, fps);
+            var box = new Windows.Win32.Graphics.Direct3D11.D3D11_BOX { left = 0, top = 0, front = 0, right = (uint)req.Width, bottom = (uint)req.Height, back = 1 };
             bool done;
             do
             {
@@ -833,7 +833,7 @@ internal static partial class ShareTranscoder
                     throw new InvalidOperationException("The video could not be decoded");
                 }
                 if ((flags & (uint)MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_CURRENTMEDIATYPECHANGED) != 0)
-                    asked = CheckDecodedType(reader, video.Stream, req.Width, req.Height);
+                    stride = CheckDecodedType(reader, video.Stream, req.Width, req.Height);
                 done = (flags & (uint)MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ENDOFSTREAM) != 0;
                 if (sample != null)
                 {
@@ -843,12 +843,12 @@ internal static partial class ShareTranscoder
                         // The first decoded frame sets both the decimation grid and the muxer
                         // origin, even if it is not kept.
                         if (origin == none) origin = pts;
-                        if (Keep(pts, origin, fps2, video.Fps, ref lastSlot))
+                        if (Keep(pts, origin, fps, video.Fps, ref lastSlot))
                         {
                             // AcquireInputBlocking waits for a free encoder slot and honours
                             // cancellation while waiting.
                             var inputTexture = encoder.AcquireInputBlocking(out var texture, out var subresource, ct);
-                            try { CopyFrame(d3d, sample, texture, subresource, req.Width, req.Height, asked, &sdr, ref staging); }
+                            try { CopyFrame(d3d, sample, texture, subresource, req.Width, req.Height, stride, &box, ref staging); }
                             catch { inputTexture->Release(); throw; }
                             finally { texture->Release(); }
                             encoder.SubmitBlocking(inputTexture, pts, ct);
@@ -889,10 +889,10 @@ internal static partial class ShareTranscoder
             // After the last video frame, the rest of the Mix track is written out.
             feeder?.WriteUpTo(mux, long.MaxValue, origin); // the tail of the track
             ct.ThrowIfCancellationRequested();
-            var done2 = mux.Finish();
+            var result = mux.Finish();
             reporter.Done();
-            Log.Info($"share copy: {Path.GetFileName(src)} -> {req.Width}x{req.Height}@{fps2} {req.VideoBitrateBps / 1e6:0.##} Mbps ({encoder.EncoderName}{(hwReader ? "" : ", CPU decode")}{(Interlocked.Read(in UploadedFrames) > uploadedAt0 ? ", frames uploaded from system memory" : "")}{(gridFps == 0 ? ", source timestamps kept" : "")}): {decoded} decoded, kept {measuredFps:0.##} fps, {done2.VideoSamples} encoded{(droppedInput > 0 ? $", {droppedInput} dropped at the encoder's input" : "")}, {done2.SizeBytes / 1_048_576.0:0.0} MB");
-            return new ShareTranscodeResult(done2.Path, done2.SizeBytes, FrameSpan(done2, fps2), done2.VideoSamples, req.Width, req.Height, fps2, done2.AudioTracks, encoder.EncoderName)
+            Log.Info($"share copy: {Path.GetFileName(src)} -> {req.Width}x{req.Height}@{fps} {req.VideoBitrateBps / 1e6:0.##} Mbps ({encoder.EncoderName}{(hwReader ? "" : ", CPU decode")}{(Interlocked.Read(in UploadedFrames) > uploadedAt0 ? ", frames uploaded from system memory" : "")}{(gridFps == 0 ? ", source timestamps kept" : "")}): {decoded} decoded, kept {measuredFps:0.##} fps, {result.VideoSamples} encoded{(droppedInput > 0 ? $", {droppedInput} dropped at the encoder's input" : "")}, {result.SizeBytes / 1_048_576.0:0.0} MB");
+            return new ShareTranscodeResult(result.Path, result.SizeBytes, FrameSpan(result, fps), result.VideoSamples, req.Width, req.Height, fps, result.AudioTracks, encoder.EncoderName)
             {
                 DroppedInputFrames = (int)Math.Min(int.MaxValue, droppedInput),
                 MeasuredFps = measuredFps,
