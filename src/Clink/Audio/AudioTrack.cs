@@ -186,7 +186,7 @@ internal sealed class AudioTrack : IDisposable
             b.Clear();
             // Sources are summed at the same timeline instant. The sum can exceed 1.0 before
             // SoftClip limits it.
-            foreach (var src2 in MixOf) { src2.ReadPcm(at, FrameSamples, s); for (int i = 0; i < FrameSamples * 2; i++) buf[i] += src[i]; }
+            foreach (var track in MixOf) { track.ReadPcm(at, FrameSamples, s); for (int i = 0; i < FrameSamples * 2; i++) buf[i] += src[i]; }
             SoftClip(b);
             Push(buf, FrameSamples);                            // an exact 1024-sample AAC input frame, needs no conditioning
         }

@@ -92,13 +92,13 @@ internal static partial class ClipSource
         // Recorded before the fallback, so the hook learns whether the reader it wraps sees the
         // file without its edit lists.
         var retimed = reader != null;
-        if (reader == null) reader = via(path, attrs);
+        if (reader == null) reader = openAsStored(path, attrs);
 
         // The hook may replace the reader and the owner; without a hook the caller gets the reader
         // and the stream that must outlive it.
         return hook is null ? reader : hook.Wrap(path, reader, retimed, ref owner);
 
-        static IMFSourceReader* via(string p, IMFAttributes* a)
+        static IMFSourceReader* openAsStored(string p, IMFAttributes* a)
         {
             IMFSourceReader* r = null;
             ComUtil.Check(PInvoke.MFCreateSourceReaderFromURL(p, a, &r),
@@ -274,7 +274,7 @@ internal static partial class ClipSource
         var probe = Path.Combine(Path.GetTempPath(),
             $"clink-timeline-probe-{Environment.ProcessId}-{Interlocked.Increment(ref s_probes)}.mp4");
         var own = EditListHandling.Unknown;
-        var inTheWords = "";
+        var ownReading = "";
         try
         {
             Mf.EnsureStarted();
@@ -291,7 +291,7 @@ internal static partial class ClipSource
                 // the verdict comes from the hidden read below.
                 var streams = ReadProbe(probe, false, false).First;
                 own = Classify(streams);
-                inTheWords = Show(streams);
+                ownReading = Show(streams);
                 // Published as soon as it is known, so an OpenHidden failure during the second
                 // read can already fall back on it.
                 if (own != EditListHandling.Unknown) Volatile.Write(ref s_handling, (int)own);
@@ -310,9 +310,9 @@ internal static partial class ClipSource
                 && Math.Abs(after.Seeked[1] - SeekFinds) <= 1;
             return new TimelineCheck(passed, own, $"{Show(after.First)}; after a seek to {SeekTo}: {Show(after.Seeked)}"
                 + (passed ? "" : $" (expected 0 213333 426667 for both, and {SeekFinds} after the seek)"),
-                OwnReading: inTheWords);
+                OwnReading: ownReading);
         }
-        catch (Exception e) { return new TimelineCheck(null, own, e.Message, OwnReading: inTheWords); }
+        catch (Exception e) { return new TimelineCheck(null, own, e.Message, OwnReading: ownReading); }
         finally { t_checking = false; DeleteProbe(probe); }
     }
 

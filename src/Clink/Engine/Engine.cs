@@ -726,12 +726,12 @@ sealed class Engine : IDisposable
                 if (ps == null || ps.ProcessId != wantSrc || ps.Include != wantInclude)
                 {
                     ps?.Dispose();
-                    var period = _voicePid != 0
+                    var detail = _voicePid != 0
                         ? AudioDetail.EverythingExcept(_voiceName)
                         : AudioDetail.Everything;
                     _gameTrack.Source = wantInclude
                         ? new ProcessSource(wantSrc, true, $"Game ({_gameName})", AudioDetail.Named(_gameName))
-                        : new ProcessSource(wantSrc, false, _voicePid != 0 ? $"Everything except {_voiceName}" : "Everything", period);
+                        : new ProcessSource(wantSrc, false, _voicePid != 0 ? $"Everything except {_voiceName}" : "Everything", detail);
                 }
             }
             if (_voiceTrack != null && !_voiceIsDevice)
@@ -877,14 +877,14 @@ sealed class Engine : IDisposable
         for (int n = 1; File.Exists(path);)
             path = Path.Combine(_cfg.ClipsFolder, $"{stem} {DateTime.Now:yyyy-MM-dd HH-mm-ss} ({n++}).mp4");
 
-        var writer = Stopwatch.StartNew();
+        var muxTimer = Stopwatch.StartNew();
         int frames = video.Count;
         var audioTracks = ClipWriter.Write(path, video, encoder.Codec, (int)_cfg.OutWidth, (int)_cfg.OutHeight,
             encoder.SequenceHeader, audio, origin, _cfg.Fps, true);
         video.Clear();
         double dur = (end - origin) / 1e7;
         long size = new FileInfo(path).Length;
-        Log.Info($"Clip saved: {path} ({dur:0.0}s, {size / 1048576.0:0.0} MB, {frames} frames, {audioTracks.Length} audio tracks, {encoder.Codec}{(encoder.IsAv1 ? " experimental" : "")}, mux {writer.ElapsedMilliseconds} ms)");
+        Log.Info($"Clip saved: {path} ({dur:0.0}s, {size / 1048576.0:0.0} MB, {frames} frames, {audioTracks.Length} audio tracks, {encoder.Codec}{(encoder.IsAv1 ? " experimental" : "")}, mux {muxTimer.ElapsedMilliseconds} ms)");
         return new ClipResult(path, dur, size, string.IsNullOrEmpty(baseName) ? null : baseName, audioTracks);
     }
 
@@ -1134,10 +1134,10 @@ sealed class Engine : IDisposable
                 if (!File.Exists(idx))
                 {
                     // Lost before its journal was written: at most an ftyp is left.
-                    var bytes = new FileInfo(rec);
+                    var file = new FileInfo(rec);
                     // Deleted only when small, idle 10 s and starting with ftyp; anything else is
                     // left alone.
-                    if (bytes.Length <= HeaderOnlyBytes && IsOld(bytes) && HasFtypHead(rec)) File.Delete(rec);
+                    if (file.Length <= HeaderOnlyBytes && IsOld(file) && HasFtypHead(rec)) File.Delete(rec);
                     continue;
                 }
                 var state = Mp4Muxer.InspectJournal(idx, out long journalEnd);
@@ -1149,13 +1149,13 @@ sealed class Engine : IDisposable
 
                 if (state == Mp4Muxer.JournalState.Empty)
                 {
-                    var bytes = new FileInfo(rec);
+                    var file = new FileInfo(rec);
                     // Either file written to within 10 s is skipped, as a writer may still hold
                     // it.
-                    if (!IsOld(bytes) || !IsOld(new FileInfo(idx))) continue;    // its writer might still be closing it
+                    if (!IsOld(file) || !IsOld(new FileInfo(idx))) continue;    // its writer might still be closing it
                     // Only a file no longer than the journal's end plus 4096 bytes is taken as
                     // empty.
-                    if (bytes.Length <= journalEnd + EmptyRecordingSlackBytes && HasFtypHead(rec))
+                    if (file.Length <= journalEnd + EmptyRecordingSlackBytes && HasFtypHead(rec))
                     {
                         File.Delete(rec);
                         File.Delete(idx);

@@ -74,11 +74,11 @@ internal static class TrackAlignment
 
     static float[] Scan(string path, uint stream, long offset)
     {
-        var planes = new List<float>();
+        var energy = new List<float>();
         // The buffer holds one block of interleaved stereo frames, left and right.
         var buf = new float[Block * 2];
         using var reader = new Trimmer.PcmTrackReader(path, stream, offset, offset, long.MaxValue / 4);
-        while (planes.Count < MaxScanBlocks)
+        while (energy.Count < MaxScanBlocks)
         {
             int frames = reader.ReadBlock(buf);
             if (frames <= 0) break;
@@ -86,9 +86,9 @@ internal static class TrackAlignment
             for (int i = 0; i < frames * 2; i++) sum += (double)buf[i] * buf[i];
             // The mean square is kept rather than RMS. For that reason LoudestWindows compares
             // against SilentRms squared.
-            planes.Add((float)(sum / (frames * 2)));
+            energy.Add((float)(sum / (frames * 2)));
         }
-        return planes.ToArray();
+        return energy.ToArray();
     }
 
     /// <summary>The loudest non-overlapping windows of a track, as window-start blocks, loudest first; windows

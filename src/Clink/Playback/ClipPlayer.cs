@@ -252,10 +252,10 @@ internal sealed unsafe partial class ClipPlayer : IDisposable {
 
 			// track names only when they match the number of audio streams
 			var audio = Trimmer.AudioStreamsOf(path);
-			var names = Alignment = ClipAlignment.Read(path);
+			var alignment = Alignment = ClipAlignment.Read(path);
 			// Names and offsets are used only when their count matches the audio streams;
 			// otherwise every offset is 0.
-			TrackNames = names.Names.Length == audio.Count ? names.Names : null;
+			TrackNames = alignment.Names.Length == audio.Count ? alignment.Names : null;
 			_videoStream = vs;
 			// Every stream is deselected first so the video reader decodes nothing but the video
 			// stream.
@@ -284,7 +284,7 @@ internal sealed unsafe partial class ClipPlayer : IDisposable {
 			// one reader per audio stream
 			_tracks = new AudioTrackState[audio.Count];
 			for (int i = 0; i < _tracks.Length; i++)
-				_tracks[i] = new AudioTrackState { Stream = audio[i], OffsetFrames = TrackNames != null ? names.OffsetFrames[i] : 0 };
+				_tracks[i] = new AudioTrackState { Stream = audio[i], OffsetFrames = TrackNames != null ? alignment.OffsetFrames[i] : 0 };
 			Gain = new float[_tracks.Length]; Array.Fill(Gain, 1f);
 			Muted = new bool[_tracks.Length];
 			foreach (var t in _tracks) {
@@ -376,12 +376,12 @@ internal sealed unsafe partial class ClipPlayer : IDisposable {
 			SetGuid(a, MF_MT_SUBTYPE, subtype);
 			if (full) {
 				// full description: 48 kHz stereo with sample size and block alignment
-				uint samplSize = subtype == MFAudioFormat_Float ? 4u : 2u;
-				SetU32(a, MF_MT_AUDIO_BITS_PER_SAMPLE, samplSize * 8);
+				uint sampleSize = subtype == MFAudioFormat_Float ? 4u : 2u;
+				SetU32(a, MF_MT_AUDIO_BITS_PER_SAMPLE, sampleSize * 8);
 				SetU32(a, MF_MT_AUDIO_SAMPLES_PER_SECOND, Rate);
 				SetU32(a, MF_MT_AUDIO_NUM_CHANNELS, 2);
-				SetU32(a, MF_MT_AUDIO_BLOCK_ALIGNMENT, samplSize * 2);
-				SetU32(a, MF_MT_AUDIO_AVG_BYTES_PER_SECOND, samplSize * 2 * Rate);
+				SetU32(a, MF_MT_AUDIO_BLOCK_ALIGNMENT, sampleSize * 2);
+				SetU32(a, MF_MT_AUDIO_AVG_BYTES_PER_SECOND, sampleSize * 2 * Rate);
 				SetU32(a, MF_MT_ALL_SAMPLES_INDEPENDENT, 1);
 			}
 			return t.Reader->SetCurrentMediaType(t.Stream, null, mt).Succeeded;
