@@ -4,10 +4,10 @@ using System.Runtime.InteropServices;
 namespace Clink.Engine;
 
 /// <summary>
-/// Describes information a track in the <c>Track</c> structure of a DDS Clip file.
+/// Describes an audio track in the <c>trak</c> box of an MP4 clip file.
 /// </summary>
 /// <param name="Name">Overriden track name, if any.</param>
-/// <param name="StartOffset">The sample at which the track starts.</param>
+/// <param name="StartOffset">Where the track starts, in 100 ns ticks.</param>
 /// <remarks>
 /// Equality is determined when all members are the same, including the name.
 /// </remarks>
