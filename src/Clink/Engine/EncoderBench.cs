@@ -497,11 +497,9 @@ internal static class EncoderBench
             foreach (double mbps in a.Mbps)
                 foreach (var rm in runModes)
                 {
-                    var mode = rm.Mode;
-                    bool quality = rm.Quality;
                     // A failed run returns with Error set instead of throwing, so the loop goes on
                     // and still writes its JSON.
-                    BenchRunResult run = RunOne(d3d, a, mode, quality, mbps, ref referenceLogged);
+                    BenchRunResult run = RunOne(d3d, a, rm.Mode, rm.Quality, mbps, ref referenceLogged);
                     run.AdapterName = d3d.AdapterName;
                     run.AdapterLuid = luid;
                     if (run.Error is not null) failures++;
@@ -564,10 +562,9 @@ internal static class EncoderBench
         var assembly = typeof(EncoderBench).Assembly;
         // Tries the informational version first, then the assembly version, then the text
         // "unknown".
-        string v = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+        return assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
             ?? assembly.GetName().Version?.ToString()
             ?? "unknown";
-        return v;
     }
 
     /// <summary>The one reference line <see cref="RunAll"/> logs per batch.
@@ -601,10 +598,10 @@ internal static class EncoderBench
         };
         var total = Stopwatch.StartNew();
         IMFSourceReader* reader = null;
-        IDisposable? readerEpoch = null;
+        IDisposable? readerOwner = null;
         VideoEncoder? encoder = null;
         ClipMuxWriter? mux = null;
-        ID3D11Texture2D* bufferTexture = null;
+        ID3D11Texture2D* staging = null;
         Log.Info($"[encoder-bench] run {name}");
         try
         {
@@ -650,7 +647,7 @@ internal static class EncoderBench
                 Mf.SetUnknown(sourceAttrs, PInvoke.MF_SOURCE_READER_D3D_MANAGER, d3d.DeviceManager);
                 Mf.SetU32(sourceAttrs, PInvoke.MF_READWRITE_ENABLE_HARDWARE_TRANSFORMS, 1);
                 Mf.SetU32(sourceAttrs, PInvoke.MF_SOURCE_READER_ENABLE_ADVANCED_VIDEO_PROCESSING, 1);
-                reader = ClipSource.Open(a.Reference, sourceAttrs, out readerEpoch);
+                reader = ClipSource.Open(a.Reference, sourceAttrs, out readerOwner);
             }
             finally { sourceAttrs->Release(); }
             ShareTranscoder.SourceVideo source = ShareTranscoder.FindVideo(reader);
@@ -662,7 +659,7 @@ internal static class EncoderBench
             w = source.Width; h = source.Height;
             // Rounded with a floor of 1; for example 29.97 becomes 30.
             uint fps = (uint)Math.Max(1, Math.Round(source.Fps));
-            int processorKind = ShareTranscoder.SetDecodedType(reader, source, w, h);
+            int stride = ShareTranscoder.SetDecodedType(reader, source, w, h);
             result.Width = w; result.Height = h; result.Fps = fps; result.SourceFps = source.Fps;
             result.ReferenceInfo = DescribeReference(a.Reference, source);
             if (!referenceLogged)
@@ -722,7 +719,7 @@ internal static class EncoderBench
                     if (sample != null) sample->Release();
                     throw new InvalidOperationException("The reference could not be decoded");
                 }
-                if ((flags & (uint)MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_CURRENTMEDIATYPECHANGED) != 0) processorKind = ShareTranscoder.CheckDecodedType(reader, source.Stream, w, h);
+                if ((flags & (uint)MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_CURRENTMEDIATYPECHANGED) != 0) stride = ShareTranscoder.CheckDecodedType(reader, source.Stream, w, h);
                 bool endOfStream = (flags & (uint)MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ENDOFSTREAM) != 0;
 
                 if (sample != null)
@@ -754,7 +751,7 @@ internal static class EncoderBench
                     maxWaitMs = Math.Max(maxWaitMs, sw.Elapsed.TotalMilliseconds);
                     // On a copy failure the acquired input sample goes back to the pool; on
                     // success Submit takes it over.
-                    try { ShareTranscoder.CopyFrame(d3d, sample, encoderTexture, encoderSubresource, w, h, processorKind, &box, ref bufferTexture); }
+                    try { ShareTranscoder.CopyFrame(d3d, sample, encoderTexture, encoderSubresource, w, h, stride, &box, ref staging); }
                     catch { encoderSample->Release(); throw; }
                     finally { encoderTexture->Release(); }
                     encoder.Submit(encoderSample, sampleTime);
@@ -852,8 +849,8 @@ internal static class EncoderBench
             encoder?.Dispose();
             mux?.Dispose();
             if (reader != null) reader->Release();
-            readerEpoch?.Dispose();
-            ComUtil.Release(ref bufferTexture);
+            readerOwner?.Dispose();
+            ComUtil.Release(ref staging);
         }
         return result;
     }

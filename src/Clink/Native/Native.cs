@@ -277,7 +277,7 @@ internal sealed unsafe class D3DDevice : IDisposable
             var mt = ComUtil.TryQuery<ID3D11Multithread>(context);
             if (mt != null)
             {
-                mt->SetMultithreadProtected((BOOL)true);
+                mt->SetMultithreadProtected(true);
                 ComUtil.Release(ref mt);
             }
             result.DxgiDevice = ComUtil.Query<IDXGIDevice>(device, "QI IDXGIDevice");
@@ -412,7 +412,7 @@ static unsafe class Mf
     public static void EnsureStarted()
     {
         if (Interlocked.Exchange(ref s_started, 1) == 0)
-            PInvoke.MFStartup(PInvoke.MF_SDK_VERSION << 16 | PInvoke.MF_API_VERSION, 0).Check("MFStartup");
+            PInvoke.MFStartup(PInvoke.MF_SDK_VERSION << 16 | PInvoke.MF_API_VERSION, PInvoke.MFSTARTUP_FULL).Check("MFStartup");
     }
 
     // Raw FACILITY_MF HRESULTs.

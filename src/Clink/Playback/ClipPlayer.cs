@@ -34,7 +34,7 @@ internal sealed unsafe partial class ClipPlayer : IDisposable {
 		public bool Eos;
 		public float Current;   // ramp level as of frame EndFrame
 		public bool SrcFloat = true;
-		public int SrcChannels = 2, SrcRate = 48000;
+		public int SrcChannels = 2, SrcRate = Rate;
 
 		int _start, _count;        // _data[_start*2 ..], _start.. are track frames
 		long _firstFrame;
@@ -252,10 +252,10 @@ internal sealed unsafe partial class ClipPlayer : IDisposable {
 
 			// track names only when they match the number of audio streams
 			var audio = Trimmer.AudioStreamsOf(path);
-			var names = Alignment = ClipAlignment.Read(path);
+			var alignment = Alignment = ClipAlignment.Read(path);
 			// Names and offsets are used only when their count matches the audio streams;
 			// otherwise every offset is 0.
-			TrackNames = names.Names.Length == audio.Count ? names.Names : null;
+			TrackNames = alignment.Names.Length == audio.Count ? alignment.Names : null;
 			_videoStream = vs;
 			// Every stream is deselected first so the video reader decodes nothing but the video
 			// stream.
@@ -267,7 +267,7 @@ internal sealed unsafe partial class ClipPlayer : IDisposable {
 				// Scaled sizes are kept even; the height keeps the aspect ratio and is at least 2.
 				// Example: 1920x1080 at max 1280 gives 1280x720.
 				outW = previewMaxWidth & ~1;
-				outH = Math.Max(2, (int)Math.Round(nativeH * (double)outW / (double)nativeW) & ~1);
+				outH = Math.Max(2, (int)Math.Round(nativeH * (double)outW / nativeW) & ~1);
 			}
 			hr = SetVideoType(outW, outH, withSize: outW != nativeW);
 			// If the decoder rejects the scaled size, native size is tried instead.
@@ -284,7 +284,7 @@ internal sealed unsafe partial class ClipPlayer : IDisposable {
 			// one reader per audio stream
 			_tracks = new AudioTrackState[audio.Count];
 			for (int i = 0; i < _tracks.Length; i++)
-				_tracks[i] = new AudioTrackState { Stream = audio[i], OffsetFrames = TrackNames != null ? names.OffsetFrames[i] : 0 };
+				_tracks[i] = new AudioTrackState { Stream = audio[i], OffsetFrames = TrackNames != null ? alignment.OffsetFrames[i] : 0 };
 			Gain = new float[_tracks.Length]; Array.Fill(Gain, 1f);
 			Muted = new bool[_tracks.Length];
 			foreach (var t in _tracks) {
@@ -376,12 +376,12 @@ internal sealed unsafe partial class ClipPlayer : IDisposable {
 			SetGuid(a, MF_MT_SUBTYPE, subtype);
 			if (full) {
 				// full description: 48 kHz stereo with sample size and block alignment
-				uint samplSize = subtype == MFAudioFormat_Float ? 4u : 2u;
-				SetU32(a, MF_MT_AUDIO_BITS_PER_SAMPLE, samplSize * 8);
+				uint sampleSize = subtype == MFAudioFormat_Float ? 4u : 2u;
+				SetU32(a, MF_MT_AUDIO_BITS_PER_SAMPLE, sampleSize * 8);
 				SetU32(a, MF_MT_AUDIO_SAMPLES_PER_SECOND, Rate);
 				SetU32(a, MF_MT_AUDIO_NUM_CHANNELS, 2);
-				SetU32(a, MF_MT_AUDIO_BLOCK_ALIGNMENT, samplSize * 2);
-				SetU32(a, MF_MT_AUDIO_AVG_BYTES_PER_SECOND, samplSize * 2 * Rate);
+				SetU32(a, MF_MT_AUDIO_BLOCK_ALIGNMENT, sampleSize * 2);
+				SetU32(a, MF_MT_AUDIO_AVG_BYTES_PER_SECOND, sampleSize * 2 * Rate);
 				SetU32(a, MF_MT_ALL_SAMPLES_INDEPENDENT, 1);
 			}
 			return t.Reader->SetCurrentMediaType(t.Stream, null, mt).Succeeded;
@@ -646,10 +646,9 @@ internal sealed unsafe partial class ClipPlayer : IDisposable {
 		var hr = t.Reader->ReadSample(t.Stream, 0, null, &flags, &ts, &sample);
 		// A failing ReadSample ends that track's audio (the video keeps going)
 		if (hr.Failed) { Log.Warn($"Preview audio ReadSample failed 0x{(uint)hr.Value:X8}"); t.Eos = true; return; }
-		// Flag bits 1 and 2 are treated as end of stream (MF_SOURCE_READERF_ERROR and
-		// MF_SOURCE_READERF_ENDOFSTREAM).
-		if ((flags & 3) != 0) t.Eos = true;
-		if ((nuint)sample == 0) return;
+		// An error is treated as the end of the stream.
+		if ((flags & (uint)(MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ERROR | MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ENDOFSTREAM)) != 0) t.Eos = true;
+		if (sample == null) return;
 		try {
 			var raw = ReadSampleBytes(sample);
 			if (raw.Length == 0) return;
@@ -695,8 +694,8 @@ internal sealed unsafe partial class ClipPlayer : IDisposable {
 			var hr = _video->ReadSample(_videoStream, 0, null, &flags, &ts, &sample);
 			if (hr.Failed) { Log.Warn($"Preview video ReadSample failed 0x{(uint)hr.Value:X8}"); _videoEos = true; return null; }
 			if ((flags & (uint)MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_CURRENTMEDIATYPECHANGED) != 0) RefreshVideoType(initial: false);
-			if ((flags & 3) != 0) { if ((nuint)sample != 0) sample->Release(); _videoEos = true; return null; }
-			if ((nuint)sample == 0) continue;
+			if ((flags & (uint)(MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ERROR | MF_SOURCE_READER_FLAG.MF_SOURCE_READERF_ENDOFSTREAM)) != 0) { if (sample != null) sample->Release(); _videoEos = true; return null; }
+			if (sample == null) continue;
 			try {
 				// The continue still runs the finally, so the sample is released.
 				if (_sizeMismatch) continue;
