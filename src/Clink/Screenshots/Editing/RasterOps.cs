@@ -33,7 +33,7 @@ internal sealed class RasterOps : IComposeCaches
 
     private readonly Dictionary<HighlightStroke, AlphaMask> _masks = new();
     private readonly LinkedList<HighlightStroke> _maskOrder = new();
-    internal long MaskCacheBytes { get; set; } = 32 * 1024 * 1024;
+    internal long MaskCacheBytes { get; set; } = DefaultMaskCacheBytes;
     private long _maskBytes, _maskPeak;
     public SpotlightCache SpotCache { get; } = new();
 

@@ -168,6 +168,6 @@ internal sealed class OverlayEditState
         RectI m = MonitorBounds;
         // The toolbar is placed in monitor-local space, the same space as Crop, with an 8-pixel
         // margin.
-        return ToolbarPlacement.Place(Crop, toolbar, new RectI(0, 0, m.Width, m.Height), 8);
+        return ToolbarPlacement.Place(Crop, toolbar, new RectI(0, 0, m.Width, m.Height), ToolbarPlacement.Gap);
     }
 }

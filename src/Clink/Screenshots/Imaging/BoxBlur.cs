@@ -359,7 +359,7 @@ internal static class BoxBlur
             }
         };
         // Small planes run on one core; the fan-out would cost more than it saves.
-        if (pixels >= 1_000_000 && chunks > 1)
+        if (pixels >= ImagingUtil.ParallelPixels && chunks > 1)
         {
             Parallel.For(0, chunks, body);
         }
