@@ -6,8 +6,8 @@ namespace Clink.Screenshots.Imaging;
 /// <summary>
 /// Magnifier rendering: sample <paramref name="source"/> from <paramref name="src"/> into
 /// <paramref name="dest"/> of <paramref name="dst"/>, with the source pixels -- not the result
-/// -- steering the read (ADR 0058). The outline is painted here, not by the caller, so the
-/// magnifier stays one pass (ADR 0059).
+/// -- steering the read. The outline is painted here, not by the caller, so the
+/// magnifier stays one pass.
 /// </summary>
 internal static class Magnifier
 {

@@ -6,8 +6,7 @@ namespace Clink.Screenshots.Imaging;
 /// Pixelation: replace each <paramref name="block"/>-aligned tile in <paramref name="region"/>
 /// with the average colour of the part of the image in it. The grid is *region-relative* --
 /// anchored at the region's top-left, so tiles at its edges are cut short, as the old per-stroke
-/// implementation did -- and *image-aligned*, so it is identical whichever part is rendered
-/// (ADR 0057).
+/// implementation did -- and *image-aligned*, so it is identical whichever part is rendered.
 /// </summary>
 internal static class Pixelate
 {

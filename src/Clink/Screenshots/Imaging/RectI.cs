@@ -37,7 +37,7 @@ internal readonly record struct RectI(int X, int Y, int Width, int Height)
     /// <summary>Like <see cref="FromCorners"/> but corners are inclusive *pixels*, not a
     /// mathematical region: dragging from A to B covers both pixels, so the result is one
     /// wider and taller than <c>FromCorners(x1, y1, x2, y2)</c>. That is the right thing for a
-    /// selection, which is a set of whole pixels (ADR 0046).</summary>
+    /// selection, which is a set of whole pixels.</summary>
     public static RectI FromCornerPixels(int x1, int y1, int x2, int y2)
         => FromLtrb(Math.Min(x1, x2), Math.Min(y1, y2), Math.Max(x1, x2) + 1, Math.Max(y1, y2) + 1);
 

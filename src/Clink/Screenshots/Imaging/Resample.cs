@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace Clink.Screenshots.Imaging;
 
 /// <summary>Resampling: <see cref="Bilinear"/> magnification / non-integer scaling and the
-/// integer box shrink <see cref="BoxReduce"/> that pre-reduces a large Bilinear shrink (ADR 0056).</summary>
+/// integer box shrink <see cref="BoxReduce"/> that pre-reduces a large Bilinear shrink.</summary>
 internal static class Resample
 {
     /// <summary>
@@ -31,7 +31,7 @@ internal static class Resample
         if (srcRect.Width == dstRect.Width && srcRect.Height == dstRect.Height && src.Bounds.Contains(srcRect))
         {
             // 1:1 is exact at any position -- each tap lands on one pixel with weight 1 -- so it
-            // is the blit, removing a position's influence on its rendering (ADR 0056).
+            // is the blit, removing a position's influence on its rendering.
             dst.Blit(src, new RectI(srcRect.X + vis.X - dstRect.X, srcRect.Y + vis.Y - dstRect.Y,
                                     vis.Width, vis.Height), vis.X, vis.Y);
             return;
@@ -50,7 +50,7 @@ internal static class Resample
         int offX, offY;
         if (redX > 1 || redY > 1)
         {
-            // Block-aligned so the reduction is position-independent (ADR 0057), clamped to the
+            // Block-aligned so the reduction is position-independent, clamped to the
             // source, and only the reduced rows/columns actually tapped by this rect.
             int x0 = xi0.Min(), x1 = xi1.Max(), y0 = yi0.Min(), y1 = yi1.Max();
             // Only the reduced blocks that are actually tapped are built, aligned to sb's grid so
@@ -134,7 +134,7 @@ internal static class Resample
     /// indices (i0,i1) and weight (i1's), clamped to the frame [s0, s0+len). When f > 1
     /// the frame is first reduced f:1, and the geometry is <i>block-centred</i>: reduced block k
     /// stands for source [s0+kf, s0+(k+1)f), so its centre lies at kf + (f−1)/2 and only the
-    /// frame's last block may be a remainder (ADR 0056, ADR 0057). With f == 1 this is the plain
+    /// frame's last block may be a remainder. With f == 1 this is the plain
     /// frame clamp.
     /// </summary>
     private static void Axis(int v0, int count, int dstStart, int srcStart,
@@ -175,7 +175,7 @@ internal static class Resample
     /// each block's RGB weighted by its alpha over its <em>in-image</em> area, alpha the average
     /// coverage. Averaging a transparent pixel's stored colour at full weight -- what a flat
     /// average does -- bleeds that colour under its neighbours. Used to pre-reduce a Bilinear
-    /// shrink past the tap window (ADR 0057); <paramref name="r"/> is clamped to the image.
+    /// shrink past the tap window; <paramref name="r"/> is clamped to the image.
     /// </summary>
     public static BgraImage BoxReduce(BgraImage src, RectI r, int kx, int ky)
     {
@@ -231,7 +231,7 @@ internal static class Resample
     /// <paramref name="dst"/> for <paramref name="clip"/> ∩ dest, source-over composited at
     /// <paramref name="opacity"/>. The resample lands in a scratch image first and is then
     /// composited onto the destination. <paramref name="opacity"/> is scaled in integer 8.8,
-    /// which is what drawing a uniformly-faded source means (ADR 0060).
+    /// which is what drawing a uniformly-faded source means.
     /// </summary>
     public static void Over(BgraImage src, BgraImage dst, RectI clip, RectI dest, double opacity)
     {
@@ -242,7 +242,7 @@ internal static class Resample
         if (vis.IsEmpty || src.Width == 0 || src.Height == 0 || opacity <= 0)
             return;
         long t0 = Stopwatch.GetTimestamp();
-        // Scratch exactly the pixels this call writes (block-independence, ADR 0057).
+        // Scratch exactly the pixels this call writes (block-independence).
         var tmp = new BgraImage(vis.Width, vis.Height);
         // The whole source is resampled into dest shifted by -vis, so the scratch pixel (0,0) is
         // dst pixel vis.X, vis.Y.
