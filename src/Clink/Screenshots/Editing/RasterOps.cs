@@ -24,11 +24,10 @@ internal sealed class RasterOps : IComposeCaches
     public static RasterComposer NewComposer(out RasterOps ops)
     {
         ops = new RasterOps();
-        var o = ops;
         // The composer takes its op factory and its cache hooks from the same instance, so the
         // masks and spotlight levels built during a composite are pruned by that instance's
         // EndCompose.
-        return new RasterComposer { OpFor = o.Create, Caches = o };
+        return new RasterComposer { OpFor = ops.Create, Caches = ops };
     }
 
     private readonly Dictionary<HighlightStroke, AlphaMask> _masks = new();

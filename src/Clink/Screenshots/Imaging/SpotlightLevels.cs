@@ -21,7 +21,7 @@ internal sealed class SpotlightLevels
     public IReadOnlyList<bool> Half { get; }
     public bool Opaque { get; }
     /// <summary>This pyramid's total size in bytes: the sum of the level bitmaps' pixel buffers.</summary>
-    public long Bytes => Levels.Sum(l => l == null ? 0L : (long)l.Pixels.Length);
+    public long Bytes => Levels.Sum(l => l == null ? 0L : l.Pixels.Length);
     /// <summary>
     /// This is the only mutable member and is not set by the constructor.
     /// </summary>

@@ -227,7 +227,7 @@ internal sealed class GdiScreenshotSource : IScreenshotSource
                 &bits, HANDLE.Null, 0);
             // CreateDIBSection can return a handle yet leave the bits pointer null; both are
             // checked because the copy below reads straight from that pointer.
-            if (bitmap.IsNull || (nuint)(nint)bits == 0)
+            if (bitmap.IsNull || bits == null)
             {
                 throw new ScreenshotCaptureException($"The screen copy could not be allocated ({w} x {h})",
                     Note.Of("The screen copy could not be allocated ({size})",
