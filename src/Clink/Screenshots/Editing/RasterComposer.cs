@@ -63,15 +63,15 @@ internal sealed class RasterComposer
     /// </summary>
     private (BgraImage Base, int Sharpness)? _sharpFailed;
     private BgraImage? _lut;
-    private BgraImage? _f;
+    private BgraImage? _final;
     private BgraImage? _composite;
     private BgraImage? _below;
     /// <summary>
     /// True when the below is the adjusted base itself; _below is then stale and must not be read.
     /// </summary>
     private bool _belowAlias;
-    private BgraImage? _w;
-    private BgraImage? _s;
+    private BgraImage? _work;
+    private BgraImage? _scratch;
     private RectI _dirty;
 
     private List<Entry> _ops = new();
@@ -182,15 +182,15 @@ internal sealed class RasterComposer
             }
         }
 
-        // _composite is not added on its own because it is always _f or the adjusted image, both
+        // _composite is not added on its own because it is always _final or the adjusted image, both
         // counted already.
         add(_adjusted);
         add(_sharpBase?.Adjusted);
         add(_lut);
-        add(_f);
+        add(_final);
         add(_below);
-        add(_w);
-        add(_s);
+        add(_work);
+        add(_scratch);
         return set;
     }
 
@@ -408,7 +408,7 @@ internal sealed class RasterComposer
                 _belowK = -1;
                 _belowAlias = false;
                 // With no real op these buffers have no use, so they are released.
-                _below = _f = _s = _w = null;
+                _below = _final = _scratch = _work = null;
                 if (publish || full || !ReferenceEquals(_composite, adjusted))
                 {
                     _fullDirty = true;
@@ -572,15 +572,15 @@ internal sealed class RasterComposer
     {
         BuildBelow(entries, adjusted, bounds, lastReal);
         BgraImage bImg = BelowImage(adjusted);
-        _f = EnsureSized(_f, bounds);
-        _f.Blit(bImg, bounds, 0, 0);
+        _final = EnsureSized(_final, bounds);
+        _final.Blit(bImg, bounds, 0, 0);
         Entry en = entries[lastReal];
-        // The last real entry reads the below and writes into _f, so the composite is the below
+        // The last real entry reads the below and writes into _final, so the composite is the below
         // with that entry on top.
-        en.Op!.Apply(bImg, _f, en.Affects);
+        en.Op!.Apply(bImg, _final, en.Affects);
         LastRecomputed++;
-        _composite = _f;
-        return _f;
+        _composite = _final;
+        return _final;
     }
 
     /// <summary>
@@ -676,12 +676,12 @@ internal sealed class RasterComposer
             return;
         }
 
-        // The op reads buf and writes _s, so the area is copied into _s first. Pixels outside area
+        // The op reads buf and writes _scratch, so the area is copied into _scratch first. Pixels outside area
         // that the op leaves alone then still match buf when the area is copied back.
-        _s = EnsureSized(_s, buf.Bounds);
-        _s.Blit(buf, area, area.X, area.Y);
-        op.Apply(buf, _s, area);
-        buf.Blit(_s, area, area.X, area.Y);
+        _scratch = EnsureSized(_scratch, buf.Bounds);
+        _scratch.Blit(buf, area, area.X, area.Y);
+        op.Apply(buf, _scratch, area);
+        buf.Blit(_scratch, area, area.X, area.Y);
     }
 
     /// <summary>
@@ -732,7 +732,7 @@ internal sealed class RasterComposer
         }
 
         BgraImage b = BelowImage(adjusted);
-        BgraImage ci = _f;
+        BgraImage ci = _final;
 
         int trailFrom = n;
         int trailCount = 0;
@@ -791,12 +791,12 @@ internal sealed class RasterComposer
             }
         }
 
-        // _w carries the progression over the widened region; only the
+        // _work carries the progression over the widened region; only the
         // dirty rect is blitted back into the composite.
-        _w = EnsureSized(_w, bounds);
+        _work = EnsureSized(_work, bounds);
         // Only the widened read region of b is copied; pixels outside it are never read by the ops
         // that follow.
-        _w.Blit(b, r, r.X, r.Y);
+        _work.Blit(b, r, r.X, r.Y);
         bool first = true;
         for (int i = f; i < n; i++)
         {
@@ -809,11 +809,11 @@ internal sealed class RasterComposer
                 {
                     if (first)
                     {
-                        en.Op.Apply(b, _w, a);
+                        en.Op.Apply(b, _work, a);
                     }
                     else
                     {
-                        ApplyInPlace(en.Op, _w, a);
+                        ApplyInPlace(en.Op, _work, a);
                     }
 
                     first = false;
@@ -822,9 +822,9 @@ internal sealed class RasterComposer
             }
         }
 
-        // Only the dirty rect goes back into the composite. The extra margin in _w was input only
+        // Only the dirty rect goes back into the composite. The extra margin in _work was input only
         // and may be incomplete.
-        ci.Blit(_w, e, e.X, e.Y);
+        ci.Blit(_work, e, e.X, e.Y);
     }
 
     /// <summary>
@@ -937,11 +937,11 @@ internal sealed class RasterComposer
         _adjustedComplete = true;
         _sharpBase = null;
         _lut = null;
-        _f = _composite = null;
+        _final = _composite = null;
         _below = null;
         _belowAlias = false;
         _belowK = -1;
-        _w = _s = null;
+        _work = _scratch = null;
         _dirty = RectI.Empty;
         _fullDirty = true;
         // The failed-sharpen record is kept here, so a thrown op does not lead to retrying a
