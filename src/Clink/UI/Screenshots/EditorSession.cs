@@ -716,18 +716,18 @@ internal sealed class EditorSession
             }).ConfigureAwait(false);
             return await OnUi(() => Finish(converted, centre, err ?? Loc.T("Could not read that picture")));
         }
-        var image0 = direct!;
+        var pasted = direct!;
         BgraImage integrated;
         // A direct image that already fits needs no work and is finished at once, with no thread
         // hop.
-        if (image0.Width > bounds.Width || image0.Height > bounds.Height)
+        if (pasted.Width > bounds.Width || pasted.Height > bounds.Height)
         {
             var w = bounds.Width;
             var h = bounds.Height;
-            integrated = await Task.Run(() => ImageInput.FitWithin(image0, w, h)).ConfigureAwait(false);
+            integrated = await Task.Run(() => ImageInput.FitWithin(pasted, w, h)).ConfigureAwait(false);
             return await OnUi(() => Finish(integrated, centre, null));
         }
-        return Finish(image0, centre, null);
+        return Finish(pasted, centre, null);
     }
 
     /// <summary>The picture in a file, inserted like a pasted one; requires the UI thread.</summary>
@@ -863,16 +863,16 @@ internal sealed class EditorSession
         _exportedFor = null;
         try
         {
-            var out2 = await Exporter.ExportAsync(doc, composer);
+            var exported = await Exporter.ExportAsync(doc, composer);
             ExportComposerBytes = composer.Memory.Total;
             // After Release the result still goes to the caller but is not cached, so released
             // buffers stay released.
             if (!_released)
             {
-                _exported = out2;
+                _exported = exported;
                 _exportedFor = doc;
             }
-            return out2;
+            return exported;
         }
         finally
         {
