@@ -24,16 +24,15 @@ internal sealed class RasterOps : IComposeCaches
     public static RasterComposer NewComposer(out RasterOps ops)
     {
         ops = new RasterOps();
-        var o = ops;
         // The composer takes its op factory and its cache hooks from the same instance, so the
         // masks and spotlight levels built during a composite are pruned by that instance's
         // EndCompose.
-        return new RasterComposer { OpFor = o.Create, Caches = o };
+        return new RasterComposer { OpFor = ops.Create, Caches = ops };
     }
 
     private readonly Dictionary<HighlightStroke, AlphaMask> _masks = new();
     private readonly LinkedList<HighlightStroke> _maskOrder = new();
-    internal long MaskCacheBytes { get; set; } = 32 * 1024 * 1024;
+    internal long MaskCacheBytes { get; set; } = DefaultMaskCacheBytes;
     private long _maskBytes, _maskPeak;
     public SpotlightCache SpotCache { get; } = new();
 
