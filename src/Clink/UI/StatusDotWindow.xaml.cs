@@ -31,7 +31,7 @@ public partial class StatusDotWindow : Window
     {
         var hwnd = new HWND(new WindowInteropHelper(this).Handle);
         nint exStyle = PInvoke.GetWindowLongPtr(hwnd, WINDOW_LONG_PTR_INDEX.GWL_EXSTYLE);
-        exStyle |= 0x08000000 | 0x00000020;   // WS_EX_NOACTIVATE | WS_EX_TRANSPARENT
+        exStyle |= (nint)(WINDOW_EX_STYLE.WS_EX_NOACTIVATE | WINDOW_EX_STYLE.WS_EX_TRANSPARENT);
         PInvoke.SetWindowLongPtr(hwnd, WINDOW_LONG_PTR_INDEX.GWL_EXSTYLE, exStyle);
         ScreenPlacement.ExcludeFromCapture(new WindowInteropHelper(this).Handle);
     }
