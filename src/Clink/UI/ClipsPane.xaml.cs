@@ -382,7 +382,7 @@ public partial class ClipsPane : UserControl
         bool cloudOn = App.Settings.CloudSharingEnabled;
         // Every fact that changes which buttons exist goes into this key; the count is only in it
         // as over or under 100, so selecting one more row does not rebuild the bar.
-        string signature = $"{shots}|{_level}|{hasToken}|{cloudOn}|{linked == count}|{linked > 0}|{count > 100}|{_busy == BarBusy.Saving}|{_busy == BarBusy.Uploading}";
+        string signature = $"{shots}|{_level}|{hasToken}|{cloudOn}|{linked == count}|{linked > 0}|{count > BulkActions.MaxShareFiles}|{_busy == BarBusy.Saving}|{_busy == BarBusy.Uploading}";
         if (signature != _barSignature)
         {
             _barSignature = signature;
@@ -444,7 +444,7 @@ public partial class ClipsPane : UserControl
 
         // Sharing accepts at most 100 files; above that the share buttons stay but are disabled,
         // with a tooltip saying why.
-        bool tooMany = count > 100;
+        bool tooMany = count > BulkActions.MaxShareFiles;
         if (shots)
         {
             if (BulkActions.UploadOffered(hasToken, cloudOn, count, linked))
@@ -607,7 +607,7 @@ public partial class ClipsPane : UserControl
 
             if (files.Count == 0)
                 status = BulkActions.ShareFilesSummary(0, Math.Max(total, 1)) ?? L.T("None of the files could be reached");
-            else if (files.Count > 100)
+            else if (files.Count > BulkActions.MaxShareFiles)
                 status = BulkActions.TooManyToShareText;
             else if (!App.OpenShareFilesWindow(files, onShots))
                 status = AppController.ShareWindowFailedText;
