@@ -1261,9 +1261,9 @@ public partial class ClipsPane : UserControl
             _expandedClips.Add(key);
         _clipsSeeded = true;
         var localView = LocalView(local, trimmedOnly);
-        // Synced rather than replaced so rows keep their containers; 64 is passed through as a
+        // Synced rather than replaced so rows keep their containers; MaxEdits is passed through as a
         // limit to SyncRows.
-        ClipGrouping.SyncRows(_local, localView, 64);
+        ClipGrouping.SyncRows(_local, localView, ClipGrouping.MaxEdits);
         Replace(_shared, shared);
         SetLabels(local.Count, shared.Count);
         var visible = _level == LibraryLevel.Shared ? shared : localView;
