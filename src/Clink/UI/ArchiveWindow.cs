@@ -120,9 +120,8 @@ public partial class ArchiveWindow
             : L.T("Everything due by your rules");
         AllTitle.Text = L.T("All local clips ({counts})", ("counts", CountText(preview.AllCount, preview.AllBytes)));
         // only on the first count: preselect the rules scope when a rule exists and something is
-        // due, otherwise all clips. Later refreshes keep the user's choice. The cast gives both
-        // branches one type
-        if (first) (HasRule && preview.DueCount > 0 ? DueRadio : (System.Windows.Controls.Primitives.ToggleButton)AllRadio).IsChecked = true;
+        // due, otherwise all clips. Later refreshes keep the user's choice
+        if (first) (HasRule && preview.DueCount > 0 ? DueRadio : AllRadio).IsChecked = true;
         if (first && preview.AllCount == 0) StatusText.Text = L.T("There are no clips in the clips folder to move.");
         UpdateControls();
     }
