@@ -160,7 +160,7 @@ internal static class ThemeManager
         Log.Info($"theme: {t}, {a} accent");
         if (ThemeChanged is { } handlers)
         {
-            foreach (Action handler in handlers.GetInvocationList().Cast<Action>())
+            foreach (Action handler in handlers.GetInvocationList())
             {
                 try { handler(); }
                 catch (Exception ex)
