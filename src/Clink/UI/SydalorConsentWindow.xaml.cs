@@ -68,8 +68,7 @@ public partial class SydalorConsentWindow : Window, ICaptureExcludedWindow
 			Topmost = !QuietMode.Active; // above the parent dialog, so it cannot be hidden behind it
 			SourceInitialized += (_, _) =>
 			{
-				var handle = new WindowInteropHelper(this).Handle;
-				ScreenPlacement.ExcludeFromCapture(handle);
+				ScreenPlacement.ExcludeFromCapture(new WindowInteropHelper(this).Handle);
 			};
 		}
 	}
