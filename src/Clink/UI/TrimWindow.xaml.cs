@@ -150,8 +150,7 @@ public partial class TrimWindow : Window
         System.Windows.Automation.AutomationProperties.SetName(PlayButton, L.T("Play / pause ({keys})", ("keys", L.Ltr("Space"))));
         SetInButton.ToolTip = L.T("Set the start to the playhead ({keys})", ("keys", L.Ltr("I")));
         SetOutButton.ToolTip = L.T("Set the end to the playhead ({keys})", ("keys", L.Ltr("O")));
-        var label = L.T("Trim");
-        TrimToggle.Content = "✂ " + label;
+        TrimToggle.Content = "✂ " + L.T("Trim");
         AppIcons.Attach(this);
         // Some files don't report a duration until a whole file has been read. Give the slider
         // a sane interim range instead of treating missing length as "0 → 0" (which would be the
@@ -624,8 +623,7 @@ public partial class TrimWindow : Window
         Title = TitleText.Text;
 
         Timeline.ShowSelection = trim;
-        Visibility trimVis = trim ? Visibility.Visible : Visibility.Collapsed;
-        _ = SetInButton.Visibility = SetOutButton.Visibility = SaveButtons.Visibility = trimVis;
+        SetInButton.Visibility = SetOutButton.Visibility = SaveButtons.Visibility = trim ? Visibility.Visible : Visibility.Collapsed;
         OpenExternalButton.Visibility = trim ? Visibility.Collapsed : Visibility.Visible;
         HintText.Text = trim
             ? L.T("Start snaps to keyframes · {space} play · {io} set in/out · {arrows} frame step",
@@ -868,10 +866,9 @@ public partial class TrimWindow : Window
     /// <summary>Enables or disables every save button together.</summary>
     private void SetSaveEnabled(bool enabled)
     {
-        var on = enabled;
-        SaveShareMain.IsEnabled = SaveShareArrow.IsEnabled = on;
-        SaveShareButton.IsEnabled = on;
-        SaveButton.IsEnabled = on;
+        SaveShareMain.IsEnabled = SaveShareArrow.IsEnabled = enabled;
+        SaveShareButton.IsEnabled = enabled;
+        SaveButton.IsEnabled = enabled;
     }
 
     private void SaveShareArrow_Click(object sender, RoutedEventArgs e) => OpenShareMenu();
