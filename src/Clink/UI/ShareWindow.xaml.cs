@@ -70,9 +70,9 @@ public partial class ShareWindow : Window, ICaptureExcludedWindow
         AppIcons.Attach(this);
         var hasToken = HasToken();
         // With cloud sharing switched off, or with a token already there, the setup button is not offered.
-        var quietSwitch = CloudSharingOff();
-        if (quietSwitch || hasToken) SetUpSydalorButton.Visibility = Visibility.Collapsed;
-        IntroText.Text = IntroFor(quietSwitch || hasToken);
+        var cloudOff = CloudSharingOff();
+        if (cloudOff || hasToken) SetUpSydalorButton.Visibility = Visibility.Collapsed;
+        IntroText.Text = IntroFor(cloudOff || hasToken);
         ShowEntry();
 
         // Archived files still have to be checked once the window is up (the archive can be offline).
