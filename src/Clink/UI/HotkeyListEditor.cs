@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using C = System.Windows.Controls;
 using Clink.Services;
 using L = Clink.Services.Localization.L;
 
