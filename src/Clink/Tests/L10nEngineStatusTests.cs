@@ -7,7 +7,7 @@ using Clink.Services.Localization;
 namespace Clink.Tests;
 
 /// <summary>
-/// The engine, audio and footer status line, stage 9. It leaves C# as a *kind* (plus the rare
+/// The engine, audio and footer status line. It leaves C# as a *kind* (plus the rare
 /// English strings, which are the app's vocabulary and user data, and HRESULTs) and reappears
 /// as a catalog string in the window language. The English must be the text the strings had
 /// before, in every combination of kind, platform flag and mix-only flag.

@@ -12,7 +12,7 @@ using Clink.UI.Screenshots;
 namespace Clink.Tests;
 
 /// <summary>
-/// i2b: the text the log keeps is the original English, while the text the window shows
+/// The text the log keeps is the original English, while the text the window shows
 /// follows the language. Each test checks a group of notes both ways, and some read the
 /// program's sources to check that no branch depends on the wording.
 /// </summary>

@@ -20,7 +20,7 @@ using Clink.UI.Screenshots;
 
 namespace Clink.Tests;
 
-// ln editor: the editor slice (tools, prompts and status lines, toolbar and the
+// The editor slice (tools, prompts and status lines, toolbar and the
 // effects warning, the Insert image picker, capture failures) reaches the user
 // through the catalog, and the English catalog answers with what the code said
 // before.

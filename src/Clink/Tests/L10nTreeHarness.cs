@@ -18,7 +18,7 @@ using Visual3D = System.Windows.Media.Media3D.Visual3D;
 namespace Clink.Tests;
 
 /// <summary>
-/// Test-side half of issue #197: <see cref="Unlocalized"/> walks a built WPF tree and
+/// The test side of the localization check: <see cref="Unlocalized"/> walks a built WPF tree and
 /// collects every string property that is neither produced by
 /// <see cref="L"/> (pseudo-localization frame, catalog value, formatted size
 /// or date) nor on the small hard-coded allow-list — brand names like
@@ -272,7 +272,7 @@ internal static class L10nTreeHarness
     private static IDisposable SampleCatalog()
         => L.UseCatalogs(CatalogSet.Build([new CatalogSource("en", "sample", """{ "Save clip": "Save clip", "Cancel": "Cancel", "Don't save": "Don't save" }""")]));
 
-    #region Self-tests — the harness must actually catch the bug class (#197)
+    #region Self-tests — the harness must actually catch the bug class
 
     /// <summary>Pseudo mode plus a hard-coded literal MUST be reported.</summary>
     [UnitTest]

@@ -4,7 +4,7 @@ namespace Clink.Tests;
 
 /// Windows-style language mapping and the `auto`/explicit rules: Simplified
 /// Chinese from the Chinese tags, Traditional Chinese is never answered with
-/// Simplified [m4, tests/ch20251216-zh-languages], and only languages that are
+/// Simplified, and only languages that are
 /// actually available count. Pure given abstract catalog sets; the tests at
 /// the end check the same rules against L with Known and Available.
 internal static class LocalizationNegotiationTests

@@ -2,8 +2,7 @@ using Clink.Services.Localization;
 
 namespace Clink.Tests;
 
-/// Plural categories chart by chart (Unicode CLDR plural rules), per language
-/// [m7-4, L-17].
+/// Plural categories chart by chart (Unicode CLDR plural rules), per language.
 internal static class LocalizationPluralTests
 {
     /// Checks each count's category.
@@ -116,8 +115,8 @@ internal static class LocalizationPluralTests
         Check.Equal("other", PluralRules.Category("ja", long.MinValue));
     }
 
-    /// The essential categories every translation provides
-    /// (ch20260213-essential-plural-variations): every count of every language
+    /// The essential categories every translation provides:
+    /// every count of every language
     /// lands on one of them or on "many".
     [UnitTest]
     public static void Every_known_language_has_a_required_category_list_ending_in_other()
@@ -235,7 +234,7 @@ internal static class LocalizationPluralTests
         [
             new CatalogSource("en", "t", "{ \"{count} clips\": { \"one\": \"{count} clip\", \"other\": \"{count} clips\" } }"),
             // Russian catalog without the plural forms: the English one decides,
-            // 21 is not in 1's category here [m7-1].
+            // 21 is not in 1's category here.
             new CatalogSource("ru", "t", "{ \"Other\": \"Другое\" }"),
         ]));
         using (L.Scope("ru"))
