@@ -16,7 +16,7 @@ namespace Clink.Tests;
 /// follows the language. Each test checks a group of notes both ways, and some read the
 /// program's sources to check that no branch depends on the wording.
 /// </summary>
-internal static class L10nI2bTests {
+internal static class L10nNoteTests {
     /// <summary>
     /// The pseudo-locale marks every catalog string, so a shown text that reads as pseudo proves it
     /// came from the catalog and not from the English key.
