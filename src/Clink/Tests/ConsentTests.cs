@@ -27,7 +27,7 @@ internal static class ConsentTests
                 asked?.Add(ctx);
                 return Task.FromResult(new ConsentAnswer(answer, autoUpload));
             },
-            Notice = (ctx, title, text) => notices?.Add($"{(Note?)title}: {(Note?)text}"),
+            Notice = (ctx, title, text) => notices?.Add($"{title}: {text}"),
         };
 
     private static T Wait<T>(Task<T> task)
@@ -430,7 +430,7 @@ internal static class ConsentTests
     public static void A_declined_share_is_neutral_in_the_clip_list_and_only_a_failure_is_a_problem()
     {
         Check.Equal(("Link copied to clipboard", false), ClipsPane.ShareStatusFor(true, ShareOutcome.Uploaded, null, null, true));
-        Check.Equal(((string?)null, false), ClipsPane.ShareStatusFor(false, ShareOutcome.FileShareOpened, null, null, true));
+        Check.Equal((null, false), ClipsPane.ShareStatusFor(false, ShareOutcome.FileShareOpened, null, null, true));
         Check.Equal(("Not shared", false), ClipsPane.ShareStatusFor(false, ShareOutcome.Declined, null, null, true));
         Check.Equal(("Not shared: cloud sharing is off", false), ClipsPane.ShareStatusFor(false, ShareOutcome.Declined, null, AppController.CloudOffText, false));
         Check.Equal(("Upload failed: no route", true), ClipsPane.ShareStatusFor(false, ShareOutcome.Failed, null, "no route", true));

@@ -111,7 +111,7 @@ internal static class DevInstanceMarkerTests
         Check.True(DevInstanceMarker.ShouldTagTitle(typeof(SydalorConsentWindow)));
         // The instance overload decides by runtime type, so a ToastWindow typed as Window is still
         // excluded.
-        Check.False(DevInstanceMarker.ShouldTagTitle((Window)new Clink.UI.ToastWindow()), "by instance too");
+        Check.False(DevInstanceMarker.ShouldTagTitle(new Clink.UI.ToastWindow()), "by instance too");
         Check.True(DevInstanceMarker.ShouldTagTitle(new Window()));
     }
 

@@ -173,7 +173,7 @@ internal static class EncoderTuningTests
     public static void Parse_reads_the_modes_and_warns_about_unknown_ones()
     {
         // Casts Parse's result to a plain tuple so Equal can compare mode and warning together.
-        var parse = new Func<string?, (EncoderMode, string?)>(v => ((EncoderMode, string?))EncoderExperiments.Parse(v));
+        var parse = new Func<string?, (EncoderMode, string?)>(v => EncoderExperiments.Parse(v));
         Equal(((EncoderMode.Off, null)), parse(null));
         Equal(((EncoderMode.Off, null)), parse(""));
         Equal(((EncoderMode.Off, null)), parse("   "));

@@ -520,7 +520,7 @@ internal static class L10nTreeAppTests
         using (L.Scope("qps-ploc")) { Marked(note.Shown, "plural"); Check.Equal("Saving 3 copies…", note.English); }
 
         // The forms themselves: a language with more word forms than English picks among them by number.
-        Dictionary<string, object> app = L.Embedded.English.Entries.ToDictionary(kv => kv.Key, kv => (object)(kv.Value.Text ?? (object)kv.Value.Forms!));
+        Dictionary<string, object> app = L.Embedded.English.Entries.ToDictionary(kv => kv.Key, kv => kv.Value.Text ?? (object)kv.Value.Forms!);
         var countable = new Dictionary<string, string> { ["one"] = "o {count}", ["few"] = "f {count}", ["many"] = "m {count}", ["other"] = "x {count}" };
         using (L.UseCatalogs(CatalogSet.Build(new[] { new CatalogSource("en", "all", System.Text.Json.JsonSerializer.Serialize(app)),
             new CatalogSource("ru", "t", System.Text.Json.JsonSerializer.Serialize(new Dictionary<string, object> { ["Saving {count} copies…"] = countable })) })))
@@ -584,7 +584,7 @@ internal static class L10nTreeAppTests
         // A value is turned into text as soon as the note is built: a value changed afterwards changes nothing.
         var error = new[] { ("error", (object)"first") };
         Note patched = Note.Of("Cannot start: {error}", error);
-        error[0] = ("error", (object)"second");
+        error[0] = ("error", "second");
         Check.Equal("Cannot start: first", patched.English);
 
         // Verbatim keeps the owner's own words exactly; and under the pseudo-locale its placeholders are

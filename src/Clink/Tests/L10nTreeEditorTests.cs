@@ -156,7 +156,7 @@ internal static class L10nTreeEditorTests
             // catalog instead of a literal in XAML. Pseudo does not frame
             // values, so the untranslatable name is this assertion instead of
             // L10nTreeXamlTests.Value_placeholders_decide_for_the_whole_text.
-            var undoTip = (string)((FrameworkElement)Find<Button>(bar, "UndoButton")).ToolTip;
+            var undoTip = (string)Find<Button>(bar, "UndoButton").ToolTip;
             Check.True(PseudoLocale.IsPseudo(undoTip) && undoTip.Contains("Ctrl+Z"), "the key name is a placeholder value: " + undoTip);
             Check.Equal(Array.Empty<string>(), L.Missing.ToArray(), "every text is in Locales/en/editor.json");
         }
@@ -190,7 +190,7 @@ internal static class L10nTreeEditorTests
         // EmptyText.
         var empty = new InsertImagePicker(new InsertPickerModel(null, null, null), canPaste: true);
         RunLoad(empty);
-        Check.Equal(Visibility.Visible, ((FrameworkElement)Find<TextBlock>(empty, "EmptyText")).Visibility,
+        Check.Equal(Visibility.Visible, Find<TextBlock>(empty, "EmptyText").Visibility,
             "no history: the empty line shows");
         Check.Equal(Array.Empty<string>(), L10nTreeHarness.Unlocalized(empty, Allow).ToArray(), "the picker without history");
 
@@ -208,11 +208,11 @@ internal static class L10nTreeEditorTests
         var tiles = Find<WrapPanel>(one, "Tiles");
         // One tile per entry. A different count means the loader or the tile building changed.
         Check.Equal(2, tiles.Children.Count, "a tile per recent screenshot");
-        Check.Equal(Visibility.Collapsed, ((FrameworkElement)Find<TextBlock>(one, "EmptyText")).Visibility, null);
+        Check.Equal(Visibility.Collapsed, Find<TextBlock>(one, "EmptyText").Visibility, null);
         Check.Equal(Array.Empty<string>(), L10nTreeHarness.Unlocalized(one, Allow).ToArray(),
             "the picker with history (captions, tile names)");
         // The automation name is read from the first tile, which is built from one.png.
-        var tileName = AutomationProperties.GetName((DependencyObject)tiles.Children[0]);
+        var tileName = AutomationProperties.GetName(tiles.Children[0]);
         Check.True(PseudoLocale.IsPseudo(tileName) && tileName.Contains("one.png"),
             "the tile's automation name is a template around the file name: " + tileName);
         Check.Equal(Array.Empty<string>(), L.Missing.ToArray(), "every text is in Locales/en/editor.json");

@@ -420,7 +420,7 @@ internal static class L10nTreeHarness
 
         // A ToolTip control's string content is checked too.
         var tipHost = new Border();
-        ((FrameworkElement)tipHost).ToolTip = new ToolTip { Content = "Hard tool tip" };
+        tipHost.ToolTip = new ToolTip { Content = "Hard tool tip" };
         Check.True(Unlocalized(tipHost).Any(b => b.EndsWith("Hard tool tip", StringComparison.Ordinal)),
             "a ToolTip control with string content");
     }

@@ -136,9 +136,9 @@ internal static class L10nTreeSydalorTests
 
 				// Its tooltips: present and translated (the catalog wording keeps the
 				// key names).
-				string? closeTip = ((FrameworkElement)w.CloseX).ToolTip as string;
+				string? closeTip = w.CloseX.ToolTip as string;
 				Check.True(closeTip != null && PseudoLocale.IsPseudo(closeTip), "the close tooltip names Esc through the catalog");
-				string? copyTip = ((FrameworkElement)w.CopyButton).ToolTip as string;
+				string? copyTip = w.CopyButton.ToolTip as string;
 				Check.True(copyTip != null && PseudoLocale.IsPseudo(copyTip)
 						&& copyTip.Contains("Ctrl+V") && copyTip.Contains("Ctrl+C"),
 					"the copy tooltip keeps the key names as placeholders");
@@ -182,8 +182,8 @@ internal static class L10nTreeSydalorTests
 				NoneUnlocalized(confirm, "the cloud-sharing confirmation");
 				Marked(confirm.Title, "the confirmation title");
 				Marked(confirm.BodyText.Text, "the confirmation body");
-				Marked(((ContentControl)confirm.EnableButton).Content as string, "the confirmation yes");
-				Marked(((ContentControl)confirm.NotNowButton).Content as string, "the confirmation cancel");
+				Marked(confirm.EnableButton.Content as string, "the confirmation yes");
+				Marked(confirm.NotNowButton.Content as string, "the confirmation cancel");
 				Check.Equal(SydalorConsentWindow.WarningTextValue, confirm.WarningText.Text,
 					"the same warning in both modes");
 			}
@@ -211,7 +211,7 @@ internal static class L10nTreeSydalorTests
 				// right-to-left name cannot reorder the text around it.
 				Check.Equal(named, w.SignedInText.Text.Contains('\u2068'),
 					"a name is isolated, no name has no isolate");
-				string? start = ((ContentControl)w.StartButton).Content as string;
+				string? start = w.StartButton.Content as string;
 				// Only the first three characters are compared, so a missing or short label fails
 				// on the comparison rather than on a range error.
 				Check.Equal("[!!", start != null ? start[..3] : "",

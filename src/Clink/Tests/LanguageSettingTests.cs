@@ -102,21 +102,21 @@ internal static class LanguageSettingTests
             card.IsAncestorOf(w.LanguageRestartButton) && card.IsAncestorOf(w.LanguageRestartHint),
             "so are the restart hint and button");
         Check.Equal("Language", AutomationProperties.GetName(w.LanguageCombo), "the picker's accessible name");
-        Check.Equal("Restart now", (string)((ContentControl)w.LanguageRestartButton).Content, null);
+        Check.Equal("Restart now", (string)w.LanguageRestartButton.Content, null);
         Check.Equal(Visibility.Collapsed, w.LanguageRestartPanel.Visibility, "no hint before anything is chosen");
 
         // The other cards kept their headings and wording.
         var all = page.Children.OfType<Border>().SelectMany(Descendants)
             .OfType<TextBlock>().Select(t => t.Text).ToArray();
         Check.True(all.Contains("Language"), "the label next to the picker");
-        Check.Equal("Clips", (string)((ContentControl)w.FeatureClipsCheck).Content, null);
-        Check.Equal("Screenshots", (string)((ContentControl)w.FeatureScreenshotsCheck).Content, null);
+        Check.Equal("Clips", (string)w.FeatureClipsCheck.Content, null);
+        Check.Equal("Screenshots", (string)w.FeatureScreenshotsCheck.Content, null);
         Check.Equal(
             "Allow cloud sharing (Sydalor uploads for clips and screenshots)",
-            (string)((ContentControl)w.CloudSharingCheck).Content,
+            (string)w.CloudSharingCheck.Content,
             null);
-        Check.Equal("Install updates automatically (checks every 6 hours)", (string)((ContentControl)w.AutoUpdateCheck).Content, null);
-        Check.Equal("Run at startup", (string)((ContentControl)w.StartupCheck).Content, null);
+        Check.Equal("Install updates automatically (checks every 6 hours)", (string)w.AutoUpdateCheck.Content, null);
+        Check.Equal("Run at startup", (string)w.StartupCheck.Content, null);
         Check.Contains(
             string.Join("|", all),
             "The accent colours buttons, toggles, sliders and the selected tab.",
@@ -185,7 +185,7 @@ internal static class LanguageSettingTests
             Check.Equal(FlowDirection.LeftToRight, Item(w, "de").FlowDirection, null);
             Check.Equal(FlowDirection.RightToLeft, Item(w, "ar").FlowDirection, "the Arabic name lays out right to left");
             // Native names are not translated: the Arabic item shows L.Known's name.
-            Check.Equal(NativeName("ar"), (string)((ContentControl)Item(w, "ar")).Content, "and is not translated");
+            Check.Equal(NativeName("ar"), (string)Item(w, "ar").Content, "and is not translated");
         }
     }
 
@@ -275,7 +275,7 @@ internal static class LanguageSettingTests
                 Check.Equal(FlowDirection.LeftToRight, w.LanguageRestartHint.FlowDirection, null);
                 Check.Equal(
                     "Restart now",
-                    (string)((ContentControl)w.LanguageRestartButton).Content,
+                    (string)w.LanguageRestartButton.Content,
                     "the button stays in the running language");
 
                 w.LanguageCombo.SelectedItem = Item(w, "ar");
@@ -1094,11 +1094,11 @@ internal static class LanguageSettingTests
             units.All(u => u.Orientation == System.Windows.Controls.Orientation.Horizontal),
             "each unit stays on one line");
         Check.True(
-            ReferenceEquals(((StackPanel)units[0]).Children[0], window.ArchiveDaysBox)
-                && ReferenceEquals(((StackPanel)units[1]).Children[0], window.ArchiveGbBox),
+            ReferenceEquals(units[0].Children[0], window.ArchiveDaysBox)
+                && ReferenceEquals(units[1].Children[0], window.ArchiveGbBox),
             "the boxes keep their names");
-        Check.Equal(new Thickness(0, 0, 6, 4), ((TextBlock)((StackPanel)units[0]).Children[1]).Margin, null);
-        Check.Equal(new Thickness(0, 0, 0, 4), ((TextBlock)((StackPanel)units[1]).Children[1]).Margin, null);
+        Check.Equal(new Thickness(0, 0, 6, 4), ((TextBlock)units[0].Children[1]).Margin, null);
+        Check.Equal(new Thickness(0, 0, 0, 4), ((TextBlock)units[1].Children[1]).Margin, null);
         Check.Equal(46d, window.ArchiveDaysBox.Width, null);
         Check.Equal(54d, window.ArchiveGbBox.Width, null);
         Check.Equal("0 = off", (string?)window.ArchiveDaysBox.ToolTip, null);

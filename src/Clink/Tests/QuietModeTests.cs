@@ -13,11 +13,11 @@ internal static class QuietModeTests
 {
 	// Handles standing for "a window of ours", "a window of another
 	// process" and the capture overlay. They are never dereferenced.
-	private const nint Other = (nint)0x1111;
-	private const nint Other2 = (nint)0x2222;
-	private const nint Main = (nint)0x3333;
-	private const nint Overlay = (nint)0x4444;
-	private const nint Tray = (nint)0x5555;
+	private const nint Other = 0x1111;
+	private const nint Other2 = 0x2222;
+	private const nint Main = 0x3333;
+	private const nint Overlay = 0x4444;
+	private const nint Tray = 0x5555;
 
 	/// <summary>
 	/// This builds a --dev run rooted in the temporary folder, followed by any extra switches.

@@ -496,7 +496,7 @@ internal static partial class ScreenshotRasterTests
         composer.Compose(session.Committed);
         // The composer's inserted-memory figure must equal the stored copy's pixel length,
         // counting the downscaled copy.
-        Check.Equal((long)inserted.Image.Pixels.Length, composer.Memory.Inserted, "the memory diagnostic counts the inserted picture");
+        Check.Equal(inserted.Image.Pixels.Length, composer.Memory.Inserted, "the memory diagnostic counts the inserted picture");
 
         // A picture already within the shot is used as is
         BgraImage small = Noise(40, 30, 5, false);

@@ -230,7 +230,7 @@ static partial class ScreenshotRasterTests
     /// layers are covered; it takes the next id the same way and advances NextId.
     /// </summary>
     static DocumentState InsertAt(DocumentState d, int index, EditorObject o) => d with {
-        Raster = d.Raster.Insert(index, (EditorObject)o with { Id = d.NextId }), NextId = d.NextId + 1,
+        Raster = d.Raster.Insert(index, o with { Id = d.NextId }), NextId = d.NextId + 1,
     };
 
     static void RandomEdits(int seed, bool withBlur, int tolerance, int steps){

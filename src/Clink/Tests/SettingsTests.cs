@@ -1485,8 +1485,8 @@ internal static class SettingsTests
         // And it reads back the same.
         var reloaded = Settings.Load();
         Check.Null(reloaded.LoadProblem);
-        Check.Null((object?)reloaded.WindowX);
-        Check.Null((object?)reloaded.WindowWidth);
+        Check.Null(reloaded.WindowX);
+        Check.Null(reloaded.WindowWidth);
         Check.Equal(0.75f, reloaded.HdrKnee);
         Check.Equal(30, reloaded.Fps);
     }
@@ -1503,14 +1503,14 @@ internal static class SettingsTests
             """);
         Check.Null(loaded.LoadProblem);
         Check.Equal(0.75f, loaded.HdrKnee);
-        Check.Null((object?)loaded.WindowX);
+        Check.Null(loaded.WindowX);
         Check.Equal(0.5, loaded.ClickVolume);
         Check.Equal(30, loaded.Fps);
 
         loaded.Save();
         var again = Settings.Load();
         Check.Equal(0.75f, again.HdrKnee);
-        Check.Null((object?)again.WindowX);
+        Check.Null(again.WindowX);
         Check.Equal(0.5, again.ClickVolume);
         Check.Equal(30, again.Fps);
         Check.DoesNotContain(File.ReadAllText(dir.File("settings.json")), "NaN");
@@ -1600,7 +1600,7 @@ internal static class SettingsTests
         // HdrKnee "0.9" as a string is read as a number, unlike int and bool fields given as
         // strings.
         Check.Equal(0.9f, loaded.HdrKnee);
-        Check.Null((object?)loaded.WindowX);
+        Check.Null(loaded.WindowX);
         Check.Equal("1080p", loaded.Resolution);
     }
 

@@ -873,7 +873,7 @@ internal static class ShareWindowTests
 		Check.Equal(new[] { "Discord free (20 MB)", "Discord Nitro Basic (50 MB)", "Discord Nitro (1 GB)" },
 			window.DiscordPlanCombo.Items.Cast<Choice>().Select(c => c.Label).ToArray());
 		Check.Equal(new object[] { "free", "basic", "nitro" }, window.DiscordPlanCombo.Items.Cast<Choice>().Select(c => c.Value).ToArray());
-		Check.Equal((object)"free", ((Choice)window.DiscordPlanCombo.SelectedItem).Value, "new settings start on the free plan");
+		Check.Equal("free", ((Choice)window.DiscordPlanCombo.SelectedItem).Value, "new settings start on the free plan");
 		Check.True(window.ShareCopiesDuringGamesCheck.IsChecked.GetValueOrDefault(), "the toggle is on by default");
 		Check.Equal("Make smaller copies during games", (string)window.ShareCopiesDuringGamesCheck.Content);
 		Check.Equal("My Discord plan", AutomationProperties.GetName(window.DiscordPlanCombo));
@@ -881,10 +881,10 @@ internal static class ShareWindowTests
 		// An older size target carries over to its plan, and a saved plan starts on its mark.
 		var a = Settings.FromJson("{ \"SizeTarget\": \"discord500\" }");
 		window.FillSharingCard(a);
-		Check.Equal((object)"nitro", ((Choice)window.DiscordPlanCombo.SelectedItem).Value);
+		Check.Equal("nitro", ((Choice)window.DiscordPlanCombo.SelectedItem).Value);
 		var b = Settings.FromJson("{ \"ShareCopiesDuringGames\": false, \"DiscordPlan\": \"basic\" }");
 		window.FillSharingCard(b);
-		Check.Equal((object)"basic", ((Choice)window.DiscordPlanCombo.SelectedItem).Value);
+		Check.Equal("basic", ((Choice)window.DiscordPlanCombo.SelectedItem).Value);
 		Check.True(window.ShareCopiesDuringGamesCheck.IsChecked == false);
 	}
 

@@ -79,7 +79,7 @@ internal static class TestAudio
                 ComUtil.Check(reader->ReadSample(stream, 0, &index, &flags, &timestamp, &sample), "ReadSample");
                 // Flags 1 and 2 stop the read; the last sample can still be non-null and has to be
                 // released.
-                if (((uint)flags & 3u) != 0) { if (sample != null) sample->Release(); break; }
+                if ((flags & 3u) != 0) { if (sample != null) sample->Release(); break; }
                 if (sample != null)
                 {
                     try
