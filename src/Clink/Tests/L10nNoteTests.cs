@@ -12,11 +12,11 @@ using Clink.UI.Screenshots;
 namespace Clink.Tests;
 
 /// <summary>
-/// i2b: the text the log keeps is the original English, while the text the window shows
+/// The text the log keeps is the original English, while the text the window shows
 /// follows the language. Each test checks a group of notes both ways, and some read the
 /// program's sources to check that no branch depends on the wording.
 /// </summary>
-internal static class L10nI2bTests {
+internal static class L10nNoteTests {
     /// <summary>
     /// The pseudo-locale marks every catalog string, so a shown text that reads as pseudo proves it
     /// came from the catalog and not from the English key.
