@@ -36,7 +36,7 @@ sealed class AudioTrackDesc
     public int SamplesPerFrame = 1024;
 }
 
-// The encoder's search, its output and its teardown (the rest is in VideoEncoder.2.cs).
+// The encoder's search, its output and its teardown (the rest is in VideoEncoder.Streaming.cs).
 internal sealed partial class VideoEncoder
 {
     /// <summary>
