@@ -526,9 +526,8 @@ public partial class App : System.Windows.Application
     {
         try
         {
-            // uint.MaxValue is ATTACH_PARENT_PROCESS. False means there is no parent console, and
-            // output stays discarded.
-            if (PInvoke.AttachConsole(uint.MaxValue /*ATTACH_PARENT_PROCESS*/))
+            // False means there is no parent console, and output stays discarded.
+            if (PInvoke.AttachConsole(PInvoke.ATTACH_PARENT_PROCESS))
             {
                 // AutoFlush makes lines show up at once in the parent console; stderr shares the
                 // same writer.
