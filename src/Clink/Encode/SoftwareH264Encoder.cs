@@ -103,7 +103,7 @@ internal sealed partial class SoftwareH264Encoder : IDisposable
         // supplied.
         _providesSamples = (info.dwFlags & OutputNoSample) != 0;
         // A reported size of zero falls back to a 4 MiB buffer per output sample.
-        _outputSize = info.cbSize > 0 ? (uint)info.cbSize : 4 * 1024 * 1024;
+        _outputSize = info.cbSize > 0 ? info.cbSize : 4 * 1024 * 1024;
 
         ComUtil.Check(_mft->ProcessMessage(MFT_MESSAGE_TYPE.MFT_MESSAGE_NOTIFY_BEGIN_STREAMING, 0), "NOTIFY_BEGIN_STREAMING");
         ComUtil.Check(_mft->ProcessMessage(MFT_MESSAGE_TYPE.MFT_MESSAGE_NOTIFY_START_OF_STREAM, 0), "NOTIFY_START_OF_STREAM");

@@ -231,7 +231,7 @@ internal sealed partial class VideoEncoder : IDisposable
         // how they are allocated here.
         _providesSamples = (outInfo.dwFlags & (uint)(MFT_OUTPUT_STREAM_INFO_FLAGS.MFT_OUTPUT_STREAM_PROVIDES_SAMPLES | MFT_OUTPUT_STREAM_INFO_FLAGS.MFT_OUTPUT_STREAM_CAN_PROVIDE_SAMPLES)) != 0;
         // If the encoder reports no size, a 4 MiB output buffer is assumed.
-        _outputSize = outInfo.cbSize > 0 ? (uint)outInfo.cbSize : 4 * 1024 * 1024;
+        _outputSize = outInfo.cbSize > 0 ? outInfo.cbSize : 4 * 1024 * 1024;
 
         // Client-owned D3D11 allocator for the input side (frames converted on our device).
         var iid = IMFVideoSampleAllocatorEx.IID_Guid;
@@ -355,7 +355,7 @@ internal sealed partial class VideoEncoder : IDisposable
             SetCodecApiU32(api, KnownGuids.CODECAPI_AVEncCommonMaxBitRate, _cfg.BitrateBps);
             // The GOP length is given in frames and is at least 1. For example, 30 fps with a 2 s
             // GOP gives 60.
-            SetCodecApiU32(api, KnownGuids.CODECAPI_AVEncMPVGOPSize, (uint)Math.Max(1d, Math.Round((double)(_cfg.Fps * _cfg.GopSeconds))));
+            SetCodecApiU32(api, KnownGuids.CODECAPI_AVEncMPVGOPSize, (uint)Math.Max(1d, Math.Round(_cfg.Fps * _cfg.GopSeconds)));
             SetCodecApiU32(api, KnownGuids.CODECAPI_AVEncMPVDefaultBPictureCount, s.BFrames);
             SetCodecApiBool(api, KnownGuids.CODECAPI_AVLowLatencyMode, s.LowLatency);
             SetCodecApiU32(api, KnownGuids.CODECAPI_AVEncCommonQualityVsSpeed, s.QualityVsSpeed);
