@@ -130,8 +130,7 @@ static internal class EncoderExperiments
             Checked(port, KnownGuids.CODECAPI_AVEncCommonMaxBitRate, bitrate);
         }
         Checked(port, KnownGuids.CODECAPI_AVEncMPVGOPSize, gop);
-        var bListed = tuning.BFrames;
-        var bHr = Checked(port, KnownGuids.CODECAPI_AVEncMPVDefaultBPictureCount, bListed, out uint bReadBack);
+        var bHr = Checked(port, KnownGuids.CODECAPI_AVEncMPVDefaultBPictureCount, tuning.BFrames, out uint bReadBack);
         // Report what the encoder reads back when it took the value; otherwise report the
         // requested count.
         uint bfTarget = (bHr is Outcome.Ok or Outcome.Differs) ? bReadBack : tuning.BFrames;

@@ -442,7 +442,7 @@ internal sealed partial class Mp4Muxer : IDisposable
         // still be recovered.
         DrainJournal();
         _idx?.Flush(true);
-        var dur = BuildProgressiveMoov(_dataStart, out var use64, out var dur100);
+        var moov = BuildProgressiveMoov(_dataStart, out var use64, out var dur100);
         long movieEnd = _dataStart + _payload;
 
         _temp.Flush();
@@ -452,7 +452,7 @@ internal sealed partial class Mp4Muxer : IDisposable
         // The mdat size counts its own 16-byte header plus the payload.
         WriteFileHead((ulong)(_payload + 16));
         _temp.Position = movieEnd;
-        _temp.Write(dur);
+        _temp.Write(moov);
         _temp.Flush(true);
         _temp.Dispose();
         _idx?.Dispose(); _idx = null;
@@ -487,7 +487,7 @@ internal sealed partial class Mp4Muxer : IDisposable
                 // When the name is taken, the next try is "name (2).ext", "name (3).ext" and so
                 // on, up to 999 before giving up.
                 if (!sharing && ex is IOException && File.Exists(at) && attempt < 1000)
-                { var at1 = dir; at = Path.Combine(at1, $"{name} ({attempt++}){ext}"); continue; }
+                { at = Path.Combine(dir, $"{name} ({attempt++}){ext}"); continue; }
                 throw;
             }
         }
@@ -575,9 +575,9 @@ internal sealed partial class Mp4Muxer : IDisposable
     Box BuildTrak(Track t, uint trackId, bool enabled, int movieTimescale, long mdatPayloadStart, bool use64)
     {
         var trak = new Box("trak");
-        long q = t.FirstPts100ns;
+        long first = t.FirstPts100ns;
         long end = TrackEnd100ns(t);
-        long durationInTimescale = ToScale(end - q, t.Timescale);
+        long durationInTimescale = ToScale(end - first, t.Timescale);
 
         var tkhd = new Box("tkhd", 0, (uint)(enabled ? 3 : 2));
         tkhd.U32(0); tkhd.U32(0);
@@ -595,7 +595,7 @@ internal sealed partial class Mp4Muxer : IDisposable
         trak.Child(tkhd);
 
         var elst = new Box("elst", 0, 0);
-        long offRel = q - _origin100ns;
+        long offRel = first - _origin100ns;
         // A 48 kHz audio track uses its precomputed start from PlaceAudioTracks rather than its
         // raw first pts.
         if (!t.IsVideo && t.Timescale == FineTimescale && _starts.TryGetValue(t, out var s0))
@@ -606,7 +606,7 @@ internal sealed partial class Mp4Muxer : IDisposable
                 // lasting s0 ticks converted to the movie timescale. The second plays the media
                 // from time 0.
                 elst.U32(2); elst.U32((uint)(s0 * movieTimescale / 48_000)); elst.U32(0xFFFFFFFF); elst.U16(1); elst.U16(0);
-                elst.U32((uint)Math.Max(0, ToMovie(end - q, movieTimescale))); elst.U32(0);
+                elst.U32((uint)Math.Max(0, ToMovie(end - first, movieTimescale))); elst.U32(0);
                 elst.U16(1); elst.U16(0);
             }
             else { elst.U32(1); elst.U32((uint)Math.Max(0, ToMovie(end - _origin100ns, movieTimescale))); elst.U32((uint)-s0); elst.U16(1); elst.U16(0); }
@@ -618,7 +618,7 @@ internal sealed partial class Mp4Muxer : IDisposable
             elst.U32((uint)ToMovie(offRel, movieTimescale));
             elst.U32(0xFFFFFFFF);
             elst.U16(1); elst.U16(0);
-            elst.U32((uint)Math.Max(0, ToMovie(end - q, movieTimescale)));
+            elst.U32((uint)Math.Max(0, ToMovie(end - first, movieTimescale)));
             elst.U32(0);
             elst.U16(1); elst.U16(0);
         }
