@@ -605,7 +605,7 @@ internal sealed partial class Mp4Muxer : IDisposable
                 // A positive start gives two edits. The first is an empty edit (media time -1)
                 // lasting s0 ticks converted to the movie timescale. The second plays the media
                 // from time 0.
-                elst.U32(2); elst.U32((uint)(s0 * movieTimescale / 48_000)); elst.U32(0xFFFFFFFF); elst.U16(1); elst.U16(0);
+                elst.U32(2); elst.U32((uint)(s0 * movieTimescale / FineTimescale)); elst.U32(0xFFFFFFFF); elst.U16(1); elst.U16(0);
                 elst.U32((uint)Math.Max(0, ToMovie(end - first, movieTimescale))); elst.U32(0);
                 elst.U16(1); elst.U16(0);
             }

@@ -38,7 +38,6 @@ internal sealed partial class SoftwareH264Encoder : IDisposable
     public string EncoderName { get; private set; }
 
     private const int MaxFormatChanges = 3;
-    private const uint OutputNoSample = 0x300;
 
     /// <summary>
     /// Output type is set before input type, and streaming begins only after both types and the
@@ -56,9 +55,9 @@ internal sealed partial class SoftwareH264Encoder : IDisposable
             Mf.SetSize(a, MF_MT_FRAME_SIZE, (uint)width, (uint)height);
             Mf.SetRatio(a, MF_MT_FRAME_RATE, fps, 1);
             // Progressive, square pixels, Main profile.
-            Mf.SetU32(a, MF_MT_INTERLACE_MODE, 2);
+            Mf.SetU32(a, MF_MT_INTERLACE_MODE, (uint)MFVideoInterlaceMode.MFVideoInterlace_Progressive);
             Mf.SetRatio(a, MF_MT_PIXEL_ASPECT_RATIO, 1, 1);
-            Mf.SetU32(a, MF_MT_MPEG2_PROFILE, 77);
+            Mf.SetU32(a, MF_MT_MPEG2_PROFILE, (uint)eAVEncH264VProfile.eAVEncH264VProfile_Main);
             ComUtil.Check(_mft->SetOutputType(0, output, 0), "SetOutputType");
         }
         finally { output->Release(); }
@@ -72,12 +71,12 @@ internal sealed partial class SoftwareH264Encoder : IDisposable
             Mf.SetSize(a, MF_MT_FRAME_SIZE, (uint)width, (uint)height);
             Mf.SetRatio(a, MF_MT_FRAME_RATE, fps, 1);
             // Must match the capturer.
-            Mf.SetU32(a, MF_MT_INTERLACE_MODE, 2);
+            Mf.SetU32(a, MF_MT_INTERLACE_MODE, (uint)MFVideoInterlaceMode.MFVideoInterlace_Progressive);
             Mf.SetRatio(a, MF_MT_PIXEL_ASPECT_RATIO, 1, 1);
-            Mf.SetU32(a, MF_MT_VIDEO_NOMINAL_RANGE, 2);   // 16-235
-            Mf.SetU32(a, MF_MT_YUV_MATRIX, 1);            // BT.709
-            Mf.SetU32(a, MF_MT_VIDEO_PRIMARIES, 2);       // BT.709
-            Mf.SetU32(a, MF_MT_TRANSFER_FUNCTION, 5);     // BT.709
+            Mf.SetU32(a, MF_MT_VIDEO_NOMINAL_RANGE, (uint)MFNominalRange.MFNominalRange_16_235);
+            Mf.SetU32(a, MF_MT_YUV_MATRIX, (uint)MFVideoTransferMatrix.MFVideoTransferMatrix_BT709);
+            Mf.SetU32(a, MF_MT_VIDEO_PRIMARIES, (uint)MFVideoPrimaries.MFVideoPrimaries_BT709);
+            Mf.SetU32(a, MF_MT_TRANSFER_FUNCTION, (uint)MFVideoTransferFunction.MFVideoTransFunc_709);
             ComUtil.Check(_mft->SetInputType(0, input, 0), "SetInputType(NV12)");
         }
         finally { input->Release(); }
@@ -101,7 +100,7 @@ internal sealed partial class SoftwareH264Encoder : IDisposable
         ComUtil.Check(_mft->GetOutputStreamInfo(0, &info), "GetOutputStreamInfo");
         // When this flag is set the encoder allocates its own output samples, so none need to be
         // supplied.
-        _providesSamples = (info.dwFlags & OutputNoSample) != 0;
+        _providesSamples = (info.dwFlags & (uint)(MFT_OUTPUT_STREAM_INFO_FLAGS.MFT_OUTPUT_STREAM_PROVIDES_SAMPLES | MFT_OUTPUT_STREAM_INFO_FLAGS.MFT_OUTPUT_STREAM_CAN_PROVIDE_SAMPLES)) != 0;
         // A reported size of zero falls back to a 4 MiB buffer per output sample.
         _outputSize = info.cbSize > 0 ? info.cbSize : 4 * 1024 * 1024;
 

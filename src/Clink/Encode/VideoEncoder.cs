@@ -33,7 +33,7 @@ sealed class AudioTrackDesc
     /// <summary>
     /// 1024 samples per frame at 48000 Hz is about 21.3 ms per frame.
     /// </summary>
-    public int SamplesPerFrame = 1024;
+    public int SamplesPerFrame = AacEncoder.FrameSamples;
 }
 
 // The encoder's search, its output and its teardown (the rest is in VideoEncoder.Streaming.cs).
