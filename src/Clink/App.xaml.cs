@@ -46,7 +46,7 @@ public partial class App : System.Windows.Application
             catch (Exception ex)
             {
                 Console.WriteLine("packaging-check failed: " + ex.Message);
-                code = 5;
+                code = PackagingCheck.ExitFailed;
             }
             Shutdown(code);
             return;
