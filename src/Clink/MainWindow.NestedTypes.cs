@@ -2,7 +2,7 @@ namespace Clink;
 
 public partial class MainWindow
 {
-    /// <summary>One Archive export rule: the text before, between and after the date parts, and whether the day comes first.</summary>
+    /// <summary>The archive rule sentence split at its two boxes: the text before, between and after them, and whether the days box comes first.</summary>
     internal readonly record struct ArchiveRuleParts(string Before, string Between, string After, bool DaysFirst);
 
     /// <summary>
