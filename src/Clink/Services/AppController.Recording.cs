@@ -604,11 +604,11 @@ internal sealed partial class AppController : IDisposable
     {
         // The game's title, when there is one, goes onto the recording's name and its library row.
         try { Engine.StartRecording(new Clink.Engine.RecordingOptions(RecordingsFolder), CurrentGame); return null; }
-        catch (Clink.Engine.NotEnoughFreeSpaceException ex) { Log.Warn("Start recording: " + ex.Message); return NotEnoughSpaceNote(ex); }
+        catch (NotEnoughFreeSpaceException ex) { Log.Warn("Start recording: " + ex.Message); return NotEnoughSpaceNote(ex); }
         catch (IOException ex) { Log.Warn("Start recording: " + ex.Message); return Note.Of("Could not write the recording: {error}", ("error", ex.Message)); }
         catch (UnauthorizedAccessException ex) { Log.Warn("Start recording: " + ex.Message); return Note.Of("Could not write the recording: {error}", ("error", ex.Message)); }
-        catch (Clink.Engine.AlreadyRecordingException ex) { Log.Warn("Start recording: " + ex.Message); return Note.Of("Already recording"); }
-        catch (Clink.Engine.EngineNotRunningException ex) { Log.Warn("Start recording: " + ex.Message); return Note.Of("Not recording: the engine is not running"); }
+        catch (AlreadyRecordingException ex) { Log.Warn("Start recording: " + ex.Message); return Note.Of("Already recording"); }
+        catch (EngineNotRunningException ex) { Log.Warn("Start recording: " + ex.Message); return Note.Of("Not recording: the engine is not running"); }
         catch (Exception ex) { Log.Warn("Start recording: " + ex.Message); return Note.Verbatim(ex.Message); }
     }
 
