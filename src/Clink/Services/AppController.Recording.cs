@@ -319,7 +319,7 @@ internal sealed partial class AppController : IDisposable
     /// restart and end it.</summary>
     bool AskRecordingQuestion(System.Windows.Window? owner)
     {
-        var text = L.T("A recording is running. Restarting Clink ends it and saves what was recorded, and the replay buffer is cleared.\n\nRestart Clink to change the language?", []);
+        var text = L.T("A recording is running. Restarting Clink ends it and saves what was recorded, and the replay buffer is cleared.\n\nRestart Clink to change the language?");
         System.Windows.MessageBoxResult answer;
         if (LanguageRestartAsk is not null)
         {
@@ -410,7 +410,7 @@ internal sealed partial class AppController : IDisposable
     {
         if (!_importInProgress && !_quitAsking && !IsShuttingDown) return false;
         Log.Info("language: a restart is under way or Clink is shutting down: this request is refused");
-        if (!_disposed) SayT("Clink is restarting", []);
+        if (!_disposed) SayT("Clink is restarting");
         return true;
     }
 
@@ -481,8 +481,8 @@ internal sealed partial class AppController : IDisposable
     /// The label says stop while a start is only queued, since the next press cancels it.
     /// </summary>
     string RecordItemText => !Engine.IsRecording && !_wantRecording && !RecordingQueued
-        ? L.T("Start recording", [])
-        : L.T("Stop recording", []);
+        ? L.T("Start recording")
+        : L.T("Stop recording");
 
     string? RecordHotkeyLabel => Settings.Hotkeys
         .FirstOrDefault(h => string.Equals((h.Action ?? "").Trim(), "record", StringComparison.OrdinalIgnoreCase) && h.Keys.Vk > 0)
@@ -494,10 +494,10 @@ internal sealed partial class AppController : IDisposable
     {
         if (_disposed || _exiting) return;
         if (!Settings.ClipsEnabled) { ClipsOffNotice(); return; }
-        if (_finishing) { SayT("Finishing the recording…", []); return; }
+        if (_finishing) { SayT("Finishing the recording…"); return; }
         // Presses less than 700 ms apart are dropped, so a bouncing key or a double click does not
         // start and stop at once.
-        if ((DateTime.UtcNow - _lastRecordToggleAt).TotalMilliseconds < 700) { SayT("One moment…", []); return; }
+        if ((DateTime.UtcNow - _lastRecordToggleAt).TotalMilliseconds < 700) { SayT("One moment…"); return; }
         if (Engine.IsRecording || _wantRecording || RecordingQueued) { StopRecording(true); return; }
         StartRecording();
     }
@@ -513,7 +513,7 @@ internal sealed partial class AppController : IDisposable
             _lastRecordToggleAt = DateTime.UtcNow;
             // A repeat press while queued does not push the deadline further out.
             if (!RecordingQueued) _recordWhenReadyUntil = DateTime.UtcNow + QueuedStartWindow;
-            SayT("Recording starts when the recorder is ready", []);
+            SayT("Recording starts when the recorder is ready");
             RaiseStateChanged();
             return;
         }
@@ -525,8 +525,8 @@ internal sealed partial class AppController : IDisposable
             {
                 // The window answers a press on its own; without it in front, the error tone and a balloon do.
                 if (Settings.ClickSound) ClickSound.PlayError();
-                NotifyProblem(L.T("Recording not started", []),
-                    scene ? L.T("Not recording: waiting for a game. If your game is not detected, add it under Capture → Recording → Custom apps.", []) : note.Shown);
+                NotifyProblem(L.T("Recording not started"),
+                    scene ? L.T("Not recording: waiting for a game. If your game is not detected, add it under Capture → Recording → Custom apps.") : note.Shown);
             }
             return;
         }
@@ -540,7 +540,7 @@ internal sealed partial class AppController : IDisposable
             _wantRecording = false;
             Say(failure);
             if (Settings.ClickSound) ClickSound.PlayError();
-            NotifyProblem(L.T("Recording not started", []), failure.Shown);
+            NotifyProblem(L.T("Recording not started"), failure.Shown);
             return;
         }
         _wantRecording = true;
@@ -549,10 +549,10 @@ internal sealed partial class AppController : IDisposable
         // This recording belongs to the engine run that is up now.
         _partRunGen = _engineRunGen;
         if (Settings.ClickSound) ClickSound.Play(Settings.ClickVolume);
-        SayT("Recording started", System.Array.Empty<System.ValueTuple<string, object>>());
+        SayT("Recording started");
         var hotkey = RecordHotkeyLabel;
-        var hint = hotkey is not null ? L.T("Press {keys} to stop", ("keys", L.Ltr(hotkey))) : L.T("Stop it from the tray menu", System.Array.Empty<System.ValueTuple<string, object>>());
-        Toasts.ShowRecordStarted(CurrentGame is not null ? L.T("{game} · {hint}", new("game", L.Isolate(CurrentGame)), new("hint", hint)) : hint);
+        var hint = hotkey is not null ? L.T("Press {keys} to stop", ("keys", L.Ltr(hotkey))) : L.T("Stop it from the tray menu");
+        Toasts.ShowRecordStarted(CurrentGame is not null ? L.T("{game} · {hint}", ("game", L.Isolate(CurrentGame)), ("hint", hint)) : hint);
         RaiseStateChanged();
     }
 
@@ -579,7 +579,7 @@ internal sealed partial class AppController : IDisposable
                 StartQueuedRecording();
                 return;
             }
-            SayT("Recording starts when the recorder is ready", []);
+            SayT("Recording starts when the recorder is ready");
         }));
     }
 
@@ -598,7 +598,7 @@ internal sealed partial class AppController : IDisposable
     /// so a unit test can name the reason without recording a gigabyte.</summary>
     internal static Note NotEnoughSpaceNote(Clink.Engine.NotEnoughFreeSpaceException ex) =>
         Note.Of("Not enough free space to record. {error}", ("error", Note.Of("Not enough free disk space to record ({free} MB free, {needed} MB needed)",
-            new("free", ex.FreeBytes / (1024 * 1024)), new("needed", ex.NeededBytes / (1024 * 1024)))));
+            ("free", ex.FreeBytes / (1024 * 1024)), ("needed", ex.NeededBytes / (1024 * 1024)))));
 
     Note? TryStartRecording()
     {
@@ -628,8 +628,8 @@ internal sealed partial class AppController : IDisposable
 
         if (!Engine.IsRecording)
         {
-            if (queued) SayT("Recording cancelled", System.Array.Empty<System.ValueTuple<string, object>>());
-            else SayT("Recording stopped", System.Array.Empty<System.ValueTuple<string, object>>());
+            if (queued) SayT("Recording cancelled");
+            else SayT("Recording stopped");
             RaiseStateChanged();
             return;
         }
@@ -676,8 +676,8 @@ internal sealed partial class AppController : IDisposable
             // A second request during the same recording adds no notice.
             if (_settingsRestartPending) return;
             _settingsRestartPending = true;
-            SayT("Settings apply when the recording stops", []);
-            Toasts.ShowNotice(L.T("Settings apply when the recording stops", []), L.T("The recorder restarts with them afterwards", []), false);
+            SayT("Settings apply when the recording stops");
+            Toasts.ShowNotice(L.T("Settings apply when the recording stops"), L.T("The recorder restarts with them afterwards"), false);
             return;
         }
         StartEngine();
@@ -716,9 +716,9 @@ internal sealed partial class AppController : IDisposable
         var summary = RecordingPolicy.SavedSummaryNote(result.DurationSeconds, result.SizeBytes);
         if (RecordingPolicy.ProblemNote(result) is { } problem)
         {
-            Say(Note.Of("{title}: {text}", new("title", problem.Item1), new("text", problem.Item2)));
+            Say(Note.Of("{title}: {text}", ("title", problem.title), ("text", problem.detail)));
             if (Settings.ClickSound) ClickSound.PlayError();
-            NotifyProblem(problem.Item1.Shown, problem.Item2.Shown);
+            NotifyProblem(problem.title.Shown, problem.detail.Shown);
         }
         else if (autoPart)
         {
@@ -728,13 +728,13 @@ internal sealed partial class AppController : IDisposable
         }
         else if (result.Reason == Clink.Engine.RecordingEndReason.Empty || result.Path is null)
         {
-            SayT("Nothing recorded", System.Array.Empty<System.ValueTuple<string, object>>());
-            Toasts.ShowNotice(L.T("Nothing recorded", []), L.T("The recording had no video, so no file was kept", []));
+            SayT("Nothing recorded");
+            Toasts.ShowNotice(L.T("Nothing recorded"), L.T("The recording had no video, so no file was kept"));
         }
         else
         {
             SayT("Recording saved ({summary})", ("summary", summary));
-            Toasts.ShowRecordSaved(result.Game is not null ? L.T("{game} · {summary}", new("game", L.Isolate(result.Game)), new("summary", summary.Shown)) : summary.Shown);
+            Toasts.ShowRecordSaved(result.Game is not null ? L.T("{game} · {summary}", ("game", L.Isolate(result.Game)), ("summary", summary.Shown)) : summary.Shown);
         }
 
         var settingsRestart = _settingsRestartPending;
