@@ -85,7 +85,7 @@ internal sealed partial class AppController : IDisposable
         int tracks = probe.AudioTracks;
         // Audio is budgeted at 192 kbps when there is any track, and at 0 when the clip has none,
         // so a silent clip gives its whole budget to video.
-        int audioKbps = tracks > 0 ? 192 : 0;
+        int audioKbps = tracks > 0 ? Capabilities.AudioKbps : 0;
         if (duration <= 0) return failed(ShareCopyError.Unreadable, Note.Of("reason|the clip's length could not be read"), 0);
 
         ShareFitResult Next(bool first)

@@ -62,7 +62,7 @@ internal static class ShareFit
 		long sourceBytes,
 		long limitBytes,
 		string codec = ShareFitModel.Codec,
-		int audioKbps = 192,
+		int audioKbps = Capabilities.AudioKbps,
 		int sourceAudioStreams = 1,
 		string? sourceCodec = null,
 		double keyframeSeconds = DefaultKeyframeSeconds,
@@ -119,7 +119,7 @@ internal static class ShareFit
 		{
 			double remuxedBytes = videoBytesForRemux + audioBytes;
 			// Remux keeps a 5% margin for container overhead, the same margin the budget uses.
-			if (remuxedBytes <= limitBytes * 0.95)
+			if (remuxedBytes <= limitBytes * Capabilities.TargetHeadroom)
 			{
 				return new(ShareFitKind.RemuxOnly, null, 0, (long)Math.Round(remuxedBytes));
 			}
@@ -213,7 +213,7 @@ internal static class ShareFit
 
 		// Retarget to 95% of the limit, scaled by the measured overshoot
 		// and RetryMargin, never higher than the previous rate.
-		double retargetVideoBytes = previous.LimitBytes * 0.95 - audioBytes;
+		double retargetVideoBytes = previous.LimitBytes * Capabilities.TargetHeadroom - audioBytes;
 		// Example: 2.0 Mbps, 10,000,000-byte limit, 30 s, 192 kbps audio, 11,000,000 bytes out
 		// gives 8,780,000 / 10,280,000 x 2.0 x 0.97, floored to 1.6 Mbps.
 		double retryMbps = FloorToTenth(previous.VideoMbps * (Math.Max(0.0, retargetVideoBytes) / actualVideoBytes) * RetryMargin);
@@ -244,7 +244,7 @@ internal static class ShareFit
 		double sourceFps,
 		long limitBytes,
 		string codec,
-		int audioKbps = 192,
+		int audioKbps = Capabilities.AudioKbps,
 		double keyframeSeconds = DefaultKeyframeSeconds)
 	{
 		if (sourceWidth < 2 ||
@@ -270,7 +270,7 @@ internal static class ShareFit
 		var rung = ladder[index];
 
 		// Video rate capped at 200 Mbps, in whole bits per second.
-		long bitsPerSecond = (long)Math.Round(Math.Min(200.0, mbps) * 1e6);
+		long bitsPerSecond = (long)Math.Round(Math.Min(Capabilities.MaxTargetMbps, mbps) * 1e6);
 
 		// Expected output size: video plus audio over the duration.
 		long epsilonBytes = (long)Math.Round((bitsPerSecond + (c.AudioKbps * 1000.0)) * c.Seconds / 8.0);
@@ -303,8 +303,8 @@ internal static class ShareFit
 	// minus the audio, floored to 0.1 Mbps and capped at 200 Mbps.
 	private static double BudgetMbps(long limitBytes, double seconds, int audioKbps)
 	{
-		double videoMbps = Capabilities.BitrateMbpsFor((long)(limitBytes * 0.95), 0, seconds) - (audioKbps / 1000.0);
-		return Math.Min(200.0, Math.Max(0.0, FloorToTenth(videoMbps)));
+		double videoMbps = Capabilities.BitrateMbpsFor((long)(limitBytes * Capabilities.TargetHeadroom), 0, seconds) - (audioKbps / 1000.0);
+		return Math.Min(Capabilities.MaxTargetMbps, Math.Max(0.0, FloorToTenth(videoMbps)));
 	}
 
 	private static double FloorToTenth(double mbps)
@@ -331,7 +331,7 @@ internal static class ShareFit
 		// measured overshoot.
 		double lowestMbps = Math.Ceiling((ladder[^1].FloorMbps * 10.0) - Epsilon) / 10.0;
 		double bitsPerSecond = (lowestMbps * 1e6 * overshoot) + (audioKbps * 1000.0);
-		double usableBits = (long)(limitBytes * 0.95) * 8.0;
+		double usableBits = (long)(limitBytes * Capabilities.TargetHeadroom) * 8.0;
 		// One keyframe interval is subtracted as slack. Example: 10,000,000-byte limit, 0.7 Mbps
 		// floor, 192 kbps audio, 1 s keyframe gives floor(76,000,000 / 892,000 - 1) = 84 s.
 		double maxSeconds = Math.Floor(usableBits / bitsPerSecond - keyframeSeconds);
