@@ -440,11 +440,11 @@ internal sealed partial class AppController : IDisposable
             refusedN, busy, failed, firstError?.Shown, false, true, stopError?.Shown, notTried, false);
         // The flag is true only when there were links and copying them to the clipboard failed. It
         // picks the "Links not copied" title.
-        var snagged_links = links.Count > 0 && !TryCopyToClipboard(BulkActions.JoinLinks(links));
+        var notCopied = links.Count > 0 && !TryCopyToClipboard(BulkActions.JoinLinks(links));
         // Reported, not raised: the caller's tab is disposable.
         var result = new BulkShareResult(uploaded, already, total, links, refusedN, busy, failed,
-            firstError?.Shown, false, cancelled, stopError?.Shown, notTried, snagged_links);
-        Note summary_text = BulkActions.UploadSummaryNote(
+            firstError?.Shown, false, cancelled, stopError?.Shown, notTried, notCopied);
+        Note summaryNote = BulkActions.UploadSummaryNote(
             uploaded,
             already,
             total,
@@ -456,12 +456,12 @@ internal sealed partial class AppController : IDisposable
             screenshots,
             stopError,
             notTried,
-            snagged_links,
+            notCopied,
             uploaded + already == total);
-        string summary = summary_text.Shown;
-        string title = snagged_links ? L.T("Links not copied")
+        string summary = summaryNote.Shown;
+        string title = notCopied ? L.T("Links not copied")
             : links.Count > 0 ? L.T("Links copied") : L.T("Nothing uploaded");
-        Say(summary_text);
+        Say(summaryNote);
         // A notice that cannot show is logged and swallowed, never thrown.
         if (BulkNoticeSink is { } sink) sink(title, summary);
         else

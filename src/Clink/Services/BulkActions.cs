@@ -134,10 +134,10 @@ internal static class BulkActions
         string? reason = r.Failed > 0 || r.StopError == null ? r.FirstError : null;
         // This value is passed as canRetryCopy, so the retry hint only appears when every file
         // ended up with a link.
-        bool left = r.Uploaded + r.AlreadyLinked == r.Total;
+        bool canRetryCopy = r.Uploaded + r.AlreadyLinked == r.Total;
         return UploadSummaryNote(r.Uploaded, r.AlreadyLinked, r.Total, r.Refused, r.Busy, r.Failed,
             Reason(reason), r.Cancelled, screenshots, Reason(r.StopError), r.NotTried, r.NotCopied,
-            left);
+            canRetryCopy);
     }
 
     private static Note? Reason(string? text) => string.IsNullOrWhiteSpace(text) ? null : Note.Verbatim(text);
