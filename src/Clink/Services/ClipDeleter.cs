@@ -76,7 +76,7 @@ internal sealed class ClipDeleter
     }
 
     /// <summary>Null if the clip can be deleted, otherwise the reason it can't.</summary>
-    internal System.Nullable<ClipDeleteResult> Precheck(ClipEntry entry)
+    internal ClipDeleteResult? Precheck(ClipEntry entry)
     {
         // A UNC path is turned away before the folder check so that it reports NotLocal rather
         // than Refused.
@@ -234,7 +234,7 @@ internal sealed class ClipDeleter
     }
 
     /// <summary>Null when every trim can be deleted, otherwise the first refusal.</summary>
-    internal System.Nullable<ClipDeleteResult> PrecheckTrims(System.Collections.Generic.IEnumerable<ClipEntry> trims)
+    internal ClipDeleteResult? PrecheckTrims(System.Collections.Generic.IEnumerable<ClipEntry> trims)
     {
         foreach (var trim in trims)
         {
@@ -310,7 +310,7 @@ internal sealed class ClipDeleter
     /// <summary>
     /// Why the trims can't be deleted, for the dialog; null when nothing blocks them.
     /// </summary>
-    internal static string TrimsBlockedText(System.Nullable<ClipDeleteResult> failure, bool openWindow = false)
+    internal static string TrimsBlockedText(ClipDeleteResult? failure, bool openWindow = false)
     {
         if (openWindow) return Services.Localization.L.T("Its trims can't be deleted right now: one is already being deleted.");
         if (failure is not { } result) return null;
@@ -499,7 +499,7 @@ internal sealed class ClipDeleter
     internal static Note ShotBulkSummaryNote(int deleted, int total, int withoutFile)
         => Note.Build(() => ShotBulkSummary(deleted, total, withoutFile));
 
-    internal static Note BulkProblemNote(int deleted, int total, System.Nullable<ClipDeleteResult> first)
+    internal static Note BulkProblemNote(int deleted, int total, ClipDeleteResult? first)
         => Note.Build(() => BulkProblemText(deleted, total, first));
 
     internal static string ShotBulkSummary(int deleted, int total, int withoutFile)
@@ -521,7 +521,7 @@ internal sealed class ClipDeleter
     /// The status line for a bulk delete that kept some files. Empty when all
     /// of them were deleted.
     /// </summary>
-    internal static string BulkProblemText(int deleted, int total, System.Nullable<ClipDeleteResult> first = null)
+    internal static string BulkProblemText(int deleted, int total, ClipDeleteResult? first = null)
     {
         int kept = total - deleted;
         // Nothing is shown when nothing was kept, and a negative count is treated the same way.
