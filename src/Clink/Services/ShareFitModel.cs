@@ -193,15 +193,15 @@ internal static class ShareFitModel
         int percent = (int)Math.Round(
             Math.Clamp(progress, 0.0, 1.0) * 100.0,
             MidpointRounding.AwayFromZero);
-        var pct = ("percent", (object)(percent / 100.0).ToString("P0", L.FormatCulture));
+        var pct = ("percent", (percent / 100.0).ToString("P0", L.FormatCulture));
         // Sydalor copies have no plan line, just making the copy.
         if (target.Service == "Sydalor")
         {
             return Note.Of("Making a smaller copy for Sydalor... {percent}", pct);
         }
 
-        var size = ("size", (object)Note.Size(target.LimitBytes));
-        var service = ("service", (object)target.Service);
+        var size = ("size", Note.Size(target.LimitBytes));
+        var service = ("service", target.Service);
         if (plan is null)
         {
             return Note.Of(
@@ -212,8 +212,8 @@ internal static class ShareFitModel
         return Note.Of(
             "Making a {size} copy for {service}: {label} at {mbps} Mbps... {percent}",
             size, service,
-            ("label", (object)plan.Label),
-            ("mbps", (object)plan.VideoMbps.ToString("0.#", L.FormatCulture)), pct);
+            ("label", plan.Label),
+            ("mbps", plan.VideoMbps.ToString("0.#", L.FormatCulture)), pct);
     }
 
     public static string WorkingText(ShareFitTarget target, ShareFitPlan? plan, double progress) =>
@@ -240,9 +240,9 @@ internal static class ShareFitModel
     // target could fit; 0 leaves the trim hint out.
     public static Note CantFitNote(ShareFitTarget target, double clipSeconds, int maxSeconds)
     {
-        var size = ("size", (object)Note.Size(target.LimitBytes));
-        var length = ("length", (object)Capabilities.FormatClipLength(clipSeconds));
-        var trim = ("trim", (object)Capabilities.FormatClipLength(maxSeconds));
+        var size = ("size", Note.Size(target.LimitBytes));
+        var length = ("length", Capabilities.FormatClipLength(clipSeconds));
+        var trim = ("trim", Capabilities.FormatClipLength(maxSeconds));
         // A non-positive clip length drops the length wording and says "This clip" instead.
         if (clipSeconds > 0)
         {
@@ -316,9 +316,9 @@ internal static class ShareFitModel
                 target, StayedTooBigReasonNote, StayedTooBigReason, originalBytes,
                 ShareCopyError.StayedTooBig);
         }
-        var size = ("size", (object)Note.Size(originalBytes));
-        var limit = ("limit", (object)target.LabelNote);
-        var trim = ("trim", (object)Capabilities.FormatClipLength(maxSeconds));
+        var size = ("size", Note.Size(originalBytes));
+        var limit = ("limit", target.LabelNote);
+        var trim = ("trim", Capabilities.FormatClipLength(maxSeconds));
         return Note.Of(
             "Couldn't make a smaller copy: the copy stayed too big. The original is {size}, over {limit}. Trim it to about {trim}.",
             size, limit, trim);
@@ -330,8 +330,8 @@ internal static class ShareFitModel
     // The no producer lines, one per ShareUnavailableKind.
     public static Note UnavailableNote(ShareFitTarget target, ShareUnavailableKind why, long originalBytes)
     {
-        var size = ("size", (object)Note.Size(originalBytes));
-        var limit = ("limit", (object)target.LabelNote);
+        var size = ("size", Note.Size(originalBytes));
+        var limit = ("limit", target.LabelNote);
         return why switch
         {
             ShareUnavailableKind.Elevated => Note.Of(

@@ -29,7 +29,7 @@ internal sealed class SydalorWelcomeModel
         if (name.Length == 0) return L.T("Signed in");
         if (name.Length > MaxNameChars) name = name[..MaxNameChars].TrimEnd() + "…";
         // Iso wraps the user-supplied name before it goes into the localized text.
-        return L.T("Signed in as {name}", ("name", (object)SydalorCardModel.Iso(name)));
+        return L.T("Signed in as {name}", ("name", SydalorCardModel.Iso(name)));
     }
 
     readonly Action<bool, bool> _apply;
