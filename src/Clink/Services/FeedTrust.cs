@@ -302,17 +302,17 @@ internal sealed class FeedTrust
 
     internal static List<byte[]> ParseKeys(IEnumerable<string?> list, string name, List<string> problems, out int listed)
     {
-        var list2 = new List<byte[]>();
+        var parsed = new List<byte[]>();
         listed = 0;
         // A null sequence counts as an empty list: no keys listed, no problem.
         foreach (var entry in list ?? Array.Empty<string?>())
         {
             var key = ParseP256Key(entry, out var why);
-            if (key != null) list2.Add(key);
+            if (key != null) parsed.Add(key);
             else problems.Add($"{name}[{listed}] is invalid ({why})");
             listed++;
         }
-        return list2;
+        return parsed;
     }
 
     internal static List<string?> Keys(JsonElement root, string name, List<string> problems)
