@@ -663,7 +663,7 @@ internal static class L10nTreeAppTests
     /// <summary>No listed source passes a string literal straight to Say: it logs what it is given, so a
     /// sentence goes through SayT or a note.</summary>
     [UnitTest]
-    public static void No_string_literal_goes_straight_into_Say_in_the_S3a_files()
+    public static void No_string_literal_goes_straight_into_Say_in_the_listed_files()
     {
         string root = L10nSourceScan.Root() ?? throw new TestFailure("Clink.csproj was not found above " + AppContext.BaseDirectory);
         string[] sources =
