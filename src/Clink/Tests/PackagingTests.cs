@@ -1061,7 +1061,7 @@ internal static class PackagingTests
         using var two = new TwoFlavours();
         Updater.IsElevatedOverride = false;
         var up = new Updater(two.Settings(two.ScExe, null), V("1.0.0"));
-        ReleaseVersion version = V("");
+        ReleaseVersion version = V("9.9.9");
         string longText = new string('x', 400);
 
         up.ReportInstallFailure(new Updater.ApplyRefusedException(longText, longText, false), version, two.ScFile);

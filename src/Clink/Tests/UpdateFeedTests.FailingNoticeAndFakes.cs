@@ -81,9 +81,9 @@ internal static partial class UpdateFeedTests
                 var settings = new Settings
                 {
                     UseDevBuilds = true,
-                    FeedFloorFailingSince = Updater.FormatStamp(V(""), now.AddDays(-5).UtcDateTime)
+                    FeedFloorFailingSince = Updater.FormatStamp(V("0.4.3-dev.1"), now.AddDays(-5).UtcDateTime)
                 };
-                using var up = new Updater(settings, V(""));
+                using var up = new Updater(settings, V("0.4.3-dev.1"));
                 var notices = new List<UpdateNotice>();
                 up.CheckFinished += n => { lock (notices) notices.Add(n); };
                 OffUi(() => up.RunBackgroundPassAsync(CancellationToken.None));

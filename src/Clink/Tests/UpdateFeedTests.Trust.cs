@@ -328,7 +328,7 @@ internal static partial class UpdateFeedTests
         // The seed parser.
         Check.Equal((ReleaseVersion?)V("0.4.2"), Updater.ParseSeed("0.4.2", "stable", out var problem));
         Check.Null(problem);
-        Check.Equal((ReleaseVersion?)V(""), Updater.ParseSeed("0.4.3-dev.1", "dev", out _));
+        Check.Equal((ReleaseVersion?)V("0.4.3-dev.1"), Updater.ParseSeed("0.4.3-dev.1", "dev", out _));
         Check.Null(Updater.ParseSeed("", "stable", out var emptySeed));
         Check.Null(emptySeed, "empty = none, no problem");
         foreach (var (value, channel) in new[] { ("v0.4.2", "stable"), ("0.4.3-dev.1", "stable"), ("0.4.3", "dev"), ("0.4", "stable"), ("latest", "dev") })

@@ -343,7 +343,7 @@ namespace Clink.Tests
             var dev2 = Bytes(Manifest("0.4.4-dev.1", "dev", 1, null, null, null, 1234, true));
             net2.Feed("stable", stable, Sign(key, stable));
             net2.Feed("dev", dev2, Sign(devKey, dev2));
-            Check.Equal(V(""), Run(net2, trust, true, "0.4.3-dev.1", false).Info!.Version);
+            Check.Equal(V("0.4.4-dev.1"), Run(net2, trust, true, "0.4.3-dev.1", false).Info!.Version);
 
             // a release build doesn't ask dev.json at all
             var net3 = new FakeNet();

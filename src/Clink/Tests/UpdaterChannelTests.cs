@@ -211,7 +211,7 @@ static class UpdaterChannelTests
 
         // A deliberate download of the release remembers it was accepted by this exe ...
         Check.True(updater.TrySetPending(releaseFile, V("0.3.0"), "downloaded and verified", true));
-        Check.Equal("0.3.1-dev.5", settings.PendingUpdateFrom, "accepted by this exe, so the next start may install it");
+        Check.Equal("0.3.1-dev.57", settings.PendingUpdateFrom, "accepted by this exe, so the next start may install it");
         Check.False(updater.DropStalePending(), "a deliberate switch back stays installable");
 
         // ... until the channel comes back.
@@ -257,7 +257,7 @@ static class UpdaterChannelTests
         Check.False(updater.TryGetPendingUpdate(out _, out _), "no record of who downloaded it");
         Check.Null(updater.InstallProblem);
 
-        settings.PendingUpdateFrom = "0.3.1-dev.5";
+        settings.PendingUpdateFrom = "0.3.1-dev.57";
         if (updater.TryGetPendingUpdate(out string? path, out ReleaseVersion pending))
         {
             Check.Equal(file, path);
